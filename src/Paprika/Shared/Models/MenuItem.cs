@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+
+namespace Paprika.Shared.Models
+{
+    /// <summary>
+    /// A menu entry keyed by a day number rather than a calendar date.
+    /// </summary>
+    public class MenuItem : CMS
+    {
+        public static string EntityName = "MenuItem";
+
+        public string Name { get; set; }
+
+        public long RecipeUid { get; set; }
+
+        public long Day { get; set; }
+
+        public string RecipeUidString { get; set; }
+
+        public string Description { get; set; }
+
+        public string Scale { get; set; }
+
+        /// <summary>
+        /// Day is put into the format string as a plain number.
+        /// </summary>
+        public string DayString => String.Format(AppStrings.MenuDayFormat, this.Day);
+
+        /// <summary>
+        /// A null Name shows as an empty string.
+        /// </summary>
+        public string DisplayName => this.Name == null ? "" : this.Name;
+
+        #region Overriden Methods
+
+        /// <summary>
+        /// "scale" is filled from RecipeUidString, not from Scale.
+        /// </summary>
+        public override OrderedDictionary ToDictionary() {
+            return new OrderedDictionary {
+                { "uid", this.UID }
+                , { "isLocal", this.isLocal }
+                , {"name", this.Name}
+                , {"recipe_uid", this.RecipeUid}
+                , { "menu_day", this.Day }
+                , { "scale", this.RecipeUidString }
+                , {"description", this.Description}
+
+            };
+        }
+
+
+        /// <summary>
+        /// Local entries are queued for deletion. Other entries are deleted from the menu store at
+        /// once.
+        /// </summary>
+        public override void DeleteEntity() {
+            if (this.isLocal) {
+                Store.Menus.EnqueueDelete(this);
+            }
+            else {
+                this.DeleteEntityFromSync();
+            }
+        }
+
+        public override void DeleteEntityFromSync() {
+            Store.Menus.Delete(this);
+        }
+
+        #endregion
+
+        public enum MType
+        {
+            Recipe,
+            Note
+        }
+    }
+}

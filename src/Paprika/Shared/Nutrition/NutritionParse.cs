@@ -1,0 +1,184 @@
+using System.Text.Json.Serialization;
+
+namespace Paprika.Shared.Nutrition;
+
+/// <summary>
+/// Serialized as names, so renaming a member changes the JSON, while reordering does not.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<LineKind>))]
+public enum LineKind
+{
+	Ingredient,
+	Heading,
+	Other
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<IngredientGroupKind>))]
+public enum IngredientGroupKind
+{
+	Single,
+	Alternative,
+	Conjoined
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<SpanLabel>))]
+public enum SpanLabel
+{
+	Quantity,
+	Unit,
+	Modifier,
+	Ingredient,
+	Preparation,
+	Comment
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<QuantityKind>))]
+public enum QuantityKind
+{
+	Exact,
+	Range,
+	Approximate,
+	Unresolved
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<RelationKind>))]
+public enum RelationKind
+{
+	None,
+	AmountUnit,
+	Modifies,
+	Equivalent,
+	Additive,
+	PerUnit,
+	AppliesTo,
+	Alternative,
+	Conjoined,
+	SharedHead
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<ParseStatus>))]
+public enum ParseStatus
+{
+	Complete,
+	Truncated,
+	LowConfidence,
+	NotIngredient
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<SemanticObjectKind>))]
+public enum SemanticObjectKind
+{
+	Measurement,
+	Alternative,
+	Conjoined,
+	Additive,
+	Range
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<RichRelationKind>))]
+public enum RichRelationKind
+{
+	Modifies,
+	AppliesTo,
+	Equivalent,
+	PerUnit,
+	Yields,
+	ComponentOf,
+	Corefers,
+	SharedHead
+}
+
+/// <summary>
+/// Without a string converter this enum serializes as its number, so its member order is part of
+/// any stored form.
+/// </summary>
+public enum MassResolutionStatus
+{
+	Resolved,
+	NeedsReview,
+	Unresolved
+}
+
+public enum MassResolutionMethod
+{
+	None,
+	ManualOverride,
+	DirectMass,
+	ExactPortion,
+	DerivedDensity,
+	CountPortion,
+	CulinaryDefault,
+	PerUnit
+}
+
+public enum FoodSelectionSource
+{
+	None,
+	Automatic,
+	Manual
+}
+
+public enum RecipeAnalysisStatus
+{
+	Complete,
+	NeedsReview
+}
+
+public enum FoodMatchKind
+{
+	ExactDescription,
+	ExactAlias,
+	FullText
+}
+
+public enum FoodLinkReviewReason
+{
+	None,
+	NoCandidates,
+	LowConfidence,
+	Ambiguous,
+	ReviewedMissingCandidate,
+	ReviewedAbstention
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<MeasurementRole>))]
+public enum MeasurementRole
+{
+	Primary,
+	Equivalent,
+	Additive,
+	PerUnit
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<UnitKind>))]
+public enum UnitKind
+{
+	StandardMass,
+	StandardVolume,
+	Count,
+	Container,
+	Unknown
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<ModifierKind>))]
+public enum ModifierKind
+{
+	Quantity,
+	Unit,
+	Ingredient,
+	AmountConstraint,
+	UnitQualifier,
+	ItemSize,
+	FoodQualifier
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter<ModifierSubtype>))]
+public enum ModifierSubtype
+{
+	Approximate,
+	Minimum,
+	Maximum,
+	FillMethod,
+	UnitSize,
+	CountableItemSize
+}

@@ -1,0 +1,54 @@
+using System.ComponentModel;
+using System.Threading.Tasks;
+using System.Windows;
+using Paprika.Shared.Utils;
+
+namespace Paprika.Windows.Base
+{
+    /// <summary>
+    /// Base window that shows dialogs owned by itself and offers lifecycle hooks to override.
+    /// </summary>
+    public class BaseWindow : Window
+    {
+        public BaseWindow()
+        {
+            // No hooks are attached in the designer.
+            if (DesignerProperties.GetIsInDesignMode(this))
+                return;
+
+            Initialized += WindowInitialized;
+            Loaded += WindowLoaded;
+            Unloaded += WindowUnloaded;
+        }
+
+        protected virtual void WindowInitialized(object sender, System.EventArgs e)
+        {
+        }
+
+        protected virtual void WindowLoaded(object sender, RoutedEventArgs e)
+        {
+        }
+
+        protected virtual void WindowUnloaded(object sender, RoutedEventArgs e)
+        {
+        }
+
+        public void ShowAlert(string title, string message = null)
+        {
+            PaprikaDialog.ShowAlert(title, message, owner: this);
+        }
+
+        /// <summary>
+        /// Unlike BaseControl, this overload cannot change the yes and no button texts.
+        /// </summary>
+        public Task<bool> ShowConfirmation(string title, string message)
+        {
+            return PaprikaDialog.ShowConfirmation(title, message, owner: this);
+        }
+
+        public void ShowError(string title, string subtitle, string exception = null)
+        {
+            PaprikaDialog.ShowError(title, subtitle, exception, owner: this);
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using Paprika.Utils;
+using Paprika.Windows.Base;
+
+namespace Paprika.Windows.Billing
+{
+    public partial class InvalidKeyDialog
+    {
+        /// <summary>
+        /// Shown when the entered key is rejected, with links to buy a key or recover one.
+        /// </summary>
+        public InvalidKeyDialog()
+        {
+            InitializeComponent();
+        }
+
+        void OpenRecoverySite(object sender, System.Windows.RoutedEventArgs e)
+        {
+            Platform.OpenUrl(Paths.LicenseKeyRecoveryUrl);
+        }
+
+        void OpenPurchaseSite(object sender, System.Windows.RoutedEventArgs e)
+        {
+            Platform.OpenUrl(Paths.PurchaseUrl);
+        }
+
+        void CloseButtonClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            // Closes only this dialog. The owner stays open.
+            Close();
+        }
+    }
+}

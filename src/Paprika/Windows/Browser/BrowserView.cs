@@ -1,0 +1,1118 @@
+using CefSharp;
+using Paprika.Shared.Extensions;
+using Paprika.Windows.Base;
+using Paprika.Windows.Billing;
+using Telerik.Windows.Controls;
+using CefSharp.Wpf;
+using Newtonsoft.Json.Linq;
+using Paprika.Recipe;
+using System;
+using System.Dynamic;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media;
+using Paprika.Windows.Utilities;
+
+namespace Paprika.Windows.Browser
+{
+    public partial class BrowserView : BaseControl, ILifeSpanHandler, IContextMenuHandler, IEditRecipeHost
+    {
+        private ChromiumWebBrowser _chromiumWebBrowser;
+        private Binding _backButtonBinding;
+        private Binding _forwardButtonBinding;
+        private RecipeView.RecipeView _editView;
+        private ImageSource _clipboardImageDefaultImage;
+
+        private string _address = Configurations.DefaultAgent;
+
+        private bool _pendingLoad;
+
+        private bool IsLoading;
+
+        // -----------------------------------------------------------------------
+
+        public static RoutedCommand SaveCommand = new RoutedCommand();
+
+        static BrowserView()
+        {
+            SaveCommand.InputGestures.Add(new KeyGesture(Key.S, ModifierKeys.Control));
+        }
+
+        private Lazy<string> extractRecipeJavascript => new Lazy<string>(() =>
+        {
+            return Common.ReadStringResource("Paprika.Windows.Core.Resources.DetectRecipe.js");
+        });
+
+        public BrowserView()
+        {
+            InitializeComponent();
+        }
+
+        // -----------------------------------------------------------------------
+
+        #region Properties
+
+        protected override void ControlLoaded(object sender, RoutedEventArgs e)
+        {
+            base.ControlLoaded(sender, e);
+            InitializeBrowser();
+            // Registering with Shell lets other views navigate or focus this browser through the
+            // public methods.
+            Shell.Browser = this;
+            // The markup's clipboard icon is kept so SetUiStatus can restore it when the recipe
+            // has no image.
+            _clipboardImageDefaultImage = ClipboardImage.Source;
+        }
+
+        protected override void ControlUnloaded(object sender, RoutedEventArgs e)
+        {
+            base.ControlUnloaded(sender, e);
+            // Handlers and bindings are detached so the unloaded control is no longer kept alive
+            // by the browser's events.
+            UninitializeBrowser();
+        }
+
+        private void EnsureAddressBarFocus(object sender, MouseButtonEventArgs e)
+        {
+            // When the box already has focus the click passes through so the user can place the
+            // caret; otherwise the whole address is selected and the click is swallowed so it does
+            // not undo that selection.
+            if (AddressBarTextBox.IsFocused)
+            {
+                //used to not override default mouse click behavior when address bar is already focused
+                return;
+            }
+
+            AddressBarTextBox.SelectAll();
+            e.Handled = true;
+            AddressBarTextBox.Focus();
+        }
+        #endregion
+
+        // -----------------------------------------------------------------------
+        #region Navigation Buttons
+
+        private void GoBackClick(object sender, RoutedEventArgs e)
+        {
+            _chromiumWebBrowser.Back();
+        }
+
+        private void GoNextClick(object sender, RoutedEventArgs e)
+        {
+            _chromiumWebBrowser.Forward();
+        }
+
+        private void BookmarksMenuClick(object sender, RoutedEventArgs e)
+        {
+            var menu = CreateBookmarksMenu();
+            menu.PlacementTarget = sender as Button;
+            menu.IsOpen = true;
+        }
+
+        private void ReloadStopButtonClick(object sender, RoutedEventArgs e)
+        {
+            // One button serves as Stop while loading and Reload otherwise; the icon is updated
+            // immediately instead of waiting for the load events.
+            if (_chromiumWebBrowser.IsLoading)
+            {
+                _chromiumWebBrowser.Stop();
+            }
+            else
+            {
+                _chromiumWebBrowser.Reload();
+            }
+            UpdateLoadingState();
+        }
+        #endregion
+
+        // -----------------------------------------------------------------------
+
+        #region Recipe operations
+
+        private async void OnToggleButtonClicked(object sender, RoutedEventArgs e)
+        {
+            var button = (RadToggleButton)sender;
+            var text = await GetSelectedTextAsync();
+            if (string.IsNullOrEmpty(text))
+            {
+                text = GetClipboardText();
+            }
+            else
+            {
+                _chromiumWebBrowser.ExecuteScriptAsync("extractedComment");
+            }
+
+            var showEditor = false;
+            if (!string.IsNullOrEmpty(text))
+            {
+                // The clipboard is cleared after use so the same clipboard text is not applied
+                // again by the next button click.
+                Clipboard.Clear();
+                // Line endings are normalized to the recipe's own newline before the text is
+                // stored.
+                text = text.Replace(Environment.NewLine, Const.NewLine).Trim();
+                // The editor only opens when the field already held a value, so the first capture
+                // into an empty field just fills it in the background; this is checked before
+                // ApplyText overwrites the field.
+                showEditor = HasValue(button);
+                ApplyText(button, text);
+            }
+            else
+            {
+                showEditor = true;
+            }
+
+            if (showEditor)
+            {
+                Shell.ShowEditRecipe(_editView, true);
+            }
+            SetUiStatus();
+        }
+
+        private async Task<string> GetSelectedTextAsync()
+        {
+            string text = null;
+            try
+            {
+                var response = await _chromiumWebBrowser.EvaluateScriptAsync(Const.JavaScriptGetSelectedText);
+                text = (string)response.Result;
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Reading selected text failed: " + ex.Message);
+            }
+            return text;
+        }
+
+        private string GetClipboardText()
+        {
+            string text = null;
+            try
+            {
+                text = Clipboard.ContainsText() ? Clipboard.GetText() : null;
+            }
+            catch (OutOfMemoryException ex)
+            {
+                Log.Error("Reading clipboard failed: " + ex.Message);
+            }
+            return text;
+        }
+
+        private bool HasValue(RadToggleButton button)
+        {
+            var recipe = _editView?.Recipe;
+            if (recipe == null)
+            {
+                return false;
+            }
+
+            if (button == NameButton)
+            {
+                return recipe.Name.HasText();
+            }
+            if (button == PrepButton)
+            {
+                return recipe.PrepTime.HasText();
+            }
+            if (button == CookButton)
+            {
+                return recipe.CookTime.HasText();
+            }
+            if (button == TotalButton)
+            {
+                return recipe.TotalTime.HasText();
+            }
+            if (button == ServingsButton)
+            {
+                return recipe.Servings.HasText();
+            }
+            if (button == DescriptionButton)
+            {
+                return recipe.Description.HasText();
+            }
+            if (button == IngredientsButton)
+            {
+                return recipe.Ingredients.HasText();
+            }
+            if (button == DirectionsButton)
+            {
+                return recipe.Directions.HasText();
+            }
+            if (button == NotesButton)
+            {
+                return recipe.Notes.HasText();
+            }
+            if (button == NutritionButton)
+            {
+                return recipe.Nutrition.HasText();
+            }
+            return false;
+        }
+
+        private void ResetRecipeClicked(object sender, RoutedEventArgs e)
+        {
+            CancelEdit();
+        }
+
+        private void DownloadButtonClick(object sender, RoutedEventArgs e)
+        {
+            // A running download or image operation blocks a second one, which also covers Ctrl+S
+            // through SaveCommand.
+            if (BusyIndicator.IsBusy)
+            {
+                return;
+            }
+
+            // Downloading needs a purchase; otherwise the purchase dialog opens modeless and
+            // nothing is downloaded.
+            if (!PurchaseManager.Instance.IsPurchased())
+            {
+                new PurchaseDialog(false, true) { Owner = Window.GetWindow(this) }.Show();
+                return;
+            }
+
+            // With unsaved edits the button acts as Save and the recipe is discarded from the
+            // panel afterwards; only an unmodified state starts a new download.
+            if (_editView?.IsModified == true)
+            {
+                _editView.SaveRecipe();
+                _editView = null;
+                SetUiStatus();
+            }
+            else
+            {
+                StartDownload();
+            }
+        }
+
+        private void EditButtonClick(object sender, RoutedEventArgs e)
+        {
+            if (_editView == null)
+            {
+                _editView = new RecipeView.RecipeView(null);
+            }
+
+            UpdateRecipeSourceInfo();
+            Shell.ShowEditRecipe(_editView, true);
+        }
+
+        private void AddressBarTextBoxKeyUp(object sender, KeyEventArgs e)
+        {
+            //enter
+            if (e.Key == Key.Return)
+            {
+                _chromiumWebBrowser.Focus();
+                var str = AddressBarTextBox.Text.Trim();
+                Navigate(str);
+            }
+        }
+        #endregion
+
+        // -----------------------------------------------------------------------
+
+        #region Methods
+        public void Navigate(string str)
+        {
+            string uri = null;
+
+            if (string.IsNullOrEmpty(str))
+            {
+                return;
+            }
+
+            // Input with a file or http prefix is used as typed; the http prefix check also covers
+            // https.
+            if (str.StartsWith(Const.IncludedProtocolFile) || str.StartsWith(Const.IncludedProtocolHttp))
+            {
+                uri = str;
+            }
+            else if (str.Contains(Const.NewLine) || !str.Contains(Const.Dot))
+            {
+                uri = string.Format(Const.DuckDuckGoSearchTemplate, str);
+            }
+            else
+            {
+                uri = str.StartsWith(Const.DefaultProtocol) ? str : string.Format(Const.DefaultProtocolTemplate, str);
+            }
+
+            // Before the control is loaded there is no browser, so the address is kept and
+            // InitializeBrowser navigates to it later.
+            if (_chromiumWebBrowser == null)
+            {
+                _address = uri;
+                return;
+            }
+
+            // Once CEF is initialized, Load is needed; before that, setting Address is what makes
+            // the browser open that page when it is ready.
+            if (_chromiumWebBrowser.IsBrowserInitialized)
+            {
+                NavigateTo(uri);
+                return;
+            }
+
+            _chromiumWebBrowser.Address = uri;
+        }
+
+        /// <summary>
+        ///     Initialize browser and plug interesting events
+        /// </summary>
+        private void InitializeBrowser()
+        {
+            var browserSettings = new BrowserSettings
+            {
+                Plugins = Configurations.OptFlashPluginEnabled ? CefState.Enabled : CefState.Disabled
+            };
+
+            _chromiumWebBrowser = new ChromiumWebBrowser
+            {
+                BrowserSettings = browserSettings,
+                LifeSpanHandler = this
+            };
+
+            _chromiumWebBrowser.FrameLoadStart += OnFrameLoadStart;
+            _chromiumWebBrowser.FrameLoadEnd += OnFrameLoadEnd;
+            _chromiumWebBrowser.LoadError += OnLoadError;
+            _chromiumWebBrowser.MenuHandler = this;
+
+            _backButtonBinding = new Binding("CanGoBack")
+            {
+                Source = _chromiumWebBrowser
+            };
+            BindingOperations.SetBinding(BackButton, IsEnabledProperty, _backButtonBinding);
+            _forwardButtonBinding = new Binding("CanGoForward")
+            {
+                Source = _chromiumWebBrowser
+            };
+            BindingOperations.SetBinding(ForwardButton, IsEnabledProperty, _forwardButtonBinding);
+
+            this.WebViewContainer.Children.Add(_chromiumWebBrowser);
+            Navigate(_address);
+        }
+
+        /// <summary>
+        ///     Remove browser events and bindings
+        /// </summary>
+        private void UninitializeBrowser()
+        {
+            // Remove Reference to event handlers
+            _chromiumWebBrowser.FrameLoadStart -= OnFrameLoadStart;
+            _chromiumWebBrowser.FrameLoadEnd -= OnFrameLoadEnd;
+            _chromiumWebBrowser.LoadError -= OnLoadError;
+            RadContextMenu.SetContextMenu(_chromiumWebBrowser, null);
+            _chromiumWebBrowser.MenuHandler = null;
+
+            _chromiumWebBrowser.LifeSpanHandler = null;
+
+            BindingOperations.ClearBinding(BackButton, IsEnabledProperty);
+
+            BindingOperations.ClearBinding(ForwardButton, IsEnabledProperty);
+        }
+
+        private void CancelEdit()
+        {
+            if (_editView != null)
+            {
+                _editView.EditCanceled();
+                _editView = null;
+                SetUiStatus();
+            }
+        }
+
+        private void ApplyText(RadToggleButton button, string text)
+        {
+            if (_editView == null)
+            {
+                _editView = new RecipeView.RecipeView(null);
+            }
+
+            var recipe = _editView.Recipe;
+
+            // Short fields are replaced and forced to a single line, while the long fields below
+            // are appended so repeated captures build up a list.
+            if (button == NameButton)
+            {
+                recipe.Name = text.ToSingleLine();
+            }
+            else if (button == PrepButton)
+            {
+                recipe.PrepTime = text.ToSingleLine();
+            }
+            else if (button == CookButton)
+            {
+                recipe.CookTime = text.ToSingleLine();
+            }
+            else if (button == TotalButton)
+            {
+                recipe.TotalTime = text.ToSingleLine();
+            }
+            else if (button == ServingsButton)
+            {
+                recipe.Servings = text.ToSingleLine();
+            }
+
+            if (button == DescriptionButton)
+            {
+                recipe.Description = Append(recipe.Description, Environment.NewLine + Environment.NewLine);
+            }
+            else if (button == IngredientsButton)
+            {
+                // Ingredients are joined by a bare line feed pair, unlike the other long fields,
+                // which use the platform newline.
+                recipe.Ingredients = Append(recipe.Ingredients, "\n\n");
+            }
+            else if (button == DirectionsButton)
+            {
+                recipe.Directions = Append(recipe.Directions, Environment.NewLine + Environment.NewLine);
+            }
+            else if (button == NotesButton)
+            {
+                recipe.Notes = Append(recipe.Notes, Environment.NewLine + Environment.NewLine);
+            }
+            else if (button == NutritionButton)
+            {
+                recipe.Nutrition = Append(recipe.Nutrition, Environment.NewLine + Environment.NewLine);
+            }
+
+            // The source is set only when the recipe has none, so a captured field never replaces
+            // a source already taken from another page.
+            UpdateRecipeSourceInfo();
+
+            // The combined value is trimmed, so appending to an empty field leaves no leading
+            // separator: null plus "\n\n" plus "Salt" becomes "Salt".
+            string Append(string current, string separator = "\n\n")
+            {
+                return ((current ?? "") + separator + text).Trim();
+            }
+        }
+
+        private void SetUiStatus()
+        {
+            // The download button label follows unsaved changes: Save while edits exist, Download
+            // otherwise.
+            var hasChanges = _editView?.IsModified ?? false;
+            this.DownloadButtonText.Text = hasChanges ? Strings.Save : Strings.Download;
+
+            var recipe = _editView?.Recipe;
+
+            NameButton.IsChecked = recipe != null && recipe.Name.HasText();
+            DescriptionButton.IsChecked = recipe != null && recipe.Description.HasText();
+            IngredientsButton.IsChecked = recipe != null && recipe.Ingredients.HasText();
+            DirectionsButton.IsChecked = recipe != null && recipe.Directions.HasText();
+            PrepButton.IsChecked = recipe != null && recipe.PrepTime.HasText();
+            CookButton.IsChecked = recipe != null && recipe.CookTime.HasText();
+            TotalButton.IsChecked = recipe != null && recipe.TotalTime.HasText();
+            NutritionButton.IsChecked = recipe != null && recipe.Nutrition.HasText();
+            NotesButton.IsChecked = recipe != null && recipe.Notes.HasText();
+            ServingsButton.IsChecked = recipe != null && recipe.Servings.HasText();
+
+            // The recipe's own image replaces the clipboard icon when present; without one the
+            // icon returns to its 14 by 14 faded look matching the markup.
+            var newImage = recipe == null ? null : Platform.Current.CreateImageFromRecipe(recipe, true);
+            ClipboardImage.Source = newImage ?? _clipboardImageDefaultImage;
+            if (newImage != null)
+            {
+                // if user set a custom image use original size & aspect-ratio
+                ClipboardImage.Width = double.NaN;
+                ClipboardImage.Height = double.NaN;
+                ClipboardImage.Opacity = 1;
+                ClipboardImage.StretchDirection = StretchDirection.DownOnly;
+            }
+            else
+            {
+                ClipboardImage.Width = 14;
+                ClipboardImage.Height = 14;
+                ClipboardImage.Opacity = 0.6;
+                ClipboardImage.StretchDirection = StretchDirection.Both;
+            }
+        }
+
+        private void UpdateRecipeSourceInfo()
+        {
+            if (_editView?.Recipe == null)
+            {
+                return;
+            }
+
+            // A whitespace-only source URL counts as missing.
+            if (_editView.Recipe.SourceUrl == null || _editView.Recipe.SourceUrl.Trim().Length == 0)
+            {
+                var url = _chromiumWebBrowser.Address;
+                if (url == null)
+                {
+                    return;
+                }
+
+                // ToLaunchUrl may give null, in which case the raw address is kept as the display
+                // source.
+                _editView.Recipe.Source = url.ToLaunchUrl() ?? url;
+                _editView.Recipe.SourceUrl = url;
+            }
+        }
+
+        #endregion
+
+        // -----------------------------------------------------------------------
+        #region Implementation of EditRecipe controls
+
+        public void EditRecipeSaved(RecipeView.RecipeView info)
+        {
+            CancelEdit();//resets UI to initial state
+        }
+
+        public void EditRecipeCanceled()
+        {
+            CancelEdit();//resets UI to initial state
+        }
+
+        public void EditRecipeCollapsed(RecipeView.RecipeView info)
+        {
+            // The collapsed editor is kept so later captures continue filling the same recipe.
+            _editView = info;
+            SetUiStatus();
+        }
+
+        #endregion
+        // -----------------------------------------------------------------------
+        #region Handling WebView Events
+
+        private void OnFrameLoadStart(object sender, FrameLoadStartEventArgs e)
+        {
+            if (!e.Frame.IsMain)
+            {
+                return;
+            }
+
+            // Sub-frames start loading throughout a page's life; only the main frame flips the
+            // loading state and address bar.
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                IsLoading = true;
+                AddressBarTextBox.Text = e.Url;
+                UpdateLoadingState();
+            }));
+        }
+
+        private async void OnFrameLoadEnd(object sender, FrameLoadEndEventArgs e)
+        {
+            Log.Info(string.Format("OnFrameLoadEnd, IsMain: {0}", e.Frame.IsMain));
+
+            // Only the main frame updates the address bar, and the blank page is ignored so it
+            // never overwrites the address shown to the user.
+            if (!e.Frame.IsMain || e.Browser.MainFrame.Url == Const.BlankPageUrl)
+            {
+                return;
+            }
+
+            // Dispatched because CEF raises load events on its own thread; the lambda is async so
+            // the user agent lookup does not block the UI thread.
+            await Dispatcher.BeginInvoke(new Action(async () =>
+            {
+                AddressBarTextBox.Text = e.Browser.MainFrame.Url;
+                IsLoading = false;
+                UpdateLoadingState();
+
+                // A focus request made before the control was loaded is served here, after the
+                // first real page finished.
+                if (_pendingLoad)
+                {
+                    FocusAddressBar();
+                }
+
+                // The real agent is read from the page once, the first time a main frame finishes
+                // while the stored value still equals the default, and later loads skip the
+                // script.
+                if (Platform.Current.UserAgent == Const.DefaultUserAgent)
+                {
+                    try
+                    {
+                        var response = await _chromiumWebBrowser.EvaluateScriptAsync(Const.JavaScriptUserAgent);
+                        Platform.Current.UserAgent = (string)response.Result;
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error("Executing js in Browser:" + ex.Message);
+                    }
+                }
+            }));
+        }
+
+        private void OnLoadError(object sender, LoadErrorEventArgs e)
+        {
+            //call-back invoked from any thread
+            Log.Error($"OnLoadError, IsMain: {e.Frame.IsMain}, Error: {e.ErrorText}");
+
+            // Aborted loads are the normal result of Stop or of starting a new navigation, so they
+            // are neither shown nor change the loading state.
+            if (!e.Frame.IsMain || e.ErrorCode == CefErrorCode.Aborted)
+            {
+                return;
+            }
+
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                IsLoading = false;
+                UpdateLoadingState();
+                ShowError(e.ErrorText, null);
+            }));
+        }
+        #endregion
+
+        // -------------------------------------------------------------------
+        #region misc
+
+        private void UpdateLoadingState()
+        {
+            UiHelper.SetVisible(RefreshIcon, !IsLoading);
+            UiHelper.SetVisible(StopIcon, IsLoading);
+            // The progress bar sits inside the address box, so it is hidden while the user types
+            // there, and the right padding reserves 40 units for it only when shown.
+            UiHelper.SetVisible(Indicator, IsLoading && !AddressBarTextBox.IsFocused);
+            //right space for progressbar
+            AddressBarTextBox.Padding = new Thickness(4, 2, Indicator.IsVisible ? 40 : 4, 2);
+        }
+
+        /// <summary>
+        ///     Navigate new url in browser
+        /// </summary>
+        /// <param name="url">link</param>
+        public void NavigateTo(string url)
+        {
+            // Loading the address already shown is skipped, so repeated bookmark clicks do not
+            // reload the page; a running load is stopped first so the new one replaces it.
+            if (url != _chromiumWebBrowser.Address)
+            {
+                if (_chromiumWebBrowser.IsLoading)
+                {
+                    _chromiumWebBrowser.Stop();
+                }
+                _chromiumWebBrowser.Load(url);
+            }
+        }
+
+        public void FocusAddressBar()
+        {
+            // Focus requests made before load are remembered in _pendingLoad and completed when
+            // the first page finishes.
+            if (!IsLoaded)
+            {
+                _pendingLoad = true;
+                return;
+            }
+
+            AddressBarTextBox.Focus();
+            AddressBarTextBox.SelectAll();
+            UpdateLoadingState();
+            _pendingLoad = false;
+        }
+
+        private RadContextMenu CreateBookmarksMenu()
+        {
+            var menu = new RadContextMenu();
+            var addBookmark = UiUtils.AddItem(menu, Strings.AddBookmark + Const.Dots, AddBookmarksMenuClick, null, false, false, true);
+            var editBookmarks = UiUtils.AddItem(menu, Strings.EditBookmarks + Const.Dots, EditBookmarksClick, null, false, false, true);
+            UiUtils.AddSeparator(menu);
+            // The add-to-home entry is a regular bookmark item whose tag is a fixed placeholder
+            // URL passed to NavigateTo like any other.
+            UiUtils.AddItem(menu, Strings.AddToHome, BookmarkMenuItemClick, Const.FakeAddToHomeBookmarkUrl, false, false, true);
+            UiUtils.AddSeparator(menu);
+
+            var provider = new ORMProvider();
+            foreach (var item in Repositories.Bookmarks.GetAll(provider))
+            {
+                UiUtils.AddItem(menu, item.Title, BookmarkMenuItemClick, item.Url, false, false, true);
+            }
+            return menu;
+        }
+
+        private void AddBookmarksMenuClick(object sender, RoutedEventArgs e)
+        {
+            var dlg = new AddBookmarkDialog
+            {
+                pageTitle = _chromiumWebBrowser.Title,
+                pageUrl = _chromiumWebBrowser.Address,
+                Owner = Window.GetWindow(this)
+            };
+            dlg.ShowDialog();
+        }
+
+        private void EditBookmarksClick(object sender, RoutedEventArgs e)
+        {
+            var dlg = new EditBookmarksDialog
+            {
+                Owner = Window.GetWindow(this)
+            };
+            dlg.ShowDialog();
+        }
+
+        private void BookmarkMenuItemClick(object sender, RoutedEventArgs e)
+        {
+            var tag = (string)((RadMenuItem)sender).Tag;
+            NavigateTo(tag);
+        }
+
+        private void BrowserIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            // Focus is taken only on the change from hidden to visible.
+            if (!(bool)e.OldValue && (bool)e.NewValue)
+            {
+                this.Focus();
+            }
+        }
+
+        // -------------------------------------------------------------------
+        #region Implementation of ILifeSpanHandler
+
+        public bool OnBeforePopup(IWebBrowser browserControl, IBrowser browser, IFrame frame, string targetUrl, string targetFrameName, WindowOpenDisposition targetDisposition, bool userGesture, IPopupFeatures popupFeatures,
+            IWindowInfo windowInfo, IBrowserSettings browserSettings, ref bool noJavascriptAccess, out IWebBrowser newBrowser)
+        {
+            newBrowser = null;
+
+            // CEF passes positive position and size only for script-opened windows with explicit
+            // geometry; those stay real pop-ups, everything else is loaded into this same browser
+            // below.
+            if (windowInfo.X > 0 && windowInfo.Y > 0 && windowInfo.Width > 0 && windowInfo.Height > 0)
+            {
+                //x,y coordinates are set, so it's going to be a pop-up window
+                //center it on the current window
+                var x = windowInfo.X;
+                var y = windowInfo.Y;
+                // Invoke, not BeginInvoke, because the new coordinates must be known before
+                // returning false lets CEF create the window. Example: main window at Left 100,
+                // Width 1000 and a 400 wide pop-up gives X = 100 + 300 = 400.
+                Dispatcher.Invoke(new Action(() =>
+                {
+                    x = (int)mainWindow.Left + (int)(mainWindow.Width - windowInfo.Width) / 2;
+                    y = (int)mainWindow.Top + (int)(mainWindow.Height - windowInfo.Height) / 2;
+                }));
+
+                windowInfo.X = x;
+                windowInfo.Y = y;
+
+                return false;
+            }
+            else
+            {
+                Log.Info("Paprika Futuristic Technologies");
+            }
+
+            //Load all other targets in same window
+            browserControl.Load(targetUrl);
+            // Returning true cancels the pop-up, so targetUrl is only shown through the Load call
+            // above.
+            return true;
+        }
+
+        public void OnBeforeClose(IWebBrowser browserControl, IBrowser browser)
+        {
+            Log.Info("OnBeforeClose");
+        }
+
+        public bool DoClose(IWebBrowser browserControl, IBrowser browser)
+        {
+            return false;
+        }
+
+        public void OnAfterCreated(IWebBrowser browserControl, IBrowser browser)
+        {
+        }
+        #endregion
+
+        #region Implementation of IContextMenuHandler
+
+        public void OnBeforeContextMenu(IWebBrowser browserControl, IBrowser browser, IFrame frame, IContextMenuParams parameters, IMenuModel model)
+        {
+        }
+
+        public bool OnContextMenuCommand(IWebBrowser browserControl, IBrowser browser, IFrame frame, IContextMenuParams parameters, CefMenuCommand commandId, CefEventFlags eventFlags)
+        {
+            return false;
+        }
+
+        public void OnContextMenuDismissed(IWebBrowser browserControl, IBrowser browser, IFrame frame)
+        {
+            _chromiumWebBrowser.Dispatcher.Invoke(() => RemoveContextMenu());
+        }
+
+        public bool RunContextMenu(IWebBrowser browserControl, IBrowser browser, IFrame frame, IContextMenuParams parameters, IMenuModel model, IRunContextMenuCallback callback)
+        {
+            // The menu is built on the WPF dispatcher because CEF calls this handler off the UI
+            // thread; returning true tells CEF the default menu is replaced, so it shows nothing
+            // of its own.
+            _chromiumWebBrowser.Dispatcher.Invoke<Task>(async () =>
+            {
+                var contextMenu = new System.Windows.Controls.ContextMenu();
+                // Only image contents pass a source URL; the script still decides from the mouse
+                // position which image, if any, is offered. When this returns false no menu opens,
+                // so a right click on plain unselected text shows nothing.
+                if (await AddImageMenuItemsAsync(contextMenu, parameters.HasImageContents ? parameters.SourceUrl : null))
+                {
+                    contextMenu.IsOpen = true;
+                    //auto close on browser events + custom handling
+                    RoutedEventHandler onClosed = null;
+                    // The handler unsubscribes itself so one menu instance never cancels the
+                    // callback twice, and it checks IsDisposed because CEF may already have
+                    // released the callback once the browser moved on.
+                    onClosed = (o, s) =>
+                    {
+                        contextMenu.Closed -= onClosed;
+                        if (!callback.IsDisposed)
+                        {
+                            callback.Cancel();
+                        }
+                    };
+                    contextMenu.Closed += onClosed;
+                    // Assigning the menu to the browser control keeps it reachable until
+                    // OnContextMenuDismissed clears it again through RemoveContextMenu.
+                    _chromiumWebBrowser.ContextMenu = contextMenu;
+                }
+            });
+            return true;
+        }
+
+        private async Task<bool> AddImageMenuItemsAsync(System.Windows.Controls.ContextMenu contextMenu, string sourceUrl)
+        {
+            contextMenu.Items.Clear();
+            // The position is taken relative to WebViewContainer because the browser fills that
+            // grid, so its coordinates match page coordinates for the script.
+            var pos = Mouse.GetPosition(WebViewContainer);
+            string imageUrl = null;
+            try
+            {
+                // The detection script is prepended to every call because each evaluation runs as
+                // a fresh snippet; the coordinates are truncated to whole pixels, so a mouse at
+                // 120.7, 45.2 is sent as IsRecipePage(120,45).
+                var script = string.Format("{0}; IsRecipePage({1},{2});", extractRecipeJavascript.Value, (int)pos.X, (int)pos.Y);
+                var response = await _chromiumWebBrowser.EvaluateScriptAsync(script);
+                imageUrl = (string)response.Result;
+            }
+            catch (Exception e)
+            {
+                Log.Error("IsRecipePage:" + e.Message);
+            }
+
+            if (!string.IsNullOrEmpty(imageUrl))
+            {
+                AddMenuItem(contextMenu, Strings.ContextMenu_UseAsRecipePhoto, SetRecipePhotoClick, imageUrl);
+                AddMenuItem(contextMenu, Strings.ContextMenu_CopyImage, CopyImageToClipboard, imageUrl);
+                AddMenuItem(contextMenu, Strings.ContextMenu_SaveImageAs, SaveImageAsClick, imageUrl);
+
+                return true;
+            }
+
+            var selectedText = await GetSelectedTextAsync();
+            if (string.IsNullOrEmpty(selectedText))
+            {
+                return false;
+            }
+
+            AddMenuItem(contextMenu, "Copy", CopyTextToClipboard, selectedText);
+            return true;
+        }
+
+        private void AddMenuItem(System.Windows.Controls.ContextMenu contextMenu, string header, RoutedEventHandler handler, object tag)
+        {
+            var item = new System.Windows.Controls.MenuItem();
+            item.Click += handler;
+            item.Tag = tag;
+            item.Header = header;
+            contextMenu.Items.Add(item);
+        }
+
+        private async void SetRecipePhotoClick(object sender, RoutedEventArgs e)
+        {
+            var tag = ((System.Windows.Controls.MenuItem)sender).Tag as string;
+            // Choosing a photo with no recipe in progress starts a new empty one.
+            if (_editView == null)
+            {
+                _editView = new RecipeView.RecipeView(null);
+            }
+            BusyIndicator.IsBusy = true;
+            try
+            {
+                var bytes = await Platform.Current.GetPhotoBytesAsync(tag);
+                _editView.AddPhoto(bytes, Platform.ExifOrientation.Normal, true);
+                SetUiStatus();
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Setting recipe photo failed: " + tag + " : " + ex.Message);
+                // The busy indicator is cleared before the error dialog so the message is not
+                // covered by it.
+                BusyIndicator.IsBusy = false;
+                ShowError(ex.Message, Strings.ImageErrorTitle);
+            }
+            BusyIndicator.IsBusy = false;
+        }
+
+        private void CopyTextToClipboard(object sender, RoutedEventArgs e)
+        {
+            var tag = ((System.Windows.Controls.MenuItem)sender).Tag as string;
+            try
+            {
+                Clipboard.SetText(tag);
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Copying text failed: " + ex.Message);
+                ShowError(ex.Message, null);
+            }
+        }
+
+        private async void SaveImageAsClick(object sender, RoutedEventArgs e)
+        {
+            var tag = ((System.Windows.Controls.MenuItem)sender).Tag as string;
+            string fileName = null;
+            try
+            {
+                // The suggested file name comes from the URL path; any parse failure falls back to
+                // the default image name.
+                fileName = System.IO.Path.GetFileName(new Uri(tag).LocalPath);
+                System.IO.Path.GetExtension(fileName);
+            }
+            catch
+            {
+                fileName = Const.DefaultImageFileName;
+            }
+
+            var dialog = new Microsoft.Win32.SaveFileDialog
+            {
+                FileName = fileName
+            };
+            // Nothing is downloaded when the user cancels the dialog.
+            if (dialog.ShowDialog() != true)
+            {
+                return;
+            }
+
+            BusyIndicator.IsBusy = true;
+            try
+            {
+                var bytes = await Platform.Current.GetPhotoBytesAsync(tag);
+                Platform.Current.SaveBytes(bytes, dialog.FileName);
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Saving image failed: " + tag + " : " + ex.Message);
+                BusyIndicator.IsBusy = false;
+                ShowError(ex.Message, Strings.ImageErrorTitle);
+            }
+            BusyIndicator.IsBusy = false;
+        }
+
+        private void RemoveContextMenu()
+        {
+            _chromiumWebBrowser.ContextMenu = null;
+        }
+
+        private async void CopyImageToClipboard(object sender, RoutedEventArgs e)
+        {
+            var tag = ((System.Windows.Controls.MenuItem)sender).Tag as string;
+            BusyIndicator.IsBusy = true;
+            try
+            {
+                var bytes = await Platform.Current.GetPhotoBytesAsync(tag);
+                // The bytes are turned into an image source because the clipboard takes an image,
+                // not raw file data.
+                Clipboard.SetImage(Platform.Current.BytesToImageSource(bytes));
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Copying image failed: " + tag + " : " + ex.Message);
+                BusyIndicator.IsBusy = false;
+                ShowError(ex.Message, Strings.ImageErrorTitle);
+            }
+            BusyIndicator.IsBusy = false;
+        }
+
+        #endregion
+        #endregion
+
+        #region Download Resource handlers
+
+        private async void StartDownload()
+        {
+            BusyIndicator.IsBusy = true;
+            try
+            {
+                var address = _chromiumWebBrowser.Address;
+                Log.Info("Address: " + address);
+
+                var js = string.Concat(extractRecipeJavascript.Value, "; ExtractRecipe();");
+                var data = await _chromiumWebBrowser.EvaluateScriptAsync(js);
+                // The script result arrives as an ExpandoObject, read dynamically; a missing
+                // member throws and ends in the general download error below.
+                dynamic rawData = data.Result as ExpandoObject;
+                string html = (string)rawData.outerHTML;
+                string jsonLd = (string)rawData.jsonLd;
+
+                Log.Info("Parsing recipe");
+                var jObject = await RecipeParser.Instance.ParseAsync(address, jsonLd, html);
+
+                // A fresh editor replaces any previous unmodified one, since Save is offered
+                // instead whenever edits exist.
+                _editView = new RecipeView.RecipeView(null);
+                var recipe = _editView.Recipe;
+                SetInitialValuesForManuallyImportedRecipe(recipe, jObject, address);
+                Log.Info("Manually Imported, Name: " + recipe.Name + " , url: " + address);
+                if (!string.IsNullOrEmpty(recipe.PhotoUrl))
+                {
+                    Log.Info("Name of the photo: " + recipe.PhotoUrl);
+
+                    // A failing photo download does not abort the import; the recipe still opens,
+                    // with its thumbnail removed.
+                    try
+                    {
+                        var photo = await Platform.Current.GetPhotoBytesAsync(recipe.PhotoUrl);
+                        _editView.SetPhoto(photo, recipe.PhotoUrl, null);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Saving image failed: " + recipe.PhotoUrl + " : " + e.Message);
+                        _editView.DeleteThumbnail();
+                    }
+                }
+
+                Shell.ShowEditRecipe(_editView, true);
+            }
+            catch (Exception ex)
+            {
+                BusyIndicator.IsBusy = false;
+                Log.Info("Downloading recipe failed", ex);
+                ShowError(Strings.UnsuccessfulDownloadMessage, Strings.UnsuccessfulDownload);
+            }
+            finally
+            {
+                BusyIndicator.IsBusy = false;
+            }
+        }
+
+        /// <summary>
+        /// Each field is copied as given; a key missing from the parsed data leaves that field
+        /// null.
+        /// </summary>
+        private void SetInitialValuesForManuallyImportedRecipe(Paprika.Shared.Models.Recipe info, JToken data, string sourceUrl)
+        {
+            info.Name = (string)data["name"];
+            info.CookTime = (string)data["cook_time"];
+            info.PrepTime = (string)data["prep_time"];
+            info.TotalTime = (string)data["total_time"];
+            info.Difficulty = (string)data["difficulty"];
+            info.Servings = (string)data["servings"];
+            info.Ingredients = (string)data["ingredients"];
+            info.Directions = (string)data["directions"];
+            info.Notes = (string)data["notes"];
+            info.Nutrition = (string)data["nutritional_info"];
+            info.Description = (string)data["description"];
+            // Source holds the display form of the URL, SourceUrl the raw address.
+            info.Source = sourceUrl.ToCommentSource();
+            info.SourceUrl = sourceUrl;
+            info.PhotoUrl = (string)data["image_url"];
+        }
+
+        #endregion
+    }
+}

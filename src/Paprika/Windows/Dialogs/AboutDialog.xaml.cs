@@ -1,0 +1,67 @@
+using System.Windows;
+using Paprika.Localization;
+using Paprika.Windows.Base;
+using Telerik.Windows.Controls;
+
+namespace Paprika.Windows.Dialogs
+{
+    public partial class AboutDialog : BaseWindow
+    {
+        #region Constructors
+
+        public AboutDialog()
+        {
+            this.InitializeComponent();
+        }
+
+        #endregion
+
+
+
+        #region Public Methods
+
+        protected override void WindowLoaded(object sender, RoutedEventArgs e)
+        {
+            base.WindowLoaded(sender, e);
+
+            this.VersionLabel.Text = string.Format(HelpersLoc.VersionFormat, BuildInfo.GetCombinedVersion());
+
+            if (Licensing.Instance.IsLicensed)
+            {
+                this.SetupLicenseInformation();
+            }
+            else
+            {
+                this.SetupTrialInformation();
+            }
+        }
+
+        #endregion
+
+
+
+        #region Event Handlers
+
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            this.DialogResult = false;
+        }
+
+        #endregion
+
+        private void SetupLicenseInformation()
+        {
+            var license = Licensing.Instance.GetLicenseInformation();
+
+            this.LicenseLabel.Text = string.Format(InformationLoc.LicensedTo, license.LicenseeType.Name);
+            this.LicenseNumberTextBox.Text = license.LicenseNumber;
+            this.LicenseNumberTextBox.Visibility = Visibility.Visible;
+        }
+
+        private void SetupTrialInformation()
+        {
+            this.LicenseLabel.Text = InformationLoc.TrialVersion;
+            this.LicenseNumberTextBox.Visibility = Visibility.Collapsed;
+        }
+    }
+}

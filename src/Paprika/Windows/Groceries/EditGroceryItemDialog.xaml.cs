@@ -1,0 +1,65 @@
+using Paprika.Shared;
+using Paprika.Shared.Models;
+using Paprika.Shared.Validation;
+using Paprika.Windows.Base;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Telerik.Windows.Controls;
+
+namespace Paprika.Windows.Groceries
+{
+    /// <summary>
+    /// Interaction logic for EditGroceryItemDialog.xaml
+    /// </summary>
+    public partial class EditGroceryItemDialog : BaseWindow
+    {
+        private GroupedItem<GroceryItem> Item;
+        private List<Aisle> Aisles;
+        private List<GroceryList> GroceryLists;
+
+        public EditGroceryItemDialog(GroupedItem<GroceryItem> item)
+        {
+            InitializeComponent();
+            this.Item = item;
+        }
+
+        protected override void WindowLoaded(object sender, System.Windows.RoutedEventArgs e)
+        {
+            base.WindowLoaded(sender, e);
+            this.IngredientText.Text = this.Item.Ingredient;
+            this.InstructionText.Text = this.Item.Instruction;
+            this.QuantityText.Text = this.Item.Quantity;
+
+            this.Aisles = Database.Aisles.GetAll().ToList();
+            this.AisleComboBox.ItemsSource = this.Aisles;
+            // -1 leaves no aisle selected when the item's aisle is not in the database list.
+            this.AisleComboBox.SelectedIndex = this.Aisles.FindIndex(aisle => aisle.Uid == this.Item.AisleUid);
+
+            this.GroceryLists = Database.GroceryLists.GetAll().ToList();
+            this.ListComboBox.ItemsSource = this.GroceryLists;
+            this.ListComboBox.SelectedIndex = this.GroceryLists.FindIndex(list => list.Uid == this.Item.GroceryListUid);
+        }
+
+        private void AcceptClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            var ingredient = this.IngredientText.Text;
+            var instructions = this.InstructionText.Text;
+            var quantity = this.QuantityText.Text;
+            // Both lookups throw when a combo box has no selection, as SelectedIndex is then -1.
+            var aisle = this.Aisles[this.AisleComboBox.SelectedIndex];
+            var list = this.GroceryLists[this.ListComboBox.SelectedIndex];
+            GroceryManager.Instance.Update(this.Item, ingredient, instructions, quantity, aisle, list);
+            // The aisle is also assigned to this ingredient text in the background, apart from
+            // this item's update.
+            Task.Run(() => GroceryManager.Instance.AssignAisle(ingredient, aisle));
+
+            this.DialogResult = true;
+        }
+
+        private void CancelClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            this.DialogResult = false;
+        }
+    }
+}

@@ -1,0 +1,293 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Paprika.Shared;
+using Paprika.Shared.Models;
+using Telerik.Windows.Controls;
+using Telerik.Windows.DragDrop;
+
+namespace Paprika.Windows.Meals.Month
+{
+    /// <summary>
+    /// Interaction logic for MealMonthView.xaml
+    /// </summary>
+    public partial class MealMonthView
+    {
+        /// <summary>
+        /// Owning meals view, told of every month change so the rest of the planner follows this
+        /// page.
+        /// </summary>
+        private readonly MealsView MealsView;
+
+        public MealMonthView(MealsView mealsView)
+        {
+            InitializeComponent();
+
+            this.MealsView = mealsView;
+            // Set false here; the ViewModel is not available until the control loads.
+            this.HasLoaded = false;
+        }
+
+        protected override void ControlLoaded(object sender, System.Windows.RoutedEventArgs e)
+        {
+            base.ControlLoaded(sender, e);
+
+            // A month requested before load is stored in Date, so apply it now that the ViewModel
+            // exists.
+            if (this.Date.HasValue)
+            {
+                var date = this.Date.Value;
+                this.ViewModel.SetCurrentMonth(date);
+            }
+
+            this.Fetch();
+            this.MonthLoaded();
+
+            // Handlers are attached on every load, while only the week start subscription is
+            // removed on unload.
+            RadContextMenu.SetContextMenu(this.MonthCalendar, this.RightClickedContextMenu);
+            this.MonthCalendar.OnMealChanged += this.OnMealChanged;
+
+            // The final true argument also receives events that child elements already marked
+            // handled, so drags starting or ending on inner meal elements still arrive.
+            DragDropManager.AddDragInitializeHandler(
+                this.MonthCalendar.Grid,
+                this.OnDragInitialize,
+                true);
+            DragDropManager.AddDropHandler(
+                this.MonthCalendar.Grid,
+                this.OnDragDrop,
+                true);
+            DragDropManager.AddDragEnterHandler(
+                this.MonthCalendar.Grid,
+                this.OnDragEnter,
+                true);
+            DragDropManager.AddDragLeaveHandler(
+                this.MonthCalendar.Grid,
+                this.OnDragLeave,
+                true);
+
+            // A week start change rebuilds the current month, because header dates and cell layout
+            // depend on the first weekday.
+            Messenger.Default.Register<WeekStartDay>(this.WeekStart, AppSettings.Key.WeekStartDay);
+        }
+
+        protected override void ControlUnloaded(object sender, System.Windows.RoutedEventArgs e)
+        {
+            base.ControlUnloaded(sender, e);
+            Messenger.Default.Unregister<WeekStartDay>(this.WeekStart, AppSettings.Key.WeekStartDay);
+        }
+
+        private void PreviousMonth(object sender, System.Windows.RoutedEventArgs e)
+        {
+            // Fetch runs inside MonthLoaded(date), so CurrentMonth already holds the new month
+            // when the owner is notified.
+            this.MonthLoaded(MonthCalendarHelper.PreviousMonth(this.ViewModel.CurrentMonth));
+            this.MealsView.EpochDateChanged(this.ViewModel.CurrentMonth);
+        }
+
+        private void NextMonth(object sender, System.Windows.RoutedEventArgs e)
+        {
+            this.MonthLoaded(MonthCalendarHelper.NextMonth(this.ViewModel.CurrentMonth));
+            this.MealsView.EpochDateChanged(this.ViewModel.CurrentMonth);
+        }
+
+        private void OnMealChanged(object sender, Meal e)
+        {
+            this.MealChanged(e);
+        }
+
+        protected void OnDragInitialize(object sender, DragInitializeEventArgs e)
+        {
+            var methodKey = "OnDragInitializeMonth";
+            Logger.MethodStart(methodKey);
+            var selectedMeals = this.GetSelectedMeals();
+            // Empty selection leaves the event unhandled, so no drag starts.
+            if (selectedMeals.Count == 0)
+            {
+                return;
+            }
+
+            var payload = DragDropPayloadManager.GeneratePayload(null);
+            // Only Meal.Key is set; OnDragDrop treats this payload as a move of existing meals.
+            payload.SetData(Meal.Key, selectedMeals);
+            e.AllowedEffects = System.Windows.DragDropEffects.Move;
+            e.Data = payload;
+            e.DragVisual = new DragVisual
+            {
+                IsDraggingMultipleItems = selectedMeals.Count > 1,
+                Content = selectedMeals,
+                ContentTemplate = System.Windows.Application.Current.Resources["DragVisualContentTemplate"] as System.Windows.DataTemplate
+            };
+            // Keeps the visual anchored where the pointer grabbed it instead of jumping to its
+            // corner.
+            e.DragVisualOffset = e.RelativeStartPoint;
+
+            e.Handled = true;
+        }
+
+        protected void OnDragEnter(object sender, DragEventArgs e)
+        {
+            var methodKey = "OnDragEnterMonth";
+            Logger.MethodStart(methodKey);
+
+            // A drop or hover outside any day cell finds no cell, and the drop is ignored.
+            var cell = this.GetCell(e);
+            if (cell != null)
+            {
+                cell.IsHighlighted = true;
+            }
+        }
+
+        protected void OnDragLeave(object sender, DragEventArgs e)
+        {
+            var methodKey = "OnDragLeaveMonth";
+            Logger.MethodStart(methodKey);
+
+            var cell = this.GetCell(e);
+            if (cell != null)
+            {
+                cell.IsHighlighted = false;
+            }
+        }
+
+        protected void OnDragDrop(object sender, DragEventArgs e)
+        {
+            var methodKey = "OnDragDropMonth";
+            Logger.MethodStart(methodKey);
+
+            var cell = this.GetCell(e);
+            if (cell == null)
+            {
+                return;
+            }
+            cell.IsHighlighted = false;
+
+            var recipes = DragDropPayloadManager.GetDataFromObject(e.Data, Recipe.Key) as List<Recipe>;
+            var meals = DragDropPayloadManager.GetDataFromObject(e.Data, Meal.Key) as List<Meal>;
+            // Recipes win when a payload carries both kinds of data, and meals are then skipped.
+            if (recipes != null)
+            {
+                this.DroppedOnMonth(cell, recipes);
+                return;
+            }
+            if (meals != null)
+            {
+                this.DroppedOnMonth(cell, meals);
+            }
+        }
+
+        protected void DroppedOnMonth(EpochDateCell cell, List<Recipe> recipes)
+        {
+            // Every dropped recipe gets the default meal type; the drop does not let the user
+            // choose one.
+            var mealType = MealTypeStore.Instance.GetDefault();
+            var typeNumber = MealTypeStore.Instance.GetNumber(mealType);
+
+            foreach (var recipe in recipes)
+            {
+                var meal = new Meal();
+                meal.Name = recipe.DisplayName;
+                meal.Date = cell.Date;
+                meal.EntityUid = recipe.Uid;
+                meal.TypeUid = mealType.Uid;
+                meal.Type = typeNumber;
+                // Queried per recipe after the previous save, so several recipes dropped together
+                // get increasing order flags on that day.
+                meal.OrderFlag = Database.Meals.NextOrderFlag(cell.Date);
+                Database.Meals.Save(meal);
+                Messenger.Default.Send(new EpochActiveModel(meal, ModelAction.Add, true), typeof(Meal));
+            }
+        }
+
+        protected void DroppedOnMonth(EpochDateCell cell, List<Meal> meals)
+        {
+            var date = cell.Date;
+            foreach (var meal in meals)
+            {
+                // The copy, not the dragged instance, is saved and broadcast as an Update, so
+                // listeners replace the meal by identity.
+                var copy = meal.Copy();
+                copy.Date = date;
+                Database.Meals.Save(copy, true);
+                Messenger.Default.Send(new EpochActiveModel(copy, ModelAction.Update, true), typeof(Meal));
+            }
+        }
+
+        private EpochDateCell GetCell(DragEventArgs e)
+        {
+            var source = e.OriginalSource as System.Windows.FrameworkElement;
+            var border = source as System.Windows.Controls.Border;
+            // The day cell's DataContext sits on a Border; a hit on an inner element walks up to
+            // its nearest Border ancestor.
+            var element = border == null ? source.ParentOfType<System.Windows.Controls.Border>() : source;
+            return element == null ? null : element.DataContext as EpochDateCell;
+        }
+
+        public override Meal GetRightClickedMeal()
+        {
+            // Returns null when the right-clicked text block's context is not a MealViewModel.
+            return (this.RightClickedContextMenu.GetControl<System.Windows.Controls.TextBlock>() as MealViewModel)?.Meal;
+        }
+
+        public override List<Meal> GetAllMeals()
+        {
+            return this.ViewModel.Collection.GetItems().Cast<Meal>().ToList();
+        }
+
+        public override List<Meal> GetSelectedMeals()
+        {
+            var meals = new List<Meal>();
+            foreach (var cells in this.ViewModel.Cells)
+            {
+                foreach (var meal in cells.Meals)
+                {
+                    if (!meal.IsSelected) continue;
+                    meals.Add(meal.Meal);
+                }
+            }
+            return meals;
+        }
+
+        public override void DeselectAll()
+        {
+            this.MonthCalendar.DeselectAll();
+        }
+
+        public override DateTime? GetDateForPaste()
+        {
+            var cell = this.MonthCalendar.ContextMenuCell;
+            if (cell == null)
+            {
+                return default(DateTime?);
+            }
+            return cell.Date;
+        }
+
+        private void WeekStart(WeekStartDay day)
+        {
+            var date = this.ViewModel.CurrentMonth;
+            this.MonthLoaded(date);
+        }
+
+        public void MonthLoaded(DateTime date)
+        {
+            if (this.ViewModel != null)
+            {
+                this.ViewModel.SetCurrentMonth(date);
+                this.MonthLoaded();
+                this.Fetch();
+                return;
+            }
+
+            // Before load there is no ViewModel, so the date is kept and applied in ControlLoaded.
+            this.Date = date;
+        }
+
+        private void MonthLoaded()
+        {
+            this.HeaderText.Text = MonthCalendarHelper.HeaderText(this.ViewModel.CurrentMonth);
+            this.HeaderDates.ItemsSource = MonthCalendarHelper.HeaderDates(this.ViewModel.CurrentMonth);
+        }
+    }
+}

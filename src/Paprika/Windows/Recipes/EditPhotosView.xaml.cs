@@ -1,0 +1,322 @@
+using Microsoft.Win32;
+using Paprika.Data;
+using Paprika.Extensions;
+using Paprika.Recipe;
+using Paprika.Repository;
+using Paprika.Security;
+using Paprika.Twain;
+using Paprika.Utility;
+using Paprika.Windows.Base;
+using Paprika.Windows.Commands;
+using Paprika.Windows.Photos;
+using Paprika.Windows.Views;
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Input;
+using System.Windows.Media.Imaging;
+using Telerik.Windows;
+using Telerik.Windows.Controls;
+using Telerik.Windows.Controls.TileView;
+
+namespace Paprika.Windows.Recipes
+{
+    public partial class EditPhotosView : BaseControl
+    {
+        public EditPhotosViewModel ViewModel;
+
+        private RadContextMenu PhotoContextMenu;
+
+        static EditPhotosView()
+        {
+            // Class-level bindings apply to every RadTileViewItem in the application. The handlers
+            // are static and get the tile as the sender, so they reach state only through the
+            // tile's DataContext.
+            CommandManager.RegisterClassCommandBinding(typeof(RadTileViewItem), new CommandBinding(TileViewCommandsExtension.Delete, PhotoDelete_Executed));
+            CommandManager.RegisterClassCommandBinding(typeof(RadTileViewItem), new CommandBinding(TileViewCommandsExtension.Edit, PhotoEdit_Executed));
+            CommandManager.RegisterClassCommandBinding(typeof(RadTileViewItem), new CommandBinding(TileViewCommandsExtension.Download, PhotoDownload_Executed));
+        }
+
+        public EditPhotosView()
+        {
+            InitializeComponent();
+        }
+
+        protected override void ControlLoaded(object sender, RoutedEventArgs e)
+        {
+            base.ControlLoaded(sender, e);
+
+            // ViewModel must be assigned before the control loads, because it becomes the
+            // DataContext here and is used right after.
+            this.DataContext = ViewModel;
+            ViewModel.RefreshPhotoCollection();
+            ViewModel.UpdateNumPhotos();
+
+            EmptyView.Title = Properties.Resources.ThereAreNoPhotos;
+            EmptyView.Description = Properties.Resources.ClickAddPhotoButton;
+
+            // Runs after NumPhotos is refreshed so the empty view matches the loaded photos.
+            UpdateEmptyView();
+            PhotoContextMenu = new RadContextMenu();
+            // Items are rebuilt each time the menu opens, so it never shows a stale Paste entry.
+            PhotoContextMenu.Opened += PhotoContextMenu_Opened;
+            RadContextMenu.SetContextMenu(this, PhotoContextMenu);
+        }
+
+        protected override void ControlUnloaded(object sender, RoutedEventArgs e)
+        {
+            base.ControlUnloaded(sender, e);
+
+            ViewModel.ControlUnloaded();
+        }
+
+        private void TileView_TileDragEnded(object sender, TileViewDragEventArgs e)
+        {
+            // After a drag, each tile's on-screen position becomes the photo's OrderNumber, so the
+            // saved order matches the layout.
+            foreach (PhotoViewModel photo in TileView.Items)
+            {
+                var tile = (RadTileViewItem)TileView.ItemContainerGenerator.ContainerFromItem(photo);
+                photo.OrderNumber = tile.Position;
+            }
+        }
+
+        private void DeleteThumbnail_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.DeleteThumbnail();
+        }
+
+        /// <summary>
+        /// Call this after every add or remove; it depends on NumPhotos already being up to date.
+        /// </summary>
+        public void UpdateEmptyView()
+        {
+            bool hasPhotos = ViewModel.NumPhotos > 0;
+            ViewHelper.SetVisible(TileView, hasPhotos);
+            ViewHelper.SetVisible(EmptyView, !hasPhotos);
+        }
+
+        private void AddPastedPhoto()
+        {
+            // Returns null when the clipboard holds no image, in which case nothing is added.
+            BitmapSource image = Clipboard.GetImage();
+            if (image == null)
+            {
+                return;
+            }
+
+            ViewModel.AddPhoto(image);
+            // Clearing only after a successful add means the same image cannot be pasted twice.
+            Clipboard.Clear();
+            UpdateEmptyView();
+        }
+
+        private void SelectPhotoFiles()
+        {
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Multiselect = true;
+            dialog.Filter = "";
+
+            if (dialog.ShowDialog() == true)
+            {
+                foreach (string fileName in dialog.FileNames)
+                {
+                    AddPhoto(fileName);
+                }
+            }
+        }
+
+        private void AddPhoto(string fileName)
+        {
+            try
+            {
+                try
+                {
+                    // The file is opened through GDI+ only to check that it is a readable image.
+                    // GDI+ reports an unsupported format as OutOfMemoryException, and disposing
+                    // right away releases the file lock.
+                    System.Drawing.Image.FromFile(fileName).Dispose();
+                }
+                catch (OutOfMemoryException)
+                {
+                    Logger.Log("" + fileName);
+                    RadWindow.Alert(Properties.Resources.InvalidImageFile);
+                    return;
+                }
+
+                ViewModel.AddPhoto(fileName);
+                UpdateEmptyView();
+            }
+            catch (System.Exception ex)
+            {
+                Logger.Log(string.Format("{0}", ex));
+                RadWindow.Alert(new DialogParameters
+                {
+                    Content = ex.Message,
+                    Header = Properties.Resources.AppName
+                });
+            }
+        }
+
+        private async static void PhotoDownload_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            var tile = sender as RadTileViewItem;
+            if (tile is null || !(tile.DataContext is PhotoViewModel context))
+            {
+                return;
+            }
+
+            if (!ApplicationState.CurrentUser.IsDemoUser)
+            {
+                CrossWindowMessaging.ShowMessageDialog(Properties.Resources.DemoUserWarning, Properties.Resources.AppName, null);
+                return;
+            }
+
+            if (context.IsMainPhoto)
+            {
+                var choice = await CrossWindowMessaging.ShowMessageDialog(context.IsMainPhotoMessage ?? "", Properties.Resources.AppName, null, Properties.Resources.Ok, Properties.Resources.Cancel);
+                if (!choice)
+                {
+                    return;
+                }
+            }
+
+            PaprikaUtility.Instance.DeletePhoto(context.Photo, true);
+
+        }
+
+        private static void PhotoEdit_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (!(sender is RadTileViewItem tile))
+            {
+                return;
+            }
+
+            if (!(tile.DataContext is PhotoViewModel context))
+            {
+                return;
+            }
+
+            EditPhotoNameDialog dialog = new EditPhotoNameDialog(context)
+            {
+                Owner = Window.GetWindow(tile)
+            };
+
+            dialog.ShowDialog();
+        }
+
+        private static void PhotoDelete_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (!(sender is RadTileViewItem tile))
+            {
+                return;
+            }
+
+            if (!(tile.DataContext is PhotoViewModel context))
+            {
+                return;
+            }
+
+            // The static handler reaches the owning view model through the photo itself.
+            context.EditPhotosViewModel.RemovePhoto(context);
+
+            // Refreshing the collection view makes the tiles drop the removed photo at once.
+            RadTileView TileView = tile.ParentTileView;
+            ((ICollectionView)TileView.ItemsSource).Refresh();
+
+            // The view is found through the visual tree because a static handler has no instance
+            // reference.
+            TileView.GetVisualParent<EditPhotosView>().UpdateEmptyView();
+        }
+
+        private void SetAsThumbnail_Click(object sender, RadRoutedEventArgs e)
+        {
+            // Tag holds the PhotoViewModel that was passed to RadMenuHelper.AddItem when the menu
+            // was built.
+            PhotoViewModel photoViewModel = (e.Source as RadMenuItem).Tag as PhotoViewModel;
+
+            ViewModel.SetThumbnail(photoViewModel);
+
+        }
+
+        private void ChooseThumbnail_DropDownOpening(object sender, RoutedEventArgs e)
+        {
+            // The list is rebuilt on every opening so it reflects renames, additions and removals.
+            // The photo whose Id equals the recipe's Thumbnail is checked.
+            ChooseThumbContextMenu.Items.Clear();
+
+            foreach (PhotoViewModel photo in ViewModel.PhotoViewModels)
+            {
+                bool isChecked = photo.Photo.Id == ViewModel.RecipeViewModel.Recipe.Thumbnail;
+                RadMenuHelper.AddItem(ChooseThumbContextMenu, photo.Name, null, photo, false, isChecked, true);
+            }
+        }
+
+        private void RadContextMenu_Opening(object sender, RoutedEventArgs e)
+        {
+            // Paste is enabled only while the clipboard actually holds an image.
+            PasteMenuItem.IsEnabled = Clipboard.ContainsImage();
+        }
+
+        private void AddPhotoMenuItem_Click(object sender, RadRoutedEventArgs e)
+        {
+            // Deferring the call lets the drop-down close before the modal file dialog opens.
+            Dispatcher.BeginInvoke(new Action(SelectPhotoFiles));
+        }
+
+        private void PasteMenuItem_Click(object sender, RadRoutedEventArgs e)
+        {
+            AddPastedPhoto();
+        }
+
+        private void BaseControl_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                // Each dropped file is validated and added separately, so one bad file does not
+                // stop the others.
+                string[] photos = e.Data.GetData(DataFormats.FileDrop, true) as string[];
+                foreach (string f in photos)
+                {
+                    AddPhoto(f);
+                }
+
+                // Marked handled only for file drops; other data passes through.
+                e.Handled = true;
+            }
+        }
+
+        private void BaseControl_DragOver(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                // Showing Copy tells the user that dropped files are copied in, not moved.
+                e.Effects = DragDropEffects.Copy;
+                e.Handled = true;
+            }
+        }
+
+        private void PhotoContextMenu_Opened(object sender, RoutedEventArgs e)
+        {
+            RadMenuHelper.ClearMenu(PhotoContextMenu);
+
+            RadMenuHelper.AddItem(PhotoContextMenu, Properties.Resources.AddPhoto, AddPhoto_Click, null, false, false, true);
+            if (Clipboard.ContainsImage())
+            {
+                RadMenuHelper.AddItem(PhotoContextMenu, Properties.Resources.Paste, Paste_Click, null, false, false, true);
+            }
+        }
+
+        private void AddPhoto_Click(object sender, RoutedEventArgs e)
+        {
+            SelectPhotoFiles();
+        }
+
+        private void Paste_Click(object sender, RoutedEventArgs e)
+        {
+            AddPastedPhoto();
+        }
+    }
+}

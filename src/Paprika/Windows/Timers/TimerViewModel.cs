@@ -1,0 +1,39 @@
+using Paprika.Utility;
+
+namespace Paprika.Windows.Timers
+{
+    /// <summary>
+    /// Display wrapper for one Timer.
+    /// </summary>
+    public class TimerViewModel : NotifyPropertyBase
+    {
+        public Timer Timer { get; set; }
+        /// <summary>
+        /// Timer must not be null here.
+        /// </summary>
+        public string DisplayName => Timer.DisplayName;
+
+        private string _timeLeftString;
+        public string TimeLeftString
+        {
+            get => _timeLeftString;
+            set => NotifyAndSetIfChanged(ref _timeLeftString, value);
+        }
+
+        public TimerViewModel(Timer timer)
+        {
+            Timer = timer;
+            // Fills TimeLeftString at once, so it is set before the first Update call.
+            Update();
+        }
+
+        public void Update()
+        {
+            TimeLeftString = Timer.TimeSpanString;
+        }
+    }
+    
+    public class AddTimerButton
+    {
+    }
+}

@@ -1,0 +1,182 @@
+using Paprika.Windows.Base;
+using Paprika.Windows.Billing;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace Paprika.Windows.Views
+{
+    public partial class AccountInfoView
+    {
+        private bool isSyncing;
+
+        public AccountInfoView()
+        {
+            InitializeComponent();
+        }
+
+        protected override void ControlLoaded(object sender, RoutedEventArgs e)
+        {
+            base.ControlLoaded(sender, e);
+
+            // Seeds the flag from the current state because a sync may already be running before
+            // this view subscribes to SyncStarted.
+            isSyncing = CloudSync.Instance.IsSyncing;
+            UpdateOrientation();
+
+            Messenger.Default.Register<CloudSyncCredentialsChanged>(OnPropertyChangedHandler);
+            Messenger.Default.Register<CloudSyncCountChanged>(OnPropertyChangedHandler);
+            Messenger.Default.Register<SyncStarted>(OnSyncHandler);
+            Messenger.Default.Register<SyncEnded>(OnSyncHandler);
+            Messenger.Default.Register<SyncChanged>(OnPropertyChangedHandler);
+            Messenger.Default.Register<AddOnChanged>(OnPropertyChangedHandler);
+            Messenger.Default.Register<IntegrationChanged>(OnPropertyChangedHandler);
+        }
+
+        /// <summary>
+        /// Each registration made in ControlLoaded is undone here, so an unloaded view stops
+        /// reacting to messages; a reload registers again.
+        /// </summary>
+        protected override void ControlUnloaded(object sender, RoutedEventArgs e)
+        {
+            base.ControlUnloaded(sender, e);
+
+            Messenger.Default.Unregister<CloudSyncCredentialsChanged>(OnPropertyChangedHandler);
+            Messenger.Default.Unregister<CloudSyncCountChanged>(OnPropertyChangedHandler);
+            Messenger.Default.Unregister<SyncStarted>(OnSyncHandler);
+            Messenger.Default.Unregister<SyncEnded>(OnSyncHandler);
+            Messenger.Default.Unregister<SyncChanged>(OnPropertyChangedHandler);
+            Messenger.Default.Unregister<AddOnChanged>(OnPropertyChangedHandler);
+            Messenger.Default.Unregister<IntegrationChanged>(OnPropertyChangedHandler);
+        }
+
+        /// <summary>
+        /// The click follows the same precedence as the display: purchase if locked, account setup
+        /// if there are no credentials, otherwise a sync.
+        /// </summary>
+        private void OnAddButtonClick(object sender, RoutedEventArgs e)
+        {
+            if (!StoreMonitor.Instance.IsUnlocked)
+            {
+                // Owned by the host window so the modal dialog stays on top of it.
+                PurchaseDialog purchaseDialog = new PurchaseDialog(false, false) { Owner = Window.GetWindow(this) };
+                purchaseDialog.ShowDialog();
+            }
+            else if (!CloudSync.Instance.HasSyncCredentials)
+            {
+                Messenger.Default.Send(new AccountTypeRequested(true));
+            }
+            else
+            {
+                CloudSync.Instance.RequestSync(true, true);
+            }
+        }
+
+        /// <summary>
+        /// SyncStarted and SyncEnded carry no state; only the flag they toggle changes what
+        /// UpdateOrientation shows.
+        /// </summary>
+        private void OnSyncHandler(SyncStarted e)
+        {
+            isSyncing = true;
+            UpdateOrientation();
+        }
+
+        private void OnSyncHandler(SyncEnded e)
+        {
+            isSyncing = false;
+            UpdateOrientation();
+        }
+
+        private void OnPropertyChangedHandler(AddOnChanged e)
+        {
+            UpdateOrientation();
+        }
+
+        private void OnPropertyChangedHandler(SyncChanged e)
+        {
+            UpdateOrientation();
+        }
+
+        private void OnPropertyChangedHandler(IntegrationChanged e)
+        {
+            UpdateOrientation();
+        }
+
+        private void OnPropertyChangedHandler(CloudSyncCredentialsChanged e)
+        {
+            UpdateOrientation();
+        }
+
+        private void OnPropertyChangedHandler(CloudSyncCountChanged e)
+        {
+            UpdateOrientation();
+        }
+
+        /// <summary>
+        /// Shows exactly one state: every icon and text is hidden first, then one branch turns on
+        /// its own set. Precedence is locked (unlock prompt), no credentials (setup prompt),
+        /// syncing, failed, last-synced time, else a bare sync icon.
+        /// </summary>
+        private void UpdateOrientation()
+        {
+            SetupSyncText.Visible(false);
+            EmailText.Visible(false);
+            StatusText.Visible(false);
+            Indicator.Visible(false);
+            SyncIcon.Visible(false);
+            SyncErrorIcon.Visible(false);
+            UnlockIcon.Visible(false);
+
+            if (StoreMonitor.Instance.IsUnlocked)
+            {
+                if (CloudSync.Instance.HasSyncCredentials)
+                {
+                    EmailText.Visible(true);
+                    EmailText.Text = CloudSync.Instance.AccountEmail;
+
+                    string error = SystemValues.SyncError;
+                    DateTime? lastModified = DateTimeParser.Parse(SystemValues.SyncLastModified);
+                    // Syncing is checked before the stored error, so a sync in progress hides an
+                    // earlier failure until it ends.
+                    if (isSyncing)
+                    {
+                        StatusText.Text = Paprika.Resources.Strings.Syncing;
+                        StatusText.Visible(true);
+                        Indicator.Visible(true);
+                        return;
+                    }
+                    if (!string.IsNullOrEmpty(error))
+                    {
+                        StatusText.Text = Paprika.Resources.Strings.SyncFailed;
+                        StatusText.Visible(true);
+                        SyncErrorIcon.Visible(true);
+                        return;
+                    }
+                    if (lastModified != null)
+                    {
+                        StatusText.Text = Paprika.Resources.Strings.LastSynced + ": " + lastModified.Value.ToRelativeDateString();
+                        StatusText.Visible(true);
+                        SyncIcon.Visible(true);
+                        return;
+                    }
+                }
+                else
+                {
+                    SetupSyncText.Text = Paprika.Resources.Strings.SetUpSync;
+                    SetupSyncText.Visible(true);
+                }
+                // Reached with credentials but no error and no parsable last-sync time, or with no
+                // credentials; either way the sync icon is shown.
+                SyncIcon.Visible(true);
+            }
+            else
+            {
+                SetupSyncText.Text = Paprika.Resources.Strings.UnlockFullVersion;
+                SetupSyncText.Visible(true);
+                UnlockIcon.Visible(true);
+            }
+        }
+    }
+}

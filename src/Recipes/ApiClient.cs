@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Paprika.Shared.Models;
+
+namespace Recipes
+{
+    internal partial class ApiClient
+    {
+        private static readonly Lazy<ApiClient> instance = new(() => new ApiClient());
+
+        public JArray GetRecipes()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(41079));
+        }
+
+        public JArray GetMenus()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(41065));
+        }
+
+        public JArray GetCookbooks()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(40980));
+        }
+
+        public JArray GetMealPlans()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(40970));
+        }
+
+        public JArray GetCategories()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(41021));
+        }
+
+        public JArray GetGroceries()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(41008));
+        }
+
+        public JArray GetPantryItems()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(41000));
+        }
+
+        public JArray GetMeals()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(41182));
+        }
+
+        public JArray GetBookmarks()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(49013));
+        }
+
+        public JArray GetPhotos()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(48906));
+        }
+
+        public JArray GetDiaryEntries()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(48896));
+        }
+
+        public JArray GetReminders()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(48944));
+        }
+
+        public JArray GetTemplates()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(48939));
+        }
+
+        public JObject GetStatus()
+        {
+            return GetResource<JObject>(ResourceStrings.Lookup(48930));
+        }
+
+        public JObject GetRecord(string email)
+        {
+            // The email is appended to the path as given, with no escaping here.
+            return GetResource<JObject>(ResourceStrings.Lookup(49117) + email);
+        }
+
+        public void UploadRecipes(IEnumerable<Bookmark> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(49109), items);
+        }
+
+        public void UploadMenus(IEnumerable<RecipeItem> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(49099), items);
+        }
+
+        public void UploadMealPlans(IEnumerable<ItemList> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(49089), items);
+        }
+
+        public void UploadPhotos(IEnumerable<Aisle> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(49138), items);
+        }
+
+        public void UploadGroceries(IEnumerable<AisleTag> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(49048), items);
+        }
+
+        public void UpdateCookbooks(IEnumerable<Cookbook> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48737), items);
+        }
+
+        public void UploadNotes(IEnumerable<SavedSearch> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48663), items);
+        }
+
+        public void UpdateCategories(IEnumerable<RecipeCategory> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48782), items);
+        }
+
+        public void UploadPantryItems(IEnumerable<ApiResponse> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48820), items);
+        }
+
+        public void UploadBookmarks(IEnumerable<MealPlanEntry> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48477), items);
+        }
+
+        public void UploadTemplates(IEnumerable<Aisle2> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48471), items);
+        }
+
+        public void UploadReminders(IEnumerable<PantryItem> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48455), items);
+        }
+
+        public void UploadDiaryEntries(IEnumerable<MealPlan> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48510), items);
+        }
+
+        public void UploadTags(IEnumerable<MealPlanEntry2> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48411), items);
+        }
+
+        public void UploadMealEntries(IEnumerable<RecipePhoto> items)
+        {
+            UploadEntities(ResourceStrings.Lookup(48401), items);
+        }
+
+        /// <summary>
+        /// Sends one recipe as gzip-compressed JSON, plus its image file when one is found. Returns
+        /// true only when an image was attached, so callers can tell whether the photo went up with
+        /// this request.
+        /// </summary>
+        public bool UploadRecipe(Recipe4 recipe)
+        {
+            var fields = recipe.ToDictionary();
+            // The sync hash is written into the field dictionary after ToDictionary, so it
+            // overrides any value the dictionary already held under that key.
+            fields[ResourceStrings.Lookup(48392)] = recipe.SyncHash;
+
+            var data = StringExtensions.CompressGzip(JsonConvert.SerializeObject(fields));
+            using var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(data), ResourceStrings.Lookup(48389), ResourceStrings.Lookup(48446));
+
+            var filePath = GetRecipeImagePath(recipe);
+            if (filePath != null)
+            {
+                // The multipart file name is the bare name, so the local directory path is never
+                // sent.
+                var fileName = Path.GetFileName(filePath);
+                // The file stream is owned by the StreamContent and is disposed with the form at
+                // the end of this method, after the blocking send completes.
+                form.Add(new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read)), ResourceStrings.Lookup(48443), fileName);
+            }
+
+            // Blocks until the request finishes; the form must stay undisposed until then because
+            // it owns the file stream.
+            SendRequestAsync(string.Format(ResourceStrings.Lookup(48428), recipe.Uid), form).Wait();
+
+            return filePath != null;
+        }
+
+        /// <summary>
+        /// Returns null, meaning no file is attached, when the recipe has the excluded status or
+        /// its photo is already marked uploaded; otherwise the lookup result, which may itself be
+        /// null.
+        /// </summary>
+        internal static string GetRecipeImagePath(Recipe4 recipe)
+        {
+            if (recipe.Status == ResourceStrings.Lookup(48605) || recipe.PhotoIsUploaded)
+            {
+                return null;
+            }
+
+            return ImageService.Instance.FindSourceFilePath(recipe, false);
+        }
+
+        /// <summary>
+        /// Same shape as UploadRecipe for a single photo. With includeFile false only the metadata
+        /// is sent, and the method returns false.
+        /// </summary>
+        public bool UploadPhotoWithFile(RecipePhoto photo, bool includeFile)
+        {
+            var data = StringExtensions.CompressGzip(JsonConvert.SerializeObject(photo.ToDictionary()));
+            using var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(data), ResourceStrings.Lookup(48325), ResourceStrings.Lookup(48382));
+
+            var filePath = GetPhotoFilePath(photo, includeFile);
+            if (filePath != null)
+            {
+                form.Add(new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read)), ResourceStrings.Lookup(48379),
+                    Path.GetFileName(filePath));
+            }
+
+            SendRequestAsync(string.Format(ResourceStrings.Lookup(48364), photo.Uid), form).Wait();
+
+            return filePath != null;
+        }
+
+        /// <summary>
+        /// Null whenever includeFile is false or the photo has the excluded status, so
+        /// UploadPhotoWithFile then sends metadata only.
+        /// </summary>
+        internal static string GetPhotoFilePath(RecipePhoto photo, bool includeFile)
+        {
+            if (photo.Status == ResourceStrings.Lookup(48284) || !includeFile)
+            {
+                return null;
+            }
+
+            return ImageService.Instance.FindLocalFilePath(photo);
+        }
+
+        /// <summary>
+        /// Passes no form content; the trailing true is a flag on SendRequestAsync that only this
+        /// call sets.
+        /// </summary>
+        public void Logout2()
+        {
+            SendRequestAsync(ResourceStrings.Lookup(48276), null, null, true).Wait();
+        }
+
+        /// <summary>
+        /// Serializes every entity in one array and sends it as a single gzip-compressed request.
+        /// An empty sequence still sends a request, carrying an empty JSON array.
+        /// </summary>
+        private void UploadEntities<T>(string path, IEnumerable<T> entities) where T : SyncableEntity
+        {
+            var data = StringExtensions.CompressGzip(JsonConvert.SerializeObject(entities.Select(e => e.ToDictionary())));
+            using var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(data), ResourceStrings.Lookup(48265), ResourceStrings.Lookup(47638));
+            // The path is inserted into a shared format string, so every bulk upload goes under
+            // the same URL prefix.
+            SendRequestAsync(string.Format(ResourceStrings.Lookup(47635), path), form).Wait();
+        }
+
+        /// <summary>
+        /// The response is cast with as, so a body of a different token type yields null instead of
+        /// an exception. Blocking on Result can deadlock if this is called on a UI thread that the
+        /// awaited work needs.
+        /// </summary>
+        private T GetResource<T>(string path) where T : Newtonsoft.Json.Linq.JToken
+        {
+            return SendRequestAsync(string.Format(ResourceStrings.Lookup(47625), path)).Result as T;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Recipes;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+internal class PantryDraft
+{
+}
