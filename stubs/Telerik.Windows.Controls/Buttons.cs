@@ -1,0 +1,69 @@
+// Stands in for Telerik UI for WPF: buttons, drop-down button and the small content controls.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace Telerik.Windows.Controls
+{
+	public class RadButton : Button { }
+
+	public class RadToggleButton : ToggleButton { }
+
+	public class RadRadioButton : RadioButton { }
+
+	public class Label : System.Windows.Controls.Label { }
+
+	public class GroupBox : System.Windows.Controls.GroupBox { }
+
+	public class RadBusyIndicator : ContentControl
+	{
+		public static readonly DependencyProperty IsBusyProperty = DependencyProperty.Register(nameof(IsBusy), typeof(bool), typeof(RadBusyIndicator),
+			new PropertyMetadata(false, (d, e) => ((RadBusyIndicator)d).Cursor = (bool)e.NewValue ? System.Windows.Input.Cursors.Wait : null));
+		public bool IsBusy { get => (bool)GetValue(IsBusyProperty); set => SetValue(IsBusyProperty, value); }
+	}
+
+	/// <summary>A button that opens its DropDownContent in a popup below itself.</summary>
+	public class RadDropDownButton : Button
+	{
+		public static readonly DependencyProperty DropDownContentProperty = DependencyProperty.Register(nameof(DropDownContent), typeof(object), typeof(RadDropDownButton));
+		public static readonly DependencyProperty IsOpenProperty = DependencyProperty.Register(nameof(IsOpen), typeof(bool), typeof(RadDropDownButton),
+			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadDropDownButton)d).OnIsOpenChanged((bool)e.NewValue)));
+		public static readonly RoutedEvent DropDownOpeningEvent = EventManager.RegisterRoutedEvent(nameof(DropDownOpening), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RadDropDownButton));
+		public static readonly RoutedEvent DropDownClosedEvent = EventManager.RegisterRoutedEvent(nameof(DropDownClosed), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RadDropDownButton));
+
+		private Popup popup;
+
+		public object DropDownContent { get => GetValue(DropDownContentProperty); set => SetValue(DropDownContentProperty, value); }
+		public bool IsOpen { get => (bool)GetValue(IsOpenProperty); set => SetValue(IsOpenProperty, value); }
+		public event RoutedEventHandler DropDownOpening { add => AddHandler(DropDownOpeningEvent, value); remove => RemoveHandler(DropDownOpeningEvent, value); }
+		public event RoutedEventHandler DropDownClosed { add => AddHandler(DropDownClosedEvent, value); remove => RemoveHandler(DropDownClosedEvent, value); }
+
+		protected override void OnClick()
+		{
+			base.OnClick();
+			if (DropDownContent != null)
+				IsOpen = !IsOpen;
+		}
+
+		private void OnIsOpenChanged(bool open)
+		{
+			if (open)
+			{
+				RaiseEvent(new RoutedEventArgs(DropDownOpeningEvent, this));
+				if (popup == null)
+				{
+					popup = new Popup { PlacementTarget = this, Placement = PlacementMode.Bottom, StaysOpen = false };
+					popup.Closed += (s, e) => IsOpen = false;
+				}
+				popup.Child = new Border { Child = new ContentPresenter { Content = DropDownContent }, Background = System.Windows.SystemColors.WindowBrush, BorderBrush = System.Windows.SystemColors.ActiveBorderBrush, BorderThickness = new Thickness(1) };
+				popup.IsOpen = true;
+			}
+			else if (popup != null)
+			{
+				popup.IsOpen = false;
+				popup.Child = null;
+				RaiseEvent(new RoutedEventArgs(DropDownClosedEvent, this));
+			}
+		}
+	}
+}
