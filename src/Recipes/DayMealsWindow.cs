@@ -104,7 +104,7 @@ namespace Recipes
             if (cell == null)
                 return;
 
-            if (CopiedMeals == null)
+            if (CopiedEntries == null)
                 return;
 
             // The clicked row's section picks the meal type every pasted meal gets, whatever type
@@ -112,7 +112,7 @@ namespace Recipes
             ApiResponse aisle = (viewModel.Collection as AisleSectionedList)
                 .Aisles[cell.Section];
 
-            foreach (MealPlanEntry meal in CopiedMeals)
+            foreach (MealPlanEntry meal in CopiedEntries)
             {
                 MealPlanEntry itemCopy = new()
                 {
@@ -159,6 +159,11 @@ namespace Recipes
         public override void DeselectAll()
         {
             mealListBox.SelectedItems.Clear();
+        }
+
+        public override DateTime? GetDateForPaste()
+        {
+            return viewModel?.SelectedDate;
         }
 
         /// <summary>

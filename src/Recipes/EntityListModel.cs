@@ -18,6 +18,15 @@ public class EntityListModel : NameSortKind<RecipeItem>
 
     private readonly HashSet<string> _selectedUids;
 
+    public EntityListModel(EntityFilter filter) : base(filter)
+    {
+        _merger = new IngredientMerger<RecipeItem>();
+        _groupsById = new Dictionary<long, IngredientGroup2<RecipeItem>>();
+        _selectedUids = new HashSet<string>();
+        _selectedOnly = AppSettings2.GroceryListConsolidation2;
+        GroupKeySelector = item => (Filter as IngredientFilter)?.Sort == RepositoryBase.Imperial ? ((RecipeItem)item).RecipeDisplayName : ((RecipeItem)item).AisleTitle;
+    }
+
     public bool SelectedOnly
     {
         get { return _selectedOnly; }

@@ -43,7 +43,7 @@ namespace Recipes
 
                 // The current list is left out of copy targets; the submenu appears only when
                 // another list exists.
-                var otherLists = meals.Where(x => x.Uid != viewModel.ListContext.Store.Uid).ToList();
+                var otherLists = meals.Where(x => x.Uid != viewModel.ListContext.Unit.Uid).ToList();
                 if (otherLists.Count > 0)
                 {
                     var copyMenuItem = ContextMenuExtensions.AddMenuItem(_uiSelectedGroceryItemsContextMenu, Strings.MinimumStockText, null, null, false, false, true);

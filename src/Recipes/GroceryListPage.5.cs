@@ -14,21 +14,21 @@ namespace Recipes
         public void ApplySortAndGrouping()
         {
             groceryGridView.GroupDescriptors.Clear();
-            if (viewModel.ListContext.SortMode == default)
+            if (viewModel.ListContext.Sort == default)
             {
                 var group = new GroupDescriptor<IngredientRow, string, long>()
                 {
-                    GroupingExpression = x => x.Entry.CreatedGroup,
-                    GroupSortingExpression = g => g.ElementAt(0).Entry.CreatedSortKey,
+                    GroupingExpression = x => x.Entry.FirstAisleTitle,
+                    GroupSortingExpression = g => g.ElementAt(0).Entry.FirstAisleOrderFlag,
                     SortDirection = ListSortDirection.Ascending
                 };
                 groceryGridView.GroupDescriptors.Add(group);
             }
-            else if (viewModel.ListContext.SortMode == RepositoryBase.Imperial)
+            else if (viewModel.ListContext.Sort == RepositoryBase.Imperial)
             {
                 var group = new GroupDescriptor<IngredientRow, string, string>()
                 {
-                    GroupingExpression = x => x.Entry.AisleGroup,
+                    GroupingExpression = x => x.Entry.Category,
                     GroupSortingExpression = g => g.ElementAt(0).Entry.Group,
                     SortDirection = ListSortDirection.Ascending
                 };

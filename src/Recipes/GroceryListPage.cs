@@ -91,8 +91,8 @@ namespace Recipes
 
             // Persisted filter and sort settings are applied before the first Fetch so the initial
             // load already uses them.
-            viewModel.ListContext.Category = (ConflictPolicy)AppSettings2.GroceryListPurchasedFilter2;
-            viewModel.ListContext.SortMode = (RepositoryBase)AppSettings2.GrocerySortOrder2;
+            viewModel.ListContext.Presence = (ConflictPolicy)AppSettings2.GroceryListPurchasedFilter2;
+            viewModel.ListContext.Sort = (RepositoryBase)AppSettings2.GrocerySortOrder2;
 
             Fetch();
             // Grouping and sorting depend on SortMode, which must already be set above.
@@ -178,7 +178,7 @@ namespace Recipes
         /// </summary>
         private void HandleEntityActionReceived(ItemAssignment notification)
         {
-            if (viewModel == null || notification.Target is not ItemList p || p.Id != viewModel.ListContext.Store.Id)
+            if (viewModel == null || notification.Target is not ItemList p || p.Id != viewModel.ListContext.Unit.Id)
                 return;
 
             if (notification.Kind == ListKind.Pantry || p.Status == ResourceStrings.Lookup(91229))
@@ -220,7 +220,7 @@ namespace Recipes
         /// </summary>
         public void SetStore(object sender, ItemList data)
         {
-            viewModel.ListContext.Store = data;
+            viewModel.ListContext.Unit = data;
             Fetch();
             AppSettings2.LastViewedGroceryList2 = data.Uid;
         }
@@ -290,16 +290,16 @@ namespace Recipes
         {
             categoryGroup.Items.Clear();
             foreach (var category in CategoryTitles.AllCategories)
-                ContextMenuExtensions.AddMenuItem(categoryGroup, CategoryTitles.GetTitle(category), HandleClickOnCategory, category, true, viewModel.ListContext.Category == category, true);
+                ContextMenuExtensions.AddMenuItem(categoryGroup, CategoryTitles.GetTitle(category), HandleClickOnCategory, category, true, viewModel.ListContext.Presence == category, true);
 
             filterGroup.Items.Clear();
             foreach (var filter in GroupByLabels.GroupByOptions)
-                ContextMenuExtensions.AddMenuItem(filterGroup, GroupByLabels.GetTitle(filter), HandleClickOnCategory, filter, true, viewModel.ListContext.Filter == filter, true);
+                ContextMenuExtensions.AddMenuItem(filterGroup, GroupByLabels.GetTitle(filter), HandleClickOnCategory, filter, true, viewModel.ListContext.GroupBy == filter, true);
 
             // Recipe entries share filterGroup with the group-by options; one is checked only when
             // the Weekly filter is active and its recipe name matches.
-            foreach (var recipe in Stores.Items.FetchRecipeNames(viewModel.ListContext.Store).ToList())
-                ContextMenuExtensions.AddMenuItem(filterGroup, recipe, HandleClickOnCategory, recipe, true, viewModel.ListContext.Filter == ReminderRepeat.Weekly && viewModel.ListContext.RecipeName == recipe, true);
+            foreach (var recipe in Stores.Items.FetchRecipeNames(viewModel.ListContext.Unit).ToList())
+                ContextMenuExtensions.AddMenuItem(filterGroup, recipe, HandleClickOnCategory, recipe, true, viewModel.ListContext.GroupBy == ReminderRepeat.Weekly && viewModel.ListContext.Category == recipe, true);
         }
 
         /// <summary>
@@ -312,19 +312,19 @@ namespace Recipes
             var item = (RadMenuItem)sender;
             if (item.Tag is ConflictPolicy category)
             {
-                viewModel.ListContext.Category = category;
+                viewModel.ListContext.Presence = category;
                 // Only the category is saved; filter and recipe choices last only while the page
                 // is open.
                 AppSettings2.GroceryListPurchasedFilter2 = (int)category;
             }
             else if (item.Tag is ReminderRepeat filter)
             {
-                viewModel.ListContext.Filter = filter;
+                viewModel.ListContext.GroupBy = filter;
             }
             else if (item.Tag is string recipeName)
             {
-                viewModel.ListContext.Filter = ReminderRepeat.Weekly;
-                viewModel.ListContext.RecipeName = recipeName;
+                viewModel.ListContext.GroupBy = ReminderRepeat.Weekly;
+                viewModel.ListContext.Category = recipeName;
             }
 
             RefreshPaneTitle();
@@ -389,7 +389,7 @@ namespace Recipes
             if (!viewModel.IsLoaded)
                 return;
 
-            var mealName = viewModel.ListContext.Store.DisplayName;
+            var mealName = viewModel.ListContext.Unit.DisplayName;
             var htmlPage = RecipeExporter.RenderIngredientGroups(viewModel.Collection.Groups, mealName, false);
             // The result is not awaited, so the method returns before printing finishes.
             PrintService.Instance.ShowHtmlAsync(htmlPage);
@@ -407,9 +407,9 @@ namespace Recipes
         /// </summary>
         private void RadSearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (viewModel.ListContext.SearchText != filterTextBox.Text)
+            if (viewModel.ListContext.Search != filterTextBox.Text)
             {
-                viewModel.ListContext.SearchText = filterTextBox.Text;
+                viewModel.ListContext.Search = filterTextBox.Text;
                 Fetch();
             }
         }
@@ -469,13 +469,13 @@ namespace Recipes
             var paneTitle = Strings.ShoppingListText + ResourceStrings.Lookup(170763);
             var additionalCriteria = new List<string>(2);
             // The default category is left out of the title.
-            if (viewModel.ListContext.Category != default)
-                additionalCriteria.Add(CategoryTitles.GetTitle(viewModel.ListContext.Category));
+            if (viewModel.ListContext.Presence != default)
+                additionalCriteria.Add(CategoryTitles.GetTitle(viewModel.ListContext.Presence));
 
-            if (viewModel.ListContext.Filter == ReminderRepeat.Daily)
+            if (viewModel.ListContext.GroupBy == ReminderRepeat.Daily)
                 additionalCriteria.Add(GroupByLabels.GetTitle(ReminderRepeat.Daily));
-            else if (viewModel.ListContext.Filter == ReminderRepeat.Weekly)
-                additionalCriteria.Add(viewModel.ListContext.RecipeName);
+            else if (viewModel.ListContext.GroupBy == ReminderRepeat.Weekly)
+                additionalCriteria.Add(viewModel.ListContext.Category);
 
             if (additionalCriteria.Count == 0)
                 paneTitle += ResourceStrings.Lookup(170753) + Strings.None;
@@ -585,7 +585,7 @@ namespace Recipes
 
         private void TogglePurchasedFilter_Click(object sender, RoutedEventArgs e)
         {
-            viewModel.ListContext.Category = ListDisplayRules.ToggleSortOrder(viewModel.ListContext.Category);
+            viewModel.ListContext.Presence = ListDisplayRules.ToggleSortOrder(viewModel.ListContext.Presence);
             RefreshPaneTitle();
             Fetch();
         }
@@ -641,13 +641,13 @@ namespace Recipes
         private async void ClearCompleted_Click(object sender, RoutedEventArgs e)
         {
             if (await UIElementExtensions.ConfirmAsync(this, Strings.MarketText, Strings.GroceryText, null, null))
-                await Task.Run(() => GroceryService.Instance.RemoveItemsFromList(viewModel.ListContext.Store, true));
+                await Task.Run(() => GroceryService.Instance.RemoveItemsFromList(viewModel.ListContext.Unit, true));
         }
 
         private async void ClearAll_Click(object sender, RoutedEventArgs e)
         {
             if (await UIElementExtensions.ConfirmAsync(this, Strings.CategoryFilterText, Strings.AisleText, null, null))
-                await Task.Run(() => GroceryService.Instance.RemoveItemsFromList(viewModel.ListContext.Store, false));
+                await Task.Run(() => GroceryService.Instance.RemoveItemsFromList(viewModel.ListContext.Unit, false));
         }
 
         private void HandleEmptyStateButtonClicked()
@@ -664,15 +664,15 @@ namespace Recipes
             if (!await UIElementExtensions.ConfirmAsync(this, Strings.CategoryFilterText, Strings.AisleText, null, null))
                 return;
 
-            var store = viewModel.ListContext.Store;
+            var store = viewModel.ListContext.Unit;
             // Checked before clearing, because after the clear only this flag records whether the
             // default category needs restoring.
-            var resetCategory = viewModel.ListContext.Category != ListDisplayRules.GetDefaultSortOrder();
+            var resetCategory = viewModel.ListContext.Presence != ListDisplayRules.GetDefaultSortOrder();
             await Task.Run(() => GroceryService.Instance.RemoveItemsFromList(store, false));
 
-            if (resetCategory && ReferenceEquals(viewModel.ListContext.Store, store))
+            if (resetCategory && ReferenceEquals(viewModel.ListContext.Unit, store))
             {
-                viewModel.ListContext.Category = ListDisplayRules.GetDefaultSortOrder();
+                viewModel.ListContext.Presence = ListDisplayRules.GetDefaultSortOrder();
                 RefreshPaneTitle();
                 Fetch();
             }
@@ -714,7 +714,7 @@ namespace Recipes
             if (!viewModel.IsLoaded)
                 return;
 
-            var mealName = viewModel.ListContext.Store.DisplayName;
+            var mealName = viewModel.ListContext.Unit.DisplayName;
             var html = RecipeExporter.RenderIngredientGroups(viewModel.Collection.Groups, mealName, false);
             MailSender.Send(mealName, html, null);
         }
@@ -728,7 +728,7 @@ namespace Recipes
             {
                 var menuItem = (RadMenuItem)sortModeGroup.Items[i];
                 var target = (RepositoryBase)menuItem.Tag;
-                menuItem.IsChecked = viewModel.ListContext.SortMode == target;
+                menuItem.IsChecked = viewModel.ListContext.Sort == target;
             }
         }
 
@@ -738,8 +738,8 @@ namespace Recipes
         private void ChangeMillionaireViewMode(object sender, RoutedEventArgs e)
         {
             var item = (RadMenuItem)sender;
-            viewModel.ListContext.SortMode = (RepositoryBase)item.Tag;
-            AppSettings2.GrocerySortOrder2 = (int)viewModel.ListContext.SortMode;
+            viewModel.ListContext.Sort = (RepositoryBase)item.Tag;
+            AppSettings2.GrocerySortOrder2 = (int)viewModel.ListContext.Sort;
             ApplySortAndGrouping();
             Fetch();
         }

@@ -38,7 +38,7 @@ namespace Recipes
             }
             else
             {
-                await Task.Run(() => PantryService.Instance.AddPurchasedItems(viewModel.ListContext.Store, aisle, purchasedOnly, copy, includeQuantity));
+                await Task.Run(() => PantryService.Instance.AddPurchasedItems(viewModel.ListContext.Unit, aisle, purchasedOnly, copy, includeQuantity));
             }
 
             // The chosen aisle and quantity option are saved only after a confirmed transfer.

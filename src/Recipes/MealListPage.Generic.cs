@@ -145,7 +145,7 @@ public abstract class MealListPage<T> : ViewBase<T>, IMealPlanView where T : Boo
             addMeal.TypeUid = copy.TypeUid;
             addMeal.OriginalType = copy.OriginalType;
 
-            copy.OrderIndex = Stores.MealPlans.GetNextOrderIndex(pasteToDate.Value);
+            addMeal.OrderFlag = Stores.MealPlans.GetNextOrderIndex(pasteToDate.Value);
 
             Stores.MealPlans.Save(addMeal);
             MessageBus.Instance.Publish(new ItemAssignment(addMeal, ListKind.Shopping, true), typeof(MealPlanEntry));

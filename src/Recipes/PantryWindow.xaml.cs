@@ -87,7 +87,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
         DragDropManager.AddDragInitializeHandler(this.ItemGrid, this.OnDragInitialize);
         // The setting is stored as an int and cast back. Values outside StockStatus fall through
         // ApplyGrouping's switch, which leaves the data ungrouped.
-        this.viewModel.Configuration.Grouping = (StockStatus)AppSettings2.PantrySortOrder2;
+        this.viewModel.Configuration.Field = (StockStatus)AppSettings2.PantrySortOrder2;
         this.Fetch();
         this.ApplyGrouping();
         this.UpdateTitle();
@@ -126,7 +126,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     {
         // The view is locked only when an aisle is selected and cannot be used. A locked view
         // disables searching and shows the Add button, which leads to the destination prompt.
-        var _isLocked = this.viewModel?.Configuration.SelectedAisle != null && !PurchaseAccess.CanUseRecipe(this.viewModel.Configuration.SelectedAisle, null);
+        var _isLocked = this.viewModel?.Configuration.Store != null && !PurchaseAccess.CanUseRecipe(this.viewModel.Configuration.Store, null);
         this.ItemSearchBox.IsEnabled = !_isLocked;
         this.StatusIcon.Source = _isLocked ? ResourceStrings.Lookup(83467) : ResourceStrings.Lookup(83486);
         UIElementExtensions.SetVisible(this.AddButton, _isLocked);
@@ -139,7 +139,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     private void OnItemAssignment(ItemAssignment e) // Event handler; subscribed to local domain events.
     {
         // Events for other aisles are ignored, and so are events with no aisle target.
-        if (this.viewModel is null || e.Target is not Aisle2 aisle || aisle.Id != this.viewModel.Configuration.SelectedAisle.Id)
+        if (this.viewModel is null || e.Target is not Aisle2 aisle || aisle.Id != this.viewModel.Configuration.Store.Id)
             return;
         if (e.Kind == ListKind.Pantry ||
             aisle.Status == ResourceStrings.Lookup(83519))
@@ -151,7 +151,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
         else if (e.Kind == ListKind.Custom)
         {
             // Custom updates replace the aisle instance, so the title shows the new name.
-            this.viewModel.Configuration.SelectedAisle = aisle;
+            this.viewModel.Configuration.Store = aisle;
             this.UpdateTitle();
         }
     }
@@ -190,7 +190,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     #region Public API
     public void SelectAisle(object sender, Aisle2 value)
     {
-        this.viewModel.Configuration.SelectedAisle = value;
+        this.viewModel.Configuration.Store = value;
         this.Fetch();
         this.UpdateTitle();
         this.UpdateAddButtonState();
@@ -516,14 +516,14 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
         {
             var _item = (RadMenuItem)this.GroupByMenuItem.Items[i];
             var _grouping = (StockStatus)_item.Tag;
-            _item.IsChecked = this.viewModel.Configuration.Grouping == _grouping;
+            _item.IsChecked = this.viewModel.Configuration.Field == _grouping;
         }
     }
     private void OnGroupByClick(object sender, RoutedEventArgs e)
     {
         var _item = (RadMenuItem)sender;
-        this.viewModel.Configuration.Grouping = (StockStatus)_item.Tag;
-        AppSettings2.PantrySortOrder2 = (int)this.viewModel.Configuration.Grouping;
+        this.viewModel.Configuration.Field = (StockStatus)_item.Tag;
+        AppSettings2.PantrySortOrder2 = (int)this.viewModel.Configuration.Field;
         // Grouping is applied before fetching, so the new items arrive into the new grouping.
         this.ApplyGrouping();
         this.Fetch();
@@ -565,15 +565,15 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     {
         // Fetching only when the text actually changed avoids reloading when the value is set back
         // to the same text.
-        if (this.viewModel.Configuration.FilterText != this.FilterTextBox.Text)
+        if (this.viewModel.Configuration.Search != this.FilterTextBox.Text)
         {
-            this.viewModel.Configuration.FilterText = this.FilterTextBox.Text;
+            this.viewModel.Configuration.Search = this.FilterTextBox.Text;
             this.Fetch();
         }
     }
     private void UpdateTitle()
     {
-        this.TitleText.Text = this.viewModel.Configuration.SelectedAisle.DisplayName;
+        this.TitleText.Text = this.viewModel.Configuration.Store.DisplayName;
     }
     private void OnGridSorting(object? sender, GridViewSortingEventArgs e)
     {
@@ -612,7 +612,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     {
         this.ItemGrid.GroupDescriptors.Clear();
 
-        switch (this.viewModel.Configuration.Grouping)
+        switch (this.viewModel.Configuration.Field)
         {
             case StockStatus.Available:
                 // Groups are ordered by their first item's value. This assumes every item in a
@@ -621,11 +621,11 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
                 this.ItemGrid.GroupDescriptors.Add(_gda);
                 break;
             case StockStatus.Low:
-                var _gdb = new GroupDescriptor<ItemViewModel, string, DateTime?>() { GroupingExpression = vm => vm.Item.PurchaseDateTitle, GroupSortingExpression = g => g.ElementAt(0).Item.PurchaseDate, SortDirection = ListSortDirection.Descending };
+                var _gdb = new GroupDescriptor<ItemViewModel, string, DateTime?>() { GroupingExpression = vm => vm.Item.PurchaseStatus, GroupSortingExpression = g => g.ElementAt(0).Item.PurchaseDate, SortDirection = ListSortDirection.Descending };
                 this.ItemGrid.GroupDescriptors.Add(_gdb);
                 break;
             case StockStatus.Unavailable:
-                var _gdc = new GroupDescriptor<ItemViewModel, string, DateTime?>() { GroupingExpression = vm => vm.Item.ExpirationDateTitle, GroupSortingExpression = g => g.ElementAt(0).Item.ExpirationDate, SortDirection = ListSortDirection.Ascending };
+                var _gdc = new GroupDescriptor<ItemViewModel, string, DateTime?>() { GroupingExpression = vm => vm.Item.ExpirationStatus, GroupSortingExpression = g => g.ElementAt(0).Item.ExpirationDate, SortDirection = ListSortDirection.Ascending };
                 this.ItemGrid.GroupDescriptors.Add(_gdc);
                 break;
             case StockStatus.InStock:
@@ -742,7 +742,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     }
     private bool IsNotCurrentLocation(Aisle2 location)
     {
-        return location.Uid != this.viewModel.Configuration.SelectedAisle.Uid;
+        return location.Uid != this.viewModel.Configuration.Store.Uid;
     }
     #endregion
 }

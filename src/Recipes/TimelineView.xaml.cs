@@ -128,7 +128,7 @@ namespace Recipes {
                 meal.OriginalType = order;
                 // The position is fetched after the previous meal has been saved, so each new meal
                 // gets the next position in drop order.
-                meal.Position = Stores.MealPlanStore.GetNextPosition(date);
+                meal.OrderFlag = Stores.MealPlanStore.GetNextPosition(date);
                 Stores.MealPlanStore.Save(meal);
                 MessageBus.Instance.Publish(new ItemAssignment(meal, ListKind.Shopping, true), typeof(MealPlanEntry));
             }

@@ -35,7 +35,7 @@ public partial class TreeEditorView
 
         // The last argument makes reorder menu commands available only outside Name order,
         // matching the drag restriction.
-        ReorderMenu.AttachContextMenu<ItemList>(ItemTree, TreeContextMenu, () => viewModel?.Collection, item => Stores.ItemLists.Save(item, true), () => viewModel == null || viewModel.ViewOptions.Field != ListSortField.Name);
+        ReorderMenu.AttachContextMenu<ItemList>(ItemTree, TreeContextMenu, () => viewModel?.Collection, item => Stores.ItemLists.Save(item, true), () => viewModel == null || viewModel.ViewOptions.Field != EntityRepository.Name);
     }
                                    
     protected override void ControlLoaded(object sender, RoutedEventArgs e)
@@ -48,7 +48,7 @@ public partial class TreeEditorView
         DragDropManager.AddDropHandler(ItemTree, ItemTree_OnDrop, true);
 
         // The stored sort order is applied before the first fetch so the initial load uses it.
-        viewModel.ViewOptions.Field = (ListSortField)AppSettings2.GroceryListSortOrder2;
+        viewModel.ViewOptions.Field = (EntityRepository)AppSettings2.GroceryListSortOrder2;
 
         Fetch();
     }
@@ -192,7 +192,7 @@ public partial class TreeEditorView
     {
         // Dragging is blocked in Name order because the stored OrderFlag would be rewritten while
         // the tree shows a sorted view.
-        if (viewModel.ViewOptions.Field == ListSortField.Name)
+        if (viewModel.ViewOptions.Field == EntityRepository.Name)
         {
             e.Cancel = true;
             return;
@@ -312,7 +312,7 @@ public partial class TreeEditorView
         for (int Index = 0; Index < ViewModeMenu.Items.Count; Index++)
         {
             RadMenuItem MenuItem = (RadMenuItem)ViewModeMenu.Items[Index];                
-            ListSortField ViewMode = (ListSortField)MenuItem.Tag;
+            EntityRepository ViewMode = (EntityRepository)MenuItem.Tag;
             MenuItem.IsChecked = (viewModel.ViewOptions.Field == ViewMode);
         }
     }
@@ -320,7 +320,7 @@ public partial class TreeEditorView
     private void ViewModeMenuItem_Click(object sender, RoutedEventArgs e)
     {
         RadMenuItem MenuItem = (RadMenuItem)sender;
-        viewModel.ViewOptions.Field = (ListSortField)MenuItem.Tag;            
+        viewModel.ViewOptions.Field = (EntityRepository)MenuItem.Tag;            
         // Persisted so the choice survives restarts and is reapplied in ControlLoaded.
         AppSettings2.GroceryListSortOrder2 = (int)viewModel.ViewOptions.Field;
         Fetch();

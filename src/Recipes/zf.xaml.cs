@@ -17,8 +17,8 @@ public partial class MenusView : ViewBase, IPrintable
 
         // Wired on load rather than in the constructor, so a second load would subscribe the
         // handlers again.
-        this.MenuBar.MenuSelected += this.MenuPresenter.SetMenu;
-        this.MenuBar.MenuCleared += this.MenuPresenter.ClearMenu;
+        this.MenuBar.CategorySelectionChanged += this.MenuPresenter.SetMenu;
+        this.MenuBar.Rollback += this.MenuPresenter.ClearMenu;
 
         this.MenuPresenter.MenuCreated += this.MenuBar.MenuCreated;
 
