@@ -17,9 +17,8 @@ namespace Recipes
             {
                 foreach (var param in parameters)
                 {
-                    // Keys are given without the prefix; "$" is added here, so the query must name
-                    // them as "$key".
-                    command.Parameters.AddWithValue("$" + param.Key, param.Value ?? DBNull.Value);
+                    // Keys are passed as given ("@key" for a query naming "@key").
+                    command.Parameters.AddWithValue(param.Key, param.Value ?? DBNull.Value);
                 }
             }
 

@@ -34,7 +34,7 @@ internal class SqliteRecipeParser : RecipeImporter
                 // rows imported.
                 ThrowIfCancelled();
                 CheckLimit(1);
-                long ent = row.GetValue<long>("Z_ENT");
+                long ent = row.GetValue<long>("Z_PK");
                 Recipe4 recipe = new Recipe4();
                 recipe.Name = row.GetValue<string>("ZNAME", "");
                 recipe.Description = row.GetValue<string>("ZDESC", "");
@@ -44,7 +44,7 @@ internal class SqliteRecipeParser : RecipeImporter
                 recipe.Notes = row.GetValue<string>("ZNOTES", "");
                 recipe.Source = row.GetValue<string>("ZSOURCE", "");
                 recipe.SourceUrl = row.GetValue<string>("ZSOURCEURL", "");
-                // Ingredients, steps and categories are looked up by the row's Z_ENT value.
+                // Ingredients, steps and categories are looked up by the row's Z_PK value.
                 recipe.Ingredients = BindIngredients(ent);
                 recipe.Directions = BindSteps(ent);
 
@@ -106,7 +106,7 @@ internal class SqliteRecipeParser : RecipeImporter
 
             // Reassigned inside the loop; only the nested query uses this second statement.
             selectIngredientsSql = "SELECT * FROM ZRKRECIPEINGREDIENT WHERE Z_ENT = @idEntity AND Z14_ORDEBY = @idUidIngredient";
-            Dictionary<string, object> whereOrderby = new Dictionary<string, object> { { "@idUidIngredient", idUidIngredient } };
+            Dictionary<string, object> whereOrderby = new Dictionary<string, object> { { "@idEntity", idEntity }, { "@idUidIngredient", idUidIngredient } };
             foreach (ColumnReader rowIng in SqliteExtensions.QueryRows(temporaryDatabase, selectIngredientsSql, whereOrderby))
             {
                 string amount = rowIng.GetValue<string>(ResourceStrings.Lookup(28276));
