@@ -20,13 +20,13 @@ namespace Recipes
             set { name = value; }
         }
 
-        public ImageQuality Quality
+        public ImageQuality View
         {
             get { return quality; }
             set { quality = value; }
         }
 
-        public bool IsSelected
+        public bool IsHome
         {
             get { return isSelected; }
             set { isSelected = value; }
