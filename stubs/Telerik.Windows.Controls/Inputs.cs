@@ -1,6 +1,8 @@
 // Stands in for Telerik UI for WPF: text, number, rating, date and progress inputs.
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -209,23 +211,40 @@ namespace Telerik.Windows.Controls
 
 	public enum AutoCompleteSelectionMode { Single, Multiple }
 
-	/// <summary>A text box with suggestions from ItemsSource (matched on TextSearchPath) in a drop-down list.</summary>
+	/// <summary>
+	/// A text box (SearchText) with suggestions from ItemsSource, chosen by FilteringBehavior, in a drop-down list. Picking one sets
+	/// SelectedItem (SelectionMode Single) or adds it to SelectedItems (Multiple).
+	/// </summary>
 	public class RadAutoCompleteBox : ItemsControl
 	{
 		public static readonly DependencyProperty SearchTextProperty = DependencyProperty.Register(nameof(SearchText), typeof(string), typeof(RadAutoCompleteBox),
-			new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+			new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadAutoCompleteBox)d).Suggest()));
 		public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(RadAutoCompleteBox),
 			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 		public static readonly DependencyProperty SelectedItemsProperty = DependencyProperty.Register(nameof(SelectedItems), typeof(IEnumerable), typeof(RadAutoCompleteBox));
 		public static readonly DependencyProperty SelectionModeProperty = DependencyProperty.Register(nameof(SelectionMode), typeof(AutoCompleteSelectionMode), typeof(RadAutoCompleteBox), new PropertyMetadata(AutoCompleteSelectionMode.Multiple));
 		public static readonly DependencyProperty TextSearchPathProperty = DependencyProperty.Register(nameof(TextSearchPath), typeof(string), typeof(RadAutoCompleteBox));
+		public static readonly DependencyProperty TextSearchModeProperty = DependencyProperty.Register(nameof(TextSearchMode), typeof(TextSearchMode), typeof(RadAutoCompleteBox), new PropertyMetadata(TextSearchMode.StartsWith));
 		public static readonly DependencyProperty WatermarkContentProperty = DependencyProperty.Register(nameof(WatermarkContent), typeof(object), typeof(RadAutoCompleteBox));
+		public static readonly DependencyProperty FilteringBehaviorProperty = DependencyProperty.Register(nameof(FilteringBehavior), typeof(FilteringBehavior), typeof(RadAutoCompleteBox), new PropertyMetadata(new FilteringBehavior()));
+
+		private ListBox list;
+		private Popup popup;
+		private bool choosing;
 
 		public RadAutoCompleteBox()
 		{
-			var text = new FrameworkElementFactory(typeof(TextBox));
+			var grid = new FrameworkElementFactory(typeof(Grid));
+			var text = new FrameworkElementFactory(typeof(TextBox), "PART_Text");
 			text.SetBinding(TextBox.TextProperty, new Binding(nameof(SearchText)) { RelativeSource = RelativeSource.TemplatedParent, Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-			Template = new ControlTemplate(typeof(RadAutoCompleteBox)) { VisualTree = text };
+			text.SetBinding(ToolTipProperty, new Binding(nameof(WatermarkContent)) { RelativeSource = RelativeSource.TemplatedParent });
+			grid.AppendChild(text);
+			var pop = new FrameworkElementFactory(typeof(Popup), "PART_Popup");
+			pop.SetValue(Popup.StaysOpenProperty, false);
+			pop.SetValue(Popup.PlacementProperty, PlacementMode.Bottom);
+			pop.AppendChild(new FrameworkElementFactory(typeof(ListBox), "PART_List"));
+			grid.AppendChild(pop);
+			Template = new ControlTemplate(typeof(RadAutoCompleteBox)) { VisualTree = grid };
 		}
 
 		public string SearchText { get => (string)GetValue(SearchTextProperty); set => SetValue(SearchTextProperty, value); }
@@ -233,7 +252,65 @@ namespace Telerik.Windows.Controls
 		public IEnumerable SelectedItems { get => (IEnumerable)GetValue(SelectedItemsProperty); set => SetValue(SelectedItemsProperty, value); }
 		public AutoCompleteSelectionMode SelectionMode { get => (AutoCompleteSelectionMode)GetValue(SelectionModeProperty); set => SetValue(SelectionModeProperty, value); }
 		public string TextSearchPath { get => (string)GetValue(TextSearchPathProperty); set => SetValue(TextSearchPathProperty, value); }
+		public TextSearchMode TextSearchMode { get => (TextSearchMode)GetValue(TextSearchModeProperty); set => SetValue(TextSearchModeProperty, value); }
 		public object WatermarkContent { get => GetValue(WatermarkContentProperty); set => SetValue(WatermarkContentProperty, value); }
+		public FilteringBehavior FilteringBehavior { get => (FilteringBehavior)GetValue(FilteringBehaviorProperty); set => SetValue(FilteringBehaviorProperty, value); }
 
+		public override void OnApplyTemplate()
+		{
+			base.OnApplyTemplate();
+			popup = GetTemplateChild("PART_Popup") as Popup;
+			list = popup?.Child as ListBox;
+			if (popup != null) popup.PlacementTarget = this;
+			if (list == null)
+				return;
+			list.MouseUp += (s, e) => Choose(list.SelectedItem);
+			list.KeyDown += (s, e) => { if (e.Key == Key.Enter) Choose(list.SelectedItem); };
+		}
+
+		protected override void OnPreviewKeyDown(KeyEventArgs e)
+		{
+			base.OnPreviewKeyDown(e);
+			if (e.Key == Key.Down && popup?.IsOpen == true && list != null && list.Items.Count > 0)
+			{
+				list.SelectedIndex = 0;
+				(list.ItemContainerGenerator.ContainerFromIndex(0) as UIElement)?.Focus();
+				e.Handled = true;
+			}
+		}
+
+		private void Suggest()
+		{
+			if (choosing || list == null || popup == null)
+				return;
+			var source = ItemsSource as IList ?? ItemsSource?.Cast<object>().ToList() ?? (IList)Items;
+			var escaped = SelectionMode == AutoCompleteSelectionMode.Multiple ? SelectedItems?.Cast<object>() : null;
+			var matches = FilteringBehavior?.FindMatchingItems(SearchText, source, escaped ?? Enumerable.Empty<object>(), TextSearchPath, TextSearchMode)?.ToList() ?? new List<object>();
+			list.DisplayMemberPath = DisplayMemberPath;
+			list.ItemTemplate = ItemTemplate;
+			list.ItemsSource = matches;
+			popup.IsOpen = matches.Count > 0 && IsKeyboardFocusWithin;
+		}
+
+		private void Choose(object item)
+		{
+			if (item == null)
+				return;
+			choosing = true;
+			if (SelectionMode == AutoCompleteSelectionMode.Single)
+			{
+				SelectedItem = item;
+				SearchText = FilteringBehavior.TextOf(item, TextSearchPath ?? DisplayMemberPath);
+			}
+			else
+			{
+				if (SelectedItems is IList selected && !selected.IsReadOnly && !selected.Contains(item))
+					selected.Add(item);
+				SelectedItem = item;
+				SearchText = "";
+			}
+			choosing = false;
+			popup.IsOpen = false;
+		}
 	}
 }

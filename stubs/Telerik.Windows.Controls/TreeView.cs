@@ -1,8 +1,14 @@
 // Stands in for Telerik UI for WPF: tree view and panel bar.
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
+using Telerik.Windows.Controls.TreeView;
+using Telerik.Windows.DragDrop;
 
 namespace Telerik.Windows.Controls
 {
@@ -27,7 +33,7 @@ namespace Telerik.Windows.Controls
 	/// Tree view with SelectionChanged/PreviewSelectionChanged (a handled preview keeps the old selection), ItemClick,
 	/// ItemPrepared, check boxes (IsOptionElementsEnabled) and in-place editing of headers (F2 when IsEditable).
 	/// </summary>
-	public class RadTreeView : TreeView
+	public class RadTreeView : System.Windows.Controls.TreeView
 	{
 		public static readonly DependencyProperty IsDragDropEnabledProperty = DependencyProperty.Register(nameof(IsDragDropEnabled), typeof(bool), typeof(RadTreeView));
 		public static readonly DependencyProperty IsEditableProperty = DependencyProperty.Register(nameof(IsEditable), typeof(bool), typeof(RadTreeView));
@@ -44,6 +50,106 @@ namespace Telerik.Windows.Controls
 		public static readonly RoutedEvent CollapsedEvent = RadTreeViewItem.CollapsedEvent.AddOwner(typeof(RadTreeView));
 
 		private bool reverting;
+
+		public RadTreeView()
+		{
+			DragDropManager.AddDragInitializeHandler(this, OnTreeDragInitialize, true);
+			DragDropManager.AddDragOverHandler(this, OnTreeDragOver, true);
+			DragDropManager.AddDragLeaveHandler(this, OnTreeDragLeave, true);
+			DragDropManager.AddDropHandler(this, OnTreeDrop, true);
+			DragDropManager.AddDragDropCompletedHandler(this, OnTreeDragDropCompleted, true);
+		}
+
+		private static RadTreeViewItem ItemOf(object source)
+		{
+			for (var d = source as DependencyObject; d != null; d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+				if (d is RadTreeViewItem item)
+					return item;
+			return null;
+		}
+
+		/// <summary>With IsDragDropEnabled, dragging an item carries TreeViewDragDropOptions (under its Key) for the selected items.</summary>
+		private void OnTreeDragInitialize(object sender, DragInitializeEventArgs e)
+		{
+			if (!IsDragDropEnabled || ItemOf(e.OriginalSource) is not RadTreeViewItem item || item.IsInEditMode)
+				return;
+			var options = new TreeViewDragDropOptions { DragSourceItem = item, DropAction = DropAction.Move };
+			options.DraggedItems = new List<object> { item.Item };
+			options.DragVisual = new DragVisual { Content = item.Header is string h ? h : item.Item?.ToString() };
+			var payload = DragDropPayloadManager.GeneratePayload(null);
+			payload.SetData(TreeViewDragDropOptions.Key, options);
+			e.Data = payload;
+			e.DragVisual = options.DragVisual;
+			e.AllowedEffects = DragDropEffects.Move | DragDropEffects.Copy | DragDropEffects.Scroll;
+		}
+
+		/// <summary>Works out the item under the mouse and whether the drop goes before, inside or after it.</summary>
+		private void OnTreeDragOver(object sender, Telerik.Windows.DragDrop.DragEventArgs e)
+		{
+			if (DragDropPayloadManager.GetDataFromObject(e.Data, TreeViewDragDropOptions.Key) is not TreeViewDragDropOptions options)
+				return;
+			if (options.DropTargetItem != null) options.DropTargetItem.IsDragOver = false;
+			var target = ItemOf(e.OriginalSource);
+			options.DropTargetTree = this;
+			options.DropTargetItem = target;
+			options.DropPosition = DropPosition.Inside;
+			if (target != null)
+			{
+				double y = e.GetPosition(target).Y;
+				double height = target.IsExpanded && target.HasItems && target.ItemContainerGenerator.ContainerFromIndex(0) is FrameworkElement first
+					? first.TranslatePoint(new Point(), target).Y : target.ActualHeight;
+				options.DropPosition = y < height / 4 ? DropPosition.Before : y > height * 3 / 4 ? DropPosition.After : DropPosition.Inside;
+				target.IsDragOver = true;
+			}
+			bool ontoItself = options.DragSourceItem != null && target != null && (target == options.DragSourceItem || IsDescendant(target, options.DragSourceItem));
+			options.DropAction = ontoItself ? DropAction.None : DropAction.Move;
+			e.Effects = options.DropAction == DropAction.Move ? DragDropEffects.Move : DragDropEffects.None;
+			options.UpdateDragVisual();
+		}
+
+		private static bool IsDescendant(RadTreeViewItem item, RadTreeViewItem ancestor)
+		{
+			for (var p = item.ParentItem; p != null; p = p.ParentItem)
+				if (p == ancestor) return true;
+			return false;
+		}
+
+		private void OnTreeDragLeave(object sender, Telerik.Windows.DragDrop.DragEventArgs e)
+		{
+			if (DragDropPayloadManager.GetDataFromObject(e.Data, TreeViewDragDropOptions.Key) is TreeViewDragDropOptions options && options.DropTargetItem != null)
+				options.DropTargetItem.IsDragOver = false;
+		}
+
+		private void OnTreeDrop(object sender, Telerik.Windows.DragDrop.DragEventArgs e)
+		{
+			if (DragDropPayloadManager.GetDataFromObject(e.Data, TreeViewDragDropOptions.Key) is not TreeViewDragDropOptions options)
+				return;
+			if (options.DropTargetItem != null) options.DropTargetItem.IsDragOver = false;
+			e.Effects = options.DropAction == DropAction.Move ? DragDropEffects.Move : DragDropEffects.None;
+		}
+
+		/// <summary>After the handlers of DragDropCompleted, an unhandled move puts the dragged items at the drop place.</summary>
+		private void OnTreeDragDropCompleted(object sender, DragDropCompletedEventArgs e)
+		{
+			if (e.Handled || e.Effects == DragDropEffects.None || DragDropPayloadManager.GetDataFromObject(e.Data, TreeViewDragDropOptions.Key) is not TreeViewDragDropOptions options
+				|| options.DropAction != DropAction.Move || options.DragSourceItem == null || options.DropTargetTree == null)
+				return;
+			var source = ItemsOf(options.DragSourceItem.ParentItem, this);
+			var target = options.DropTargetItem;
+			IList destination = options.DropPosition == DropPosition.Inside && target != null ? target.ItemsSource as IList : ItemsOf(target?.ParentItem, options.DropTargetTree);
+			if (source == null || destination == null || source.IsReadOnly || destination.IsReadOnly || source.IsFixedSize || destination.IsFixedSize)
+				return;
+			foreach (var item in options.DraggedItems.Cast<object>().ToList())
+			{
+				source.Remove(item);
+				int index = destination.Count;
+				if (options.DropPosition != DropPosition.Inside && target?.Item != null && destination.IndexOf(target.Item) is int at && at >= 0)
+					index = options.DropPosition == DropPosition.After ? at + 1 : at;
+				destination.Insert(Math.Min(index, destination.Count), item);
+			}
+		}
+
+		private static IList ItemsOf(RadTreeViewItem parent, ItemsControl tree) => (parent != null ? parent.ItemsSource : tree.ItemsSource) as IList;
 
 		public bool IsDragDropEnabled { get => (bool)GetValue(IsDragDropEnabledProperty); set => SetValue(IsDragDropEnabledProperty, value); }
 		public bool IsEditable { get => (bool)GetValue(IsEditableProperty); set => SetValue(IsEditableProperty, value); }
@@ -116,6 +222,8 @@ namespace Telerik.Windows.Controls
 		public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register(nameof(IsChecked), typeof(bool?), typeof(RadTreeViewItem),
 			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadTreeViewItem)d).OnIsCheckedChanged((bool?)e.NewValue)));
 		public static readonly DependencyProperty IsInEditModeProperty = DependencyProperty.Register(nameof(IsInEditMode), typeof(bool), typeof(RadTreeViewItem));
+		public static readonly DependencyProperty IsDragOverProperty = DependencyProperty.Register(nameof(IsDragOver), typeof(bool), typeof(RadTreeViewItem),
+			new PropertyMetadata(false, (d, e) => ((RadTreeViewItem)d).BorderBrush = (bool)e.NewValue ? SystemColors.HighlightBrush : null));
 		public static readonly RoutedEvent CheckedEvent = EventManager.RegisterRoutedEvent("Checked", RoutingStrategy.Bubble, typeof(RadRoutedEventHandler), typeof(RadTreeViewItem));
 		public static readonly RoutedEvent UncheckedEvent = EventManager.RegisterRoutedEvent("Unchecked", RoutingStrategy.Bubble, typeof(RadRoutedEventHandler), typeof(RadTreeViewItem));
 		public static readonly new RoutedEvent ExpandedEvent = EventManager.RegisterRoutedEvent("Expanded", RoutingStrategy.Bubble, typeof(RadRoutedEventHandler), typeof(RadTreeViewItem));
@@ -126,6 +234,7 @@ namespace Telerik.Windows.Controls
 
 		public bool? IsChecked { get => (bool?)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
 		public bool IsInEditMode { get => (bool)GetValue(IsInEditModeProperty); private set => SetValue(IsInEditModeProperty, value); }
+		public bool IsDragOver { get => (bool)GetValue(IsDragOverProperty); set => SetValue(IsDragOverProperty, value); }
 		public new event RadRoutedEventHandler Expanded { add => AddHandler(ExpandedEvent, value); remove => RemoveHandler(ExpandedEvent, value); }
 		public new event RadRoutedEventHandler Collapsed { add => AddHandler(CollapsedEvent, value); remove => RemoveHandler(CollapsedEvent, value); }
 
@@ -240,10 +349,51 @@ namespace Telerik.Windows.Controls
 			editor = null;
 		}
 
-		private object Item => ItemsControlFromItemContainer(this)?.ItemContainerGenerator.ItemFromContainer(this) is object item && item != DependencyProperty.UnsetValue ? item : DataContext;
+		/// <summary>The data item this container shows.</summary>
+		public object Item => ItemsControlFromItemContainer(this)?.ItemContainerGenerator.ItemFromContainer(this) is object item && item != DependencyProperty.UnsetValue ? item : DataContext;
 	}
 
 	public enum ExpandMode { Single, Multiple }
+
+	public enum DropPosition { Before, Inside, After }
+
+	public enum DropAction { None, Move, Copy, Delete }
+
+	/// <summary>
+	/// Arranges the sections of a panel bar top to bottom. DesiredHeight (a GridLength on each item) tells fixed from
+	/// star-sized sections; this base stacks them at their measured heights.
+	/// </summary>
+	public class PanelBarPanel : Panel
+	{
+		public static readonly DependencyProperty DesiredHeightProperty = DependencyProperty.RegisterAttached("DesiredHeight", typeof(GridLength), typeof(PanelBarPanel),
+			new FrameworkPropertyMetadata(GridLength.Auto, FrameworkPropertyMetadataOptions.AffectsParentMeasure));
+
+		public static GridLength GetDesiredHeight(DependencyObject element) => (GridLength)element.GetValue(DesiredHeightProperty);
+		public static void SetDesiredHeight(DependencyObject element, GridLength value) => element.SetValue(DesiredHeightProperty, value);
+
+		protected override Size MeasureOverride(Size availableSize)
+		{
+			double width = 0, height = 0;
+			foreach (UIElement child in InternalChildren)
+			{
+				child.Measure(new Size(availableSize.Width, double.PositiveInfinity));
+				width = Math.Max(width, child.DesiredSize.Width);
+				height += child.DesiredSize.Height;
+			}
+			return new Size(width, height);
+		}
+
+		protected override Size ArrangeOverride(Size finalSize)
+		{
+			double y = 0;
+			foreach (UIElement child in InternalChildren)
+			{
+				child.Arrange(new Rect(0, y, finalSize.Width, child.DesiredSize.Height));
+				y += child.DesiredSize.Height;
+			}
+			return finalSize;
+		}
+	}
 
 	/// <summary>Expandable sections; with ExpandMode Single, opening one closes the others.</summary>
 	public class RadPanelBar : RadTreeView
@@ -271,5 +421,28 @@ namespace Telerik.Windows.Controls
 	{
 		protected override DependencyObject GetContainerForItemOverride() => new RadPanelBarItem();
 		protected override bool IsItemItsOwnContainerOverride(object item) => item is TreeViewItem;
+	}
+}
+
+namespace Telerik.Windows.Controls.TreeView
+{
+	/// <summary>What a tree drag carries (under Key): the dragged item and where it would drop.</summary>
+	public class TreeViewDragDropOptions
+	{
+		public const string Key = "TreeViewDragDropOptions";
+		public RadTreeViewItem DragSourceItem { get; set; }
+		public IEnumerable DraggedItems { get; set; }
+		public RadTreeViewItem DropTargetItem { get; set; }
+		public RadTreeView DropTargetTree { get; set; }
+		public DropPosition DropPosition { get; set; }
+		public DropAction DropAction { get; set; }
+		public DragVisual DragVisual { get; set; }
+
+		/// <summary>Dims the drag visual while no drop is possible.</summary>
+		public void UpdateDragVisual()
+		{
+			if (DragVisual != null)
+				DragVisual.IsDropPossible = DropAction != DropAction.None;
+		}
 	}
 }

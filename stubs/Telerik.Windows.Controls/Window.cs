@@ -156,12 +156,12 @@ namespace Telerik.Windows.Controls
 				SizeToContent = true,
 			};
 			var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-			var ok = new RadButton { Content = parameters.OkButtonContent ?? "OK", IsDefault = true, MinWidth = 80, Margin = new Thickness(4, 0, 0, 0) };
+			var ok = new RadButton { Content = parameters.OkButtonContent ?? LocalizationManager.GetString("Ok"), IsDefault = true, MinWidth = 80, Margin = new Thickness(4, 0, 0, 0) };
 			ok.Click += (s, e) => { window.DialogResult = true; window.Close(); };
 			buttons.Children.Add(ok);
 			if (withCancel)
 			{
-				var cancel = new RadButton { Content = parameters.CancelButtonContent ?? "Cancel", IsCancel = true, MinWidth = 80, Margin = new Thickness(4, 0, 0, 0) };
+				var cancel = new RadButton { Content = parameters.CancelButtonContent ?? LocalizationManager.GetString("Cancel"), IsCancel = true, MinWidth = 80, Margin = new Thickness(4, 0, 0, 0) };
 				cancel.Click += (s, e) => { window.DialogResult = false; window.Close(); };
 				buttons.Children.Add(cancel);
 			}
