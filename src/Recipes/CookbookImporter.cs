@@ -13,7 +13,7 @@ namespace Recipes;
 /// </summary>
 internal class CookbookImporter : JsonRecipeParser
 {
-	public void Import(IngredientIndex source, List<UidNamePair> recipes)
+	public void Import(SharedItem source, List<UidNamePair> recipes)
 	{
 		switch (source.ItemKind)
 		{
@@ -28,7 +28,7 @@ internal class CookbookImporter : JsonRecipeParser
 		}
 	}
 
-	private void ImportCookbook(IngredientIndex source)
+	private void ImportCookbook(SharedItem source)
 	{
 		if (source.Cookbook == null)
 		{
@@ -39,7 +39,7 @@ internal class CookbookImporter : JsonRecipeParser
 		{
 			// Blocking on .Result wraps server errors in AggregateException. Only the maintenance
 			// error code is turned into a user message; other errors propagate.
-			recipeUids = ApiClient.Instance.GetEvents(source.Uid, source.Cookbook.jrw).Result ?? new JArray();
+			recipeUids = ApiClient.Instance.GetEvents(source.Uid, source.Cookbook.SharedUid).Result ?? new JArray();
 		}
 		catch (AggregateException aggregate) when (aggregate.GetBaseException() is ApiErrorException apiError && apiError.ErrorCode == ApiErrorException.MaintenanceCode)
 		{
@@ -48,17 +48,17 @@ internal class CookbookImporter : JsonRecipeParser
 		// The limit is checked once for the whole batch before anything is written. Duplicate uids
 		// and recipes already stored are not counted.
 		CheckLimit(CountNewRecipes(recipeUids.Select((JToken token) => (string)token)));
-		Cookbook cookbook = Stores.Cookbooks.kfb(source.Cookbook.jrw);
+		Cookbook cookbook = Stores.Cookbooks.kfb(source.Cookbook.SharedUid);
 		if (cookbook == null)
 		{
 			cookbook = new Cookbook
 			{
-				Name = (string.IsNullOrEmpty(source.Cookbook.jry) ? source.Cookbook.hg : source.Cookbook.jry),
-				SharedName = source.Cookbook.jry,
-				Uid = source.Cookbook.jrw,
-				OwnerUid = source.Cookbook.jrx,
+				Name = (string.IsNullOrEmpty(source.Cookbook.SharedName) ? source.Cookbook.Name : source.Cookbook.SharedName),
+				SharedName = source.Cookbook.SharedName,
+				Uid = source.Cookbook.SharedUid,
+				OwnerUid = source.Cookbook.OwnerUid,
 				OrderFlag = Stores.Cookbooks.kgk(),
-				Created = DateHelper.ParseDate(source.Cookbook.jqy)
+				Created = DateHelper.ParseDate(source.Cookbook.Created)
 			};
 			Stores.Cookbooks.gmj(cookbook);
 			MessageBus.Instance.Publish(new ItemAssignment(cookbook, ListKind.Shopping, true), typeof(Cookbook));
@@ -69,7 +69,7 @@ internal class CookbookImporter : JsonRecipeParser
 			Stores.Cookbooks.gmj(cookbook, true);
 			MessageBus.Instance.Publish(new ItemAssignment(cookbook, ListKind.Shopping, true), typeof(Cookbook));
 		}
-		JArray categoryTokens = ApiClient.Instance.GetHistory(source.Uid, source.Cookbook.jrw).Result ?? new JArray();
+		JArray categoryTokens = ApiClient.Instance.GetHistory(source.Uid, source.Cookbook.SharedUid).Result ?? new JArray();
 		Dictionary<string, RecipeCategory> categories = new Dictionary<string, RecipeCategory>();
 		// A first pass collects every category uid, so a parent reference can point to a category
 		// that appears later in the array.
@@ -93,7 +93,7 @@ internal class CookbookImporter : JsonRecipeParser
 			// Categories already present and not in that status are announced with a different
 			// ListKind than new or revived ones. The kind is decided before a new object is
 			// created.
-			ListKind kind = ((category != null && !(category.Status == ResourceStrings.Lookup(15095))) ? ListKind.grv : ListKind.Shopping);
+			ListKind kind = ((category != null && !(category.Status == ResourceStrings.Lookup(15095))) ? ListKind.Custom : ListKind.Shopping);
 			if (category == null)
 			{
 				category = new RecipeCategory
@@ -114,7 +114,7 @@ internal class CookbookImporter : JsonRecipeParser
 		}
 		foreach (JToken token in recipeUids)
 		{
-			JObject recipeJson = GetResult(ApiClient.Instance.PostEvent(source.Uid, source.Cookbook.jrw, (string)token), (string)token);
+			JObject recipeJson = GetResult(ApiClient.Instance.PostEvent(source.Uid, source.Cookbook.SharedUid, (string)token), (string)token);
 			if (recipeJson != null)
 			{
 				ImportRecipe(recipeJson, cookbook.Uid, true, categories);
@@ -122,7 +122,7 @@ internal class CookbookImporter : JsonRecipeParser
 		}
 	}
 
-	private void ImportRecipes(IngredientIndex source, List<UidNamePair> recipes)
+	private void ImportRecipes(SharedItem source, List<UidNamePair> recipes)
 	{
 		if (recipes == null)
 		{
@@ -297,4 +297,17 @@ internal class CookbookImporter : JsonRecipeParser
 			return null;
 		}
 	}
+}
+
+/// <summary>
+/// Recipes or a cookbook shared with this account, as CookbookImporter reads them: the share's uid,
+/// its kind and, for a cookbook, the shared cookbook's record.
+/// </summary>
+public class SharedItem
+{
+	public SourceKind ItemKind { get; set; }
+
+	public string Uid { get; set; }
+
+	public SharedCookbookRecord Cookbook { get; set; }
 }

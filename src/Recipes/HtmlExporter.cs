@@ -40,7 +40,7 @@ namespace Recipes
             foreach (Recipe4 recipe in recipes)
             {
                 string fileTitle = oldVersion ? recipe.FileTitle : recipe.FileTitle.SanitizeFileName();
-                string finalFileTitle = fileTitleManager.UniqueFileName(fileTitle + ".json");
+                string finalFileTitle = fileTitleManager.UniqueFileName(fileTitle + ".html");
 
                 var dictionary = new Dictionary<string, string>
                 {

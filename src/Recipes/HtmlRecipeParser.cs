@@ -73,7 +73,7 @@ namespace Recipes {
         
         /// <summary>
         /// Image failures, including an entry that is not in the archive, are logged and swallowed
-        /// so that the recipe is still imported. The photo list is local and never saved here.
+        /// so that the recipe is still imported.
         /// </summary>
         protected void AddImageFromArchive(AngleSharp.Dom.IElement element, Recipe4 recipe) {
             string source = ((AngleSharp.Dom.IParentNode)element).QuerySelector(ResourceStrings.Lookup(12808))?.GetAttribute(ResourceStrings.Lookup(12861));
@@ -83,6 +83,7 @@ namespace Recipes {
                         byte[] data = StreamExtensions.ToByteArray(entryStream);
                         System.Collections.Generic.List<RecipePhoto> photos = new System.Collections.Generic.List<RecipePhoto>();
                         this.AddImage(data, recipe, photos, ImageService.ExifOrientation.Normal, false);
+                        this.SaveImages(photos);
                     }
                 } catch (System.Exception ex) {
                     TraceLog.LogError(ResourceStrings.Lookup(12857), ex);

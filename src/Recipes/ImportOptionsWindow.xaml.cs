@@ -56,7 +56,7 @@ public partial class ExportDialog : DialogWindow
 
     #region Properties
 
-    public ItemFlag Mode
+    public ItemFlag Source
     {
         get
         {
@@ -175,7 +175,7 @@ public partial class ExportDialog : DialogWindow
 
         ExportService exportService = new ExportService();
 
-        switch (this.Mode)
+        switch (this.Source)
         {
             case ItemFlag.Off:
                 this.FileNameBox.Text = exportService.BuildTimestampFolder(this.Target);
@@ -263,13 +263,14 @@ public partial class ExportDialog : DialogWindow
             }
         }
 
+        this.RememberChoice = this.RememberCheck.IsChecked == true;
         // Remembered so the next dialog opens in the same directory.
         AppSettings2.LastExportPath2 = Path.GetDirectoryName(this.TargetPath);
 
         List<Recipe4> recipes = this.Recipes;
         // With ItemFlag.Off the recipe list is rebuilt from the chosen categories and cookbook;
         // with ItemFlag.On the caller's list is used unchanged.
-        if (this.Mode == ItemFlag.Off)
+        if (this.Source == ItemFlag.Off)
         {
             recipes = Stores.MealGroupService.FetchRecipes(ExportService.CreateQuery(this.Categories, this.Cookbook)).ToList();
         }
@@ -439,7 +440,7 @@ public partial class ExportDialog : DialogWindow
         progressWindow.IncludeImages = this.RememberChoice;
         progressWindow.OutputPath = this.TargetPath;
         progressWindow.CategoryItems = this.Recipes;
-        progressWindow.Mode = this.Mode;
+        progressWindow.Mode = this.Source;
 
         // The dialog closes first and the progress window is owned by this dialog's owner, so it
         // outlives this window.

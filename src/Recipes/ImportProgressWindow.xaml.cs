@@ -19,7 +19,7 @@ public partial class ImportProgressWindow : DialogWindow, RecipeImporter.IImport
 	private RecipeReader.RecipeSource _format;
 	private Cookbook _cookbook;
 	private bool _isCookbookSelected;
-	private IngredientIndex _options;
+	private SharedItem _options;
 	private List<UidNamePair> _importedRecipes;
 	private ImportMode _mode;
 	private CancellationTokenSource _cancelToken;
@@ -50,7 +50,7 @@ public partial class ImportProgressWindow : DialogWindow, RecipeImporter.IImport
 		set => _isCookbookSelected = value;
 	}
 
-	public IngredientIndex Options
+	public SharedItem Options
 	{
 		get => _options;
 		set => _options = value;
@@ -110,6 +110,43 @@ public partial class ImportProgressWindow : DialogWindow, RecipeImporter.IImport
 		}
 
 		Close();
+	}
+
+	/// <summary>
+	/// Runs the import on a worker thread, then shows the counts, the error, or the purchase window
+	/// when the free plan's daily quota stops it.
+	/// </summary>
+	private async void StartImport()
+	{
+		_isImporting = true;
+		try
+		{
+			_cancelToken = new CancellationTokenSource();
+			var (imported, failed) = await System.Threading.Tasks.Task.Run(RunImport, _cancelToken.Token);
+			StatusText.Text = RecipeImporter.FormatTimeSpan(imported, failed);
+			ProgressBar.IsIndeterminate = false;
+			ProgressBar.Maximum = 1.0;
+			ProgressBar.Value = 1.0;
+			CancelButton.Content = Strings.PostalCodeText;
+		}
+		catch (OperationCanceledException)
+		{
+		}
+		catch (ImportCanceledException)
+		{
+			_isImporting = false;
+			new PurchaseWindow(Stage.Third, false, null, null, false) { Owner = Owner }.Show();
+			DialogResult = false;
+			Close();
+		}
+		catch (Exception ex)
+		{
+			TraceLog.LogError("Import failed", ex);
+			StatusText.Text = ex.Message;
+			ProgressBar.Visibility = Visibility.Collapsed;
+			CancelButton.Content = Strings.PostalCodeText;
+		}
+		_isImporting = false;
 	}
 
 	/// <summary>

@@ -52,7 +52,7 @@ public class JsonRecipeParser : RecipeImporter
     /// <param name="stream"></param>
     protected void ParseJson(Stream stream)
     {
-        // Validation runs before any lookup or write, so a JSON with a bad uid, time or photo
+        // Validation runs before any lookup or write, so a JSON with a bad uid or photo
         // filename throws ImportFailedException and leaves the store untouched.
         ThrowIfCancelled();
         JObject obj = JObject.Parse(ReadText(stream));
@@ -490,8 +490,8 @@ public class JsonRecipeParser : RecipeImporter
     }
 
     /// <summary>
-    /// Throws ImportFailedException on the first invalid uid, cook_time, prep_time or photo
-    /// filename; missing or blank values pass.
+    /// Throws ImportFailedException on the first invalid uid or photo filename; missing or blank
+    /// values pass.
     /// </summary>
     protected void ValidateReferences(JObject item)
     {
@@ -499,16 +499,6 @@ public class JsonRecipeParser : RecipeImporter
         if (recipeUid != null && !PatternMatcher.Matches(recipeUid, false))
         {
             ThrowInvalidJsonProperty($"uid:{recipeUid}");
-        }
-
-        foreach (string field in new[] { "cook_time", "prep_time" })
-        {
-            string? value = GetValidatedJsonString(item[field]);
-            // Times are checked with the same rule as image file names.
-            if (value != null && NormalizeImagePath(value) == null)
-            {
-                ThrowInvalidJsonProperty($"{field}:{value}");
-            }
         }
 
         var photos = item["photos"] as JArray;

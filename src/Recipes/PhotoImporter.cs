@@ -109,8 +109,8 @@ internal class PhotoImporter
                 succeededCount++;
                 pendingItems.Remove(photo);
                 break;
-            case AisleCategory.iso:
-            case AisleCategory.isp:
+            case AisleCategory.Meat:
+            case AisleCategory.Bakery:
                 failedCount++;
                 pendingItems.Remove(photo);
                 if (firstError == null)

@@ -154,7 +154,7 @@ namespace Recipes {
                 recipe.CookbookUid = this.Cookbook.Uid;
             }
             recipe.NormalizeTimes();
-            ListKind kind = recipe.Id > 0 ? ListKind.Shopping : ListKind.None;
+            ListKind kind = recipe.Id > 0 ? ListKind.Custom : ListKind.Shopping;
             Stores.MealGroupService.Save(recipe);
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(recipe, kind, true), typeof(Recipe4));
         }

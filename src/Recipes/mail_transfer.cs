@@ -48,7 +48,7 @@ namespace Recipes
 
                         // An empty stored password is sent as an empty string without decrypting
                         // it.
-                        var password = !string.IsNullOrEmpty(storedPassword) ? StringCipher.Decrypt(storedPassword, Resources.lng_mail_dash) : "";
+                        var password = !string.IsNullOrEmpty(storedPassword) ? StringCipher.Decrypt(storedPassword, ResourceStrings.Lookup(67403)) : "";
                         var options = GetSecureSocketOptions();
                         var message = CreateMessage(from, subject, body, recipients, attachment);
                         // Connect, authenticate, send and disconnect must run in this order.
@@ -95,7 +95,6 @@ namespace Recipes
             message.Subject = subject;
             // from must not be null, because Trim is called on it. Parse throws on a malformed
             // address.
-            message.From.Add(MailboxAddress.Parse(from.Trim()));
             message.From.Add(MailboxAddress.Parse(from.Trim()));
 
             var textPart = new MimeKit.TextPart(MimeKit.Text.TextFormat.Html) { Text = body };
@@ -170,15 +169,8 @@ namespace Recipes
         /// </summary>
         public static MailSender.MailProvider ParseProvider(string value)
         {
-            switch (value)
-            {
-                case "fxl":
-                    return MailSender.MailProvider.Smtp;
-                case "Gmail":
-                    return MailSender.MailProvider.Gmail;
-                default:
-                    return MailSender.MailProvider.Smtp;
-            }
+            // The setting holds the name GetName gave (LoginControl2 stores it).
+            return Providers.FirstOrDefault(provider => provider.GetName() == value);
         }
 
         public static readonly List<MailSender.MailProvider> Providers = new List<MailSender.MailProvider> { MailSender.MailProvider.Smtp, MailSender.MailProvider.Gmail };
@@ -207,17 +199,7 @@ namespace Recipes
         /// </summary>
         public static MailSender.SecurityMode ParseSecurityMode(string value)
         {
-            switch (value)
-            {
-                case "fuf":
-                    return MailSender.SecurityMode.None;
-                case "fxo":
-                    return MailSender.SecurityMode.SslOnConnect;
-                case "fxp":
-                    return MailSender.SecurityMode.StartTls;
-                default:
-                    return MailSender.SecurityMode.None;
-            }
+            return Modes.FirstOrDefault(mode => mode.GetName() == value);
         }
 
         public static readonly List<MailSender.SecurityMode> Modes = new List<MailSender.SecurityMode>
