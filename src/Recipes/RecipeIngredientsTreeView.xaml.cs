@@ -7,6 +7,7 @@ using System.Windows.Automation;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Paprika.Shared.Billing;
+using Paprika.Windows.Timers;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.DragDrop;
@@ -187,9 +188,9 @@ namespace Recipes
 					// after this selection change ends.
 					Dispatcher.BeginInvoke(new Action(RestoreNavSelection));
 				}
-				else if (added is StoreNode store)
+				else if (added is TimerViewModel store)
 				{
-					StoreDialog dialog = new StoreDialog
+					TimerDialog dialog = new TimerDialog
 					{
 						Timer = store.Timer,
 						Owner = System.Windows.Window.GetWindow(this)
@@ -197,11 +198,11 @@ namespace Recipes
 
 					await dialog.ShowDialogAsync();
 				}
-				else if (added is GeneralNode)
+				else if (added is AddTimerButton)
 				{
-					StoreDialog dialog = new StoreDialog
+					TimerDialog dialog = new TimerDialog
 					{
-						IsNew = true,
+						IsEditView = true,
 						Owner = System.Windows.Window.GetWindow(this)
 					};
 
@@ -489,8 +490,8 @@ namespace Recipes
 				NavigationNode group => group.Name,
 				ItemInfo info => info.Name,
 				Recipe4 pin => pin.DisplayName,
-				StoreNode store => store.DisplayName,
-				GeneralNode => Strings.SendText,
+				TimerViewModel store => store.DisplayName,
+				AddTimerButton => Strings.SendText,
 				DefaultOptions => Strings.EmailReadText,
 				_ => null,
 			};
@@ -529,7 +530,7 @@ namespace Recipes
 				UIElementExtensions.SetVisible(UnpinMenuItem, true);
 				UIElementExtensions.SetVisible(StoreMenuItem, false);
 			}
-			else if (item?.Item is StoreNode)
+			else if (item?.Item is TimerViewModel)
 			{
 				UIElementExtensions.SetVisible(UnpinMenuItem, false);
 				UIElementExtensions.SetVisible(StoreMenuItem, true);
@@ -557,7 +558,7 @@ namespace Recipes
 
 		private void RemoveStore_OnClick(object sender, RadRoutedEventArgs e)
 		{
-			StoreNode store = ContextMenu.GetClickedElement<RadTreeViewItem>()?.Item as StoreNode;
+			TimerViewModel store = ContextMenu.GetClickedElement<RadTreeViewItem>()?.Item as TimerViewModel;
 
 			if (store != null)
 			{
