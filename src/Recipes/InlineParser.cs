@@ -99,8 +99,8 @@ namespace Recipes
                 var close_star_tag = this.FindOpener(marker, true, false);
                 if (close_star_tag != null)
                 {
-                    this.ReplaceOpener(close_star_tag.Value, new TokenElement(PrintLayout.Compact));
-                    this.nodes.Add(new TokenElement(PrintLayout.Full));
+                    this.ReplaceOpener(close_star_tag.Value, new EmphasisTag("<strong>"));
+                    this.nodes.Add(new EmphasisTag("</strong>"));
                     position += 2;
                     return;
                 }
@@ -123,8 +123,8 @@ namespace Recipes
                 var close_star_tag = this.FindOpener(marker, false, true);
                 if (close_star_tag != null)
                 {
-                    this.ReplaceOpener(close_star_tag.Value, new TokenElement(PrintLayout.Cards));
-                    this.nodes.Add(new TokenElement(PrintLayout.Booklet));
+                    this.ReplaceOpener(close_star_tag.Value, new EmphasisTag("<em>"));
+                    this.nodes.Add(new EmphasisTag("</em>"));
                     position++;
                     return;
                 }

@@ -18,7 +18,7 @@ namespace Recipes {
             switch (layout) {
                 case PrintLayout.Compact:
                     return "<div class='hr_dash'></div>";
-                case PrintLayout.Standard:
+                case PrintLayout.Full:
                     return "<hr class='hr_3star' />";
                 case PrintLayout.Cards:
                     return "<hr class='hr_5equal'/>";

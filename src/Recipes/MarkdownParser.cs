@@ -172,7 +172,7 @@ namespace Recipes {
             }
 
             if (mergeParagraphs) {
-                text = TextBlock2.InlinePattern.Replace(text, "[NEWPARA]").Trim();
+                text = TextBlock2.InlinePattern.Replace(text, "\n").Trim();
             }
 
             return text.Trim();

@@ -45,7 +45,7 @@ namespace Recipes
 		{
 			// Each span is (start, exclusive end, replacement). Masking keeps the line parser from
 			// reading numbers inside links as quantities.
-			var spans = gr.huy(src);
+			var spans = LinkFinder.FindLinks(src);
 			if (spans.Count == 0)
 			{
 				return RewriteLine(src, mull, conv);

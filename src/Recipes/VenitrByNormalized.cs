@@ -183,7 +183,7 @@ namespace Recipes
 			var protos = new List<string>();
 			var found = false;
 			// A cheap pre-check for a dot between a letter or digit and a letter, such as "a.b",
-			// skips gr.huy on most lines.
+			// skips LinkFinder.FindLinks on most lines.
 			for (int i = 1; i + 1 < text.Length && !found; i++)
 			{
 				found = text[i] == '.' && char.IsLetter(text[i + 1]) && char.IsLetterOrDigit(text[i - 1]);
@@ -195,7 +195,7 @@ namespace Recipes
 				return (text, protos);
 			}
 
-			var spans = gr.huy(text);
+			var spans = LinkFinder.FindLinks(text);
 			if (spans.Count == 0)
 			{
 				return (text, protos);
