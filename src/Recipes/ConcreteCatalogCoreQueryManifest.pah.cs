@@ -193,7 +193,7 @@ namespace Recipes
                 // and the second span's features share at least one word with the fixed set listed
                 // here. After that, the spacing test below must also pass.
                 if (Tokenize(pair.Item1.Text) == ResourceStrings.Lookup(38115)
-                    && ExtractFeatures(pair.Item2.Text).Overlaps(new ItemList<string>(new string[]
+                    && ExtractFeatures(pair.Item2.Text).Overlaps((new string[]
                     {
                         ResourceStrings.Lookup(38034),
                         ResourceStrings.Lookup(38029),
@@ -288,7 +288,7 @@ namespace Recipes
             internal bool IsNotPrefixText(string text) => !text.StartsWith(ResourceStrings.Lookup(41512), StringComparison.Ordinal);
 
             internal bool HasOverlappingTags(IngredientSpan span)
-                => ExpandDigitTerms(span.Text).Overlaps(new ItemList<string>(new string[]
+                => ExpandDigitTerms(span.Text).Overlaps((new string[]
                 {
                     ResourceStrings.Lookup(41670),
                     ResourceStrings.Lookup(47402)
@@ -359,7 +359,7 @@ namespace Recipes
 
             internal float CandidateWeight(MatchOptions options) => options.Item.Score;
 
-            internal int CandidateRank(MatchOptions options) => ParseFoodForm(options.Item.Food.Term);
+            internal int CandidateRank(MatchOptions options) => ParseFoodForm(options.Item.Food.Category);
 
             internal string CandidateKey(MatchOptions options) => options.Item.Food.Id;
 
@@ -396,7 +396,7 @@ namespace Recipes
 
             internal bool IsCandidateCompatible(MatchOptions options) => options.IsStrict;
 
-            internal int CandidateDepth(MatchOptions options) => ParseFoodForm(options.Item.Food.Term);
+            internal int CandidateDepth(MatchOptions options) => ParseFoodForm(options.Item.Food.Category);
 
             internal int CandidateOrder(MatchOptions options) => options.Rank;
 
@@ -627,11 +627,13 @@ namespace Recipes
             internal FoodLinkReview CreateHeader(string name)
             {
                 FoodIndex owner = Owner;
-                Ingredient2 ingredient = Source.Clone();
-                ingredient.Name = name;
-                ingredient.Label = name;
-                ingredient.Tags = Array.Empty<string>();
-                ingredient.Aliases = Array.Empty<string>();
+                Ingredient2 ingredient = Source with
+                {
+                    Name = name,
+                    Label = name,
+                    Tags = Array.Empty<string>(),
+                    Aliases = Array.Empty<string>()
+                };
                 // The nested resolve keeps the same limit and passes true. Its result is treated
                 // as a header review for that name.
                 return owner.ResolveCandidates(ingredient, Limit, true);
@@ -644,7 +646,7 @@ namespace Recipes
             /// and the name equals the paired value. Every other combination passes.
             /// </summary>
             internal bool IsNotExpectedName(string name)
-                => !ExcludedTerms.SetEquals(new MealPlanEntry<string>(ResourceStrings.Lookup(38134))) || name != ResourceStrings.Lookup(38128);
+                => !ExcludedTerms.SetEquals(new[] { ResourceStrings.Lookup(38134) }) || name != ResourceStrings.Lookup(38128);
 
             internal bool IsNotOrderedName(string name) => !OrderedNames.Contains(name, StringComparer.Ordinal);
 

@@ -303,6 +303,7 @@ namespace Recipes
     Calories,
     TotalFat,
     SaturatedFat,
+    TransFat,
     Cholesterol,
     Sodium,
     Carbohydrates,

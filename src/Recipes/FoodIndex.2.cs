@@ -72,9 +72,11 @@ public sealed partial class FoodIndex : IFoodLinker
         {
             var aliasFilter = new AliasMatchFilter();
             aliasFilter.Context = context;
-            Ingredient2 untagged = aliasFilter.Context.Source.Clone();
-            untagged.Tags = [];
-            untagged.Aliases = [];
+            Ingredient2 untagged = aliasFilter.Context.Source with
+            {
+                Tags = [],
+                Aliases = []
+            };
             // Resolves the bare ingredient first with includeName true, so the name alias is still
             // tried in the nested call. That result is the fallback for every branch below.
             aliasFilter.ExpectedMatch = ResolveCandidates(untagged, aliasFilter.Context.Limit, true);
@@ -127,9 +129,11 @@ public sealed partial class FoodIndex : IFoodLinker
         {
             var productLookup = new ProductLookup();
             productLookup.Context = context;
-            Ingredient2 draft = productLookup.Context.Source.Clone();
-            draft.Tags = [];
-            draft.Aliases = [];
+            Ingredient2 draft = productLookup.Context.Source with
+            {
+                Tags = [],
+                Aliases = []
+            };
             productLookup.Draft = draft;
             // includeName is false here, so the nested call cannot re-add the name as an alias and
             // loop back into this block.

@@ -17,7 +17,7 @@ public sealed partial class FoodIndex : IFoodLinker
 		// Only the terms of a that are missing from b remain here. Each rule below removes a
 		// leftover term when b holds a word accepted as its counterpart.
 		var hashSet = a.Where(filter.IsNotExcluded).ToHashSet();
-		if (hashSet.Contains(ResourceStrings.Lookup(181966)) && b.Overlaps(new ItemList<string>(new string[] { ResourceStrings.Lookup(181961), ResourceStrings.Lookup(181952), ResourceStrings.Lookup(182010), ResourceStrings.Lookup(182002), ResourceStrings.Lookup(181996), ResourceStrings.Lookup(181988), ResourceStrings.Lookup(181915), ResourceStrings.Lookup(181905), ResourceStrings.Lookup(181897) })))
+		if (hashSet.Contains(ResourceStrings.Lookup(181966)) && b.Overlaps((new string[] { ResourceStrings.Lookup(181961), ResourceStrings.Lookup(181952), ResourceStrings.Lookup(182010), ResourceStrings.Lookup(182002), ResourceStrings.Lookup(181996), ResourceStrings.Lookup(181988), ResourceStrings.Lookup(181915), ResourceStrings.Lookup(181905), ResourceStrings.Lookup(181897) })))
 		{
 			hashSet.Remove(ResourceStrings.Lookup(181966));
 		}
@@ -35,7 +35,7 @@ public sealed partial class FoodIndex : IFoodLinker
 		{
 			hashSet.Remove(ResourceStrings.Lookup(181943));
 		}
-		if (hashSet.Contains(ResourceStrings.Lookup(181939)) && b.Overlaps(new ItemList<string>(new string[] { ResourceStrings.Lookup(181943), ResourceStrings.Lookup(181928), ResourceStrings.Lookup(181599) })))
+		if (hashSet.Contains(ResourceStrings.Lookup(181939)) && b.Overlaps((new string[] { ResourceStrings.Lookup(181943), ResourceStrings.Lookup(181928), ResourceStrings.Lookup(181599) })))
 		{
 			hashSet.Remove(ResourceStrings.Lookup(181939));
 		}
@@ -68,9 +68,9 @@ public sealed partial class FoodIndex : IFoodLinker
 			hashSet.Remove(ResourceStrings.Lookup(181517));
 		}
 		// This rule removes two terms at once, and only when b holds both of its trigger words.
-		if (b.IsSupersetOf(new ItemList<string>(new string[] { ResourceStrings.Lookup(181555), ResourceStrings.Lookup(181548) })))
+		if (b.IsSupersetOf((new string[] { ResourceStrings.Lookup(181555), ResourceStrings.Lookup(181548) })))
 		{
-			hashSet.ExceptWith(new ItemList<string>(new string[] { ResourceStrings.Lookup(181517), ResourceStrings.Lookup(181545) }));
+			hashSet.ExceptWith((new string[] { ResourceStrings.Lookup(181517), ResourceStrings.Lookup(181545) }));
 		}
 		if (hashSet.Contains(ResourceStrings.Lookup(181563)) && b.Contains(ResourceStrings.Lookup(181506)))
 		{
@@ -140,7 +140,7 @@ public sealed partial class FoodIndex : IFoodLinker
 		// The array holds the ten words of the first pairing plus one more. The bonus applies only
 		// when the query names one of the three trigger words and none of the listed ones, while
 		// the name names one of the listed ones.
-		if (hashSet.Overlaps(new ItemList<string>(new string[] { ResourceStrings.Lookup(181005), ResourceStrings.Lookup(181055), ResourceStrings.Lookup(180996) })) && !hashSet.Overlaps(array) && hashSet2.Overlaps(array))
+		if (hashSet.Overlaps((new string[] { ResourceStrings.Lookup(181005), ResourceStrings.Lookup(181055), ResourceStrings.Lookup(180996) })) && !hashSet.Overlaps(array) && hashSet2.Overlaps(array))
 		{
 			num += 0.14f;
 		}
@@ -199,7 +199,7 @@ public sealed partial class FoodIndex : IFoodLinker
 		}.Count(filter.IsMatchingToken);
 		// Ordinal comparison keeps matching exact and case-sensitive, consistent with the other
 		// term sets.
-		HashSet<string> hashSet2 = new HashSet<string>(new ItemList<string>(new string[] { ResourceStrings.Lookup(184649), ResourceStrings.Lookup(184702), ResourceStrings.Lookup(184604), ResourceStrings.Lookup(184628), ResourceStrings.Lookup(184623), ResourceStrings.Lookup(184617), ResourceStrings.Lookup(184608), ResourceStrings.Lookup(184795), ResourceStrings.Lookup(184787), ResourceStrings.Lookup(184778), ResourceStrings.Lookup(184770), ResourceStrings.Lookup(184828), ResourceStrings.Lookup(184816), ResourceStrings.Lookup(184808), ResourceStrings.Lookup(184800), ResourceStrings.Lookup(184726), ResourceStrings.Lookup(184720), ResourceStrings.Lookup(184712), ResourceStrings.Lookup(184747), ResourceStrings.Lookup(184670), ResourceStrings.Lookup(184665) }), System.StringComparer.Ordinal);
+		HashSet<string> hashSet2 = new HashSet<string>((new string[] { ResourceStrings.Lookup(184649), ResourceStrings.Lookup(184702), ResourceStrings.Lookup(184604), ResourceStrings.Lookup(184628), ResourceStrings.Lookup(184623), ResourceStrings.Lookup(184617), ResourceStrings.Lookup(184608), ResourceStrings.Lookup(184795), ResourceStrings.Lookup(184787), ResourceStrings.Lookup(184778), ResourceStrings.Lookup(184770), ResourceStrings.Lookup(184828), ResourceStrings.Lookup(184816), ResourceStrings.Lookup(184808), ResourceStrings.Lookup(184800), ResourceStrings.Lookup(184726), ResourceStrings.Lookup(184720), ResourceStrings.Lookup(184712), ResourceStrings.Lookup(184747), ResourceStrings.Lookup(184670), ResourceStrings.Lookup(184665) }), System.StringComparer.Ordinal);
 		if (a.Contains(ResourceStrings.Lookup(184386)) && hashSet.Contains(ResourceStrings.Lookup(184386)))
 		{
 			// The removal happens before flag is computed, so this exemption changes the general
@@ -336,9 +336,9 @@ public sealed partial class FoodIndex : IFoodLinker
 		HashSet<string> hashSet = GetCachedTerms(array[0]);
 		IReadOnlyList<string> readOnlyList = NormalizeTokens(array[0]);
 		string text = Tokenize(array[0]);
-		// A head listed in `all` is decided only by IsValidArgument. The rules after this one are
+		// A head listed in TermFlags is decided only by IsValidArgument. The rules after this one are
 		// skipped for it.
-		if (all.ContainsKey(text))
+		if (TermFlags.ContainsKey(text))
 		{
 			return !IsValidArgument(text, (array.Length > 1) ? NormalizeTokens(array[1]) : Array.Empty<string>(), a.ToHashSet(System.StringComparer.Ordinal));
 		}
@@ -347,7 +347,7 @@ public sealed partial class FoodIndex : IFoodLinker
 		{
 			return true;
 		}
-		HashSet<string> hashSet2 = new HashSet<string>(new ItemList<string>(new string[] { ResourceStrings.Lookup(192206), ResourceStrings.Lookup(192192) }), System.StringComparer.Ordinal);
+		HashSet<string> hashSet2 = new HashSet<string>((new string[] { ResourceStrings.Lookup(192206), ResourceStrings.Lookup(192192) }), System.StringComparer.Ordinal);
 		HashSet<string> hashSet3 = GetCachedTerms(b).Where((string c) => hashSet2.Contains(c)).ToHashSet();
 		// These two words block a name unless every one of them that the name holds also appears
 		// in the query.
@@ -368,7 +368,13 @@ public sealed partial class FoodIndex : IFoodLinker
 		{
 			return false;
 		}
-		return !ane(text, a);
+		return !IsGroupMemberQuery(text, a);
+	}
+
+	/// <summary>True when the query names a member of the head's term group.</summary>
+	private static bool IsGroupMemberQuery(string head, IReadOnlyList<string> query)
+	{
+		return GroupedTerms.TryGetValue(head, out var members) && query.Any(members.Contains);
 	}
 
 	private static bool IsExtendedMatch(IReadOnlyList<string> a, string b)
@@ -386,7 +392,7 @@ public sealed partial class FoodIndex : IFoodLinker
 			return false;
 		}
 		string key = Tokenize(array[0]);
-		if (all.ContainsKey(key) || GroupedTerms.ContainsKey(key))
+		if (TermFlags.ContainsKey(key) || GroupedTerms.ContainsKey(key))
 		{
 			return false;
 		}
@@ -417,7 +423,7 @@ public sealed partial class FoodIndex : IFoodLinker
 			filter.Candidates = value;
 			return b.Any(filter.IsCandidateAllowed);
 		}
-		if (!all.TryGetValue(a, out var value2) || b.Count == 0 || !c.Contains(b[0]))
+		if (!TermFlags.TryGetValue(a, out var value2) || b.Count == 0 || !c.Contains(b[0]))
 		{
 			return false;
 		}
@@ -425,7 +431,7 @@ public sealed partial class FoodIndex : IFoodLinker
 		{
 			return false;
 		}
-		// A true flag in `all` requires both leading qualifiers to be in the query once there is
+		// A true flag in TermFlags requires both leading qualifiers to be in the query once there is
 		// more than one qualifier.
 		if (value2 && b.Count != 1)
 		{
@@ -496,7 +502,7 @@ public sealed partial class FoodIndex : IFoodLinker
 		{
 			return false;
 		}
-		if (hashSet3.SetEquals(new ItemList<string>(new string[] { ResourceStrings.Lookup(135161), ResourceStrings.Lookup(135157) })) && hashSet2.IsSupersetOf(new ItemList<string>(new string[] { ResourceStrings.Lookup(135150), ResourceStrings.Lookup(135144) })) && hashSet2.Where(filter.IsNotSkipped).All(DelegateCache2.Instance.IsCookingVerb))
+		if (hashSet3.SetEquals((new string[] { ResourceStrings.Lookup(135161), ResourceStrings.Lookup(135157) })) && hashSet2.IsSupersetOf((new string[] { ResourceStrings.Lookup(135150), ResourceStrings.Lookup(135144) })) && hashSet2.Where(filter.IsNotSkipped).All(DelegateCache2.Instance.IsCookingVerb))
 		{
 			return true;
 		}
@@ -504,7 +510,7 @@ public sealed partial class FoodIndex : IFoodLinker
 		{
 			return hashSet2.Where(filter.IsNotSkippedToken).All(DelegateCache2.Instance.IsLeadingWord);
 		}
-		if (c.Contains(ResourceStrings.Lookup(134744), System.StringComparison.Ordinal) && !hashSet2.Overlaps(new ItemList<string>(new string[]
+		if (c.Contains(ResourceStrings.Lookup(134744), System.StringComparison.Ordinal) && !hashSet2.Overlaps((new string[]
 		{
 			ResourceStrings.Lookup(134734), ResourceStrings.Lookup(134729), ResourceStrings.Lookup(134778), ResourceStrings.Lookup(134773), ResourceStrings.Lookup(134767), ResourceStrings.Lookup(134761), ResourceStrings.Lookup(134752), ResourceStrings.Lookup(134682), ResourceStrings.Lookup(134678), ResourceStrings.Lookup(134673),
 			ResourceStrings.Lookup(135165), ResourceStrings.Lookup(134662), ResourceStrings.Lookup(134718), ResourceStrings.Lookup(134707), ResourceStrings.Lookup(134699), ResourceStrings.Lookup(134690)
@@ -512,11 +518,11 @@ public sealed partial class FoodIndex : IFoodLinker
 		{
 			return true;
 		}
-		if (a.Overlaps(new ItemList<string>(new string[] { ResourceStrings.Lookup(134874), ResourceStrings.Lookup(134868), ResourceStrings.Lookup(134858), ResourceStrings.Lookup(134853) })) && hashSet2.IsSupersetOf(new ItemList<string>(new string[] { ResourceStrings.Lookup(134773), ResourceStrings.Lookup(134906) })) && hashSet2.Where(filter.IsNotReserved).All(DelegateCache2.Instance.IsPreparationWord))
+		if (a.Overlaps((new string[] { ResourceStrings.Lookup(134874), ResourceStrings.Lookup(134868), ResourceStrings.Lookup(134858), ResourceStrings.Lookup(134853) })) && hashSet2.IsSupersetOf((new string[] { ResourceStrings.Lookup(134773), ResourceStrings.Lookup(134906) })) && hashSet2.Where(filter.IsNotReserved).All(DelegateCache2.Instance.IsPreparationWord))
 		{
 			return true;
 		}
-		if (a.Contains(ResourceStrings.Lookup(134899)) && hashSet2.IsSupersetOf(new ItemList<string>(new string[] { ResourceStrings.Lookup(134888), ResourceStrings.Lookup(134906) })))
+		if (a.Contains(ResourceStrings.Lookup(134899)) && hashSet2.IsSupersetOf((new string[] { ResourceStrings.Lookup(134888), ResourceStrings.Lookup(134906) })))
 		{
 			return hashSet2.Where(filter.IsNotReservedToken).All(DelegateCache2.Instance.IsCookingTerm);
 		}

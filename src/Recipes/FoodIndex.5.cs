@@ -59,19 +59,19 @@ namespace Recipes
         static string JoinDocumentTokens(Ingredient2 document)
         {
             IEnumerable<string> words = new[] { document.Label }
-                .Concat(document.Tertiary.Select(ItemTextForCompareKey))
-                .Concat(document.Extras.Select(ItemTextForOrderKey));
-            return string.Join(' ', words.Where(HasVisibleText));
+                .Concat(document.Tertiary.Select(DelegateCache2.Instance.ItemTextForCompareKey))
+                .Concat(document.Extras.Select(DelegateCache2.Instance.ItemTextForOrderKey));
+            return string.Join(' ', words.Where(DelegateCache2.Instance.HasVisibleText));
         }
 
         static HashSet<string> CollectPrimaryTerms(Ingredient2 document) =>
-            document.Parts.Where(LinkHasStandardUnit).SelectMany(LinkWords).ToHashSet(StringComparer.Ordinal);
+            document.Parts.Where(DelegateCache2.Instance.LinkHasStandardUnit).SelectMany(DelegateCache2.Instance.LinkWords).ToHashSet(StringComparer.Ordinal);
 
         static HashSet<string> CollectSecondaryTerms(Ingredient2 document) =>
-            document.Parts.Where(LinkIsActive).SelectMany(LinkSynonyms).ToHashSet(StringComparer.Ordinal);
+            document.Parts.Where(DelegateCache2.Instance.LinkIsActive).SelectMany(DelegateCache2.Instance.LinkSynonyms).ToHashSet(StringComparer.Ordinal);
 
         static HashSet<string> CollectSpecialTerms(Ingredient2 document) =>
-            document.Parts.Where(LinkIsStandardVolume).SelectMany(LinkAliases).ToHashSet(StringComparer.Ordinal);
+            document.Parts.Where(DelegateCache2.Instance.LinkIsStandardVolume).SelectMany(DelegateCache2.Instance.LinkAliases).ToHashSet(StringComparer.Ordinal);
 
         static IEnumerable<string> SplitQueryTerms(string text)
         {
@@ -89,7 +89,7 @@ namespace Recipes
             return Tokenize(text)
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Select(StemSuffix)
-                .Select(ExpandAbbreviation);
+                .Select(DelegateCache2.Instance.ExpandAbbreviation);
         }
 
         static HashSet<string> ExtractFeatures(string leaf)
@@ -102,7 +102,7 @@ namespace Recipes
             string[] clauses = Regex.Split(leaf, ResourceStrings.Lookup(134654), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (clauses.Length > 1)
             {
-                HashSet<string> firstSet = clauses.Select(WordSet).FirstOrDefault(HasWordSetItems);
+                HashSet<string> firstSet = clauses.Select(DelegateCache2.Instance.WordSet).FirstOrDefault(DelegateCache2.Instance.HasWordSetItems);
                 if (firstSet != null)
                 {
                     tokens = firstSet;
@@ -227,7 +227,7 @@ namespace Recipes
             replacer.Tokens = tokenized
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Select(StemSuffix)
-                .Where(IsLongerThanOne)
+                .Where(DelegateCache2.Instance.IsLongerThanOne)
                 .ToHashSet(StringComparer.Ordinal);
 
             // The rules run in a fixed order and each one sees the Tokens left by the rules before
@@ -437,11 +437,11 @@ namespace Recipes
             // generic terms.
             if (joined.Contains('%') && tokens.Overlaps([ResourceStrings.Lookup(138778), ResourceStrings.Lookup(139179)]))
             {
-                tokens.RemoveWhere(StartsWithMarker);
+                tokens.RemoveWhere(DelegateCache2.Instance.StartsWithMarker);
                 tokens.UnionWith(Regex.Matches(
                     joined,
                     ResourceStrings.Lookup(138775),
-                    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).Select(MatchGroupText));
+                    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).Select(DelegateCache2.Instance.MatchGroupText));
             }
             return tokens;
         }

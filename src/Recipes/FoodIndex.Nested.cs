@@ -89,9 +89,11 @@ public sealed partial class FoodIndex
             var owner = Context.Owner;
             // The draft is cloned so that renaming it for this lookup leaves the shared Draft
             // unchanged.
-            var draft = Draft.Clone();
-            draft.Name = name;
-            draft.Label = name;
+            var draft = Draft with
+            {
+                Name = name,
+                Label = name
+            };
             return owner.ResolveCandidates(draft, Context.Limit, false);
         }
 

@@ -61,7 +61,7 @@ public sealed partial class FoodIndex : IFoodLinker {
         // The schema version and full-text flag are read once here, so a database file changed on
         // disk after construction is not re-checked by this instance.
         using(var connection = this.OpenConnection()) {
-            this.schemaVersion = this.ReadSchemaVersion(connection);
+            this.schemaVersion = ReadSchemaVersion(connection);
             using var command = connection.CreateCommand();
             command.CommandText = ResourceStrings.Lookup(46271);
             this.hasFullText = string.Equals(command.ExecuteScalar() as string, ResourceStrings.Lookup(45945), StringComparison.Ordinal);

@@ -60,7 +60,7 @@ public sealed class IngredientLineParser
         if (groups.Any(g => g.Amount < this.spanWarningThreshold)) reasons.Add("low_confidence");
         // The checks run in this order: non-ingredient lines are Skipped before any check for
         // overflow. Overflow makes the line Failed even when no review reasons are recorded.
-        var status = kind != LineKind.Ingredient ? ParseStatus.Skipped : prepared.IsEnabled ? ParseStatus.Failed : reasons.Any(r => r.StartsWith(ResourceStrings.Lookup(39632), StringComparison.Ordinal)) ? ParseStatus.NeedsReview : ParseStatus.Success;
+        var status = kind != LineKind.Ingredient ? ParseStatus.NotIngredient : prepared.IsEnabled ? ParseStatus.Truncated : reasons.Any(r => r.StartsWith(ResourceStrings.Lookup(39632), StringComparison.Ordinal)) ? ParseStatus.LowConfidence : ParseStatus.Complete;
         return new ParsedIngredientLine(text, kind, status, prepared.IsEnabled, spans, relations, measurements, spans.Where(s => s.Label == SpanLabel.Ingredient).ToArray(), groups, reasons, this.manifest.ModelVersion, this.manifest.SchemaVersion);
     }
 

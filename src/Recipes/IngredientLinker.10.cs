@@ -173,10 +173,12 @@ public static partial class IngredientLinker
                 }
             }
 
-            var replacement = replacer.Pivot.Clone();
-            replacement.Text = Encoding.UTF8.GetString(bytes[start..end]);
-            replacement.Start = start;
-            replacement.End = end;
+            var replacement = replacer.Pivot with
+            {
+                Text = Encoding.UTF8.GetString(bytes[start..end]),
+                Start = start,
+                End = end
+            };
             replacer.Replacement = replacement;
             // Only the span with the pivot's key is swapped; all others keep their objects.
             spans = line.Ingredients.Select(replacer.ReplaceWhenSameKey).ToArray();
@@ -275,8 +277,7 @@ public static partial class IngredientLinker
         }
         else
         {
-            var updated = existing.Clone();
-            updated.Quantity = RecipeValidator.FormatSpanKey(quantitySpan);
+            var updated = existing with { Quantity = RecipeValidator.FormatSpanKey(quantitySpan) };
             measurements = new[] { updated };
         }
 
@@ -285,7 +286,7 @@ public static partial class IngredientLinker
         IReadOnlyList<RichRelation> relations = existing is not null
             ? line.Labels
             : line.Labels.Append(new RichRelation(measurementName, ingredientKey, RichRelationKind.AppliesTo, 1f)).ToArray();
-        var result = line.Clone();
+        var result = line with { };
         // Spans are re-sorted by start then end so the inserted quantity and unit sit in text
         // order.
         result.Ingredients = allSpans
@@ -377,7 +378,7 @@ public static partial class IngredientLinker
             suffix++;
         }
 
-        var result = line.Clone();
+        var result = line with { };
         result.Allergens = line.Allergens
             .Append(new SemanticObject(
                 objectName,

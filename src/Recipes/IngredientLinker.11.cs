@@ -67,8 +67,7 @@ public static partial class IngredientLinker
                 // Setting Kind to the old name makes the relation copy below drop every relation
                 // that touches it, and the ingredient filter drop that caption.
                 renamer.Kind = renamer.From;
-                var merged = groups[0].Clone();
-                merged.Tags = groups[0].Tags.Select(renamer.Rename).ToArray();
+                var merged = groups[0] with { Tags = groups[0].Tags.Select(renamer.Rename).ToArray() };
                 renamer.Target = merged;
             }
             else
@@ -114,8 +113,7 @@ public static partial class IngredientLinker
                         || groups[0].Kind != SemanticObjectKind.Alternative
                         || groups[0].Tags.LastOrDefault() != renamer.From)
                         continue;
-                    var extended = groups[0].Clone();
-                    extended.Tags = groups[0].Tags.Append(renamer.To).ToArray();
+                    var extended = groups[0] with { Tags = groups[0].Tags.Append(renamer.To).ToArray() };
                     renamer.Target = extended;
                 }
             }
@@ -136,8 +134,7 @@ public static partial class IngredientLinker
                     target = renamer.Target.Value;
                 if (seenRelations.Add((relation.Source, target, relation.Kind)))
                 {
-                    var copy = relation.Clone();
-                    copy.Target = target;
+                    var copy = relation with { Target = target };
                     relations.Add(copy);
                 }
             }
@@ -148,10 +145,12 @@ public static partial class IngredientLinker
             if (!objects.Any(renamer.SameAsTarget))
                 objects.Add(renamer.Target);
 
-            var result = query.Document.Clone();
-            result.Ingredients = query.Document.Ingredients.Where(renamer.KeyDiffersFromKind).ToArray();
-            result.Allergens = objects.ToArray();
-            result.Labels = relations.ToArray();
+            var result = query.Document with
+            {
+                Ingredients = query.Document.Ingredients.Where(renamer.KeyDiffersFromKind).ToArray(),
+                Allergens = objects.ToArray(),
+                Labels = relations.ToArray()
+            };
             return (result, true);
         }
 
@@ -281,9 +280,11 @@ public static partial class IngredientLinker
 
                 if (start < comment.End)
                 {
-                    var rest = span.Clone();
-                    rest.Start = start;
-                    rest.Text = Encoding.UTF8.GetString(bytes[start..comment.End]);
+                    var rest = span with
+                    {
+                        Start = start,
+                        Text = Encoding.UTF8.GetString(bytes[start..comment.End])
+                    };
                     spans.Add(rest);
                 }
 
@@ -294,9 +295,11 @@ public static partial class IngredientLinker
             }
             else
             {
-                var qualifier = span.Clone();
-                qualifier.Label = SpanLabel.Modifier;
-                qualifier.Modifier = ModifierKind.FoodQualifier;
+                var qualifier = span with
+                {
+                    Label = SpanLabel.Modifier,
+                    Modifier = ModifierKind.FoodQualifier
+                };
                 spans.Add(qualifier);
             }
         }
@@ -327,7 +330,7 @@ public static partial class IngredientLinker
         if (!relations.Contains(modifies))
             relations.Add(modifies);
 
-        var result = analyzer.Document.Clone();
+        var result = analyzer.Document with { };
         // Spans are re-sorted because the split adds a span out of order; the result keeps text
         // order by start, then end, then position.
         result.Ingredients = spans
@@ -417,8 +420,7 @@ public static partial class IngredientLinker
         if (graph.ExcludedPairs.Count == 0)
             return (line, false);
 
-        var result = line.Clone();
-        result.Labels = line.Labels.Where(graph.IsNotBlockedPair).ToArray();
+        var result = line with { Labels = line.Labels.Where(graph.IsNotBlockedPair).ToArray() };
         return (result, true);
     }
 }

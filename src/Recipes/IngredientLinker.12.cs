@@ -118,10 +118,12 @@ namespace Recipes
             scope.BlockedIds = scope.ExcludedIds
                 .Concat(scope.ExcludedKeys)
                 .ToHashSet(StringComparer.Ordinal);
-            NutritionLine result = scope.Document.Clone();
-            result.Ingredients = scope.Document.Ingredients.Where(scope.IsKeyNotExcluded).ToArray();
-            result.Equipment = kept;
-            result.Labels = scope.Document.Labels.Where(scope.IsRelationNotBlocked).ToArray();
+            NutritionLine result = scope.Document with
+            {
+                Ingredients = scope.Document.Ingredients.Where(scope.IsKeyNotExcluded).ToArray(),
+                Equipment = kept,
+                Labels = scope.Document.Labels.Where(scope.IsRelationNotBlocked).ToArray()
+            };
             return (result, true);
         }
 
@@ -199,11 +201,13 @@ namespace Recipes
             }
 
             state.BlockedIds = state.ExcludedKeys.Concat(state.ExcludedIds).Concat(state.ExcludedGroupIds).ToHashSet(StringComparer.Ordinal);
-            NutritionLine result = a.Clone();
-            result.Ingredients = a.Ingredients.Where(state.IsKeyNotExcluded).ToArray();
-            result.Equipment = a.Equipment.Where(state.IsNotExcluded).ToArray();
-            result.Allergens = a.Allergens.Where(state.IsGroupNotExcluded).ToArray();
-            result.Labels = a.Labels.Where(state.IsRelationNotBlocked).ToArray();
+            NutritionLine result = a with
+            {
+                Ingredients = a.Ingredients.Where(state.IsKeyNotExcluded).ToArray(),
+                Equipment = a.Equipment.Where(state.IsNotExcluded).ToArray(),
+                Allergens = a.Allergens.Where(state.IsGroupNotExcluded).ToArray(),
+                Labels = a.Labels.Where(state.IsRelationNotBlocked).ToArray()
+            };
             return (result, true);
         }
 
@@ -235,8 +239,7 @@ namespace Recipes
                 return (a, false);
             }
 
-            NutritionLine result = a.Clone();
-            result.Labels = labels;
+            NutritionLine result = a with { Labels = labels };
             return (result, true);
         }
 
@@ -324,8 +327,7 @@ namespace Recipes
             }
 
             RichRelation[] labels = resolver.Document.Labels.Where(resolver.IsNotBlockedRelation).ToArray();
-            NutritionLine result = resolver.Document.Clone();
-            result.Labels = labels;
+            NutritionLine result = resolver.Document with { Labels = labels };
             return (result, true);
         }
     }

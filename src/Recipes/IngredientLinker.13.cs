@@ -91,7 +91,7 @@ public static partial class IngredientLinker
             .Append(new RichRelation(name, RecipeValidator.FormatSpanKey(filter.ReferenceSpans[0]), RichRelationKind.AppliesTo, 1f))
             .ToArray();
 
-        var result = line.Clone();
+        var result = line with { };
         // Order by start, then end, then marker so the inserted quantity sits at its byte position
         // in a stable order.
         result.Ingredients = line.Ingredients
@@ -190,8 +190,7 @@ public static partial class IngredientLinker
         if (!changed)
             return (line, false);
 
-        var result = line.Clone();
-        result.Labels = relations;
+        var result = line with { Labels = relations };
         return (result, true);
     }
 
@@ -281,8 +280,7 @@ public static partial class IngredientLinker
             var kept = relation;
             if (relation.Kind == RichRelationKind.AppliesTo && retargets.TryGetValue(key, out var target))
             {
-                var retargeted = relation.Clone();
-                retargeted.Target = target;
+                var retargeted = relation with { Target = target };
                 kept = retargeted;
             }
 
@@ -292,8 +290,7 @@ public static partial class IngredientLinker
                 relations.Add(kept);
         }
 
-        var result = graph.Document.Clone();
-        result.Labels = relations.ToArray();
+        var result = graph.Document with { Labels = relations.ToArray() };
         return (result, true);
     }
 }

@@ -230,9 +230,11 @@ public static partial class IngredientLinker
       // When nothing was removed, added or created, the input line is returned as is.
       if (!flag2) return new(line, false);
 
-      NutritionLine result = line.Clone();
-      result.Allergens = list3;
-      result.Labels = list;
+      NutritionLine result = line with
+      {
+          Allergens = list3,
+          Labels = list
+      };
       return new(result, true);
    }
 }

@@ -243,13 +243,15 @@ public static partial class IngredientLinker
                     end--;
                 }
 
-                var qualifier = span.Clone();
-                qualifier.Text = Encoding.UTF8.GetString(collector.TextBytes[start..end]);
-                qualifier.Start = start;
-                qualifier.End = end;
-                qualifier.Label = SpanLabel.Modifier;
-                qualifier.Modifier = ModifierKind.FoodQualifier;
-                qualifier.ModifierSubtype = null;
+                var qualifier = span with
+                {
+                    Text = Encoding.UTF8.GetString(collector.TextBytes[start..end]),
+                    Start = start,
+                    End = end,
+                    Label = SpanLabel.Modifier,
+                    Modifier = ModifierKind.FoodQualifier,
+                    ModifierSubtype = null
+                };
                 // Keyed by span id, so the later pass skips these spans and GetSpanById swaps them
                 // in.
                 collector.SpansByIndex[span.Id] = qualifier;
@@ -315,10 +317,12 @@ public static partial class IngredientLinker
             // item size.
             if (changed.Contains(filter.TargetName) || gap.Contains(',') || atLineStart || insideOpenParenthesis || sized)
             {
-                var qualifier = filter.FirstSpan.Clone();
-                qualifier.Label = SpanLabel.Modifier;
-                qualifier.Modifier = ModifierKind.FoodQualifier;
-                qualifier.ModifierSubtype = null;
+                var qualifier = filter.FirstSpan with
+                {
+                    Label = SpanLabel.Modifier,
+                    Modifier = ModifierKind.FoodQualifier,
+                    ModifierSubtype = null
+                };
                 collector.SpansByIndex[filter.FirstSpan.Id] = qualifier;
                 replacements[filter.TargetName] = RecipeValidator.FormatSpanKey(filter.LastSpan);
             }
@@ -344,8 +348,7 @@ public static partial class IngredientLinker
             var retargeted = relation;
             if (replacements.TryGetValue(relation.Target, out var newTarget))
             {
-                retargeted = relation.Clone();
-                retargeted.Target = newTarget;
+                retargeted = relation with { Target = newTarget };
             }
 
             // Duplicates are skipped, since retargeting can make two relations identical.
@@ -364,10 +367,12 @@ public static partial class IngredientLinker
             }
         }
 
-        var repaired = collector.Graph.Clone();
-        repaired.Ingredients = collector.Graph.Ingredients.Select(collector.GetSpanById).ToArray();
-        repaired.Allergens = semantics;
-        repaired.Labels = relations;
+        var repaired = collector.Graph with
+        {
+            Ingredients = collector.Graph.Ingredients.Select(collector.GetSpanById).ToArray(),
+            Allergens = semantics,
+            Labels = relations
+        };
         return (repaired, true);
     }
 
@@ -463,8 +468,7 @@ public static partial class IngredientLinker
 
         if (changed)
         {
-            var updated = document.Clone();
-            updated.Labels = relations;
+            var updated = document with { Labels = relations };
             return (updated, true);
         }
 

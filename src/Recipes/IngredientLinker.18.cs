@@ -180,10 +180,12 @@ public static partial class IngredientLinker
             .Where(Selectors.CachedNutrientPredicate546 ??= Selectors.Instance.HasDistinctEnds)
             .Where(graph.TrackRelation)
             .ToArray();
-        NutritionLine result = graph.Document.Clone();
-        result.Equipment = graph.Document.Equipment.Where(graph.IsNotAliasedUnit).ToArray();
-        result.Allergens = sections;
-        result.Labels = relations;
+        NutritionLine result = graph.Document with
+        {
+            Equipment = graph.Document.Equipment.Where(graph.IsNotAliasedUnit).ToArray(),
+            Allergens = sections,
+            Labels = relations
+        };
         return (result, true);
     }
 
@@ -255,9 +257,11 @@ public static partial class IngredientLinker
         {
             return (line, false);
         }
-        NutritionLine result = line.Clone();
-        // The new relation reads as mass per one container, with weight 1.
-        result.Labels = line.Labels.Append(new RichRelation(context.Ingredient.Name, context.container.Name, RichRelationKind.PerUnit, 1f)).ToArray();
+        NutritionLine result = line with
+        {
+            // The new relation reads as mass per one container, with weight 1.
+            Labels = line.Labels.Append(new RichRelation(context.Ingredient.Name, context.container.Name, RichRelationKind.PerUnit, 1f)).ToArray()
+        };
         return (result, true);
     }
 
@@ -403,10 +407,12 @@ public static partial class IngredientLinker
                 relations.Add(relation);
             }
         }
-        NutritionLine result = context.Document.Clone();
-        result.Equipment = context.Document.Equipment.Where(context.IsUnexcludedUnit).ToArray();
-        result.Allergens = context.Document.Allergens.Where(context.IsUnexcludedSection).ToArray();
-        result.Labels = relations;
+        NutritionLine result = context.Document with
+        {
+            Equipment = context.Document.Equipment.Where(context.IsUnexcludedUnit).ToArray(),
+            Allergens = context.Document.Allergens.Where(context.IsUnexcludedSection).ToArray(),
+            Labels = relations
+        };
         return (result, true);
     }
 }

@@ -75,10 +75,12 @@ public static partial class IngredientLinker
 
         // The input line is never modified; the repaired copy carries the filtered collections and
         // Changed reports whether one was made.
-        NutritionLine repaired = line.Clone();
-        repaired.Equipment = line.Equipment.Where(scope.IsIngredientIncluded).ToArray();
-        repaired.Allergens = line.Allergens.Where(scope.IsGroupIncluded).ToArray();
-        repaired.Labels = line.Labels.Where(scope.IsRelationIncluded).ToArray();
+        NutritionLine repaired = line with
+        {
+            Equipment = line.Equipment.Where(scope.IsIngredientIncluded).ToArray(),
+            Allergens = line.Allergens.Where(scope.IsGroupIncluded).ToArray(),
+            Labels = line.Labels.Where(scope.IsRelationIncluded).ToArray()
+        };
         return (repaired, true);
     }
 
@@ -280,9 +282,11 @@ public static partial class IngredientLinker
             }
         }
 
-        NutritionLine repaired = line.Clone();
-        repaired.Equipment = line.Equipment.Where(scope.IsIngredientUnprotected).ToArray();
-        repaired.Labels = relations;
+        NutritionLine repaired = line with
+        {
+            Equipment = line.Equipment.Where(scope.IsIngredientUnprotected).ToArray(),
+            Labels = relations
+        };
         return (repaired, true);
     }
 
@@ -361,7 +365,7 @@ public static partial class IngredientLinker
             return (scope.Graph, false);
         }
 
-        NutritionLine repaired = scope.Graph.Clone();
+        NutritionLine repaired = scope.Graph with { };
         repaired.Labels = scope.Graph.Labels
             .Concat(new[] { new RichRelation(scope.TargetIngredientId, scope.ComponentId, RichRelationKind.AppliesTo, 1f) })
             .ToArray();

@@ -178,8 +178,7 @@ public static partial class IngredientLinker
             string source = relation.Source == processor.Target.Name ? owner.Name : relation.Source;
             if (source != relation.Target && seen.Add((source, relation.Target, relation.Kind)))
             {
-                RichRelation copy = relation.Clone();
-                copy.Source = source;
+                RichRelation copy = relation with { Source = source };
                 relations.Add(copy);
             }
         }
@@ -191,10 +190,12 @@ public static partial class IngredientLinker
             relations.Add(new RichRelation(owner.Name, appliesToTarget, RichRelationKind.AppliesTo, 1f));
         }
 
-        NutritionLine result = processor.Graph.Clone();
-        result.Ingredients = processor.Graph.Ingredients.Where(processor.IsNotExcluded).ToArray();
-        result.Equipment = processor.Graph.Equipment.Where(processor.IsNotTarget).ToArray();
-        result.Labels = relations.Where(processor.NeitherExcluded).ToArray();
+        NutritionLine result = processor.Graph with
+        {
+            Ingredients = processor.Graph.Ingredients.Where(processor.IsNotExcluded).ToArray(),
+            Equipment = processor.Graph.Equipment.Where(processor.IsNotTarget).ToArray(),
+            Labels = relations.Where(processor.NeitherExcluded).ToArray()
+        };
         return (result, true);
     }
 
@@ -290,7 +291,7 @@ public static partial class IngredientLinker
             null,
             null);
 
-        NutritionLine result = line.Clone();
+        NutritionLine result = line with { };
         // Spans are re-sorted by start, end and slot so the inserted unit lands in text order.
         result.Ingredients = line.Ingredients
             .Select(context.ReplaceSpan)
@@ -338,10 +339,12 @@ public static partial class IngredientLinker
             // The new start is the byte offset of the amount group within the quantity text, added
             // to the span's byte start.
             int start = quantitySpan.Start + Encoding.UTF8.GetByteCount(quantitySpan.Text.Substring(0, match.Groups[ResourceStrings.Lookup(60151)].Index));
-            IngredientSpan resolved = quantitySpan.Clone();
-            resolved.Text = amountText;
-            resolved.Start = start;
-            resolved.End = start + Encoding.UTF8.GetByteCount(amountText);
+            IngredientSpan resolved = quantitySpan with
+            {
+                Text = amountText,
+                Start = start,
+                End = start + Encoding.UTF8.GetByteCount(amountText)
+            };
             // Replacements are keyed by span id, and spans without an entry pass through
             // unchanged.
             lookup.SpanByKey[quantitySpan.Id] = resolved;
@@ -352,8 +355,7 @@ public static partial class IngredientLinker
             return (line, false);
         }
 
-        NutritionLine result = line.Clone();
-        result.Ingredients = line.Ingredients.Select(lookup.FindSpanOrDefault).ToArray();
+        NutritionLine result = line with { Ingredients = line.Ingredients.Select(lookup.FindSpanOrDefault).ToArray() };
         return (result, true);
     }
 
@@ -407,15 +409,16 @@ public static partial class IngredientLinker
         (IngredientSpan unitSpan, int massStart, int massEnd, string massUnitText) = candidates[0];
         // The mass span is cloned from the unit span, keeping its id, so the replace step can find
         // and swap that span.
-        IngredientSpan massSpan = unitSpan.Clone();
-        massSpan.Text = massUnitText;
-        massSpan.Start = massStart;
-        massSpan.End = massEnd;
-        massSpan.Unit = UnitKind.StandardMass;
+        IngredientSpan massSpan = unitSpan with
+        {
+            Text = massUnitText,
+            Start = massStart,
+            End = massEnd,
+            Unit = UnitKind.StandardMass
+        };
         matcher.TargetSpan = massSpan;
 
-        NutritionLine result = line.Clone();
-        result.Ingredients = line.Ingredients.Select(matcher.ReplaceSpanIfMatch).ToArray();
+        NutritionLine result = line with { Ingredients = line.Ingredients.Select(matcher.ReplaceSpanIfMatch).ToArray() };
         return (result, true);
     }
 }

@@ -164,10 +164,12 @@ public static partial class IngredientLinker {
             return (document, false);
         }
 
-        var repaired = document.Clone();
-        // Existing relations are kept and the new ones appended after them; the original document
-        // is not modified.
-        repaired.Labels = document.Labels.Concat(addedRelations).ToArray();
+        var repaired = document with
+        {
+            // Existing relations are kept and the new ones appended after them; the original document
+            // is not modified.
+            Labels = document.Labels.Concat(addedRelations).ToArray()
+        };
         return (repaired, true);
     }
 
@@ -270,10 +272,12 @@ public static partial class IngredientLinker {
         analyzer.ExcludedNames = new HashSet<string>(analyzer.ModifierSpanKeys, StringComparer.Ordinal);
         analyzer.ExcludedNames.UnionWith(analyzer.YieldSourceIds);
 
-        var repaired = document.Clone();
-        repaired.Ingredients = document.Ingredients.Where(analyzer.IsNotModifierSpan).ToArray();
-        repaired.Equipment = document.Equipment.Where(analyzer.IsNotYieldIngredient).ToArray();
-        repaired.Labels = document.Labels.Where(analyzer.PassesFilter).ToArray();
+        var repaired = document with
+        {
+            Ingredients = document.Ingredients.Where(analyzer.IsNotModifierSpan).ToArray(),
+            Equipment = document.Equipment.Where(analyzer.IsNotYieldIngredient).ToArray(),
+            Labels = document.Labels.Where(analyzer.PassesFilter).ToArray()
+        };
         return (repaired, true);
     }
 
@@ -347,16 +351,20 @@ public static partial class IngredientLinker {
             // Several relations can remap to the same source, target and kind; only the first is
             // kept and later ones are discarded.
             if (addedRelations.Add((pair.Left, pair.Right, relation.Kind))) {
-                var remapped = relation.Clone();
-                remapped.Source = pair.Left;
-                remapped.Target = pair.Right;
+                var remapped = relation with
+                {
+                    Source = pair.Left,
+                    Target = pair.Right
+                };
                 relations.Add(remapped);
             }
         }
 
-        var repaired = document.Clone();
-        repaired.Allergens = semanticObjects;
-        repaired.Labels = relations;
+        var repaired = document with
+        {
+            Allergens = semanticObjects,
+            Labels = relations
+        };
         return (repaired, true);
     }
 }

@@ -109,20 +109,24 @@ public static partial class IngredientLinker
                 // copies with other weights are discarded.
                 if (source != target && added.Add((source, target, relation.Kind)))
                 {
-                    var copiedRelation = relation.Clone();
-                    copiedRelation.Source = source;
-                    copiedRelation.Target = target;
+                    var copiedRelation = relation with
+                    {
+                        Source = source,
+                        Target = target
+                    };
                     relations.Add(copiedRelation);
                 }
             }
             if (added.Add((root.Value, validator.Pivot, RichRelationKind.AppliesTo)))
                 relations.Add(new RichRelation(root.Value, validator.Pivot, RichRelationKind.AppliesTo, 1f));
 
-            var canonicalSource = line.Clone();
-            // Merged-away spans are removed from the copied line while the input line keeps its
-            // original lists.
-            canonicalSource.Ingredients = line.Ingredients.Where(validator.NotExcluded).ToArray();
-            canonicalSource.Labels = relations;
+            var canonicalSource = line with
+            {
+                // Merged-away spans are removed from the copied line while the input line keeps its
+                // original lists.
+                Ingredients = line.Ingredients.Where(validator.NotExcluded).ToArray(),
+                Labels = relations
+            };
             // Only the first additive that passes every check is merged per call, and the caller
             // sees the changed flag.
             return (canonicalSource, true);

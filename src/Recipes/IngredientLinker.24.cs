@@ -287,8 +287,7 @@ public static partial class IngredientLinker
             {
                 return measurement;
             }
-            Measurement clone = measurement.Clone();
-            clone.Unit = null;
+            Measurement clone = measurement with { Unit = null };
             return clone;
         }
     }
@@ -458,8 +457,7 @@ public static partial class IngredientLinker
             {
                 return semanticObject;
             }
-            SemanticObject range = semanticObject.Clone();
-            range.Kind = SemanticObjectKind.Range;
+            SemanticObject range = semanticObject with { Kind = SemanticObjectKind.Range };
             return range;
         }
 
@@ -529,8 +527,7 @@ public static partial class IngredientLinker
             {
                 return semanticObject;
             }
-            SemanticObject range = semanticObject.Clone();
-            range.Kind = SemanticObjectKind.Range;
+            SemanticObject range = semanticObject with { Kind = SemanticObjectKind.Range };
             return range;
         }
     }

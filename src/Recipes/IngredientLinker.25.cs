@@ -114,8 +114,7 @@ namespace Recipes
                 {
                     return measurement;
                 }
-                Measurement copy = measurement.Clone();
-                copy.Unit = null;
+                Measurement copy = measurement with { Unit = null };
                 return copy;
             }
         }
@@ -143,10 +142,10 @@ namespace Recipes
             public Measurement Ingredient;
             public string Label;
 
-            internal Pair<Measurement, IngredientSpan> PairWithSpan(Measurement measurement)
+            internal (Measurement First, IngredientSpan Second) PairWithSpan(Measurement measurement)
             {
                 // A null unit, or a unit with no span, pairs with null rather than throwing.
-                return new Pair<Measurement, IngredientSpan>(measurement, measurement.Unit == null ? null : SpanByName.GetValueOrDefault(measurement.Unit));
+                return (measurement, measurement.Unit == null ? null : SpanByName.GetValueOrDefault(measurement.Unit));
             }
 
             internal bool IsAfterAnchor(IngredientSpan span)
@@ -168,8 +167,7 @@ namespace Recipes
                 }
                 // Clone before editing so that measurements shared with other collections keep
                 // their original unit. Measurements with other names pass through unchanged.
-                Measurement copy = measurement.Clone();
-                copy.Unit = Label;
+                Measurement copy = measurement with { Unit = Label };
                 return copy;
             }
         }
@@ -221,8 +219,7 @@ namespace Recipes
                 {
                     return measurement;
                 }
-                Measurement copy = measurement.Clone();
-                copy.Unit = Label;
+                Measurement copy = measurement with { Unit = Label };
                 return copy;
             }
 
@@ -294,8 +291,7 @@ namespace Recipes
                 {
                     return measurement;
                 }
-                Measurement copy = measurement.Clone();
-                copy.Unit = Label;
+                Measurement copy = measurement with { Unit = Label };
                 return copy;
             }
 
@@ -358,9 +354,9 @@ namespace Recipes
             public string Label;
             public HashSet<string> ExcludedRelations;
 
-            internal Pair<Measurement, IngredientSpan> PairWithSpan(Measurement measurement)
+            internal (Measurement First, IngredientSpan Second) PairWithSpan(Measurement measurement)
             {
-                return new Pair<Measurement, IngredientSpan>(measurement, measurement.Unit == null ? null : SpanByName.GetValueOrDefault(measurement.Unit));
+                return (measurement, measurement.Unit == null ? null : SpanByName.GetValueOrDefault(measurement.Unit));
             }
 
             internal bool IsAppliesToTarget(RichRelation relation)
@@ -425,9 +421,11 @@ namespace Recipes
                 }
                 // Quantity and unit are both replaced on the clone. Other measurements are
                 // returned as they are.
-                Measurement copy = measurement.Clone();
-                copy.Quantity = NewQuantity;
-                copy.Unit = Label;
+                Measurement copy = measurement with
+                {
+                    Quantity = NewQuantity,
+                    Unit = Label
+                };
                 return copy;
             }
 
@@ -592,8 +590,7 @@ namespace Recipes
                 {
                     return measurement;
                 }
-                Measurement copy = measurement.Clone();
-                copy.Quantity = NewQuantity;
+                Measurement copy = measurement with { Quantity = NewQuantity };
                 return copy;
             }
 

@@ -347,15 +347,13 @@ public static partial class IngredientLinker
 
 		internal RichRelation WithSource(RichRelation relation)
 		{
-			var copy = relation.Clone();
-			copy.Source = Replacement;
+			var copy = relation with { Source = Replacement };
 			return copy;
 		}
 
 		internal RichRelation WithTarget(RichRelation relation)
 		{
-			var copy = relation.Clone();
-			copy.Target = Replacement;
+			var copy = relation with { Target = Replacement };
 			return copy;
 		}
 	}
@@ -482,14 +480,12 @@ public static partial class IngredientLinker
 		{
 			if (measurement.Name == Assignment.Item1)
 			{
-				var withoutUnit = measurement.Clone();
-				withoutUnit.Unit = null;
+				var withoutUnit = measurement with { Unit = null };
 				return withoutUnit;
 			}
 			if (measurement.Name != Assignment.Item2)
 				return measurement;
-			var withUnit = measurement.Clone();
-			withUnit.Unit = Assignment.Item3;
+			var withUnit = measurement with { Unit = Assignment.Item3 };
 			return withUnit;
 		}
 	}

@@ -89,8 +89,7 @@ public static partial class IngredientLinker
                 return item;
             }
 
-            SemanticObject alternative = item.Clone();
-            alternative.Kind = SemanticObjectKind.Alternative;
+            SemanticObject alternative = item with { Kind = SemanticObjectKind.Alternative };
             return alternative;
         }
     }

@@ -607,8 +607,7 @@ namespace Recipes
                     return measurement;
                 }
 
-                var copy = measurement.Clone();
-                copy.Unit = null;
+                var copy = measurement with { Unit = null };
                 return copy;
             }
         }

@@ -139,8 +139,7 @@ public static partial class IngredientLinker
 
             // Only the measurement named PrimaryName is replaced, and by a clone, so the input
             // sequence is left unchanged.
-            Measurement copy = measurement.Clone();
-            copy.Quantity = NewQuantity;
+            Measurement copy = measurement with { Quantity = NewQuantity };
             return copy;
         }
     }
@@ -270,8 +269,7 @@ public static partial class IngredientLinker
             }
 
             // Works on a clone, so the stored semantic object keeps its original tags.
-            SemanticObject copy = obj.Clone();
-            copy.Tags = words;
+            SemanticObject copy = obj with { Tags = words };
             return copy;
         }
     }
@@ -309,10 +307,12 @@ public static partial class IngredientLinker
                 return span;
             }
 
-            IngredientSpan copy = span.Clone();
-            copy.Text = NewText;
-            copy.Start = NewStart;
-            copy.End = NewEnd;
+            IngredientSpan copy = span with
+            {
+                Text = NewText,
+                Start = NewStart,
+                End = NewEnd
+            };
             return copy;
         }
 
@@ -323,8 +323,7 @@ public static partial class IngredientLinker
                 return measurement;
             }
 
-            Measurement copy = measurement.Clone();
-            copy.Quantity = NewQuantity;
+            Measurement copy = measurement with { Quantity = NewQuantity };
             return copy;
         }
     }

@@ -32,16 +32,18 @@ public static partial class IngredientLinker
                     // from this measurement to the flagged unit.
                     if (context.ingredients.Length == 1 && line.Labels.Any(i => i.Kind == RichRelationKind.Modifies && i.vy == measurement.Name && i.vz == RecipeValidator.FormatSpanKey(context.precedingUnit)))
                     {
-                        var extendedUnit = context.unit.Clone();
+                        var extendedUnit = context.unit with
+                        {
 
-                        // The unit span is widened up to the flagged span's end, which assumes the
-                        // flagged span lies after the unit.
-                        extendedUnit.Text = Encoding.UTF8.GetString(state.TextBytes.AsSpan(context.unit.Start..context.precedingUnit.End));
-                        extendedUnit.End = context.precedingUnit.End;
-                        extendedUnit.Unit = UnitKind.Count;
+                            // The unit span is widened up to the flagged span's end, which assumes the
+                            // flagged span lies after the unit.
+                            Text = Encoding.UTF8.GetString(state.TextBytes.AsSpan(context.unit.Start..context.precedingUnit.End)),
+                            End = context.precedingUnit.End,
+                            Unit = UnitKind.Count
+                        };
                         context.fallbackSpan = extendedUnit;
                         context.excludedName = RecipeValidator.FormatSpanKey(context.precedingUnit);
-                        var result = line.Clone();
+                        var result = line with { };
                         // The flagged span is dropped and the widened unit replaces the original
                         // by id. The relation to the dropped span is removed too, so no label
                         // points at a missing key.
@@ -112,18 +114,17 @@ public static partial class IngredientLinker
 
             // The quantity span grows to swallow the old unit text, and the unit span moves onto
             // the word found after it. Both keep their ids, so existing relations stay valid.
-            context.substituteQuantity = context.quantity.Clone();
+            context.substituteQuantity = context.quantity with { };
             context.substituteQuantity.Text = quantityText;
             context.substituteQuantity.End = context.unit.End;
 
-            context.substituteUnit = context.unit.Clone();
+            context.substituteUnit = context.unit with { };
             context.substituteUnit.Text = unitText;
             context.substituteUnit.Start = context.rangeStart;
             context.substituteUnit.End = context.rangeEnd;
             context.substituteUnit.Unit = unitKind;
 
-            var result = line.Clone();
-            result.Ingredients = line.Ingredients.Select(j => j.uz == context.unit.uz ? context.substituteUnit : (j.uz == context.quantity.uz ? context.substituteQuantity : j)).ToArray();
+            var result = line with { Ingredients = line.Ingredients.Select(j => j.uz == context.unit.uz ? context.substituteUnit : (j.uz == context.quantity.uz ? context.substituteQuantity : j)).ToArray() };
             return (result, true);
         }
 
@@ -180,8 +181,7 @@ public static partial class IngredientLinker
             var wordEnd = wordStart + Encoding.UTF8.GetByteCount(word);
             var unitSpan = new IngredientSpan(nextIndex++, SpanLabel.Unit, word, wordStart, wordEnd, 1f, UnitKind.Count, null, null);
             spans.Add(unitSpan);
-            var updated = measurement.Clone();
-            updated.Unit = RecipeValidator.FormatSpanKey(unitSpan);
+            var updated = measurement with { Unit = RecipeValidator.FormatSpanKey(unitSpan) };
             measurements.Add(updated);
             changed = true;
         }
@@ -191,11 +191,13 @@ public static partial class IngredientLinker
             return (line, false);
         }
 
-        var result = line.Clone();
-        // Spans are re-sorted by position, then by id, because the new span was appended at the
-        // end of the list.
-        result.Ingredients = spans.OrderBy(i => i.Start).ThenBy(i => i.End).ThenBy(i => i.uz).ToArray();
-        result.Equipment = measurements;
+        var result = line with
+        {
+            // Spans are re-sorted by position, then by id, because the new span was appended at the
+            // end of the list.
+            Ingredients = spans.OrderBy(i => i.Start).ThenBy(i => i.End).ThenBy(i => i.uz).ToArray(),
+            Equipment = measurements
+        };
         return (result, true);
     }
 
@@ -305,10 +307,12 @@ public static partial class IngredientLinker
             return (line, false);
         }
 
-        var result = line.Clone();
-        result.Ingredients = spans.OrderBy(i => i.Start).ThenBy(i => i.End).ThenBy(i => i.uz).ToArray();
-        result.Equipment = measurements;
-        result.Labels = relations;
+        var result = line with
+        {
+            Ingredients = spans.OrderBy(i => i.Start).ThenBy(i => i.End).ThenBy(i => i.uz).ToArray(),
+            Equipment = measurements,
+            Labels = relations
+        };
         return (result, true);
 
         bool IsStopRelation(RichRelation relation)

@@ -407,19 +407,23 @@ public static partial class IngredientLinker
 
         internal SemanticObject WithResolvedSection(SemanticObject section)
         {
-            var copy = section.Clone();
-            // Tags are resolved to their canonical names; two tags that resolve to the same name
-            // are merged by Distinct.
-            copy.Tags = section.Tags.Select(ResolveAlias).Distinct().ToArray();
+            var copy = section with
+            {
+                // Tags are resolved to their canonical names; two tags that resolve to the same name
+                // are merged by Distinct.
+                Tags = section.Tags.Select(ResolveAlias).Distinct().ToArray()
+            };
 
             return copy;
         }
 
         internal RichRelation WithResolvedRelation(RichRelation relation)
         {
-            var copy = relation.Clone();
-            copy.Source = ResolveAlias(relation.Source);
-            copy.Target = ResolveAlias(relation.Target);
+            var copy = relation with
+            {
+                Source = ResolveAlias(relation.Source),
+                Target = ResolveAlias(relation.Target)
+            };
 
             return copy;
         }

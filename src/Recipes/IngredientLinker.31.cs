@@ -148,7 +148,7 @@ public static partial class IngredientLinker
         /// </summary>
         internal SemanticObject ApplyReplacements(SemanticObject semanticObject)
         {
-            var result = semanticObject.Clone();
+            var result = semanticObject with { };
             result.Tags = semanticObject.Tags
                 .Select(ReplacementFunc ??= LookupReplacement)
                 .Distinct(StringComparer.Ordinal)

@@ -671,28 +671,32 @@ public static partial class IngredientLinker
         /// </summary>
         internal Ingredient2 MergeWith(Ingredient2 a, IngredientSpan b, string c)
         {
-            IngredientSpan modifier = b.Clone();
-            modifier.Label = SpanLabel.Modifier;
-            modifier.Text = c;
-            modifier.Modifier = ModifierKind.FoodQualifier;
-            modifier.ModifierSubtype = default(ModifierSubtype?);
-            Ingredient2 merged = a.Clone();
-            merged.Name = (c + " " + this.Other.Label);
-            merged.Label = this.Other.Label;
-            // Index lists are joined a-first and deduplicated, so a's order wins. For example,
-            // [1,2] merged with [2,3] gives [1,2,3].
-            merged.Indices = a.Indices.Concat(this.Other.Indices).Distinct<int>().ToArray<int>();
-            merged.Parts = a.Parts.Concat(this.Other.Parts).DistinctBy(Selectors.Instance.MeasurementTripleFour).ToArray<MeasuredItem>();
-            // The measure span identified by MeasureId is removed from the merged primary spans
-            // before deduplication, so it never shows up among them.
-            merged.Primary = a.Primary.Concat(this.Other.Primary).Where(this.IsNotMeasure).DistinctBy(Selectors.Instance.SpanKeyPlain).ToArray<IngredientSpan>();
-            merged.Secondary = a.Secondary.Concat(this.Other.Secondary).DistinctBy(Selectors.Instance.SpanKeyPlainAlt).ToArray<IngredientSpan>();
-            merged.Tertiary = a.Tertiary.Concat(this.Other.Tertiary).DistinctBy(Selectors.Instance.SpanKeyPlainCopy).ToArray<IngredientSpan>();
-            // The new modifier span goes first, so if its key matches an existing extra, the new
-            // one is kept and the old one dropped.
-            merged.Extras = new IngredientSpan[] { modifier }.Concat(a.Extras).Concat(this.Other.Extras).DistinctBy(Selectors.Instance.SpanKeyPlainFinal).ToArray<IngredientSpan>();
-            // Keeps the smaller of the two amounts. For example, 3 and 2 give 2.
-            merged.Amount = Math.Min(a.Amount, this.Other.Amount);
+            IngredientSpan modifier = b with
+            {
+                Label = SpanLabel.Modifier,
+                Text = c,
+                Modifier = ModifierKind.FoodQualifier,
+                ModifierSubtype = default(ModifierSubtype?)
+            };
+            Ingredient2 merged = a with
+            {
+                Name = (c + " " + this.Other.Label),
+                Label = this.Other.Label,
+                // Index lists are joined a-first and deduplicated, so a's order wins. For example,
+                // [1,2] merged with [2,3] gives [1,2,3].
+                Indices = a.Indices.Concat(this.Other.Indices).Distinct<int>().ToArray<int>(),
+                Parts = a.Parts.Concat(this.Other.Parts).DistinctBy(Selectors.Instance.MeasurementTripleFour).ToArray<MeasuredItem>(),
+                // The measure span identified by MeasureId is removed from the merged primary spans
+                // before deduplication, so it never shows up among them.
+                Primary = a.Primary.Concat(this.Other.Primary).Where(this.IsNotMeasure).DistinctBy(Selectors.Instance.SpanKeyPlain).ToArray<IngredientSpan>(),
+                Secondary = a.Secondary.Concat(this.Other.Secondary).DistinctBy(Selectors.Instance.SpanKeyPlainAlt).ToArray<IngredientSpan>(),
+                Tertiary = a.Tertiary.Concat(this.Other.Tertiary).DistinctBy(Selectors.Instance.SpanKeyPlainCopy).ToArray<IngredientSpan>(),
+                // The new modifier span goes first, so if its key matches an existing extra, the new
+                // one is kept and the old one dropped.
+                Extras = new IngredientSpan[] { modifier }.Concat(a.Extras).Concat(this.Other.Extras).DistinctBy(Selectors.Instance.SpanKeyPlainFinal).ToArray<IngredientSpan>(),
+                // Keeps the smaller of the two amounts. For example, 3 and 2 give 2.
+                Amount = Math.Min(a.Amount, this.Other.Amount)
+            };
             return merged;
         }
 

@@ -93,10 +93,12 @@ public static partial class IngredientLinker
         internal MeasuredItem WithRole(MeasuredItem item, int index)
         {
             // The item is cloned so the caller's items keep their original role.
-            MeasuredItem clone = item.Clone();
-            // Only the candidate at index 0 keeps the scope's role, and every later one becomes
-            // Alternative. For example, three candidates give Role, Alternative, Alternative.
-            clone.Role = index == 0 ? Role : MeasurementRole.Alternative;
+            MeasuredItem clone = item with
+            {
+                // Only the candidate at index 0 keeps the scope's role, and every later one becomes
+                // Alternative. For example, three candidates give Role, Alternative, Alternative.
+                Role = index == 0 ? Role : MeasurementRole.Alternative
+            };
             return clone;
         }
     }
@@ -161,8 +163,7 @@ public static partial class IngredientLinker
 
         internal MeasuredItem WithLabel(MeasuredItem item)
         {
-            MeasuredItem clone = item.Clone();
-            clone.Ingredient = Label;
+            MeasuredItem clone = item with { Ingredient = Label };
             return clone;
         }
     }
@@ -354,19 +355,21 @@ public static partial class IngredientLinker
             string key = Chain.Holder.Relation.Target;
             // Cloning first means fields not merged below come from the first group, and neither
             // input group is changed.
-            Ingredient2 merged = FirstGroup.Clone();
-            // Spans mentioned in both groups appear once in Indices. The first group's order comes
-            // first.
-            merged.Indices = FirstGroup.Indices.Concat(SecondGroup.Indices).Distinct().ToArray();
-            // Duplicates across the two groups are dropped by span key, and the first group's
-            // entry wins. The same applies to the three lists below.
-            merged.Primary = FirstGroup.Primary.Concat(SecondGroup.Primary).DistinctBy(Selectors.Instance.SpanKeyAt25).ToArray();
-            merged.Secondary = FirstGroup.Secondary.Concat(SecondGroup.Secondary).DistinctBy(Selectors.Instance.SpanKeyAt26).ToArray();
-            merged.Tertiary = FirstGroup.Tertiary.Concat(SecondGroup.Tertiary).DistinctBy(Selectors.Instance.SpanKeyAt27).ToArray();
-            merged.Extras = FirstGroup.Extras.Concat(SecondGroup.Extras).DistinctBy(Selectors.Instance.SpanKeyAt28).ToArray();
-            // The merged group keeps the smaller of the two amounts. For example, amounts 2 and 3
-            // give 2.
-            merged.Amount = Math.Min(FirstGroup.Amount, SecondGroup.Amount);
+            Ingredient2 merged = FirstGroup with
+            {
+                // Spans mentioned in both groups appear once in Indices. The first group's order comes
+                // first.
+                Indices = FirstGroup.Indices.Concat(SecondGroup.Indices).Distinct().ToArray(),
+                // Duplicates across the two groups are dropped by span key, and the first group's
+                // entry wins. The same applies to the three lists below.
+                Primary = FirstGroup.Primary.Concat(SecondGroup.Primary).DistinctBy(Selectors.Instance.SpanKeyAt25).ToArray(),
+                Secondary = FirstGroup.Secondary.Concat(SecondGroup.Secondary).DistinctBy(Selectors.Instance.SpanKeyAt26).ToArray(),
+                Tertiary = FirstGroup.Tertiary.Concat(SecondGroup.Tertiary).DistinctBy(Selectors.Instance.SpanKeyAt27).ToArray(),
+                Extras = FirstGroup.Extras.Concat(SecondGroup.Extras).DistinctBy(Selectors.Instance.SpanKeyAt28).ToArray(),
+                // The merged group keeps the smaller of the two amounts. For example, amounts 2 and 3
+                // give 2.
+                Amount = Math.Min(FirstGroup.Amount, SecondGroup.Amount)
+            };
             // The merged group overwrites the entry under the relation target, replacing that
             // target's group.
             infos[key] = merged;
@@ -761,8 +764,7 @@ public static partial class IngredientLinker
                 return relation;
             }
             // The clone keeps the original relation unchanged for other holders.
-            RichRelation clone = relation.Clone();
-            clone.Source = Owner.Name;
+            RichRelation clone = relation with { Source = Owner.Name };
             return clone;
         }
     }

@@ -270,8 +270,7 @@ public static partial class IngredientLinker {
 		internal RichRelation RetargetRelation(RichRelation relation) {
 			if (relation.Kind == RichRelationKind.AppliesTo && SourceIds.Contains(relation.Source) && TargetIds.Contains(relation.Target)) {
 				Rewritten = true;
-				var copy = relation.Clone();
-				copy.Target = ReplacementId;
+				var copy = relation with { Target = ReplacementId };
 				return copy;
 			}
 			return relation;

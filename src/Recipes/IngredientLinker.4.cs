@@ -74,7 +74,7 @@ namespace Recipes
                   string str2 = names.MakeUniqueName(ResourceStrings.Lookup(19917));
                   // The line is cloned and given new arrays rather than edited in place, so the
                   // caller's line stays unchanged when the rewrite is applied.
-                  NutritionLine line = names.Document.Clone();
+                  NutritionLine line = names.Document with { };
                   line.Ingredients = names.Document.Ingredients
                     .Append<IngredientSpan>(newSpan)
                     .OrderBy<IngredientSpan, int>(Selectors.Instance.GetCenterStart)
@@ -147,10 +147,12 @@ namespace Recipes
       // the removal set so relations to them are also filtered out.
       index.ExcludedKinds = index.Document.Allergens.Where<SemanticObject>(index.AllTermsAllowed).Select<SemanticObject, string>(Selectors.Instance.GetTailText).ToHashSet<string>((IEqualityComparer<string>) StringComparer.Ordinal);
       index.ExcludedIds = index.AllowedTerms.Concat<string>(index.ExcludedKinds).ToHashSet<string>((IEqualityComparer<string>) StringComparer.Ordinal);
-      NutritionLine line = index.Document.Clone();
-      line.Equipment = index.Document.Equipment.Where<Measurement>(index.IsNotAllowedEntity).ToArray<Measurement>();
-      line.Allergens = index.Document.Allergens.Where<SemanticObject>(index.IsNotExcludedObject).ToArray<SemanticObject>();
-      line.Labels = index.Document.Labels.Where<RichRelation>(index.IsUnlinkedRelation).ToArray<RichRelation>();
+      NutritionLine line = index.Document with
+      {
+          Equipment = index.Document.Equipment.Where<Measurement>(index.IsNotAllowedEntity).ToArray<Measurement>(),
+          Allergens = index.Document.Allergens.Where<SemanticObject>(index.IsNotExcludedObject).ToArray<SemanticObject>(),
+          Labels = index.Document.Labels.Where<RichRelation>(index.IsUnlinkedRelation).ToArray<RichRelation>()
+      };
       return (line, true);
     }
 
@@ -223,9 +225,11 @@ namespace Recipes
       // repeated application does not duplicate it.
       if (!labels.Any<RichRelation>(matcher.IsLinkFromKey))
         labels.Add(new RichRelation(matcher.KeyId, matcher.LinkKey, Nutrition.RichRelationKind.AppliesTo, 1f));
-      NutritionLine line = document.Clone();
-      line.Allergens = allergens;
-      line.Labels = labels;
+      NutritionLine line = document with
+      {
+          Allergens = allergens,
+          Labels = labels
+      };
       return (line, true);
     }
   }

@@ -156,9 +156,11 @@ public static partial class IngredientLinker
                 // If only whitespace is left after the unit the span is dropped like the others.
                 if (trimmedStart < span.End)
                 {
-                    IngredientSpan clipped = span.Clone();
-                    clipped.Start = trimmedStart;
-                    clipped.Text = Encoding.UTF8.GetString(bytes[trimmedStart..span.End]);
+                    IngredientSpan clipped = span with
+                    {
+                        Start = trimmedStart,
+                        Text = Encoding.UTF8.GetString(bytes[trimmedStart..span.End])
+                    };
                     kept.Add(clipped);
                     continue;
                 }
@@ -191,11 +193,13 @@ public static partial class IngredientLinker
             relations.Add(new RichRelation(state.Owner, state.Target, RichRelationKind.AppliesTo, 1f));
         }
 
-        NutritionLine result = line.Clone();
-        // Spans are re-sorted by start, then end, so the new and clipped spans sit in text order.
-        result.Ingredients = kept.OrderBy(Selectors.Instance.GetClauseStart).ThenBy(Selectors.Instance.GetClauseEnd).ToArray();
-        result.Equipment = measurements.ToArray();
-        result.Labels = relations.ToArray();
+        NutritionLine result = line with
+        {
+            // Spans are re-sorted by start, then end, so the new and clipped spans sit in text order.
+            Ingredients = kept.OrderBy(Selectors.Instance.GetClauseStart).ThenBy(Selectors.Instance.GetClauseEnd).ToArray(),
+            Equipment = measurements.ToArray(),
+            Labels = relations.ToArray()
+        };
         return (result, true);
     }
 
@@ -204,7 +208,7 @@ public static partial class IngredientLinker
         var matcher = new IngredientMatcher();
         matcher.SpanByName = line.Ingredients.ToDictionary(RecipeValidator.FormatSpanKey);
         IngredientSpan[] clauses = line.Ingredients.Where(Selectors.Instance.IsIngredientClause).ToArray();
-        Pair<Measurement, IngredientSpan>[] pairs = line.Equipment
+        (Measurement First, IngredientSpan Second)[] pairs = line.Equipment
             .Select(matcher.PairWithSpan)
             .Where(Selectors.Instance.IsUnitPairMatch)
             .ToArray();
@@ -285,7 +289,7 @@ public static partial class IngredientLinker
         matcher.Label = RecipeValidator.FormatSpanKey(unitSpan);
         matcher.ExcludedRelations = matcher.ExcludedQuantities.Concat(matcher.ExcludedOwners).ToHashSet(StringComparer.Ordinal);
 
-        NutritionLine result = line.Clone();
+        NutritionLine result = line with { };
         result.Ingredients = line.Ingredients
             .Where(matcher.IsNotExcluded)
             .Concat(new[] { quantitySpan, unitSpan })

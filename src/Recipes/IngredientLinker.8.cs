@@ -88,12 +88,14 @@ namespace Recipes
                     scope.ExcludedObjects.Add(semantic.Value);
             }
             scope.RemovedKeys = scope.MergedKeys.Concat(scope.ExcludedObjects).ToHashSet(StringComparer.Ordinal);
-            NutritionLine result = line.Clone();
-            // The result keeps only the primary measurement, and objects and relations that
-            // pointed at removed keys are filtered out.
-            result.Equipment = new[] { scope.Primary };
-            result.Allergens = line.Allergens.Where(scope.KeepsObject).ToArray();
-            result.Labels = line.Labels.Where(scope.KeepsRelation).ToArray();
+            NutritionLine result = line with
+            {
+                // The result keeps only the primary measurement, and objects and relations that
+                // pointed at removed keys are filtered out.
+                Equipment = new[] { scope.Primary },
+                Allergens = line.Allergens.Where(scope.KeepsObject).ToArray(),
+                Labels = line.Labels.Where(scope.KeepsRelation).ToArray()
+            };
             return (result, true);
         }
         /// <summary>
@@ -169,9 +171,11 @@ namespace Recipes
                         var quantity = new IngredientSpan(nextId++, SpanLabel.Quantity, Encoding.UTF8.GetString(bytes[candidate.Start..candidate.End]), candidate.Start, candidate.End, 1f, null);
                         added.Add(quantity);
                         var position = spans.FindIndex(link.IsMatchedSpan);
-                        var trimmed = candidate.Ingredient.Clone();
-                        trimmed.Text = Encoding.UTF8.GetString(bytes[candidate.Ingredient.Start..candidate.NameEnd]);
-                        trimmed.End = candidate.NameEnd;
+                        var trimmed = candidate.Ingredient with
+                        {
+                            Text = Encoding.UTF8.GetString(bytes[candidate.Ingredient.Start..candidate.NameEnd]),
+                            End = candidate.NameEnd
+                        };
                         // The ingredient keeps its id and start but ends where the name ends, and
                         // the quantity text becomes a new span.
                         spans[position] = trimmed;
@@ -188,9 +192,11 @@ namespace Recipes
             // New spans are appended and then re-sorted by start and end so the span order stays
             // positional.
             spans.Sort(Selectors.Instance.CompareSpansByStartThenEnd);
-            NutritionLine result = line.Clone();
-            result.Ingredients = spans;
-            result.Equipment = measurements;
+            NutritionLine result = line with
+            {
+                Ingredients = spans,
+                Equipment = measurements
+            };
             return (result, true);
         }
         /// <summary>

@@ -94,8 +94,7 @@ namespace Recipes
                 var name = ResourceStrings.Lookup(192079);
                 var increment = 1;
                 while (used.Contains(name)) name = $"{ResourceStrings.Lookup(192115)}{++increment}";
-                var grouped = line.Clone();
-                grouped.Allergens = line.Allergens.Append(new SemanticObject(name, Paprika.Shared.Nutrition.SemanticObjectKind.Alternative, new[] { pairState.FirstKey, pairState.SecondKey })).ToArray();
+                var grouped = line with { Allergens = line.Allergens.Append(new SemanticObject(name, Paprika.Shared.Nutrition.SemanticObjectKind.Alternative, new[] { pairState.FirstKey, pairState.SecondKey })).ToArray() };
                 line = grouped;
                 // Marks both keys as used so later steps cannot add them to another group.
                 state.UsedKeys.Add(pairState.FirstKey);
@@ -132,8 +131,7 @@ namespace Recipes
                 }
                 semanticObjects.Add(objectState.Object);
             }
-            var withObjects = line.Clone();
-            withObjects.Allergens = semanticObjects;
+            var withObjects = line with { Allergens = semanticObjects };
             line = withObjects;
 
             // ToDictionary throws if two objects share the same text.
@@ -177,16 +175,17 @@ namespace Recipes
                     // An applies-to relation is retargeted to the object's value unless an
                     // identical source and target pair already remains.
                     if (relations.Any(relationMatcher.SameSourceAndTarget)) continue;
-                    var retargeted = relationMatcher.Relation.Clone();
-                    retargeted.Target = relationMatcher.Parent.Target.Value;
+                    var retargeted = relationMatcher.Relation with { Target = relationMatcher.Parent.Target.Value };
                     relations.Add(retargeted);
                 }
-                var merged = line.Clone();
-                // The anchor span is removed and the group rewritten as an Alternative; only the
-                // first qualifying relation is merged per call.
-                merged.Ingredients = line.Ingredients.Where(matcher.KeyDiffersFromAnchor).ToArray();
-                merged.Allergens = line.Allergens.Select(rewriter.AsAlternative).ToArray();
-                merged.Labels = relations;
+                var merged = line with
+                {
+                    // The anchor span is removed and the group rewritten as an Alternative; only the
+                    // first qualifying relation is merged per call.
+                    Ingredients = line.Ingredients.Where(matcher.KeyDiffersFromAnchor).ToArray(),
+                    Allergens = line.Allergens.Select(rewriter.AsAlternative).ToArray(),
+                    Labels = relations
+                };
                 line = merged;
                 changed = true;
                 break;

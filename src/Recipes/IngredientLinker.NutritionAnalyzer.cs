@@ -106,8 +106,7 @@ public static partial class IngredientLinker
                     // shared stored item.
                     if (amounts.Distinct().Count() == 1)
                     {
-                        var single = scope.Candidates[0].Clone();
-                        single.Role = scope.Role;
+                        var single = scope.Candidates[0] with { Role = scope.Role };
                         return [single];
                     }
                     // Differing amounts in the same unit become one range from the smallest to the

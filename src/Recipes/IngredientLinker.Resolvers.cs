@@ -199,9 +199,11 @@ namespace Recipes
                     return span;
                 }
 
-                IngredientSpan copy = span.Clone();
-                copy.Label = SpanLabel.Unit;
-                copy.Unit = UnitKind.Count;
+                IngredientSpan copy = span with
+                {
+                    Label = SpanLabel.Unit,
+                    Unit = UnitKind.Count
+                };
                 return copy;
             }
 
@@ -216,8 +218,7 @@ namespace Recipes
                     return measurement;
                 }
 
-                Measurement copy = measurement.Clone();
-                copy.Unit = TargetUnit;
+                Measurement copy = measurement with { Unit = TargetUnit };
                 return copy;
             }
 

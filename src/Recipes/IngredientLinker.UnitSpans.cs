@@ -77,9 +77,11 @@ public static partial class IngredientLinker
                 // byte count gives the new end. For example, a span starting at 10 with a captured
                 // group of "1½" (3 bytes) ends at 13.
                 var end = quantity.Span.Start + Encoding.UTF8.GetByteCount(match.Groups[1].Value);
-                var shortened = quantity.Span.Clone();
-                shortened.End = end;
-                shortened.Text = match.Groups[1].Value;
+                var shortened = quantity.Span with
+                {
+                    End = end,
+                    Text = match.Groups[1].Value
+                };
                 walker.SpansById[quantity.Span.Id] = shortened;
             }
         }
@@ -91,9 +93,11 @@ public static partial class IngredientLinker
             return (walker.Document, false);
         }
 
-        var result = walker.Document.Clone();
-        // Spans not in SpansById pass through as they are, which keeps their order and count.
-        result.Ingredients = walker.Document.Ingredients.Select(walker.GetSpanOrDefault).ToArray();
+        var result = walker.Document with
+        {
+            // Spans not in SpansById pass through as they are, which keeps their order and count.
+            Ingredients = walker.Document.Ingredients.Select(walker.GetSpanOrDefault).ToArray()
+        };
         return (result, true);
     }
 
@@ -157,8 +161,7 @@ public static partial class IngredientLinker
             return (line, false);
         }
 
-        var result = line.Clone();
-        result.Ingredients = line.Ingredients.Select(lookup.Resolve).ToArray();
+        var result = line with { Ingredients = line.Ingredients.Select(lookup.Resolve).ToArray() };
         return (result, true);
     }
 
@@ -211,13 +214,14 @@ public static partial class IngredientLinker
             // The named group's char index in the prefix is converted to a byte count, because it
             // becomes the span's new byte Start.
             var prefixStart = Encoding.UTF8.GetByteCount(prefix.Substring(0, prefixMatch.Groups[ResourceStrings.Lookup(120194)].Index));
-            var widened = rewriter.Anchor.Clone();
-            widened.Start = prefixStart;
-            widened.Text = Encoding.UTF8.GetString(bytes[prefixStart..rewriter.Anchor.End]);
+            var widened = rewriter.Anchor with
+            {
+                Start = prefixStart,
+                Text = Encoding.UTF8.GetString(bytes[prefixStart..rewriter.Anchor.End])
+            };
             replacer.Replacement = widened;
 
-            var replaced = line.Clone();
-            replaced.Ingredients = line.Ingredients.Select(replacer.Replace).ToArray();
+            var replaced = line with { Ingredients = line.Ingredients.Select(replacer.Replace).ToArray() };
             return (replaced, true);
         }
 
@@ -279,12 +283,14 @@ public static partial class IngredientLinker
             start = quantity.End + Encoding.UTF8.GetByteCount(between.Substring(0, betweenMatch.Groups[ResourceStrings.Lookup(120194)].Index));
         }
 
-        var replacement = rewriter.Anchor.Clone();
-        replacement.Start = start;
-        replacement.Text = Encoding.UTF8.GetString(bytes[start..rewriter.Anchor.End]);
+        var replacement = rewriter.Anchor with
+        {
+            Start = start,
+            Text = Encoding.UTF8.GetString(bytes[start..rewriter.Anchor.End])
+        };
         rewriter.Replacement = replacement;
 
-        var result = line.Clone();
+        var result = line with { };
         // The unit span is removed before replacing, so the anchor alone carries the merged text.
         result.Ingredients = line.Ingredients
             .Where(rewriter.IsNotUnitSpan)
@@ -352,7 +358,7 @@ public static partial class IngredientLinker
         var unitSpan = new IngredientSpan(id, SpanLabel.Unit, unitText, unitStart, unitEnd, 1f, UnitKind.Count, null, null);
         linker.Label = RecipeValidator.FormatSpanKey(unitSpan);
 
-        var result = line.Clone();
+        var result = line with { };
         // The new unit span is sorted into place by start and then end, so the list stays in
         // positional order.
         result.Ingredients = line.Ingredients
@@ -425,9 +431,11 @@ public static partial class IngredientLinker
                 return (line, false);
             }
 
-            var merged = unitSpan.Clone();
-            merged.Text = Encoding.UTF8.GetString(bytes[filter.thumb.Start..unitSpan.End]);
-            merged.Start = filter.thumb.Start;
+            var merged = unitSpan with
+            {
+                Text = Encoding.UTF8.GetString(bytes[filter.thumb.Start..unitSpan.End]),
+                Start = filter.thumb.Start
+            };
             replacement = merged;
             filter.ExcludedKeys.Add(RecipeValidator.FormatSpanKey(filter.thumb));
         }
@@ -464,13 +472,15 @@ public static partial class IngredientLinker
                 }
             }
 
-            var unit = filter.thumb.Clone();
-            unit.Label = SpanLabel.Unit;
-            unit.Text = Encoding.UTF8.GetString(bytes[filter.thumb.Start..end]);
-            unit.End = end;
-            unit.Unit = UnitKind.Count;
-            unit.Modifier = null;
-            unit.ModifierSubtype = null;
+            var unit = filter.thumb with
+            {
+                Label = SpanLabel.Unit,
+                Text = Encoding.UTF8.GetString(bytes[filter.thumb.Start..end]),
+                End = end,
+                Unit = UnitKind.Count,
+                Modifier = null,
+                ModifierSubtype = null
+            };
             replacement = unit;
         }
 
@@ -484,7 +494,7 @@ public static partial class IngredientLinker
         // label points at a span that is gone.
         filter.ExcludedKeys.UnionWith(filter.ExcludedTargets);
 
-        var result = line.Clone();
+        var result = line with { };
         result.Ingredients = line.Ingredients
             .Where(filter.IsNotExcludedKey)
             .Append(replacement)

@@ -71,11 +71,11 @@ namespace Recipes
                             Index = rows.Count,
                             GroupName = section.Title,
                             IngredientName = item.Filter.Name,
-                            Quantity = measure?.Quantity.Text ?? "",
+                            Quantity = measure?.Quantity.Name ?? "",
                             Unit = measure?.Ingredient?.Text ?? "",
                             Ingredient = item.Scope,
                             Excluded = item.IncludeBranded,
-                            IsPreselected = item.Locale?.IsSelected ?? false,
+                            IsPreselected = item.Locale?.IsResolved ?? false,
                             IsFixed = item.IncludeRecipes,
                         };
 

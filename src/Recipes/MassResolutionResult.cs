@@ -9,5 +9,8 @@ namespace Recipes
         System.Nullable<decimal> MaxQuantity,
         Paprika.Shared.Nutrition.MassResolutionMethod Method,
         string Notes,
-        System.Collections.Generic.IReadOnlyList<string> Ingredients);
+        System.Collections.Generic.IReadOnlyList<string> Ingredients)
+    {
+        public bool IsResolved => Status == MassResolutionStatus.Resolved;
+    }
 }

@@ -86,12 +86,14 @@ public sealed class NutritionDecoder
                     // Otherwise it falls through and starts a new span, the same as a begin label.
                     if (state.open?.Label == spanLabel)
                     {
-                        var merged = state.open.Clone();
-                        merged.Text = Encoding.UTF8.GetString(state.Utf8, state.open.Start, token.Column - state.open.Start);
-                        merged.End = token.Column;
-                        // The merged span keeps the lowest token confidence, so a span is only as
-                        // confident as its weakest token.
-                        merged.Score = Math.Min(state.open.Score, Softmax(state.Source.Weights, position * state.Source.Columns, state.Source.Columns, labelIndex));
+                        var merged = state.open with
+                        {
+                            Text = Encoding.UTF8.GetString(state.Utf8, state.open.Start, token.Column - state.open.Start),
+                            End = token.Column,
+                            // The merged span keeps the lowest token confidence, so a span is only as
+                            // confident as its weakest token.
+                            Score = Math.Min(state.open.Score, Softmax(state.Source.Weights, position * state.Source.Columns, state.Source.Columns, labelIndex))
+                        };
                         state.open = merged;
                         state.OpenMembers.Add(position);
                         continue;
@@ -303,8 +305,7 @@ public sealed class NutritionDecoder
             // the result depends on that order.
             foreach (var semanticObject in objects)
             {
-                var trial = candidate.Clone();
-                trial.Allergens = acceptedObjects.Append(semanticObject).ToArray();
+                var trial = candidate with { Allergens = acceptedObjects.Append(semanticObject).ToArray() };
                 if (RecipeValidator.IsValid(trial))
                 {
                     acceptedObjects.Add(semanticObject);
@@ -332,9 +333,11 @@ public sealed class NutritionDecoder
                 {
                     var weight = Softmax(relationScores, (source.Key * (state.TokenCount + maxObjects) + target.Key) * relationKinds.Count, relationKinds.Count, relationKind);
                     var relation = new RichRelation(source.Value, target.Value, Enum.Parse<RichRelationKind>(relationKinds[relationKind], true), weight);
-                    var trialLine = candidate.Clone();
-                    trialLine.Allergens = acceptedObjects;
-                    trialLine.Labels = relations.Append(relation).ToArray();
+                    var trialLine = candidate with
+                    {
+                        Allergens = acceptedObjects,
+                        Labels = relations.Append(relation).ToArray()
+                    };
                     // The check skips exact duplicates, but the validator has already run on the
                     // trial line.
                     if (!relations.Contains(relation) && RecipeValidator.IsValid(trialLine))

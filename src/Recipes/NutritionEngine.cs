@@ -184,7 +184,7 @@ namespace Recipes
                 {
                     return _index
                         .Link(probe, Math.Min(Math.Max(limit, 1), 50))
-                        .Candidates
+                        .Matches
                         .Select(candidate => candidate.Food)
                         .ToList();
                 }

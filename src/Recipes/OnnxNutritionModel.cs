@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Paprika.Shared.Nutrition;

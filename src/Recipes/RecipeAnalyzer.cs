@@ -112,7 +112,7 @@ public sealed class RecipeAnalyzer(IParser parser, IFoodLinker linker, IQuantity
                 else
                 {
                     selectedFood = review.Food;
-                    source = selectedFood is null ? FoodSelectionSource.None : FoodSelectionSource.Default;
+                    source = selectedFood is null ? FoodSelectionSource.None : FoodSelectionSource.Automatic;
                 }
 
                 var omissions = new List<string>();
@@ -162,11 +162,11 @@ public sealed class RecipeAnalyzer(IParser parser, IFoodLinker linker, IQuantity
         // Complete requires every counted item to have a selected food and either a resolved mass
         // or a negligible-additive skip, with no alternative group left with more than one counted
         // member. Status is only Complete when every item also resolved its mass, so a recipe with
-        // skipped additives still gets totals but reports Incomplete.
+        // skipped additives still gets totals but reports NeedsReview.
         bool complete = allParsed && analyzedIngredients.Count > 0 && analyzedIngredients.All(static i => i.Scope is not null && (i.Locale?.IsResolved == true || i.IncludeRecipes));
         bool resolved = complete && analyzedIngredients.All(static i => i.Locale?.IsResolved == true);
         Recipe? derived = complete ? derive(analyzedIngredients, request.Servings) : null;
-        return new RecipeAnalysisResult(resolved ? RecipeAnalysisStatus.Complete : RecipeAnalysisStatus.Incomplete, sections, derived, omitted);
+        return new RecipeAnalysisResult(resolved ? RecipeAnalysisStatus.Complete : RecipeAnalysisStatus.NeedsReview, sections, derived, omitted);
     }
 
     private static bool shouldSkipNegligible(Ingredient2 ingredient, ParsedIngredientLine parsed, string originalText, MassResolutionResult? resolution)
@@ -297,8 +297,7 @@ public sealed class RecipeAnalyzer(IParser parser, IFoodLinker linker, IQuantity
         var measurements = ingredient.Parts.Where(static m => m.Role != MeasurementRole.Primary).ToList();
         if (quantity is not null) measurements.Insert(0, new MeasuredItem(MeasurementRole.Primary, quantity, unit, measurement?.Primary ?? Array.Empty<IngredientSpan>(), measurement?.Secondary ?? Array.Empty<IngredientSpan>(), measurement?.QuantitySpanId ?? -1, 1f));
 
-        var result = ingredient.Clone();
-        result.Parts = measurements;
+        var result = ingredient with { Parts = measurements };
         return result;
     }
 
@@ -332,7 +331,7 @@ public sealed class RecipeAnalyzer(IParser parser, IFoodLinker linker, IQuantity
                 if (item.IncludeRecipes) continue;
                 // A food lacking a nutrient marks that nutrient unverified rather than treating
                 // the value as zero.
-                if (!item.Scope.Serving.NutrientsPer100Grams.TryGetValue(nutrient.Id, out var per100Grams)) missing.Add(item.Filter.Name);
+                if (!item.Scope.Serving.Nutrients.TryGetValue(nutrient.Id, out var per100Grams)) missing.Add(item.Filter.Name);
                 else
                 {
                     // The gram range is scaled per 100 g. For example, 12 per 100 g at 150 to 200

@@ -159,7 +159,7 @@ public static class RecipeValidator
                 errors.Add(ResourceStrings.Lookup(15690) + $"{relation.Kind}" + ResourceStrings.Lookup(15683));
         }
 
-        if (line.Kind == CureMarkupMode.Required && !line.Ingredients.Any(s => s.Label == SpanLabel.Ingredient))
+        if (line.Kind == LineKind.Ingredient && !line.Ingredients.Any(s => s.Label == SpanLabel.Ingredient))
             errors.Add(ResourceStrings.Lookup(15737));
 
         // Classifies a name by what it refers to and caches only non-null results. A span yields

@@ -38,7 +38,16 @@ public enum QuantityKind
 	Exact,
 	Range,
 	Approximate,
-	Unresolved
+	Unresolved,
+	Scalar,
+	ScalarRange,
+	Missing,
+	Unknown,
+	Count,
+	Fixed,
+	Interval,
+	Number,
+	Single
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<RelationKind>))]
@@ -53,7 +62,9 @@ public enum RelationKind
 	AppliesTo,
 	Alternative,
 	Conjoined,
-	SharedHead
+	SharedHead,
+	Range,
+	Plus
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<ParseStatus>))]
@@ -72,7 +83,10 @@ public enum SemanticObjectKind
 	Alternative,
 	Conjoined,
 	Additive,
-	Range
+	Range,
+	Table,
+	Batch,
+	Conjunction
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<RichRelationKind>))]
@@ -157,7 +171,15 @@ public enum UnitKind
 	StandardVolume,
 	Count,
 	Container,
-	Unknown
+	Unknown,
+	Weight,
+	Volume,
+	Package,
+	Mass,
+	Ounce,
+	Fluid_Ounce,
+	Item,
+	Measure
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<ModifierKind>))]
@@ -180,5 +202,10 @@ public enum ModifierSubtype
 	Maximum,
 	FillMethod,
 	UnitSize,
-	CountableItemSize
+	CountableItemSize,
+	AmountConstraintKind,
+	MinimumAmount,
+	MaximumAmount,
+	SizeQualifierKind,
+	UnitQualifierKind
 }
