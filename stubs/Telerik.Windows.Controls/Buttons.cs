@@ -5,7 +5,18 @@ using System.Windows.Controls.Primitives;
 
 namespace Telerik.Windows.Controls
 {
-	public class RadButton : Button { }
+	public class RadButton : Button
+	{
+		public static readonly DependencyProperty IsBackgroundVisibleProperty = DependencyProperty.Register(nameof(IsBackgroundVisible), typeof(bool), typeof(RadButton),
+			new PropertyMetadata(true, (d, e) =>
+			{
+				var button = (RadButton)d;
+				if ((bool)e.NewValue) { button.ClearValue(BackgroundProperty); button.ClearValue(BorderBrushProperty); }
+				else { button.Background = System.Windows.Media.Brushes.Transparent; button.BorderBrush = System.Windows.Media.Brushes.Transparent; }
+			}));
+		/// <summary>False shows only the content, without the button's background and border.</summary>
+		public bool IsBackgroundVisible { get => (bool)GetValue(IsBackgroundVisibleProperty); set => SetValue(IsBackgroundVisibleProperty, value); }
+	}
 
 	public class RadToggleButton : ToggleButton { }
 

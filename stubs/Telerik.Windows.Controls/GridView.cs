@@ -58,16 +58,51 @@ namespace Telerik.Windows.Data
 		protected override object KeyOf(object item) => item == null || Member == null ? null : TypeDescriptor.GetProperties(item)[Member]?.GetValue(item);
 	}
 
-	public class GroupDescriptor
+	/// <summary>Puts items into groups by a key; groups are ordered by a key taken from each group.</summary>
+	public abstract class GroupDescriptorBase
 	{
-		public string Member { get; set; }
-		public ListSortDirection? SortDirection { get; set; }
-		public object DisplayContent { get; set; }
+		public ListSortDirection SortDirection { get; set; }
+		public abstract object GroupKeyOf(object item);
+		/// <summary>The sorting key of each group of items.</summary>
+		public abstract IDictionary<object, object> GroupSortingKeys(IEnumerable items);
+	}
+
+	public class GroupDescriptor<TElement, TKey, TSortingKey> : GroupDescriptorBase
+	{
+		private Func<TElement, TKey> grouping;
+		private Func<IGrouping<TKey, TElement>, TSortingKey> sorting;
+		private Expression<Func<TElement, TKey>> groupingExpression;
+		private Expression<Func<IGrouping<TKey, TElement>, TSortingKey>> groupSortingExpression;
+
+		public Expression<Func<TElement, TKey>> GroupingExpression
+		{
+			get => groupingExpression;
+			set { groupingExpression = value; grouping = value?.Compile(); }
+		}
+
+		public Expression<Func<IGrouping<TKey, TElement>, TSortingKey>> GroupSortingExpression
+		{
+			get => groupSortingExpression;
+			set { groupSortingExpression = value; sorting = value?.Compile(); }
+		}
+
+		public override object GroupKeyOf(object item) => item is TElement element && grouping != null ? grouping(element) : default(TKey);
+
+		public override IDictionary<object, object> GroupSortingKeys(IEnumerable items)
+		{
+			var keys = new Dictionary<object, object>();
+			if (grouping == null)
+				return keys;
+			foreach (var group in items.OfType<TElement>().GroupBy(grouping))
+				if (group.Key != null)
+					keys[group.Key] = sorting != null ? sorting(group) : (object)group.Key;
+			return keys;
+		}
 	}
 
 	public class SortDescriptorCollection : ObservableCollection<ISortDescriptor> { }
 
-	public class GroupDescriptorCollection : ObservableCollection<GroupDescriptor> { }
+	public class GroupDescriptorCollection : ObservableCollection<GroupDescriptorBase> { }
 }
 
 namespace Telerik.Windows.Controls
@@ -275,6 +310,7 @@ namespace Telerik.Windows.Controls.GridView
 		}
 		public GridViewRowItem Row { get; }
 		public object NewData => Row?.Item;
+		public object EditedItem => Row?.Item;
 		public GridViewEditAction EditAction { get; }
 		public GridViewEditOperationType EditOperationType { get; }
 		public IDictionary<string, object> OldValues { get; }
@@ -347,6 +383,10 @@ namespace Telerik.Windows.Controls.GridView
 
 	public abstract class GridViewRowItem : RadRowItem
 	{
+		public static readonly DependencyProperty IsSelectedProperty = Selector.IsSelectedProperty.AddOwner(typeof(GridViewRowItem),
+			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((GridViewRowItem)d).Background = (bool)e.NewValue ? SystemColors.HighlightBrush : Brushes.Transparent));
+		public bool IsSelected { get => (bool)GetValue(IsSelectedProperty); set => SetValue(IsSelectedProperty, value); }
+
 		internal readonly Grid CellsPanel = new Grid();
 		protected GridViewRowItem()
 		{
@@ -357,13 +397,10 @@ namespace Telerik.Windows.Controls.GridView
 	/// <summary>A data row: one cell per visible column.</summary>
 	public class GridViewRow : GridViewRowItem
 	{
-		public static readonly DependencyProperty IsSelectedProperty = Selector.IsSelectedProperty.AddOwner(typeof(GridViewRow),
-			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((GridViewRow)d).Background = (bool)e.NewValue ? SystemColors.HighlightBrush : Brushes.Transparent));
 		private Dictionary<string, object> oldValues;
 
 		public GridViewRow() { Focusable = true; Background = Brushes.Transparent; }
 
-		public bool IsSelected { get => (bool)GetValue(IsSelectedProperty); set => SetValue(IsSelectedProperty, value); }
 		public bool IsInEditMode => Cells.Any(c => c.IsInEditMode);
 		public IEnumerable<GridViewCell> Cells => CellsPanel.Children.OfType<GridViewCell>();
 
@@ -576,6 +613,12 @@ namespace Telerik.Windows.Controls.GridView
 				Rebuild();
 			};
 			SortDescriptors.CollectionChanged += (s, e) => ApplySort();
+			GroupDescriptors.CollectionChanged += (s, e) => ApplySort();
+			var groupHeader = new FrameworkElementFactory(typeof(TextBlock));
+			groupHeader.SetBinding(TextBlock.TextProperty, new Binding("Name"));
+			groupHeader.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+			groupHeader.SetValue(TextBlock.MarginProperty, new Thickness(4, 6, 4, 2));
+			GroupStyle.Add(new GroupStyle { HeaderTemplate = new DataTemplate { VisualTree = groupHeader } });
 			Grid.SetIsSharedSizeScope(this, true);
 			KeyboardCommandProvider = new DefaultKeyboardCommandProvider(this);
 			var dock = new FrameworkElementFactory(typeof(DockPanel));
@@ -624,7 +667,17 @@ namespace Telerik.Windows.Controls.GridView
 			}
 		}
 
-		public object CurrentItem => Items.CurrentItem;
+		public object CurrentItem
+		{
+			get => Items.CurrentItem;
+			set => Items.MoveCurrentTo(value);
+		}
+
+		public void ScrollIndexIntoView(int index)
+		{
+			if (index >= 0 && index < Items.Count)
+				ScrollIntoView(Items[index]);
+		}
 
 		/// <summary>Holds back re-sorting until the returned object is disposed.</summary>
 		public IDisposable DeferRefresh()
@@ -750,16 +803,42 @@ namespace Telerik.Windows.Controls.GridView
 		{
 			if (refreshDeferrals > 0 || ItemsSource == null)
 				return;
-			if (CollectionViewSource.GetDefaultView(ItemsSource) is ListCollectionView view)
-				view.CustomSort = SortDescriptors.Count == 0 ? null : new DescriptorComparer(SortDescriptors.ToList());
+			if (CollectionViewSource.GetDefaultView(ItemsSource) is not ListCollectionView view)
+				return;
+			var groups = GroupDescriptors.ToList();
+			using (view.DeferRefresh())
+			{
+				view.GroupDescriptions.Clear();
+				foreach (var g in groups)
+					view.GroupDescriptions.Add(new KeyGroupDescription(g));
+				view.CustomSort = SortDescriptors.Count == 0 && groups.Count == 0 ? null
+					: new DescriptorComparer(SortDescriptors.ToList(), groups.Select(g => (g, g.GroupSortingKeys(ItemsSource))).ToList());
+			}
 		}
 
+		private sealed class KeyGroupDescription : GroupDescription
+		{
+			private readonly GroupDescriptorBase descriptor;
+			public KeyGroupDescription(GroupDescriptorBase descriptor) { this.descriptor = descriptor; }
+			public override object GroupNameFromItem(object item, int level, CultureInfo culture) => descriptor.GroupKeyOf(item);
+		}
+
+		/// <summary>Orders by group (each group's sorting key, then its key), then by the sort descriptors.</summary>
 		private sealed class DescriptorComparer : IComparer
 		{
 			private readonly List<ISortDescriptor> descriptors;
-			public DescriptorComparer(List<ISortDescriptor> descriptors) { this.descriptors = descriptors; }
+			private readonly List<(GroupDescriptorBase Descriptor, IDictionary<object, object> Keys)> groups;
+			public DescriptorComparer(List<ISortDescriptor> descriptors, List<(GroupDescriptorBase, IDictionary<object, object>)> groups) { this.descriptors = descriptors; this.groups = groups; }
 			public int Compare(object x, object y)
 			{
+				foreach (var (descriptor, keys) in groups)
+				{
+					object gx = descriptor.GroupKeyOf(x), gy = descriptor.GroupKeyOf(y);
+					object sx = gx != null && keys.TryGetValue(gx, out var a) ? a : null, sy = gy != null && keys.TryGetValue(gy, out var b) ? b : null;
+					int r = Comparer<object>.Default.Compare(sx, sy);
+					if (r == 0) r = Comparer<object>.Default.Compare(gx, gy);
+					if (r != 0) return descriptor.SortDirection == ListSortDirection.Descending ? -r : r;
+				}
 				foreach (var d in descriptors)
 				{
 					int r = d.Compare(x, y);

@@ -11,6 +11,11 @@ namespace Telerik.Windows.Controls
 {
 	public class RadComboBox : ComboBox
 	{
+		public static readonly DependencyProperty EmptyTextProperty = DependencyProperty.Register(nameof(EmptyText), typeof(string), typeof(RadComboBox),
+			new PropertyMetadata(null, (d, e) => ((RadComboBox)d).ToolTip = e.NewValue));
+		/// <summary>Text shown (here as the tool tip) while nothing is selected.</summary>
+		public string EmptyText { get => (string)GetValue(EmptyTextProperty); set => SetValue(EmptyTextProperty, value); }
+
 		protected override DependencyObject GetContainerForItemOverride() => new RadComboBoxItem();
 		protected override bool IsItemItsOwnContainerOverride(object item) => item is ComboBoxItem;
 	}

@@ -203,8 +203,30 @@ namespace Telerik.Windows.Controls
 			RaiseEvent(new SelectionChangedEventArgs(SelectionChangedEvent, removed, added));
 		}
 
+		/// <summary>The selected item; setting it selects the item's container (at any depth that has been generated).</summary>
+		public new object SelectedItem
+		{
+			get => base.SelectedItem;
+			set
+			{
+				if (value == null)
+				{
+					if (SelectedContainer is RadTreeViewItem selected) selected.IsSelected = false;
+				}
+				else if (ContainerFromItemRecursive(value) is RadTreeViewItem container)
+				{
+					container.IsSelected = true;
+				}
+			}
+		}
+
+		/// <summary>The container of the selected item.</summary>
+		public RadTreeViewItem SelectedContainer => base.SelectedItem == null ? null : ContainerFromItemRecursive(base.SelectedItem);
+
 		/// <summary>The container of an item at any depth that has been generated.</summary>
-		public TreeViewItem ContainerFor(object item) => FindContainer(this, item);
+		public RadTreeViewItem ContainerFromItemRecursive(object item) => FindContainer(this, item) as RadTreeViewItem;
+
+		private TreeViewItem ContainerFor(object item) => FindContainer(this, item);
 
 		private static TreeViewItem FindContainer(ItemsControl parent, object item)
 		{
