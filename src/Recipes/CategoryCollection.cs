@@ -15,7 +15,7 @@ namespace Recipes
     {
         private Dictionary<string, CategoryItem> itemsByUid;
         private Dictionary<string, CookbookHeader> headersByCookbook = new System.Collections.Generic.Dictionary<string, CookbookHeader>();
-        private FilteredCollection<RecipeCategory> Categories;
+        private NameSortKind<RecipeCategory> Categories;
         private List<RecipeFilter2> presets;
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace Recipes
             return Cookbook.NullIfLocalOwner(cookbookUid) ?? ResourceStrings.Lookup(96293);
         }
 
-        public CategoryCollection(FilteredCollection<RecipeCategory> categories, List<RecipeFilter2> presets, List<Cookbook> cookbooks = null)
+        public CategoryCollection(NameSortKind<RecipeCategory> categories, List<RecipeFilter2> presets, List<Cookbook> cookbooks = null)
         {
             Categories = categories;
             this.presets = presets;

@@ -88,7 +88,7 @@ namespace Recipes
                 choices.AddRange(Stores.RecipeCategories.FetchAllCategories(State));
             }
 
-            // Cookbooks is filled only when there are two or more, so FilteredCollection and the
+            // Cookbooks is filled only when there are two or more, so the collection and the
             // tree show per-cookbook sections just in that case.
             State.Cookbooks = allCookbooks.Count > 1
                 ? allCookbooks.Select(cookbook => cookbook ?? CookbookManager.Instance.GetOrCreateDefaultCookbook()).ToList()
@@ -99,10 +99,10 @@ namespace Recipes
             if (allCookbooks.Count == 1)
                 State.Cookbook = allCookbooks[0] ?? CookbookManager.Instance.GetOrCreateDefaultCookbook();
 
-            var results = new FilteredCollection<RecipeCategory>(State);
+            var results = new NameSortKind<RecipeCategory>(State);
             results.ProcessResults(choices);
             Collection = results;
-            // The tree is built from the same FilteredCollection that becomes Collection, so later
+            // The tree is built from the same collection that becomes Collection, so later
             // changes to it reach the tree through CollectionChanged.
             Categories = new CategoryCollection(results, Presets, allCookbooks);
         }

@@ -12,11 +12,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Paprika.Extensions;
 using Paprika.Shared.Models;
-using Paprika.Shared.Models.DTOs;
-using Paprika.Windows.Import;
-using Paprika.Windows.Objects;
 using Paprika.Windows.Views;
 using Telerik.Windows.Controls;
 
