@@ -35,7 +35,7 @@ namespace Recipes {
         /// </summary>
         public string DisplayName {
             get {
-                if (Name == Strings.Uncategorized)
+                if (Name == Strings.UncategorizedText)
                     return Strings.AddressText;
                 else
                     return Name ?? "";

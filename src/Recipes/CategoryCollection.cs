@@ -161,8 +161,8 @@ namespace Recipes
             // Name sort: name first, OrderFlag breaks ties; otherwise OrderFlag first. A missing
             // filter counts as name sort.
             return ((Categories.Filter as RecipeFilter)?.SortKey ?? NameSortKind.Name) == NameSortKind.Name
-                ? new CompositeSortComparer(new System.Collections.Generic.IComparer<object>[] { new TextSortComparer<CategoryItem>(item => item.Model.Name, true), new NumberSortComparer<CategoryItem>(item => item.Model.OrderFlag, true) })
-                : new CompositeSortComparer(new System.Collections.Generic.IComparer<object>[] { new NumberSortComparer<CategoryItem>(item => item.Model.OrderFlag, true), new TextSortComparer<CategoryItem>(item => item.Model.Name, true) });
+                ? new CompositeSortComparer(new System.Collections.Generic.IComparer<object>[] { new StringSortComparer<CategoryItem>(item => item.Model.Name, true), new LongSortComparer<CategoryItem>(item => item.Model.OrderFlag, true) })
+                : new CompositeSortComparer(new System.Collections.Generic.IComparer<object>[] { new LongSortComparer<CategoryItem>(item => item.Model.OrderFlag, true), new StringSortComparer<CategoryItem>(item => item.Model.Name, true) });
         }
 
         public void SortAll()

@@ -32,9 +32,9 @@ public class CookbookFilter : EntityFilter
             switch (SortKey)
             {
                 case ItemGrouping.Name:
-                    return new CompositeSortComparer(new IComparer<object>[] {new ClippedBorder<Paprika.Shared.Models.Cookbook>(x => x.Name, true), new AccountStatusView<Paprika.Shared.Models.Cookbook>(x => x.OrderFlag, true)});
+                    return new CompositeSortComparer(new IComparer<object>[] {new StringSortComparer<Paprika.Shared.Models.Cookbook>(x => x.Name, true), new LongSortComparer<Paprika.Shared.Models.Cookbook>(x => x.OrderFlag, true)});
                 case ItemGrouping.ByOrder:
-                    return new CompositeSortComparer(new IComparer<object>[] {new AccountStatusView<Paprika.Shared.Models.Cookbook>(x => x.OrderFlag, true), new ClippedBorder<Paprika.Shared.Models.Cookbook>(x => x.Name, true)});
+                    return new CompositeSortComparer(new IComparer<object>[] {new LongSortComparer<Paprika.Shared.Models.Cookbook>(x => x.OrderFlag, true), new StringSortComparer<Paprika.Shared.Models.Cookbook>(x => x.Name, true)});
             }
 
             return null;

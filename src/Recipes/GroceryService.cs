@@ -196,7 +196,7 @@ public class GroceryService
             SeparatedName form = EntryIndex.Instance.FindForm(ingredientName);
             // No tag is stored when the built-in index already maps this ingredient to the chosen
             // aisle.
-            if (form != null && form.Owner.AisleName == aisle.Name)
+            if (form != null && form.Owner.Key == aisle.Name)
             {
                 return;
             }
@@ -250,7 +250,7 @@ public class GroceryService
             }
         }
         // Certain units route the item to a fixed aisle no matter the ingredient name.
-        string unit = entry.Ingredient?.Unit;
+        string unit = entry.Ingredient?.EffectiveSingular;
         if (unit != null)
         {
             string unitName = ConversionCatalog.Instance.ResolveName(unit);
@@ -266,7 +266,7 @@ public class GroceryService
         SeparatedName form = EntryIndex.Instance.FindForm(entry.FullText);
         if (form != null)
         {
-            aisle = Stores.Aisles.FindByName(form.Owner.AisleName);
+            aisle = Stores.Aisles.FindByName(form.Owner.Key);
             if (aisle != null)
             {
                 return aisle;
@@ -279,7 +279,7 @@ public class GroceryService
                 form = EntryIndex.Instance.FindFormByTags(gloss, sense.Markers);
                 if (form != null)
                 {
-                    aisle = Stores.Aisles.FindByName(form.Owner.AisleName);
+                    aisle = Stores.Aisles.FindByName(form.Owner.Key);
                     if (aisle != null)
                     {
                         return aisle;
@@ -294,7 +294,7 @@ public class GroceryService
                 form = EntryIndex.Instance.FindForm(gloss);
                 if (form != null)
                 {
-                    aisle = Stores.Aisles.FindByName(form.Owner.AisleName);
+                    aisle = Stores.Aisles.FindByName(form.Owner.Key);
                     if (aisle != null)
                     {
                         return aisle;

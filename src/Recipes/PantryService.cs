@@ -197,13 +197,13 @@ internal class PantryService
         {
             return true;
         }
-        if (!stock.Unit.Matches(items.Unit))
+        if (!stock.Unit.MatchesLoosely(items.Unit))
         {
             return true;
         }
         Fraction compared = available;
-        string stockUnit = stock.Unit.UnitName;
-        string requiredUnit = items.Unit.UnitName;
+        string stockUnit = stock.Unit.EffectiveSingular;
+        string requiredUnit = items.Unit.EffectiveSingular;
         if (stockUnit != null && requiredUnit != null)
         {
             string fromUnit = ConversionCatalog.Instance.ResolveName(stockUnit);

@@ -93,9 +93,9 @@ public class RecipeFilter : EntityFilter
             switch (SortKey)
             {
                 case NameSortKind.Name:
-                    return new CompositeSortComparer(new IComparer<object>[] {new ClippedBorder<RecipeCategory>(x => x.Name, true), new AccountStatusView<RecipeCategory>(x => x.OrderFlag, true)});
+                    return new CompositeSortComparer(new IComparer<object>[] {new StringSortComparer<RecipeCategory>(x => x.Name, true), new LongSortComparer<RecipeCategory>(x => x.OrderFlag, true)});
                 case NameSortKind.Id:
-                    return new CompositeSortComparer(new IComparer<object>[] {new AccountStatusView<RecipeCategory>(x => x.OrderFlag, true), new ClippedBorder<RecipeCategory>(x => x.Name, true)});
+                    return new CompositeSortComparer(new IComparer<object>[] {new LongSortComparer<RecipeCategory>(x => x.OrderFlag, true), new StringSortComparer<RecipeCategory>(x => x.Name, true)});
             }
 
             return null;

@@ -62,13 +62,13 @@ public class CompositeSortComparer : System.Collections.Generic.IComparer<object
 /// Compares items by a nullable date key; an item without a date sorts before any dated item when
 /// ascending.
 /// </summary>
-public class MainApplication<T> : System.Collections.Generic.IComparer<object>
+public class DateSortComparer<T> : System.Collections.Generic.IComparer<object>
 {
     private System.Func<T, System.DateTime?> keySelector;
 
     private bool ascending;
 
-    public MainApplication(System.Func<T, System.DateTime?> keySelector, bool ascending = true)
+    public DateSortComparer(System.Func<T, System.DateTime?> keySelector, bool ascending = true)
     {
         this.keySelector = keySelector;
         this.ascending = ascending;
@@ -136,13 +136,13 @@ public class DoubleSortComparer<T> : System.Collections.Generic.IComparer<object
 /// <summary>
 /// Compares items by a long key, ascending unless told otherwise.
 /// </summary>
-public class AccountStatusView<T> : System.Collections.Generic.IComparer<object>
+public class LongSortComparer<T> : System.Collections.Generic.IComparer<object>
 {
     private System.Func<T, long> keySelector;
 
     private bool ascending;
 
-    public AccountStatusView(System.Func<T, long> keySelector, bool ascending = true)
+    public LongSortComparer(System.Func<T, long> keySelector, bool ascending = true)
     {
         this.keySelector = keySelector;
         this.ascending = ascending;
@@ -164,13 +164,13 @@ public class AccountStatusView<T> : System.Collections.Generic.IComparer<object>
 /// Compares items by a string key, ignoring case under the current culture; a null key sorts before
 /// any string.
 /// </summary>
-public class ClippedBorder<T> : System.Collections.Generic.IComparer<object>
+public class StringSortComparer<T> : System.Collections.Generic.IComparer<object>
 {
     private System.Func<T, string> keySelector;
 
     private bool ascending;
 
-    public ClippedBorder(System.Func<T, string> keySelector, bool ascending = true)
+    public StringSortComparer(System.Func<T, string> keySelector, bool ascending = true)
     {
         this.keySelector = keySelector;
         this.ascending = ascending;

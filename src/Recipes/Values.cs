@@ -419,30 +419,30 @@ public class RecipeFilter3 : EntityFilter
       // date or rating.
       var val = SingleValue;
       if( val is RecipeFilter2 typ )
-      { if( typ == RecipeFilter2.Easy ) return new MainApplication<Recipe4>( recipe => recipe.Created, false );
-        if( typ == RecipeFilter2.Medium ) return new AccountStatusView<Recipe4>( recipe => recipe.Rating, false );
+      { if( typ == RecipeFilter2.Easy ) return new DateSortComparer<Recipe4>( recipe => recipe.Created, false );
+        if( typ == RecipeFilter2.Medium ) return new LongSortComparer<Recipe4>( recipe => recipe.Rating, false );
       }
 
       var desc = Sort.Descending;
       switch( Sort.Field )
       {
         case RecipeSortKey.Name:
-          return new ClippedBorder<Recipe4>( recipe => recipe.Name, desc );
+          return new StringSortComparer<Recipe4>( recipe => recipe.Name, desc );
         case RecipeSortKey.Difficulty:
           // All but Name break ties by name, so equal values still order the same way each time.
-          return new CompositeSortComparer( new IComparer<object>[] { new MainApplication<Recipe4>( recipe => recipe.Created, desc ), new ClippedBorder<Recipe4>( recipe => recipe.Name, true ) } );
+          return new CompositeSortComparer( new IComparer<object>[] { new DateSortComparer<Recipe4>( recipe => recipe.Created, desc ), new StringSortComparer<Recipe4>( recipe => recipe.Name, true ) } );
         case RecipeSortKey.Rating:
-          return new CompositeSortComparer( new IComparer<object>[] { new AccountStatusView<Recipe4>( recipe => recipe.Rating, desc ), new ClippedBorder<Recipe4>( recipe => recipe.Name, true ) } );
+          return new CompositeSortComparer( new IComparer<object>[] { new LongSortComparer<Recipe4>( recipe => recipe.Rating, desc ), new StringSortComparer<Recipe4>( recipe => recipe.Name, true ) } );
         case RecipeSortKey.CookTime:
           // CookTime sorts by PrepMinutes and PrepTime by CookMinutes; missing values become the
           // minimum and gather at one end.
-          return new CompositeSortComparer( new IComparer<object>[] { new AccountStatusView<Recipe4>( recipe => recipe.PrepMinutes.GetValueOrDefault( long.MinValue ), desc ), new ClippedBorder<Recipe4>( recipe => recipe.Name, true ) } );
+          return new CompositeSortComparer( new IComparer<object>[] { new LongSortComparer<Recipe4>( recipe => recipe.PrepMinutes.GetValueOrDefault( long.MinValue ), desc ), new StringSortComparer<Recipe4>( recipe => recipe.Name, true ) } );
         case RecipeSortKey.PrepTime:
-          return new CompositeSortComparer( new IComparer<object>[] { new AccountStatusView<Recipe4>( recipe => recipe.CookMinutes.GetValueOrDefault( long.MinValue ), desc ), new ClippedBorder<Recipe4>( recipe => recipe.Name, true ) } );
+          return new CompositeSortComparer( new IComparer<object>[] { new LongSortComparer<Recipe4>( recipe => recipe.CookMinutes.GetValueOrDefault( long.MinValue ), desc ), new StringSortComparer<Recipe4>( recipe => recipe.Name, true ) } );
         case RecipeSortKey.TotalTime:
-          return new CompositeSortComparer( new IComparer<object>[] { new AccountStatusView<Recipe4>( recipe => recipe.TotalMinutes.GetValueOrDefault( long.MinValue ), desc ), new ClippedBorder<Recipe4>( recipe => recipe.Name, true ) } );
+          return new CompositeSortComparer( new IComparer<object>[] { new LongSortComparer<Recipe4>( recipe => recipe.TotalMinutes.GetValueOrDefault( long.MinValue ), desc ), new StringSortComparer<Recipe4>( recipe => recipe.Name, true ) } );
         case RecipeSortKey.Servings:
-          return new CompositeSortComparer( new IComparer<object>[] { new DoubleSortComparer<Recipe4>( recipe => recipe.ServingsMin.GetValueOrDefault( double.MinValue ), desc ), new ClippedBorder<Recipe4>( recipe => recipe.Name, true ) } );
+          return new CompositeSortComparer( new IComparer<object>[] { new DoubleSortComparer<Recipe4>( recipe => recipe.ServingsMin.GetValueOrDefault( double.MinValue ), desc ), new StringSortComparer<Recipe4>( recipe => recipe.Name, true ) } );
       } 
 
       // Unlisted sort keys give no comparer.
@@ -460,8 +460,8 @@ public class OrderedItemFilter : EntityFilter
   public override IComparer<object> Comparer =>
     new CompositeSortComparer
     ( new IComparer<object>[]
-      { new AccountStatusView<SavedSearch>( search => search.OrderFlag, true )
-      , new ClippedBorder<SavedSearch>( search => search.Name, true )
+      { new LongSortComparer<SavedSearch>( search => search.OrderFlag, true )
+      , new StringSortComparer<SavedSearch>( search => search.Name, true )
       }
     );
 }
