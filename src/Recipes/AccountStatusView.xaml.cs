@@ -39,7 +39,7 @@ public partial class AccountStatusView : ViewBase
 
 		// The license state is read once here and afterwards only changed by the activation and
 		// removal messages.
-		hasLicense = SessionState.AppSettings.ov;
+		hasLicense = SessionState.AppSettings.IsSyncing;
 		RefreshView();
 
 		// Events
@@ -78,9 +78,9 @@ public partial class AccountStatusView : ViewBase
 	/// <param name="e">Event args.</param>
 	private void OnActionClick(object sender, RoutedEventArgs e)
 	{
-		if (SessionState.AppSettings.ow)
+		if (SessionState.AppSettings.ShouldShowWelcome)
 		{
-			SessionState.AppSettings.nl();
+			SessionState.AppSettings.MarkWelcomeShown();
 
 			var loginWindow = new PurchaseWindow(Stage.Fourth);
 			loginWindow.Owner = Window.GetWindow(this);
@@ -88,7 +88,7 @@ public partial class AccountStatusView : ViewBase
 		}
 		else if (SessionState.AppSettings.IsDebug)
 		{
-			SessionState.AppSettings.nu(true, true);
+			SessionState.AppSettings.StartSync(true, true);
 		}
 		else
 		{
@@ -181,7 +181,7 @@ public partial class AccountStatusView : ViewBase
 				UIElementExtensions.SetVisible(detailText, true);
 				UIElementExtensions.SetVisible(progressBar, true);
 			}
-			else if (SessionState.AppSettings.ow)
+			else if (SessionState.AppSettings.ShouldShowWelcome)
 			{
 				detailText.Text = Strings.FrostingText;
 				UIElementExtensions.SetVisible(detailText, true);

@@ -90,7 +90,7 @@ namespace Recipes {
             AppSettings2.AccountStatus2 = status;
             SubscriptionManager.Instance.ApplyToken(status);
             string token = (string)response[ResourceStrings.Lookup(67590)];
-            SessionState.AppSettings.SaveLogin(email, token);
+            SessionState.AppSettings.SaveCredentials(email, token);
             UIElementExtensions.ShowWarning(this, Strings.FailureMessageText, Strings.ConfirmActionText, null);
             // Listeners are notified only after the status and login are stored.
             LoginSucceeded?.Invoke(this, System.EventArgs.Empty);

@@ -114,7 +114,7 @@ public partial class LoginWindow : DialogWindow
         SubscriptionManager.Instance.ApplyToken(userToken);
 
         var sessionToken = (string)result[ResourceStrings.Lookup(173765)];
-        SessionState.AppSettings.SignIn(email, sessionToken);
+        SessionState.AppSettings.SaveCredentials(email, sessionToken);
 
         // The success message is awaited before closing so the user sees it while the window is
         // still open.

@@ -92,7 +92,7 @@ public partial class LoginWindow2 : DialogWindow
 
 		string recipeQuota = (string)result[ResourceStrings.Lookup(166243)];
 
-		SessionState.AppSettings.SetLogin(email, recipeQuota);
+		SessionState.AppSettings.SaveCredentials(email, recipeQuota);
 
 		string purchases = Strings.WelcomeText;
 
