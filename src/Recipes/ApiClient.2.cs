@@ -8,7 +8,7 @@ namespace Recipes;
 
 internal partial class ApiClient
 {
-  public async Task<ImportSource2> PostTextAsync(string text)
+  public async Task<ImportSource2> GetSessionById(string text)
   {
     // The form owns every StringContent added to it, so disposing the form in the finally block
     // releases those parts too, whether the send succeeds or throws.
@@ -26,7 +26,7 @@ internal partial class ApiClient
     }
   }
 
-  public async Task<JObject> SendPairAsync(string name, string value)
+  public async Task<JObject> UpdateAccount(string name, string value)
   {
     MultipartFormDataContent formContent = new MultipartFormDataContent();
     try
@@ -43,14 +43,14 @@ internal partial class ApiClient
     }
   }
 
-  public async Task DeleteResourceAsync()
+  public async Task Logout()
   {
     // The response body is discarded; a failed request still surfaces as an exception from
     // SendRequestAsync.
     await this.SendRequestAsync(ResourceStrings.Lookup(35484), null, new CancellationToken?(), false, HttpMethod.Delete);
   }
 
-  public async Task<JObject> PostIdAsync(string id)
+  public async Task<JObject> GetItemById(string id)
   {
     MultipartFormDataContent formContent = new MultipartFormDataContent();
     try
@@ -64,7 +64,7 @@ internal partial class ApiClient
     }
   }
 
-  public async Task<JObject> PostIdKindAsync(string id, string kind)
+  public async Task<JObject> ResetPassword(string id, string kind)
   {
     MultipartFormDataContent formContent = new MultipartFormDataContent();
     try
@@ -79,14 +79,14 @@ internal partial class ApiClient
     }
   }
 
-  public async Task<JObject> FetchJsonAsync()
+  public async Task<JObject> GetCurrentUser()
   {
     // This sends no content, unlike the form posts.
     JToken jtoken = await this.SendRequestAsync(ResourceStrings.Lookup(35167), null, new CancellationToken?(), false, null);
     return jtoken as JObject;
   }
 
-  public async Task<JObject> PostNameAsync(string id)
+  public async Task<JObject> DeleteItem(string id)
   {
     MultipartFormDataContent formContent = new MultipartFormDataContent();
     try
@@ -106,7 +106,7 @@ internal partial class ApiClient
     return jtoken as JObject;
   }
 
-  public async Task<JObject> PostKeyAsync(string key)
+  public async Task<JObject> NotifyUser(string key)
   {
     MultipartFormDataContent formContent = new MultipartFormDataContent();
     try
@@ -125,7 +125,7 @@ internal partial class ApiClient
     return await this.SendTypedRequestAsync<ImportSource2>(ResourceStrings.Lookup(35097), null, new CancellationToken?(), false, null, null);
   }
 
-  public async Task<JArray> GetRawArrayAsync(string first, string second)
+  public async Task<JArray> GetEvents(string first, string second)
   {
     // The segments are joined as given, with no escaping, so a value containing a slash or query
     // character changes the request path.
@@ -135,7 +135,7 @@ internal partial class ApiClient
     return jtoken as JArray;
   }
 
-  public async Task<JObject> GetRawObjectAsync(string first, string second, string third)
+  public async Task<JObject> PostEvent(string first, string second, string third)
   {
     // Three caller values are interleaved with four looked-up fragments, in this fixed order.
     string path = ResourceStrings.Lookup(35129) + first + ResourceStrings.Lookup(35219) + second + ResourceStrings.Lookup(35207) + third + ResourceStrings.Lookup(35261);

@@ -16,7 +16,7 @@ internal partial class ApiClient
     /// Sends the text fields plus the install identifier, then appends both receipts as further
     /// parts before posting.
     /// </summary>
-    public async Task<JObject> UploadForm(string name, string kind, string label, PurchaseReceipt firstFile, PurchaseReceipt secondFile)
+    public async Task<JObject> SubmitRecordPair(string name, string kind, string label, PurchaseReceipt firstFile, PurchaseReceipt secondFile)
     {
         // Field names come from lookups, so the server contract lives in the resource table, not
         // in this file.
@@ -36,7 +36,7 @@ internal partial class ApiClient
         return responseToken as JObject;
     }
 
-    public async Task<JObject> PostSingleField(string value)
+    public async Task<JObject> NotifyStatus(string value)
     {
         using var formData = new MultipartFormDataContent()
         {
@@ -48,7 +48,7 @@ internal partial class ApiClient
         return responseToken as JObject;
     }
 
-    public async Task<List<FamilyMember>> QueryFamilyMembers(string query)
+    public async Task<List<FamilyMember>> ListUsers(string query)
     {
         using var formData = new MultipartFormDataContent()
         {
@@ -58,17 +58,17 @@ internal partial class ApiClient
         return await SendTypedRequestAsync<List<FamilyMember>>(ResourceStrings.Lookup(34386), formData, null, false, null, null);
     }
 
-    public async Task<JToken> PostLabel(string label)
+    public async Task<bool> CheckExists(string label)
     {
         using var formData = new MultipartFormDataContent()
         {
             { new StringContent(label), ResourceStrings.Lookup(34373) },
         };
 
-        return await SendRequestAsync(ResourceStrings.Lookup(34426), formData, null, false, null);
+        return (bool)await SendRequestAsync(ResourceStrings.Lookup(34426), formData, null, false, null);
     }
 
-    public async Task<List<IngredientGroup2>> FetchIngredientGroups(string code)
+    public async Task<List<IngredientGroup2>> ListFolders(string code)
     {
         using var formData = new MultipartFormDataContent()
         {
@@ -94,7 +94,7 @@ internal partial class ApiClient
     /// Sends the bytes as a file part from an in-memory stream; disposing the form also disposes
     /// that stream, so the byte array is not held by an open stream after the call returns.
     /// </summary>
-    public async Task<RecipeCollection> ImportRecipes(byte[] data)
+    public async Task<RecipeCollection> UploadBytes(byte[] data)
     {
         using var formData = new MultipartFormDataContent()
         {
@@ -124,7 +124,7 @@ internal partial class ApiClient
         return await SendTypedRequestAsync<RecipeCollection>(ResourceStrings.Lookup(34542), formData, null, false, resolver, null);
     }
 
-    public async Task<JObject> PostValues(
+    public async Task<JObject> SearchEntries(
         int count, IEnumerable<string> firstValues, IEnumerable<string> secondValues,
         string note, string key, string tag)
     {
@@ -160,7 +160,7 @@ internal partial class ApiClient
     /// Boolean values stay typed in the dictionary, so they serialize as JSON true or false, not as
     /// strings.
     /// </summary>
-    public async Task<JToken> PostJsonPayload(string title, string author, string genre,
+    public async Task<JToken> SearchItems(string title, string author, string genre,
         string region, string format, bool isPublic, bool isDraft)
     {
         var json = new Dictionary<string, object>()

@@ -3,8 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 using Paprika.Shared.Models;
 
 namespace Recipes
@@ -12,6 +17,223 @@ namespace Recipes
     internal partial class ApiClient
     {
         private static readonly Lazy<ApiClient> instance = new(() => new ApiClient());
+
+        public static ApiClient Instance => instance.Value;
+
+        private readonly HttpClient httpClient = new HttpClient();
+
+        /// <summary>
+        /// Dark when requests carry the account's session token, Light when they carry the email
+        /// and password.
+        /// </summary>
+        public Theme Mode => string.IsNullOrEmpty(AppSettings2.SyncToken2) ? Theme.Light : Theme.Dark;
+
+        /// <summary>
+        /// Sends to the path under ServerEndpoint.Default: GET without content, POST with it,
+        /// unless a method is given. A failed reply throws ApiErrorException when it names an
+        /// error code, HttpStatusException otherwise. With ignoreResponse the body is not read as
+        /// JSON and null is returned.
+        /// </summary>
+        public async Task<JToken> SendRequestAsync(string path, HttpContent content = null, CancellationToken? cancellationToken = null, bool ignoreResponse = false, HttpMethod method = null)
+        {
+            string body = await SendAsync(path, content, cancellationToken, method);
+            return ignoreResponse || string.IsNullOrWhiteSpace(body) ? null : JToken.Parse(body);
+        }
+
+        public async Task<T> SendTypedRequestAsync<T>(string path, HttpContent content = null, CancellationToken? cancellationToken = null, bool ignoreResponse = false, IContractResolver resolver = null, HttpMethod method = null)
+        {
+            string body = await SendAsync(path, content, cancellationToken, method);
+            if (ignoreResponse || string.IsNullOrWhiteSpace(body))
+            {
+                return default;
+            }
+
+            var settings = new JsonSerializerSettings();
+            if (resolver != null)
+            {
+                settings.ContractResolver = resolver;
+            }
+            return JsonConvert.DeserializeObject<T>(body, settings);
+        }
+
+        private async Task<string> SendAsync(string path, HttpContent content, CancellationToken? cancellationToken, HttpMethod method)
+        {
+            using var request = new HttpRequestMessage(method ?? (content == null ? HttpMethod.Get : HttpMethod.Post), ServerEndpoint.Default.ConnectionString + path);
+            request.Content = content;
+            if (Mode == Theme.Dark)
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AppSettings2.SyncToken2);
+            }
+            else if (!string.IsNullOrEmpty(AppSettings2.SyncEmail))
+            {
+                var credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(AppSettings2.SyncEmail + ":" + AppSettings2.SyncPassword2));
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", credentials);
+            }
+
+            using var response = await httpClient.SendAsync(request, cancellationToken ?? CancellationToken.None);
+            string body = await response.Content.ReadAsStringAsync();
+            if (response.IsSuccessStatusCode)
+            {
+                return body;
+            }
+
+            JObject error = null;
+            try
+            {
+                error = (JToken.Parse(body) as JObject)?["error"] as JObject;
+            }
+            catch (JsonException)
+            {
+            }
+            if (error?["code"] != null)
+            {
+                throw new ApiErrorException((int)error["code"], (string)error["message"]);
+            }
+            throw new HttpStatusException((int)response.StatusCode, response.ReasonPhrase);
+        }
+
+        /// <summary>
+        /// Adds the decrypted data and signature of each receipt given; null receipts add nothing.
+        /// </summary>
+        private static void AddMultipartParts(MultipartFormDataContent form, params PurchaseReceipt[] receipts)
+        {
+            foreach (var receipt in receipts)
+            {
+                if (receipt == null)
+                {
+                    continue;
+                }
+                form.Add(new StringContent(receipt.DecodedData), "receipt");
+                form.Add(new StringContent(receipt.DecodedSignature), "signature");
+            }
+        }
+
+        internal async Task<JObject> PostFieldsAsync(string path, IDictionary<string, string> fields, params PurchaseReceipt[] receipts)
+        {
+            using var form = new MultipartFormDataContent();
+            foreach (var field in fields)
+            {
+                if (field.Value != null)
+                {
+                    form.Add(new StringContent(field.Value), field.Key);
+                }
+            }
+            AddMultipartParts(form, receipts);
+            return await SendRequestAsync(path, form) as JObject;
+        }
+
+        public Task<JObject> SubmitRecord(string email, string password, PurchaseReceipt receipt, PurchaseReceipt secondReceipt)
+        {
+            return PostFieldsAsync("/account/login", new Dictionary<string, string> { ["email"] = email, ["password"] = password, ["install_uid"] = AppSettings2.InstallUid2 }, receipt, secondReceipt);
+        }
+
+        public Task<JObject> UpdateItem(string email, string newEmail, string password)
+        {
+            return PostFieldsAsync("/account/email", new Dictionary<string, string> { ["email"] = email, ["new_email"] = newEmail, ["password"] = password });
+        }
+
+        public Task<JObject> GetRecord(string password, string newPassword)
+        {
+            return PostFieldsAsync("/account/password", new Dictionary<string, string> { ["password"] = password, ["new_password"] = newPassword });
+        }
+
+        public Task<UserInfo> GetProfileInfo()
+        {
+            return SendTypedRequestAsync<UserInfo>("/account/profile");
+        }
+
+        public async Task<LinkInfo> ExecuteRequest(PurchaseReceipt receipt, OfferDescriptor offer, bool enableUpgrade)
+        {
+            using var form = new MultipartFormDataContent
+            {
+                { new StringContent(offer?.Kind.ToString() ?? ""), "offer" },
+                { new StringContent(enableUpgrade.ToString()), "upgrade" }
+            };
+            AddMultipartParts(form, receipt);
+            return await SendTypedRequestAsync<LinkInfo>("/purchase/checkout", form);
+        }
+
+        internal Task<ProductInfo> GetConfig()
+        {
+            return SendTypedRequestAsync<ProductInfo>("/purchase/subscription");
+        }
+
+        public async Task<ImportSource2> ListSessions(string timeZone, bool? combineMeals)
+        {
+            using var form = new MultipartFormDataContent();
+            if (timeZone != null)
+            {
+                form.Add(new StringContent(timeZone), "time_zone");
+            }
+            if (combineMeals.HasValue)
+            {
+                form.Add(new StringContent(combineMeals.Value.ToString()), "combine_meals");
+            }
+            return await SendTypedRequestAsync<ImportSource2>("/calendar", form);
+        }
+
+        public async Task<FamilyInfo> Login()
+        {
+            return await SendTypedRequestAsync<FamilyInfo>("/family");
+        }
+
+        public async Task<List<IngredientGroup2>> ListTags(string code)
+        {
+            using var form = new MultipartFormDataContent { { new StringContent(code), "code" } };
+            return await SendTypedRequestAsync<List<IngredientGroup2>>("/family/invites", form);
+        }
+
+        public async Task<JArray> GetHistory(string uid, string key)
+        {
+            return await SendRequestAsync("/shared/" + uid + "/" + key + "/categories") as JArray;
+        }
+
+        public async Task<JObject> SendMessage(string uid, string recipeUid)
+        {
+            return await SendRequestAsync("/shared/" + uid + "/recipes/" + recipeUid) as JObject;
+        }
+
+        public Task<JObject> GetAccount(string url, string html, string data)
+        {
+            return PostFieldsAsync("/recipes/parse/data", new Dictionary<string, string> { ["url"] = url, ["html"] = html, ["data"] = data });
+        }
+
+        public async Task<RecipeCollection> UploadWithKey(string text, string url)
+        {
+            using var form = new MultipartFormDataContent { { new StringContent(text), "text" } };
+            if (url != null)
+            {
+                form.Add(new StringContent(url), "url");
+            }
+            var resolver = new DefaultContractResolver { NamingStrategy = new SnakeCaseNamingStrategy() };
+            return await SendTypedRequestAsync<RecipeCollection>("/recipes/parse", form, null, false, resolver);
+        }
+
+        public async Task<List<string>> SearchWithOptions(string name, string url, string ingredients, List<string> categoryNames, List<string> recentNames, string language, string servings, string notes, CancellationToken cancellationToken)
+        {
+            var fields = new Dictionary<string, object>
+            {
+                ["name"] = name, ["url"] = url, ["ingredients"] = ingredients, ["categories"] = categoryNames,
+                ["recent_categories"] = recentNames, ["language"] = language, ["servings"] = servings, ["notes"] = notes
+            };
+            using var content = new StringContent(JsonConvert.SerializeObject(fields), Encoding.UTF8, "application/json");
+            return await SendTypedRequestAsync<List<string>>("/recipes/categories", content, cancellationToken);
+        }
+
+        public JArray GetClosedItems()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(49089));
+        }
+
+        public JArray GetPendingItems()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(49099));
+        }
+
+        public JArray GetRecentItems()
+        {
+            return GetResource<JArray>(ResourceStrings.Lookup(49109));
+        }
 
         public JArray GetRecipes()
         {

@@ -43,7 +43,7 @@ namespace Recipes
                     // The promotion's profile text fills the code box, and the box is made visible
                     // only in this case.
                     text += ResourceStrings.Lookup(86372) + string.Format(Strings.EmailOutboxText, promotion.UserProfile.Name);
-                    CodeInput.Text = promotion.UserProfile.Text;
+                    CodeInput.Text = promotion.UserProfile.AccountUid;
                     CodeInput.Visibility = Visibility.Visible;
 				}
                 MessageBlock.Text = text; // message for standard purchase

@@ -38,7 +38,7 @@ namespace Recipes
             var instanceId = SystemHelper.GetOrCreateInstanceId();
             try
             {
-                await ApiClient.Instance.ResetPassword(purchase.UserProfile.acs, instanceId);
+                await ApiClient.Instance.ResetPassword(purchase.UserProfile.AccountUid, instanceId);
             }
             catch (ApiErrorException error) when (error.ErrorCode == ApiErrorException.GeneralFailureCode)
             {
@@ -54,6 +54,14 @@ namespace Recipes
             // the local receipt is dropped in either case; any other error is rethrown and the
             // receipt stays.
             RemovePurchase(purchase);
+        }
+
+        /// <summary>
+        /// Activates a licence key for this install; the reply carries the signed receipt.
+        /// </summary>
+        public Task<JObject> SendRequestAsync(string key, string instanceId, string machineName, string osVersion)
+        {
+            return ApiClient.Instance.PostFieldsAsync("/license/activate", new Dictionary<string, string> { ["key"] = key, ["instance_id"] = instanceId, ["machine_name"] = machineName, ["os_version"] = osVersion });
         }
 
         public Task PendingRefresh
@@ -200,7 +208,7 @@ namespace Recipes
             {
                 var instanceId = SystemHelper.GetOrCreateInstanceId();
 
-                response = await ApiClient.Instance.UpdateAccount(PRT.UserProfile.acs, instanceId);
+                response = await ApiClient.Instance.UpdateAccount(PRT.UserProfile.AccountUid, instanceId);
             }
             catch (ApiErrorException error)
             {
@@ -297,12 +305,12 @@ namespace Recipes
             // The checks run in a fixed order and the first failing one decides the Phase, so
             // callers that branch on the result see only that first cause. The signature check
             // runs last because it is the most costly.
-            if (PRT.UserProfile.iln) return Phase.Start;
-            if (PRT.UserProfile.gvc) return Phase.Middle;
-            if (!IsSubscriptionSku(PRT.UserProfile.ilc)) return Phase.Finish;
+            if (PRT.UserProfile.IsPremium) return Phase.Start;
+            if (PRT.UserProfile.IsVerified) return Phase.Middle;
+            if (!IsSubscriptionSku(PRT.UserProfile.ProductId)) return Phase.Finish;
             var instanceId = SystemHelper.GetOrCreateInstanceId();
             // A receipt issued for another device id fails here even when its signature is good.
-            if (PRT.UserProfile.hss != instanceId) return Phase.Paused;
+            if (PRT.UserProfile.Locale != instanceId) return Phase.Paused;
             if (!VerifySignature(PRT.DecodedData, PRT.DecodedSignature)) return Phase.Cancelled;
             return Phase.None;
         }
