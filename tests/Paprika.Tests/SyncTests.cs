@@ -1,0 +1,84 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Paprika.Shared.Billing;
+using Recipes;
+using Xunit;
+
+namespace Paprika.Tests;
+
+public class SyncTests
+{
+    /// <summary>
+    /// Serves one HTTP reply on 127.0.0.1 and returns the address and the task serving it.
+    /// </summary>
+    private static (Uri uri, Task served) ServeOnce(string status, byte[] body)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var uri = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/installer.exe");
+        var served = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            using var stream = client.GetStream();
+            var request = new byte[4096];
+            await stream.ReadAtLeastAsync(request, 1, false);
+            var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
+            await stream.WriteAsync(head);
+            await stream.WriteAsync(body);
+            listener.Stop();
+        });
+        return (uri, served);
+    }
+
+    private sealed class Percentages : IProgress<int>
+    {
+        public readonly List<int> Values = new();
+        public void Report(int value) => Values.Add(value);
+    }
+
+    [Fact]
+    public async Task UpdateInstallerIsDownloadedToTheFileWithProgress()
+    {
+        var body = new byte[200_000];
+        new Random(1).NextBytes(body);
+        var (uri, served) = ServeOnce("200 OK", body);
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".exe");
+        var progress = new Percentages();
+        try
+        {
+            using var client = new HttpClient();
+            await FileDownloader.DownloadAsync(client, uri, path, progress, CancellationToken.None);
+            await served;
+            Assert.Equal(body, File.ReadAllBytes(path));
+            Assert.Equal(100, progress.Values.Last());
+            Assert.Equal(progress.Values.Distinct().Count(), progress.Values.Count);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task FailedInstallerDownloadLeavesNoFile()
+    {
+        var (uri, served) = ServeOnce("404 Not Found", Encoding.ASCII.GetBytes("missing"));
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".exe");
+        File.WriteAllText(path, "old partial download");
+        using var client = new HttpClient();
+        await Assert.ThrowsAsync<HttpRequestException>(() => FileDownloader.DownloadAsync(client, uri, path, null, CancellationToken.None));
+        await served;
+        Assert.False(File.Exists(path));
+    }
+
+    [Theory]
+    [InlineData(PurchaseMode.Premium, true, false)]
+    [InlineData(PurchaseMode.Standard, false, true)]
+    [InlineData(PurchaseMode.Free, false, false)]
+    [InlineData(PurchaseMode.Free, true, true)]
+    public void PremiumUpgradeIsBlockedUnlessAlreadyPremium(PurchaseMode mode, bool trialAvailable, bool blocked)
+    {
+        Assert.Equal(blocked, PurchaseRules.IsPremiumBlocked(mode, trialAvailable));
+    }
+}
