@@ -836,7 +836,7 @@ namespace Recipes
     }
 
     // Stores the image (bitmap or bytes) as a new entry.
-    public async Task<RecipePhoto> AddPhotoAsync(object bemp, ExifOrientation sizeMode = ExifOrientation.Normal, bool addToList = true)
+    public async Task<RecipePhoto> AddPhotoAsync(object bemp, ImageService.ExifOrientation sizeMode = ImageService.ExifOrientation.Normal, bool addToList = true)
     {
       RecipePhoto iwNew = null;
       if (bemp != null) {
@@ -864,7 +864,7 @@ namespace Recipes
       return iwNew;
     }
 
-    public async Task<RecipePhoto> AddPhotoAsync(BitmapSource bemp, ExifOrientation sizeMode = ExifOrientation.Normal, bool addToList = true)
+    public async Task<RecipePhoto> AddPhotoAsync(BitmapSource bemp, ImageService.ExifOrientation sizeMode = ImageService.ExifOrientation.Normal, bool addToList = true)
     {
       RecipePhoto iwNew = null;
       if (bemp != null)
