@@ -236,15 +236,14 @@ namespace Recipes {
         }
         
         /// <summary>
-        /// Photos are numbered by the last photo's order flag plus one. The first photo gets order
-        /// flag 0 and name "1", the second gets flag 0 and name "1" again, because the new
-        /// OrderFlag keeps orderFlag instead of orderFlag + 1. The file is saved even when the
-        /// photo is then skipped as a duplicate.
+        /// Photos are numbered after the last photo's order flag. The first photo gets order flag 0
+        /// and name "1", the second flag 1 and name "2". The file is saved even when the photo is
+        /// then skipped as a duplicate.
         /// </summary>
         protected RecipePhoto AddImage(byte[] data, Recipe4 recipe, System.Collections.Generic.List<RecipePhoto> photos, ImageService.ExifOrientation orientation = ImageService.ExifOrientation.Normal, bool skipDuplicates = false) {
             long orderFlag;
             if (photos.Count > 0) {
-                orderFlag = System.Linq.Enumerable.Last<RecipePhoto>(photos).OrderFlag;
+                orderFlag = System.Linq.Enumerable.Last<RecipePhoto>(photos).OrderFlag + 1L;
             } else {
                 orderFlag = 0L;
             }

@@ -155,6 +155,8 @@ public class RecipeReader
 	public (int imported, int skipped) ReadRecipe(Stream stream, string fileName, RecipeSource source)
 	{
 		RecipeImporter importer = null;
+		// Some formats are read in Windows code pages, which .NET serves only through this provider.
+		System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 		// The extension is matched case-insensitively and without its dot. For example, "Book.ZIP"
 		// becomes "zip".
 		string extension = Path.GetExtension(fileName).ToLower().TrimStart('.');
