@@ -16,5 +16,17 @@ namespace Paprika.Properties
         internal static string OpenAIDefaultModel => null;
 
         internal static string LiteLLMDefaultModel => null;
+
+        // Names of the mail providers and connection security modes, shown in the mail settings and
+        // stored as the chosen setting (MailProviderExtensions, SecurityModeExtensions).
+        internal static string lng_custom => "SMTP";
+
+        internal static string lng_gmail => "Gmail";
+
+        internal static string lng_automatic => "Automatic";
+
+        internal static string lng_ssl_tls => "SSL/TLS";
+
+        internal static string lng_starttls => "STARTTLS";
     }
 }

@@ -6,6 +6,7 @@ using MailKit.Net.Smtp;
 using System.Collections.Generic;
 using System.Linq;
 using MailKit.Security;
+using Paprika.Properties;
 
 namespace Recipes
 {
