@@ -310,4 +310,9 @@ public class SharedItem
 	public string Uid { get; set; }
 
 	public SharedCookbookRecord Cookbook { get; set; }
+
+	/// <summary>
+	/// When the item was shared; the sharing list pages by it.
+	/// </summary>
+	public string Date { get; set; }
 }

@@ -60,7 +60,7 @@ public class EmptyStateListViewModel : BoolSortComparer
 	}
 	
 	public bool HasLoadFailed;
-	public IngredientIndex? SelectedItem { get; set; }
+	public SharedItem? SelectedItem { get; set; }
 
 	public EmptyStateListViewModel()
 	{
@@ -117,7 +117,7 @@ public class EmptyStateListViewModel : BoolSortComparer
 		catch (Exception ex) when (IsPremiumException(ex))
 		{
 			TraceLog.LogInfo("GOLD NECESSARY");
-			SetCollection(new List<IngredientIndex>());
+			SetCollection(new List<SharedItem>());
 			HasLoadFailed = true;
 		}
 		catch (Exception ex)
@@ -141,7 +141,7 @@ public class EmptyStateListViewModel : BoolSortComparer
 		{
 			// The first item is the newest, so its date bounds the request from above-newer side;
 			// an empty list passes null and asks without that bound.
-			var firstItem = Collection.FirstOrDefault() as IngredientIndex;
+			var firstItem = Collection.FirstOrDefault() as SharedItem;
 			var result = await ApiClient.Instance.ListReports(null, firstItem?.Date);
 
 			ObservableCollectionExtensions.InsertRange(Collection, result.Cast<object>().ToList());
@@ -171,7 +171,7 @@ public class EmptyStateListViewModel : BoolSortComparer
 		{
 			// The last item is the oldest; its date is passed as the first argument so the server
 			// returns entries older than what is shown.
-			var lastItem = Collection.LastOrDefault() as IngredientIndex;
+			var lastItem = Collection.LastOrDefault() as SharedItem;
 			var result = await ApiClient.Instance.ListReports(lastItem?.Date, null);
 
 			// An empty page sets HasLoadFailed, which marks that there is nothing more to load
@@ -197,7 +197,7 @@ public class EmptyStateListViewModel : BoolSortComparer
 		IsLoading = false;
 	}
 
-	async Task TryPullBodyHtml(List<IngredientIndex> items)
+	async Task TryPullBodyHtml(List<SharedItem> items)
 	{
 		try
 		{
@@ -237,7 +237,7 @@ public class EmptyStateListViewModel : BoolSortComparer
 
 	void OnShowMoreMessage(ImportSession _) => LoadNewerItemsAsync();
 	
-	void SetCollection(List<IngredientIndex> groups) => Collection = new ObservableCollection<object>(groups);
+	void SetCollection(List<SharedItem> groups) => Collection = new ObservableCollection<object>(groups);
 
 	protected virtual void UpdateShowEmptyView()
 	{
