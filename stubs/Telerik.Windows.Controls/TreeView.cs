@@ -179,6 +179,8 @@ namespace Telerik.Windows.Controls
 		internal void OnItemPrepared(RadTreeViewItem container)
 		{
 			container.ParentTreeView = this;
+			if (IsOptionElementsEnabled && container.Header is not UIElement && container.HeaderTemplate is not OptionTemplate)
+				container.HeaderTemplate = new OptionTemplate(container.HeaderTemplate, DisplayMemberPath);
 			RaiseEvent(new RadTreeViewItemPreparedEventArgs(ItemPreparedEvent, this, container));
 		}
 
@@ -239,11 +241,34 @@ namespace Telerik.Windows.Controls
 		}
 	}
 
+	/// <summary>A check box bound to the item's IsChecked, before the item's own header template.</summary>
+	internal sealed class OptionTemplate : DataTemplate
+	{
+		public OptionTemplate(DataTemplate inner, string displayMemberPath)
+		{
+			var panel = new FrameworkElementFactory(typeof(StackPanel));
+			panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+			var check = new FrameworkElementFactory(typeof(CheckBox));
+			check.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+			check.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 4, 0));
+			check.SetBinding(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty,
+				new System.Windows.Data.Binding(nameof(RadTreeViewItem.IsChecked)) { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.FindAncestor, typeof(RadTreeViewItem), 1), Mode = System.Windows.Data.BindingMode.TwoWay });
+			panel.AppendChild(check);
+			var content = new FrameworkElementFactory(typeof(ContentPresenter));
+			content.SetBinding(ContentPresenter.ContentProperty, new System.Windows.Data.Binding(inner == null && !string.IsNullOrEmpty(displayMemberPath) ? displayMemberPath : "."));
+			if (inner != null)
+				content.SetValue(ContentPresenter.ContentTemplateProperty, inner);
+			panel.AppendChild(content);
+			VisualTree = panel;
+		}
+	}
+
 	public class RadTreeViewItem : TreeViewItem
 	{
 		public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register(nameof(IsChecked), typeof(bool?), typeof(RadTreeViewItem),
 			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadTreeViewItem)d).OnIsCheckedChanged((bool?)e.NewValue)));
 		public static readonly DependencyProperty IsInEditModeProperty = DependencyProperty.Register(nameof(IsInEditMode), typeof(bool), typeof(RadTreeViewItem));
+		public static readonly DependencyProperty IsEditableProperty = DependencyProperty.Register(nameof(IsEditable), typeof(bool), typeof(RadTreeViewItem), new PropertyMetadata(true));
 		public static readonly DependencyProperty IsDragOverProperty = DependencyProperty.Register(nameof(IsDragOver), typeof(bool), typeof(RadTreeViewItem),
 			new PropertyMetadata(false, (d, e) => ((RadTreeViewItem)d).BorderBrush = (bool)e.NewValue ? SystemColors.HighlightBrush : null));
 		public static readonly RoutedEvent CheckedEvent = EventManager.RegisterRoutedEvent("Checked", RoutingStrategy.Bubble, typeof(RadRoutedEventHandler), typeof(RadTreeViewItem));
@@ -257,6 +282,8 @@ namespace Telerik.Windows.Controls
 		public bool? IsChecked { get => (bool?)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
 		public bool IsInEditMode { get => (bool)GetValue(IsInEditModeProperty); private set => SetValue(IsInEditModeProperty, value); }
 		public bool IsDragOver { get => (bool)GetValue(IsDragOverProperty); set => SetValue(IsDragOverProperty, value); }
+		/// <summary>False keeps this item out of in-place editing even in an editable tree.</summary>
+		public bool IsEditable { get => (bool)GetValue(IsEditableProperty); set => SetValue(IsEditableProperty, value); }
 		public new event RadRoutedEventHandler Expanded { add => AddHandler(ExpandedEvent, value); remove => RemoveHandler(ExpandedEvent, value); }
 		public new event RadRoutedEventHandler Collapsed { add => AddHandler(CollapsedEvent, value); remove => RemoveHandler(CollapsedEvent, value); }
 
@@ -330,7 +357,7 @@ namespace Telerik.Windows.Controls
 		/// <summary>Replaces the header with a text box holding its text; Enter or leaving the box commits, Escape cancels.</summary>
 		public bool BeginEdit()
 		{
-			if (IsInEditMode)
+			if (IsInEditMode || !IsEditable)
 				return false;
 			headerBeforeEdit = Header;
 			editor = new TextBox { Text = Header as string ?? Item?.ToString() ?? Header?.ToString() ?? "", MinWidth = 60 };
