@@ -37,6 +37,8 @@ namespace Telerik.Windows.Controls
 	public class RadDropDownButton : Button
 	{
 		public static readonly DependencyProperty DropDownContentProperty = DependencyProperty.Register(nameof(DropDownContent), typeof(object), typeof(RadDropDownButton));
+		public static readonly DependencyProperty DropDownIndicatorVisibilityProperty = DependencyProperty.Register(nameof(DropDownIndicatorVisibility), typeof(Visibility), typeof(RadDropDownButton),
+			new PropertyMetadata(Visibility.Visible, (d, e) => ((RadDropDownButton)d).ShowIndicator()));
 		public static readonly DependencyProperty IsOpenProperty = DependencyProperty.Register(nameof(IsOpen), typeof(bool), typeof(RadDropDownButton),
 			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadDropDownButton)d).OnIsOpenChanged((bool)e.NewValue)));
 		public static readonly RoutedEvent DropDownOpeningEvent = EventManager.RegisterRoutedEvent(nameof(DropDownOpening), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RadDropDownButton));
@@ -45,6 +47,29 @@ namespace Telerik.Windows.Controls
 		private Popup popup;
 
 		public object DropDownContent { get => GetValue(DropDownContentProperty); set => SetValue(DropDownContentProperty, value); }
+		/// <summary>Whether the arrow after the content shows.</summary>
+		public Visibility DropDownIndicatorVisibility { get => (Visibility)GetValue(DropDownIndicatorVisibilityProperty); set => SetValue(DropDownIndicatorVisibilityProperty, value); }
+
+		public RadDropDownButton()
+		{
+			ShowIndicator();
+		}
+
+		private void ShowIndicator()
+		{
+			var panel = new FrameworkElementFactory(typeof(StackPanel));
+			panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+			var content = new FrameworkElementFactory(typeof(ContentPresenter));
+			content.SetBinding(ContentPresenter.ContentProperty, new System.Windows.Data.Binding());
+			panel.AppendChild(content);
+			if (DropDownIndicatorVisibility == Visibility.Visible)
+			{
+				var arrow = new FrameworkElementFactory(typeof(TextBlock));
+				arrow.SetValue(TextBlock.TextProperty, " \u25BE");
+				panel.AppendChild(arrow);
+			}
+			ContentTemplate = new DataTemplate { VisualTree = panel };
+		}
 		public bool IsOpen { get => (bool)GetValue(IsOpenProperty); set => SetValue(IsOpenProperty, value); }
 		public event RoutedEventHandler DropDownOpening { add => AddHandler(DropDownOpeningEvent, value); remove => RemoveHandler(DropDownOpeningEvent, value); }
 		public event RoutedEventHandler DropDownClosed { add => AddHandler(DropDownClosedEvent, value); remove => RemoveHandler(DropDownClosedEvent, value); }

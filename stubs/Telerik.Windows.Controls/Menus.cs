@@ -117,6 +117,9 @@ namespace Telerik.Windows.Controls
 			element.RemoveHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnOwnerClick));
 			if (e.NewValue is RadContextMenu menu)
 			{
+				// The menu is not in the element's tree, so it takes the element's data context.
+				if (menu.ReadLocalValue(DataContextProperty) == DependencyProperty.UnsetValue && System.Windows.Data.BindingOperations.GetBinding(menu, DataContextProperty) == null)
+					menu.SetBinding(DataContextProperty, new System.Windows.Data.Binding(nameof(DataContext)) { Source = element });
 				if (menu.IsLeftClickMenu && element is ButtonBase)
 					element.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnOwnerClick), true);
 				else if (menu.IsLeftClickMenu)
