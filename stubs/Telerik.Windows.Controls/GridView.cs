@@ -158,6 +158,7 @@ namespace Telerik.Windows.Controls
 		public static readonly DependencyProperty UniqueNameProperty = DependencyProperty.Register(nameof(UniqueName), typeof(string), typeof(GridViewColumn));
 		public static readonly DependencyProperty WidthProperty = DependencyProperty.Register(nameof(Width), typeof(GridViewLength), typeof(GridViewColumn), new PropertyMetadata(new GridViewLength(1, GridViewLengthUnitType.Auto)));
 		public static readonly DependencyProperty IsVisibleProperty = DependencyProperty.Register(nameof(IsVisible), typeof(bool), typeof(GridViewColumn), new PropertyMetadata(true));
+		public static readonly DependencyProperty IsResizableProperty = DependencyProperty.Register(nameof(IsResizable), typeof(bool), typeof(GridViewColumn), new PropertyMetadata(true));
 		public static readonly DependencyProperty SortingStateProperty = DependencyProperty.Register(nameof(SortingState), typeof(SortingState), typeof(GridViewColumn));
 
 		public object Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
@@ -167,6 +168,8 @@ namespace Telerik.Windows.Controls
 		public string UniqueName { get => (string)GetValue(UniqueNameProperty); set => SetValue(UniqueNameProperty, value); }
 		public GridViewLength Width { get => (GridViewLength)GetValue(WidthProperty); set => SetValue(WidthProperty, value); }
 		public bool IsVisible { get => (bool)GetValue(IsVisibleProperty); set => SetValue(IsVisibleProperty, value); }
+		/// <summary>Whether the user may drag the column's header edge to change its Width.</summary>
+		public bool IsResizable { get => (bool)GetValue(IsResizableProperty); set => SetValue(IsResizableProperty, value); }
 		public SortingState SortingState { get => (SortingState)GetValue(SortingStateProperty); set => SetValue(SortingStateProperty, value); }
 		public GridViewDataControl DataControl { get; internal set; }
 
@@ -390,7 +393,16 @@ namespace Telerik.Windows.Controls.GridView
 		internal readonly Grid CellsPanel = new Grid();
 		protected GridViewRowItem()
 		{
-			Template = new ControlTemplate(GetType()) { VisualTree = new FrameworkElementFactory(typeof(ContentPresenter)) };
+			var border = new FrameworkElementFactory(typeof(Border));
+			border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
+			border.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter), "Presenter"));
+			Template = new ControlTemplate(GetType()) { VisualTree = border };
+		}
+
+		public override void OnApplyTemplate()
+		{
+			base.OnApplyTemplate();
+			if (GetTemplateChild("Presenter") is ContentPresenter p) p.Content = CellsPanel;
 		}
 	}
 
@@ -403,12 +415,6 @@ namespace Telerik.Windows.Controls.GridView
 
 		public bool IsInEditMode => Cells.Any(c => c.IsInEditMode);
 		public IEnumerable<GridViewCell> Cells => CellsPanel.Children.OfType<GridViewCell>();
-
-		public override void OnApplyTemplate()
-		{
-			base.OnApplyTemplate();
-			if (GetTemplateChild("Presenter") is ContentPresenter p) p.Content = CellsPanel;
-		}
 
 		internal void Build(GridViewDataControl grid)
 		{
@@ -423,16 +429,6 @@ namespace Telerik.Windows.Controls.GridView
 				Grid.SetColumn(cell, CellsPanel.ColumnDefinitions.Count - 1);
 				CellsPanel.Children.Add(cell);
 			}
-			Template = new ControlTemplate(typeof(GridViewRow)) { VisualTree = PanelFactory() };
-		}
-
-		private FrameworkElementFactory PanelFactory()
-		{
-			var border = new FrameworkElementFactory(typeof(Border));
-			border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
-			var presenter = new FrameworkElementFactory(typeof(ContentPresenter), "Presenter");
-			border.AppendChild(presenter);
-			return border;
 		}
 
 		internal void OnCellEditBegan()
@@ -569,14 +565,15 @@ namespace Telerik.Windows.Controls.GridView
 				header.Click += (sender, e) => grid.SortBy(c);
 				Grid.SetColumn(header, CellsPanel.ColumnDefinitions.Count - 1);
 				CellsPanel.Children.Add(header);
+				if (column.IsResizable)
+				{
+					var grip = new Thumb { Width = 4, HorizontalAlignment = HorizontalAlignment.Right, Cursor = Cursors.SizeWE, Opacity = 0 };
+					grip.DragDelta += (sender, e) => c.Width = new GridViewLength(Math.Max(20, header.ActualWidth + e.HorizontalChange));
+					grip.DragCompleted += (sender, e) => grid.RebuildRows();
+					Grid.SetColumn(grip, CellsPanel.ColumnDefinitions.Count - 1);
+					CellsPanel.Children.Add(grip);
+				}
 			}
-			Template = new ControlTemplate(typeof(GridViewHeaderRow)) { VisualTree = new FrameworkElementFactory(typeof(ContentPresenter), "Presenter") };
-		}
-
-		public override void OnApplyTemplate()
-		{
-			base.OnApplyTemplate();
-			if (GetTemplateChild("Presenter") is ContentPresenter p) p.Content = CellsPanel;
 		}
 	}
 
@@ -742,6 +739,8 @@ namespace Telerik.Windows.Controls.GridView
 			}
 			ApplySort();
 		}
+
+		internal void RebuildRows() => Rebuild();
 
 		private void Rebuild()
 		{

@@ -201,6 +201,13 @@ namespace Telerik.Windows.Controls
 
 		public DateTime? SelectedValue { get => (DateTime?)GetValue(SelectedValueProperty); set => SetValue(SelectedValueProperty, value); }
 
+		/// <summary>The time of day of SelectedValue; setting it keeps the date (today when none).</summary>
+		public TimeSpan? SelectedTime
+		{
+			get => SelectedValue?.TimeOfDay;
+			set => SelectedValue = value.HasValue ? (SelectedValue ?? DateTime.Today).Date + value.Value : SelectedValue?.Date;
+		}
+
 		protected override void OnSelectedDateChanged(SelectionChangedEventArgs e)
 		{
 			base.OnSelectedDateChanged(e);

@@ -22,7 +22,7 @@ namespace Telerik.Windows.Controls
 
 	public class RadComboBoxItem : ComboBoxItem { }
 
-	public class RadListBox : ListBox
+	public class RadListBox : Telerik.Windows.Controls.Primitives.ItemsControlSelector
 	{
 		protected override DependencyObject GetContainerForItemOverride() => new RadListBoxItem();
 		protected override bool IsItemItsOwnContainerOverride(object item) => item is ListBoxItem;
@@ -131,6 +131,12 @@ namespace Telerik.Windows.Controls
 			base.OnDrop(e);
 		}
 	}
+}
+
+namespace Telerik.Windows.Controls.Primitives
+{
+	/// <summary>Base of the list controls that select items.</summary>
+	public abstract class ItemsControlSelector : ListBox { }
 }
 
 namespace Telerik.Windows.Controls.TileView

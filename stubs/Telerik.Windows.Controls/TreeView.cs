@@ -230,6 +230,8 @@ namespace Telerik.Windows.Controls
 
 		private TreeViewItem ContainerFor(object item) => FindContainer(this, item);
 
+		public void BringItemIntoView(object item) => ContainerFromItemRecursive(item)?.BringIntoView();
+
 		private static TreeViewItem FindContainer(ItemsControl parent, object item)
 		{
 			if (parent.ItemContainerGenerator.ContainerFromItem(item) is TreeViewItem direct)
@@ -267,7 +269,8 @@ namespace Telerik.Windows.Controls
 	{
 		public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register(nameof(IsChecked), typeof(bool?), typeof(RadTreeViewItem),
 			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadTreeViewItem)d).OnIsCheckedChanged((bool?)e.NewValue)));
-		public static readonly DependencyProperty IsInEditModeProperty = DependencyProperty.Register(nameof(IsInEditMode), typeof(bool), typeof(RadTreeViewItem));
+		public static readonly DependencyProperty IsInEditModeProperty = DependencyProperty.Register(nameof(IsInEditMode), typeof(bool), typeof(RadTreeViewItem),
+			new PropertyMetadata(false, (d, e) => ((RadTreeViewItem)d).OnIsInEditModeChanged((bool)e.NewValue)));
 		public static readonly DependencyProperty IsEditableProperty = DependencyProperty.Register(nameof(IsEditable), typeof(bool), typeof(RadTreeViewItem), new PropertyMetadata(true));
 		public static readonly DependencyProperty IsDragOverProperty = DependencyProperty.Register(nameof(IsDragOver), typeof(bool), typeof(RadTreeViewItem),
 			new PropertyMetadata(false, (d, e) => ((RadTreeViewItem)d).BorderBrush = (bool)e.NewValue ? SystemColors.HighlightBrush : null));
@@ -280,7 +283,8 @@ namespace Telerik.Windows.Controls
 		private TextBox editor;
 
 		public bool? IsChecked { get => (bool?)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
-		public bool IsInEditMode { get => (bool)GetValue(IsInEditModeProperty); private set => SetValue(IsInEditModeProperty, value); }
+		/// <summary>Setting it begins (true) or commits (false) the in-place edit.</summary>
+		public bool IsInEditMode { get => (bool)GetValue(IsInEditModeProperty); set => SetValue(IsInEditModeProperty, value); }
 		public bool IsDragOver { get => (bool)GetValue(IsDragOverProperty); set => SetValue(IsDragOverProperty, value); }
 		/// <summary>False keeps this item out of in-place editing even in an editable tree.</summary>
 		public bool IsEditable { get => (bool)GetValue(IsEditableProperty); set => SetValue(IsEditableProperty, value); }
@@ -355,9 +359,24 @@ namespace Telerik.Windows.Controls
 		}
 
 		/// <summary>Replaces the header with a text box holding its text; Enter or leaving the box commits, Escape cancels.</summary>
-		public bool BeginEdit()
+		private bool switching;
+
+		private void OnIsInEditModeChanged(bool editing)
 		{
-			if (IsInEditMode || !IsEditable)
+			if (switching)
+				return;
+			switching = true;
+			bool done = editing ? StartEdit() : FinishEdit();
+			switching = false;
+			if (!done)
+				SetCurrentValue(IsInEditModeProperty, !editing);
+		}
+
+		public bool BeginEdit() => !IsInEditMode && StartEdit();
+
+		private bool StartEdit()
+		{
+			if (editor != null || !IsEditable)
 				return false;
 			headerBeforeEdit = Header;
 			editor = new TextBox { Text = Header as string ?? Item?.ToString() ?? Header?.ToString() ?? "", MinWidth = 60 };
@@ -367,15 +386,17 @@ namespace Telerik.Windows.Controls
 				else if (e.Key == Key.Escape) { CancelEdit(); e.Handled = true; }
 			};
 			editor.LostKeyboardFocus += (s, e) => CommitEdit();
-			IsInEditMode = true;
+			SetMode(true);
 			Header = editor;
 			editor.Loaded += (s, e) => { editor.Focus(); editor.SelectAll(); };
 			return true;
 		}
 
-		public bool CommitEdit()
+		public bool CommitEdit() => editor != null && FinishEdit();
+
+		private bool FinishEdit()
 		{
-			if (!IsInEditMode)
+			if (editor == null)
 				return false;
 			var newValue = editor.Text;
 			EndEdit();
@@ -385,15 +406,23 @@ namespace Telerik.Windows.Controls
 
 		public bool CancelEdit()
 		{
-			if (!IsInEditMode)
+			if (editor == null)
 				return false;
 			EndEdit();
 			return true;
 		}
 
+		private void SetMode(bool editing)
+		{
+			bool was = switching;
+			switching = true;
+			SetCurrentValue(IsInEditModeProperty, editing);
+			switching = was;
+		}
+
 		private void EndEdit()
 		{
-			IsInEditMode = false;
+			SetMode(false);
 			Header = headerBeforeEdit;
 			editor = null;
 		}
