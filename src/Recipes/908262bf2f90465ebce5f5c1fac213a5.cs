@@ -102,9 +102,9 @@ namespace Recipes {
         }
         private void LoadTimers()
         {
-            Stores.gss.khi();
+            Stores.Logs.RecordTime();
             var filter = new DisplayNameFilter();
-            var entries = Stores.gss.khh(filter);
+            var entries = Stores.Logs.Entries(filter);
             Timers = new NameSortKind<TimerEntry>(filter);
             Timers.ProcessResults(entries);
             Timers.RegisterListener();
@@ -135,7 +135,7 @@ namespace Recipes {
             // RemainingSeconds is read after TotalTime is set, so the completion time comes from
             // the new duration.
             t.CompletionDate = DateTime.Now.AddSeconds(t.RemainingSeconds);
-            Stores.gss.gmj(t);
+            Stores.Logs.Save(t);
             MessageBus.Instance.Publish(new ItemAssignment(t, ListKind.Shopping, true), typeof (TimerEntry));
             NotifyAdded(t);
             return t;
@@ -182,7 +182,7 @@ namespace Recipes {
             // longer counts as running, so the ticker can stop.
             timer.CurrentTime = timer.RemainingSeconds;
             timer.CompletionDate = null;
-            Stores.gss.gmj(timer);
+            Stores.Logs.Save(timer);
             MessageBus.Instance.Publish(new ItemAssignment(timer, ListKind.Custom, true), typeof (TimerEntry));
             NotifyStopped(timer);
         }
@@ -190,7 +190,7 @@ namespace Recipes {
         {
             timer.CompletionDate = DateTime.Now.AddSeconds(timer.RemainingSeconds);
             timer.CurrentTime = null;
-            Stores.gss.gmj(timer);
+            Stores.Logs.Save(timer);
             MessageBus.Instance.Publish(new ItemAssignment(timer, ListKind.Custom, true), typeof (TimerEntry));
             NotifyAdded(timer);
         }
@@ -198,7 +198,7 @@ namespace Recipes {
         {
             timer.CurrentTime = timer.TotalTime;
             timer.CompletionDate = null;
-            Stores.gss.gmj(timer);
+            Stores.Logs.Save(timer);
             MessageBus.Instance.Publish(new ItemAssignment(timer, ListKind.Custom, true), typeof (TimerEntry));
             NotifyStopped(timer);
         }
@@ -209,7 +209,7 @@ namespace Recipes {
                 return;
             }
             var changeRunTime = timer.Restart(a, b);
-            Stores.gss.gmj(timer);
+            Stores.Logs.Save(timer);
             MessageBus.Instance.Publish(new ItemAssignment(timer, ListKind.Custom, true), typeof (TimerEntry));
             if (changeRunTime)
             {
@@ -221,7 +221,7 @@ namespace Recipes {
         }
         public void RemoveTimer(TimerEntry timer, bool a)
         {
-            Stores.gss.gjr(timer);
+            Stores.Logs.Delete(timer);
             MessageBus.Instance.Publish(new ItemAssignment(timer, ListKind.Pantry, true), typeof (TimerEntry));
             if (a)
             {
@@ -318,7 +318,7 @@ namespace Recipes {
                         {
                             try
                             {
-                                Stores.kka.gmj(t, true);
+                                Stores.RecipeEntries.Save(t, true);
                             }
                             catch (Exception error)
                             {

@@ -34,9 +34,9 @@ namespace Recipes {
             var url = new Bookmark {
                 Title = Title,
                 Url = Url,
-                OrderFlag = Stores.Bookmarks.MaxOrderFlag(),
+                OrderFlag = Stores.Searches.NextId(),
             };
-            Stores.Bookmarks.PutOrganization(url, true);
+            Stores.Searches.Save(url, true);
 
             // Published after the store write, so listeners that react to the message can already
             // find the bookmark.

@@ -68,7 +68,7 @@ namespace Recipes {
         public override void DeleteEntity() {
             if (IsSynced) {
                 Delete();
-                Stores.Aisles.Register(this);
+                Stores.Subscriptions.Register(this);
                 return;
             }
 
@@ -77,7 +77,7 @@ namespace Recipes {
 
         public override void DeleteEntityFromSync() {
             Delete();
-            Stores.Aisles.Delete(this);
+            Stores.Subscriptions.Delete(this);
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace Recipes {
             StockFilter query = new StockFilter();
             query.Store = this;
 
-            var groceryItems = Stores.PantryItems.FetchGroceryItems(query);
+            var groceryItems = Stores.ItemLists.SearchItems(query);
             foreach (PantryItem g in groceryItems) {
 
                 g.DeleteEntity();

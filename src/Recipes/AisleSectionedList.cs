@@ -26,7 +26,7 @@ public class AisleSectionedList : NameSortKind<MealPlanEntry>
         EntitiesByKey = new Dictionary<string, MealPlanEntry>();
         Groups = new List<Group3>();
         // Aisles are reloaded on every pass, so the sections always follow the stored aisle list.
-        Aisles = Stores.fwa.kgp();
+        Aisles = Stores.Devices.FetchAll();
         Dictionary<long, Group3> sectionsById = new Dictionary<long, Group3>();
         foreach (ApiResponse aisle in Aisles)
         {

@@ -186,7 +186,7 @@ public class AppSettings2
             if (_data == null)
             {
 
-                _data = Stores.SettingsStore.GetAll();
+                _data = Stores.SettingsStore.GetSettingsMap();
             }
             return _data;
         }
@@ -232,7 +232,7 @@ public class AppSettings2
         // Writes to the store before updating the cache. If the store write throws, the cache
         // keeps the old value and still matches what is persisted.
         string valueString = Newtonsoft.Json.JsonConvert.SerializeObject(value);
-        Stores.SettingsStore.Set(key, valueString);
+        Stores.SettingsStore.SaveSetting(key, valueString);
         lock (_lock)
         {
             // An indexer set rather than Add, so rewriting an existing key replaces it without
@@ -262,7 +262,7 @@ public class AppSettings2
 
     public static void RemoveKey(string key)
     {
-        Stores.SettingsStore.Remove(key);
+        Stores.SettingsStore.DeleteSetting(key);
         lock (_lock)
         {
             // Removing a key that isn't present is a no-op, so calling this twice is harmless.

@@ -32,7 +32,7 @@ public class Bookmark : SyncableEntity, IOrderable
         // DeleteEntityFromSync.
         if (IsSynced)
         {
-            Stores.fug.khf(this);
+            Stores.Searches.Register(this);
         }
         else
         {
@@ -42,6 +42,6 @@ public class Bookmark : SyncableEntity, IOrderable
 
     public override void DeleteEntityFromSync()
     {
-        Stores.fug.gjr(this);
+        Stores.Searches.Delete(this);
     }
 }

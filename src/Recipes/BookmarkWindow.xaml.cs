@@ -51,7 +51,7 @@ namespace Recipes
 
         internal static void PersistItem(Bookmark item)
         {
-            Stores.Bookmarks.Save(item, true);
+            Stores.Searches.Save(item, true);
         }
 
         private void Reload()
@@ -60,7 +60,7 @@ namespace Recipes
             // keep receiving change notifications.
             bookmarks?.UnregisterListener();
 
-            IEnumerable<Bookmark> items = Stores.Bookmarks.Query(filter);
+            IEnumerable<Bookmark> items = Stores.Searches.Search(filter);
             // The list is built from the same filter that drove the query, so its order and
             // contents match.
             bookmarks = new NameSortKind<Bookmark>(filter);
@@ -138,7 +138,7 @@ namespace Recipes
         {
             // The new row gets the next order value straight away, so it has a place in manual
             // order while it is being edited.
-            Bookmark item = new Bookmark { Title = Strings.CookbookTagText, Url = ResourceStrings.Lookup(192313), OrderFlag = Stores.Bookmarks.NextOrderFlag() };
+            Bookmark item = new Bookmark { Title = Strings.CookbookTagText, Url = ResourceStrings.Lookup(192313), OrderFlag = Stores.Searches.NextId() };
             e.NewObject = item;
         }
 
@@ -169,9 +169,9 @@ namespace Recipes
             ListKind kind = ListKind.Custom;
             // A new item takes a fresh order value at save time and is announced with a different
             // list kind from an edited one.
-            if (isNew) { item.OrderFlag = Stores.Bookmarks.NextOrderFlag(); kind = ListKind.Shopping; }
+            if (isNew) { item.OrderFlag = Stores.Searches.NextId(); kind = ListKind.Shopping; }
 
-            Stores.Bookmarks.Save(item, true);
+            Stores.Searches.Save(item, true);
             MessageBus.Instance.Publish(new ItemAssignment(item, kind, true), typeof(Bookmark));
         }
     }

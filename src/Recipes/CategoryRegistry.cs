@@ -29,7 +29,7 @@ internal class CategoryRegistry
     private void LoadCache()
     {
         AisleOrderFilter filter = new AisleOrderFilter();
-        List<ApiResponse> categories = Stores.fwa.kga(filter);
+        List<ApiResponse> categories = Stores.Devices.Fetch(filter);
         categoryCache = new NameSortKind<ApiResponse>(filter);
         categoryCache.ProcessResults(categories);
         categoryCache.RegisterListener();
@@ -74,7 +74,7 @@ internal class CategoryRegistry
         var cached = categoryCache.FindByKey(uid);
         if(cached != null) return cached;
 
-        return Stores.fwa.kfb(uid);
+        return Stores.Devices.FindByName(uid);
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ internal class CategoryRegistry
     /// </summary>
     public ApiResponse GetOrCreateCategory(ApiResponse.SlotTime itemType)
     {
-        var existing = Stores.fwa.kgq(itemType);
+        var existing = Stores.Devices.FindByKind(itemType);
         if (existing != null) return existing;
 
         var flag = new ApiResponse();
@@ -98,7 +98,7 @@ internal class CategoryRegistry
         flag.ExportAllDay = MealSlotExtensions.IsAnytime(itemType);
         
         flag.Status = ResourceStrings.Lookup(7216);
-        Stores.fwa.gmj(flag);
+        Stores.Devices.Save(flag);
 
         return flag;
     }
@@ -121,7 +121,7 @@ internal class CategoryRegistry
     /// <returns></returns>
     public ApiResponse GetDefaultCategory()
     {
-        return Stores.fwa.kgr()
+        return Stores.Devices.FindCurrent()
                ?? GetOrCreateCategory(ApiResponse.SlotTime.Morning);
     }
 

@@ -23,21 +23,21 @@ public class CategoryRepository() : EntityRepository<ItemList>(ResourceStrings.L
                 break;
         }
         
-        return Database.Fetch<ItemList>(sql, parameters);
+        return Database.QueryMany<ItemList>(sql, parameters);
     }
     
     public ItemList FindCategory()
     {
         var sql = ResourceStrings.Lookup(67037);
         
-        return Database.FirstOrDefault<ItemList>(sql, null);
+        return Database.QueryFirst<ItemList>(sql, null);
     }
     
     public long Count()
     {
         var sql = ResourceStrings.Lookup(67050);
         
-        return Database.ExecuteScalar<long>(sql, null);
+        return Database.QueryScalar<long>(sql, null);
     }
     
     public IEnumerable<ItemList> FetchCategories()

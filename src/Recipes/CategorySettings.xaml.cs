@@ -18,7 +18,7 @@ namespace Recipes
 			AutomationExtensions.SetAutomationId(groupTypePulldown, ResourceStrings.Lookup(93293));
 			AutomationExtensions.SetAutomationId(deleteMenuItem, ResourceStrings.Lookup(93211));
 			AutomationExtensions.SetAutomationId(editMenuItem, ResourceStrings.Lookup(93184));
-			ReorderMenu.AttachContextMenu<MealPlan>(Tree, TreeContextMenu, GetCollection, (category) => Stores.Database.Save(category, true), CanReorder);
+			ReorderMenu.AttachContextMenu<MealPlan>(Tree, TreeContextMenu, GetCollection, (category) => Stores.Reminders.Save(category, true), CanReorder);
 		}
 
 		protected override void ControlLoaded(object sender, RoutedEventArgs e)
@@ -113,7 +113,7 @@ namespace Recipes
 				{
 					MealPlan category = oodobjs[categoryIndex] as MealPlan;
 					category.OrderFlag = categoryIndex;
-					Stores.Database.Save(category, true);
+					Stores.Reminders.Save(category, true);
 				}
 				e.Handled = true;
 			}

@@ -26,7 +26,7 @@ public class CookbookRepository() : EntityRepository<Cookbook>(ResourceStrings.L
                 break;
         }
         
-        return Database.Fetch<Cookbook>(sql, parameters);
+        return Database.QueryMany<Cookbook>(sql, parameters);
     }
 
     public IEnumerable<Cookbook> FetchCookbooks()
@@ -40,7 +40,7 @@ public class CookbookRepository() : EntityRepository<Cookbook>(ResourceStrings.L
     {
         var sql = ResourceStrings.Lookup(32189);
         
-        return Database.FirstOrDefault<Cookbook>(sql, null);
+        return Database.QueryFirst<Cookbook>(sql, null);
     }
 
     /// <summary>

@@ -40,7 +40,7 @@ namespace Recipes
 
         protected override void PerformLoad()
         {
-            IEnumerable<MealPlanEntry> data = Stores.Meals.FetchMeals(mDateRange);
+            IEnumerable<MealPlanEntry> data = Stores.Sessions.Search(mDateRange);
 
             AisleSectionedList newModel = new(mDateRange)
             {

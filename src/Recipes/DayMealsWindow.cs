@@ -125,9 +125,9 @@ namespace Recipes
 
                 // Asked once per meal after the prior save, so each pasted meal gets its own later
                 // order value.
-                itemCopy.OrderFlag = Stores.Meals.GetNextOrderFlag(viewModel.SelectedDate);
+                itemCopy.OrderFlag = Stores.Sessions.NextId(viewModel.SelectedDate);
 
-                Stores.Meals.Save(itemCopy);
+                Stores.Sessions.Save(itemCopy);
 
                 // Publishes each saved copy so other views pick it up.
                 MessageBus.Instance.Publish(new ItemAssignment(itemCopy, ListKind.Shopping, true), typeof(MealPlanEntry));

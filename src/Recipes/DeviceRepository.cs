@@ -19,7 +19,7 @@ public class DeviceRepository() : EntityRepository<ApiResponse>(ResourceStrings.
         var sql = ResourceStrings.Lookup(77308);
         var parameters = new Dictionary<string, object> { [ResourceStrings.Lookup(77237)] = ResourceStrings.Lookup(73924) };
         
-        return Database.Fetch<ApiResponse>(sql, parameters).ToList();
+        return Database.QueryMany<ApiResponse>(sql, parameters).ToList();
     }
     
     /// <summary>
@@ -34,7 +34,7 @@ public class DeviceRepository() : EntityRepository<ApiResponse>(ResourceStrings.
             [ResourceStrings.Lookup(81751)] = (long)kind
         };
         
-        return Database.FirstOrDefault<ApiResponse>(sql, parameters);
+        return Database.QueryFirst<ApiResponse>(sql, parameters);
     }
     
     public ApiResponse FindCurrent()
@@ -42,7 +42,7 @@ public class DeviceRepository() : EntityRepository<ApiResponse>(ResourceStrings.
         var sql = ResourceStrings.Lookup(78416);
         var parameters = new Dictionary<string, object> { [ResourceStrings.Lookup(78376)] = ResourceStrings.Lookup(78371) };
         
-        return Database.FirstOrDefault<ApiResponse>(sql, parameters);
+        return Database.QueryFirst<ApiResponse>(sql, parameters);
     }
     
     public void Touch(ApiResponse device)

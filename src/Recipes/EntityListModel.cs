@@ -128,7 +128,7 @@ public class EntityListModel : NameSortKind<RecipeItem>
         _selectedUids.Clear();
         var list = ((IngredientFilter)Filter).Unit;
         if (list == null) { return; }
-        foreach (var uid in Stores.kka.kgl(list))
+        foreach (var uid in Stores.RecipeEntries.ListNames(list))
         {
             _selectedUids.Add(uid);
         }

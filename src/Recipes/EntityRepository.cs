@@ -16,7 +16,7 @@ public class EntityRepository<T>(string table) : RepositoryBase<T>(table) where 
         var sql = ResourceStrings.Lookup(172143) + tableName + ResourceStrings.Lookup(172059);
         var parameters = new Dictionary<string, object> { [ResourceStrings.Lookup(172083)] = name };
         
-        return Database.FirstOrDefault<T>(sql, parameters);
+        return Database.QueryFirst<T>(sql, parameters);
     }
     
     public List<T> ListAll(bool activeOnly)
@@ -32,7 +32,7 @@ public class EntityRepository<T>(string table) : RepositoryBase<T>(table) where 
             parameters[ResourceStrings.Lookup(180120)] = ResourceStrings.Lookup(179372);
         }
         
-        return Database.Fetch<T>(sql, parameters).ToList();
+        return Database.QueryMany<T>(sql, parameters).ToList();
     }
     
     /// <summary>
@@ -42,7 +42,7 @@ public class EntityRepository<T>(string table) : RepositoryBase<T>(table) where 
     public long NextId()
     {
         var sql = ResourceStrings.Lookup(179363) + tableName;
-        var max = Database.ExecuteScalar<long?>(sql, null);
+        var max = Database.QueryScalar<long?>(sql, null);
         
         if (max.HasValue)
         {
@@ -57,7 +57,7 @@ public class EntityRepository<T>(string table) : RepositoryBase<T>(table) where 
         var parameters = new Dictionary<string, object> { [ResourceStrings.Lookup(179056)] = uid };
         
         // Only the count matters: any count above zero means the uid exists.
-        return Database.ExecuteScalar<long>(ResourceStrings.Lookup(178961) + tableName + ResourceStrings.Lookup(179001), parameters) > 0;
+        return Database.QueryScalar<long>(ResourceStrings.Lookup(178961) + tableName + ResourceStrings.Lookup(179001), parameters) > 0;
     }
     
     /// <summary>

@@ -20,7 +20,7 @@ public partial class FolderTreePage : ViewBase<TreeItemLoader>
         AutomationExtensions.SetAutomationId(deleteMenuItem, ResourceStrings.Lookup(168973));
         AutomationExtensions.SetAutomationId(addMenuItem, ResourceStrings.Lookup(169007));
         // Items reordered or changed through the context menu are saved to the aisle store.
-        ReorderMenu.AttachContextMenu<ApiResponse>(itemTree, itemContextMenu, GetCollection, item => Stores.Aisles.Save(item, true), null);
+        ReorderMenu.AttachContextMenu<ApiResponse>(itemTree, itemContextMenu, GetCollection, item => Stores.Devices.Save(item, true), null);
     }
 
     protected override void ControlLoaded(object sender, RoutedEventArgs e)
@@ -95,7 +95,7 @@ public partial class FolderTreePage : ViewBase<TreeItemLoader>
             {
                 var item = items[i] as ApiResponse;
                 item.OrderFlag = i;
-                Stores.Aisles.Save(item, true);
+                Stores.Devices.Save(item, true);
             }
         }
         e.Handled = true;

@@ -31,11 +31,11 @@ namespace Recipes
                 var moveMenuItem = ContextMenuExtensions.AddMenuItem(_uiSelectedGroceryItemsContextMenu, Strings.ImageCountText, null, null, false, false, true);
                 // The aisle of the clicked item is shown checked; with no clicked item nothing is
                 // checked.
-                foreach (var aisle in Stores.Aisles.GetAll())
+                foreach (var aisle in Stores.Identities.FetchAll())
                     ContextMenuExtensions.AddMenuItem(moveMenuItem, aisle.DisplayName, Aisle_Click, aisle, true, opened?.FirstAisleUid == aisle.Uid, true);
 
                 var listMenuItem = ContextMenuExtensions.AddMenuItem(_uiSelectedGroceryItemsContextMenu, Strings.RecipeDateText, null, null, false, false, true);
-                var meals = Stores.Lists.GetAll().ToList();
+                var meals = Stores.Categories.FetchCategories().ToList();
                 foreach (var meal in meals)
                     ContextMenuExtensions.AddMenuItem(listMenuItem, meal.DisplayName, Meal_Click, meal, true, meal.Uid == opened?.FirstAltCategory, true);
 

@@ -65,7 +65,7 @@ namespace Recipes
                 // Falls back to the default aisle and the current list when the saved keys no
                 // longer resolve.
                 var aisle = GroceryService.Instance.FindAisle(_groceryBackup[ResourceStrings.Lookup(91191)]) ?? GroceryService.Instance.GetOrCreateDefaultAisle();
-                var meal = Stores.Lists.FindByKey(_groceryBackup[ResourceStrings.Lookup(91328)]) ?? viewModel.ListContext.Unit;
+                var meal = Stores.Categories.FindByName(_groceryBackup[ResourceStrings.Lookup(91328)]) ?? viewModel.ListContext.Unit;
                 GroceryService.Instance.SaveIngredients(gly.Members.ToList(), gly.IngredientName, gly.Instruction, gly.Quantity, aisle, meal, _groceryBackup);
             }
 

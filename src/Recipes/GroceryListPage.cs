@@ -298,7 +298,7 @@ namespace Recipes
 
             // Recipe entries share filterGroup with the group-by options; one is checked only when
             // the Weekly filter is active and its recipe name matches.
-            foreach (var recipe in Stores.Items.FetchRecipeNames(viewModel.ListContext.Unit).ToList())
+            foreach (var recipe in Stores.RecipeEntries.FetchRecipeNames(viewModel.ListContext.Unit).ToList())
                 ContextMenuExtensions.AddMenuItem(filterGroup, recipe, HandleClickOnCategory, recipe, true, viewModel.ListContext.GroupBy == ReminderRepeat.Weekly && viewModel.ListContext.Category == recipe, true);
         }
 

@@ -24,7 +24,7 @@ public class GroceryService
     {
         // Default aisles are seeded without lookup only when the store holds no aisles at all,
         // skipping a Find per name.
-        if (Stores.Aisles.Count() == 0)
+        if (Stores.Identities.Count() == 0)
         {
             this.EnsureDefaultAisles(false);
         }
@@ -42,7 +42,7 @@ public class GroceryService
         {
             string name = DefaultAisleNames[index];
             string uid = StringExtensions.ComputeSha256Hex(name);
-            Aisle aisle = checkExisting ? Stores.Aisles.Find(uid) : null;
+            Aisle aisle = checkExisting ? Stores.Identities.FindByName(uid) : null;
             if (aisle == null)
             {
                 aisle = new Aisle();
@@ -50,7 +50,7 @@ public class GroceryService
                 aisle.OrderFlag = index;
                 aisle.Uid = uid;
                 aisle.Status = ResourceStrings.Lookup(103846);
-                Stores.Aisles.Save(aisle);
+                Stores.Identities.Save(aisle);
             }
         }
     }
@@ -76,7 +76,7 @@ public class GroceryService
         string uid = AppSettings2.LastUsedGroceryList2;
         if (uid != null)
         {
-            ItemList list = Stores.ItemLists.Find(uid);
+            ItemList list = Stores.Categories.FindByName(uid);
             if (list != null && list.Status != ResourceStrings.Lookup(103548))
             {
                 return list;
@@ -90,7 +90,7 @@ public class GroceryService
         string uid = AppSettings2.LastViewedGroceryList2;
         if (uid != null)
         {
-            ItemList list = Stores.ItemLists.Find(uid);
+            ItemList list = Stores.Categories.FindByName(uid);
             if (list != null && list.Status != ResourceStrings.Lookup(103540))
             {
                 return list;
@@ -101,7 +101,7 @@ public class GroceryService
 
     public ItemList GetOrCreateDefaultList()
     {
-        ItemList list = Stores.ItemLists.GetDefaultList();
+        ItemList list = Stores.Categories.FindCategory();
         if (list == null)
         {
             list = this.CreateDefaultList();
@@ -113,17 +113,17 @@ public class GroceryService
     {
         // Prefers an active default aisle; otherwise it revives an existing one before creating a
         // new aisle.
-        Aisle aisle = Stores.Aisles.FindDefault(false);
+        Aisle aisle = Stores.Identities.FindDefault(false);
         if (aisle != null)
         {
             return aisle;
         }
-        aisle = Stores.Aisles.FindDefault(true);
+        aisle = Stores.Identities.FindDefault(true);
         if (aisle != null)
         {
             // Saving the found aisle again and publishing the change lets listeners treat it as
             // available once more.
-            Stores.Aisles.Save(aisle, true);
+            Stores.Identities.Save(aisle, true);
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(aisle, ListKind.Shopping, true), typeof(Aisle));
             return aisle;
         }
@@ -132,7 +132,7 @@ public class GroceryService
         aisle.Uid = StringExtensions.ComputeSha256Hex(aisle.Name);
         aisle.OrderFlag = 0L;
         aisle.Status = ResourceStrings.Lookup(103449);
-        Stores.Aisles.Save(aisle);
+        Stores.Identities.Save(aisle);
         MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(aisle, ListKind.Shopping, true), typeof(Aisle));
         return aisle;
     }
@@ -140,7 +140,7 @@ public class GroceryService
     private void LoadAisles()
     {
         ItemOrderFilter filter = new ItemOrderFilter();
-        IEnumerable<Aisle> results = Stores.Aisles.Query(filter);
+        IEnumerable<Aisle> results = Stores.Identities.Fetch(filter);
         // The cached collection keeps itself current through RegisterListener, so FindAisle sees
         // later changes.
         this.aisles = new NameSortKind<Aisle>(filter);
@@ -159,7 +159,7 @@ public class GroceryService
         {
             return aisle;
         }
-        return Stores.Aisles.Find(uid);
+        return Stores.Identities.FindByName(uid);
     }
 
     /// <summary>
@@ -175,7 +175,7 @@ public class GroceryService
         }
         Aisle defaultAisle = this.GetOrCreateDefaultAisle();
         ingredientName = ingredientName.ToLower().Trim();
-        AisleTag tag = Stores.AisleTags.FindByIngredient(ingredientName);
+        AisleTag tag = Stores.Labels.FindLabel(ingredientName);
         if (tag != null)
         {
             // An existing tag is left unchanged when moved to the default aisle; only a move to a
@@ -187,7 +187,7 @@ public class GroceryService
             if (aisle.Uid != defaultAisle.Uid)
             {
                 tag.AisleUid = aisle.Uid;
-                Stores.AisleTags.Save(tag, true);
+                Stores.Labels.Save(tag, true);
                 return;
             }
         }
@@ -206,7 +206,7 @@ public class GroceryService
             {
                 tag.AisleUid = aisle.Uid;
             }
-            Stores.AisleTags.Save(tag);
+            Stores.Labels.Save(tag);
         }
     }
 
@@ -219,7 +219,7 @@ public class GroceryService
     {
         Aisle aisle = null;
         // A tag whose aisle has since been deleted is ignored rather than returned as null.
-        AisleTag tag = Stores.AisleTags.FindByIngredient(entry.FullText);
+        AisleTag tag = Stores.Labels.FindLabel(entry.FullText);
         if (tag != null && tag.AisleUid != null)
         {
             aisle = this.FindAisle(tag.AisleUid);
@@ -233,7 +233,7 @@ public class GroceryService
             HashSet<string> markers = new HashSet<string>(sense.Markers);
             if (markers.Contains(ResourceStrings.Lookup(103441)))
             {
-                aisle = Stores.Aisles.FindByName(ResourceStrings.Lookup(103432));
+                aisle = Stores.Identities.FindByKey(ResourceStrings.Lookup(103432));
                 if (aisle == null)
                 {
                     continue;
@@ -242,7 +242,7 @@ public class GroceryService
             }
             else if (markers.Contains(ResourceStrings.Lookup(103485)))
             {
-                aisle = Stores.Aisles.FindByName(ResourceStrings.Lookup(103476));
+                aisle = Stores.Identities.FindByKey(ResourceStrings.Lookup(103476));
                 if (aisle != null)
                 {
                     return aisle;
@@ -256,7 +256,7 @@ public class GroceryService
             string unitName = ConversionCatalog.Instance.ResolveName(unit);
             if (unitName == ResourceStrings.Lookup(103457) || unitName == ResourceStrings.Lookup(103645))
             {
-                aisle = Stores.Aisles.FindByName(ResourceStrings.Lookup(103476));
+                aisle = Stores.Identities.FindByKey(ResourceStrings.Lookup(103476));
                 if (aisle != null)
                 {
                     return aisle;
@@ -266,7 +266,7 @@ public class GroceryService
         SeparatedName form = EntryIndex.Instance.FindForm(entry.FullText);
         if (form != null)
         {
-            aisle = Stores.Aisles.FindByName(form.Owner.AisleName);
+            aisle = Stores.Identities.FindByKey(form.Owner.AisleName);
             if (aisle != null)
             {
                 return aisle;
@@ -279,7 +279,7 @@ public class GroceryService
                 form = EntryIndex.Instance.FindFormByTags(gloss, sense.Markers);
                 if (form != null)
                 {
-                    aisle = Stores.Aisles.FindByName(form.Owner.AisleName);
+                    aisle = Stores.Identities.FindByKey(form.Owner.AisleName);
                     if (aisle != null)
                     {
                         return aisle;
@@ -294,7 +294,7 @@ public class GroceryService
                 form = EntryIndex.Instance.FindForm(gloss);
                 if (form != null)
                 {
-                    aisle = Stores.Aisles.FindByName(form.Owner.AisleName);
+                    aisle = Stores.Identities.FindByKey(form.Owner.AisleName);
                     if (aisle != null)
                     {
                         return aisle;
@@ -336,7 +336,7 @@ public class GroceryService
             item.AisleName = aisle.Name;
             item.ListUid = list.Uid;
             item.Name = RecipeItem.ComposeItemText(quantity, ingredient, instruction);
-            Stores.RecipeItems.Save(item, true);
+            Stores.RecipeEntries.Save(item, true);
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(item, ListKind.Custom, true), typeof(RecipeItem));
             return;
         }
@@ -366,7 +366,7 @@ public class GroceryService
                 }
                 foreach (RecipeItem item in items)
                 {
-                    Stores.RecipeItems.Save(item, true);
+                    Stores.RecipeEntries.Save(item, true);
                     MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(item, ListKind.Custom, true), typeof(RecipeItem));
                 }
                 return;
@@ -387,7 +387,7 @@ public class GroceryService
         newItem.AisleName = aisle.Name;
         newItem.Name = RecipeItem.ComposeItemText(quantity, ingredient, instruction);
         newItem.ListUid = list.Uid;
-        Stores.RecipeItems.Save(newItem);
+        Stores.RecipeEntries.Save(newItem);
         MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(newItem, ListKind.Custom, true), typeof(RecipeItem));
     }
 
@@ -419,12 +419,12 @@ public class GroceryService
     public void SaveItems(List<RecipeItem> items, string listUid)
     {
         // Appends after the list's current last position, keeping the input order.
-        long next = Stores.RecipeItems.GetNextOrderFlag(listUid);
+        long next = Stores.RecipeEntries.NextId(listUid);
         foreach (RecipeItem item in items)
         {
             item.ListUid = listUid;
             item.OrderFlag = next++;
-            Stores.RecipeItems.Save(item);
+            Stores.RecipeEntries.Save(item);
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(item, ListKind.Shopping, true), typeof(RecipeItem));
         }
         // Remembers this list so that GetSelectedList returns it next time.
@@ -442,7 +442,7 @@ public class GroceryService
 
     public ItemList FindListByName(string name)
     {
-        ItemList list = (from x in Stores.ItemLists.GetAll().ToList()
+        ItemList list = (from x in Stores.Categories.FetchCategories().ToList()
                          where ItemNames.SameItem(name, x.Name)
                          select x).FirstOrDefault<ItemList>();
         if (list != null)
@@ -480,7 +480,7 @@ public class GroceryService
         {
             return entries;
         }
-        List<AisleTag> tags = Stores.AisleTags.Search(name)
+        List<AisleTag> tags = Stores.Labels.SearchLabels(name)
             .OrderBy(x => x.Name, global::System.StringComparer.CurrentCultureIgnoreCase)
             .ToList<AisleTag>();
         foreach (AisleTag tag in tags)
@@ -515,7 +515,7 @@ public class GroceryService
         IngredientFilter filter = new IngredientFilter();
         filter.Unit = list;
         filter.Presence = (purchased ? ConflictPolicy.KeepRemote : ConflictPolicy.Merge);
-        foreach (RecipeItem item in Stores.RecipeItems.Query(filter))
+        foreach (RecipeItem item in Stores.RecipeEntries.Search(filter))
         {
             item.DeleteEntity();
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(item, ListKind.Pantry, true), typeof(RecipeItem));
@@ -530,7 +530,7 @@ public class GroceryService
             foreach (RecipeItem item in members)
             {
                 item.ListUid = list.Uid;
-                Stores.RecipeItems.Save(item, true);
+                Stores.RecipeEntries.Save(item, true);
                 MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(item, ListKind.Custom, true), typeof(RecipeItem));
             }
         }
@@ -557,7 +557,7 @@ public class GroceryService
                 copy.RecipeName = item.RecipeName;
                 copy.ListUid = list.Uid;
                 copy.OrderFlag = item.OrderFlag;
-                Stores.RecipeItems.Save(copy);
+                Stores.RecipeEntries.Save(copy);
                 MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(copy, ListKind.Shopping, true), typeof(RecipeItem));
             }
         }

@@ -26,7 +26,7 @@ public class GroupStore : ItemGrouping<NameRevision>
     {
         var categories = new Dictionary<string, NameRevision>();
         var sql = ResourceStrings.Lookup(87021);
-        foreach (var category in Database.Query<NameRevision>(sql, null))
+        foreach (var category in Database.QueryMany<NameRevision>(sql, null))
         {
             categories[category.Name] = category;
         }

@@ -17,7 +17,7 @@ public class IdentityRepository() : EntityRepository<Aisle>(ResourceStrings.Look
         var sql = ResourceStrings.Lookup(31892);
         var parameters = new Dictionary<string, object> { [ResourceStrings.Lookup(31272)] = ResourceStrings.Lookup(31267) };
         
-        return Database.Fetch<Aisle>(sql, parameters);
+        return Database.QueryMany<Aisle>(sql, parameters);
     }
     
     public long NextId(string key)
@@ -27,7 +27,7 @@ public class IdentityRepository() : EntityRepository<Aisle>(ResourceStrings.Look
         
         // Unlike the other NextId methods, this returns the scalar as-is, with no +1 and no null
         // check.
-        return Database.ExecuteScalar<long>(sql, parameters);
+        return Database.QueryScalar<long>(sql, parameters);
     }
     
     public Aisle FindByKey(string key)
@@ -39,7 +39,7 @@ public class IdentityRepository() : EntityRepository<Aisle>(ResourceStrings.Look
             [ResourceStrings.Lookup(29440)] = key
         };
         
-        return Database.FirstOrDefault<Aisle>(sql, parameters);
+        return Database.QueryFirst<Aisle>(sql, parameters);
     }
     
     /// <summary>
@@ -57,13 +57,13 @@ public class IdentityRepository() : EntityRepository<Aisle>(ResourceStrings.Look
             parameters[ResourceStrings.Lookup(29675)] = ResourceStrings.Lookup(29666);
         }
         
-        return Database.FirstOrDefault<Aisle>(sql, parameters);
+        return Database.QueryFirst<Aisle>(sql, parameters);
     }
     
     public int Count()
     {
         var sql = ResourceStrings.Lookup(29594);
         
-        return Database.ExecuteScalar<int>(sql, null);
+        return Database.QueryScalar<int>(sql, null);
     }
 }

@@ -13,7 +13,7 @@ public class ImageRepository() : EntityRepository<MealPlanEntry2>(ResourceString
             [ResourceStrings.Lookup(78244)] = filter.Store.Uid
         };
         
-        return Database.Fetch<MealPlanEntry2>(sql, parameters);
+        return Database.QueryMany<MealPlanEntry2>(sql, parameters);
     }
     
     /// <summary>
@@ -28,7 +28,7 @@ public class ImageRepository() : EntityRepository<MealPlanEntry2>(ResourceString
             [ResourceStrings.Lookup(85989)] = name
         };
         
-        return Database.Fetch<MealPlanEntry2>(sql, parameters);
+        return Database.QueryMany<MealPlanEntry2>(sql, parameters);
     }
     
     public IEnumerable<MealPlanEntry2> FindByPath(string path)
@@ -40,7 +40,7 @@ public class ImageRepository() : EntityRepository<MealPlanEntry2>(ResourceString
             [ResourceStrings.Lookup(85528)] = path
         };
         
-        return Database.Fetch<MealPlanEntry2>(sql, parameters);
+        return Database.QueryMany<MealPlanEntry2>(sql, parameters);
     }
     
     /// <summary>
@@ -55,7 +55,7 @@ public class ImageRepository() : EntityRepository<MealPlanEntry2>(ResourceString
             [ResourceStrings.Lookup(89554)] = device.Uid
         };
         
-        return Database.Fetch<MealPlanEntry2>(sql, parameters);
+        return Database.QueryMany<MealPlanEntry2>(sql, parameters);
     }
     
     public long NextId(string key)
@@ -64,7 +64,7 @@ public class ImageRepository() : EntityRepository<MealPlanEntry2>(ResourceString
         var parameters = new Dictionary<string, object> { [ResourceStrings.Lookup(89516)] = key };
         
         // If rows exist for key, returns the result plus one. An empty result gives 0.
-        var max = Database.ExecuteScalar<long?>(sql, parameters);
+        var max = Database.QueryScalar<long?>(sql, parameters);
         if (max.HasValue)
         {
             return max.Value + 1;

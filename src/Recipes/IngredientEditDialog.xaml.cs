@@ -37,13 +37,13 @@ namespace Recipes
             InstructionText.Text = entry.Instruction;
             QuantityText.Text = entry.Quantity;
 
-            aisles = Stores.AisleStore.GetAll().ToList();
+            aisles = Stores.Identities.FetchAll().ToList();
             RecipeCombo.ItemsSource = aisles;
             // RecipeCombo lists aisles and AisleCombo lists item lists, despite their names; the
             // saved fields below rely on this pairing.
             RecipeCombo.SelectedIndex = ResolveIndex(aisles.FindIndex(aisle => aisle.Uid == entry.FirstAisleUid), aisles.Count);
 
-            lists = Stores.ListStore.GetAll().ToList();
+            lists = Stores.Categories.FetchCategories().ToList();
             AisleCombo.ItemsSource = lists;
             AisleCombo.SelectedIndex = ResolveIndex(lists.FindIndex(list => list.Uid == entry.FirstAltCategory), lists.Count);
         }

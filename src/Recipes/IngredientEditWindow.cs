@@ -54,7 +54,7 @@ public partial class IngredientEditWindow : DialogWindow
 			}
 		};
 
-		aisles = Stores.Aisles.GetAisles().ToList();
+		aisles = Stores.Identities.FetchAll().ToList();
 
 		RecipeCombo.ItemsSource = aisles;
 
@@ -64,7 +64,7 @@ public partial class IngredientEditWindow : DialogWindow
 		// are no aisles.
 		RecipeCombo.SelectedIndex = aindex >= 0 ? aindex : aisles.Count > 0 ? 0 : -1;
 
-		shoppingLists = Stores.Locations.GetLocations().ToList();
+		shoppingLists = Stores.Subscriptions.FetchSubscriptions().ToList();
 
 		// Suppresses the selection handler while the list is filled and the initial index is set.
 		selectNotifyComboBox = true;
@@ -165,7 +165,7 @@ public partial class IngredientEditWindow : DialogWindow
 		currentItem.AisleName = wrapped.Name;
 		currentItem.LocationUid = location.Uid;
 
-		Stores.PantryItems.Save(currentItem, true);
+		Stores.ItemLists.Save(currentItem, true);
 
 		// Published after the save, so listeners read the stored values.
 		MessageBus.Instance.Publish(new ItemAssignment(currentItem, ListKind.Custom, true), typeof(PantryItem));

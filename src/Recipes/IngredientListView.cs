@@ -105,7 +105,7 @@ namespace Recipes
         /// </summary>
         protected override void PerformLoad()
         {
-            var items = Stores.GroceryListManager.GetPurchasedItemsForList(ListContext);
+            var items = Stores.RecipeEntries.Search(ListContext);
 
             EntityListModel result = new EntityListModel(ListContext);
             result.ProcessResults(items);
@@ -187,13 +187,13 @@ namespace Recipes
                 AisleName = aisle.Name,
 
                 ListUid = ListContext.Unit.Uid,
-                OrderFlag = Stores.GroceryListManager.GetExternalIdOrDefault(ListContext.Unit.Uid),
+                OrderFlag = Stores.RecipeEntries.NextId(ListContext.Unit.Uid),
             };
 
             // Set before saving so that the collection-change notification raised by the save can
             // recognise this add and fire IngredientAdded.
             LastAddedIngredient = item;
-            Stores.GroceryListManager.Save(item);
+            Stores.RecipeEntries.Save(item);
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(item, ListKind.Shopping, true), typeof(RecipeItem));
 
             GroceryService.Instance.AssignIngredientAisle(item.Ingredient, aisle);

@@ -114,7 +114,7 @@ namespace Recipes
 
             // Fetched once and incremented locally, so the added items keep selection order after
             // the list's existing items.
-            long k = Stores.GroceryItems.GetNextOrderFlag(targetList.Uid);
+            long k = Stores.RecipeEntries.NextId(targetList.Uid);
 
             foreach (IngredientGroup2<RecipeItem> selectedItem in selectedItems)
             {
@@ -135,7 +135,7 @@ namespace Recipes
             {
                 foreach (RecipeItem newRow in outputList)
                 {
-                    Stores.GroceryItems.Save(newRow);
+                    Stores.RecipeEntries.Save(newRow);
 
                     MessageBus.Instance.Publish(new ItemAssignment(newRow, ListKind.Shopping, true), typeof(RecipeItem));
                 }

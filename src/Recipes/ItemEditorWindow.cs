@@ -67,7 +67,7 @@ namespace Recipes
                     Name = itemName,
                     Notes = itemNotes,
                     Days = Item.Days,
-                    OrderFlag = Stores.fif.kgk()
+                    OrderFlag = Stores.Reminders.NextId()
                 };
 
                 // The copy and save run off the UI thread; the await resumes on the UI thread,
@@ -97,7 +97,7 @@ namespace Recipes
         {
             // Entries are read from the original plan by its Uid and re-created under the new
             // plan's Uid.
-            var copiedEntries = Stores.kkb.kgt(Item.Uid);
+            var copiedEntries = Stores.Images.FindByPath(Item.Uid);
             foreach (MealPlanEntry2 copiedEntry in copiedEntries)
             {
                 var entryToSave = new MealPlanEntry2
@@ -112,11 +112,11 @@ namespace Recipes
                     MenuUid = EditedItem.Uid
                 };
 
-                Stores.kkb.gmj(entryToSave, true);
+                Stores.Images.Save(entryToSave, true);
             }
 
             // The plan itself is saved after all its entries have been written.
-            Stores.fif.gmj(EditedItem, true);
+            Stores.Reminders.Save(EditedItem, true);
 
             // Other views are notified that the new plan exists.
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(EditedItem, ListKind.Shopping, true), typeof(MealPlan));

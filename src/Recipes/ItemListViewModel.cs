@@ -62,7 +62,7 @@ namespace Recipes
         /// </summary>
         protected override void PerformLoad()
         {
-            IEnumerable<PantryItem> readItems = Stores.PantryItems.LoadItems(Configuration);
+            IEnumerable<PantryItem> readItems = Stores.ItemLists.SearchItems(Configuration);
             var orderableCollection = new NameSortKind<PantryItem>(Configuration);
             // The group key selector is set before ProcessResults so the loaded items are grouped
             // as they are added.
@@ -112,7 +112,7 @@ namespace Recipes
 				LocationUid = Configuration.Store.Uid
 			};
 
-            Stores.PantryItems.SaveItem(CurrentItem);
+            Stores.ItemLists.Save(CurrentItem);
             MessageBus.Instance.Publish(new ItemAssignment(CurrentItem, ListKind.Shopping, true), typeof(PantryItem));
         }
 

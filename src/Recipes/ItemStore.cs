@@ -21,6 +21,6 @@ public class ItemStore : EntityRepository<SavedSearch>
         {
             { ResourceStrings.Lookup(21163), ResourceStrings.Lookup(107661) }
         };
-        return Database.Query<SavedSearch>(sql, parameters);
+        return Database.QueryMany<SavedSearch>(sql, parameters);
     }
 }

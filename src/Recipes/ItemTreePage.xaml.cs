@@ -39,7 +39,7 @@ public partial class ItemTreePage : ViewBase<ItemTreeViewModel>
         
         // The last argument turns manual reordering from the context menu off while the list is
         // sorted by name, which matches the drag rule in OnDragInitialize.
-        ReorderMenu.AttachContextMenu<Aisle2>(ItemTree, ItemContextMenu, () => viewModel?.Collection, d => Stores.Aisles.Save(d, true), () => viewModel == null || viewModel.Options.Field != CollectionSortKey.Name);
+        ReorderMenu.AttachContextMenu<Aisle2>(ItemTree, ItemContextMenu, () => viewModel?.Collection, d => Stores.Subscriptions.Save(d, true), () => viewModel == null || viewModel.Options.Field != CollectionSortKey.Name);
     }
 
     protected override void ControlLoaded(object? sender, RoutedEventArgs e)
@@ -88,7 +88,7 @@ public partial class ItemTreePage : ViewBase<ItemTreeViewModel>
     {
         if (e.NewValue is Aisle2 d)
         {
-            Stores.Aisles.Save(d, true);
+            Stores.Subscriptions.Save(d, true);
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(d, ListKind.Custom, true), typeof(Aisle2));
         }
         // Clears the new-item marker so that re-preparing the row later does not reopen the
@@ -243,7 +243,7 @@ public partial class ItemTreePage : ViewBase<ItemTreeViewModel>
             foreach (PantryItem item in list)
             {
                 item.LocationUid = target.Uid;
-                Stores.PantryItems.Save(item, true);
+                Stores.ItemLists.Save(item, true);
                 MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(item, ListKind.Custom, true), typeof(PantryItem));
             }
         });
@@ -263,7 +263,7 @@ public partial class ItemTreePage : ViewBase<ItemTreeViewModel>
             // OrderFlag is rewritten as 0..n-1 from the new visual order. Example: moving the
             // third of three to the top gives 0,1,2 for C,A,B.
             aisle.OrderFlag = (i);
-            Stores.Aisles.Save(aisle, true);
+            Stores.Subscriptions.Save(aisle, true);
         }
         e.Handled = true;
     }

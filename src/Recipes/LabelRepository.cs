@@ -13,7 +13,7 @@ public class LabelRepository() : EntityRepository<AisleTag>(ResourceStrings.Look
             [ResourceStrings.Lookup(29019)] = name
         };
         
-        return Database.FirstOrDefault<AisleTag>(sql, parameters);
+        return Database.QueryFirst<AisleTag>(sql, parameters);
     }
     
     /// <summary>
@@ -29,7 +29,7 @@ public class LabelRepository() : EntityRepository<AisleTag>(ResourceStrings.Look
             [ResourceStrings.Lookup(29076)] = prefix + ResourceStrings.Lookup(29073)
         };
         
-        return Database.Fetch<AisleTag>(sql, parameters);
+        return Database.QueryMany<AisleTag>(sql, parameters);
     }
     
     /// <summary>
@@ -44,6 +44,6 @@ public class LabelRepository() : EntityRepository<AisleTag>(ResourceStrings.Look
             [ResourceStrings.Lookup(100490)] = aisle.Uid
         };
         
-        return Database.Fetch<AisleTag>(sql, parameters);
+        return Database.QueryMany<AisleTag>(sql, parameters);
     }
 }

@@ -12,7 +12,7 @@ public class LogRepository() : RepositoryBase<TimerEntry>(ResourceStrings.Lookup
     {
         var sql = ResourceStrings.Lookup(178683);
         
-        return Database.Fetch<TimerEntry>(sql, null);
+        return Database.QueryMany<TimerEntry>(sql, null);
     }
     
     public void RecordTime()

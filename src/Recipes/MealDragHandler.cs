@@ -60,8 +60,8 @@ namespace Recipes
 				entry.RecipeUid = recipe.Uid;
 				entry.TypeUid = category.Uid;
 				entry.OriginalType = order;
-				entry.OrderFlag = Stores.MealEntries.NextId(date);
-				Stores.MealEntries.Save(entry);
+				entry.OrderFlag = Stores.Sessions.NextId(date);
+				Stores.Sessions.Save(entry);
 				MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(entry, ListKind.Shopping, true), typeof(MealPlanEntry));
 			}
 		}
@@ -74,7 +74,7 @@ namespace Recipes
 			select item.Clone())
 			{
 				entry.Date = new DateTime?(date);
-				Stores.MealEntries.Save(entry, true);
+				Stores.Sessions.Save(entry, true);
 				MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(entry, ListKind.Custom, true), typeof(MealPlanEntry));
 			}
 		}

@@ -193,7 +193,7 @@ namespace Recipes
 				ApiResponse defaultCategory = CategoryRegistry.Instance.GetDefaultCategory();
 				typeUid = ((defaultCategory != null) ? defaultCategory.Uid : null);
 			}
-			this.categories = Stores.MealTypes.GetAll();
+			this.categories = Stores.Devices.FetchAll();
 			this.RecipeCombo.ItemsSource = this.categories;
 			this.RecipeCombo.SelectedIndex = this.categories.FindIndex((ApiResponse category) => category.Uid == typeUid);
 			// OK stays disabled until the mode has what it needs: a recipe for Recipe, a template
@@ -260,7 +260,7 @@ namespace Recipes
 				if (entry == null)
 				{
 					entry = new MealPlanEntry();
-					entry.OrderFlag = Stores.MealEntries.NextId(date);
+					entry.OrderFlag = Stores.Sessions.NextId(date);
 					kind = ListKind.Shopping;
 				}
 				entry.Name = ((this.Mode == MealPlanEntry.EntryKind.Recipe) ? this.SelectedRecipe.DisplayName : text);
@@ -278,13 +278,13 @@ namespace Recipes
 				{
 					entry.Scale = null;
 				}
-				Stores.MealTypes.MarkUsed(category);
-				Stores.MealEntries.Save(entry, true);
+				Stores.Devices.Touch(category);
+				Stores.Sessions.Save(entry, true);
 				MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(entry, kind, true), typeof(MealPlanEntry));
 			}
 			else if (this.Mode == MealPlanEntry.EntryKind.Note)
 			{
-				List<MealPlanEntry2> list = Stores.MealPlanEntries.GetForPlan(this.SelectedTemplate.Uid).ToList<MealPlanEntry2>();
+				List<MealPlanEntry2> list = Stores.Images.FindByPath(this.SelectedTemplate.Uid).ToList<MealPlanEntry2>();
 				// An empty template shows a message and keeps the dialog open.
 				if (list.Count == 0)
 				{
@@ -302,7 +302,7 @@ namespace Recipes
 					// lands two days later.
 					newEntry.Date = new DateTime?(startDate.AddDays((double)(planEntry.Day - 1L)));
 					newEntry.RecipeUid = planEntry.RecipeUid;
-					newEntry.OrderFlag = Stores.MealEntries.NextId(newEntry.Date.Value);
+					newEntry.OrderFlag = Stores.Sessions.NextId(newEntry.Date.Value);
 					newEntry.TypeUid = entryCategory.Uid;
 					newEntry.OriginalType = CategoryRegistry.Instance.GetOrder(entryCategory);
 					newEntry.IsIngredient = planEntry.IsIngredient;
@@ -311,9 +311,9 @@ namespace Recipes
 					// untyped entries, even for entries that resolve their own category.
 					if (this.SelectedTemplate.HasUntypedEntries)
 					{
-						Stores.MealTypes.MarkUsed(category);
+						Stores.Devices.Touch(category);
 					}
-					Stores.MealEntries.Save(newEntry);
+					Stores.Sessions.Save(newEntry);
 					MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(newEntry, ListKind.Shopping, true), typeof(MealPlanEntry));
 				}
 			}

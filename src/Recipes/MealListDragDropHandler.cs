@@ -66,12 +66,12 @@ public class MealListDragDropHandler : DragReorderBehavior<MealPlanEntry2>
                 Name = item.DisplayName,
                 RecipeUid = item.Uid,
                 MenuUid = this.Plan.Uid,
-                OrderFlag = Stores.MealEntries.GetNextOrder(this.Plan.Uid),
+                OrderFlag = Stores.Images.NextId(this.Plan.Uid),
                 Day = position,
                 TypeUid = mealType.Uid
             };
 
-            Stores.MealEntries.Save(meal);
+            Stores.Images.Save(meal);
             MessageBus.Instance.Publish(new ItemAssignment(meal, ListKind.Shopping, true), typeof(MealPlanEntry2));
         }
     }
@@ -84,7 +84,7 @@ public class MealListDragDropHandler : DragReorderBehavior<MealPlanEntry2>
         foreach (var item in meals)
         {
             item.Day = position;
-            Stores.MealEntries.Save(item, true);
+            Stores.Images.Save(item, true);
                 
             MessageBus.Instance.Publish(new ItemAssignment(item, ListKind.Custom, true), typeof(MealPlanEntry2));
         }

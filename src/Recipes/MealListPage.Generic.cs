@@ -59,7 +59,7 @@ public abstract class MealListPage<T> : ViewBase<T>, IMealPlanView where T : Boo
 
             var typeMenuItem = ContextMenuExtensions.AddMenuItem(this.MealContextMenu, Strings.MedianText, null, null, false, false, true);
 
-            foreach (var type in Stores.MealTypes.GetAll()) {
+            foreach (var type in Stores.Devices.FetchAll()) {
                 // Each meal type item carries its type in Tag for AssignCategory, and the current
                 // type of the right-clicked meal shows as checked.
                 ContextMenuExtensions.AddMenuItem(typeMenuItem, type.DisplayName, this.AssignCategory, type, true, rightClickedMeal?.TypeUid == type.Uid, true);
@@ -87,7 +87,7 @@ public abstract class MealListPage<T> : ViewBase<T>, IMealPlanView where T : Boo
             if (selected.TypeUid != selectedType.Uid) {
                 selected.TypeUid = selectedType.Uid;
                 selected.OriginalType = CategoryRegistry.Instance.GetOrder(selectedType);
-                Stores.MealPlans.Save(selected, true);
+                Stores.Sessions.Save(selected, true);
                 MessageBus.Instance.Publish(new ItemAssignment(selected, ListKind.Custom, true), typeof(MealPlanEntry));
             }
         }
@@ -145,9 +145,9 @@ public abstract class MealListPage<T> : ViewBase<T>, IMealPlanView where T : Boo
             addMeal.TypeUid = copy.TypeUid;
             addMeal.OriginalType = copy.OriginalType;
 
-            addMeal.OrderFlag = Stores.MealPlans.GetNextOrderIndex(pasteToDate.Value);
+            addMeal.OrderFlag = Stores.Sessions.NextId(pasteToDate.Value);
 
-            Stores.MealPlans.Save(addMeal);
+            Stores.Sessions.Save(addMeal);
             MessageBus.Instance.Publish(new ItemAssignment(addMeal, ListKind.Shopping, true), typeof(MealPlanEntry));
         }
 

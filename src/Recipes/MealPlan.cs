@@ -55,7 +55,7 @@ namespace Recipes {
             get {
                 // Runs a store fetch on every read, so binding this in a list costs one query per
                 // plan.
-                return Stores.MealPlanEntries.FetchAllMenuItemRecipes(Uid).Where(ee => ee.TypeUid == null).Count() > 0;
+                return Stores.Images.FindByPath(Uid).Where(ee => ee.TypeUid == null).Count() > 0;
             }
         }
 
@@ -79,7 +79,7 @@ namespace Recipes {
         public override void DeleteEntity() {
             if (IsSynced) {
                 DeleteEntries();
-                Stores.MealPlans.Register(this);
+                Stores.Reminders.Register(this);
                 return;
             }
 
@@ -88,7 +88,7 @@ namespace Recipes {
 
         public override void DeleteEntityFromSync() {
             DeleteEntries();
-            Stores.MealPlans.Delete(this);
+            Stores.Reminders.Delete(this);
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace Recipes {
         /// so open lists can drop it.
         /// </summary>
         private void DeleteEntries() {
-            var menuItemRecipes = Stores.MealPlanEntries.FetchAllMenuItemRecipes(Uid);
+            var menuItemRecipes = Stores.Images.FindByPath(Uid);
             foreach (var m in menuItemRecipes) {
                 m.DeleteEntity();
 

@@ -124,7 +124,7 @@ namespace Recipes {
         /// </summary>
         public override void DeleteEntity() {
             if (IsSynced) {
-                Stores.MealPlanEntries.Register(this);
+                Stores.Images.Register(this);
                 return;
             }
 
@@ -132,7 +132,7 @@ namespace Recipes {
         }
 
         public override void DeleteEntityFromSync() {
-            Stores.MealPlanEntries.Delete(this);
+            Stores.Images.Delete(this);
         }
 
         public enum EntryKind {

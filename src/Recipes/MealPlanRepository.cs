@@ -14,7 +14,7 @@ public class MealPlanRepository() : ItemGrouping<PurchaseReceipt>(ResourceString
         var sql = ResourceStrings.Lookup(175911);
         var parameters = new Dictionary<string, object> { [ResourceStrings.Lookup(174229)] = productId };
         
-        return Database.FirstOrDefault<PurchaseReceipt>(sql, parameters);
+        return Database.QueryFirst<PurchaseReceipt>(sql, parameters);
     }
     
     /// <summary>
@@ -41,7 +41,7 @@ public class MealPlanRepository() : ItemGrouping<PurchaseReceipt>(ResourceString
     {
         var sql = ResourceStrings.Lookup(172350);
         
-        return Database.Fetch<PurchaseReceipt>(sql, null).ToList();
+        return Database.QueryMany<PurchaseReceipt>(sql, null).ToList();
     }
     
     /// <summary>

@@ -77,7 +77,7 @@ namespace Recipes
                 // A plan is created only here, when no plan was loaded, which is the state
                 // ClearMenu leaves behind. It takes the next order flag from the store.
                 menu = new MealPlan();
-                menu.OrderFlag = Stores.Menus.NextOrderFlag();
+                menu.OrderFlag = Stores.Reminders.NextId();
                 event_type = ListKind.Shopping;
             }
 
@@ -89,7 +89,7 @@ namespace Recipes
 
             // The plan is saved before the message is published so that listeners reading the
             // store see the new values.
-            Stores.Menus.Save(menu, true);
+            Stores.Reminders.Save(menu, true);
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(menu, event_type, true), typeof(MealPlan));
 
             ShowViewer();
@@ -200,7 +200,7 @@ namespace Recipes
 
             RadMenuItem color_Menu_Item = ContextMenuExtensions.AddMenuItem(contextMenu, Strings.MedianText, null, null, false, false, true);
 
-            foreach (ApiResponse color in Stores.MealTypes.GetAll())
+            foreach (ApiResponse color in Stores.Devices.FetchAll())
             {
                 // The Tag carries the meal type. Its check mark follows the entry under the mouse,
                 // not the whole selection.
@@ -264,7 +264,7 @@ namespace Recipes
                 if (day.TypeUid != color_input?.Uid)
                 {
                     day.TypeUid = color_input?.Uid;
-                    Stores.MenuEntries.Save(day, true);
+                    Stores.Images.Save(day, true);
                     MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(day, ListKind.Custom, true), typeof(MealPlanEntry2));
                 }
             }
@@ -283,7 +283,7 @@ namespace Recipes
                 if (day.Day != day_count)
                 {
                     day.Day = day_count;
-                    Stores.MenuEntries.Save(day, true);
+                    Stores.Images.Save(day, true);
                     MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(day, ListKind.Custom, true), typeof(MealPlanEntry2));
                 }
             }
@@ -420,7 +420,7 @@ namespace Recipes
             if (Menu == null) { return; }
             // The filter is scoped to the current plan, so only its entries are returned.
             QueryOptions.Store = Menu;
-            var days = Stores.MenuEntries.Query(QueryOptions);
+            var days = Stores.Images.Search(QueryOptions);
             var c = new ServingSectionedList(QueryOptions);
             c.Servings = Menu;
             // Entries are grouped by their DayTitle, one group per day title.

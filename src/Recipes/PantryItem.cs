@@ -198,7 +198,7 @@ namespace Recipes {
         /// </summary>
         public override void DeleteEntity() {
             if (IsSynced) {
-                Stores.PantryItems.Register(this);
+                Stores.ItemLists.Register(this);
                 return;
             }
 
@@ -206,7 +206,7 @@ namespace Recipes {
         }
 
         public override void DeleteEntityFromSync() {
-            Stores.PantryItems.Delete(this);
+            Stores.ItemLists.Delete(this);
         }
     }
 }

@@ -46,13 +46,13 @@ internal class PantryService
         location.OrderFlag = 0L;
         location.IsDefault = true;
         location.Status = ResourceStrings.Lookup(19728);
-        Stores.PantryLocations.Save(location);
+        Stores.Subscriptions.Save(location);
         return location;
     }
 
     public Aisle2 GetOrCreateDefaultLocation()
     {
-        Aisle2 location = Stores.PantryLocations.GetDefaultLocation();
+        Aisle2 location = Stores.Subscriptions.FindSubscription();
         if (location == null)
         {
             location = this.CreateDefaultLocation();
@@ -65,7 +65,7 @@ internal class PantryService
         string uid = AppSettings2.LastViewedPantryLocation2;
         if (uid != null)
         {
-            Aisle2 location = Stores.PantryLocations.Find(uid);
+            Aisle2 location = Stores.Subscriptions.FindByName(uid);
             if (location != null && location.Status != ResourceStrings.Lookup(19720))
             {
                 return location;
@@ -79,7 +79,7 @@ internal class PantryService
         string uid = AppSettings2.LastUsedPantryLocation2;
         if (uid != null)
         {
-            Aisle2 location = Stores.PantryLocations.Find(uid);
+            Aisle2 location = Stores.Subscriptions.FindByName(uid);
             if (location != null && location.Status != ResourceStrings.Lookup(19712))
             {
                 // Even when the recorded location is valid, the final choice is deferred to
@@ -95,7 +95,7 @@ internal class PantryService
         if (this.groups == null)
         {
             StockFilter filter = new StockFilter();
-            IEnumerable<PantryItem> items = Stores.PantryItems.Query(filter);
+            IEnumerable<PantryItem> items = Stores.ItemLists.SearchItems(filter);
             this.groups = new Dictionary<PantryItem, IngredientGroup2<PantryItem>>();
             foreach (PantryItem item in items)
             {
@@ -229,7 +229,7 @@ internal class PantryService
         IngredientFilter filter = new IngredientFilter();
         filter.Unit = list;
         filter.Presence = (purchased ? ConflictPolicy.KeepRemote : ConflictPolicy.Merge);
-        IEnumerable<RecipeItem> items = Stores.RecipeItems.Query(filter);
+        IEnumerable<RecipeItem> items = Stores.RecipeEntries.Search(filter);
         EntityListModel model = new EntityListModel(filter);
         model.ProcessResults(items);
         List<IngredientGroup2<RecipeItem>> groups = model.GetAllEntries();
@@ -251,7 +251,7 @@ internal class PantryService
             item.AisleName = group.FirstAisleName;
             item.LocationUid = location.Uid;
             item.Notes = group.Instruction;
-            Stores.PantryItems.Save(item);
+            Stores.ItemLists.Save(item);
             MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(item, ListKind.Shopping, true), typeof(PantryItem));
             // When not copying, the pantry item is saved before the list items are deleted, so a
             // failure in between leaves the items on both sides.

@@ -276,7 +276,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
          || this.editSnapshot[ResourceStrings.Lookup(92688)] != _item.Ingredient
          || this.editSnapshot[ResourceStrings.Lookup(92679)] != _item.Notes)
         {
-            Stores.PantryItems.Save(_item, true);
+            Stores.ItemLists.Save(_item, true);
             MessageBus.Instance.Publish(new ItemAssignment(_item, ListKind.Custom, true), typeof(PantryItem));
         }
 
@@ -301,7 +301,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     {
         if (((FrameworkElement)sender).DataContext is ItemViewModel model)
         {
-            Stores.PantryItems.Save(model.Item, true);
+            Stores.ItemLists.Save(model.Item, true);
             MessageBus.Instance.Publish(new ItemAssignment(model.Item, ListKind.Custom, true), typeof(PantryItem));
         }
     }
@@ -337,10 +337,10 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
             ContextMenuExtensions.AddMenuItem(this.contextMenu, Strings.MarinadeText, this.OnDeleteClick, null, false, false, true);
             ContextMenuExtensions.AddSeparator(this.contextMenu);
             var _move = ContextMenuExtensions.AddMenuItem(this.contextMenu, Strings.ImageCountText, null, null, false, false, true);
-            foreach (Aisle _aisle in Stores.Aisles.GetAll())
+            foreach (Aisle _aisle in Stores.Identities.FetchAll())
                 ContextMenuExtensions.AddMenuItem(_move, _aisle.DisplayName, this.OnMoveToAisleClick, _aisle, true, _focused?.AisleUid == _aisle.Uid, true);
             var _assign = ContextMenuExtensions.AddMenuItem(this.contextMenu, Strings.RecipeTitleText, null, null, false, false, true);
-            var _locations = Stores.Locations.GetAll();
+            var _locations = Stores.Subscriptions.FetchSubscriptions();
             foreach (Aisle2 _location in _locations)
             {
                 // A location counts as current when it matches the item's LocationUid, or when it
@@ -376,7 +376,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
             {
                 _.AisleUid = _aisle.Uid;
                 _.AisleName = _aisle.Name;
-                Stores.PantryItems.Save(_, true);
+                Stores.ItemLists.Save(_, true);
                 MessageBus.Instance.Publish(new ItemAssignment(_, ListKind.Custom, true), typeof(PantryItem));
                 GroceryService.Instance.AssignIngredientAisle(_.Ingredient, _aisle);
             }
@@ -400,7 +400,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
             if (_.LocationUid != _target.Uid)
             {
                 _.LocationUid = _target.Uid;
-                Stores.PantryItems.Save(_, true);
+                Stores.ItemLists.Save(_, true);
                 MessageBus.Instance.Publish(new ItemAssignment(_, ListKind.Custom, true), typeof(PantryItem));
             }
         }
@@ -434,7 +434,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
             // The clone takes every listed field except identity. Only LocationUid changes, so
             // aisle and dates match the source.
             var _cloned = new PantryItem { InStock = _item.InStock, Quantity = _item.Quantity, Ingredient = _item.Ingredient, Notes = _item.Notes, PurchaseDate = _item.PurchaseDate, HasExpiration = _item.HasExpiration, ExpirationDate = _item.ExpirationDate, AisleUid = _item.AisleUid, AisleName = _item.AisleName, LocationUid = _target.Uid };
-            Stores.PantryItems.Save(_cloned);
+            Stores.ItemLists.Save(_cloned);
             // Copies are published with the Shopping kind, unlike edits, which use Custom.
             MessageBus.Instance.Publish(new ItemAssignment(_cloned, ListKind.Shopping, true), typeof(PantryItem));
         }

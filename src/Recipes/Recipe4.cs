@@ -393,7 +393,7 @@ namespace Recipes
             // Also removes the image folder and the nutrition record, which the synced branch of
             // DeleteEntity leaves in place.
             ImageService.Instance.DeleteFolderByKey(Uid);
-            Stores.RecipeNutritionStore.DeleteByRecipeUid(Uid);
+            Stores.Settings.DeleteSetting(Uid);
             Stores.MealGroupService.Remove(this);
         }
 
@@ -408,24 +408,24 @@ namespace Recipes
 
         private void DeleteLocalReferencingBookmarks()
         {
-            var bookmarks = Stores.MealPlanEntryStore.GetByRecipeUid(Uid);
+            var bookmarks = Stores.Sessions.FindByToken(Uid);
             foreach (var bookmark in bookmarks)
             {
                 // The recipe name is copied onto each entry before the link is cleared, so the
                 // meal plan still shows a title after the recipe is gone.
                 bookmark.Name = Name;
                 bookmark.RecipeUid = null;
-                Stores.MealPlanEntryStore.Save(bookmark, true);
+                Stores.Sessions.Save(bookmark, true);
                 // Publishing after each save lets listeners refresh each entry that was unlinked.
                 MessageBus.Instance.Publish(new ItemAssignment(bookmark, ListKind.Custom, true), typeof(MealPlanEntry));
             }
 
-            var localRecipesReferencingThis = Stores.MenuEntryStore.GetByRecipeUid(Uid);
+            var localRecipesReferencingThis = Stores.Images.FindByName2(Uid);
             foreach (var localRecipeReferencingThis in localRecipesReferencingThis)
             {
                 localRecipeReferencingThis.Name = Name;
                 localRecipeReferencingThis.RecipeUid = null;
-                Stores.MenuEntryStore.Save(localRecipeReferencingThis, true);
+                Stores.Images.Save(localRecipeReferencingThis, true);
                 MessageBus.Instance.Publish(new ItemAssignment(localRecipeReferencingThis, ListKind.Custom, true), typeof(MealPlanEntry2));
             }
         }
@@ -505,7 +505,7 @@ namespace Recipes
 
             // The extra map is added only when a nutrition record exists for this recipe, so the
             // key is absent otherwise.
-            var recipeExtraPhotoInfo = Stores.RecipeNutritionStore.FindByRecipeUid(Uid);
+            var recipeExtraPhotoInfo = Stores.Settings.FindSettingByKey(Uid);
             if (recipeExtraPhotoInfo != null)
             {
                 ret.Add(ResourceStrings.Lookup(23221), recipeExtraPhotoInfo.ToValueMap());

@@ -57,7 +57,7 @@ public partial class RecipeAisleDialog : DialogWindow
 		OkButton.Content = IsEditMode ? Strings.CountText : Strings.RatioText;
 
 		Aisle2 targetItem = PantryService.Instance.GetSelectedLocationOrDefault();
-		shoppingLists = Stores.Locations.GetLocations().ToList();
+		shoppingLists = Stores.Subscriptions.FetchSubscriptions().ToList();
 		selectNotifyComboBox = true;
 		// Access is checked with no current location, so no entry is exempt the way the item's own
 		// location is in the ingredient editor.

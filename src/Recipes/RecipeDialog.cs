@@ -72,7 +72,7 @@ namespace Recipes
 			if (this.Recipe == null)
 			{
 				this.Recipe = new ApiResponse();
-				this.Recipe.OrderFlag = Stores.MealTypes.NextId();
+				this.Recipe.OrderFlag = Stores.Devices.NextId();
 				kind = ListKind.Shopping;
 			}
 			// The name is written only when it differs from the displayed name.
@@ -89,7 +89,7 @@ namespace Recipes
 				TimeSpan valueOrDefault = selectedTime.GetValueOrDefault();
 				this.Recipe.ExportTime = (long)valueOrDefault.TotalSeconds;
 			}
-			Stores.MealTypes.Save(this.Recipe, true);
+			Stores.Devices.Save(this.Recipe, true);
 			MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(this.Recipe, kind, true), typeof(ApiResponse));
 			base.DialogResult = new bool?(true);
 			base.Close();

@@ -95,7 +95,7 @@ namespace Recipes
 
     private void LoadNutrition()
     {
-      originalNutrition = Stores.NutrientSets.FindByRecipeUid(Data.Uid);
+      originalNutrition = Stores.Settings.GetSettingValue(Data.Uid);
       // Nutrition is a clone, so edits do not alter originalNutrition, which SaveAsync compares
       // against.
       Nutrition = originalNutrition?.Clone();
@@ -394,7 +394,7 @@ namespace Recipes
       if (!new HashSet<string>(source).SetEquals(enumerable)) {
         return true;
       }
-      var vQ = b != null ? Stores.NutrientSets.FindByRecipeUid(b.Uid) : null;
+      var vQ = b != null ? Stores.Settings.GetSettingValue(b.Uid) : null;
       if (!NutrientSet.AreEqual(Nutrition, vQ)) {
         return true;
       }
@@ -465,7 +465,7 @@ namespace Recipes
       result.Data.Directions = a.Directions;
       result.Data.Notes = a.Notes;
       result.Data.NutritionalInfo = a.NutritionalInfo;
-      result.Nutrition = Stores.NutrientSets.FindByRecipeUid(a.Uid);
+      result.Nutrition = Stores.Settings.GetSettingValue(a.Uid);
       result.Data.PrepTime = a.PrepTime;
       result.Data.CookTime = a.CookTime;
       result.Data.TotalTime = a.TotalTime;
@@ -589,7 +589,7 @@ namespace Recipes
       // then refreshed so a second save does not write it again.
       if (!NutrientSet.AreEqual(Nutrition, originalNutrition))
       {
-        Stores.NutrientSets.Save(Data.Uid, Nutrition);
+        Stores.Settings.SetSetting(Data.Uid, Nutrition);
         originalNutrition = Nutrition?.Clone();
       }
       

@@ -622,7 +622,7 @@ namespace Recipes
 
             // The nutrient keys are merged into the top-level model, so a nutrient key that
             // matches a key set earlier replaces that value.
-            var nutrients = Stores.NutrientSets.ForRecipe(source.Uid);
+            var nutrients = Stores.Settings.GetSettingValue(source.Uid);
             if (nutrients != null)
             {
                 result[ResourceStrings.Lookup(183374)] = true;

@@ -929,7 +929,7 @@ namespace Recipes
             // Saved bookmarks
             var filter = new TextFilter { Field = (LinkKind) AppSettings2.BookmarkSortOrder2 };
             // Bookmarks are listed in the order of the user's saved sort setting.
-            IEnumerable<Bookmark> bookmarks = Stores.Bookmarks.Fetch(filter);
+            IEnumerable<Bookmark> bookmarks = Stores.Searches.Search(filter);
             var template = (DataTemplate) FindResource(ResourceStrings.Lookup(181860));
             foreach (var bookmark in bookmarks) {
                 ContextMenuExtensions.AddMenuItem(menu, bookmark.Title, BookmarkClick, bookmark.Url, false, false, true).HeaderTemplate = template;

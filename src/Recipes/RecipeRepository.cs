@@ -79,7 +79,7 @@ public class RecipeRepository() : EntityRepository<RecipeItem>(ResourceStrings.L
                 break;
         }
 
-        return Database.Fetch<RecipeItem>(sql, parameters);
+        return Database.QueryMany<RecipeItem>(sql, parameters);
     }
 
     public long NextId(string key)
@@ -89,7 +89,7 @@ public class RecipeRepository() : EntityRepository<RecipeItem>(ResourceStrings.L
         
         // Returns one more than the result scoped to key, for example 7 becomes 8. A null result
         // returns 0.
-        var max = Database.ExecuteScalar<long?>(sql, parameters);
+        var max = Database.QueryScalar<long?>(sql, parameters);
         if (max.HasValue)
         {
             return max.Value + 1;
@@ -108,7 +108,7 @@ public class RecipeRepository() : EntityRepository<RecipeItem>(ResourceStrings.L
             [ResourceStrings.Lookup(119520)] = ResourceStrings.Lookup(119451)
         };
         
-        return Database.Fetch<string>(sql, parameters);
+        return Database.QueryMany<string>(sql, parameters);
     }
 
     /// <summary>
@@ -126,7 +126,7 @@ public class RecipeRepository() : EntityRepository<RecipeItem>(ResourceStrings.L
             [ResourceStrings.Lookup(119086)] = list.Uid
         };
 
-        return Database.Fetch<string>(sql, parameters);
+        return Database.QueryMany<string>(sql, parameters);
     }
     
     public IEnumerable<RecipeItem> ListForUser(Aisle aisle)
@@ -139,6 +139,6 @@ public class RecipeRepository() : EntityRepository<RecipeItem>(ResourceStrings.L
             [ResourceStrings.Lookup(129368)] = aisle.Uid
         };
         
-        return Database.Fetch<RecipeItem>(sql, parameters);
+        return Database.QueryMany<RecipeItem>(sql, parameters);
     }
 }

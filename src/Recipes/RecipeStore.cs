@@ -21,14 +21,14 @@ public class RecipeStore : EntityRepository<Recipe4>
         var sql = ResourceStrings.Lookup(22736) + isAuto;
         // Rows pass through FlagItems before they are returned; SearchRecipeSummaries returns rows
         // without this step.
-        return ItemFlagExtensions.FlagItems(Database.Query<Recipe4>(sql, parameters));
+        return ItemFlagExtensions.FlagItems(Database.QueryMany<Recipe4>(sql, parameters));
     }
 
     public IEnumerable<Recipe4> SearchRecipesAlt(RecipeFilter3 filter)
     {
         (var isAuto, var parameters) = BuildSearchQuery(filter);
         var sql = ResourceStrings.Lookup(21793) + isAuto;
-        return ItemFlagExtensions.FlagItems(Database.Query<Recipe4>(sql, parameters));
+        return ItemFlagExtensions.FlagItems(Database.QueryMany<Recipe4>(sql, parameters));
     }
 
     public Recipe4 GetRecipeByUid(string uid)
@@ -67,14 +67,14 @@ public class RecipeStore : EntityRepository<Recipe4>
             parameters[ResourceStrings.Lookup(25425)] = cookbook.Uid;
         }
 
-        return ItemFlagExtensions.FlagItems(Database.Query<Recipe4>(sql, parameters));
+        return ItemFlagExtensions.FlagItems(Database.QueryMany<Recipe4>(sql, parameters));
     }
 
     public IEnumerable<Recipe4> SearchRecipeSummaries(RecipeFilter3 filter)
     {
         (var isAuto, var parameters) = BuildSearchQuery(filter);
         var sql = ResourceStrings.Lookup(25410) + isAuto;
-        return Database.Query<Recipe4>(sql, parameters);
+        return Database.QueryMany<Recipe4>(sql, parameters);
     }
 
     public int CountRecipes()
@@ -402,7 +402,7 @@ public class RecipeStore : EntityRepository<Recipe4>
         var parameters = new Dictionary<string, object>();
         // Returns every cookbook-filtered row; an empty cookbook list adds no cookbook condition.
         var sql = BuildCookbookFilter(cookbooks, parameters);
-        return Database.Query<Recipe4>(sql, parameters).ToList();
+        return Database.QueryMany<Recipe4>(sql, parameters).ToList();
     }
 
     public static string BuildCookbookFilter(List<Paprika.Shared.Models.Cookbook> cookbookList, Dictionary<string, object> parameters)
@@ -448,7 +448,7 @@ public class RecipeStore : EntityRepository<Recipe4>
             { ResourceStrings.Lookup(186206), limit }
         };
 
-        return Database.Query<Recipe4>(sql, parameters).ToList();
+        return Database.QueryMany<Recipe4>(sql, parameters).ToList();
     }
 
     public bool UpdateRecipeDetails(Recipe4 recipe)
@@ -473,7 +473,7 @@ public class RecipeStore : EntityRepository<Recipe4>
     public List<Recipe4> GetAllRecipes()
     {
         var sql = ResourceStrings.Lookup(186106);
-        return ItemFlagExtensions.FlagItems(Database.Query<Recipe4>(sql, null)).ToList();
+        return ItemFlagExtensions.FlagItems(Database.QueryMany<Recipe4>(sql, null)).ToList();
     }
 
     public List<string> GetRecipeCategories(Recipe4 recipe)
@@ -484,7 +484,7 @@ public class RecipeStore : EntityRepository<Recipe4>
             { ResourceStrings.Lookup(185702), recipe.Uid }
         };
 
-        return Database.Query<string>(sql, parameters).ToList();
+        return Database.QueryMany<string>(sql, parameters).ToList();
     }
 
     public bool IsRecipeDeleted(Recipe4 recipe)

@@ -22,7 +22,7 @@ namespace Recipes
 
             // Context-menu reordering saves each moved aisle through the same store call used by
             // rename and drag.
-            ReorderMenu.AttachContextMenu(RecipeTree, TreeContextMenu, GetCollection, item => Stores.AisleStore.Save(item, true), null);
+            ReorderMenu.AttachContextMenu(RecipeTree, TreeContextMenu, GetCollection, item => Stores.Identities.Save(item, true), null);
         }
 
         protected override void ControlLoaded(object sender, System.Windows.RoutedEventArgs e)
@@ -41,7 +41,7 @@ namespace Recipes
             // every case, so OnItemPrepared stops starting edits.
             if (e.NewValue is Aisle grocery)
             {
-                Stores.AisleStore.Save(grocery, true);
+                Stores.Identities.Save(grocery, true);
                 MessageBus.Instance.Publish(new ItemAssignment(grocery, ListKind.Custom, true), typeof(Aisle));
             }
             viewModel.SelectedItem = null;
@@ -144,7 +144,7 @@ namespace Recipes
                 {
                     Aisle temp = items[i] as Aisle;
                     temp.OrderFlag = i;
-                    Stores.AisleStore.Save(temp, true);
+                    Stores.Identities.Save(temp, true);
                 }
             }
             e.Handled = true;
@@ -178,7 +178,7 @@ namespace Recipes
 
         protected override void PerformLoad()
         {
-            IEnumerable<Aisle> names = Stores.AisleStore.Find(Repository);
+            IEnumerable<Aisle> names = Stores.Identities.Fetch(Repository);
             NameSortKind<Aisle> CategoryGroups = new NameSortKind<Aisle>(Repository);
             CategoryGroups.ProcessResults(names);
             Collection = CategoryGroups;
@@ -192,9 +192,9 @@ namespace Recipes
         {
             Aisle item = new Aisle();
             item.Name = Strings.BestText;
-            item.OrderFlag = Stores.AisleStore.NextOrderFlag();
+            item.OrderFlag = Stores.Identities.NextId();
 
-            Stores.AisleStore.Save(item, true);
+            Stores.Identities.Save(item, true);
             MessageBus.Instance.Publish(new ItemAssignment(item, ListKind.Shopping, false), typeof(Aisle));
             SelectedItem = item;
         }

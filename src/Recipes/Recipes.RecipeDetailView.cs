@@ -312,7 +312,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
         var servings = Recipe.ScaledServings(false);
         ServingsText.Text = servings;
 
-        var created = Stores.RecipeHistory.GetCreatedDate(recipe);
+        var created = Stores.Sessions.FindLastUsed(recipe);
         if (created.HasValue)
             DateText.Text = created.Value.ToShortDateString();
 
@@ -420,7 +420,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
         {
             // Nutrients are cached so ApplyRecipeUpdate can tell whether nutrition changed without
             // a recipe field changing.
-            nutrients = Stores.Nutrition.GetNutrients(recipe.Uid);
+            nutrients = Stores.Settings.GetSettingValue(recipe.Uid);
             html = RecipeExporter.BuildRecipeBody(recipe, true, pinInfo.Kind, photos, nutrients);
         }
         ingredientsView.LoadPage(html, PhotoBasePath);
@@ -513,7 +513,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
         if (previous.OnFavorites != updated.OnFavorites) UpdateFavoriteIcons();
         // Ingredients re-render on any field that feeds them, including a nutrition change found
         // only by reloading nutrients.
-        if (previous.Ingredients != updated.Ingredients || previous.Scale != updated.Scale || previous.NutritionalInfo != updated.NutritionalInfo || !NutrientSet.AreEqual(nutrients, Stores.Nutrition.GetNutrients(updated.Uid)))
+        if (previous.Ingredients != updated.Ingredients || previous.Scale != updated.Scale || previous.NutritionalInfo != updated.NutritionalInfo || !NutrientSet.AreEqual(nutrients, Stores.Settings.GetSettingValue(updated.Uid)))
         {
             UpdateCategoryInfo();
             RenderIngredients();

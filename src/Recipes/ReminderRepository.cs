@@ -24,6 +24,6 @@ public class ReminderRepository() : EntityRepository<MealPlan>(ResourceStrings.L
                 break;
         }
         
-        return Database.Fetch<MealPlan>(sql, parameters);
+        return Database.QueryMany<MealPlan>(sql, parameters);
     }
 }

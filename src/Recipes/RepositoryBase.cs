@@ -11,7 +11,7 @@ public abstract class RepositoryBase<T>(string table) : ItemGrouping<T>(table) w
 {
     /// <summary>
     /// Loads a single row by primary key; what happens when no row matches is up to
-    /// Database.Single.
+    /// Database.QuerySingle.
     /// </summary>
     public T GetById(long id)
     {
@@ -21,7 +21,7 @@ public abstract class RepositoryBase<T>(string table) : ItemGrouping<T>(table) w
             [ResourceStrings.Lookup(18408)] = id
         };
         
-        return Database.Single<T>(sql, parameters);
+        return Database.QuerySingle<T>(sql, parameters);
     }
     
     /// <summary>
@@ -59,7 +59,7 @@ public abstract class RepositoryBase<T>(string table) : ItemGrouping<T>(table) w
         
         // The scalar the statement returns is written back as the new Id. After this, Save on the
         // same entity goes to Update.
-        entity.Id = Database.ExecuteScalar<long>(sql, entity);
+        entity.Id = Database.QueryScalar<long>(sql, entity);
     }
     
     public void Update(T entity)

@@ -102,7 +102,7 @@ namespace Recipes
         {
             if (IsSynced)
             {
-                Stores.SavedSearchMapper.MarkPendingDeletion(this);
+                Stores.Items.Register(this);
             }
             else
             {
@@ -112,7 +112,7 @@ namespace Recipes
 
         public override void DeleteEntityFromSync()
         {
-            Stores.SavedSearchMapper.Delete(this);
+            Stores.Items.Delete(this);
         }
     }
 }

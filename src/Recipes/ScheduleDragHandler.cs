@@ -38,8 +38,8 @@ namespace Recipes
 				entry.RecipeUid = recipe.Uid;
 				entry.TypeUid = category.Uid;
 				entry.OriginalType = order;
-				entry.OrderFlag = Stores.MealEntries.NextId(this.DropDate);
-				Stores.MealEntries.Save(entry);
+				entry.OrderFlag = Stores.Sessions.NextId(this.DropDate);
+				Stores.Sessions.Save(entry);
 				MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(entry, ListKind.Shopping, true), typeof(MealPlanEntry));
 			}
 		}
@@ -54,7 +54,7 @@ namespace Recipes
 			{
 				entry.TypeUid = category.Uid;
 				entry.OriginalType = order;
-				Stores.MealEntries.Save(entry, true);
+				Stores.Sessions.Save(entry, true);
 				MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(entry, ListKind.Custom, true), typeof(MealPlanEntry));
 			}
 		}

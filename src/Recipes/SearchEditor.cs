@@ -74,7 +74,7 @@ public class SearchEditor
         SavedSearch search = null;
         if (Identifier != null)
         {
-            search = Stores.SavedSearches.FindByUid(Identifier);
+            search = Stores.Items.FindByName(Identifier);
         }
 
         // A missing stored copy, even with an Identifier set, is saved as a new entry at the next
@@ -83,13 +83,13 @@ public class SearchEditor
         if (isNew)
         {
             search = new SavedSearch();
-            search.OrderFlag = Stores.SavedSearches.NextOrderFlag();
+            search.OrderFlag = Stores.Items.NextId();
         }
 
         search.Name = Name?.Trim() ?? "";
         search.ParsedRules = Criteria;
         search.SortOrder = SinceDate?.Encoded;
-        Stores.SavedSearches.Save(search, true);
+        Stores.Items.Save(search, true);
         MessageBus.Instance.Publish(new ItemAssignment(search, isNew ? ListKind.Added : ListKind.Custom, true), typeof(SavedSearch));
         // Identifier and baseline are set only after the store save, so a throwing save leaves the
         // editor unsaved.
@@ -101,7 +101,7 @@ public class SearchEditor
 
     public void Reload()
     {
-        Entries = Stores.SavedSearches.GetAll(false)
+        Entries = Stores.Items.ListAll(false)
             .Where(x => x.Status != ResourceStrings.Lookup(63699))
             .OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
@@ -127,7 +127,7 @@ public class SearchEditor
             return;
 
         a.Name = name;
-        Stores.SavedSearches.Save(a, true);
+        Stores.Items.Save(a, true);
         MessageBus.Instance.Publish(new ItemAssignment(a, ListKind.Custom, true), typeof(SavedSearch));
         if (Identifier == a.Uid)
         {

@@ -241,7 +241,7 @@ namespace Recipes
                 // Linked records are moved before the aisle is marked, so they never reference an
                 // aisle already flagged as deleted.
                 ReassignToDefaultAisle();
-                Stores.Aisles.MarkDeleted(this);
+                Stores.Identities.Register(this);
                 return;
             }
 
@@ -256,7 +256,7 @@ namespace Recipes
             // Reassignment runs before the record is removed, while this aisle can still be used
             // to look up its linked records.
             ReassignToDefaultAisle();
-            Stores.Aisles.Delete(this);
+            Stores.Identities.Delete(this);
         }
 
         /// <summary>
@@ -268,31 +268,31 @@ namespace Recipes
             // moved items even if it did not exist yet.
             Aisle default_aisle = GroceryService.Instance.GetOrCreateDefaultAisle();
 
-            foreach (RecipeItem menug in Stores.GroceryItems.GetByAisle(this))
+            foreach (RecipeItem menug in Stores.RecipeEntries.ListForUser(this))
             {
                 // Both the name and the UID are overwritten. The name is a copy used as a fallback
                 // when the UID does not resolve, so leaving the old name would show a deleted
                 // aisle.
                 menug.AisleName = default_aisle.Name;
                 menug.AisleUid = default_aisle.Uid;
-                Stores.GroceryItems.Update(menug, true);
+                Stores.RecipeEntries.Save(menug, true);
                 MessageBus.Instance.Publish(new ItemAssignment(menug, ListKind.Custom, true), typeof(RecipeItem));
             }
 
-            foreach (PantryItem menug in Stores.PantryItems.GetByAisle(this))
+            foreach (PantryItem menug in Stores.ItemLists.GetItem(this))
             {
                 menug.AisleName = default_aisle.Name;
                 menug.AisleUid = default_aisle.Uid;
-                Stores.PantryItems.Update(menug, true);
+                Stores.ItemLists.Save(menug, true);
                 MessageBus.Instance.Publish(new ItemAssignment(menug, ListKind.Custom, true), typeof(PantryItem));
             }
 
             // Aisle tags are unlinked by setting their UID to null instead of being moved to the
             // default aisle, unlike grocery and pantry items.
-            foreach (AisleTag menug in Stores.AisleTags.GetByAisle(this))
+            foreach (AisleTag menug in Stores.Labels.ListForUser(this))
             {
                 menug.AisleUid = null;
-                Stores.AisleTags.Update(menug, true);
+                Stores.Labels.Save(menug, true);
                 MessageBus.Instance.Publish(new ItemAssignment(menug, ListKind.Custom, true), typeof(AisleTag));
             }
         }
@@ -345,7 +345,7 @@ namespace Recipes
             // Synced tags are only marked deleted; unsynced ones are removed directly.
             if (IsSynced) // if sync
             {
-                Stores.AisleTags.MarkDeleted(this);
+                Stores.Labels.Register(this);
                 return;
             }
 
@@ -354,7 +354,7 @@ namespace Recipes
 
         public override void DeleteEntityFromSync()
         {
-            Stores.AisleTags.Delete(this);
+            Stores.Labels.Delete(this);
         }
     }
 
@@ -653,7 +653,7 @@ namespace Recipes
             // never reached the server and are removed directly.
             if (IsSynced)
             {
-                Stores.GroceryItems.MarkDeleted(this);
+                Stores.RecipeEntries.Register(this);
                 return;
             }
 
@@ -665,7 +665,7 @@ namespace Recipes
         /// </summary>
         public override void DeleteEntityFromSync()
         {
-            Stores.GroceryItems.Delete(this);
+            Stores.RecipeEntries.Delete(this);
         }
 
         /// <summary>
@@ -844,7 +844,7 @@ namespace Recipes
             if (IsSynced)
             {
                 DeleteItems();
-                Stores.ItemLists.MarkDeleted(this);
+                Stores.Categories.Register(this);
                 return;
             }
 
@@ -857,7 +857,7 @@ namespace Recipes
         public override void DeleteEntityFromSync()
         {
             DeleteItems();
-            Stores.ItemLists.Delete(this);
+            Stores.Categories.Delete(this);
         }
 
         /// <summary>
@@ -870,7 +870,7 @@ namespace Recipes
             IngredientFilter conds = new IngredientFilter();
             conds.Unit = this;
 
-            foreach (RecipeItem menug in Stores.GroceryItems.Query(conds))
+            foreach (RecipeItem menug in Stores.RecipeEntries.Search(conds))
             {
                 // Each item runs its own delete, so a synced item is marked deleted and an
                 // unsynced one is removed, independent of how the list itself is deleted.
@@ -1150,7 +1150,7 @@ namespace Recipes
             // unsynced ones from the store.
             if (IsSynced)
             {
-                Stores.MealPlanEntries.MarkDeleted(this);
+                Stores.Sessions.Register(this);
                 return;
             }
 
@@ -1162,7 +1162,7 @@ namespace Recipes
         /// </summary>
         public override void DeleteEntityFromSync()
         {
-            Stores.MealPlanEntries.Delete(this);
+            Stores.Sessions.Delete(this);
         }
 
         /// <summary>
@@ -1472,7 +1472,7 @@ namespace Recipes
             if (IsSynced)
             {
                 ClearTypeLinks();
-                Stores.MealTypes.MarkDeleted(this);
+                Stores.Devices.Register(this);
                 return;
             }
 
@@ -1485,7 +1485,7 @@ namespace Recipes
         public override void DeleteEntityFromSync()
         {
             ClearTypeLinks();
-            Stores.MealTypes.Delete(this);
+            Stores.Devices.Delete(this);
         }
 
         /// <summary>
@@ -1495,23 +1495,23 @@ namespace Recipes
         {
             // Every entry of this type is detached before the type itself is deleted or marked
             // deleted, so no entry is left pointing at a removed type UID.
-            foreach (MealPlanEntry misehi in Stores.MealPlanEntries.GetByType(this))
+            foreach (MealPlanEntry misehi in Stores.Sessions.ListForDevice(this))
             {
                 // Null, not an empty string, marks an entry with no type; the same rule applies to
                 // the second store below.
                 misehi.TypeUid = null;        // Meal plans need to have null, not empty strings
                 // Each entry is saved with the second argument true; the same call form is used
                 // for every cascaded update in this file.
-                Stores.MealPlanEntries.Update(misehi, true);
+                Stores.Sessions.Save(misehi, true);
                 MessageBus.Instance.Publish(new ItemAssignment(misehi, ListKind.Custom, true));
             }
 
             // The type is linked from a second store of entries as well, and both stores must be
             // cleared or one of them keeps the stale UID.
-            foreach (MealPlanEntry2 mimenueh in Stores.MenuEntries.GetByType(this))
+            foreach (MealPlanEntry2 mimenueh in Stores.Images.ListForDevice(this))
             {
                 mimenueh.TypeUid = null;        // Meal plans need to have null, not empty strings
-                Stores.MenuEntries.Update(mimenueh, true);
+                Stores.Images.Save(mimenueh, true);
                 MessageBus.Instance.Publish(new ItemAssignment(mimenueh, ListKind.Custom, true));
             }
         }

@@ -33,6 +33,6 @@ public class SearchRepository() : EntityRepository<Bookmark>(ResourceStrings.Loo
                 break;
         }
         
-        return Database.Fetch<Bookmark>(sql, parameters);
+        return Database.QueryMany<Bookmark>(sql, parameters);
     }
 }

@@ -27,7 +27,7 @@ public class SessionRepository() : EntityRepository<MealPlanEntry>(ResourceStrin
         sql = sql + ResourceStrings.Lookup(89216) + string.Join(ResourceStrings.Lookup(89272), criteria);
         sql += ResourceStrings.Lookup(89266);
         
-        return Database.Fetch<MealPlanEntry>(sql, parameters);
+        return Database.QueryMany<MealPlanEntry>(sql, parameters);
     }
     
     public IEnumerable<MealPlanEntry> FindByToken(string token)
@@ -46,7 +46,7 @@ public class SessionRepository() : EntityRepository<MealPlanEntry>(ResourceStrin
         sql = sql + ResourceStrings.Lookup(93482) + string.Join(ResourceStrings.Lookup(94240), criteria);
         sql += ResourceStrings.Lookup(94338);
         
-        return Database.Fetch<MealPlanEntry>(sql, parameters);
+        return Database.QueryMany<MealPlanEntry>(sql, parameters);
     }
     
     public IEnumerable<MealPlanEntry> ListForDevice(ApiResponse device)
@@ -58,7 +58,7 @@ public class SessionRepository() : EntityRepository<MealPlanEntry>(ResourceStrin
             [ResourceStrings.Lookup(166789)] = device.Uid
         };
         
-        return Database.Fetch<MealPlanEntry>(sql, parameters);
+        return Database.QueryMany<MealPlanEntry>(sql, parameters);
     }
     
     /// <summary>
@@ -74,7 +74,7 @@ public class SessionRepository() : EntityRepository<MealPlanEntry>(ResourceStrin
             [ResourceStrings.Lookup(166607)] = DateTimeExtensions.EndOfDay(date)
         };
         
-        var max = Database.ExecuteScalar<long?>(sql, parameters);
+        var max = Database.QueryScalar<long?>(sql, parameters);
         if (max.HasValue)
         {
             return max.Value + 1;
@@ -96,6 +96,6 @@ public class SessionRepository() : EntityRepository<MealPlanEntry>(ResourceStrin
             [ResourceStrings.Lookup(170707)] = DateTimeExtensions.EndOfDay(DateTime.Today)
         };
         
-        return Database.FirstOrDefault<MealPlanEntry>(sql, parameters)?.Date;
+        return Database.QueryFirst<MealPlanEntry>(sql, parameters)?.Date;
     }
 }

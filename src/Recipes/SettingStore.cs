@@ -15,7 +15,7 @@ public class SettingStore : ItemGrouping<ConfigEntry>
     {
         var di = new Dictionary<string, string>();
         var sql = ResourceStrings.Lookup(28247);
-        foreach (var entry in Database.Query<ConfigEntry>(sql, null))
+        foreach (var entry in Database.QueryMany<ConfigEntry>(sql, null))
         {
             di[entry.Name] = entry.Content;
         }

@@ -10,7 +10,7 @@ namespace Recipes
 		{
 			// The same Filter drives both the query and the collection, so a changed sort key
 			// takes effect on the next load.
-			IEnumerable<MealPlan> source = Stores.Database.Query(Filter);
+			IEnumerable<MealPlan> source = Stores.Reminders.Search(Filter);
 			NameSortKind<MealPlan> collection = new NameSortKind<MealPlan>(Filter);
 			collection.ProcessResults(source);
 			Collection = collection;

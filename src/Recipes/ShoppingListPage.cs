@@ -96,7 +96,7 @@ namespace Recipes
         protected override void PerformLoad()
         {
             DefaultAisle = GroceryService.Instance.GetSelectedList();
-            Aisles = Stores.ListStore.GetAll().ToList();
+            Aisles = Stores.Categories.FetchCategories().ToList();
             // Each tuple is (ingredient line, notes, recipe name); notes are set only for manual
             // items and recipe name only for lines taken from a recipe.
             List<(string Name, string Notes, string RecipeName)> Ingredients = new List<(string, string, string)>();

@@ -76,7 +76,7 @@ namespace Recipes
         {
             try
             {
-                var purchases = Stores.kkd.khc();
+                var purchases = Stores.MealPlans.ListPlans();
                 
                 EvaluatePurchases(purchases);
 
@@ -134,7 +134,7 @@ namespace Recipes
                         TraceLog.LogInfo(ResourceStrings.Lookup(179948) + PurchaseExtensions.GetDisplayName(result) + ResourceStrings.Lookup(179852));
 
                         // delete so we ask again
-                        Stores.kkd.gjr(purchase);
+                        Stores.MealPlans.Delete(purchase);
                     }
                     else
                     {
@@ -153,7 +153,7 @@ namespace Recipes
         
         protected override void RecheckLocalSubscriptionStatus()
         {
-            EvaluatePurchases(Stores.kkd.khc());
+            EvaluatePurchases(Stores.MealPlans.ListPlans());
         }
 
         protected override PurchaseMode LocallyProvenMode
@@ -178,7 +178,7 @@ namespace Recipes
             }
             // Receipts may have been removed or restamped above, so the store is read again before
             // the mode is worked out.
-            EvaluatePurchases(Stores.kkd.khc());
+            EvaluatePurchases(Stores.MealPlans.ListPlans());
         }
 
         private async Task RevalidatePurchaseAsync(PurchaseReceipt PRT)
@@ -228,7 +228,7 @@ namespace Recipes
             if (result == Phase.None)
             { 
                 PRT.LastValidated = DateTime.Now;
-                Stores.kkd.gmj(PRT);
+                Stores.MealPlans.Save(PRT);
             }
             else if (PurchaseExtensions.IsStoreBacked(result))
             { 
@@ -243,7 +243,7 @@ namespace Recipes
 
         private void RemovePurchase(PurchaseReceipt PRT)
         {
-            Stores.kkd.gjr(PRT);
+            Stores.MealPlans.Delete(PRT);
             // Deleting a receipt can change the mode, so the local status is evaluated again at
             // once.
             RecheckLocalSubscriptionStatus();
@@ -259,7 +259,7 @@ namespace Recipes
         
         public PurchaseReceipt FindActivePurchase()
         {
-            var purchases = Stores.kkd.khc();
+            var purchases = Stores.MealPlans.ListPlans();
             foreach (var purchase in purchases)
             {
                 // Only the first subscription receipt in store order counts as active.
@@ -274,7 +274,7 @@ namespace Recipes
             if (result == Phase.None)
             {
                 // Accepted, save it
-                Stores.kkd.gmj(PRT);
+                Stores.MealPlans.Save(PRT);
                 SetMode(PurchaseMode.Standard);
                 // The mode is set before publishing so subscribers already see Standard.
                 MessageBus.Instance.Publish<ClientHolder>(new ClientHolder(PRT));

@@ -23,7 +23,7 @@ public class SubscriptionRepository() : EntityRepository<Aisle2>(ResourceStrings
                 break;
         }
         
-        return Database.Fetch<Aisle2>(sql, parameters);
+        return Database.QueryMany<Aisle2>(sql, parameters);
     }
     
     public IEnumerable<Aisle2> FetchSubscriptions()
@@ -36,6 +36,6 @@ public class SubscriptionRepository() : EntityRepository<Aisle2>(ResourceStrings
     {
         var sql = ResourceStrings.Lookup(168107);
         
-        return Database.FirstOrDefault<Aisle2>(sql, null);
+        return Database.QueryFirst<Aisle2>(sql, null);
     }
 }

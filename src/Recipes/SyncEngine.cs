@@ -169,17 +169,17 @@ internal class SyncEngine
   public void LoadRemoteRevisions()
   {
     this.remoteRevisions = this.fetchRemoteRevisions();
-    this.revisions = Stores.NameRevisions.LoadRevisionMap();
+    this.revisions = Stores.Groups.GetGroupMap();
   }
 
   private void SyncGroceryLists()
   {
-    this.SyncEntities<ItemList>(ResourceStrings.Lookup(41929), Stores.GroceryLists, () => ApiClient.Instance.GetClosedItems(), items => ApiClient.Instance.UploadMealPlans(items), this.MergeGroceryList);
+    this.SyncEntities<ItemList>(ResourceStrings.Lookup(41929), Stores.Categories, () => ApiClient.Instance.GetClosedItems(), items => ApiClient.Instance.UploadMealPlans(items), this.MergeGroceryList);
   }
 
   private void SyncAisles()
   {
-    this.SyncEntities<Aisle>(ResourceStrings.Lookup(41580), Stores.Aisles, () => ApiClient.Instance.GetRecipes(), items => ApiClient.Instance.UploadPhotos(items), this.MergeAisle);
+    this.SyncEntities<Aisle>(ResourceStrings.Lookup(41580), Stores.Identities, () => ApiClient.Instance.GetRecipes(), items => ApiClient.Instance.UploadPhotos(items), this.MergeAisle);
   }
 
   private void SyncGroceryItems()
@@ -187,17 +187,17 @@ internal class SyncEngine
     MethodBodyRewriter parser = new MethodBodyRewriter();
     // One parser instance is shared by every grocery item in this pass, so it is not rebuilt per
     // item.
-    this.SyncEntities<RecipeItem>(ResourceStrings.Lookup(41227), Stores.GroceryItems, () => ApiClient.Instance.GetPendingItems(), items => ApiClient.Instance.UploadMenus(items), (item, json) => this.MergeIngredientFields(item, json, parser), SyncEngine.MergeRecipeIngredient);
+    this.SyncEntities<RecipeItem>(ResourceStrings.Lookup(41227), Stores.RecipeEntries, () => ApiClient.Instance.GetPendingItems(), items => ApiClient.Instance.UploadMenus(items), (item, json) => this.MergeIngredientFields(item, json, parser), SyncEngine.MergeRecipeIngredient);
   }
 
   private void SyncAisleTags()
   {
-    this.SyncEntities<AisleTag>(ResourceStrings.Lookup(41418), Stores.AisleTags, () => ApiClient.Instance.GetMenus(), items => ApiClient.Instance.UploadGroceries(items), this.MergeAisleTag, SyncEngine.MergeStore);
+    this.SyncEntities<AisleTag>(ResourceStrings.Lookup(41418), Stores.Labels, () => ApiClient.Instance.GetMenus(), items => ApiClient.Instance.UploadGroceries(items), this.MergeAisleTag, SyncEngine.MergeStore);
   }
 
   private void SyncBookmarks()
   {
-    this.SyncEntities<Bookmark>(ResourceStrings.Lookup(41440), Stores.Bookmarks, () => ApiClient.Instance.GetRecentItems(), items => ApiClient.Instance.UploadRecipes(items), this.MergeBookmark);
+    this.SyncEntities<Bookmark>(ResourceStrings.Lookup(41440), Stores.Searches, () => ApiClient.Instance.GetRecentItems(), items => ApiClient.Instance.UploadRecipes(items), this.MergeBookmark);
   }
 
   private void SyncCookbooks()
@@ -207,7 +207,7 @@ internal class SyncEngine
 
   private void SyncSavedSearches()
   {
-    this.SyncEntities<SavedSearch>(ResourceStrings.Lookup(41352), Stores.SavedSearches, () => ApiClient.Instance.GetMealPlans(), items => ApiClient.Instance.UploadNotes(items), this.MergeSavedSearch);
+    this.SyncEntities<SavedSearch>(ResourceStrings.Lookup(41352), Stores.Items, () => ApiClient.Instance.GetMealPlans(), items => ApiClient.Instance.UploadNotes(items), this.MergeSavedSearch);
   }
 
   private void SyncCategories()
@@ -312,7 +312,7 @@ internal class SyncEngine
           // still exists.
           if (Stores.MealGroupService.Exists(recipe, uploaded))
           {
-            Stores.RecipeOverrides.Clear(recipe.Uid);
+            Stores.Settings.DeleteUnlockedSetting(recipe.Uid);
             MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Custom, true), typeof(Recipe4));
           }
         }
@@ -430,7 +430,7 @@ internal class SyncEngine
     // Overrides are applied only when the key is present. An absent key leaves existing overrides
     // alone.
     if (details is JObject jobject && jobject.TryGetValue(ResourceStrings.Lookup(50439), out JToken overrides))
-      Stores.RecipeOverrides.Apply(recipe.Uid, overrides);
+      Stores.Settings.UpdateSettingFromToken(recipe.Uid, overrides);
     recipe.IsSynced = true;
     // The sync hash is set last, so a failure earlier in this method leaves the old hash and the
     // recipe is retried next time.
@@ -439,32 +439,32 @@ internal class SyncEngine
 
   private void SyncMealTypes()
   {
-    this.SyncEntities<ApiResponse>(ResourceStrings.Lookup(50006), Stores.MealTypes, () => ApiClient.Instance.GetPantryItems(), items => ApiClient.Instance.UploadPantryItems(items), this.MergeMealType);
+    this.SyncEntities<ApiResponse>(ResourceStrings.Lookup(50006), Stores.Devices, () => ApiClient.Instance.GetPantryItems(), items => ApiClient.Instance.UploadPantryItems(items), this.MergeMealType);
   }
 
   private void SyncMealPlanEntries()
   {
-    this.SyncEntities<MealPlanEntry>(ResourceStrings.Lookup(49994), Stores.MealPlanEntries, () => ApiClient.Instance.GetMeals(), items => ApiClient.Instance.UploadBookmarks(items), this.MergeMealPlanEntryFields, SyncEngine.MergeMealPlanEntry);
+    this.SyncEntities<MealPlanEntry>(ResourceStrings.Lookup(49994), Stores.Sessions, () => ApiClient.Instance.GetMeals(), items => ApiClient.Instance.UploadBookmarks(items), this.MergeMealPlanEntryFields, SyncEngine.MergeMealPlanEntry);
   }
 
   private void SyncMenus()
   {
-    this.SyncEntities<MealPlan>(ResourceStrings.Lookup(49988), Stores.Menus, () => ApiClient.Instance.GetBookmarks(), items => ApiClient.Instance.UploadDiaryEntries(items), this.MergeMenu);
+    this.SyncEntities<MealPlan>(ResourceStrings.Lookup(49988), Stores.Reminders, () => ApiClient.Instance.GetBookmarks(), items => ApiClient.Instance.UploadDiaryEntries(items), this.MergeMenu);
   }
 
   private void SyncMenuItems()
   {
-    this.SyncEntities<MealPlanEntry2>(ResourceStrings.Lookup(50046), Stores.MenuItems, () => ApiClient.Instance.GetPhotos(), items => ApiClient.Instance.UploadTags(items), this.MergeMenuItem, SyncEngine.MergeShoppingItem);
+    this.SyncEntities<MealPlanEntry2>(ResourceStrings.Lookup(50046), Stores.Images, () => ApiClient.Instance.GetPhotos(), items => ApiClient.Instance.UploadTags(items), this.MergeMenuItem, SyncEngine.MergeShoppingItem);
   }
 
   private void SyncPantryLocations()
   {
-    this.SyncEntities<Aisle2>(ResourceStrings.Lookup(50031), Stores.PantryLocations, () => ApiClient.Instance.GetDiaryEntries(), items => ApiClient.Instance.UploadTemplates(items), this.MergePantryLocation);
+    this.SyncEntities<Aisle2>(ResourceStrings.Lookup(50031), Stores.Subscriptions, () => ApiClient.Instance.GetDiaryEntries(), items => ApiClient.Instance.UploadTemplates(items), this.MergePantryLocation);
   }
 
   private void SyncPantryItems()
   {
-    this.SyncEntities<PantryItem>(ResourceStrings.Lookup(49942), Stores.PantryItems, () => ApiClient.Instance.GetReminders(), items => ApiClient.Instance.UploadReminders(items), this.MergePantryItemFields, SyncEngine.MergePantryItem);
+    this.SyncEntities<PantryItem>(ResourceStrings.Lookup(49942), Stores.ItemLists, () => ApiClient.Instance.GetReminders(), items => ApiClient.Instance.UploadReminders(items), this.MergePantryItemFields, SyncEngine.MergePantryItem);
   }
 
   private void SyncPhotos()
@@ -755,7 +755,7 @@ internal class SyncEngine
     if (!created && revision.Revision == remoteRevision.Value)
       return;
     revision.Revision = remoteRevision.Value;
-    Stores.NameRevisions.Save(revision);
+    Stores.Groups.SaveGroup(revision);
   }
 
   /// <summary>
@@ -765,7 +765,7 @@ internal class SyncEngine
   private void IncrementRevision(string section, long count)
   {
     if (this.revisions == null)
-      this.revisions = Stores.NameRevisions.LoadRevisionMap();
+      this.revisions = Stores.Groups.GetGroupMap();
     NameRevision revision = DictionaryExtensions.GetValueOrNull<string, NameRevision>(this.revisions, section);
     if (revision == null)
     {
@@ -773,7 +773,7 @@ internal class SyncEngine
       this.revisions[section] = revision;
     }
     revision.Revision += count;
-    Stores.NameRevisions.Save(revision);
+    Stores.Groups.SaveGroup(revision);
   }
 
   /// <summary>
@@ -882,7 +882,7 @@ internal class SyncEngine
   {
     bool changed = false;
     string aisleUid = (string) json[ResourceStrings.Lookup(33678)];
-    Aisle aisle = Stores.Aisles.FindByName(aisleUid);
+    Aisle aisle = Stores.Identities.FindByName(aisleUid);
     // FindByName runs before the empty check, so a null or empty uid is passed to it as is.
     if (!string.IsNullOrEmpty(aisleUid) && aisle == null)
     {
@@ -891,7 +891,7 @@ internal class SyncEngine
       changed = true;
     }
     if (aisle == null)
-      aisle = Stores.Aisles.FindByDisplayName(item.AisleName);
+      aisle = Stores.Identities.FindByKey(item.AisleName);
     if (aisle == null)
       aisle = GroceryService.Instance.GetOrCreateDefaultAisle();
     if (item.AisleUid != aisle.Uid)
@@ -903,7 +903,7 @@ internal class SyncEngine
     // An unknown list uid also resets the status. A null or empty one falls back to the default
     // list, and an empty one is kept as it is.
     string listUid = (string) json[ResourceStrings.Lookup(38934)];
-    if (!string.IsNullOrEmpty(listUid) && !Stores.GroceryLists.HasRecord(listUid))
+    if (!string.IsNullOrEmpty(listUid) && !Stores.Categories.HasRecord(listUid))
     {
       listUid = null;
       item.Status = ResourceStrings.Lookup(39096);
@@ -923,7 +923,7 @@ internal class SyncEngine
   {
     bool changed = false;
     string aisleUid = (string) json[ResourceStrings.Lookup(38781)];
-    if (!string.IsNullOrEmpty(aisleUid) && !Stores.Aisles.HasRecord(aisleUid))
+    if (!string.IsNullOrEmpty(aisleUid) && !Stores.Identities.HasRecord(aisleUid))
     {
       aisleUid = null;
       tag.Status = ResourceStrings.Lookup(47659);
@@ -987,7 +987,7 @@ internal class SyncEngine
       changed = true;
     }
     string typeUid = (string) json[ResourceStrings.Lookup(65497)];
-    ApiResponse mealType = Stores.MealTypes.FindByName(typeUid);
+    ApiResponse mealType = Stores.Devices.FindByName(typeUid);
     if (!string.IsNullOrEmpty(typeUid) && mealType == null)
     {
       entry.Status = ResourceStrings.Lookup(54864);
@@ -1028,7 +1028,7 @@ internal class SyncEngine
       changed = true;
     }
     string typeUid = (string) json[ResourceStrings.Lookup(64178)];
-    if (!string.IsNullOrEmpty(typeUid) && !Stores.MealTypes.HasRecord(typeUid))
+    if (!string.IsNullOrEmpty(typeUid) && !Stores.Devices.HasRecord(typeUid))
     {
       typeUid = null;
       item.Status = ResourceStrings.Lookup(64189);
@@ -1040,7 +1040,7 @@ internal class SyncEngine
       changed = true;
     }
     string menuUid = (string) json[ResourceStrings.Lookup(63816)];
-    if (!string.IsNullOrEmpty(menuUid) && !Stores.Menus.HasRecord(menuUid))
+    if (!string.IsNullOrEmpty(menuUid) && !Stores.Reminders.HasRecord(menuUid))
     {
       menuUid = null;
       item.Status = ResourceStrings.Lookup(63863);
@@ -1058,7 +1058,7 @@ internal class SyncEngine
   {
     bool changed = false;
     string aisleUid = (string) json[ResourceStrings.Lookup(63762)];
-    Aisle aisle = Stores.Aisles.FindByName(aisleUid);
+    Aisle aisle = Stores.Identities.FindByName(aisleUid);
     if (!string.IsNullOrEmpty(aisleUid) && aisle == null)
     {
       aisle = GroceryService.Instance.GetOrCreateDefaultAisle();
@@ -1066,7 +1066,7 @@ internal class SyncEngine
       changed = true;
     }
     if (aisle == null)
-      aisle = Stores.Aisles.FindByDisplayName(item.AisleName);
+      aisle = Stores.Identities.FindByKey(item.AisleName);
     if (aisle == null)
       aisle = GroceryService.Instance.GetOrCreateDefaultAisle();
     if (item.AisleUid != aisle.Uid)
@@ -1076,7 +1076,7 @@ internal class SyncEngine
       changed = true;
     }
     string locationUid = (string) json[ResourceStrings.Lookup(63802)];
-    if (!string.IsNullOrEmpty(locationUid) && !Stores.PantryLocations.HasRecord(locationUid))
+    if (!string.IsNullOrEmpty(locationUid) && !Stores.Subscriptions.HasRecord(locationUid))
     {
       locationUid = null;
       item.Status = ResourceStrings.Lookup(63791);

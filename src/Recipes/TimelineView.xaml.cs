@@ -128,8 +128,8 @@ namespace Recipes {
                 meal.OriginalType = order;
                 // The position is fetched after the previous meal has been saved, so each new meal
                 // gets the next position in drop order.
-                meal.OrderFlag = Stores.MealPlanStore.GetNextPosition(date);
-                Stores.MealPlanStore.Save(meal);
+                meal.OrderFlag = Stores.Sessions.NextId(date);
+                Stores.Sessions.Save(meal);
                 MessageBus.Instance.Publish(new ItemAssignment(meal, ListKind.Shopping, true), typeof(MealPlanEntry));
             }
         }
@@ -140,7 +140,7 @@ namespace Recipes {
                 // The originals stay on their own day; each clone is saved with the target date.
                 MealPlanEntry copy = meal.Clone();
                 copy.Date = date;
-                Stores.MealPlanStore.Save(copy, true);
+                Stores.Sessions.Save(copy, true);
                 MessageBus.Instance.Publish(new ItemAssignment(copy, ListKind.Custom, true), typeof(MealPlanEntry));
             }
         }

@@ -270,7 +270,7 @@ public partial class TreeEditorView
                         if (Item.ListUid != Target.Uid)
                         {
                             Item.ListUid = Target.Uid;
-                            Stores.RecipeItems.Save(Item, true);
+                            Stores.RecipeEntries.Save(Item, true);
                             MessageBus.Instance.Publish(new ItemAssignment(Item, ListKind.Custom, true), typeof(RecipeItem));
                         }
                     }

@@ -19,7 +19,7 @@ public class TreeEditorViewModel : CollectionScreen<ItemList>
 
     protected override void PerformLoad()
     {
-        IEnumerable<ItemList> Items = Stores.ItemLists.Select(ViewOptions);
+        IEnumerable<ItemList> Items = Stores.Categories.Search(ViewOptions);
 
         NameSortKind<ItemList> Collection = new NameSortKind<ItemList>(ViewOptions);
         Collection.ProcessResults(Items);
@@ -33,7 +33,7 @@ public class TreeEditorViewModel : CollectionScreen<ItemList>
         NewItem.RemindersList = ResourceStrings.Lookup(87357);
         // NextId is used as the order value so a new list sorts after existing ones in manual
         // order.
-        NewItem.OrderFlag = Stores.ItemLists.NextId();
+        NewItem.OrderFlag = Stores.Categories.NextId();
 
         Stores.ItemLists.Save(NewItem, true);
 

@@ -12,7 +12,7 @@ public class TreeItemLoader : CollectionScreen<ApiResponse>
     protected override void PerformLoad()
     {
         // Items are filtered by MealSource before sorting.
-        List<ApiResponse> items = Stores.Aisles.Query(MealSource);
+        List<ApiResponse> items = Stores.Devices.Fetch(MealSource);
         var collection = new NameSortKind<ApiResponse>(MealSource);
         collection.ProcessResults(items);
         // Collection is replaced only after it has been fully filled, so bindings never see a

@@ -54,7 +54,7 @@ namespace Recipes
         {
             // Fetches every meal in the 42-day span, including days from the neighbouring months
             // shown in the grid.
-            IEnumerable<MealPlanEntry> data = Stores.Meals.FetchMeals(mDateRange);
+            IEnumerable<MealPlanEntry> data = Stores.Sessions.Search(mDateRange);
 
             DateSectionedList newModel = new(mDateRange)
             {

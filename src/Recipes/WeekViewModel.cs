@@ -40,7 +40,7 @@ namespace Recipes {
         }
 
         protected override void PerformLoad() {
-            System.Collections.Generic.IEnumerable<MealPlanEntry> meals = Stores.MealPlanStore.Find(Query);
+            System.Collections.Generic.IEnumerable<MealPlanEntry> meals = Stores.Sessions.Search(Query);
             DateSectionedList list = new DateSectionedList(Query);
             list.GroupKeySelector = (item) => {
                 return ((MealPlanEntry) item).DateTitle;

@@ -119,7 +119,7 @@ public partial class MealSlotDialog : DialogWindow
         // and the combo has no selection.
         string typeUid = this.Meal?.TypeUid ?? CategoryRegistry.Instance.GetDefaultCategory()?.Uid;
 
-        this.mealTypes = Stores.MealTypes.GetAll();
+        this.mealTypes = Stores.Devices.FetchAll();
         this.MealTypeCombo.ItemsSource = this.mealTypes;
         this.MealTypeCombo.SelectedIndex = this.mealTypes.FindIndex(x => x.Uid == typeUid);
 
@@ -175,7 +175,7 @@ public partial class MealSlotDialog : DialogWindow
             meal = new MealPlanEntry2();
             meal.MenuUid = this.Plan.Uid;
             // Assign the order only on creation so edits keep their place.
-            meal.OrderFlag = Stores.MealEntries.GetNextOrder(this.Plan.Uid);
+            meal.OrderFlag = Stores.Images.NextId(this.Plan.Uid);
             kind = ListKind.Shopping;
         }
 
@@ -198,9 +198,9 @@ public partial class MealSlotDialog : DialogWindow
         }
 
         // The chosen meal type is saved along with the entry.
-        Stores.MealTypes.Save(mealType);
+        Stores.Devices.Save(mealType);
 
-        Stores.MealEntries.Save(meal, true);
+        Stores.Images.Save(meal, true);
         // Publish after saving so listeners refresh from stored data.
         MessageBus.Instance.Publish(new ItemAssignment(meal, kind, true), typeof(MealPlanEntry2));
         this.DialogResult = true;
