@@ -441,8 +441,7 @@ namespace Recipes
 
         private static void Publish(ScheduleEntry entry, RecipePhoto photo)
         {
-            // Both untagged listeners and those of the photo's recipe hear it.
-            MessageBus.Instance.Publish(entry);
+            // Tagged with the photo's recipe: its listeners and the untagged ones hear it.
             MessageBus.Instance.Publish(entry, photo.RecipeUid);
         }
 
