@@ -15,7 +15,7 @@ namespace Recipes
     {
         private Dictionary<string, CategoryItem> itemsByUid;
         private Dictionary<string, CookbookHeader> headersByCookbook = new System.Collections.Generic.Dictionary<string, CookbookHeader>();
-        private FilteredCollection<RecipeCategory> Categories;
+        private NameSortKind<RecipeCategory> Categories;
         private List<RecipeFilter2> presets;
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace Recipes
             return Cookbook.NullIfLocalOwner(cookbookUid) ?? ResourceStrings.Lookup(96293);
         }
 
-        public CategoryCollection(FilteredCollection<RecipeCategory> categories, List<RecipeFilter2> presets, List<Cookbook> cookbooks = null)
+        public CategoryCollection(NameSortKind<RecipeCategory> categories, List<RecipeFilter2> presets, List<Cookbook> cookbooks = null)
         {
             Categories = categories;
             this.presets = presets;
@@ -161,8 +161,8 @@ namespace Recipes
             // Name sort: name first, OrderFlag breaks ties; otherwise OrderFlag first. A missing
             // filter counts as name sort.
             return ((Categories.Filter as RecipeFilter)?.SortKey ?? NameSortKind.Name) == NameSortKind.Name
-                ? new CompositeSortComparer(new System.Collections.Generic.IComparer<object>[] { new TextSortComparer<CategoryItem>(item => item.Model.Name, true), new NumberSortComparer<CategoryItem>(item => item.Model.OrderFlag, true) })
-                : new CompositeSortComparer(new System.Collections.Generic.IComparer<object>[] { new NumberSortComparer<CategoryItem>(item => item.Model.OrderFlag, true), new TextSortComparer<CategoryItem>(item => item.Model.Name, true) });
+                ? new CompositeSortComparer(new System.Collections.Generic.IComparer<object>[] { new StringSortComparer<CategoryItem>(item => item.Model.Name, true), new LongSortComparer<CategoryItem>(item => item.Model.OrderFlag, true) })
+                : new CompositeSortComparer(new System.Collections.Generic.IComparer<object>[] { new LongSortComparer<CategoryItem>(item => item.Model.OrderFlag, true), new StringSortComparer<CategoryItem>(item => item.Model.Name, true) });
         }
 
         public void SortAll()
