@@ -289,12 +289,12 @@ public static partial class IngredientLinker
         var result = line with { };
         // Spans are re-sorted by start then end so the inserted quantity and unit sit in text
         // order.
-        result.Ingredients = allSpans
+        result = result with { Ingredients = allSpans
             .OrderBy(Selectors.Instance.GetEntryLead)
             .ThenBy(Selectors.Instance.GetEntryTrail)
-            .ToArray();
-        result.Equipment = measurements;
-        result.Labels = relations;
+            .ToArray() };
+        result = result with { Equipment = measurements };
+        result = result with { Labels = relations };
         return (result, true);
     }
 
@@ -379,12 +379,12 @@ public static partial class IngredientLinker
         }
 
         var result = line with { };
-        result.Allergens = line.Allergens
+        result = result with { Allergens = line.Allergens
             .Append(new SemanticObject(
                 objectName,
                 SemanticObjectKind.Alternative,
                 overlap.Spans.Select(RecipeValidator.FormatSpanKey).ToArray()))
-            .ToArray();
+            .ToArray() };
         return (result, true);
     }
 }

@@ -333,14 +333,14 @@ public static partial class IngredientLinker
         var result = analyzer.Document with { };
         // Spans are re-sorted because the split adds a span out of order; the result keeps text
         // order by start, then end, then position.
-        result.Ingredients = spans
+        result = result with { Ingredients = spans
             .OrderBy(Selectors.Instance.GetCaptionBegin)
             .ThenBy(Selectors.Instance.GetCaptionStop)
             .ThenBy(Selectors.Instance.GetCaptionPosition)
-            .ToArray();
-        result.Equipment = measurements;
-        result.Allergens = analyzer.Document.Allergens.Where(analyzer.IsNotBanned).ToArray();
-        result.Labels = relations.ToArray();
+            .ToArray() };
+        result = result with { Equipment = measurements };
+        result = result with { Allergens = analyzer.Document.Allergens.Where(analyzer.IsNotBanned).ToArray() };
+        result = result with { Labels = relations.ToArray() };
         return (result, true);
     }
 

@@ -90,7 +90,7 @@ namespace Recipes
                     bool isOunceNote = unit == null && System.Text.RegularExpressions.Regex.IsMatch(between, ResourceStrings.Lookup(194453), System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant) && string.IsNullOrWhiteSpace(after);
                     // A quantity that parses to exactly zero with one of these two units, followed
                     // by nothing but whitespace, is treated as a note rather than a real amount.
-                    bool isZeroCups = quantity != null && AmountParser.ParseIngredientQuantity(quantity.Text).c == 0m && (unitText == ResourceStrings.Lookup(194479) || unitText == ResourceStrings.Lookup(194124)) && System.Text.RegularExpressions.Regex.IsMatch(between, ResourceStrings.Lookup(133926), System.Text.RegularExpressions.RegexOptions.CultureInvariant) && string.IsNullOrWhiteSpace(after);
+                    bool isZeroCups = quantity != null && AmountParser.ParseIngredientQuantity(quantity.Text).Amount == 0m && (unitText == ResourceStrings.Lookup(194479) || unitText == ResourceStrings.Lookup(194124)) && System.Text.RegularExpressions.Regex.IsMatch(between, ResourceStrings.Lookup(133926), System.Text.RegularExpressions.RegexOptions.CultureInvariant) && string.IsNullOrWhiteSpace(after);
                     if (isLetterNote || isOunceNote || isZeroCups)
                     {
                         field.Context.ExcludedIds.Add(field.SourceId);

@@ -94,17 +94,17 @@ public static partial class IngredientLinker
         var result = line with { };
         // Order by start, then end, then marker so the inserted quantity sits at its byte position
         // in a stable order.
-        result.Ingredients = line.Ingredients
+        result = result with { Ingredients = line.Ingredients
             .Where(filter.IsKeyNotExcluded)
             .Append(quantity)
             .OrderBy(Selectors.Instance.GetSequenceStart)
             .ThenBy(Selectors.Instance.GetSequenceEnd)
             .ThenBy(Selectors.Instance.SpanMarker)
-            .ToArray();
+            .ToArray() };
         // The line had no equipment, so the new measurement is the only entry.
-        result.Equipment = new[] { new Measurement(name, RecipeValidator.FormatSpanKey(quantity), null) };
-        result.Allergens = line.Allergens.Where(filter.IsGroupNotExcluded).ToArray();
-        result.Labels = relations;
+        result = result with { Equipment = new[] { new Measurement(name, RecipeValidator.FormatSpanKey(quantity), null) } };
+        result = result with { Allergens = line.Allergens.Where(filter.IsGroupNotExcluded).ToArray() };
+        result = result with { Labels = relations };
         return (result, true);
     }
 

@@ -163,7 +163,8 @@ state.UsedKeys = state.Document.Ingredients.Select(RecipeValidator.FormatSpanKey
 var quantitySpan = new IngredientSpan(state.Document.Ingredients.Select(Selectors.Instance.SpanKind).DefaultIfEmpty(-1).Max() + 1, SpanLabel.Quantity, amount, state.StartLimit, state.EndLimit, 1f, default, default, default); string quantityKey = RecipeValidator.FormatSpanKey(quantitySpan); string lineKey = state.MakeUniqueKey(ResourceStrings.Lookup(136813));
 state.ExcludedRelationKeys = state.PrimaryKeys.Concat(state.SecondaryKeys).Concat(state.SpanKeySet).ToHashSet(StringComparer.Ordinal);
 RichRelation[] relations = state.Document.Labels.Where(state.IsUnlinkedRelation).Append(new RichRelation(lineKey, RecipeValidator.FormatSpanKey(markers[0]), RichRelationKind.AppliesTo, 1f)).ToArray();
-NutritionLine result = state.Document with { Ingredients = state.Document.Ingredients.Where(state.IsSpanKeyNotInSet).Append(quantitySpan).OrderBy(Selectors.Instance.SpanBeginning).ThenBy(Selectors.Instance.SpanConclusion).ToArray(); state.Document.Equipment = state.Document.Equipment.Where(state.IsNotPrimary).Append(new Measurement(lineKey, quantityKey, state.TargetKey)).ToArray(); state.Document.Allergens = state.Document.Allergens.Where(state.IsNotSecondaryItem).ToArray(); state.Document.Labels = relations; return (result, true) };
+NutritionLine result = state.Document with { Ingredients = state.Document.Ingredients.Where(state.IsSpanKeyNotInSet).Append(quantitySpan).OrderBy(Selectors.Instance.SpanBeginning).ThenBy(Selectors.Instance.SpanConclusion).ToArray(), Equipment = state.Document.Equipment.Where(state.IsNotPrimary).Append(new Measurement(lineKey, quantityKey, state.TargetKey)).ToArray(), Allergens = state.Document.Allergens.Where(state.IsNotSecondaryItem).ToArray(), Labels = relations };
+return (result, true);
 }
 /// <summary>
 /// Merges a comment span with the single line that follows it directly into one combined quantity,
@@ -255,7 +256,8 @@ items.Add(new SemanticObject(context.SourceName, SemanticObjectKind.Additive, ne
 
 NutritionLine result = context.NameGenerator.Document with
 {
-    Ingredients = context.NameGenerator.Document.Ingredients.Where(context.IsNotIgnored).Append(merged).OrderBy(Selectors.Instance.TokenOffset).ThenBy(Selectors.Instance.TokenLength).ToArray(); context.NameGenerator.Document.Equipment = context.NameGenerator.Document.Equipment.Select(context.WithNewQuantity).ToArray(),
+    Ingredients = context.NameGenerator.Document.Ingredients.Where(context.IsNotIgnored).Append(merged).OrderBy(Selectors.Instance.TokenOffset).ThenBy(Selectors.Instance.TokenLength).ToArray(),
+    Equipment = context.NameGenerator.Document.Equipment.Select(context.WithNewQuantity).ToArray(),
     Allergens = items,
     Labels = relations
 };

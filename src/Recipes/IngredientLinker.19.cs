@@ -366,9 +366,9 @@ public static partial class IngredientLinker
         }
 
         NutritionLine repaired = scope.Graph with { };
-        repaired.Labels = scope.Graph.Labels
+        repaired = repaired with { Labels = scope.Graph.Labels
             .Concat(new[] { new RichRelation(scope.TargetIngredientId, scope.ComponentId, RichRelationKind.AppliesTo, 1f) })
-            .ToArray();
+            .ToArray() };
         return (repaired, true);
     }
 }

@@ -293,14 +293,14 @@ public static partial class IngredientLinker
 
         NutritionLine result = line with { };
         // Spans are re-sorted by start, end and slot so the inserted unit lands in text order.
-        result.Ingredients = line.Ingredients
+        result = result with { Ingredients = line.Ingredients
             .Select(context.ReplaceSpan)
             .Append(context.ReplacementItem)
             .OrderBy(Selectors.Instance.GetSpanStart)
             .ThenBy(Selectors.Instance.GetSpanEnd)
             .ThenBy(Selectors.Instance.GetSpanSlot)
-            .ToArray();
-        result.Equipment = line.Equipment.Select(context.ReplaceItem).ToArray();
+            .ToArray() };
+        result = result with { Equipment = line.Equipment.Select(context.ReplaceItem).ToArray() };
         return (result, true);
     }
 

@@ -165,7 +165,7 @@ public static partial class IngredientLinker
     {
         TargetRelationFilter filter = new();
         filter.Target = target;
-        return state.Content.Relations.Where(filter.IsTargetRelation).Select(Selectors.Instance.GetRelationOrigin).ToHashSet(StringComparer.Ordinal);
+        return state.Content.Labels.Where(filter.IsTargetRelation).Select(Selectors.Instance.GetRelationOrigin).ToHashSet(StringComparer.Ordinal);
     }
 
     /// <summary>

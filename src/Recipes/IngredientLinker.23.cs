@@ -26,7 +26,7 @@ namespace Recipes
 
         internal static IReadOnlyList<MeasuredItem> DistinctIngredients(IEnumerable<MeasuredItem> parts)
         {
-            MeasuredItem[] distinctParts = [.. parts.DistinctBy(static part => (part.Role, part.Text, part.Presentation))];
+            MeasuredItem[] distinctParts = [.. parts.DistinctBy(static part => (part.Role, part.Quantity.Name, part.Ingredient?.Text))];
             // Adjective parts are dropped only when a quantity or measurement part is present;
             // otherwise they survive.
             if (distinctParts.Any(static part => part.Role is MeasurementRole.Quantity or MeasurementRole.Measurement))
@@ -109,8 +109,8 @@ namespace Recipes
 
         internal static bool HasSameMeasurements(Ingredient2 left, Ingredient2 right)
         {
-            (MeasurementRole Role, string Text, string Presentation)[] leftUnits = [.. left.Parts.Select(static part => (part.Role, part.Text, part.Presentation)).Distinct()];
-            (MeasurementRole Role, string Text, string Presentation)[] rightUnits = [.. right.Parts.Select(static part => (part.Role, part.Text, part.Presentation)).Distinct()];
+            (MeasurementRole Role, string Text, string Presentation)[] leftUnits = [.. left.Parts.Select(static part => (part.Role, part.Quantity.Name, part.Ingredient?.Text)).Distinct()];
+            (MeasurementRole Role, string Text, string Presentation)[] rightUnits = [.. right.Parts.Select(static part => (part.Role, part.Quantity.Name, part.Ingredient?.Text)).Distinct()];
             // Two ingredients with no parts never count as having the same measurements, and order
             // matters after duplicates are removed.
             return leftUnits.Length != 0 && leftUnits.AsSpan().SequenceEqual(rightUnits);

@@ -13,7 +13,7 @@ public static partial class IngredientLinker
     {
         internal bool MatchesRegexRange(KeyValuePair<string, IngredientSpan> entry)
         {
-            if (Context.Parent.ExcludedKeys.Contains(entry.Key) || entry.Value.Start < StartBound)
+            if (Context.Scope.Names.Contains(entry.Key) || entry.Value.Start < StartBound)
             {
                 return false;
             }
@@ -21,10 +21,10 @@ public static partial class IngredientLinker
             // Start and End are byte offsets into the UTF-8 Bytes, not char indexes. The check
             // above guarantees Start >= StartBound, so this range never runs backwards. Slicing
             // that ran backwards would throw rather than return empty.
-            string before = Encoding.UTF8.GetString(Context.Parent.Bytes[StartBound..entry.Value.Start]);
+            string before = Encoding.UTF8.GetString(Context.Scope.Bytes[StartBound..entry.Value.Start]);
             // Takes everything from the span's end to the end of the line, so the second pattern
             // sees the whole tail, not just the next word.
-            string after = Encoding.UTF8.GetString(Context.Parent.Bytes[entry.Value.End..]);
+            string after = Encoding.UTF8.GetString(Context.Scope.Bytes[entry.Value.End..]);
             // Only the text before the span is matched case-insensitively. The text after it uses
             // the default options, so case matters there.
             return Regex.IsMatch(before, ResourceStrings.Lookup(52614), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)

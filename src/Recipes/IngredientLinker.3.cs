@@ -13,8 +13,8 @@ public static partial class IngredientLinker
     {
         Dictionary<string, IngredientSpan> spansByKey = line.Ingredients.ToDictionary(RecipeValidator.FormatSpanKey);
         // ExcludedIds is built here but not read in this method.
-        var state = new { TextBytes = Encoding.UTF8.GetBytes(line.Text), ExcludedIds = line.Allergens.SelectMany(i => i.dq).ToHashSet(StringComparer.Ordinal) };
-        var unitSpans = line.Ingredients.Where(i => i.uw == SpanLabel.Unit).ToArray();
+        var state = new { TextBytes = Encoding.UTF8.GetBytes(line.Text), ExcludedIds = line.Allergens.SelectMany(i => i.Tags).ToHashSet(StringComparer.Ordinal) };
+        var unitSpans = line.Ingredients.Where(i => i.Label == SpanLabel.Unit).ToArray();
         foreach (var measurement in line.Equipment)
         {
             var context = (unit: default(IngredientSpan), precedingUnit: default(IngredientSpan), ingredients: default(IngredientSpan[]), fallbackSpan: default(IngredientSpan), excludedName: default(string));
@@ -22,15 +22,15 @@ public static partial class IngredientLinker
                 && context.unit.Text.Trim().Equals(ResourceStrings.Lookup(5117), StringComparison.OrdinalIgnoreCase))
             {
                 IngredientSpan[] candidates;
-                candidates = unitSpans.Where(i => i.uy.HasFlag(ConceptSet.Sweetness)).ToArray();
+                candidates = unitSpans.Where(i => i.Unit == UnitKind.Count).ToArray();
 
                 if (candidates.Length == 1)
                 {
                     context.precedingUnit = candidates[0];
-                    context.ingredients = unitSpans.Where(i => !i.uy.HasFlag(ConceptSet.Sweetness)).ToArray();
+                    context.ingredients = unitSpans.Where(i => i.Unit != UnitKind.Count).ToArray();
                     // Merging needs exactly one unit without the flag, and a Modifies relation
                     // from this measurement to the flagged unit.
-                    if (context.ingredients.Length == 1 && line.Labels.Any(i => i.Kind == RichRelationKind.Modifies && i.vy == measurement.Name && i.vz == RecipeValidator.FormatSpanKey(context.precedingUnit)))
+                    if (context.ingredients.Length == 1 && line.Labels.Any(i => i.Kind == RichRelationKind.Modifies && i.Source == measurement.Name && i.Target == RecipeValidator.FormatSpanKey(context.precedingUnit)))
                     {
                         var extendedUnit = context.unit with
                         {
@@ -47,11 +47,11 @@ public static partial class IngredientLinker
                         // The flagged span is dropped and the widened unit replaces the original
                         // by id. The relation to the dropped span is removed too, so no label
                         // points at a missing key.
-                        result.Ingredients = line.Ingredients.Where(i => i.uz != context.precedingUnit.uz).Select(
-                            j => (j.uz == context.unit.uz)
+                        result = result with { Ingredients = line.Ingredients.Where(i => i.Id != context.precedingUnit.Id).Select(
+                            j => (j.Id == context.unit.Id)
                                 ? context.fallbackSpan
-                                : j).ToArray();
-                        result.Labels = line.Labels.Where(i => !(i.vy == measurement.Name && i.vz == context.excludedName)).ToArray();
+                                : j).ToArray() };
+                        result = result with { Labels = line.Labels.Where(i => !(i.Source == measurement.Name && i.Target == context.excludedName)).ToArray() };
                         return (result, true);
                     }
                 }
@@ -115,16 +115,16 @@ public static partial class IngredientLinker
             // The quantity span grows to swallow the old unit text, and the unit span moves onto
             // the word found after it. Both keep their ids, so existing relations stay valid.
             context.substituteQuantity = context.quantity with { };
-            context.substituteQuantity.Text = quantityText;
-            context.substituteQuantity.End = context.unit.End;
+            context.substituteQuantity = context.substituteQuantity with { Text = quantityText };
+            context.substituteQuantity = context.substituteQuantity with { End = context.unit.End };
 
             context.substituteUnit = context.unit with { };
-            context.substituteUnit.Text = unitText;
-            context.substituteUnit.Start = context.rangeStart;
-            context.substituteUnit.End = context.rangeEnd;
-            context.substituteUnit.Unit = unitKind;
+            context.substituteUnit = context.substituteUnit with { Text = unitText };
+            context.substituteUnit = context.substituteUnit with { Start = context.rangeStart };
+            context.substituteUnit = context.substituteUnit with { End = context.rangeEnd };
+            context.substituteUnit = context.substituteUnit with { Unit = unitKind };
 
-            var result = line with { Ingredients = line.Ingredients.Select(j => j.uz == context.unit.uz ? context.substituteUnit : (j.uz == context.quantity.uz ? context.substituteQuantity : j)).ToArray() };
+            var result = line with { Ingredients = line.Ingredients.Select(j => j.Id == context.unit.Id ? context.substituteUnit : (j.Id == context.quantity.Id ? context.substituteQuantity : j)).ToArray() };
             return (result, true);
         }
 
@@ -134,13 +134,13 @@ public static partial class IngredientLinker
     private static (NutritionLine, bool) SplitEmbeddedUnits(NutritionLine line)
     {
         _ = line.Ingredients.ToDictionary(RecipeValidator.FormatSpanKey);
-        Dictionary<string, IngredientSpan> spansByKey = line.Ingredients.Where(i => i.uw == SpanLabel.Unit).ToDictionary(RecipeValidator.FormatSpanKey);
+        Dictionary<string, IngredientSpan> spansByKey = line.Ingredients.Where(i => i.Label == SpanLabel.Unit).ToDictionary(RecipeValidator.FormatSpanKey);
         Dictionary<string, string[]> targetsByName = line.Equipment.ToDictionary(i => i.Name, i => Enumerable.ToArray(from j in line.Labels
-                                                                                                     where j.Kind == RichRelationKind.Modifies && j.vz == i.Name
-                                                                                                     select j.vy), StringComparer.Ordinal);
+                                                                                                     where j.Kind == RichRelationKind.Modifies && j.Target == i.Name
+                                                                                                     select j.Source), StringComparer.Ordinal);
         // New spans get ids above the current maximum, so uz stays unique; an empty list starts at
         // 0.
-        var nextIndex = line.Ingredients.Count == 0 ? 0 : line.Ingredients.Max(i => i.uz) + 1;
+        var nextIndex = line.Ingredients.Count == 0 ? 0 : line.Ingredients.Max(i => i.Id) + 1;
         var textBytes = Encoding.UTF8.GetBytes(line.Text);
         var spans = line.Ingredients.ToList();
         var measurements = new List<Measurement>();
@@ -164,7 +164,7 @@ public static partial class IngredientLinker
             // span, or at the end of the text, so a word belonging to a later quantity is not
             // taken.
             var searchEnd = Enumerable.Min(Enumerable.DefaultIfEmpty(from x in line.Ingredients
-                                                                     where x.uw == SpanLabel.Quantity && x.Start >= reference.End
+                                                                     where x.Label == SpanLabel.Quantity && x.Start >= reference.End
                                                                      select x.Start, textBytes.Length));
             var tail = Encoding.UTF8.GetString(textBytes.AsSpan(reference.End..searchEnd));
             var match = Regex.Match(tail, ResourceStrings.Lookup(9699), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
@@ -195,7 +195,7 @@ public static partial class IngredientLinker
         {
             // Spans are re-sorted by position, then by id, because the new span was appended at the
             // end of the list.
-            Ingredients = spans.OrderBy(i => i.Start).ThenBy(i => i.End).ThenBy(i => i.uz).ToArray(),
+            Ingredients = spans.OrderBy(i => i.Start).ThenBy(i => i.End).ThenBy(i => i.Id).ToArray(),
             Equipment = measurements
         };
         return (result, true);
@@ -209,8 +209,8 @@ public static partial class IngredientLinker
         }
 
         IngredientSpan[] unitSpans = (from i in line.Ingredients
-                                      where i.uw == SpanLabel.Unit
-                                      orderby i.Start, i.End, i.uz
+                                      where i.Label == SpanLabel.Unit
+                                      orderby i.Start, i.End, i.Id
                                       select i).ToArray();
         // Fewer than two unit spans leaves nothing to tag, because the loop below skips the first
         // unit.
@@ -231,7 +231,7 @@ public static partial class IngredientLinker
         var spans = line.Ingredients.ToList();
         var measurements = line.Equipment.ToList();
         var relations = line.Labels.ToList();
-        var nextIndex = line.Ingredients.Count == 0 ? 0 : line.Ingredients.Max(i => i.uz) + 1;
+        var nextIndex = line.Ingredients.Count == 0 ? 0 : line.Ingredients.Max(i => i.Id) + 1;
         var pattern = new Regex(ResourceStrings.Lookup(15273), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         var changed = false;
         // Starts at 1, so the first unit in text order is never given a new quantity.
@@ -245,13 +245,13 @@ public static partial class IngredientLinker
             }
 
             var minStart = Enumerable.Max(Enumerable.DefaultIfEmpty(from i in spans
-                                                                    where i.End <= reference.Start && (i.uw == SpanLabel.Unit || i.uw == SpanLabel.Ingredient)
+                                                                    where i.End <= reference.Start && (i.Label == SpanLabel.Unit || i.Label == SpanLabel.Ingredient)
                                                                     select i.End, 0));
             // The window runs from the end of the nearest unit or ingredient span before this
             // unit, or from 0 if there is none, up to the unit's start. It is a copy, so blanking
             // modifiers below leaves textBytes intact.
             var window = textBytes[minStart..reference.Start];
-            foreach (var modifier in spans.Where(i => i.uw == SpanLabel.Modifier && i.Start >= minStart && i.End <= reference.Start))
+            foreach (var modifier in spans.Where(i => i.Label == SpanLabel.Modifier && i.Start >= minStart && i.End <= reference.Start))
             {
                 // Modifier bytes are overwritten with spaces rather than removed, so the window
                 // keeps its length and match indexes still map onto the original byte offsets.
@@ -309,19 +309,19 @@ public static partial class IngredientLinker
 
         var result = line with
         {
-            Ingredients = spans.OrderBy(i => i.Start).ThenBy(i => i.End).ThenBy(i => i.uz).ToArray(),
+            Ingredients = spans.OrderBy(i => i.Start).ThenBy(i => i.End).ThenBy(i => i.Id).ToArray(),
             Equipment = measurements,
             Labels = relations
         };
         return (result, true);
 
         bool IsStopRelation(RichRelation relation)
-            => stopTerms.Contains(relation.vy) && (knownTerms.Contains(relation.vz) || synonymMap.ContainsKey(relation.vz));
+            => stopTerms.Contains(relation.Source) && (knownTerms.Contains(relation.Target) || synonymMap.ContainsKey(relation.Target));
 
         IEnumerable<string> ExpandRelation(RichRelation relation)
-            => synonymMap.TryGetValue(relation.vz, out var semantic)
-                ? semantic.dq.Where(knownTerms.Contains)
-                : new[] { relation.vz };
+            => synonymMap.TryGetValue(relation.Target, out var semantic)
+                ? semantic.Tags.Where(knownTerms.Contains)
+                : new[] { relation.Target };
 
         string MakeUniqueName(string prefix)
         {

@@ -149,10 +149,10 @@ public static partial class IngredientLinker
         internal SemanticObject ApplyReplacements(SemanticObject semanticObject)
         {
             var result = semanticObject with { };
-            result.Tags = semanticObject.Tags
+            result = result with { Tags = semanticObject.Tags
                 .Select(ReplacementFunc ??= LookupReplacement)
                 .Distinct(StringComparer.Ordinal)
-                .ToArray();
+                .ToArray() };
             return result;
         }
 

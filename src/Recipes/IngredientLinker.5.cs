@@ -92,7 +92,7 @@ namespace Recipes
                 keyId = ResourceStrings.Lookup(17940);
                 for (var counter = 2; used.Contains(keyId); counter++)
                     keyId = $"{ResourceStrings.Lookup(23752)}{counter}";
-                semantics = [.. line.Allergens, new SemanticObject(keyId, SemanticObjectKind.Range, new ItemList<string>(new[] { first.Name, second.Name }))];
+                semantics = [.. line.Allergens, new SemanticObject(keyId, SemanticObjectKind.Range, new[] { first.Name, second.Name })];
             }
 
             // The AppliesTo relation ties the range key to the gap item with full weight.

@@ -290,14 +290,14 @@ public static partial class IngredientLinker
         matcher.ExcludedRelations = matcher.ExcludedQuantities.Concat(matcher.ExcludedOwners).ToHashSet(StringComparer.Ordinal);
 
         NutritionLine result = line with { };
-        result.Ingredients = line.Ingredients
+        result = result with { Ingredients = line.Ingredients
             .Where(matcher.IsNotExcluded)
             .Concat(new[] { quantitySpan, unitSpan })
             .OrderBy(Selectors.Instance.GetStepBegin)
             .ThenBy(Selectors.Instance.GetStepFinish)
-            .ToArray();
-        result.Equipment = line.Equipment.Where(matcher.IsOwnerAllowed).Select(matcher.Rewrite).ToArray();
-        result.Labels = line.Labels.Where(matcher.IsRelationAllowed).ToArray();
+            .ToArray() };
+        result = result with { Equipment = line.Equipment.Where(matcher.IsOwnerAllowed).Select(matcher.Rewrite).ToArray() };
+        result = result with { Labels = line.Labels.Where(matcher.IsRelationAllowed).ToArray() };
         return (result, true);
     }
 }

@@ -17,7 +17,7 @@ public static partial class IngredientLinker
 	private static (NutritionLine Normalized, bool Changed) MergeDuplicateIngredients(NutritionLine a)
 	{
 		var state = new SnapshotState { Content = a };
-		if (state.Content.Kind != ExtractionStatus.Success)
+		if (state.Content.Kind != LineKind.Ingredient)
 		{
 			return (state.Content, false);
 		}
@@ -188,7 +188,7 @@ public static partial class IngredientLinker
 	{
 		var ans = new QuantityMatcher();
 		var qty = a.Ingredients.Where(Selectors.Instance.IsIngredientBlock).ToArray();
-		if (a.Kind != ExtractionStatus.Success || qty.Length != 1)
+		if (a.Kind != LineKind.Ingredient || qty.Length != 1)
 		{
 			return (a, false);
 		}
@@ -274,7 +274,7 @@ public static partial class IngredientLinker
 		var ans = new QuantityResolver();
 		ans.Relations = a;
 		var anchors = ans.Relations.Ingredients.Where(Selectors.Instance.IsIngredientBlocked).ToArray();
-		if (ans.Relations.Kind != ExtractionStatus.Success || anchors.Length != 1 ||
+		if (ans.Relations.Kind != LineKind.Ingredient || anchors.Length != 1 ||
 		    ans.Relations.Equipment.Count < 2)
 		{
 			return (ans.Relations, false);

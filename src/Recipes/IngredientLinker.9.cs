@@ -16,7 +16,7 @@ namespace Recipes
         /// </summary>
         private static (NutritionLine Extraction, bool Changed) NormalizeIngredient(NutritionLine line)
         {
-            NormalizeState state = new();
+            SpanGapScope state = new();
             // Only lines with the default kind are rewritten; any other kind is returned
             // unchanged.
             if (line.Kind != default)
@@ -24,15 +24,15 @@ namespace Recipes
                 return (line, false);
             }
 
-            state.SpansByKey = line.Ingredients.Where(Selectors.Instance.IsIngredientSeparator)
+            state.SpanById = line.Ingredients.Where(Selectors.Instance.IsIngredientSeparator)
                 .ToDictionary(RecipeValidator.FormatSpanKey);
             // Span offsets index UTF-8 bytes, not chars, so all slicing goes through this byte
             // array and character offsets are converted back with GetByteCount.
             state.Bytes = System.Text.Encoding.UTF8.GetBytes(line.Text);
             var changed = false;
             // Keys already named by a semantic object; a span may belong to only one new group.
-            state.UsedKeys = line.Allergens.SelectMany(Selectors.Instance.GetSeparatorWords).ToHashSet(StringComparer.Ordinal);
-            var spans = state.SpansByKey.Values
+            state.Names = line.Allergens.SelectMany(Selectors.Instance.GetSeparatorWords).ToHashSet(StringComparer.Ordinal);
+            var spans = state.SpanById.Values
                 .OrderBy(Selectors.Instance.GetSeparatorStart)
                 .ThenBy(Selectors.Instance.GetSeparatorEnd)
                 .ThenBy(Selectors.Instance.GetSeparatorSlot)
@@ -41,11 +41,11 @@ namespace Recipes
             // there are N-1 pairs, and none with fewer than two.
             foreach (var pair in spans.Zip(spans.Skip(1)))
             {
-                var pairState = new ParenthesisPairState();
+                var pairState = new SpanPairWindow();
                 pairState.Pair = pair;
                 pairState.FirstKey = RecipeValidator.FormatSpanKey(pair.Item1);
                 pairState.SecondKey = RecipeValidator.FormatSpanKey(pair.Item2);
-                if (state.UsedKeys.Contains(pairState.FirstKey) || state.UsedKeys.Contains(pairState.SecondKey)) { continue; }
+                if (state.Names.Contains(pairState.FirstKey) || state.Names.Contains(pairState.SecondKey)) { continue; }
                 var between = Encoding.UTF8.GetString(state.Bytes[pair.Item1.End..pair.Item2.Start]);
                 var openIndex = between.LastIndexOf('(');
                 // The second span must sit inside a bracket left open before it: the last '('
@@ -65,9 +65,9 @@ namespace Recipes
                     Array.Fill(maskedBytes, (byte)' ', span.Start - innerStart, span.End - span.Start);
                 }
 
-                pairState.MeasurementNames = line.Equipment.Select(Selectors.Instance.GetSeparatorText).ToHashSet(StringComparer.Ordinal);
+                pairState.SourceKeys = line.Equipment.Select(Selectors.Instance.GetSeparatorText).ToHashSet(StringComparer.Ordinal);
                 var relationTargets = line.Labels
-                    .Where(pairState.MatchesRelation)
+                    .Where(pairState.AppliesFromSource)
                     .Select(Selectors.Instance.GetSeparatorTarget)
                     .ToHashSet(StringComparer.Ordinal);
                 // The synonym reading needs a relation on the first key and none on the second.
@@ -80,10 +80,10 @@ namespace Recipes
                 var closeIndex = rest.IndexOf(')');
                 if (closeIndex < 0) { continue; }
                 // Byte offset of the first ')' after the second span, derived from its char index.
-                pairState.CloseIndex = pair.Item2.End + Encoding.UTF8.GetByteCount(rest.Substring(0, closeIndex));
+                pairState.Limit = pair.Item2.End + Encoding.UTF8.GetByteCount(rest.Substring(0, closeIndex));
                 // Skips the pair when another separator span relates to the closing bracket as
                 // MatchesSpan defines.
-                if (spans.Any(pairState.MatchesSpan))
+                if (spans.Any(pairState.IsInWindow))
                 {
                     continue;
                 }
@@ -97,26 +97,26 @@ namespace Recipes
                 var grouped = line with { Allergens = line.Allergens.Append(new SemanticObject(name, Paprika.Shared.Nutrition.SemanticObjectKind.Alternative, new[] { pairState.FirstKey, pairState.SecondKey })).ToArray() };
                 line = grouped;
                 // Marks both keys as used so later steps cannot add them to another group.
-                state.UsedKeys.Add(pairState.FirstKey);
-                state.UsedKeys.Add(pairState.SecondKey);
+                state.Names.Add(pairState.FirstKey);
+                state.Names.Add(pairState.SecondKey);
                 changed = true; break;
             }
 
             var semanticObjects = new List<SemanticObject>();
             foreach (var semanticObject in line.Allergens)
             {
-                var objectState = new AlternativeState();
-                objectState.State = state;
+                var objectState = new RelationTargetContext();
+                objectState.Scope = state;
                 objectState.Object = semanticObject;
                 if (objectState.Object.Kind == Paprika.Shared.Nutrition.SemanticObjectKind.Alternative && objectState.Object.Tags.Count >= 2
-                    && objectState.Object.Tags.All(state.SpansByKey.ContainsKey)
-                    && line.Labels.Any(objectState.MatchesRelation))
+                    && objectState.Object.Tags.All(state.SpanById.ContainsKey)
+                    && line.Labels.Any(objectState.AppliesToObject))
                 {
                     var filter = new RegexSpanFilter();
                     filter.Context = objectState;
-                    // Only spans that start after the last member's start may extend the object.
-                    filter.StartBound = objectState.Object.Tags.Max(state.GetStart);
-                    var unresolved = state.SpansByKey.Where(filter.MatchesRegexRange)
+                    // Only spans that start after the last member's end may extend the object.
+                    filter.StartBound = objectState.Object.Tags.Max(state.GetEnd);
+                    var unresolved = state.SpanById.Where(filter.MatchesRegexRange)
                         .Select(Selectors.Instance.GetEntryKey).ToArray();
                     // Extends only when exactly one candidate remains; none or several leave the
                     // object as it is.
@@ -125,7 +125,7 @@ namespace Recipes
                         var extended = objectState.Object.Clone();
                         extended.Tags = objectState.Object.Tags.Append(unresolved[0]).ToArray();
                         objectState.Object = extended;
-                        state.UsedKeys.Add(unresolved[0]);
+                        state.Names.Add(unresolved[0]);
                         changed = true;
                     }
                 }
@@ -142,17 +142,17 @@ namespace Recipes
                 matcher.Anchor = relation;
                 var rewriter = new AlternativeRewriter();
                 rewriter.Matcher = matcher;
-                if (!objectsByValue.TryGetValue(matcher.Anchor.Source, out rewriter.Target) || !state.SpansByKey.TryGetValue(matcher.Anchor.Target, out var anchorSpan)
+                if (!objectsByValue.TryGetValue(matcher.Anchor.Source, out rewriter.Target) || !state.SpanById.TryGetValue(matcher.Anchor.Target, out var anchorSpan)
                     || rewriter.Target.Kind != Paprika.Shared.Nutrition.SemanticObjectKind.Conjoined || rewriter.Target.Tags.Count < 2)
                     continue;
                 // Skips when every tag is not a known span, or when the anchor name is already
                 // held by an object.
-                if (!rewriter.Target.Tags.All(state.SpansByKey.ContainsKey) || line.Allergens.Any(matcher.ContainsName)) continue;
+                if (!rewriter.Target.Tags.All(state.SpanById.ContainsKey) || line.Allergens.Any(matcher.ContainsName)) continue;
                 var members = rewriter.Target.Tags.Select(state.GetSpan).ToArray();
                 var ordered = members.OrderBy(Selectors.Instance.GetEntryStart).ToArray();
                 // Adjacent members, taken in start order, are checked pairwise; one rejected pair
                 // cancels the merge.
-                if (ordered.Zip(ordered.Skip(1)).Any(state.RejectsPair)) continue;
+                if (ordered.Zip(ordered.Skip(1)).Any(state.HasNoSeparator)) continue;
                 var membersStart = members.Min(Selectors.Instance.GetEntryBegin);
                 var membersEnd = members.Max(Selectors.Instance.GetEntryFinish);
                 var gap = Encoding.UTF8.GetString(SliceBytes(state.Bytes, anchorSpan.End, membersStart));
@@ -162,7 +162,7 @@ namespace Recipes
                 if (anchorSpan.End > membersStart || gap.Trim() != ResourceStrings.Lookup(192020) || !Regex.IsMatch(tail, ResourceStrings.Lookup(192018))) continue;
                 var appliesTo = line.Labels.Where(matcher.IsAppliesToAnchor).ToArray();
                 if (appliesTo.Length == 0) continue;
-                rewriter.Sources = appliesTo.Select(Selectors.Instance.GetEntrySource).ToHashSet(StringComparer.Ordinal);
+                rewriter.AppliesToSet = appliesTo.Select(Selectors.Instance.GetEntrySource).ToHashSet(StringComparer.Ordinal);
                 // Every relation touching the anchor must be the anchor relation itself or one of
                 // the applies-to relations, otherwise rewiring could lose information.
                 if (!line.Labels.Where(matcher.IsRelatedToAnchor).All(rewriter.IsAnchorOrAppliesToSet)) continue;

@@ -293,7 +293,7 @@ namespace Recipes
 
                 // Reads Value of the parse result directly, so a quantity span whose text parses
                 // without a value gives null here, the same as a missing quantity.
-                return AmountParser.ParseIngredientQuantity(quantitySpan.Text).Value;
+                return AmountParser.ParseIngredientQuantity(quantitySpan.Text).Amount;
             }
 
             /// <summary>Converts a mass amount of the named ingredient into grams.</summary>

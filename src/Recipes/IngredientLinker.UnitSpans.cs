@@ -148,11 +148,13 @@ public static partial class IngredientLinker
                 continue;
             }
 
-            var expanded = current.Clone();
-            expanded.End = overlap.Limit;
-            // The text is re-read from the source bytes, so it covers the original unit plus the
-            // matched trailing text.
-            expanded.Text = Encoding.UTF8.GetString(bytes[current.Start..overlap.Limit]);
+            var expanded = current with
+            {
+                End = overlap.Limit,
+                // The text is re-read from the source bytes, so it covers the original unit plus the
+                // matched trailing text.
+                Text = Encoding.UTF8.GetString(bytes[current.Start..overlap.Limit])
+            };
             lookup.spans[current.Id] = expanded;
         }
 
@@ -292,12 +294,12 @@ public static partial class IngredientLinker
 
         var result = line with { };
         // The unit span is removed before replacing, so the anchor alone carries the merged text.
-        result.Ingredients = line.Ingredients
+        result = result with { Ingredients = line.Ingredients
             .Where(rewriter.IsNotUnitSpan)
             .Select(rewriter.ReplaceSpan)
-            .ToArray();
+            .ToArray() };
         // The equipment's unit reference is cleared, since the span it named no longer exists.
-        result.Equipment = line.Equipment.Select(rewriter.CloneWithoutUnit).ToArray();
+        result = result with { Equipment = line.Equipment.Select(rewriter.CloneWithoutUnit).ToArray() };
         return (result, true);
     }
 
@@ -361,13 +363,13 @@ public static partial class IngredientLinker
         var result = line with { };
         // The new unit span is sorted into place by start and then end, so the list stays in
         // positional order.
-        result.Ingredients = line.Ingredients
+        result = result with { Ingredients = line.Ingredients
             .Where(linker.IsNotExcludedKind)
             .Append(unitSpan)
             .OrderBy(Selectors.Instance.GetRangeBegin)
             .ThenBy(Selectors.Instance.GetRangeFinish)
-            .ToArray();
-        result.Equipment = line.Equipment.Select(linker.Relabel).ToArray();
+            .ToArray() };
+        result = result with { Equipment = line.Equipment.Select(linker.Relabel).ToArray() };
         return (result, true);
     }
 
@@ -495,14 +497,14 @@ public static partial class IngredientLinker
         filter.ExcludedKeys.UnionWith(filter.ExcludedTargets);
 
         var result = line with { };
-        result.Ingredients = line.Ingredients
+        result = result with { Ingredients = line.Ingredients
             .Where(filter.IsNotExcludedKey)
             .Append(replacement)
             .OrderBy(Selectors.Instance.GetModifierBegin)
             .ThenBy(Selectors.Instance.GetModifierFinish)
-            .ToArray();
-        result.Equipment = line.Equipment.Select(filter.Relabel).ToArray();
-        result.Labels = line.Labels.Where(filter.IsNotExcludedRelation).ToArray();
+            .ToArray() };
+        result = result with { Equipment = line.Equipment.Select(filter.Relabel).ToArray() };
+        result = result with { Labels = line.Labels.Where(filter.IsNotExcludedRelation).ToArray() };
         return (result, true);
     }
 }

@@ -86,7 +86,7 @@ namespace Recipes
         /// </summary>
         static (NutritionLine Detail, bool Modified) AddMissingQuantities(NutritionLine line)
         {
-            if (line.Kind != Paprika.Shared.Cooking.RecipeScope.None)
+            if (line.Kind != Paprika.Shared.Nutrition.LineKind.Ingredient)
                 return (line, false);
 
             var measurementsByUnit = line.Equipment.Where(measurement => measurement.Unit is not null).GroupBy(measurement => measurement.Unit, StringComparer.Ordinal)
@@ -159,7 +159,7 @@ namespace Recipes
             // The leading ^ lets Matches find at most one number and unit, at the start of the
             // text.
             const string unitMatchPattern = @"^\s*(?<value>\d+(?:\.\d+)?|[¼½¾⅓⅔⅛⅜⅝⅞]|\d+\s*/\s*\d+)\s*(?<unit>(?:milligrams?|mg|kilograms?|kg|grams?|g|ounces?|oz|pounds?|lbs?|millilit(?:er|re)s?|ml|lit(?:er|re)s?|l|decilit(?:er|re)s?|dl|teaspoons?|tsp|tablespoons?|tbsp|fluid\s+ounces?|fl\s*oz|cups?|pints?|pt|quarts?|qt|gallons?|gal)\b)";
-            if (line.Kind != Paprika.Shared.Cooking.RecipeScope.None)
+            if (line.Kind != Paprika.Shared.Nutrition.LineKind.Ingredient)
                 return (line, false);
 
             // ToDictionary throws if two spans format to the same key.
@@ -179,7 +179,7 @@ namespace Recipes
                 var ingredientSpan = followers[0];
                 var targetUnit = RecipeValidator.FormatSpanKey(ingredientSpan);
                 var components = line.Labels
-                    .Where(relation => relation.Source == targetUnit && relation.Kind == Paprika.Shared.Nutrition.RelationKind.ComponentOf)
+                    .Where(relation => relation.Source == targetUnit && relation.Kind == Paprika.Shared.Nutrition.RichRelationKind.ComponentOf)
                     .Select(relation => relation.Target)
                     .Distinct()
                     .ToArray();
@@ -188,7 +188,7 @@ namespace Recipes
 
                 var equivalentId = components[0];
                 // The component must also be the target of an Equivalent relation.
-                if (!line.Labels.Any(relation => relation.Kind == Paprika.Shared.Nutrition.RelationKind.Equivalent && relation.Target == equivalentId))
+                if (!line.Labels.Any(relation => relation.Kind == Paprika.Shared.Nutrition.RichRelationKind.Equivalent && relation.Target == equivalentId))
                     continue;
 
                 var componentName = Singularize(ingredientSpan.Text);
@@ -208,7 +208,7 @@ namespace Recipes
                     {
                         Unit = targetUnit,
                     } : item)],
-                    Labels = [..line.Labels.Where(relation => !(relation.Source == targetUnit && relation.Kind == Paprika.Shared.Nutrition.RelationKind.ComponentOf))],
+                    Labels = [..line.Labels.Where(relation => !(relation.Source == targetUnit && relation.Kind == Paprika.Shared.Nutrition.RichRelationKind.ComponentOf))],
                 };
 
                 return (updated, true);
@@ -234,7 +234,7 @@ namespace Recipes
                 var other = withoutQuantity[0];
                 var ownerHasRelations = line.Labels.Any(relation => relation.Source == owner.Name);
                 var otherRelations = line.Labels.Where(relation => relation.Source == other.Name).ToArray();
-                var exclusions = otherRelations.Where(relation => relation.Kind == Paprika.Shared.Nutrition.RelationKind.AppliesTo).ToArray();
+                var exclusions = otherRelations.Where(relation => relation.Kind == Paprika.Shared.Nutrition.RichRelationKind.AppliesTo).ToArray();
                 // The quantity-less measurement must have at least one relation, all of them
                 // AppliesTo, and the owner must have none, so moving them cannot clash.
                 if (ownerHasRelations || exclusions.Length == 0 || exclusions.Length != otherRelations.Length)

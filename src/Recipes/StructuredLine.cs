@@ -36,7 +36,7 @@ public sealed record MeasuredItem(
     IReadOnlyList<IngredientSpan> Primary,
     IReadOnlyList<IngredientSpan> Secondary,
     int QuantitySpanId,
-    float Weight);
+    float Weight = 1f);
 
 public sealed record RelationLink(
     int SourceId,

@@ -29,7 +29,14 @@ public enum SpanLabel
 	Modifier,
 	Ingredient,
 	Preparation,
-	Comment
+	Comment,
+	Descriptor,
+	Size,
+	Product,
+	State,
+	UnitFormPreparation,
+	Start,
+	End
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<QuantityKind>))]
@@ -99,7 +106,14 @@ public enum RichRelationKind
 	Yields,
 	ComponentOf,
 	Corefers,
-	SharedHead
+	SharedHead,
+	Alternative,
+	HasQuantity,
+	HasUnit,
+	AppliesIf,
+	AppliesWhen,
+	SecondsFor,
+	PartThatProduced
 }
 
 /// <summary>
@@ -161,7 +175,12 @@ public enum MeasurementRole
 	Primary,
 	Equivalent,
 	Additive,
-	PerUnit
+	PerUnit,
+	Quantity,
+	Measurement,
+	Adjective,
+	Alternative,
+	Requested
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<UnitKind>))]
