@@ -119,8 +119,7 @@ public static partial class IngredientLinker
             // it was.
             if (tags.Distinct(StringComparer.Ordinal).Count() == tags.Length)
             {
-                var updated = semantic.Clone();
-                updated.Tags = tags;
+                var updated = semantic with { Tags = tags };
                 semantics[semanticIndex] = updated;
                 // The exclusion follows the group membership to the new key, so the later passes
                 // treat the right span as a member.

@@ -65,7 +65,7 @@ public static partial class IngredientLinker
             {
                 AppliesToFilterState otherState = new AppliesToFilterState();
                 otherState.Parent = state;
-                otherState.Other = other;
+                otherState.Measurement = other;
                 ContentFilterState check = new ContentFilterState();
                 check.Context = otherState;
 

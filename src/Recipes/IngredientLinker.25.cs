@@ -16,7 +16,7 @@ namespace Recipes
 
             internal bool IsForeignIngredient(string name)
             {
-                return name != Target.Name && Context.parent.Ingredients.ContainsKey(name);
+                return name != Target.Name && Context.parent.EntityByKey.ContainsKey(name);
             }
         }
 

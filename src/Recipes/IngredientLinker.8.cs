@@ -179,8 +179,7 @@ namespace Recipes
                         // The ingredient keeps its id and start but ends where the name ends, and
                         // the quantity text becomes a new span.
                         spans[position] = trimmed;
-                        var relinked = link.Link.Clone();
-                        relinked.Quantity = RecipeValidator.FormatSpanKey(quantity);
+                        var relinked = link.Link with { Quantity = RecipeValidator.FormatSpanKey(quantity) };
                         measurements[index] = relinked;
                         consumed.Add(RecipeValidator.FormatSpanKey(candidate.Ingredient));
                     }
@@ -271,13 +270,15 @@ namespace Recipes
                 {
                     var piece = new IngredientLinker.SplitPartScope();
                     var (start, end) = parts[part];
-                    var copy = split.Span.Clone();
-                    // The first piece keeps the original id, so existing references to it stay
-                    // valid; later pieces get fresh ids.
-                    copy.Id = part == 0 ? split.Span.Id : nextId++;
-                    copy.Text = Encoding.UTF8.GetString(scope.Bytes[start..end]);
-                    copy.Start = start;
-                    copy.End = end;
+                    var copy = split.Span with
+                    {
+                        // The first piece keeps the original id, so existing references to it stay
+                        // valid; later pieces get fresh ids.
+                        Id = part == 0 ? split.Span.Id : nextId++,
+                        Text = Encoding.UTF8.GetString(scope.Bytes[start..end]),
+                        Start = start,
+                        End = end
+                    };
                     piece.PartKey = RecipeValidator.FormatSpanKey(copy);
                     spans.Add(copy);
                     // Relations to or from the removed span are re-added once per piece,
@@ -320,10 +321,12 @@ namespace Recipes
             for (var suffix = 2; usedKeys.Contains(measurementKey); suffix++)
                 measurementKey = $"{ResourceStrings.Lookup(176866)}{suffix}";
             relations.Add(new RichRelation(measurementKey, RecipeValidator.FormatSpanKey(ingredient), RichRelationKind.AppliesTo, 1f));
-            var result = scope.Recipe.Clone();
-            result.Ingredients = spans;
-            result.Equipment = [new Measurement(measurementKey, RecipeValidator.FormatSpanKey(quantity), RecipeValidator.FormatSpanKey(unit))];
-            result.Labels = relations;
+            var result = scope.Recipe with
+            {
+                Ingredients = spans,
+                Equipment = [new Measurement(measurementKey, RecipeValidator.FormatSpanKey(quantity), RecipeValidator.FormatSpanKey(unit))],
+                Labels = relations
+            };
             return (result, true);
         }
     }

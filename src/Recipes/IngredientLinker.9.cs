@@ -122,8 +122,7 @@ namespace Recipes
                     // object as it is.
                     if (unresolved.Length == 1)
                     {
-                        var extended = objectState.Object.Clone();
-                        extended.Tags = objectState.Object.Tags.Append(unresolved[0]).ToArray();
+                        var extended = objectState.Object with { Tags = objectState.Object.Tags.Append(unresolved[0]).ToArray() };
                         objectState.Object = extended;
                         state.Names.Add(unresolved[0]);
                         changed = true;

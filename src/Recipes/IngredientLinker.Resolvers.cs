@@ -241,7 +241,7 @@ namespace Recipes
             }
         }
 
-        private sealed class QuantityResolver3
+        private sealed partial class QuantityResolver3
         {
             public Dictionary<string, Measurement> IngredientsByName;
             public Dictionary<string, IngredientSpan> SpansByName;
@@ -466,7 +466,7 @@ namespace Recipes
             }
         }
 
-        private sealed class NameBoundsPair
+        private sealed partial class NameBoundsPair
         {
             public string Name;
             public string Alias;

@@ -83,7 +83,7 @@ namespace Recipes
             internal string GetCaptionRowText(Measurement m) => m.Name;
             internal string GetCaptionRowValue(SemanticObject o) => o.Value;
             internal bool IsAppliesToRelation(RichRelation r) => r.Kind == RichRelationKind.AppliesTo;
-            internal string MakeSourceTargetTuple(RichRelation r) => r.Target;
+            internal (string, string) MakeSourceTargetTuple(RichRelation r) => (r.Source, r.Target);
             internal string GetTextValue(Measurement m) => m.Name;
             internal bool IsIngredientTextual(IngredientSpan s) => s.Label == SpanLabel.Ingredient;
             internal string CopyThirdText(string t) => t;
@@ -171,6 +171,7 @@ namespace Recipes
             internal string GroupSingular(SemanticObject o) => o.Value;
             internal string SingularSource(RichRelation r) => r.Source;
             internal bool HasRange((int, int)? range) => range.HasValue;
+            internal bool HasRange((string, (int, int)?) pair) => pair.Item2.HasValue;
             internal string RangeOwnerName((string, (int, int)?) pair) => pair.Item1;
             internal string RangeOwnerLabel((string, (int, int)?) pair) => pair.Item1;
             internal string SetKey(KeyValuePair<string, HashSet<string>> e) => e.Key;
@@ -187,7 +188,7 @@ namespace Recipes
             internal int SetEnd(IngredientSpan s) => s.End;
             internal int SetMarker(IngredientSpan s) => s.Id;
             internal IEnumerable<string> GroupSetMembers(SemanticObject o) => o.Tags;
-            internal string PairGroupIndex(SemanticObject o) => o.Value;
+            internal (SemanticObject, int) PairGroupIndex(SemanticObject o, int index) => (o, index);
             internal string LineSetLabel(Measurement m) => m.Name;
             internal bool IsItemSizeModifier(IngredientSpan s) => s.Modifier == ModifierKind.ItemSize;
             internal bool IsConjoinedGroup(SemanticObject o) => o.Kind == SemanticObjectKind.Conjoined;
@@ -228,7 +229,7 @@ namespace Recipes
             internal string LineRangeName(Measurement m) => m.Name;
             internal IEnumerable<string> GroupRangeItems(SemanticObject o) => o.Tags;
             internal string RangeIdentity(string t) => t;
-            internal string NewStringSet(string t) => t;
+            internal HashSet<string> NewStringSet(string t) => new HashSet<string>(StringComparer.Ordinal);
             internal string SetSource(RichRelation r) => r.Source;
             internal string LineSetSource(Measurement m) => m.Name;
             internal bool IsCommentSpan(IngredientSpan s) => s.Label == SpanLabel.Comment;
