@@ -82,4 +82,22 @@ public class NutritionTests
         Assert.Throws<InvalidDataException>(() => Load(Manifest(6, Schema2Outputs)));
         Assert.Throws<InvalidDataException>(() => Load(Manifest(4, "\"emissions\",\"end_emissions\",\"relations\",\"cooking_mode_end_emissions\",\"objects\",\"row_starts\",\"closure\",\"memberships\",\"semantic_groups\"")));
     }
+
+    // Job 4: the overrides a user sets are stored with one-letter keys and read back, keeping an
+    // explicit "no quantity" (null) apart from a quantity that was never overridden.
+    [Fact]
+    public void OverrideStateRoundTripsThroughCompactJson()
+    {
+        var state = new RecipeOverrideState(1, [new RecipeLineOverride("2 cups flour",
+            [new RecipeCompactIngredientOverride("flour", 169761, new ValueText((string)null), null, 250m, 1)])]);
+
+        string json = OverrideStateJson.ToJson(state);
+        Assert.Equal("{\"v\":1,\"o\":[{\"l\":\"2 cups flour\",\"i\":[{\"t\":\"flour\",\"f\":169761,\"q\":null,\"g\":250,\"x\":1}]}]}", json);
+
+        var read = OverrideStateJson.FromJson(json).Overrides[0].Ingredients[0];
+        Assert.Equal(("flour", 169761, 250m, 1), (read.IngredientText, read.FdcId.Value, read.ManualGrams.Value, read.Excluded.Value));
+        Assert.NotNull(read.QuantityOverride);
+        Assert.Null(read.QuantityOverride.Text);
+        Assert.Null(read.UnitOverride);
+    }
 }
