@@ -31,10 +31,10 @@ namespace Recipes
 
             // Dragging rows is only allowed in manual order with no search text, because a sorted
             // or filtered view has no single order to write back.
-            GridDragReorderHelper.AttachDragReorder<Bookmark>(BookmarkGrid, () => bookmarks, PersistItem, e => e.Title, () => filter.Field == LinkKind.Manual && string.IsNullOrEmpty(filter.SearchText));
+            GridDragReorderHelper.AttachDragReorder<Bookmark>(BookmarkGrid, () => bookmarks, PersistItem, e => e.Title, () => filter.Field == LinkKind.Id && string.IsNullOrEmpty(filter.SearchText));
             // The context-menu reorder uses the same condition as dragging, so both are switched
             // off together.
-            ReorderMenu.AttachContextMenu<Bookmark>(BookmarkGrid, GridContextMenu, () => bookmarks, PersistItem, () => filter.Field == LinkKind.Manual && string.IsNullOrEmpty(filter.SearchText));
+            ReorderMenu.AttachContextMenu<Bookmark>(BookmarkGrid, GridContextMenu, () => bookmarks, PersistItem, () => filter.Field == LinkKind.Id && string.IsNullOrEmpty(filter.SearchText));
         }
 
         protected override void WindowLoaded(object sender, RoutedEventArgs e)

@@ -75,7 +75,7 @@ namespace Recipes
         protected override void ControlLoaded(object sender, RoutedEventArgs e) {
             base.ControlLoaded(sender, e);
             CreateWebview();
-            ParentHost.EditListener = this;
+            ParentHost.Listener = this;
             // This keeps the placeholder from the markup so it can be restored whenever the recipe
             // has no thumbnail.
             DocumentImageSource = RecipeImage.Source;
@@ -220,7 +220,7 @@ namespace Recipes
                     openEditor = true;
                 }
 
-                if (openEditor) ParentHost.OpenEditor(Editor, true);
+                if (openEditor) ParentHost.ShowRecipeEditPanel(Editor, true);
 
                 // Update the button 
                 UpdateButtonStates();
@@ -313,7 +313,7 @@ namespace Recipes
         private void EditClick(object sender, RoutedEventArgs e) {
             if (Editor == null) Editor = new RecipeEditor(null);
             ApplyPageSource();
-            ParentHost.OpenEditor(Editor, true);
+            ParentHost.ShowRecipeEditPanel(Editor, true);
         }
 
         // Process enter
@@ -495,7 +495,7 @@ namespace Recipes
                 // order produces a recipe does the import fall back to the service call below.
                 if (page != null && await ImportFromPageDataAsync(page, url)) {
                     StopBusy();
-                    ParentHost.OpenEditor(Editor, true);
+                    ParentHost.ShowRecipeEditPanel(Editor, true);
                     return;
                 }
 
@@ -527,7 +527,7 @@ namespace Recipes
                 }
 
                 StopBusy();
-                ParentHost.OpenEditor(Editor, true);
+                ParentHost.ShowRecipeEditPanel(Editor, true);
 
             } catch (ApiErrorException ax) when (ax.ErrorCode == ApiErrorException.BadRequestCode) {
                 StopBusy();

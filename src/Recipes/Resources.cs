@@ -28,5 +28,16 @@ namespace Paprika.Properties
         internal static string lng_ssl_tls => "SSL/TLS";
 
         internal static string lng_starttls => "STARTTLS";
+
+        // Log messages of UrlLauncher and DragReorderBehavior (ven.cs).
+        internal static string lng_msg_link_open_failed => "Opening the link ";
+
+        internal static string lng_msg_could_not_open => " failed: ";
+
+        internal static string lng_drag_drop_failure_caption => "Dragging failed";
+
+        internal static string drag_drop_failure_message => "Dragging failed";
+
+        internal static string lng_drop_failure_caption => "Dropping failed";
     }
 }

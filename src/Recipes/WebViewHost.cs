@@ -97,7 +97,7 @@ namespace Recipes
             void OnWebMessageReceived(object? s, CoreWebView2WebMessageReceivedEventArgs e)
             {
                 var message = ClientScript.ParseMessage(e.WebMessageAsJson);
-                if (message?.Type == "idle")
+                if (message?.Method == "idle")
                     navigationSource.TrySetResult(true);
             }
 

@@ -4,11 +4,19 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using Paprika.Properties;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 
 namespace Recipes
 {
+    /// <summary>Automation ids of the reorder menu's items.</summary>
+    internal enum ContextMenuAutomation
+    {
+        ContextMenuIzjoSupoItemMoveUp,
+        ContextMenuIzjoSupoItemMoveDown
+    }
+
     /// <summary>
     /// Adds "move up" and "move down" commands to a tree or grid context menu and binds them to
     /// Alt+Up and Alt+Down. Moving renumbers OrderFlag to match list position, and each changed
