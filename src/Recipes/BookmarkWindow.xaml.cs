@@ -31,10 +31,10 @@ namespace Recipes
 
             // Dragging rows is only allowed in manual order with no search text, because a sorted
             // or filtered view has no single order to write back.
-            GridDragReorderHelper.AttachDragReorder<Bookmark>(BookmarkGrid, () => bookmarks, PersistItem, e => e.Title, () => filter.Field == LinkKind.Manual && string.IsNullOrEmpty(filter.SearchText));
+            GridDragReorderHelper.AttachDragReorder<Bookmark>(BookmarkGrid, () => bookmarks, PersistItem, e => e.Title, () => filter.Field == LinkKind.Id && string.IsNullOrEmpty(filter.SearchText));
             // The context-menu reorder uses the same condition as dragging, so both are switched
             // off together.
-            ReorderMenu.AttachContextMenu<Bookmark>(BookmarkGrid, GridContextMenu, () => bookmarks, PersistItem, () => filter.Field == LinkKind.Manual && string.IsNullOrEmpty(filter.SearchText));
+            ReorderMenu.AttachContextMenu<Bookmark>(BookmarkGrid, GridContextMenu, () => bookmarks, PersistItem, () => filter.Field == LinkKind.Id && string.IsNullOrEmpty(filter.SearchText));
         }
 
         protected override void WindowLoaded(object sender, RoutedEventArgs e)
@@ -51,7 +51,7 @@ namespace Recipes
 
         internal static void PersistItem(Bookmark item)
         {
-            Stores.Bookmarks.Save(item, true);
+            Stores.Searches.Save(item, true);
         }
 
         private void Reload()
@@ -60,7 +60,7 @@ namespace Recipes
             // keep receiving change notifications.
             bookmarks?.UnregisterListener();
 
-            IEnumerable<Bookmark> items = Stores.Bookmarks.Query(filter);
+            IEnumerable<Bookmark> items = Stores.Searches.Search(filter);
             // The list is built from the same filter that drove the query, so its order and
             // contents match.
             bookmarks = new NameSortKind<Bookmark>(filter);
@@ -138,7 +138,7 @@ namespace Recipes
         {
             // The new row gets the next order value straight away, so it has a place in manual
             // order while it is being edited.
-            Bookmark item = new Bookmark { Title = Strings.CookbookTagText, Url = ResourceStrings.Lookup(192313), OrderFlag = Stores.Bookmarks.NextOrderFlag() };
+            Bookmark item = new Bookmark { Title = Strings.CookbookTagText, Url = ResourceStrings.Lookup(192313), OrderFlag = Stores.Searches.NextId() };
             e.NewObject = item;
         }
 
@@ -169,9 +169,9 @@ namespace Recipes
             ListKind kind = ListKind.Custom;
             // A new item takes a fresh order value at save time and is announced with a different
             // list kind from an edited one.
-            if (isNew) { item.OrderFlag = Stores.Bookmarks.NextOrderFlag(); kind = ListKind.Shopping; }
+            if (isNew) { item.OrderFlag = Stores.Searches.NextId(); kind = ListKind.Shopping; }
 
-            Stores.Bookmarks.Save(item, true);
+            Stores.Searches.Save(item, true);
             MessageBus.Instance.Publish(new ItemAssignment(item, kind, true), typeof(Bookmark));
         }
     }
