@@ -59,7 +59,7 @@ namespace Recipes {
                         segment.Marks.Remove(InstructionField.Weight);
                         // The override is needed because Marks may now be empty or start with
                         // another mark, and PrimaryMark must not stay Weight.
-                        segment.SetOverrideMark(InstructionField.fix);
+                        segment.SetOverrideMark(InstructionField.Plain);
                     }
                 }
             }

@@ -438,13 +438,13 @@ namespace Recipes
                     // A null seconds value interpolates as empty text, so an unrecognised shape
                     // still gets the markers but no number.
                     var prefix        = $"{ResourceStrings.Lookup(32681)}{seconds}{ResourceStrings.Lookup(32332)}";
-                    var prefixSegment = new CitationSegment(InstructionField.fix, new Token(prefix, prefix, "", "", "", ""));
+                    var prefixSegment = new CitationSegment(InstructionField.Plain, new Token(prefix, prefix, "", "", "", ""));
                     // Inserting at index 0 changes the group's child count. The seconds must
                     // therefore be computed first, because ComputeSeconds depends on the original
                     // child count.
                     group.Children.Insert(0, prefixSegment);
                     var suffix        = ResourceStrings.Lookup(31561);
-                    var suffixSegment = new CitationSegment(InstructionField.fix, new Token(suffix, suffix, "", "", "", ""));
+                    var suffixSegment = new CitationSegment(InstructionField.Plain, new Token(suffix, suffix, "", "", "", ""));
                     group.Children.Add(suffixSegment);
                 }
 

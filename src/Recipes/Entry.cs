@@ -94,7 +94,7 @@ namespace Recipes
         {
             get
             {
-                return Forms[0].Reading;
+                return Forms[0].AlternateName;
             }
         }
 
@@ -110,8 +110,8 @@ namespace Recipes
                     yield return form.Name;
                     // Forms without a reading yield only their name, so an entry with two such
                     // forms yields two items.
-                    if (form.Reading is string)
-                        yield return form.Reading;
+                    if (form.AlternateName is string)
+                        yield return form.AlternateName;
                 }
             }
         }

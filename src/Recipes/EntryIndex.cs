@@ -99,12 +99,12 @@ namespace Recipes
                     formsByKey[nameKey] = form;
                     formsByName[form.Name] = form;
 
-                    if (form.Reading is string)
+                    if (form.AlternateName is string)
                     {
-                        List<Token> readingTokens = parser.ParseLines(form.Reading);
+                        List<Token> readingTokens = parser.ParseLines(form.AlternateName);
                         string readingKey = string.Join(ResourceStrings.Lookup(11258), readingTokens.Select(token => token.Key));
                         formsByKey[readingKey] = form;
-                        formsByName[form.Reading] = form;
+                        formsByName[form.AlternateName] = form;
                     }
 
                     // A name leaf and an alternate leaf both point at the same form, so
@@ -212,9 +212,9 @@ namespace Recipes
                 {
                     // Within a form the reading is tried before the name, and the first matching
                     // form ends the search for that entry.
-                    if (form.Reading is string && form.Reading.StartsWith(key))
+                    if (form.AlternateName is string && form.AlternateName.StartsWith(key))
                     {
-                        suggestions.Add(form.Reading);
+                        suggestions.Add(form.AlternateName);
                         break;
                     }
                     else if (form.Name.StartsWith(key))
@@ -283,7 +283,7 @@ namespace Recipes
             {
                 // A name equal to the form's reading uses the alternate leaf and parts; any other
                 // name uses the name leaf and parts.
-                if (name == form.Reading)
+                if (name == form.AlternateName)
                 {
                     ownParts = form.AlternateParts;
                     leaf = form.AlternateLeaf;

@@ -382,7 +382,7 @@ namespace Recipes
                 formatted.Append('\u001d');
             }
 
-            IEnumerable<string> fixedTexts = OnlyTextCollapsed().Where(x => x.PrimaryMark == InstructionField.fix).Select(x => x.Text);
+            IEnumerable<string> fixedTexts = OnlyTextCollapsed().Where(x => x.PrimaryMark == InstructionField.Plain).Select(x => x.Text);
             formatted.Append(string.Join(",", RecipeFormatedNames(fixedTexts)));
             return formatted.ToString();
         }
@@ -415,8 +415,8 @@ namespace Recipes
                 }
             }
             
-            IEnumerable<string> textNodes1 = OnlyTextCollapsed().Where(x => x.PrimaryMark == InstructionField.fix).Select(x => x.Text);
-            IEnumerable<string> textNodes2 = recipe.OnlyTextCollapsed().Where(x => x.PrimaryMark == InstructionField.fix).Select(x => x.Text);
+            IEnumerable<string> textNodes1 = OnlyTextCollapsed().Where(x => x.PrimaryMark == InstructionField.Plain).Select(x => x.Text);
+            IEnumerable<string> textNodes2 = recipe.OnlyTextCollapsed().Where(x => x.PrimaryMark == InstructionField.Plain).Select(x => x.Text);
             if (!new HashSet<string>(textNodes1).SetEquals(new HashSet<string>(textNodes2))) {
                 return false;
             }
@@ -672,7 +672,7 @@ namespace Recipes
         
         public Fraction? ParseQuantity(string a) {
             Rewriter rewriter = new Rewriter(new Tokenizer(), _groupRules);
-            NodeCursor cursor = new NodeCursor(rewriter.Apply(a, false, false).Nodes);
+            NodeCursor cursor = new NodeCursor(rewriter.Apply(a, false, false).OutputNodes);
 
             // The first node must be a group labelled "/" for it to be read as a plain amount.
             if (cursor.ExpectSegment("/").Matches(false)) {

@@ -16,7 +16,7 @@ namespace Recipes
 			// be indistinguishable. Values without a case throw.
 			switch (field)
 			{
-				case InstructionField.fix:
+				case InstructionField.Plain:
 					return ResourceStrings.Lookup(4348);
 				case InstructionField.Basic:
 					return ResourceStrings.Lookup(4333);

@@ -38,14 +38,14 @@ namespace Recipes
 						current.SetOverrideMark(InstructionField.Time);
 					}
 					else {
-						current.SetOverrideMark(InstructionField.fix);
+						current.SetOverrideMark(InstructionField.Plain);
 					}
 				}
 				else if (current.HasExactMarks(InstructionField.Weight, InstructionField.Image))
                 {
 					var what = InstructionField.Image;
 					var foun = false;
-					// If the form's gdx list contains any Length segment in the chain, the segment
+					// If the form's tag list contains any Length segment in the chain, the segment
 					// stays Image.
 					var following = cursor.CollectMatches(InstructionField.Length, SyncStatus2.Conflict, ignoreStops: true);
 
@@ -54,7 +54,7 @@ namespace Recipes
 					{
 						foreach (var f in following)
 						{
-							if (defaults.Owner.gdx.Contains(f.Text))
+							if (defaults.Owner.Tags.Contains(f.Text))
 							{
 								what = InstructionField.Image;
 								foun = true;
@@ -103,7 +103,7 @@ namespace Recipes
 						var defaults = EntryIndex.Instance.FindForm(p.Text);
 						if (defaults != null)
 						{
-								if (defaults.Owner.gdx.Contains(current.Text))
+								if (defaults.Owner.Tags.Contains(current.Text))
 								{								
                                     current.SetOverrideMark(InstructionField.Length);
                                 foun = true;

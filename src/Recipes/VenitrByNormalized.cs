@@ -108,7 +108,7 @@ namespace Recipes
 				return new CitationSegment(InstructionField.Duration, text);
 			}
 
-			return new CitationSegment(InstructionField.fix, text);
+			return new CitationSegment(InstructionField.Plain, text);
 		}
 
 		/// <summary>
