@@ -1,13 +1,13 @@
-using Paprika.Utility;
+using Recipes;
 
 namespace Paprika.Windows.Timers
 {
     /// <summary>
     /// Display wrapper for one Timer.
     /// </summary>
-    public class TimerViewModel : NotifyPropertyBase
+    public class TimerViewModel : ObservableModel
     {
-        public Timer Timer { get; set; }
+        public TimerEntry Timer { get; set; }
         /// <summary>
         /// Timer must not be null here.
         /// </summary>
@@ -17,10 +17,10 @@ namespace Paprika.Windows.Timers
         public string TimeLeftString
         {
             get => _timeLeftString;
-            set => NotifyAndSetIfChanged(ref _timeLeftString, value);
+            set => SetField(ref _timeLeftString, value);
         }
 
-        public TimerViewModel(Timer timer)
+        public TimerViewModel(TimerEntry timer)
         {
             Timer = timer;
             // Fills TimeLeftString at once, so it is set before the first Update call.
@@ -29,7 +29,7 @@ namespace Paprika.Windows.Timers
 
         public void Update()
         {
-            TimeLeftString = Timer.TimeSpanString;
+            TimeLeftString = Timer.FormattedRemaining;
         }
     }
     
