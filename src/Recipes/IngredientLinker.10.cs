@@ -286,15 +286,17 @@ public static partial class IngredientLinker
         IReadOnlyList<RichRelation> relations = existing is not null
             ? line.Labels
             : line.Labels.Append(new RichRelation(measurementName, ingredientKey, RichRelationKind.AppliesTo, 1f)).ToArray();
-        var result = line with { };
-        // Spans are re-sorted by start then end so the inserted quantity and unit sit in text
-        // order.
-        result = result with { Ingredients = allSpans
+        var result = line with
+        {
+            // Spans are re-sorted by start then end so the inserted quantity and unit sit in text
+            // order.
+            Ingredients = allSpans
             .OrderBy(Selectors.Instance.GetEntryLead)
             .ThenBy(Selectors.Instance.GetEntryTrail)
-            .ToArray() };
-        result = result with { Equipment = measurements };
-        result = result with { Labels = relations };
+            .ToArray(),
+            Equipment = measurements,
+            Labels = relations
+        };
         return (result, true);
     }
 
@@ -378,13 +380,15 @@ public static partial class IngredientLinker
             suffix++;
         }
 
-        var result = line with { };
-        result = result with { Allergens = line.Allergens
+        var result = line with
+        {
+            Allergens = line.Allergens
             .Append(new SemanticObject(
                 objectName,
                 SemanticObjectKind.Alternative,
                 overlap.Spans.Select(RecipeValidator.FormatSpanKey).ToArray()))
-            .ToArray() };
+            .ToArray()
+        };
         return (result, true);
     }
 }

@@ -330,17 +330,19 @@ public static partial class IngredientLinker
         if (!relations.Contains(modifies))
             relations.Add(modifies);
 
-        var result = analyzer.Document with { };
-        // Spans are re-sorted because the split adds a span out of order; the result keeps text
-        // order by start, then end, then position.
-        result = result with { Ingredients = spans
+        var result = analyzer.Document with
+        {
+            // Spans are re-sorted because the split adds a span out of order; the result keeps text
+            // order by start, then end, then position.
+            Ingredients = spans
             .OrderBy(Selectors.Instance.GetCaptionBegin)
             .ThenBy(Selectors.Instance.GetCaptionStop)
             .ThenBy(Selectors.Instance.GetCaptionPosition)
-            .ToArray() };
-        result = result with { Equipment = measurements };
-        result = result with { Allergens = analyzer.Document.Allergens.Where(analyzer.IsNotBanned).ToArray() };
-        result = result with { Labels = relations.ToArray() };
+            .ToArray(),
+            Equipment = measurements,
+            Allergens = analyzer.Document.Allergens.Where(analyzer.IsNotBanned).ToArray(),
+            Labels = relations.ToArray()
+        };
         return (result, true);
     }
 

@@ -91,20 +91,22 @@ public static partial class IngredientLinker
             .Append(new RichRelation(name, RecipeValidator.FormatSpanKey(filter.ReferenceSpans[0]), RichRelationKind.AppliesTo, 1f))
             .ToArray();
 
-        var result = line with { };
-        // Order by start, then end, then marker so the inserted quantity sits at its byte position
-        // in a stable order.
-        result = result with { Ingredients = line.Ingredients
+        var result = line with
+        {
+            // Order by start, then end, then marker so the inserted quantity sits at its byte position
+            // in a stable order.
+            Ingredients = line.Ingredients
             .Where(filter.IsKeyNotExcluded)
             .Append(quantity)
             .OrderBy(Selectors.Instance.GetSequenceStart)
             .ThenBy(Selectors.Instance.GetSequenceEnd)
             .ThenBy(Selectors.Instance.SpanMarker)
-            .ToArray() };
-        // The line had no equipment, so the new measurement is the only entry.
-        result = result with { Equipment = new[] { new Measurement(name, RecipeValidator.FormatSpanKey(quantity), null) } };
-        result = result with { Allergens = line.Allergens.Where(filter.IsGroupNotExcluded).ToArray() };
-        result = result with { Labels = relations };
+            .ToArray(),
+            // The line had no equipment, so the new measurement is the only entry.
+            Equipment = new[] { new Measurement(name, RecipeValidator.FormatSpanKey(quantity), null) },
+            Allergens = line.Allergens.Where(filter.IsGroupNotExcluded).ToArray(),
+            Labels = relations
+        };
         return (result, true);
     }
 

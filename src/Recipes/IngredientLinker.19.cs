@@ -365,10 +365,12 @@ public static partial class IngredientLinker
             return (scope.Graph, false);
         }
 
-        NutritionLine repaired = scope.Graph with { };
-        repaired = repaired with { Labels = scope.Graph.Labels
+        NutritionLine repaired = scope.Graph with
+        {
+            Labels = scope.Graph.Labels
             .Concat(new[] { new RichRelation(scope.TargetIngredientId, scope.ComponentId, RichRelationKind.AppliesTo, 1f) })
-            .ToArray() };
+            .ToArray()
+        };
         return (repaired, true);
     }
 }

@@ -291,16 +291,18 @@ public static partial class IngredientLinker
             null,
             null);
 
-        NutritionLine result = line with { };
-        // Spans are re-sorted by start, end and slot so the inserted unit lands in text order.
-        result = result with { Ingredients = line.Ingredients
+        NutritionLine result = line with
+        {
+            // Spans are re-sorted by start, end and slot so the inserted unit lands in text order.
+            Ingredients = line.Ingredients
             .Select(context.ReplaceSpan)
             .Append(context.ReplacementItem)
             .OrderBy(Selectors.Instance.GetSpanStart)
             .ThenBy(Selectors.Instance.GetSpanEnd)
             .ThenBy(Selectors.Instance.GetSpanSlot)
-            .ToArray() };
-        result = result with { Equipment = line.Equipment.Select(context.ReplaceItem).ToArray() };
+            .ToArray(),
+            Equipment = line.Equipment.Select(context.ReplaceItem).ToArray()
+        };
         return (result, true);
     }
 

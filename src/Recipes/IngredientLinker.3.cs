@@ -43,15 +43,17 @@ public static partial class IngredientLinker
                         };
                         context.fallbackSpan = extendedUnit;
                         context.excludedName = RecipeValidator.FormatSpanKey(context.precedingUnit);
-                        var result = line with { };
-                        // The flagged span is dropped and the widened unit replaces the original
-                        // by id. The relation to the dropped span is removed too, so no label
-                        // points at a missing key.
-                        result = result with { Ingredients = line.Ingredients.Where(i => i.Id != context.precedingUnit.Id).Select(
+                        var result = line with
+                        {
+                            // The flagged span is dropped and the widened unit replaces the original
+                            // by id. The relation to the dropped span is removed too, so no label
+                            // points at a missing key.
+                            Ingredients = line.Ingredients.Where(i => i.Id != context.precedingUnit.Id).Select(
                             j => (j.Id == context.unit.Id)
                                 ? context.fallbackSpan
-                                : j).ToArray() };
-                        result = result with { Labels = line.Labels.Where(i => !(i.Source == measurement.Name && i.Target == context.excludedName)).ToArray() };
+                                : j).ToArray(),
+                            Labels = line.Labels.Where(i => !(i.Source == measurement.Name && i.Target == context.excludedName)).ToArray()
+                        };
                         return (result, true);
                     }
                 }
@@ -114,15 +116,19 @@ public static partial class IngredientLinker
 
             // The quantity span grows to swallow the old unit text, and the unit span moves onto
             // the word found after it. Both keep their ids, so existing relations stay valid.
-            context.substituteQuantity = context.quantity with { };
-            context.substituteQuantity = context.substituteQuantity with { Text = quantityText };
-            context.substituteQuantity = context.substituteQuantity with { End = context.unit.End };
+            context.substituteQuantity = context.quantity with
+            {
+                Text = quantityText,
+                End = context.unit.End
+            };
 
-            context.substituteUnit = context.unit with { };
-            context.substituteUnit = context.substituteUnit with { Text = unitText };
-            context.substituteUnit = context.substituteUnit with { Start = context.rangeStart };
-            context.substituteUnit = context.substituteUnit with { End = context.rangeEnd };
-            context.substituteUnit = context.substituteUnit with { Unit = unitKind };
+            context.substituteUnit = context.unit with
+            {
+                Text = unitText,
+                Start = context.rangeStart,
+                End = context.rangeEnd,
+                Unit = unitKind
+            };
 
             var result = line with { Ingredients = line.Ingredients.Select(j => j.Id == context.unit.Id ? context.substituteUnit : (j.Id == context.quantity.Id ? context.substituteQuantity : j)).ToArray() };
             return (result, true);

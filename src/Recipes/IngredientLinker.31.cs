@@ -148,11 +148,13 @@ public static partial class IngredientLinker
         /// </summary>
         internal SemanticObject ApplyReplacements(SemanticObject semanticObject)
         {
-            var result = semanticObject with { };
-            result = result with { Tags = semanticObject.Tags
+            var result = semanticObject with
+            {
+                Tags = semanticObject.Tags
                 .Select(ReplacementFunc ??= LookupReplacement)
                 .Distinct(StringComparer.Ordinal)
-                .ToArray() };
+                .ToArray()
+            };
             return result;
         }
 

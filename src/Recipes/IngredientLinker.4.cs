@@ -74,16 +74,18 @@ namespace Recipes
                   string str2 = names.MakeUniqueName(ResourceStrings.Lookup(19917));
                   // The line is cloned and given new arrays rather than edited in place, so the
                   // caller's line stays unchanged when the rewrite is applied.
-                  NutritionLine line = names.Document with { };
-                  line = line with { Ingredients = names.Document.Ingredients
+                  NutritionLine line = names.Document with
+                  {
+                      Ingredients = names.Document.Ingredients
                     .Append<IngredientSpan>(newSpan)
                     .OrderBy<IngredientSpan, int>(Selectors.Instance.GetCenterStart)
                     .ThenBy<IngredientSpan, int>(Selectors.Instance.GetCenterEnd)
                     .ThenBy<IngredientSpan, int>(Selectors.Instance.GetCenterSlot)
-                    .ToArray<IngredientSpan>() };
-                  line = line with { Equipment = names.Document.Equipment.Select<Measurement, Measurement>(cloner.CloneDetached)
-                    .Append<Measurement>(new Measurement(str2, RecipeValidator.FormatSpanKey(newSpan), cloner.Recipe.Unit)).ToArray<Measurement>() };
-                  line = line with { Labels = names.Document.Labels.Append<RichRelation>(new RichRelation(str2, RecipeValidator.FormatSpanKey(targetSpan), Nutrition.RichRelationKind.AppliesTo, 1f)).ToArray<RichRelation>() };
+                    .ToArray<IngredientSpan>(),
+                      Equipment = names.Document.Equipment.Select<Measurement, Measurement>(cloner.CloneDetached)
+                    .Append<Measurement>(new Measurement(str2, RecipeValidator.FormatSpanKey(newSpan), cloner.Recipe.Unit)).ToArray<Measurement>(),
+                      Labels = names.Document.Labels.Append<RichRelation>(new RichRelation(str2, RecipeValidator.FormatSpanKey(targetSpan), Nutrition.RichRelationKind.AppliesTo, 1f)).ToArray<RichRelation>()
+                  };
                   // At most one measurement is rewritten per call; the first match returns at
                   // once, and a caller wanting more must apply this step again.
                   return (line, true);

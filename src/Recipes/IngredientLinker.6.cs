@@ -289,15 +289,17 @@ public static partial class IngredientLinker
         matcher.Label = RecipeValidator.FormatSpanKey(unitSpan);
         matcher.ExcludedRelations = matcher.ExcludedQuantities.Concat(matcher.ExcludedOwners).ToHashSet(StringComparer.Ordinal);
 
-        NutritionLine result = line with { };
-        result = result with { Ingredients = line.Ingredients
+        NutritionLine result = line with
+        {
+            Ingredients = line.Ingredients
             .Where(matcher.IsNotExcluded)
             .Concat(new[] { quantitySpan, unitSpan })
             .OrderBy(Selectors.Instance.GetStepBegin)
             .ThenBy(Selectors.Instance.GetStepFinish)
-            .ToArray() };
-        result = result with { Equipment = line.Equipment.Where(matcher.IsOwnerAllowed).Select(matcher.Rewrite).ToArray() };
-        result = result with { Labels = line.Labels.Where(matcher.IsRelationAllowed).ToArray() };
+            .ToArray(),
+            Equipment = line.Equipment.Where(matcher.IsOwnerAllowed).Select(matcher.Rewrite).ToArray(),
+            Labels = line.Labels.Where(matcher.IsRelationAllowed).ToArray()
+        };
         return (result, true);
     }
 }

@@ -292,14 +292,16 @@ public static partial class IngredientLinker
         };
         rewriter.Replacement = replacement;
 
-        var result = line with { };
-        // The unit span is removed before replacing, so the anchor alone carries the merged text.
-        result = result with { Ingredients = line.Ingredients
+        var result = line with
+        {
+            // The unit span is removed before replacing, so the anchor alone carries the merged text.
+            Ingredients = line.Ingredients
             .Where(rewriter.IsNotUnitSpan)
             .Select(rewriter.ReplaceSpan)
-            .ToArray() };
-        // The equipment's unit reference is cleared, since the span it named no longer exists.
-        result = result with { Equipment = line.Equipment.Select(rewriter.CloneWithoutUnit).ToArray() };
+            .ToArray(),
+            // The equipment's unit reference is cleared, since the span it named no longer exists.
+            Equipment = line.Equipment.Select(rewriter.CloneWithoutUnit).ToArray()
+        };
         return (result, true);
     }
 
@@ -360,16 +362,18 @@ public static partial class IngredientLinker
         var unitSpan = new IngredientSpan(id, SpanLabel.Unit, unitText, unitStart, unitEnd, 1f, UnitKind.Count, null, null);
         linker.Label = RecipeValidator.FormatSpanKey(unitSpan);
 
-        var result = line with { };
-        // The new unit span is sorted into place by start and then end, so the list stays in
-        // positional order.
-        result = result with { Ingredients = line.Ingredients
+        var result = line with
+        {
+            // The new unit span is sorted into place by start and then end, so the list stays in
+            // positional order.
+            Ingredients = line.Ingredients
             .Where(linker.IsNotExcludedKind)
             .Append(unitSpan)
             .OrderBy(Selectors.Instance.GetRangeBegin)
             .ThenBy(Selectors.Instance.GetRangeFinish)
-            .ToArray() };
-        result = result with { Equipment = line.Equipment.Select(linker.Relabel).ToArray() };
+            .ToArray(),
+            Equipment = line.Equipment.Select(linker.Relabel).ToArray()
+        };
         return (result, true);
     }
 
@@ -496,15 +500,17 @@ public static partial class IngredientLinker
         // label points at a span that is gone.
         filter.ExcludedKeys.UnionWith(filter.ExcludedTargets);
 
-        var result = line with { };
-        result = result with { Ingredients = line.Ingredients
+        var result = line with
+        {
+            Ingredients = line.Ingredients
             .Where(filter.IsNotExcludedKey)
             .Append(replacement)
             .OrderBy(Selectors.Instance.GetModifierBegin)
             .ThenBy(Selectors.Instance.GetModifierFinish)
-            .ToArray() };
-        result = result with { Equipment = line.Equipment.Select(filter.Relabel).ToArray() };
-        result = result with { Labels = line.Labels.Where(filter.IsNotExcludedRelation).ToArray() };
+            .ToArray(),
+            Equipment = line.Equipment.Select(filter.Relabel).ToArray(),
+            Labels = line.Labels.Where(filter.IsNotExcludedRelation).ToArray()
+        };
         return (result, true);
     }
 }
