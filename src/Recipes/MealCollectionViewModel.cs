@@ -9,7 +9,7 @@ namespace Recipes {
             // the constructor.
             Group3 group = item as Group3;
             if (group != null)
-                return new FlaggedEntryRow(group) { HeaderTextSelector = this.GetHeaderText };
+                return new FlaggedEntryRow(group) { NameSelector = this.GetHeaderText };
             else
                 return base.CreateViewModel(item);
         }

@@ -18,7 +18,7 @@ public partial class MealListPage : ViewBase<MealListViewModel>
     {
         base.ControlLoaded(sender, e);
 
-        this.viewModel.ListOptions.SortKey = (CookbookSortKey)AppSettings2.MenuSortOrder2;
+        this.viewModel.Filter.Field = (CookbookSortKey)AppSettings2.MenuSortOrder2;
 
         this.Fetch();
     }

@@ -263,7 +263,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     {
         // Cancelled edits and edits that end while the collection is busy skip saving. The
         // snapshot then stays until the next BeginningEdit replaces it.
-        if (e.EditAction == GridViewEditAction.Cancel || this.viewModel.Collection.IsBusy)
+        if (e.EditAction == GridViewEditAction.Cancel || this.viewModel.Collection.IsUpdatingSections)
             return;
 
         if (e.EditedItem is not ItemViewModel _model)
@@ -488,7 +488,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
         if (!this.viewModel.IsLoaded)
             return;
 
-        var _s = RecipeExporter.JoinIngredientLabels(this.viewModel.Collection.AllItems);
+        var _s = RecipeExporter.JoinIngredientLabels(this.viewModel.Collection.Groups);
         // An empty export leaves the clipboard untouched and shows no toast.
         if (string.IsNullOrEmpty(_s))
             return;
@@ -506,7 +506,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
         if (this.viewModel.IsLoaded)
         {
             var _title = Strings.AddressText;
-            var _body = RecipeExporter.RenderIngredientsTable(this.viewModel.Collection.AllItems, false);
+            var _body = RecipeExporter.RenderIngredientsTable(this.viewModel.Collection.Groups, false);
             MailSender.Send(_title, _body, null);
         }
     }
@@ -554,7 +554,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     {
         if (this.viewModel.IsLoaded)
         {
-            var _doc = RecipeExporter.RenderIngredientsTable(this.viewModel.Collection.AllItems, false);
+            var _doc = RecipeExporter.RenderIngredientsTable(this.viewModel.Collection.Groups, false);
             PrintService.Instance.ShowHtmlAsync(_doc);
         }
     }
@@ -647,7 +647,7 @@ public partial class PantryPage2 : ViewBase<ItemListViewModel>, IPrintable
     // Collects the items to copy or move and lets the user pick the targets.
     private void TransferItems(bool all = false, bool expired = false, bool absent = false, bool picked = false, bool copy = false)
     {
-        IEnumerable<PantryItem> _preselection = this.viewModel.Collection.GetItems().Cast<PantryItem>();
+        IEnumerable<PantryItem> _preselection = this.viewModel.Collection.Flatten().Cast<PantryItem>();
 
         // Only one filter applies, in the order expired, absent, picked. all=true applies no
         // filter. Expired means a set expiration date strictly before today, so items without a

@@ -56,7 +56,7 @@ public partial class TreeEditorView
     private void NewItemButton_Click(object sender, RoutedEventArgs e)
     {
         // Starter plans cannot add lists; they see the purchase window instead.
-        if (SubscriptionManager.Instance.CurrentMode == LicenseModel.Starter)
+        if (SubscriptionManager.Instance.CurrentMode == Paprika.Shared.Billing.PurchaseMode.Free)
         {
             new PurchaseWindow(Stage.Second, false, SearchResultKind.Author, null, false)
             {
@@ -138,7 +138,7 @@ public partial class TreeEditorView
     private void ItemTree_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         // Clicks inside any tree item leave the edit alone so the item's own text box keeps focus.
-        RadTreeViewItem EditableRadTreeViewItem = RoutedEventArgsExtensions.GetDataContextOfType<RadTreeViewItem>(e);
+        RadTreeViewItem EditableRadTreeViewItem = RoutedEventArgsExtensions.FindParentOfType<RadTreeViewItem>(e);
 
         // Only commit the edit if the user clicked outside a tree view item
         if (EditableRadTreeViewItem == null && ItemTree.SelectedContainer?.IsInEditMode == true)

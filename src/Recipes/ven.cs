@@ -149,7 +149,7 @@ namespace Recipes
         }
     }
 
-    public partial class DragReorderBehavior<T> where T : IdentifiedModel
+    public abstract partial class DragReorderBehavior<T> where T : IdentifiedModel
     {
         // UI.
         private RadListBox listBox;
@@ -303,5 +303,9 @@ namespace Recipes
         }
 
         protected virtual string FormatDragVisual(List<T> source) { return Strings.FormatRatingCount(source.Count); }
+
+        protected abstract void OnDragInitialize(object sender, Telerik.Windows.DragDrop.DragInitializeEventArgs e);
+
+        protected abstract void ProcessDrop(Telerik.Windows.DragDrop.DragEventArgs e);
     }
 }
