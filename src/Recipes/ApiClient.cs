@@ -87,7 +87,7 @@ namespace Recipes
             }
             if (error?["code"] != null)
             {
-                throw new ApiErrorException((int)error["code"], (string)error["message"]);
+                throw new ApiErrorException((int)error["code"], (string)error["message"], (string)error["detail"]);
             }
             throw new HttpStatusException((int)response.StatusCode, response.ReasonPhrase);
         }

@@ -72,6 +72,24 @@ public class SyncTests
         Assert.False(File.Exists(path));
     }
 
+    [Fact]
+    public void StoredSecretsDecryptWithTheirPasswordOnly()
+    {
+        var first = StringCipher.Encrypt("receipt body", "pw");
+        var second = StringCipher.Encrypt("receipt body", "pw");
+        Assert.NotEqual(first, second);
+        Assert.Equal("receipt body", StringCipher.Decrypt(first, "pw"));
+        Assert.Equal("receipt body", StringCipher.Decrypt(second, "pw"));
+    }
+
+    [Fact]
+    public void FallbackKeyDerivationMatchesThePlatformOne()
+    {
+        var salt = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
+        var expected = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2("pässword", salt, 1000, System.Security.Cryptography.HashAlgorithmName.SHA1, 48);
+        Assert.Equal(expected, StringCipher.DerivePbkdf2(Encoding.UTF8.GetBytes("pässword"), salt, 1000, 48));
+    }
+
     [Theory]
     [InlineData(PurchaseMode.Premium, true, false)]
     [InlineData(PurchaseMode.Standard, false, true)]
