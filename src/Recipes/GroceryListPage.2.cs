@@ -74,7 +74,7 @@ namespace Recipes
 
                     grocery.AisleUid = selectedAisle.Uid;
                     grocery.AisleName = selectedAisle.Name;
-                    Stores.Items.Save(grocery, true);
+                    Stores.RecipeEntries.Save(grocery, true);
                     MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(grocery, ListKind.Custom, true), typeof(RecipeItem));
                     // The ingredient is also linked to the aisle so later items for it land in the
                     // same place.
@@ -97,7 +97,7 @@ namespace Recipes
                         continue;
 
                     grocery.ListUid = selectedMeal.Uid;
-                    Stores.Items.Save(grocery, true);
+                    Stores.RecipeEntries.Save(grocery, true);
                     MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(grocery, ListKind.Custom, true), typeof(RecipeItem));
                 }
             }
@@ -125,7 +125,7 @@ namespace Recipes
                     copy.RecipeName = grocery.RecipeName;
                     copy.ListUid = targetList.Uid;
                     copy.OrderFlag = grocery.OrderFlag;
-                    Stores.Items.Save(copy);
+                    Stores.RecipeEntries.Save(copy);
                     MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(copy, ListKind.Shopping, true), typeof(RecipeItem));
                 }
             }

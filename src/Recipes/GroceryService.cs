@@ -65,7 +65,7 @@ public class GroceryService
         list.IsDefault = true;
         list.RemindersList = ResourceStrings.Lookup(103500);
         list.Status = ResourceStrings.Lookup(103492);
-        Stores.ItemLists.Save(list);
+        Stores.Categories.Save(list);
         return list;
     }
 

@@ -362,7 +362,7 @@ namespace Recipes
             => DownloadBytesWithReferrerAsync(url, null, null, cancellationToken);
 
         /// <summary>Downloads an image (http(s), data: or file: address), sending the page as referrer with its cookies.</summary>
-        public async Task<byte[]> DownloadBytesWithReferrerAsync(string url, Uri referrer, string cookieHeader, CancellationToken? cancellationToken)
+        public async Task<byte[]> DownloadBytesWithReferrerAsync(string url, string referrer, string cookieHeader, CancellationToken? cancellationToken)
         {
             var uri = new Uri(url);
             if (uri.Scheme == "data")
@@ -377,7 +377,7 @@ namespace Recipes
             if (userAgent != null)
                 request.Headers.TryAddWithoutValidation("User-Agent", userAgent);
             if (referrer != null)
-                request.Headers.Referrer = referrer;
+                request.Headers.Referrer = new Uri(referrer);
             if (!string.IsNullOrEmpty(cookieHeader))
                 request.Headers.TryAddWithoutValidation("Cookie", cookieHeader);
             using var response = await http.SendAsync(request, cancellationToken ?? CancellationToken.None);

@@ -35,7 +35,7 @@ public partial class TreeEditorView
 
         // The last argument makes reorder menu commands available only outside Name order,
         // matching the drag restriction.
-        ReorderMenu.AttachContextMenu<ItemList>(ItemTree, TreeContextMenu, () => viewModel?.Collection, item => Stores.ItemLists.Save(item, true), () => viewModel == null || viewModel.ViewOptions.Field != EntityRepository.Name);
+        ReorderMenu.AttachContextMenu<ItemList>(ItemTree, TreeContextMenu, () => viewModel?.Collection, item => Stores.Categories.Save(item, true), () => viewModel == null || viewModel.ViewOptions.Field != EntityRepository.Name);
     }
                                    
     protected override void ControlLoaded(object sender, RoutedEventArgs e)
@@ -89,7 +89,7 @@ public partial class TreeEditorView
     {
         if (e.NewValue is ItemList item)
         {
-            Stores.ItemLists.Save(item, true);
+            Stores.Categories.Save(item, true);
             MessageBus.Instance.Publish(new ItemAssignment(item, ListKind.Custom, true), typeof(ItemList));
         }
 
@@ -291,7 +291,7 @@ public partial class TreeEditorView
             {
                 ItemList DraggedItem = (DraggedItems[Index] as ItemList);                    
                 DraggedItem.OrderFlag = Index;
-                Stores.ItemLists.Save(DraggedItem, true);                    
+                Stores.Categories.Save(DraggedItem, true);                    
             }
 
             e.Handled = true;

@@ -35,7 +35,7 @@ public class TreeEditorViewModel : CollectionScreen<ItemList>
         // order.
         NewItem.OrderFlag = Stores.Categories.NextId();
 
-        Stores.ItemLists.Save(NewItem, true);
+        Stores.Categories.Save(NewItem, true);
 
         MessageBus.Instance.Publish(new ItemAssignment(NewItem, ListKind.Shopping, false), typeof(ItemList));
 
