@@ -10,7 +10,7 @@ namespace EmailValidation
     {
         public static bool Validate(string email, bool allowTopLevelDomains = false, bool allowInternational = false)
         {
-            if (string.IsNullOrWhiteSpace(email) || !MailAddress.TryCreate(email, out MailAddress address) || address.Address != email.Trim())
+            if (string.IsNullOrWhiteSpace(email) || !MailAddress.TryCreate(email, out MailAddress address) || address.Address != email)
                 return false;
             if (!allowInternational && email.Any(c => c > 127))
                 return false;
