@@ -84,7 +84,7 @@ namespace Recipes
         {
             try
             {
-                var purchases = Stores.kkd.khc();
+                var purchases = Stores.MealPlans.ListPlans();
                 
                 EvaluatePurchases(purchases);
 
@@ -142,7 +142,7 @@ namespace Recipes
                         TraceLog.LogInfo(ResourceStrings.Lookup(179948) + PurchaseExtensions.GetDisplayName(result) + ResourceStrings.Lookup(179852));
 
                         // delete so we ask again
-                        Stores.kkd.gjr(purchase);
+                        Stores.MealPlans.Delete(purchase);
                     }
                     else
                     {
@@ -161,7 +161,7 @@ namespace Recipes
         
         protected override void RecheckLocalSubscriptionStatus()
         {
-            EvaluatePurchases(Stores.kkd.khc());
+            EvaluatePurchases(Stores.MealPlans.ListPlans());
         }
 
         protected override PurchaseMode LocallyProvenMode
@@ -186,7 +186,7 @@ namespace Recipes
             }
             // Receipts may have been removed or restamped above, so the store is read again before
             // the mode is worked out.
-            EvaluatePurchases(Stores.kkd.khc());
+            EvaluatePurchases(Stores.MealPlans.ListPlans());
         }
 
         private async Task RevalidatePurchaseAsync(PurchaseReceipt PRT)
@@ -236,7 +236,7 @@ namespace Recipes
             if (result == Phase.None)
             { 
                 PRT.LastValidated = DateTime.Now;
-                Stores.kkd.gmj(PRT);
+                Stores.MealPlans.Save(PRT);
             }
             else if (PurchaseExtensions.IsStoreBacked(result))
             { 
@@ -251,7 +251,7 @@ namespace Recipes
 
         private void RemovePurchase(PurchaseReceipt PRT)
         {
-            Stores.kkd.gjr(PRT);
+            Stores.MealPlans.Delete(PRT);
             // Deleting a receipt can change the mode, so the local status is evaluated again at
             // once.
             RecheckLocalSubscriptionStatus();
@@ -267,7 +267,7 @@ namespace Recipes
         
         public PurchaseReceipt FindActivePurchase()
         {
-            var purchases = Stores.kkd.khc();
+            var purchases = Stores.MealPlans.ListPlans();
             foreach (var purchase in purchases)
             {
                 // Only the first subscription receipt in store order counts as active.
@@ -282,7 +282,7 @@ namespace Recipes
             if (result == Phase.None)
             {
                 // Accepted, save it
-                Stores.kkd.gmj(PRT);
+                Stores.MealPlans.Save(PRT);
                 SetMode(PurchaseMode.Standard);
                 // The mode is set before publishing so subscribers already see Standard.
                 MessageBus.Instance.Publish<ClientHolder>(new ClientHolder(PRT));
