@@ -4,11 +4,19 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using Paprika.Properties;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 
 namespace Recipes
 {
+    /// <summary>Automation ids of the reorder menu's items.</summary>
+    internal enum ContextMenuAutomation
+    {
+        ContextMenuIzjoSupoItemMoveUp,
+        ContextMenuIzjoSupoItemMoveDown
+    }
+
     /// <summary>
     /// Adds "move up" and "move down" commands to a tree or grid context menu and binds them to
     /// Alt+Up and Alt+Down. Moving renumbers OrderFlag to match list position, and each changed
@@ -149,7 +157,7 @@ namespace Recipes
         }
     }
 
-    public partial class DragReorderBehavior<T> where T : IdentifiedModel
+    public abstract partial class DragReorderBehavior<T> where T : IdentifiedModel
     {
         // UI.
         private RadListBox listBox;
@@ -303,5 +311,9 @@ namespace Recipes
         }
 
         protected virtual string FormatDragVisual(List<T> source) { return Strings.FormatRatingCount(source.Count); }
+
+        protected abstract void OnDragInitialize(object sender, Telerik.Windows.DragDrop.DragInitializeEventArgs e);
+
+        protected abstract void ProcessDrop(Telerik.Windows.DragDrop.DragEventArgs e);
     }
 }
