@@ -48,7 +48,7 @@ internal class CookbookImporter : JsonRecipeParser
 		// The limit is checked once for the whole batch before anything is written. Duplicate uids
 		// and recipes already stored are not counted.
 		CheckLimit(CountNewRecipes(recipeUids.Select((JToken token) => (string)token)));
-		Cookbook cookbook = Stores.Cookbooks.kfb(source.Cookbook.SharedUid);
+		Cookbook cookbook = Stores.Cookbooks.FindByUid(source.Cookbook.SharedUid);
 		if (cookbook == null)
 		{
 			cookbook = new Cookbook
@@ -57,16 +57,16 @@ internal class CookbookImporter : JsonRecipeParser
 				SharedName = source.Cookbook.SharedName,
 				Uid = source.Cookbook.SharedUid,
 				OwnerUid = source.Cookbook.OwnerUid,
-				OrderFlag = Stores.Cookbooks.kgk(),
+				OrderFlag = Stores.Cookbooks.NextId(),
 				Created = DateHelper.ParseDate(source.Cookbook.Created)
 			};
-			Stores.Cookbooks.gmj(cookbook);
+			Stores.Cookbooks.Save(cookbook);
 			MessageBus.Instance.Publish(new ItemAssignment(cookbook, ListKind.Shopping, true), typeof(Cookbook));
 		}
 		else if (cookbook.Status == ResourceStrings.Lookup(15095))
 		{
-			cookbook.OrderFlag = Stores.Cookbooks.kgk();
-			Stores.Cookbooks.gmj(cookbook, true);
+			cookbook.OrderFlag = Stores.Cookbooks.NextId();
+			Stores.Cookbooks.Save(cookbook, true);
 			MessageBus.Instance.Publish(new ItemAssignment(cookbook, ListKind.Shopping, true), typeof(Cookbook));
 		}
 		JArray categoryTokens = ApiClient.Instance.GetHistory(source.Uid, source.Cookbook.SharedUid).Result ?? new JArray();
@@ -89,7 +89,7 @@ internal class CookbookImporter : JsonRecipeParser
 			{
 				continue;
 			}
-			RecipeCategory category = Stores.RecipeCategories.kfb(categoryUid);
+			RecipeCategory category = Stores.RecipeCategories.FindByUid(categoryUid);
 			// Categories already present and not in that status are announced with a different
 			// ListKind than new or revived ones. The kind is decided before a new object is
 			// created.
@@ -108,7 +108,7 @@ internal class CookbookImporter : JsonRecipeParser
 			// A parent uid that is not among this cookbook's categories is dropped, so no category
 			// links to a parent outside the import.
 			category.ParentUid = ((parentUid != null && knownUids.Contains(parentUid)) ? parentUid : null);
-			Stores.RecipeCategories.gmj(category, true);
+			Stores.RecipeCategories.Save(category, true);
 			MessageBus.Instance.Publish(new ItemAssignment(category, kind, true), typeof(RecipeCategory));
 			categories[categoryUid] = category;
 		}
@@ -161,7 +161,7 @@ internal class CookbookImporter : JsonRecipeParser
 
 	private int CountNewRecipes(IEnumerable<string> uids)
 	{
-		return uids.Distinct().Count((string uid) => !Stores.MealGroupService.kiu(uid));
+		return uids.Distinct().Count((string uid) => !Stores.MealGroupService.RecipeExists(uid));
 	}
 
 	protected void ImportRecipe(JObject recipeJson, string cookbookUid, bool assignCookbook = false, Dictionary<string, RecipeCategory> categories = null)
@@ -175,7 +175,7 @@ internal class CookbookImporter : JsonRecipeParser
 		}
 		// Only recipes not already stored count against the limit. Updates of existing recipes are
 		// always allowed.
-		if (!Stores.MealGroupService.kiu(uid))
+		if (!Stores.MealGroupService.RecipeExists(uid))
 		{
 			CheckLimit(1);
 		}
@@ -216,7 +216,7 @@ internal class CookbookImporter : JsonRecipeParser
 					string categoryUid = (string)token;
 					if (categoryUid != null && categories.TryGetValue(categoryUid, out var category))
 					{
-						Stores.MealGroupService.kiz(recipe, category.Uid);
+						Stores.MealGroupService.AddCategory(recipe, category.Uid);
 					}
 				}
 			}
@@ -253,7 +253,7 @@ internal class CookbookImporter : JsonRecipeParser
 				TraceLog.LogError(ResourceStrings.Lookup(14287) + recipe.Uid);
 				continue;
 			}
-			RecipePhoto photo = Stores.PhotoMapper.kfb(uid);
+			RecipePhoto photo = Stores.PhotoMapper.FindByUid(uid);
 			if (photo != null)
 			{
 				UpdatePhoto(photo, token, orderFlag);

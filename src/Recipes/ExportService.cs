@@ -65,7 +65,7 @@ namespace Recipes
         {
             RecipeFilter3 rq = ExportService.CreateQuery(filterValue, cookbook);
 
-            var recipes = Stores.MealGroupService.kim(rq);
+            var recipes = Stores.MealGroupService.SearchRecipes(rq);
 
             return this.Export(recipes, exportMode, destinationFile, oldVersion);
         }

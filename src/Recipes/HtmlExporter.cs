@@ -73,7 +73,7 @@ namespace Recipes
                         CopyImage(imgPath, imageDir);
                     }
 
-                    foreach (var img in Stores.PhotoMapper.kig(rec.Uid))
+                    foreach (var img in Stores.PhotoMapper.GetItemsByName(rec.Uid))
                     {
                         string imgPath2 = ImageService.Instance.FindLocalFilePath(img);
                         if (imgPath2 != null)

@@ -272,7 +272,7 @@ public partial class ExportDialog : DialogWindow
         // with ItemFlag.On the caller's list is used unchanged.
         if (this.Source == ItemFlag.Off)
         {
-            recipes = Stores.MealGroupService.FetchRecipes(ExportService.CreateQuery(this.Categories, this.Cookbook)).ToList();
+            recipes = Stores.MealGroupService.SearchRecipes(ExportService.CreateQuery(this.Categories, this.Cookbook)).ToList();
         }
 
         PhotoImporter.RunImport(recipes, this.OpenProgressWindow, Window.GetWindow(this));

@@ -62,7 +62,7 @@ public class JsonRecipeParser : RecipeImporter
         var recipeUid = ReadImageName(obj);
         // The limit is checked only when no usable uid is present, since the recipe is then
         // certain to be created as new.
-        if (recipeUid == null || !Stores.MealGroupService.IsValidUid(recipeUid))
+        if (recipeUid == null || !Stores.MealGroupService.RecipeExists(recipeUid))
         {
             CheckLimit(1);
         }
@@ -148,10 +148,10 @@ public class JsonRecipeParser : RecipeImporter
     {
         Recipe4? recipe = null;
         // An existing uid updates that recipe; FailedCount is raised for each such re-import.
-        if (uid != null && Stores.MealGroupService.Exists(uid))
+        if (uid != null && Stores.MealGroupService.RecipeExists(uid))
         {
             // Get already imported recipe, but reset Trashed flag
-            recipe = Stores.MealGroupService.FetchByUid(uid);
+            recipe = Stores.MealGroupService.GetRecipeByUid(uid);
             // The trash flag is cleared only when all fields are going to be reloaded.
             if (loadAllFields) recipe.InTrash = false;
             FailedCount++;
@@ -188,7 +188,7 @@ public class JsonRecipeParser : RecipeImporter
         // string, overwriting earlier values.
         recipe.Rating = (long?)obj["rating"] ?? 0;
 
-        Stores.RecipeMapper.UpdateIsFavorite(recipe.Uid, obj["is_saved"]);
+        recipe.OnFavorites = (bool?)obj["is_saved"] ?? false;
     }
 
     /// <summary>
@@ -334,7 +334,7 @@ public class JsonRecipeParser : RecipeImporter
                 // The file name without extension is the photo uid, for example "ab12.jpg" becomes
                 // "ab12".
                 var imageUid = System.IO.Path.GetFileNameWithoutExtension(fileName);
-                var persistedPhoto = Stores.PhotoMapper.FetchByUid(imageUid);
+                var persistedPhoto = Stores.PhotoMapper.FindByUid(imageUid);
                 if (persistedPhoto != null)
                 {
                     // Update photo, since it exists in db
@@ -453,7 +453,7 @@ public class JsonRecipeParser : RecipeImporter
 
         // An existing cookbook is reused as stored; name and order from the JSON apply only when
         // it is created.
-        var existing = Stores.Cookbooks.FetchByUid(cookbookUid);
+        var existing = Stores.Cookbooks.FindByUid(cookbookUid);
         if (existing != null)
             return existing;
 
@@ -672,7 +672,7 @@ public class JsonRecipeParser : RecipeImporter
     /// </summary>
     protected void DeleteUnusedPhotos(Recipe4 recipe, List<RecipePhoto> photos)
     {
-        var photosToDelete = Stores.PhotoMapper.FetchPhotosToBeDeleted(recipe, photos);
+        var photosToDelete = Stores.PhotoMapper.GetItemsExcluding(recipe, photos);
         foreach (var photo in photosToDelete)
         {
             photo.DeleteEntity();

@@ -282,7 +282,7 @@ namespace Recipes
 					if (category != null && parent != null && category.ParentUid == null && category.Uid != parent.Uid)
 					{
 						category.ParentUid = parent.Uid;
-						Stores.RecipeCategories.gmj(category);
+						Stores.RecipeCategories.Save(category);
 						MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(category, ListKind.Custom, true), typeof(RecipeCategory));
 					}
 				}

@@ -28,7 +28,7 @@ internal class PhotoImporter
     public static async void RunImport(List<Recipe4> items, Action onDone, Window owner)
     {
         // With nothing to import, onDone runs at once and no dialog is shown.
-        pendingItems = Stores.PhotoMapper.kih(items).ToList();
+        pendingItems = Stores.PhotoMapper.GetItemsByIngredients(items).ToList();
         if (pendingItems.Count == 0)
         {
             onDone();

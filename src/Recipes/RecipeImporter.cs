@@ -175,11 +175,11 @@ namespace Recipes {
             if (category != null) {
                 return category;
             }
-            category = Stores.RecipeCategories.FindByName(trimmedName, cookbook);
+            category = Stores.RecipeCategories.GetCategoryByName(trimmedName, cookbook);
             if (category == null) {
                 category = new RecipeCategory();
                 category.Name = trimmedName;
-                category.OrderFlag = Stores.RecipeCategories.GetNextOrderFlag();
+                category.OrderFlag = Stores.RecipeCategories.NextId();
                 if (!cookbook.IsDefault) {
                     category.CookbookUid = cookbook.Uid;
                 }
@@ -197,7 +197,7 @@ namespace Recipes {
         protected RecipeCategory AssignCategory(string name, Recipe4 recipe, Paprika.Shared.Models.Cookbook cookbook) {
             RecipeCategory category = this.GetOrCreateCategory(name, cookbook);
             if (category != null) {
-                Stores.MealGroupService.AddToCategory(recipe, category.Uid);
+                Stores.MealGroupService.AddCategory(recipe, category.Uid);
             }
             return category;
         }

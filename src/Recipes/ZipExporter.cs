@@ -47,7 +47,7 @@ namespace Recipes
                 // inside the archive.
                 string fileTitle = fileTitleManager.UniqueFileName(r.FileTitle + ".json.gz");
 
-                var paprikaHtmlExportNoPermaLink = Stores.MealGroupService.kfq(r.Id);
+                var paprikaHtmlExportNoPermaLink = Stores.MealGroupService.GetById(r.Id);
                 var json = JsonConvert.SerializeObject(paprikaHtmlExportNoPermaLink.ToExportDictionary());
                 var compressed = json.CompressGzip();
 
