@@ -118,7 +118,7 @@ namespace Recipes
             internal string SemanticText(SemanticObject o) => o.Value;
             internal string RelationSource(RichRelation r) => r.Source;
             internal string Identity(string t) => t;
-            internal bool IsNotSmallUnit(IngredientSpan s) => s.Label == SpanLabel.Unit;
+            internal bool IsNotSmallUnit(IngredientSpan s) => s.Label != SpanLabel.Unit;
             internal int EntryStartOfRange(KeyValuePair<string, (int, int)?> e) => e.Value.Value.Item1;
             internal bool IsIngredientEntry2(IngredientSpan s) => s.Label == SpanLabel.Ingredient;
             internal string EntryLineText(Measurement m) => m.Name;
