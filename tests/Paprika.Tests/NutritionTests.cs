@@ -50,6 +50,18 @@ public class NutritionTests
         Assert.Throws<ArgumentException>(() => new WordPieceTokenizer(["[PAD]", "[UNK]", "[CLS]"]));
     }
 
+    // A CJK character is a word of its own and a control character is dropped, while the byte
+    // offsets of what follows still count the dropped bytes.
+    [Fact]
+    public void TokenizerSplitsCjkAndDropsControlCharacters()
+    {
+        var encoded = new WordPieceTokenizer(Vocabulary, 8).Encode("butter\u76d0\u0007 salt");
+
+        Assert.Equal(new long[] { 2, 6, 1, 4, 3, 0, 0, 0 }, encoded.PrimaryIds);
+        Assert.Equal((6, 9), (encoded.Items[2].Line, encoded.Items[2].Column));
+        Assert.Equal((11, 15), (encoded.Items[3].Line, encoded.Items[3].Column));
+    }
+
     // The vocabulary and tokenizer files must match the hashes the manifest names.
     [Fact]
     public void TokenizerLoadsOnlyFilesMatchingManifestHashes()
@@ -81,6 +93,19 @@ public class NutritionTests
         Assert.Throws<InvalidDataException>(() => Load(Manifest(2, Schema2Outputs, thresholds: "{\"spanWarning\":1.5,\"relation\":0.4}")));
         Assert.Throws<InvalidDataException>(() => Load(Manifest(6, Schema2Outputs)));
         Assert.Throws<InvalidDataException>(() => Load(Manifest(4, "\"emissions\",\"end_emissions\",\"relations\",\"cooking_mode_end_emissions\",\"objects\",\"row_starts\",\"closure\",\"memberships\",\"semantic_groups\"")));
+    }
+
+    // Schema 5 accepts only the closed modifier taxonomy and annotation version 4.
+    [Fact]
+    public void Schema5ManifestRequiresTheClosedModifierTaxonomy()
+    {
+        const string outputs = "\"emissions\",\"end_emissions\",\"relations\",\"semantic_closure\",\"cooking_mode_end_emissions\",\"objects\",\"row_starts\",\"closure\",\"memberships\",\"semantic_groups\"";
+        const string subtypes = "[\"expanded_gerds_modifiers_1\",\"default_recipe_ontology_modifiers_1\",\"mediterranean_modifiers_1\",\"fodmap_modifiers_1\",\"custom_foods_modifiers_1\",\"custom_modifiers_1\"]";
+        string Schema5(string modifierKinds) => Manifest(5, outputs).Replace("\"modifierKinds\":[\"m\"]", "\"modifierKinds\":" + modifierKinds)[..^1]
+            + ",\"maxSemanticObjects\":4,\"maxGroupMembers\":4,\"objectKinds\":[\"range\"],\"richRelationKinds\":[\"modifies\"],\"annotationSchemaVersion\":4,\"modifierSubtypes\":" + subtypes + "}";
+
+        Assert.Equal(5, Load(Schema5("[\"full_modifiers\",\"varied_modifiers\",\"non_recipe\"]")).SchemaVersion);
+        Assert.Throws<InvalidDataException>(() => Load(Schema5("[\"full_modifiers\",\"varied_modifiers\"]")));
     }
 
     // Job 4: the overrides a user sets are stored with one-letter keys and read back, keeping an
