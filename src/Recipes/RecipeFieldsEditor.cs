@@ -108,7 +108,7 @@ public class RecipeFieldsEditor : UserControl
         AutomationExtensions.SetAutomationId(nutrientBoxes[NutritionField.Protein], ResourceStrings.Lookup(84810));
         AutomationExtensions.SetAutomationId(nutrientBoxes[NutritionField.TotalFat], ResourceStrings.Lookup(84836));
         AutomationExtensions.SetAutomationId(nutrientBoxes[NutritionField.VitaminC], ResourceStrings.Lookup(84745));
-        AutomationExtensions.SetAutomationId(nutrientBoxes[NutritionField.inv], ResourceStrings.Lookup(84777));
+        AutomationExtensions.SetAutomationId(nutrientBoxes[NutritionField.TransFat], ResourceStrings.Lookup(84777));
         AutomationExtensions.SetAutomationId(nutrientBoxes[NutritionField.Potassium], ResourceStrings.Lookup(84938));
         Content = grid;
     }
