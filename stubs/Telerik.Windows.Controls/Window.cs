@@ -100,6 +100,9 @@ namespace Telerik.Windows.Controls
 				window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
 			host = window;
 			HostCreated?.Invoke(this, new HostWindowCreatedEventArgs(window));
+			// While shown, the size belongs to the host, so the content fills its client area.
+			SetCurrentValue(WidthProperty, double.NaN);
+			SetCurrentValue(HeightProperty, double.NaN);
 			window.Content = this;
 			window.WindowState = WindowState;
 			window.Activated += (s, e) => Activated?.Invoke(this, EventArgs.Empty);
@@ -112,22 +115,31 @@ namespace Telerik.Windows.Controls
 				window.Show();
 		}
 
+		/// <summary>Width, Height, Left and Top take the host's (restored) bounds before PreviewClosed, so handlers can save them.</summary>
 		private void OnHostClosing(object sender, CancelEventArgs e)
 		{
+			var window = (Window)sender;
+			var bounds = window.WindowState == WindowState.Normal ? new Rect(window.Left, window.Top, window.ActualWidth, window.ActualHeight) : window.RestoreBounds;
+			if (!bounds.IsEmpty)
+			{
+				SetCurrentValue(LeftProperty, bounds.Left);
+				SetCurrentValue(TopProperty, bounds.Top);
+				SetCurrentValue(WidthProperty, bounds.Width);
+				SetCurrentValue(HeightProperty, bounds.Height);
+			}
 			var args = new WindowPreviewClosedEventArgs { DialogResult = DialogResult };
 			PreviewClosed?.Invoke(this, args);
 			if (args.Cancel == true)
+			{
 				e.Cancel = true;
+				SetCurrentValue(WidthProperty, double.NaN);
+				SetCurrentValue(HeightProperty, double.NaN);
+			}
 		}
 
 		private void OnHostClosed(object sender, EventArgs e)
 		{
 			var window = (Window)sender;
-			if (window.WindowState == WindowState.Normal)
-			{
-				Left = window.Left;
-				Top = window.Top;
-			}
 			window.Content = null;
 			host = null;
 			OnClosed(new WindowClosedEventArgs { DialogResult = DialogResult });
