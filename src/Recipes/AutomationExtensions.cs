@@ -12,5 +12,10 @@ namespace Recipes
         {
             AutomationProperties.SetAutomationId(item, value);
         }
+
+        public static void SetAutomationName(this DependencyObject item, string value)
+        {
+            AutomationProperties.SetName(item, value);
+        }
     }
 }

@@ -54,13 +54,13 @@ namespace Recipes {
         public string DecodedData {
             get {
                 // Decrypts on every read; the parsed profile is cached in UserProfile.
-                return StringCipher.Decrypt(Data, Strings.IAP_ReceiptDecoding);
+                return StringCipher.Decrypt(Data, Strings.IAP_Receipt);
             }
         }
 
         public string DecodedSignature {
             get {
-                return StringCipher.Decrypt(Signature, Strings.IAP_SignatureDecoding);
+                return StringCipher.Decrypt(Signature, Strings.IAP_Signature);
             }
         }
 

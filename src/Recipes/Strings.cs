@@ -2694,6 +2694,32 @@ public class Strings
 		ResourceStrings.Lookup(151102), ResourceStrings.Lookup(151101), ResourceStrings.Lookup(151096), ResourceStrings.Lookup(151095), ResourceStrings.Lookup(151090), ResourceStrings.Lookup(151089)
 	};
 
+	// Called by the sign-up window and the purchase receipt but absent from this list: looked up by
+	// their own names, as Paprika.Localization.Strings does.
+	public static string RegisterTitleText => Localize(nameof(RegisterTitleText));
+
+	public static string IAP_Receipt => Localize(nameof(IAP_Receipt));
+
+	public static string IAP_Signature => Localize(nameof(IAP_Signature));
+
+	public static string IAP_Environment => Localize(nameof(IAP_Environment));
+
+	public static string IAP_BundleID => Localize(nameof(IAP_BundleID));
+
+	public static string iAP_AppVersionID => Localize(nameof(iAP_AppVersionID));
+
+	public static string IAP_ProductId => Localize(nameof(IAP_ProductId));
+
+	public static string IAP_PurchaseDate => Localize(nameof(IAP_PurchaseDate));
+
+	public static string IAP_IsActive => Localize(nameof(IAP_IsActive));
+
+	public static string IAP_IsTrial => Localize(nameof(IAP_IsTrial));
+
+	public static string IAP_IsCertValid => Localize(nameof(IAP_IsCertValid));
+
+	public static string IAP_ProductCount => Localize(nameof(IAP_ProductCount));
+
 	/// <summary>
 	/// Keyed by culture name. Entries are added on first load and never removed.
 	/// </summary>

@@ -289,7 +289,7 @@ namespace Recipes
 					this.StatusChanged(this, EventArgs.Empty);
 			}
 			if(this.StateChanged != null)
-				this.StateChanged(isPurchase ? ViewMode.Full : ViewMode.Compact);
+				this.StateChanged(isPurchase ? ViewMode.Expanded : ViewMode.Compact);
 			if(isPurchase && SubscriptionManager.Instance.CurrentMode != Paprika.Shared.Billing.PurchaseMode.Premium)
 				UIElementExtensions.ShowWarning(this.dialogWindow, SubscriptionStatus.IsTestMode ? Strings.ZoomResetText : Strings.FullScreenText, Strings.GramsText, null);
 		}
