@@ -24,7 +24,7 @@ namespace Recipes
                 SettingsTabs.SelectedItem = DefaultTab;
             }
         }
-        void SettingsWindow_Closing(object sender, CancelEventArgs e)
+        void SettingsWindow_Closing(object sender, WindowPreviewClosedEventArgs e)
         {
             // Only the tab still selected at close is saved here; tabs left earlier were saved
             // when selection moved away.
