@@ -35,7 +35,7 @@ public partial class TreeEditorView
 
         // The last argument makes reorder menu commands available only outside Name order,
         // matching the drag restriction.
-        ReorderMenu.AttachContextMenu<ItemList>(ItemTree, TreeContextMenu, () => viewModel?.Collection, item => Stores.ItemLists.Save(item, true), () => viewModel == null || viewModel.ViewOptions.Field != EntityRepository.Name);
+        ReorderMenu.AttachContextMenu<ItemList>(ItemTree, TreeContextMenu, () => viewModel?.Collection, item => Stores.Categories.Save(item, true), () => viewModel == null || viewModel.ViewOptions.Field != EntityRepository.Name);
     }
                                    
     protected override void ControlLoaded(object sender, RoutedEventArgs e)
@@ -56,7 +56,7 @@ public partial class TreeEditorView
     private void NewItemButton_Click(object sender, RoutedEventArgs e)
     {
         // Starter plans cannot add lists; they see the purchase window instead.
-        if (SubscriptionManager.Instance.CurrentMode == LicenseModel.Starter)
+        if (SubscriptionManager.Instance.CurrentMode == Paprika.Shared.Billing.PurchaseMode.Free)
         {
             new PurchaseWindow(Stage.Second, false, SearchResultKind.Author, null, false)
             {
@@ -89,7 +89,7 @@ public partial class TreeEditorView
     {
         if (e.NewValue is ItemList item)
         {
-            Stores.ItemLists.Save(item, true);
+            Stores.Categories.Save(item, true);
             MessageBus.Instance.Publish(new ItemAssignment(item, ListKind.Custom, true), typeof(ItemList));
         }
 
@@ -138,7 +138,7 @@ public partial class TreeEditorView
     private void ItemTree_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         // Clicks inside any tree item leave the edit alone so the item's own text box keeps focus.
-        RadTreeViewItem EditableRadTreeViewItem = RoutedEventArgsExtensions.GetDataContextOfType<RadTreeViewItem>(e);
+        RadTreeViewItem EditableRadTreeViewItem = RoutedEventArgsExtensions.FindParentOfType<RadTreeViewItem>(e);
 
         // Only commit the edit if the user clicked outside a tree view item
         if (EditableRadTreeViewItem == null && ItemTree.SelectedContainer?.IsInEditMode == true)
@@ -291,7 +291,7 @@ public partial class TreeEditorView
             {
                 ItemList DraggedItem = (DraggedItems[Index] as ItemList);                    
                 DraggedItem.OrderFlag = Index;
-                Stores.ItemLists.Save(DraggedItem, true);                    
+                Stores.Categories.Save(DraggedItem, true);                    
             }
 
             e.Handled = true;
