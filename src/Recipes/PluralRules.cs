@@ -1,45 +1,3 @@
-<<<<<<< HEAD
-namespace Recipes;
-
-/// <summary>
-/// Plural categories of the languages the program is translated into, for <see cref="Strings"/>:
-/// <see cref="ShareTarget.Clipboard"/> is the "one" form, <see cref="ShareTarget.Messages"/> the
-/// "few" form and <see cref="ShareTarget.Other"/> every other count.
-/// </summary>
-public static class PluralRules
-{
-	public static ShareTarget GetPluralCategory(long count, string locale)
-	{
-		long n = System.Math.Abs(count);
-		string language = (locale ?? string.Empty).Split('-', '_')[0].ToLowerInvariant();
-		switch (language)
-		{
-		case "ja":
-		case "ko":
-		case "zh":
-			return ShareTarget.Other;
-		case "fr":
-			return n <= 1 ? ShareTarget.Clipboard : ShareTarget.Other;
-		case "ru":
-		case "uk":
-		case "be":
-			if (n % 10 == 1 && n % 100 != 11) return ShareTarget.Clipboard;
-			return IsFew(n) ? ShareTarget.Messages : ShareTarget.Other;
-		case "pl":
-			if (n == 1) return ShareTarget.Clipboard;
-			return IsFew(n) ? ShareTarget.Messages : ShareTarget.Other;
-		case "cs":
-		case "sk":
-			if (n == 1) return ShareTarget.Clipboard;
-			return n >= 2 && n <= 4 ? ShareTarget.Messages : ShareTarget.Other;
-		default:
-			return n == 1 ? ShareTarget.Clipboard : ShareTarget.Other;
-		}
-	}
-
-	// 2-4, 22-24, 32-34, ... but not 12-14.
-	private static bool IsFew(long n) => n % 10 >= 2 && n % 10 <= 4 && (n % 100 < 12 || n % 100 > 14);
-=======
 using System;
 
 namespace Recipes
@@ -81,5 +39,4 @@ namespace Recipes
         // 2-4, 22-24, 32-34 ... but not 12-14.
         private static bool IsFew(long n) => n % 10 >= 2 && n % 10 <= 4 && (n % 100 < 12 || n % 100 > 14);
     }
->>>>>>> main
 }
