@@ -265,6 +265,10 @@ namespace Recipes
     Shopping,
     Pantry,
     Custom,
+    // Callers also name an added entity Default or Added, and a changed one Updated.
+    Default = Shopping,
+    Added = Shopping,
+    Updated = Custom,
   }
 
   public enum AisleCategory
