@@ -5,6 +5,9 @@ namespace Recipes;
 internal partial class DateHelper
 {
     #region Date Format
+    private const string DateFormatYearMonthDay = "yyyy-MM-dd";
+    private const string DateFormatCorrectTime = "yyyy-MM-dd HH:mm:ss";
+
     /// <summary>
     /// Converts a DateTime to string in a fixed format 
     /// </summary>
