@@ -182,7 +182,7 @@ namespace Paprika.Windows
 
         private void InitializeOffScreenChromiumNotMultiProcess()
         {
-            Logger.Info("Cef: Initializing cef");
+            global::Recipes.TraceLog.LogInfo("Cef: Initializing cef");
 
             var pathCache = Path.Combine(ConfigurationSharedFilePath.Path, "CacheWebbrowser");
 
@@ -203,7 +203,7 @@ namespace Paprika.Windows
             }
             catch (Exception exc)
             {
-                Logger.Error(string.Format("Cef: OLD Log Deleting failed {0}", exc));
+                global::Recipes.TraceLog.LogError(string.Format("Cef: OLD Log Deleting failed {0}", exc));
             }
 
             var cefSettings = new CefSettings() { CachePath = pathCache, LogFile = pathLog, LogSeverity = LogSeverity.Error };
@@ -218,7 +218,7 @@ namespace Paprika.Windows
             CefSharpSettings.LegacyJavascriptBindingEnabled = true;
             CefSharpSettings.WcfEnabled = true;
 
-            Logger.Info("Cef: Initialization cef completed");
+            global::Recipes.TraceLog.LogInfo("Cef: Initialization cef completed");
         }
 
         #endregion

@@ -111,9 +111,9 @@ namespace Paprika.Windows
 
             // Settings, licence and unlicence messages from anywhere in the app are routed to this
             // window once it has loaded.
-            Messenger.Default.Register<SettingsPageMessage>(EditSettings);
-            Messenger.Default.Register<StatusLicensedMessage>(Licensed);
-            Messenger.Default.Register<StatusUnlicensedMessage>(Unlicensed);
+            global::Recipes.MessageBus.Instance.Subscribe<SettingsPageMessage>(EditSettings);
+            global::Recipes.MessageBus.Instance.Subscribe<StatusLicensedMessage>(Licensed);
+            global::Recipes.MessageBus.Instance.Subscribe<StatusUnlicensedMessage>(Unlicensed);
 
             RecipesApplication.Controller.RestoreCurrentView();
 
@@ -310,18 +310,18 @@ namespace Paprika.Windows
             }
             else
             {
-                Messenger.Default.Send(new SettingsPageMessage(true));
+                global::Recipes.MessageBus.Instance.Publish(new SettingsPageMessage(true));
             }
         }
 
         private void ShowSyncSettings(object sender, Telerik.Windows.RadRoutedEventArgs e)
         {
-            Messenger.Default.Send(new SettingsPageMessage(true));
+            global::Recipes.MessageBus.Instance.Publish(new SettingsPageMessage(true));
         }
 
         private void History(object sender, RoutedEventArgs e)
         {
-            Messenger.Default.Send(new NavigationViewMessage(NavigationSection.Recipes, null, false, true));
+            global::Recipes.MessageBus.Instance.Publish(new NavigationViewMessage(NavigationSection.Recipes, null, false, true));
         }
 
         private void ExecuteExitCommand(object sender, ExecutedRoutedEventArgs e)
@@ -336,7 +336,7 @@ namespace Paprika.Windows
 
         private void ExecuteOpenLocationCommand(object sender, ExecutedRoutedEventArgs e)
         {
-            Messenger.Default.Send(new NavigationViewMessage(NavigationSection.Browser, null, true, false));
+            global::Recipes.MessageBus.Instance.Publish(new NavigationViewMessage(NavigationSection.Browser, null, true, false));
         }
 
         private void ExecuteShowSectionCommand(object sender, ExecutedRoutedEventArgs e)
@@ -345,7 +345,7 @@ namespace Paprika.Windows
             // ShowSectionRoutedCommand. Binding a plain RoutedCommand here would throw.
             ShowSectionRoutedCommand command = (ShowSectionRoutedCommand)e.Command;
 
-            Messenger.Default.Send(new NavigationViewMessage(command.Section, null, false, false));
+            global::Recipes.MessageBus.Instance.Publish(new NavigationViewMessage(command.Section, null, false, false));
         }
 
         private void CanExecutePrintCommand(object sender, CanExecuteRoutedEventArgs e)

@@ -30,17 +30,17 @@ namespace Paprika.Windows.Base
         }
 
         /// <summary>
-        /// Walks up the visual tree to the nearest MainWindow; it returns null when the control is
+        /// Walks up the visual tree to the nearest main window; it returns null when the control is
         /// not yet in the tree or is hosted elsewhere.
         /// </summary>
-        public MainWindow MainWindow
+        public global::Recipes.DoubleSortComparer MainWindow
         {
             get
             {
                 DependencyObject parent = VisualTreeHelper.GetParent(this);
                 while (parent != null)
                 {
-                    var result = parent as MainWindow;
+                    var result = parent as global::Recipes.DoubleSortComparer;
                     if (result != null)
                         return result;
                     parent = VisualTreeHelper.GetParent(parent);
@@ -63,12 +63,12 @@ namespace Paprika.Windows.Base
 
         protected virtual void ControlInitialized(object sender, System.EventArgs e)
         {
-            U.Logger.Log(string.Format(xp.fpw(63756), this));
+            global::Recipes.TraceLog.LogInfo(string.Format(global::Recipes.ResourceStrings.Lookup(63756), this));
         }
 
         protected virtual void ControlLoaded(object sender, RoutedEventArgs e)
         {
-            U.Logger.Log(string.Format(xp.fpw(63781), this));
+            global::Recipes.TraceLog.LogInfo(string.Format(global::Recipes.ResourceStrings.Lookup(63781), this));
             // The window is known only after Loaded, so the Closing subscription is made here and
             // not in the constructor.
             if (Window.GetWindow(this) is {} window)
@@ -88,7 +88,7 @@ namespace Paprika.Windows.Base
                 _ownerWindow = null;
             }
 
-            U.Logger.Log(string.Format(xp.fpw(63961), this));
+            global::Recipes.TraceLog.LogInfo(string.Format(global::Recipes.ResourceStrings.Lookup(63961), this));
             // Any modal window opened by this control is closed together with it.
             if (_modalWindow != null)
                 _modalWindow.Close();
@@ -99,17 +99,17 @@ namespace Paprika.Windows.Base
         {
             // Dialogs are owned by the window that contains this control, found again at each
             // call.
-            PaprikaDialog.ShowAlert(title, message, Window.GetWindow(this));
+            global::Recipes.MessageDialogs.ShowAlert(message, title, null, Window.GetWindow(this));
         }
 
         public Task<bool> ShowConfirmation(string title, string message, string yesText = null, string noText = null)
         {
-            return PaprikaDialog.ShowConfirmation(title, message, Window.GetWindow(this), yesText, noText);
+            return global::Recipes.MessageDialogs.ConfirmAsync(message, title, Window.GetWindow(this), yesText, noText);
         }
 
         public void ShowError(string title, string subtitle, string exception = null)
         {
-            PaprikaDialog.ShowError(title, subtitle, exception, Window.GetWindow(this));
+            global::Recipes.MessageDialogs.ShowAlert(exception == null ? subtitle : subtitle + System.Environment.NewLine + exception, title, null, Window.GetWindow(this));
         }
 
         /// <summary>

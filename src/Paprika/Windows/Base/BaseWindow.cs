@@ -35,7 +35,7 @@ namespace Paprika.Windows.Base
 
         public void ShowAlert(string title, string message = null)
         {
-            PaprikaDialog.ShowAlert(title, message, owner: this);
+            global::Recipes.MessageDialogs.ShowAlert(message, title, owner: this);
         }
 
         /// <summary>
@@ -43,12 +43,12 @@ namespace Paprika.Windows.Base
         /// </summary>
         public Task<bool> ShowConfirmation(string title, string message)
         {
-            return PaprikaDialog.ShowConfirmation(title, message, owner: this);
+            return global::Recipes.MessageDialogs.ConfirmAsync(message, title, owner: this);
         }
 
         public void ShowError(string title, string subtitle, string exception = null)
         {
-            PaprikaDialog.ShowError(title, subtitle, exception, owner: this);
+            global::Recipes.MessageDialogs.ShowAlert(exception == null ? subtitle : subtitle + System.Environment.NewLine + exception, title, owner: this);
         }
     }
 }

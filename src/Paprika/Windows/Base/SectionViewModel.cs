@@ -40,13 +40,13 @@ namespace Paprika.Windows.Base
         public bool HasItems
         {
             get => _hasItems;
-            set => SetField(ref _hasItems, value, xp.fpw(63981));
+            set => SetField(ref _hasItems, value, global::Recipes.ResourceStrings.Lookup(63981));
         }
 
         public bool IsHighlighted
         {
             get => _isHighlighted;
-            set => SetField(ref _isHighlighted, value, xp.fpw(34443));
+            set => SetField(ref _isHighlighted, value, global::Recipes.ResourceStrings.Lookup(34443));
         }
     }
 }

@@ -5,7 +5,7 @@ namespace Paprika.Windows.Base
     /// <summary>
     /// Highlightable placeholder item that notifies the UI when its highlight changes.
     /// </summary>
-    public class Spacer : NotifyBase, IHighlightable
+    public class Spacer : global::Recipes.ObservableModel, global::Recipes.IHighlightable
     {
         private bool _isHighlighted;
 
@@ -16,7 +16,7 @@ namespace Paprika.Windows.Base
         public bool IsHighlighted
         {
             get => _isHighlighted;
-            set => SetField(ref _isHighlighted, value, xp.fpw(34443));
+            set => SetField(ref _isHighlighted, value, global::Recipes.ResourceStrings.Lookup(34443));
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Paprika.Windows.Behaviors
         /// unsubscribes; its default is false.
         /// </summary>
         public static readonly DependencyProperty scrollToTopProperty =
-            DependencyProperty.RegisterAttached(xp.fpw(63869),
+            DependencyProperty.RegisterAttached(global::Recipes.ResourceStrings.Lookup(63869),
                 typeof(bool), typeof(ScrollToTopBehavior), new UIPropertyMetadata(false, OnScrollToTopChanged));
 
         public static bool GetScrollToTop(DependencyObject e)

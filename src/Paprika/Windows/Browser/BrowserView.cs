@@ -182,7 +182,7 @@ namespace Paprika.Windows.Browser
             }
             catch (Exception ex)
             {
-                Log.Error("Reading selected text failed: " + ex.Message);
+                global::Recipes.TraceLog.LogError("Reading selected text failed: " + ex.Message);
             }
             return text;
         }
@@ -196,7 +196,7 @@ namespace Paprika.Windows.Browser
             }
             catch (OutOfMemoryException ex)
             {
-                Log.Error("Reading clipboard failed: " + ex.Message);
+                global::Recipes.TraceLog.LogError("Reading clipboard failed: " + ex.Message);
             }
             return text;
         }
@@ -598,7 +598,7 @@ namespace Paprika.Windows.Browser
 
         private async void OnFrameLoadEnd(object sender, FrameLoadEndEventArgs e)
         {
-            Log.Info(string.Format("OnFrameLoadEnd, IsMain: {0}", e.Frame.IsMain));
+            global::Recipes.TraceLog.LogInfo(string.Format("OnFrameLoadEnd, IsMain: {0}", e.Frame.IsMain));
 
             // Only the main frame updates the address bar, and the blank page is ignored so it
             // never overwrites the address shown to the user.
@@ -634,7 +634,7 @@ namespace Paprika.Windows.Browser
                     }
                     catch (Exception ex)
                     {
-                        Log.Error("Executing js in Browser:" + ex.Message);
+                        global::Recipes.TraceLog.LogError("Executing js in Browser:" + ex.Message);
                     }
                 }
             }));
@@ -643,7 +643,7 @@ namespace Paprika.Windows.Browser
         private void OnLoadError(object sender, LoadErrorEventArgs e)
         {
             //call-back invoked from any thread
-            Log.Error($"OnLoadError, IsMain: {e.Frame.IsMain}, Error: {e.ErrorText}");
+            global::Recipes.TraceLog.LogError($"OnLoadError, IsMain: {e.Frame.IsMain}, Error: {e.ErrorText}");
 
             // Aborted loads are the normal result of Stop or of starting a new navigation, so they
             // are neither shown nor change the loading state.
@@ -796,7 +796,7 @@ namespace Paprika.Windows.Browser
             }
             else
             {
-                Log.Info("Paprika Futuristic Technologies");
+                global::Recipes.TraceLog.LogInfo("Paprika Futuristic Technologies");
             }
 
             //Load all other targets in same window
@@ -808,7 +808,7 @@ namespace Paprika.Windows.Browser
 
         public void OnBeforeClose(IWebBrowser browserControl, IBrowser browser)
         {
-            Log.Info("OnBeforeClose");
+            global::Recipes.TraceLog.LogInfo("OnBeforeClose");
         }
 
         public bool DoClose(IWebBrowser browserControl, IBrowser browser)
@@ -891,7 +891,7 @@ namespace Paprika.Windows.Browser
             }
             catch (Exception e)
             {
-                Log.Error("IsRecipePage:" + e.Message);
+                global::Recipes.TraceLog.LogError("IsRecipePage:" + e.Message);
             }
 
             if (!string.IsNullOrEmpty(imageUrl))
@@ -939,7 +939,7 @@ namespace Paprika.Windows.Browser
             }
             catch (Exception ex)
             {
-                Log.Error("Setting recipe photo failed: " + tag + " : " + ex.Message);
+                global::Recipes.TraceLog.LogError("Setting recipe photo failed: " + tag + " : " + ex.Message);
                 // The busy indicator is cleared before the error dialog so the message is not
                 // covered by it.
                 BusyIndicator.IsBusy = false;
@@ -957,7 +957,7 @@ namespace Paprika.Windows.Browser
             }
             catch (Exception ex)
             {
-                Log.Error("Copying text failed: " + ex.Message);
+                global::Recipes.TraceLog.LogError("Copying text failed: " + ex.Message);
                 ShowError(ex.Message, null);
             }
         }
@@ -996,7 +996,7 @@ namespace Paprika.Windows.Browser
             }
             catch (Exception ex)
             {
-                Log.Error("Saving image failed: " + tag + " : " + ex.Message);
+                global::Recipes.TraceLog.LogError("Saving image failed: " + tag + " : " + ex.Message);
                 BusyIndicator.IsBusy = false;
                 ShowError(ex.Message, Strings.ImageErrorTitle);
             }
@@ -1021,7 +1021,7 @@ namespace Paprika.Windows.Browser
             }
             catch (Exception ex)
             {
-                Log.Error("Copying image failed: " + tag + " : " + ex.Message);
+                global::Recipes.TraceLog.LogError("Copying image failed: " + tag + " : " + ex.Message);
                 BusyIndicator.IsBusy = false;
                 ShowError(ex.Message, Strings.ImageErrorTitle);
             }
@@ -1039,7 +1039,7 @@ namespace Paprika.Windows.Browser
             try
             {
                 var address = _chromiumWebBrowser.Address;
-                Log.Info("Address: " + address);
+                global::Recipes.TraceLog.LogInfo("Address: " + address);
 
                 var js = string.Concat(extractRecipeJavascript.Value, "; ExtractRecipe();");
                 var data = await _chromiumWebBrowser.EvaluateScriptAsync(js);
@@ -1049,7 +1049,7 @@ namespace Paprika.Windows.Browser
                 string html = (string)rawData.outerHTML;
                 string jsonLd = (string)rawData.jsonLd;
 
-                Log.Info("Parsing recipe");
+                global::Recipes.TraceLog.LogInfo("Parsing recipe");
                 var jObject = await RecipeParser.Instance.ParseAsync(address, jsonLd, html);
 
                 // A fresh editor replaces any previous unmodified one, since Save is offered
@@ -1057,10 +1057,10 @@ namespace Paprika.Windows.Browser
                 _editView = new RecipeView.RecipeView(null);
                 var recipe = _editView.Recipe;
                 SetInitialValuesForManuallyImportedRecipe(recipe, jObject, address);
-                Log.Info("Manually Imported, Name: " + recipe.Name + " , url: " + address);
+                global::Recipes.TraceLog.LogInfo("Manually Imported, Name: " + recipe.Name + " , url: " + address);
                 if (!string.IsNullOrEmpty(recipe.PhotoUrl))
                 {
-                    Log.Info("Name of the photo: " + recipe.PhotoUrl);
+                    global::Recipes.TraceLog.LogInfo("Name of the photo: " + recipe.PhotoUrl);
 
                     // A failing photo download does not abort the import; the recipe still opens,
                     // with its thumbnail removed.
@@ -1071,7 +1071,7 @@ namespace Paprika.Windows.Browser
                     }
                     catch (Exception e)
                     {
-                        Log.Error("Saving image failed: " + recipe.PhotoUrl + " : " + e.Message);
+                        global::Recipes.TraceLog.LogError("Saving image failed: " + recipe.PhotoUrl + " : " + e.Message);
                         _editView.DeleteThumbnail();
                     }
                 }
@@ -1081,7 +1081,7 @@ namespace Paprika.Windows.Browser
             catch (Exception ex)
             {
                 BusyIndicator.IsBusy = false;
-                Log.Info("Downloading recipe failed", ex);
+                global::Recipes.TraceLog.LogInfo("Downloading recipe failed", ex);
                 ShowError(Strings.UnsuccessfulDownloadMessage, Strings.UnsuccessfulDownload);
             }
             finally

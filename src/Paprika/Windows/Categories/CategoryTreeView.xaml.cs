@@ -94,7 +94,7 @@ namespace Paprika.Windows.Categories
                 if (cat != null)
                 {
                     Repository.Categories.Save(cat, true);
-                    Messenger.Default.Send(new DataOperationMessage(cat, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
+                    global::Recipes.MessageBus.Instance.Publish(new DataOperationMessage(cat, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
                 }
             }
 
@@ -331,7 +331,7 @@ namespace Paprika.Windows.Categories
                     category.ParentCategoryUid = parentCategory?.Uid;
 
                     Repository.Categories.Save(category, true);
-                    Messenger.Default.Send(new DataOperationMessage(category, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
+                    global::Recipes.MessageBus.Instance.Publish(new DataOperationMessage(category, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
 
                     if (category.ParentCategoryUid != oldParent)
                     {
@@ -341,12 +341,12 @@ namespace Paprika.Windows.Categories
                             // is stored on the moved category.
                             Category old = Repository.Categories.GetByUid(oldParent);
 
-                            Messenger.Default.Send(new DataOperationMessage(old, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
+                            global::Recipes.MessageBus.Instance.Publish(new DataOperationMessage(old, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
                         }
 
                         if (parentCategory != null)
                         {
-                            Messenger.Default.Send(new DataOperationMessage(parentCategory, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
+                            global::Recipes.MessageBus.Instance.Publish(new DataOperationMessage(parentCategory, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
                         }
                     }
                 }

@@ -75,7 +75,7 @@ namespace Paprika.Windows.Dialogs
 			}
 			catch (Exception ex)
 			{
-				Logger.LogError(nameof(Dialogs), ex);
+				global::Recipes.TraceLog.LogError(nameof(Dialogs), ex);
 				Title = strings.XMessageExportExportError;
 				MessageText.Text = ex.Message;
 				ProgressBar.Visibility = Visibility.Hidden;

@@ -89,7 +89,7 @@ namespace Paprika.Windows.Dialogs
       {
         _Importing = true;
 
-        Messenger.Default.Send(new BeginBusyStatusChangedMessage());
+        global::Recipes.MessageBus.Instance.Publish(new BeginBusyStatusChangedMessage());
         _CancellationTokenSource = new CancellationTokenSource();
 
         // The token is passed both to Task.Run and to the importer, so cancellation can stop the
@@ -154,7 +154,7 @@ namespace Paprika.Windows.Dialogs
       }
       catch (Exception ex)
       {
-        Log.Fatal("Failed to import recipes!", ex);
+        global::Recipes.TraceLog.LogError("Failed to import recipes!", ex);
         Title = Strings.ImportProgressDialogTitleFailed;
         MessageText.Text = ex.Message;
         ProgressBar.Visibility = Visibility.Collapsed;
@@ -163,7 +163,7 @@ namespace Paprika.Windows.Dialogs
       finally
       {
         // Always sent so the busy state begun above is ended on every outcome.
-        Messenger.Default.Send(new EndBusyStatusChangedMessage());
+        global::Recipes.MessageBus.Instance.Publish(new EndBusyStatusChangedMessage());
       }
 
       _Importing = false;

@@ -136,7 +136,7 @@ namespace Paprika.Windows.Groceries
                 foreach (var groceryItem in chosen)
                 {
                     Database.GroceryItems.Save(groceryItem);
-                    Messenger.Default.Send(new EpochActiveModel(groceryItem, ModelAction.Add, true), typeof(GroceryItem));
+                    global::Recipes.MessageBus.Instance.Publish(new EpochActiveModel(groceryItem, ModelAction.Add, true), typeof(GroceryItem));
                 }
 
                 AppSettings.LastChosenGroceryList = list.Uid;

@@ -44,7 +44,7 @@ namespace Paprika.Windows.Navigation
             SyncNavigation();
             // Navigation requests from elsewhere in the app reach the sidebar through the
             // messenger, not through direct calls.
-            Messenger.Default.Register<NavigationRequest>(Navigate);
+            global::Recipes.MessageBus.Instance.Subscribe<NavigationRequest>(Navigate);
         }
 
         protected override void ControlLoaded(object sender, RoutedEventArgs e)
@@ -296,13 +296,13 @@ namespace Paprika.Windows.Navigation
 
             if (dataItem is Recipe)
             {
-                ViewHelper.SetVisible(UnpinContextMenuItem, true);
-                ViewHelper.SetVisible(DeleteContextMenuItem, false);
+                global::Recipes.UIElementExtensions.SetVisible(UnpinContextMenuItem, true);
+                global::Recipes.UIElementExtensions.SetVisible(DeleteContextMenuItem, false);
             }
             else if (dataItem is TimerViewModel)
             {
-                ViewHelper.SetVisible(UnpinContextMenuItem, false);
-                ViewHelper.SetVisible(DeleteContextMenuItem, true);
+                global::Recipes.UIElementExtensions.SetVisible(UnpinContextMenuItem, false);
+                global::Recipes.UIElementExtensions.SetVisible(DeleteContextMenuItem, true);
             }
             else
             {

@@ -301,7 +301,7 @@ namespace Paprika.Windows.Pantry
 
       DataStore.Shared.Save(NowItem);
 
-      Messenger.Default.Send(new CrudRequest(NowItem, CrudAction.Update), typeof(PantryItem));
+      global::Recipes.MessageBus.Instance.Publish(new CrudRequest(NowItem, CrudAction.Update), typeof(PantryItem));
 
     }
 
@@ -358,7 +358,7 @@ namespace Paprika.Windows.Pantry
       // The checkbox binding has already changed InStock, so this saves the new value.
       DataStore.Shared.Save(NowItem.Item);
 
-      Messenger.Default.Send(new CrudRequest(NowItem.Item, CrudAction.Update), typeof(PantryItem));
+      global::Recipes.MessageBus.Instance.Publish(new CrudRequest(NowItem.Item, CrudAction.Update), typeof(PantryItem));
 
     }
 
@@ -493,7 +493,7 @@ namespace Paprika.Windows.Pantry
           DataStore.Shared.Save(NowItem);
 
           // broadcast change
-          Messenger.Default.Send(new CrudRequest(NowItem, CrudAction.Update), typeof(PantryItem));
+          global::Recipes.MessageBus.Instance.Publish(new CrudRequest(NowItem, CrudAction.Update), typeof(PantryItem));
 
           // Update internal dictionary
           DictionaryCache.Shared.PutAisle(NowItem.Ingredient, Item);
@@ -834,7 +834,7 @@ namespace Paprika.Windows.Pantry
         foreach (var NowObject in Tmp)
         {
           NowObject.DeleteEntity();
-          Messenger.Default.Send(new CrudRequest(NowObject, CrudAction.Delete), typeof(PantryItem));
+          global::Recipes.MessageBus.Instance.Publish(new CrudRequest(NowObject, CrudAction.Delete), typeof(PantryItem));
         }
 
       });

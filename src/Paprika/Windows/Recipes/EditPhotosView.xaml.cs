@@ -94,8 +94,8 @@ namespace Paprika.Windows.Recipes
         public void UpdateEmptyView()
         {
             bool hasPhotos = ViewModel.NumPhotos > 0;
-            ViewHelper.SetVisible(TileView, hasPhotos);
-            ViewHelper.SetVisible(EmptyView, !hasPhotos);
+            global::Recipes.UIElementExtensions.SetVisible(TileView, hasPhotos);
+            global::Recipes.UIElementExtensions.SetVisible(EmptyView, !hasPhotos);
         }
 
         private void AddPastedPhoto()
@@ -141,7 +141,7 @@ namespace Paprika.Windows.Recipes
                 }
                 catch (OutOfMemoryException)
                 {
-                    Logger.Log("" + fileName);
+                    global::Recipes.TraceLog.LogInfo("" + fileName);
                     RadWindow.Alert(Properties.Resources.InvalidImageFile);
                     return;
                 }
@@ -151,7 +151,7 @@ namespace Paprika.Windows.Recipes
             }
             catch (System.Exception ex)
             {
-                Logger.Log(string.Format("{0}", ex));
+                global::Recipes.TraceLog.LogInfo(string.Format("{0}", ex));
                 RadWindow.Alert(new DialogParameters
                 {
                     Content = ex.Message,

@@ -198,7 +198,7 @@ namespace Paprika.Windows.Recipes
                 return;
             }
 
-            Log.Info($"Photo {photo.Name} changed");
+            global::Recipes.TraceLog.LogInfo($"Photo {photo.Name} changed");
 
             // The photo list is reloaded and handed to both views before re-rendering, because the
             // HTML refers to photos from that list.
@@ -847,7 +847,7 @@ namespace Paprika.Windows.Recipes
             }
             catch (Exception ex)
             {
-                Log.Error(ex.Message);
+                global::Recipes.TraceLog.LogError(ex.Message);
                 Dispatcher.BeginInvoke(new Action(() => ShowMessage(ex.Message, null)));
             }
         }

@@ -98,7 +98,7 @@ namespace Paprika.Windows.Recipes
                 DataStore.Recipes.Save(modelRecipe);
                 // The recipe is saved before the sync message is sent, so the queued update
                 // carries the stored values.
-                Messenger.Default.Send(new SyncMessage(modelRecipe, Operation.Update), typeof(Recipe));
+                global::Recipes.MessageBus.Instance.Publish(new SyncMessage(modelRecipe, Operation.Update), typeof(Recipe));
             }
         }
 
@@ -143,7 +143,7 @@ namespace Paprika.Windows.Recipes
                 modeledRecipe.Rating = (long)e.NewValue;
                 DataStore.Recipes.Save(modeledRecipe);
 
-                Messenger.Default.Send(new SyncMessage(modeledRecipe, Operation.Update), typeof(Recipe));
+                global::Recipes.MessageBus.Instance.Publish(new SyncMessage(modeledRecipe, Operation.Update), typeof(Recipe));
             }
         }
 

@@ -130,7 +130,7 @@ namespace Paprika.Windows.Recipes
 				return;
 			}
 
-			Messenger.Default.Send(new NavigateToPane(Panes.Browser, null, false, false));
+			global::Recipes.MessageBus.Instance.Publish(new NavigateToPane(Panes.Browser, null, false, false));
 		}
 
 		private void OnRecipeClicked(object sender, RoutedEventArgs e)
@@ -305,7 +305,7 @@ namespace Paprika.Windows.Recipes
 									// lists drop the recipe.
 									recipe.DeleteEntity();
 
-									Messenger.Default.Send(new DatabaseChange(recipe, Operation.Delete, true), typeof(Shared.Models.Recipe));
+									global::Recipes.MessageBus.Instance.Publish(new DatabaseChange(recipe, Operation.Delete, true), typeof(Shared.Models.Recipe));
 								}
 						   });
 		}
@@ -493,7 +493,7 @@ namespace Paprika.Windows.Recipes
 				recipe = Database.Recipes.GetRecipe(recipe.Id, null);
 			}
 
-			Messenger.Default.Send(new DatabaseChange(recipe, Operation.Update, true), typeof(Shared.Models.Recipe));
+			global::Recipes.MessageBus.Instance.Publish(new DatabaseChange(recipe, Operation.Update, true), typeof(Shared.Models.Recipe));
 		}
 
 		private void MenuContext_RestoreArchived(object sender, RoutedEventArgs e)
@@ -511,7 +511,7 @@ namespace Paprika.Windows.Recipes
 
 					var updated = recipe.IsPartial ? Database.Recipes.GetRecipe(recipe.Id, null) : recipe;
 
-					Messenger.Default.Send(new DatabaseChange(updated, Operation.Update, true), typeof(Shared.Models.Recipe));
+					global::Recipes.MessageBus.Instance.Publish(new DatabaseChange(updated, Operation.Update, true), typeof(Shared.Models.Recipe));
 				}
 			});
 
@@ -535,7 +535,7 @@ namespace Paprika.Windows.Recipes
 					// update.
 					var updated = local.IsPartial ? Database.Recipes.GetRecipe(local.Id, null) : local;
 
-					Messenger.Default.Send(new DatabaseChange(updated, Operation.Update, true), typeof(Shared.Models.Recipe));
+					global::Recipes.MessageBus.Instance.Publish(new DatabaseChange(updated, Operation.Update, true), typeof(Shared.Models.Recipe));
 				}
 			});
 
@@ -652,7 +652,7 @@ namespace Paprika.Windows.Recipes
 			{
 				// Any failure while rendering is logged and shown to the user instead of escaping
 				// the background task.
-				Log.Error(ex.Message);
+				global::Recipes.TraceLog.LogError(ex.Message);
 
 				Dispatcher.BeginInvoke(new Action(() => Alert(ex.Message)));
 			}

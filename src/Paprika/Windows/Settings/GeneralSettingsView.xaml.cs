@@ -66,7 +66,7 @@ namespace Paprika.Windows.Settings
 			PaprikaSettings.AlphabetizeCategories = show;
 			// The key is also passed as the token, so only listeners registered for this setting
 			// receive it.
-			Messenger.Default.Send(new SettingsChangedMessage(PaprikaSettings.Key.AlphabetizeCategories),
+			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.AlphabetizeCategories),
 				PaprikaSettings.Key.AlphabetizeCategories);
 		}
 
@@ -77,7 +77,7 @@ namespace Paprika.Windows.Settings
 				return;
 
 			PaprikaSettings.ShowImagePlaceholder = show;
-			Messenger.Default.Send(new SettingsChangedMessage(PaprikaSettings.Key.ShowImagePlaceholder),
+			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.ShowImagePlaceholder),
 				PaprikaSettings.Key.ShowImagePlaceholder);
 		}
 
@@ -90,7 +90,7 @@ namespace Paprika.Windows.Settings
 			if (ss == PaprikaSettings.FontSize)
 				return;
 			PaprikaSettings.FontSize = ss;
-			Messenger.Default.Send(new SettingsChangedMessage(PaprikaSettings.Key.FontSize), PaprikaSettings.Key.FontSize);
+			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.FontSize), PaprikaSettings.Key.FontSize);
 		}
 
 		private void PluginsEnabledComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -100,7 +100,7 @@ namespace Paprika.Windows.Settings
 				return;
 
 			PaprikaSettings.BrowserPluginsEnabled = show;
-			Messenger.Default.Send(new SettingsChangedMessage(PaprikaSettings.Key.BrowserPluginsEnabled),
+			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.BrowserPluginsEnabled),
 				PaprikaSettings.Key.BrowserPluginsEnabled);
 		}
 

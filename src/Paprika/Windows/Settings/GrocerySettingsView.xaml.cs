@@ -56,7 +56,7 @@ namespace Paprika.Windows.Settings
 				return;
 
 			PaprikaSettings.GroceryListConsolidation = show;
-			Messenger.Default.Send(new SettingsChangedMessage(PaprikaSettings.Key.GroceryListConsolidation),
+			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.GroceryListConsolidation),
 				PaprikaSettings.Key.GroceryListConsolidation);
 		}
 
@@ -69,7 +69,7 @@ namespace Paprika.Windows.Settings
 			PaprikaSettings.GroceryListShowRecipes = show;
 			// The token is the key of the setting that changed, so only listeners registered for
 			// that key receive it.
-			Messenger.Default.Send(new SettingsChangedMessage(PaprikaSettings.Key.GroceryListConsolidation),
+			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.GroceryListConsolidation),
 				PaprikaSettings.Key.GroceryListShowRecipes);
 		}
 		#endregion

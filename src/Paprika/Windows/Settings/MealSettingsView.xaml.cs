@@ -69,7 +69,7 @@ namespace Paprika.Windows.Settings
             if (value != UserSettings.WeekStartDay)
             {
                 UserSettings.WeekStartDay = value;
-                Messenger.Default.Send ( new SettingChangedMessage ( UserSettings.Key.WeekStartDay ), UserSettings.Key.WeekStartDay );
+                global::Recipes.MessageBus.Instance.Publish ( new SettingChangedMessage ( UserSettings.Key.WeekStartDay ), UserSettings.Key.WeekStartDay );
             }
         }
 

@@ -25,13 +25,13 @@ namespace Paprika.Windows.Views
             isSyncing = CloudSync.Instance.IsSyncing;
             UpdateOrientation();
 
-            Messenger.Default.Register<CloudSyncCredentialsChanged>(OnPropertyChangedHandler);
-            Messenger.Default.Register<CloudSyncCountChanged>(OnPropertyChangedHandler);
-            Messenger.Default.Register<SyncStarted>(OnSyncHandler);
-            Messenger.Default.Register<SyncEnded>(OnSyncHandler);
-            Messenger.Default.Register<SyncChanged>(OnPropertyChangedHandler);
-            Messenger.Default.Register<AddOnChanged>(OnPropertyChangedHandler);
-            Messenger.Default.Register<IntegrationChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<CloudSyncCredentialsChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<CloudSyncCountChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<SyncStarted>(OnSyncHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<SyncEnded>(OnSyncHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<SyncChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<AddOnChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<IntegrationChanged>(OnPropertyChangedHandler);
         }
 
         /// <summary>
@@ -42,13 +42,13 @@ namespace Paprika.Windows.Views
         {
             base.ControlUnloaded(sender, e);
 
-            Messenger.Default.Unregister<CloudSyncCredentialsChanged>(OnPropertyChangedHandler);
-            Messenger.Default.Unregister<CloudSyncCountChanged>(OnPropertyChangedHandler);
-            Messenger.Default.Unregister<SyncStarted>(OnSyncHandler);
-            Messenger.Default.Unregister<SyncEnded>(OnSyncHandler);
-            Messenger.Default.Unregister<SyncChanged>(OnPropertyChangedHandler);
-            Messenger.Default.Unregister<AddOnChanged>(OnPropertyChangedHandler);
-            Messenger.Default.Unregister<IntegrationChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<CloudSyncCredentialsChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<CloudSyncCountChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<SyncStarted>(OnSyncHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<SyncEnded>(OnSyncHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<SyncChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<AddOnChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<IntegrationChanged>(OnPropertyChangedHandler);
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace Paprika.Windows.Views
             }
             else if (!CloudSync.Instance.HasSyncCredentials)
             {
-                Messenger.Default.Send(new AccountTypeRequested(true));
+                global::Recipes.MessageBus.Instance.Publish(new AccountTypeRequested(true));
             }
             else
             {
@@ -121,19 +121,19 @@ namespace Paprika.Windows.Views
         /// </summary>
         private void UpdateOrientation()
         {
-            SetupSyncText.Visible(false);
-            EmailText.Visible(false);
-            StatusText.Visible(false);
-            Indicator.Visible(false);
-            SyncIcon.Visible(false);
-            SyncErrorIcon.Visible(false);
-            UnlockIcon.Visible(false);
+            global::Recipes.UIElementExtensions.SetVisible(SetupSyncText, false);
+            global::Recipes.UIElementExtensions.SetVisible(EmailText, false);
+            global::Recipes.UIElementExtensions.SetVisible(StatusText, false);
+            global::Recipes.UIElementExtensions.SetVisible(Indicator, false);
+            global::Recipes.UIElementExtensions.SetVisible(SyncIcon, false);
+            global::Recipes.UIElementExtensions.SetVisible(SyncErrorIcon, false);
+            global::Recipes.UIElementExtensions.SetVisible(UnlockIcon, false);
 
             if (StoreMonitor.Instance.IsUnlocked)
             {
                 if (CloudSync.Instance.HasSyncCredentials)
                 {
-                    EmailText.Visible(true);
+                    global::Recipes.UIElementExtensions.SetVisible(EmailText, true);
                     EmailText.Text = CloudSync.Instance.AccountEmail;
 
                     string error = SystemValues.SyncError;
@@ -143,39 +143,39 @@ namespace Paprika.Windows.Views
                     if (isSyncing)
                     {
                         StatusText.Text = Paprika.Resources.Strings.Syncing;
-                        StatusText.Visible(true);
-                        Indicator.Visible(true);
+                        global::Recipes.UIElementExtensions.SetVisible(StatusText, true);
+                        global::Recipes.UIElementExtensions.SetVisible(Indicator, true);
                         return;
                     }
                     if (!string.IsNullOrEmpty(error))
                     {
                         StatusText.Text = Paprika.Resources.Strings.SyncFailed;
-                        StatusText.Visible(true);
-                        SyncErrorIcon.Visible(true);
+                        global::Recipes.UIElementExtensions.SetVisible(StatusText, true);
+                        global::Recipes.UIElementExtensions.SetVisible(SyncErrorIcon, true);
                         return;
                     }
                     if (lastModified != null)
                     {
                         StatusText.Text = Paprika.Resources.Strings.LastSynced + ": " + lastModified.Value.ToRelativeDateString();
-                        StatusText.Visible(true);
-                        SyncIcon.Visible(true);
+                        global::Recipes.UIElementExtensions.SetVisible(StatusText, true);
+                        global::Recipes.UIElementExtensions.SetVisible(SyncIcon, true);
                         return;
                     }
                 }
                 else
                 {
                     SetupSyncText.Text = Paprika.Resources.Strings.SetUpSync;
-                    SetupSyncText.Visible(true);
+                    global::Recipes.UIElementExtensions.SetVisible(SetupSyncText, true);
                 }
                 // Reached with credentials but no error and no parsable last-sync time, or with no
                 // credentials; either way the sync icon is shown.
-                SyncIcon.Visible(true);
+                global::Recipes.UIElementExtensions.SetVisible(SyncIcon, true);
             }
             else
             {
                 SetupSyncText.Text = Paprika.Resources.Strings.UnlockFullVersion;
-                SetupSyncText.Visible(true);
-                UnlockIcon.Visible(true);
+                global::Recipes.UIElementExtensions.SetVisible(SetupSyncText, true);
+                global::Recipes.UIElementExtensions.SetVisible(UnlockIcon, true);
             }
         }
     }

@@ -20,7 +20,7 @@ namespace Paprika.Windows.Views
             set
             {
                 TitleText.Text = value;
-                TitleText.Visible(!string.IsNullOrEmpty(value));
+                global::Recipes.UIElementExtensions.SetVisible(TitleText, !string.IsNullOrEmpty(value));
             }
         }
 
@@ -33,7 +33,7 @@ namespace Paprika.Windows.Views
             set
             {
                 DescriptionText.Text = value;
-                DescriptionText.Visible(!string.IsNullOrEmpty(value));
+                global::Recipes.UIElementExtensions.SetVisible(DescriptionText, !string.IsNullOrEmpty(value));
             }
         }
 
@@ -47,7 +47,7 @@ namespace Paprika.Windows.Views
             set
             {
                 Button.Content = value;
-                Button.Visible(!string.IsNullOrEmpty(value));
+                global::Recipes.UIElementExtensions.SetVisible(Button, !string.IsNullOrEmpty(value));
             }
         }
 

@@ -69,13 +69,13 @@ namespace Paprika.Windows.Meals.Month
 
             // A week start change rebuilds the current month, because header dates and cell layout
             // depend on the first weekday.
-            Messenger.Default.Register<WeekStartDay>(this.WeekStart, AppSettings.Key.WeekStartDay);
+            global::Recipes.MessageBus.Instance.Subscribe<WeekStartDay>(this.WeekStart, AppSettings.Key.WeekStartDay);
         }
 
         protected override void ControlUnloaded(object sender, System.Windows.RoutedEventArgs e)
         {
             base.ControlUnloaded(sender, e);
-            Messenger.Default.Unregister<WeekStartDay>(this.WeekStart, AppSettings.Key.WeekStartDay);
+            global::Recipes.MessageBus.Instance.Unsubscribe<WeekStartDay>(this.WeekStart, AppSettings.Key.WeekStartDay);
         }
 
         private void PreviousMonth(object sender, System.Windows.RoutedEventArgs e)
@@ -196,7 +196,7 @@ namespace Paprika.Windows.Meals.Month
                 // get increasing order flags on that day.
                 meal.OrderFlag = Database.Meals.NextOrderFlag(cell.Date);
                 Database.Meals.Save(meal);
-                Messenger.Default.Send(new EpochActiveModel(meal, ModelAction.Add, true), typeof(Meal));
+                global::Recipes.MessageBus.Instance.Publish(new EpochActiveModel(meal, ModelAction.Add, true), typeof(Meal));
             }
         }
 
@@ -210,7 +210,7 @@ namespace Paprika.Windows.Meals.Month
                 var copy = meal.Copy();
                 copy.Date = date;
                 Database.Meals.Save(copy, true);
-                Messenger.Default.Send(new EpochActiveModel(copy, ModelAction.Update, true), typeof(Meal));
+                global::Recipes.MessageBus.Instance.Publish(new EpochActiveModel(copy, ModelAction.Update, true), typeof(Meal));
             }
         }
 
