@@ -42,7 +42,6 @@ namespace Telerik.Windows.Controls
 		public static readonly DependencyProperty IsOpenProperty = DependencyProperty.Register(nameof(IsOpen), typeof(bool), typeof(RadDropDownButton),
 			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadDropDownButton)d).OnIsOpenChanged((bool)e.NewValue)));
 		public static readonly RoutedEvent DropDownOpeningEvent = EventManager.RegisterRoutedEvent(nameof(DropDownOpening), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RadDropDownButton));
-		public static readonly RoutedEvent DropDownClosedEvent = EventManager.RegisterRoutedEvent(nameof(DropDownClosed), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RadDropDownButton));
 
 		private Popup popup;
 
@@ -72,7 +71,6 @@ namespace Telerik.Windows.Controls
 		}
 		public bool IsOpen { get => (bool)GetValue(IsOpenProperty); set => SetValue(IsOpenProperty, value); }
 		public event RoutedEventHandler DropDownOpening { add => AddHandler(DropDownOpeningEvent, value); remove => RemoveHandler(DropDownOpeningEvent, value); }
-		public event RoutedEventHandler DropDownClosed { add => AddHandler(DropDownClosedEvent, value); remove => RemoveHandler(DropDownClosedEvent, value); }
 
 		protected override void OnClick()
 		{
@@ -98,7 +96,6 @@ namespace Telerik.Windows.Controls
 			{
 				popup.IsOpen = false;
 				popup.Child = null;
-				RaiseEvent(new RoutedEventArgs(DropDownClosedEvent, this));
 			}
 		}
 	}

@@ -53,7 +53,6 @@ namespace Telerik.Windows.DragDrop
 		public object Data => inner.Data;
 		public DragDropEffects Effects { get; set; }
 		public DragDropEffects AllowedEffects => inner.AllowedEffects;
-		public DragDropKeyStates KeyStates => inner.KeyStates;
 		public Point GetPosition(IInputElement relativeTo) => inner.GetPosition(relativeTo);
 	}
 
@@ -122,14 +121,11 @@ namespace Telerik.Windows.DragDrop
 		public static readonly RoutedEvent DragLeaveEvent = EventManager.RegisterRoutedEvent("DragLeave", RoutingStrategy.Bubble, typeof(DragEventHandler), typeof(DragDropManager));
 		public static readonly RoutedEvent DropEvent = EventManager.RegisterRoutedEvent("Drop", RoutingStrategy.Bubble, typeof(DragEventHandler), typeof(DragDropManager));
 
-		private static readonly ConditionalWeakTable<DependencyObject, Dictionary<(RoutedEvent, Delegate), System.Windows.DragEventHandler>> wrappers = new();
 		private static readonly ConditionalWeakTable<UIElement, object> hooked = new();
 		private static UIElement pressedOn;
 		private static Point pressedAt;
 		private static bool dragging;
 		private static Popup visualPopup;
-
-		public static bool IsDragInProgress => dragging;
 
 		public static void AddDragInitializeHandler(DependencyObject element, DragInitializeEventHandler handler) => AddDragInitializeHandler(element, handler, false);
 		public static void AddDragInitializeHandler(DependencyObject element, DragInitializeEventHandler handler, bool handledEventsToo)
@@ -144,24 +140,18 @@ namespace Telerik.Windows.DragDrop
 				ui.AddHandler(UIElement.PreviewMouseMoveEvent, new MouseEventHandler(OnMoved), true);
 			}
 		}
-		public static void RemoveDragInitializeHandler(DependencyObject element, DragInitializeEventHandler handler) => (element as UIElement)?.RemoveHandler(DragInitializeEvent, handler);
 
 		public static void AddDragDropCompletedHandler(DependencyObject element, DragDropCompletedEventHandler handler) => AddDragDropCompletedHandler(element, handler, false);
 		public static void AddDragDropCompletedHandler(DependencyObject element, DragDropCompletedEventHandler handler, bool handledEventsToo) => (element as UIElement)?.AddHandler(DragDropCompletedEvent, handler, handledEventsToo);
-		public static void RemoveDragDropCompletedHandler(DependencyObject element, DragDropCompletedEventHandler handler) => (element as UIElement)?.RemoveHandler(DragDropCompletedEvent, handler);
 
 		public static void AddDragEnterHandler(DependencyObject element, DragEventHandler handler) => Add(element, UIElement.DragEnterEvent, DragEnterEvent, handler, false);
 		public static void AddDragEnterHandler(DependencyObject element, DragEventHandler handler, bool handledEventsToo) => Add(element, UIElement.DragEnterEvent, DragEnterEvent, handler, handledEventsToo);
-		public static void RemoveDragEnterHandler(DependencyObject element, DragEventHandler handler) => Remove(element, UIElement.DragEnterEvent, DragEnterEvent, handler);
 		public static void AddDragOverHandler(DependencyObject element, DragEventHandler handler) => Add(element, UIElement.DragOverEvent, DragOverEvent, handler, false);
 		public static void AddDragOverHandler(DependencyObject element, DragEventHandler handler, bool handledEventsToo) => Add(element, UIElement.DragOverEvent, DragOverEvent, handler, handledEventsToo);
-		public static void RemoveDragOverHandler(DependencyObject element, DragEventHandler handler) => Remove(element, UIElement.DragOverEvent, DragOverEvent, handler);
 		public static void AddDragLeaveHandler(DependencyObject element, DragEventHandler handler) => Add(element, UIElement.DragLeaveEvent, DragLeaveEvent, handler, false);
 		public static void AddDragLeaveHandler(DependencyObject element, DragEventHandler handler, bool handledEventsToo) => Add(element, UIElement.DragLeaveEvent, DragLeaveEvent, handler, handledEventsToo);
-		public static void RemoveDragLeaveHandler(DependencyObject element, DragEventHandler handler) => Remove(element, UIElement.DragLeaveEvent, DragLeaveEvent, handler);
 		public static void AddDropHandler(DependencyObject element, DragEventHandler handler) => Add(element, UIElement.DropEvent, DropEvent, handler, false);
 		public static void AddDropHandler(DependencyObject element, DragEventHandler handler, bool handledEventsToo) => Add(element, UIElement.DropEvent, DropEvent, handler, handledEventsToo);
-		public static void RemoveDropHandler(DependencyObject element, DragEventHandler handler) => Remove(element, UIElement.DropEvent, DropEvent, handler);
 
 		private static void Add(DependencyObject element, RoutedEvent wpfEvent, RoutedEvent ownEvent, DragEventHandler handler, bool handledEventsToo)
 		{
@@ -176,15 +166,9 @@ namespace Telerik.Windows.DragDrop
 				if (args.Handled)
 					e.Handled = true;
 			};
-			wrappers.GetOrCreateValue(ui)[(wpfEvent, handler)] = wrapper;
 			ui.AddHandler(wpfEvent, wrapper, handledEventsToo);
 		}
 
-		private static void Remove(DependencyObject element, RoutedEvent wpfEvent, RoutedEvent ownEvent, DragEventHandler handler)
-		{
-			if (element is UIElement ui && wrappers.TryGetValue(ui, out var map) && map.Remove((wpfEvent, handler), out var wrapper))
-				ui.RemoveHandler(wpfEvent, wrapper);
-		}
 
 		private static void OnPressed(object sender, MouseButtonEventArgs e)
 		{

@@ -119,8 +119,6 @@ namespace Telerik.Windows.Controls
 		public double Value { get; }
 		public GridViewLengthUnitType UnitType { get; }
 		public bool IsStar => UnitType == GridViewLengthUnitType.Star;
-		public bool IsAbsolute => UnitType == GridViewLengthUnitType.Pixel;
-		public bool IsAuto => UnitType == GridViewLengthUnitType.Auto;
 		public static implicit operator GridViewLength(double value) => new GridViewLength(value);
 
 		internal GridLength ToGridLength() => UnitType switch
@@ -219,21 +217,19 @@ namespace Telerik.Windows.Controls
 	public class GridViewComboBoxColumn : GridViewBoundColumnBase
 	{
 		public IEnumerable ItemsSource { get; set; }
-		public string DisplayMemberPath { get; set; }
-		public string SelectedValueMemberPath { get; set; }
 
 		internal override FrameworkElement CreateCellEditor(object item)
 		{
 			if (IsReadOnly || DataMemberBinding == null)
 				return null;
-			var box = new ComboBox { ItemsSource = ItemsSource, DisplayMemberPath = DisplayMemberPath, SelectedValuePath = SelectedValueMemberPath };
-			box.SetBinding(string.IsNullOrEmpty(SelectedValueMemberPath) ? Selector.SelectedItemProperty : Selector.SelectedValueProperty, Explicit(DataMemberBinding));
+			var box = new ComboBox { ItemsSource = ItemsSource };
+			box.SetBinding(Selector.SelectedItemProperty, Explicit(DataMemberBinding));
 			return box;
 		}
 
 		internal override void CommitCellEditor(FrameworkElement editor)
 		{
-			(BindingOperations.GetBindingExpression(editor, Selector.SelectedItemProperty) ?? BindingOperations.GetBindingExpression(editor, Selector.SelectedValueProperty))?.UpdateSource();
+			BindingOperations.GetBindingExpression(editor, Selector.SelectedItemProperty)?.UpdateSource();
 		}
 	}
 
@@ -260,18 +256,14 @@ namespace Telerik.Windows.Controls
 	/// <summary>The commands the grid's keyboard command provider can hand back for a key.</summary>
 	public static class RadGridViewCommands
 	{
+		public static readonly RoutedUICommand BeginInsert = new RoutedUICommand("Begin insert", nameof(BeginInsert), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand BeginEdit = new RoutedUICommand("Begin edit", nameof(BeginEdit), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand CommitEdit = new RoutedUICommand("Commit edit", nameof(CommitEdit), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand CancelCellEdit = new RoutedUICommand("Cancel cell edit", nameof(CancelCellEdit), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand CancelRowEdit = new RoutedUICommand("Cancel row edit", nameof(CancelRowEdit), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand MoveNext = new RoutedUICommand("Move next", nameof(MoveNext), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand MovePrevious = new RoutedUICommand("Move previous", nameof(MovePrevious), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand MoveDown = new RoutedUICommand("Move down", nameof(MoveDown), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand MoveUp = new RoutedUICommand("Move up", nameof(MoveUp), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand SelectCurrentUnit = new RoutedUICommand("Select current unit", nameof(SelectCurrentUnit), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand Delete = new RoutedUICommand("Delete", nameof(Delete), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand Copy = new RoutedUICommand("Copy", nameof(Copy), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand Paste = new RoutedUICommand("Paste", nameof(Paste), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand ActivateRow = new RoutedUICommand("Activate row", nameof(ActivateRow), typeof(RadGridViewCommands));
 	}
 
@@ -346,7 +338,7 @@ namespace Telerik.Windows.Controls.GridView
 		IEnumerable<ICommand> ProvideCommandsForKey(Key key);
 	}
 
-	/// <summary>Enter commits (or moves down), F2 edits, Escape cancels, Delete deletes.</summary>
+	/// <summary>Enter commits (or activates the row) and moves down, F2 edits, Insert adds a row, Escape cancels, Delete deletes.</summary>
 	public class DefaultKeyboardCommandProvider : IKeyboardCommandProvider
 	{
 		private readonly GridViewDataControl parentGrid;
@@ -363,6 +355,7 @@ namespace Telerik.Windows.Controls.GridView
 					commands.Add(RadGridViewCommands.MoveDown);
 					break;
 				case Key.F2: commands.Add(RadGridViewCommands.BeginEdit); break;
+				case Key.Insert: commands.Add(RadGridViewCommands.BeginInsert); break;
 				case Key.Escape: commands.Add(RadGridViewCommands.CancelCellEdit); break;
 				case Key.Delete: commands.Add(RadGridViewCommands.Delete); break;
 				case Key.Down: commands.Add(RadGridViewCommands.MoveDown); break;
@@ -587,7 +580,6 @@ namespace Telerik.Windows.Controls.GridView
 		public static readonly DependencyProperty ShowGroupPanelProperty = DependencyProperty.Register(nameof(ShowGroupPanel), typeof(bool), typeof(GridViewDataControl), new PropertyMetadata(true));
 		public static readonly DependencyProperty NewRowPositionProperty = DependencyProperty.Register(nameof(NewRowPosition), typeof(GridViewNewRowPosition), typeof(GridViewDataControl));
 		public static readonly DependencyProperty IsReadOnlyProperty = DependencyProperty.Register(nameof(IsReadOnly), typeof(bool), typeof(GridViewDataControl));
-		public static readonly DependencyProperty CanUserDeleteRowsProperty = DependencyProperty.Register(nameof(CanUserDeleteRows), typeof(bool), typeof(GridViewDataControl), new PropertyMetadata(true));
 		public static readonly DependencyProperty ClipboardCopyModeProperty = DependencyProperty.Register(nameof(ClipboardCopyMode), typeof(GridViewClipboardCopyMode), typeof(GridViewDataControl), new PropertyMetadata(GridViewClipboardCopyMode.Cells));
 		public static readonly DependencyProperty ClipboardPasteModeProperty = DependencyProperty.Register(nameof(ClipboardPasteMode), typeof(GridViewClipboardPasteMode), typeof(GridViewDataControl), new PropertyMetadata(GridViewClipboardPasteMode.None));
 		public static readonly RoutedEvent BeginningEditEvent = EventManager.RegisterRoutedEvent(nameof(BeginningEdit), RoutingStrategy.Bubble, typeof(EventHandler<GridViewBeginningEditRoutedEventArgs>), typeof(GridViewDataControl));
@@ -642,7 +634,6 @@ namespace Telerik.Windows.Controls.GridView
 		public bool ShowGroupPanel { get => (bool)GetValue(ShowGroupPanelProperty); set => SetValue(ShowGroupPanelProperty, value); }
 		public GridViewNewRowPosition NewRowPosition { get => (GridViewNewRowPosition)GetValue(NewRowPositionProperty); set => SetValue(NewRowPositionProperty, value); }
 		public bool IsReadOnly { get => (bool)GetValue(IsReadOnlyProperty); set => SetValue(IsReadOnlyProperty, value); }
-		public bool CanUserDeleteRows { get => (bool)GetValue(CanUserDeleteRowsProperty); set => SetValue(CanUserDeleteRowsProperty, value); }
 		public GridViewClipboardCopyMode ClipboardCopyMode { get => (GridViewClipboardCopyMode)GetValue(ClipboardCopyModeProperty); set => SetValue(ClipboardCopyModeProperty, value); }
 		public GridViewClipboardPasteMode ClipboardPasteMode { get => (GridViewClipboardPasteMode)GetValue(ClipboardPasteModeProperty); set => SetValue(ClipboardPasteModeProperty, value); }
 
@@ -861,9 +852,10 @@ namespace Telerik.Windows.Controls.GridView
 		{
 			if (command == RadGridViewCommands.CommitEdit) return CommitEdit();
 			if (command == RadGridViewCommands.BeginEdit) return BeginEdit();
+			if (command == RadGridViewCommands.BeginInsert) return NewRowPosition != GridViewNewRowPosition.None && !IsReadOnly && BeginInsert();
 			if (command == RadGridViewCommands.CancelCellEdit || command == RadGridViewCommands.CancelRowEdit) return CancelEdit();
 			if (command == RadGridViewCommands.ActivateRow && ItemContainerGenerator.ContainerFromItem(SelectedItem) is GridViewRow row) { RaiseRowActivated(row); return true; }
-			if (command == RadGridViewCommands.Delete && SelectedItems.Count > 0 && !IsReadOnly && CanUserDeleteRows && ItemsSource is IList list && !list.IsReadOnly)
+			if (command == RadGridViewCommands.Delete && SelectedItems.Count > 0 && !IsReadOnly && ItemsSource is IList list && !list.IsReadOnly)
 			{
 				var items = SelectedItems.Cast<object>().ToList();
 				var args = new GridViewDeletingEventArgs(DeletingEvent, this, items);

@@ -34,7 +34,6 @@ namespace Telerik.Windows.Controls
 		public static readonly DependencyProperty SizeToContentProperty = DependencyProperty.Register(nameof(SizeToContent), typeof(bool), typeof(WindowBase));
 		public static readonly DependencyProperty LeftProperty = DependencyProperty.Register(nameof(Left), typeof(double), typeof(WindowBase), new PropertyMetadata(double.NaN));
 		public static readonly DependencyProperty TopProperty = DependencyProperty.Register(nameof(Top), typeof(double), typeof(WindowBase), new PropertyMetadata(double.NaN));
-		public static readonly DependencyProperty IsTopmostProperty = DependencyProperty.Register(nameof(IsTopmost), typeof(bool), typeof(WindowBase));
 
 		private Window host;
 
@@ -44,7 +43,6 @@ namespace Telerik.Windows.Controls
 		public bool SizeToContent { get => (bool)GetValue(SizeToContentProperty); set => SetValue(SizeToContentProperty, value); }
 		public double Left { get => (double)GetValue(LeftProperty); set => SetValue(LeftProperty, value); }
 		public double Top { get => (double)GetValue(TopProperty); set => SetValue(TopProperty, value); }
-		public bool IsTopmost { get => (bool)GetValue(IsTopmostProperty); set => SetValue(IsTopmostProperty, value); }
 
 		/// <summary>The window (or control inside one) this window stays above.</summary>
 		public ContentControl Owner { get; set; }
@@ -65,8 +63,6 @@ namespace Telerik.Windows.Controls
 			return DialogResult;
 		}
 
-		public void BringToFront() => host?.Activate();
-
 		public void Close()
 		{
 			host?.Close();
@@ -85,7 +81,6 @@ namespace Telerik.Windows.Controls
 				Title = Header?.ToString() ?? "",
 				WindowStartupLocation = WindowStartupLocation,
 				ResizeMode = ResizeMode,
-				Topmost = IsTopmost,
 				SizeToContent = SizeToContent ? System.Windows.SizeToContent.WidthAndHeight : System.Windows.SizeToContent.Manual,
 			};
 			if (!double.IsNaN(Width)) window.Width = Width;
@@ -146,9 +141,6 @@ namespace Telerik.Windows.Controls
 		}
 
 		protected virtual void OnClosed(WindowClosedEventArgs args) => Closed?.Invoke(this, args);
-
-		/// <summary>The host window of an element shown inside a RadWindow.</summary>
-		public static Window GetParentWindow(DependencyObject element) => Window.GetWindow(element);
 	}
 
 	public class RadWindow : WindowBase
