@@ -98,7 +98,7 @@ namespace Recipes
                     Content = content, // Width指定するためTextBlockを自前で持つ
                     Header = header,
                     OkButtonContent = okButtonText ?? Strings.CreditsText,
-                    CancelButtonContent = cancelButtonText ?? Strings.get,
+                    CancelButtonContent = cancelButtonText ?? Strings.CancelText,
                     DialogStartupLocation = WindowStartupLocation.CenterOwner,
                     Closed = (s, e) =>
                     {
