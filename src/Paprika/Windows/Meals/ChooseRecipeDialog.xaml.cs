@@ -3,7 +3,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Paprika.Shared.Models;
-using Paprika.Utility;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 
