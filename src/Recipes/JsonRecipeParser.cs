@@ -334,7 +334,7 @@ public class JsonRecipeParser : RecipeImporter
                 // The file name without extension is the photo uid, for example "ab12.jpg" becomes
                 // "ab12".
                 var imageUid = System.IO.Path.GetFileNameWithoutExtension(fileName);
-                var persistedPhoto = Stores.PhotoMapper.FindByUid(imageUid);
+                var persistedPhoto = Stores.PhotoMapper.FindByName(imageUid);
                 if (persistedPhoto != null)
                 {
                     // Update photo, since it exists in db
@@ -453,7 +453,7 @@ public class JsonRecipeParser : RecipeImporter
 
         // An existing cookbook is reused as stored; name and order from the JSON apply only when
         // it is created.
-        var existing = Stores.Cookbooks.FindByUid(cookbookUid);
+        var existing = Stores.Cookbooks.FindByName(cookbookUid);
         if (existing != null)
             return existing;
 
