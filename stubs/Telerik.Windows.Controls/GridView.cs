@@ -380,7 +380,14 @@ namespace Telerik.Windows.Controls.GridView
 	public abstract class GridViewRowItem : RadRowItem
 	{
 		public static readonly DependencyProperty IsSelectedProperty = Selector.IsSelectedProperty.AddOwner(typeof(GridViewRowItem),
-			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((GridViewRowItem)d).Background = (bool)e.NewValue ? SystemColors.HighlightBrush : Brushes.Transparent));
+			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((GridViewRowItem)d).OnIsSelectedChanged((bool)e.NewValue)));
+
+		/// <summary>Highlights the row and tells the grid, so selecting a row in code selects its item.</summary>
+		private void OnIsSelectedChanged(bool selected)
+		{
+			Background = selected ? SystemColors.HighlightBrush : Brushes.Transparent;
+			RaiseEvent(new RoutedEventArgs(selected ? Selector.SelectedEvent : Selector.UnselectedEvent, this));
+		}
 		public bool IsSelected { get => (bool)GetValue(IsSelectedProperty); set => SetValue(IsSelectedProperty, value); }
 
 		internal readonly Grid CellsPanel = new Grid();
