@@ -156,14 +156,22 @@ namespace Recipes
             }
             if (close)
             {
-                HideLoadingPanel();
-                // Each editor's document is marked dirty before the editor is torn down.
-                _photoEditor?.EditController.Document?.MarkCookbookDirty();
-                HideEditorPanel();
-                _recipeEditPage?.Document?.MarkCookbookDirty();
-                HideRecipeEditPanel();
-                HideDetailView();
+                ResetView();
             }
+        }
+
+        /// <summary>
+        /// Closes every panel over the root content, as when the shown recipe goes away.
+        /// </summary>
+        public void ResetView()
+        {
+            HideLoadingPanel();
+            // Each editor's document is marked dirty before the editor is torn down.
+            _photoEditor?.EditController.Document?.MarkCookbookDirty();
+            HideEditorPanel();
+            _recipeEditPage?.Document?.MarkCookbookDirty();
+            HideRecipeEditPanel();
+            HideDetailView();
         }
 
         public void HideDetailView()
