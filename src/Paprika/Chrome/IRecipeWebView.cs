@@ -8,7 +8,7 @@ namespace Paprika.Chrome
     /// </summary>
     public interface IRecipeWebView
     {
-        void WebViewLoaded(RecipeWebView webView);
+        void WebViewLoaded(global::Recipes.RecipeWebView webView);
         void RecipeLinkClicked(string recipeLink);
         void ImageClicked(string uid);
         void TimerClicked(string time, double x, double y);

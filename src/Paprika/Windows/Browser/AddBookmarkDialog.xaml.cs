@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Paprika.Messages;
-using Paprika.Repository.Model;
-using Paprika.Repository.Repositories;
+using Recipes;
 using Paprika.Windows.Base;
 
 namespace Paprika.Windows.Browser
@@ -49,14 +47,14 @@ namespace Paprika.Windows.Browser
             {
                 Title = BookmarkTitle,
                 Url = BookmarkUrl,
-                OrderFlag = RepositoryManager.Bookmarks.NextOrder(),
+                OrderFlag = Stores.Searches.NextId(),
             };
             
-            RepositoryManager.Bookmarks.Save(bookmark, true);
+            Stores.Searches.Save(bookmark, true);
             
             // The Add message is sent only after Save returns, so listeners get the bookmark that
             // was just saved.
-            MessageManager.Instance.Send(new Message(bookmark, MessageType.Add, true), typeof(Bookmark));
+            MessageBus.Instance.Publish(new ItemAssignment(bookmark, ListKind.Added, true), typeof(Bookmark));
 
             // Setting DialogResult closes the dialog, so this happens only after the save and the
             // announcement.

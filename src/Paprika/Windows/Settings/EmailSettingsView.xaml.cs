@@ -1,11 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Paprika.Email;
-using Paprika.Email.Google;
-using Paprika.Utils;
 using Paprika.Windows.Base;
-using Paprika.Windows.Utility;
+using Recipes;
 using Telerik.Windows.Controls;
 
 namespace Paprika.Windows.Settings
@@ -13,7 +10,7 @@ namespace Paprika.Windows.Settings
 	/// <summary>
 	/// Interaction logic for EmailSettingsView.xaml
 	/// </summary>
-	public partial class EmailSettingsView : BaseControl, ISettingsView
+	public partial class EmailSettingsView : BaseControl, ISettingsStore
 	{
 		public EmailSettingsView()
 		{
@@ -24,26 +21,26 @@ namespace Paprika.Windows.Settings
 		{
 			base.ControlLoaded(sender, e);
 
-			DefaultEmailTextBox.Text = PaprikaSettings.DefaultEmail;
-			SmtpEmailTextBox.Text = PaprikaSettings.CurrentUserEmail;
-			SmtpServerTextBox.Text = PaprikaSettings.SmtpServer;
-			SmtpUsernameTextBox.Text = PaprikaSettings.SmtpUsername;
-			SmtpUseSslComboBox.SetSelected(PaprikaSettings.UseSmtpSsl);
+			DefaultEmailTextBox.Text = AppSettings2.DefaultRecipeEmail2;
+			SmtpEmailTextBox.Text = AppSettings2.SmtpEmail;
+			SmtpServerTextBox.Text = AppSettings2.SmtpServer2;
+			SmtpUsernameTextBox.Text = AppSettings2.SmtpUsername2;
+			SmtpUseSslComboBox.SetFirstItemSelected(AppSettings2.SmtpUseSsl2);
 			// Settings hold the enum member name, and the combo index is its position in
 			// Enum.GetNames, so the items must follow the enum's declaration order. A stored name
 			// that is not found gives -1 and leaves nothing selected.
-			SendTypeComboBox.SelectedIndex = Array.IndexOf(Enum.GetNames(typeof(SendType)), PaprikaSettings.SendType);
-			SmtpConnectionTypeComboBox.SelectedIndex = Array.IndexOf(Enum.GetNames(typeof(ConnectionType)), PaprikaSettings.SmtpConnectionType);
-			// The password is stored encrypted with AppUrls.PaprikaKey; an empty value means none
+			SendTypeComboBox.SelectedIndex = MailProviderExtensions.Providers.FindIndex(provider => MailProviderExtensions.GetName(provider) == AppSettings2.MailType2);
+			SmtpConnectionTypeComboBox.SelectedIndex = SecurityModeExtensions.Modes.FindIndex(mode => SecurityModeExtensions.GetName(mode) == AppSettings2.SmtpConnectionType2);
+			// The password is stored encrypted with the same key LoginControl2 saves with; an empty value means none
 			// is stored, so decryption is skipped.
-			var encodedPass = PaprikaSettings.SmtpPassword;
+			var encodedPass = AppSettings2.SmtpPassword2;
 			if (!string.IsNullOrEmpty(encodedPass))
 			{
-				SmtpPasswordTextBox.Password = Cryptography.Decrypt(encodedPass, AppUrls.PaprikaKey);
+				SmtpPasswordTextBox.Password = StringCipher.Decrypt(encodedPass, ResourceStrings.Lookup(67403));
 			}
 
 			// A port of zero or less leaves the box empty rather than showing 0.
-			var port = PaprikaSettings.SmtpPort;
+			var port = AppSettings2.SmtpPort2;
 			if (port > 0)
 			{
 				SmtpPortTextBox.Text = port.ToString();
@@ -61,57 +58,57 @@ namespace Paprika.Windows.Settings
 		/// </summary>
 		public void SaveSettings()
 		{
-			if (DefaultEmailTextBox.Text != PaprikaSettings.DefaultEmail)
+			if (DefaultEmailTextBox.Text != AppSettings2.DefaultRecipeEmail2)
 			{
-				PaprikaSettings.DefaultEmail = DefaultEmailTextBox.Text;
+				AppSettings2.DefaultRecipeEmail2 = DefaultEmailTextBox.Text;
 			}
-			if (SmtpEmailTextBox.Text != PaprikaSettings.CurrentUserEmail)
+			if (SmtpEmailTextBox.Text != AppSettings2.SmtpEmail)
 			{
-				PaprikaSettings.CurrentUserEmail = SmtpEmailTextBox.Text;
+				AppSettings2.SmtpEmail = SmtpEmailTextBox.Text;
 			}
-			if (SmtpServerTextBox.Text != PaprikaSettings.SmtpServer)
+			if (SmtpServerTextBox.Text != AppSettings2.SmtpServer2)
 			{
-				PaprikaSettings.SmtpServer = SmtpServerTextBox.Text;
+				AppSettings2.SmtpServer2 = SmtpServerTextBox.Text;
 			}
-			if (SmtpUsernameTextBox.Text != PaprikaSettings.SmtpUsername)
+			if (SmtpUsernameTextBox.Text != AppSettings2.SmtpUsername2)
 			{
-				PaprikaSettings.SmtpUsername = SmtpUsernameTextBox.Text;
+				AppSettings2.SmtpUsername2 = SmtpUsernameTextBox.Text;
 			}
-			var useSmtpSsl = SmtpUseSslComboBox.GetSelected();
-			if (useSmtpSsl != PaprikaSettings.UseSmtpSsl)
+			var useSmtpSsl = SmtpUseSslComboBox.IsFirstItemSelected();
+			if (useSmtpSsl != AppSettings2.SmtpUseSsl2)
 			{
-				PaprikaSettings.UseSmtpSsl = useSmtpSsl;
+				AppSettings2.SmtpUseSsl2 = useSmtpSsl;
 			}
-			var stype = Enum.GetNames(typeof(ConnectionType))[SmtpConnectionTypeComboBox.SelectedIndex];
-			if (stype != PaprikaSettings.SmtpConnectionType)
+			var stype = SecurityModeExtensions.GetName(SecurityModeExtensions.Modes[SmtpConnectionTypeComboBox.SelectedIndex]);
+			if (stype != AppSettings2.SmtpConnectionType2)
 			{
-				PaprikaSettings.SmtpConnectionType = stype;
+				AppSettings2.SmtpConnectionType2 = stype;
 			}
 			// Text that does not parse as an int leaves the stored port unchanged.
 			if (int.TryParse(SmtpPortTextBox.Text, out int port))
 			{
-				if (port != PaprikaSettings.SmtpPort)
+				if (port != AppSettings2.SmtpPort2)
 				{
-					PaprikaSettings.SmtpPort = port;
+					AppSettings2.SmtpPort2 = port;
 				}
 			}
 			// An empty box clears any stored password.
 			if (string.IsNullOrEmpty(SmtpPasswordTextBox.Password))
 			{
-				if (!string.IsNullOrEmpty(PaprikaSettings.SmtpPassword))
+				if (!string.IsNullOrEmpty(AppSettings2.SmtpPassword2))
 				{
-					PaprikaSettings.SmtpPassword = "";
+					AppSettings2.SmtpPassword2 = "";
 				}
 			}
 			else
 			{
-				var stored = PaprikaSettings.SmtpPassword;
+				var stored = AppSettings2.SmtpPassword2;
 				var savePass = true;
 				// Comparing with the decrypted value avoids re-encrypting and rewriting a password
 				// the user did not change.
 				if (!string.IsNullOrEmpty(stored))
 				{
-					var storedpass = Cryptography.Decrypt(stored, AppUrls.PaprikaKey);
+					var storedpass = StringCipher.Decrypt(stored, ResourceStrings.Lookup(67403));
 					if (SmtpPasswordTextBox.Password == storedpass)
 					{
 						savePass = false;
@@ -119,7 +116,7 @@ namespace Paprika.Windows.Settings
 				}
 				if (savePass)
 				{
-					PaprikaSettings.SmtpPassword = Cryptography.Encrypt(SmtpPasswordTextBox.Password, AppUrls.PaprikaKey);
+					AppSettings2.SmtpPassword2 = StringCipher.Encrypt(SmtpPasswordTextBox.Password, ResourceStrings.Lookup(67403));
 				}
 
 			}
@@ -128,7 +125,7 @@ namespace Paprika.Windows.Settings
 
 		private void SmtpUseSslComboBox_OnSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 		{
-			var useSmtpSsl = SmtpUseSslComboBox.GetSelected();
+			var useSmtpSsl = SmtpUseSslComboBox.IsFirstItemSelected();
 			SmtpConnectionTypeComboBox.IsEnabled = useSmtpSsl;
 		}
 
@@ -137,30 +134,30 @@ namespace Paprika.Windows.Settings
 		/// </summary>
 		private void SendTypeComboBox_OnSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 		{
-			PaprikaSettings.SendType = Enum.GetNames(typeof(SendType))[SendTypeComboBox.SelectedIndex];
+			AppSettings2.MailType2 = MailProviderExtensions.GetName(MailProviderExtensions.Providers[SendTypeComboBox.SelectedIndex]);
 
 			SendTypeComboBox_OnSelectionChanged();
 		}
 
 		private void SendTypeComboBox_OnSelectionChanged()
 		{
-			// If the stored name does not parse, sendType is left at default(SendType).
-			Enum.TryParse(PaprikaSettings.SendType, out SendType sendType);
-			GmailBox.SetVisible(sendType == SendType.Gmail);
-			SmtpBox.SetVisible(sendType == SendType.SMTP);
+			// If the stored name does not parse, sendType falls back to Smtp.
+			var sendType = MailProviderExtensions.ParseProvider(AppSettings2.MailType2);
+			GmailBox.SetVisible(sendType == MailSender.MailProvider.Gmail);
+			SmtpBox.SetVisible(sendType == MailSender.MailProvider.Smtp);
 		}
 
 		private async void SetupGmailButton_OnClick(object sender, RoutedEventArgs e)
 		{
 			// Stores the account email returned by the setup so the status below can show it.
-			PaprikaSettings.GmailAccopuntEmail = await EmailModel.SetupGmailAuthAsync();
+			AppSettings2.GmailAccount2 = await GmailSender.GetUserEmailAsync();
 			UpdateGmailStatus();
 		}
 
 		private async void ResetGmailButton_OnClick(object sender, RoutedEventArgs e)
 		{
-			await EmailModel.ResetGmailAuthAsync();
-			PaprikaSettings.GmailAccopuntEmail = null;
+			await GmailSender.ClearTokenAsync();
+			AppSettings2.GmailAccount2 = null;
 			UpdateGmailStatus();
 		}
 
@@ -170,11 +167,11 @@ namespace Paprika.Windows.Settings
 		/// </summary>
 		private void UpdateGmailStatus()
 		{
-			var show = !string.IsNullOrEmpty(PaprikaSettings.GmailAccopuntEmail);
+			var show = !string.IsNullOrEmpty(AppSettings2.GmailAccount2);
 
 			if (show)
 			{
-				GmailAccountLabel.Content = PaprikaSettings.GmailAccopuntEmail;
+				GmailAccountLabel.Content = AppSettings2.GmailAccount2;
 				GmailAccountLabel.SetVisible(show);
 			}
 			else

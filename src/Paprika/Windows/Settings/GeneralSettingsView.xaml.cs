@@ -3,16 +3,15 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using Paprika.Utils;
 using Paprika.Windows.Base;
-using Paprika.Windows.Utility;
+using Recipes;
 
 namespace Paprika.Windows.Settings
 {
 	/// <summary>
 	/// Interaction logic for GeneralSettingsView.xaml
 	/// </summary>
-	public partial class GeneralSettingsView : BaseControl, ISettingsView
+	public partial class GeneralSettingsView : BaseControl, ISettingsStore
 	{
 
 		public GeneralSettingsView()
@@ -24,18 +23,18 @@ namespace Paprika.Windows.Settings
 		{
 			base.ControlLoaded(sender, e);
 
-			DefaultUrlTextBox.Text = PaprikaSettings.DefaultPaprikaPage;
+			DefaultUrlTextBox.Text = AppSettings2.DefaultBrowserUrl2;
 
-			PluginsEnabledComboBox.SetSelected(PaprikaSettings.BrowserPluginsEnabled);
-			GpuEnabledComboBox.SetSelected(PaprikaSettings.GpuEnabled);
-			AlphabetizeCategoriesComboBox.SetSelected(PaprikaSettings.AlphabetizeCategories);
-			ShowImagePlaceholderComboBox.SetSelected(PaprikaSettings.ShowImagePlaceholder);
-			// The font size is stored as a string; a value not in UiConstants.FontSizes gives
+			PluginsEnabledComboBox.SetFirstItemSelected(AppSettings2.BrowserPluginsEnabled2);
+			GpuEnabledComboBox.SetFirstItemSelected(AppSettings2.BrowserGpuEnabled2);
+			AlphabetizeCategoriesComboBox.SetFirstItemSelected(AppSettings2.AlphabetizeCategories2);
+			ShowImagePlaceholderComboBox.SetFirstItemSelected(AppSettings2.ShowImagePlaceholder2);
+			// The font size is stored as a string; a value not in FontFamilyExtensions.All gives
 			// index -1 and no selection.
-			var fontSize = PaprikaSettings.FontSize.AsFontSize();
-			FontSizeComboBox.ItemsSource = UiConstants.FontSizes.Select(size => size.AsString());
-			FontSizeComboBox.SelectedIndex = UiConstants.FontSizes.IndexOf(fontSize);
-			RenderModeComboBox.SelectedIndex = Array.IndexOf(Enum.GetNames(typeof(RenderMode)), PaprikaSettings.RenderMode);
+			var fontSize = FontFamilyExtensions.FromName(AppSettings2.FontSize2);
+			FontSizeComboBox.ItemsSource = FontFamilyExtensions.All.Select(size => FontFamilyExtensions.GetTitle(size));
+			FontSizeComboBox.SelectedIndex = FontFamilyExtensions.All.IndexOf(fontSize);
+			RenderModeComboBox.SelectedIndex = Array.IndexOf(Enum.GetNames(typeof(RenderMode)), AppSettings2.RenderMode2);
 		}
 
 		/// <summary>
@@ -44,9 +43,9 @@ namespace Paprika.Windows.Settings
 		/// </summary>
 		public void SaveSettings()
 		{
-			if (DefaultUrlTextBox.Text != PaprikaSettings.DefaultPaprikaPage)
+			if (DefaultUrlTextBox.Text != AppSettings2.DefaultBrowserUrl2)
 			{
-				PaprikaSettings.DefaultPaprikaPage = DefaultUrlTextBox.Text;
+				AppSettings2.DefaultBrowserUrl2 = DefaultUrlTextBox.Text;
 			}
 		}
 
@@ -59,49 +58,49 @@ namespace Paprika.Windows.Settings
 		/// </summary>
 		private void AlphabetizeCategoriesComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			var show = AlphabetizeCategoriesComboBox.GetSelected();
-			if (show == PaprikaSettings.AlphabetizeCategories)
+			var show = AlphabetizeCategoriesComboBox.IsFirstItemSelected();
+			if (show == AppSettings2.AlphabetizeCategories2)
 				return;
 
-			PaprikaSettings.AlphabetizeCategories = show;
+			AppSettings2.AlphabetizeCategories2 = show;
 			// The key is also passed as the token, so only listeners registered for this setting
 			// receive it.
-			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.AlphabetizeCategories),
-				PaprikaSettings.Key.AlphabetizeCategories);
+			global::Recipes.MessageBus.Instance.Publish(new KeyHolder(AppSettings2.Key.AlphabetizeCategories),
+				AppSettings2.Key.AlphabetizeCategories);
 		}
 
 		private void ShowImagePlaceholderComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			var show = ShowImagePlaceholderComboBox.GetSelected();
-			if (show == PaprikaSettings.ShowImagePlaceholder)
+			var show = ShowImagePlaceholderComboBox.IsFirstItemSelected();
+			if (show == AppSettings2.ShowImagePlaceholder2)
 				return;
 
-			PaprikaSettings.ShowImagePlaceholder = show;
-			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.ShowImagePlaceholder),
-				PaprikaSettings.Key.ShowImagePlaceholder);
+			AppSettings2.ShowImagePlaceholder2 = show;
+			global::Recipes.MessageBus.Instance.Publish(new KeyHolder(AppSettings2.Key.ShowImagePlaceholder),
+				AppSettings2.Key.ShowImagePlaceholder);
 		}
 
 		private void FontSizeComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			var size = UiConstants.FontSizes[FontSizeComboBox.SelectedIndex];
+			var size = FontFamilyExtensions.All[FontSizeComboBox.SelectedIndex];
 			// The setting is compared and stored as size.ToString(), so the comparison is between
 			// strings.
-			var ss = size.ToString();
-			if (ss == PaprikaSettings.FontSize)
+			var ss = FontFamilyExtensions.GetName(size);
+			if (ss == AppSettings2.FontSize2)
 				return;
-			PaprikaSettings.FontSize = ss;
-			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.FontSize), PaprikaSettings.Key.FontSize);
+			AppSettings2.FontSize2 = ss;
+			global::Recipes.MessageBus.Instance.Publish(new KeyHolder(AppSettings2.Key.FontSize), AppSettings2.Key.FontSize);
 		}
 
 		private void PluginsEnabledComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			var show = PluginsEnabledComboBox.GetSelected();
-			if (show == PaprikaSettings.BrowserPluginsEnabled)
+			var show = PluginsEnabledComboBox.IsFirstItemSelected();
+			if (show == AppSettings2.BrowserPluginsEnabled2)
 				return;
 
-			PaprikaSettings.BrowserPluginsEnabled = show;
-			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.BrowserPluginsEnabled),
-				PaprikaSettings.Key.BrowserPluginsEnabled);
+			AppSettings2.BrowserPluginsEnabled2 = show;
+			global::Recipes.MessageBus.Instance.Publish(new KeyHolder(AppSettings2.Key.BrowserPluginsEnabled),
+				AppSettings2.Key.BrowserPluginsEnabled);
 		}
 
 		/// <summary>
@@ -110,12 +109,12 @@ namespace Paprika.Windows.Settings
 		/// </summary>
 		private void GpuEnabledComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			var show = GpuEnabledComboBox.GetSelected();
-			if (show == PaprikaSettings.GpuEnabled)
+			var show = GpuEnabledComboBox.IsFirstItemSelected();
+			if (show == AppSettings2.BrowserGpuEnabled2)
 				return;
 
-			PaprikaSettings.GpuEnabled = show;
-			RequestRestart(Strings.VisualSettingsChanged, Strings.Settings, null);
+			AppSettings2.BrowserGpuEnabled2 = show;
+			UIElementExtensions.ShowWarning(this, Strings.EmailDateText, Strings.SkipText, null);
 		}
 
 		private void RenderModeComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -123,11 +122,11 @@ namespace Paprika.Windows.Settings
 			// The index maps to an enum name, so the XAML items must follow RenderMode's
 			// declaration order.
 			var show = Enum.GetNames(typeof(RenderMode))[RenderModeComboBox.SelectedIndex];
-			if (show == PaprikaSettings.RenderMode)
+			if (show == AppSettings2.RenderMode2)
 				return;
 
-			PaprikaSettings.RenderMode = show;
-			RequestRestart(Strings.VisualSettingsChanged, Strings.Settings, null);
+			AppSettings2.RenderMode2 = show;
+			UIElementExtensions.ShowWarning(this, Strings.EmailDateText, Strings.SkipText, null);
 		}
 
 		#endregion

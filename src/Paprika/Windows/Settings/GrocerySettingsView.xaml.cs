@@ -2,14 +2,14 @@ using System.Windows;
 using System.Windows.Controls;
 using Paprika.Windows.Base;
 using Paprika.Windows.Groceries;
-using Paprika.Windows.Utility;
+using Recipes;
 
 namespace Paprika.Windows.Settings
 {
 	/// <summary>
 	/// Interaction logic for GrocerySettingsView.xaml
 	/// </summary>
-	public partial class GrocerySettingsView : BaseControl, ISettingsView
+	public partial class GrocerySettingsView : BaseControl, ISettingsStore
 	{
 		public GrocerySettingsView()
 		{
@@ -19,8 +19,8 @@ namespace Paprika.Windows.Settings
 		protected override void ControlLoaded(object sender, RoutedEventArgs e)
 		{
 			base.ControlLoaded(sender, e);
-			ConsolidateIngredientsComboBox.SetSelected(PaprikaSettings.GroceryListConsolidation);
-			ShowRecipeNamesComboBox.SetSelected(PaprikaSettings.GroceryListShowRecipes);
+			ConsolidateIngredientsComboBox.SetFirstItemSelected(AppSettings2.GroceryListConsolidation2);
+			ShowRecipeNamesComboBox.SetFirstItemSelected(AppSettings2.GroceryListShowRecipes2);
 		}
 
 
@@ -49,28 +49,28 @@ namespace Paprika.Windows.Settings
 
 		private void ConsolidateIngredientsComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			var show = ConsolidateIngredientsComboBox.GetSelected();
+			var show = ConsolidateIngredientsComboBox.IsFirstItemSelected();
 			// Returning when the value equals the stored one keeps the load-time SetSelected calls
 			// from storing it again or sending a message.
-			if (show == PaprikaSettings.GroceryListConsolidation)
+			if (show == AppSettings2.GroceryListConsolidation2)
 				return;
 
-			PaprikaSettings.GroceryListConsolidation = show;
-			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.GroceryListConsolidation),
-				PaprikaSettings.Key.GroceryListConsolidation);
+			AppSettings2.GroceryListConsolidation2 = show;
+			global::Recipes.MessageBus.Instance.Publish(new KeyHolder(AppSettings2.Key.GroceryListConsolidation),
+				AppSettings2.Key.GroceryListConsolidation);
 		}
 
 		private void ShowRecipeNamesComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			var show = ShowRecipeNamesComboBox.GetSelected();
-			if (show == PaprikaSettings.GroceryListShowRecipes)
+			var show = ShowRecipeNamesComboBox.IsFirstItemSelected();
+			if (show == AppSettings2.GroceryListShowRecipes2)
 				return;
 
-			PaprikaSettings.GroceryListShowRecipes = show;
+			AppSettings2.GroceryListShowRecipes2 = show;
 			// The token is the key of the setting that changed, so only listeners registered for
 			// that key receive it.
-			global::Recipes.MessageBus.Instance.Publish(new SettingsChangedMessage(PaprikaSettings.Key.GroceryListConsolidation),
-				PaprikaSettings.Key.GroceryListShowRecipes);
+			global::Recipes.MessageBus.Instance.Publish(new KeyHolder(AppSettings2.Key.GroceryListShowRecipes),
+				AppSettings2.Key.GroceryListShowRecipes);
 		}
 		#endregion
 	}

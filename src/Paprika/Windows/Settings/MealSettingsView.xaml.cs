@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Paprika.Extensions;
 using Paprika.Windows.Base;
 using Paprika.Windows.Meals;
 using Telerik.Windows.Controls;
@@ -13,7 +12,7 @@ using Telerik.Windows.Controls;
 
 namespace Paprika.Windows.Settings
 {
-    public partial class MealSettingsView : BaseControl, ISettingsView
+    public partial class MealSettingsView : BaseControl, global::Recipes.ISettingsStore
     {
 
         #region Constructors and Destructors
@@ -30,10 +29,10 @@ namespace Paprika.Windows.Settings
         protected override void ControlLoaded ( object sender, RoutedEventArgs e )
         {
             base.ControlLoaded ( sender, e );
-            this.WeekStartDayComboBox.ItemsSource = GlobalSettings.Translations.DaysOfWeek.ToList ();
+            this.WeekStartDayComboBox.ItemsSource = global::Recipes.DateHelper.DayNames.ToList ();
             // The index is the numeric DayOfWeek value, so the translated list must run in
             // DayOfWeek order, Sunday first at 0. Setting it here also raises SelectionChanged.
-            this.WeekStartDayComboBox.SelectedIndex = ( int )GlobalSettings.WeekStartDay;
+            this.WeekStartDayComboBox.SelectedIndex = ( int )global::Recipes.DateHelper.FirstDayOfWeek;
         }
 
         #endregion
@@ -66,10 +65,10 @@ namespace Paprika.Windows.Settings
             var value = dayOfWeek.ToString ();
             // This keeps the initial SelectedIndex set on load, or reselecting the current day,
             // from rewriting the setting and broadcasting a change.
-            if (value != UserSettings.WeekStartDay)
+            if (value != global::Recipes.AppSettings2.WeekStartDay2)
             {
-                UserSettings.WeekStartDay = value;
-                global::Recipes.MessageBus.Instance.Publish ( new SettingChangedMessage ( UserSettings.Key.WeekStartDay ), UserSettings.Key.WeekStartDay );
+                global::Recipes.AppSettings2.WeekStartDay2 = value;
+                global::Recipes.MessageBus.Instance.Publish ( new global::Recipes.KeyHolder ( global::Recipes.AppSettings2.Key.WeekStartDay ), ( object )global::Recipes.AppSettings2.Key.WeekStartDay );
             }
         }
 

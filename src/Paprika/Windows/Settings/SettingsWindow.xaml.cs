@@ -1,7 +1,6 @@
 #region
 
 using System.Windows;
-using Paprika.Extensions;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 
@@ -48,7 +47,7 @@ namespace Paprika.Windows.Settings
         {
             // Closing does not raise a tab selection change, so the visible page has to be saved
             // here or its edits are lost.
-            var selectedView = TabControl.SelectedContent as ISettingsView;
+            var selectedView = TabControl.SelectedContent as global::Recipes.ISettingsStore;
             if (selectedView != null)
             {
                 selectedView.SaveSettings();
@@ -61,7 +60,7 @@ namespace Paprika.Windows.Settings
             // left or the window closes.
             foreach (RadTabItem removedTabItem in e.RemovedItems)
             {
-                var view = removedTabItem.Content as ISettingsView;
+                var view = removedTabItem.Content as global::Recipes.ISettingsStore;
                 if (view != null)
                 {
                     view.SaveSettings();
