@@ -848,11 +848,66 @@ namespace Telerik.Windows.Controls.GridView
 		protected override void OnKeyDown(KeyEventArgs e)
 		{
 			base.OnKeyDown(e);
+			if (!e.Handled && Keyboard.Modifiers == ModifierKeys.Control && CurrentCell?.IsInEditMode != true)
+			{
+				if (e.Key == Key.C && ClipboardCopyMode.HasFlag(GridViewClipboardCopyMode.Cells)) { CopyCells(); e.Handled = true; }
+				else if (e.Key == Key.V && ClipboardPasteMode.HasFlag(GridViewClipboardPasteMode.Cells) && !IsReadOnly) { PasteCells(); e.Handled = true; }
+			}
 			if (e.Handled || KeyboardCommandProvider == null)
 				return;
 			foreach (var command in KeyboardCommandProvider.ProvideCommandsForKey(e.Key))
 				if (Execute(command))
 					e.Handled = true;
+		}
+
+		private List<GridViewBoundColumnBase> BoundColumns() =>
+			Columns.Where(c => c.IsVisible).OfType<GridViewBoundColumnBase>().Where(c => c.DataMemberBinding is Binding b && b.Path != null).ToList();
+
+		private static string PathOf(GridViewBoundColumnBase column) => ((Binding)column.DataMemberBinding).Path.Path;
+
+		/// <summary>The selected rows' values of the visible bound columns, tab separated, one line a row.</summary>
+		private void CopyCells()
+		{
+			var columns = BoundColumns();
+			var selected = Items.Cast<object>().Where(i => SelectedItems.Contains(i)).ToList();
+			if (selected.Count == 0 || columns.Count == 0)
+				return;
+			var lines = selected.Select(item => string.Join("\t", columns.Select(c => Convert.ToString(TypeDescriptor.GetProperties(item)[PathOf(c)]?.GetValue(item), CultureInfo.CurrentCulture))));
+			Clipboard.SetText(string.Join(Environment.NewLine, lines));
+		}
+
+		/// <summary>Writes the clipboard's tab separated lines into the cells from the current cell on; each changed row ends its edit.</summary>
+		private void PasteCells()
+		{
+			if (CurrentCell == null || !Clipboard.ContainsText())
+				return;
+			var columns = BoundColumns();
+			int firstColumn = columns.IndexOf(CurrentCell.Column as GridViewBoundColumnBase);
+			int firstRow = Items.IndexOf(CurrentCell.ParentRow.Item);
+			if (firstColumn < 0 || firstRow < 0)
+				return;
+			var lines = Clipboard.GetText().Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
+			for (int r = 0; r < lines.Length && firstRow + r < Items.Count; r++)
+			{
+				var item = Items[firstRow + r];
+				var row = ItemContainerGenerator.ContainerFromItem(item) as GridViewRow;
+				row?.OnCellEditBegan();
+				var parts = lines[r].Split('\t');
+				for (int c = 0; c < parts.Length && firstColumn + c < columns.Count; c++)
+				{
+					var column = columns[firstColumn + c];
+					var property = TypeDescriptor.GetProperties(item)[PathOf(column)];
+					if (column.IsReadOnly || property == null || property.IsReadOnly)
+						continue;
+					try { property.SetValue(item, property.Converter.CanConvertFrom(typeof(string)) ? property.Converter.ConvertFromString(null, CultureInfo.CurrentCulture, parts[c]) : parts[c]); }
+					catch (Exception ex) when (ex is FormatException || ex is NotSupportedException || ex is ArgumentException) { }
+				}
+				if (row != null)
+				{
+					row.Build(this);
+					row.OnCellEditEnded(GridViewEditAction.Commit);
+				}
+			}
 		}
 
 		private bool Execute(ICommand command)
