@@ -94,8 +94,8 @@ namespace Recipes
         {
             GroupDescriptor<IngredientRow, string, string> gd = new()
             {
-                GroupingExpression = (parameter) => parameter.Entry.GroupTitle,
-                GroupSortingExpression = (parameter) => parameter.ElementAt(0).Entry.GroupTitle,
+                GroupingExpression = (parameter) => parameter.Entry.FirstAisleTitle,
+                GroupSortingExpression = (parameter) => parameter.ElementAt(0).Entry.FirstAisleTitle,
                 SortDirection = ListSortDirection.Ascending
             };
 
