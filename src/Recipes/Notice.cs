@@ -41,7 +41,7 @@ namespace Recipes
         {
             get
             {
-                if (this.Kind != Visibility2.Visible)
+                if (this.Kind != Visibility2.Shown)
                 {
                     return Strings.QuickShareText;
                 }
@@ -52,7 +52,7 @@ namespace Recipes
         {
             get
             {
-                if (this.Kind != Visibility2.Visible || this.Recipient == null)
+                if (this.Kind != Visibility2.Shown || this.Recipient == null)
                 {
                     return null;
                 }
@@ -102,7 +102,7 @@ namespace Recipes
             {
                 paragraphs.Add(String.Format(Strings.SearchHintText, count));
             }
-            if (kind == Visibility2.Visible)
+            if (kind == Visibility2.Shown)
             {
                 paragraphs.Add(Notice.Labeled(Strings.SearchHistoryText, current));
                 // With a known owner the closing advice differs from the case where ownership is
@@ -128,7 +128,7 @@ namespace Recipes
             SessionState settings = SessionState.AppSettings;
             // The sync email is only consulted in debug sessions; otherwise ownership comes from
             // the stored address alone.
-            return Notice.Create(kind, currentEmail, EmailAddress.Stored, settings.IsDebug ? settings.SyncEmail : null, DateHelper.ParseDate(AppSettings2.LastSyncedDate2), Stores.MealGroupService.CountUnsynced());
+            return Notice.Create(kind, currentEmail, EmailAddress.Stored, settings.IsDebug ? settings.SyncEmail : null, DateHelper.ParseDate(AppSettings2.LastSyncedDate2), Stores.MealGroupService.CountPendingRecipes());
         }
 
         public static HighlightedEmail CreateReminder(bool suppressed, EmailAddress signedIn, int count)
@@ -151,7 +151,7 @@ namespace Recipes
             {
                 return null;
             }
-            return Notice.CreateReminder(false, stored, Stores.MealGroupService.CountUnsynced());
+            return Notice.CreateReminder(false, stored, Stores.MealGroupService.CountPendingRecipes());
         }
     }
 }

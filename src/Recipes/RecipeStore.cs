@@ -97,6 +97,15 @@ public class RecipeStore : EntityRepository<Recipe4>
         return Database.QueryScalar<int>(sql, parameters);
     }
 
+    /// <summary>
+    /// Recipes created since midnight, for the free mode's daily limit.
+    /// </summary>
+    public int GetTodayCount()
+    {
+        var parameters = new Dictionary<string, object> { ["today"] = DateTime.Today };
+        return Database.QueryScalar<int>($"SELECT COUNT(*) FROM {tableName} WHERE created >= @today", parameters);
+    }
+
     public bool RecipeExists(string uid)
     {
         var sql = ResourceStrings.Lookup(109883);
