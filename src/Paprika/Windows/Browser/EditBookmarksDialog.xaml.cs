@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Windows;
-using Paprika.Recipe;
-using Paprika.Repository;
-using Paprika.Utils;
+using Recipes;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
@@ -15,7 +13,7 @@ namespace Paprika.Windows.Browser
         /// Filled in WindowLoaded and shared with the grid as its ItemsSource, so the grid shows
         /// the same instance the load fills.
         /// </summary>
-        LoadableCollection<Bookmark> Bookmarks;
+        NameSortKind<Bookmark> Bookmarks;
 
         public EditBookmarksDialog()
         {
@@ -24,21 +22,21 @@ namespace Paprika.Windows.Browser
 
         protected override void WindowLoaded(object sender, RoutedEventArgs e)
         {
-            // The same token goes to both the query and the collection so that EndLoad on unload
-            // relates to this query's load.
-            var token = new LoadToken();
-            var query = App.Bookmarks.Queryable(token);
-            Bookmarks = new LoadableCollection<Bookmark>(token);
+            // The same filter goes to both the query and the collection so that the list's order
+            // matches the query's.
+            var token = new TextFilter();
+            var query = Stores.Searches.Search(token);
+            Bookmarks = new NameSortKind<Bookmark>(token);
             Bookmarks.ProcessResults(query);
-            Bookmarks.BeginLoad();
+            Bookmarks.RegisterListener();
             GridView.ItemsSource = Bookmarks;
         }
 
         protected override void WindowUnloaded(object sender, RoutedEventArgs e)
         {
             base.WindowUnloaded(sender, e);
-            // Ends the load begun in WindowLoaded when the window goes away.
-            Bookmarks.EndLoad();
+            // Stops the listening begun in WindowLoaded when the window goes away.
+            Bookmarks.UnregisterListener();
         }
 
         async void DeleteContextMenuItemClick(object e, RoutedEventArgs f)
@@ -49,13 +47,13 @@ namespace Paprika.Windows.Browser
             if (selected.Count == 0) return;
 
             // One selected row picks the singular wording and two or more pick the plural.
-            var format = selected.Count > 1 ? s.Plural_DeleteBookmarks : s.Singular_DeleteBookmarks;
-            if (!await ConfirmRemove(format, s.Delete)) return;
+            var format = selected.Count > 1 ? Strings.SeasoningText : Strings.BrothText;
+            if (!await UIElementExtensions.ConfirmAsync(this, format, Strings.MarinadeText, null, null)) return;
             foreach (var bookmark in selected)
             {
                 bookmark.DeleteEntity();
                 // Each deletion is announced on its own, so other views can drop that bookmark.
-                Message.Send(new EntityUpdate(bookmark, ChangeType.Remove, true), bookmark.GetType());
+                MessageBus.Instance.Publish(new ItemAssignment(bookmark, ListKind.Pantry, true), bookmark.GetType());
             }
         }
 
@@ -63,7 +61,7 @@ namespace Paprika.Windows.Browser
         {
             // A right-click does not select by itself, so the row under the pointer is selected
             // first. Delete then acts on that row.
-            GridViewHelper.SelectRowUnderMouse(GridView);
+            GridViewExtensions.SelectClickedRow(GridView);
             var selected = GridView.SelectedItems.Cast<Bookmark>();
             // With no row selected, Delete is disabled, which matches the early return in the
             // click handler.
@@ -74,14 +72,14 @@ namespace Paprika.Windows.Browser
         {
             // New rows start with placeholder title and URL. OrderFlag is read again in
             // UpdateEntity when the insert is committed.
-            f.NewObject = new Bookmark { Title = s.BlankSheet, Url = Paths.BlankSheetUrl, OrderFlag = App.Bookmarks.MaxOrderFlag() };
+            f.NewObject = new Bookmark { Title = Strings.CookbookTagText, Url = ResourceStrings.Lookup(192313), OrderFlag = Stores.Searches.NextId() };
         }
 
         void GridViewRowEditEnded(object e, GridViewRowEditEndedEventArgs f)
         {
             // Cancelled edits and commits raised while the collection is still loading are
             // ignored, so nothing is saved or announced for them.
-            if (f.EditAction != GridViewEditAction.Commit || Bookmarks.IsLoading) return;
+            if (f.EditAction != GridViewEditAction.Commit || Bookmarks.IsUpdatingSections) return;
 
             var updated = (Bookmark)f.NewData;
             var title = f.OldValues[nameof(Bookmark.Title)] as string;
@@ -93,14 +91,22 @@ namespace Paprika.Windows.Browser
                 UpdateEntity(updated, f.EditOperationType == GridViewEditOperationType.Insert);
         }
 
+        void GridViewPreviewMouseDown(object e, System.Windows.Input.MouseButtonEventArgs f)
+        {
+            // A click outside any row commits the open cell edit, so leaving the grid keeps typed
+            // text.
+            if (RoutedEventArgsExtensions.GetDataContextOfType<GridViewRowItem>(f) == null && GridView.CurrentCell != null && GridView.CurrentCell.IsInEditMode)
+                GridView.CurrentCell.CommitEdit();
+        }
+
         static void UpdateEntity(Bookmark entity, bool newBookmark)
         {
-            var change = ChangeType.Save;
+            var change = ListKind.Updated;
             // An insert takes a fresh OrderFlag at save time and is announced as Add. An edit of
             // an existing row keeps its flag and is announced as Save.
-            if (newBookmark) { entity.OrderFlag = App.Bookmarks.MaxOrderFlag(); change = ChangeType.Add; }
-            App.Bookmarks.Save(entity, allowConflict: true);
-            Message.Send(new EntityUpdate(entity, change, true), typeof(Bookmark));
+            if (newBookmark) { entity.OrderFlag = Stores.Searches.NextId(); change = ListKind.Added; }
+            Stores.Searches.Save(entity, true);
+            MessageBus.Instance.Publish(new ItemAssignment(entity, change, true), typeof(Bookmark));
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Paprika.Windows.Categories
 		/// </summary>
 		private void AddCategory_Clicked(object sender, RoutedEventArgs e)
 		{
-			CategoryTreeView.NewCategory();
+			CategoryTreeView.AddNew();
 		}
 	}
 }

@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using Paprika.Repository;
-using Paprika.Types;
 using Paprika.Windows.Base;
 using System;
 using System.Collections.Generic;
@@ -11,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using Paprika.Windows.Commands;
-using Paprika.Shared.Models;
 using Telerik.Windows.Controls;
 
 namespace Paprika.Windows.Recipes
@@ -143,7 +140,7 @@ namespace Paprika.Windows.Recipes
             DoMarkdownOperation("** ");
         }
 
-        public void InsertLinks(List<dz> items)
+        public void InsertLinks(List<global::Recipes.Recipe4> items)
         {
             var links = new List<string>();
 
@@ -178,7 +175,7 @@ namespace Paprika.Windows.Recipes
             return articleName;
         }
         
-        public void InsertRecipe(Recipe resource)
+        public void InsertRecipe(global::Recipes.Recipe4 resource)
         {
             var articleName = EscapeName(resource.Name);
             var insert = "***[" + articleName + "]*** ";

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Recipes;
 using Telerik.Windows.Controls;
 
 namespace Paprika.Windows.Timers
@@ -14,7 +15,7 @@ namespace Paprika.Windows.Timers
         /// </summary>
         public double Time { get; set; } = 300;
 
-        public Timer Timer { get; set; }
+        public TimerEntry Timer { get; set; }
 
         public bool IsEditView { get; set; }
 
@@ -34,12 +35,12 @@ namespace Paprika.Windows.Timers
             if (Timer != null)
             {
                 NameText.Text = Timer.Name;
-                TimeText.Text = Timer.TimeSpanString;
+                TimeText.Text = Timer.FormattedRemaining;
             }
             else
             {
                 NameText.Text = TimerName;                
-                TimeText.Text = TimeUtility.FormatSeconds(Time);
+                TimeText.Text = DurationFormatter.FormatSeconds(Time);
                 NameEditText.Text = TimerName;
                 // Prefills the steppers so the edit view opens on the default duration.
                 HMSFromSeconds(Time);
@@ -51,23 +52,23 @@ namespace Paprika.Windows.Timers
 
             // Both subscriptions are removed in WindowUnloaded; keep them paired so the handlers
             // stop once the window closes.
-            Tools.ToolsManager.ToolsUpdated += OnTimerDone;
-            BackgroundApp.BackgroundManager.AddNotificationHandler<ToolNotification>(OnNotificationReceived, typeof(Timer));
+            TimerManager.Instance.Ticked += OnTimerDone;
+            MessageBus.Instance.Subscribe<ItemAssignment>(OnNotificationReceived, typeof(TimerEntry));
         }
 
         protected override void WindowUnloaded(object sender, RoutedEventArgs e)
         {
             base.WindowUnloaded(sender, e);
-            Tools.ToolsManager.ToolsUpdated -= OnTimerDone;
-            BackgroundApp.BackgroundManager.RemoveNotificationHandler<ToolNotification>(OnNotificationReceived, typeof(Timer));
+            TimerManager.Instance.Ticked -= OnTimerDone;
+            MessageBus.Instance.Unsubscribe<ItemAssignment>(OnNotificationReceived, typeof(TimerEntry));
         }
 
         private void OnResetClicked(object e, RoutedEventArgs f)
         {
             if (Timer != null)
             {
-                Tools.ToolsManager.ResetTimer(Timer);
-                TimeText.Text = Timer.TimeSpanString;
+                TimerManager.Instance.ResetTimer(Timer);
+                TimeText.Text = Timer.FormattedRemaining;
                 OnTimerTick();
             }
         }
@@ -78,16 +79,16 @@ namespace Paprika.Windows.Timers
             {
                 // With no timer yet, this starts a new one from TimerName and Time, not from the
                 // edit fields.
-                Timer = Tools.ToolsManager.AddTimer(TimerName, Time);
+                Timer = TimerManager.Instance.AddTimer(TimerName, Time);
             }
-            else if (!Timer.IsRunning)
+            else if (!Timer.HasCompletionDate)
             {
-                // A stopped or paused timer is started or resumed by adding it again.
-                Tools.ToolsManager.AddTimer(Timer);   
+                // A stopped or paused timer is started or resumed.
+                TimerManager.Instance.ResumeTimer(Timer);   
             }
             else
             {
-                Tools.ToolsManager.PauseTimer(Timer);
+                TimerManager.Instance.PauseTimer(Timer);
             }
 
             OnTimerTick();
@@ -100,14 +101,14 @@ namespace Paprika.Windows.Timers
             if (Timer != null)
             {
                 // Pause first
-                if (Timer.IsRunning)
+                if (Timer.HasCompletionDate)
                 {
-                    Tools.ToolsManager.PauseTimer(Timer);
+                    TimerManager.Instance.PauseTimer(Timer);
                 }
                 // Loads the remaining time, not the original duration, so saving keeps the
                 // countdown where it was paused.
                 NameEditText.Text = Timer.Name;
-                HMSFromSeconds(Timer.Remaining);
+                HMSFromSeconds(Timer.RemainingSeconds);
             }
 
             SetupView();
@@ -117,16 +118,16 @@ namespace Paprika.Windows.Timers
         {
             if (Timer != null)
             {
-                TimeText.Text = Timer.TimeSpanString;
+                TimeText.Text = Timer.FormattedRemaining;
             }
         }
 
-        private void OnNotificationReceived(ToolNotification e)
+        private void OnNotificationReceived(ItemAssignment e)
         {
-            var type = e.Type;
-            if (type == TaskNotificationAction.TimerEnded)
+            // A timer that ends is removed, so its removal is the end notice.
+            if (e.Kind == ListKind.Pantry)
             {
-                var t = (Timer) e.Tool;
+                var t = (TimerEntry) e.Target;
                 // Only this dialog's own timer closes it. Without a timer, every notification is
                 // ignored.
                 if (Timer != null && t.Id == Timer.Id)
@@ -140,11 +141,11 @@ namespace Paprika.Windows.Timers
         {
             if (Timer != null)
             {
-                if (Timer.IsRunning)
+                if (Timer.HasCompletionDate)
                 {
                     StartResumeButton.Content = Strings.PauseTimer;
                 }
-                else if (Timer.IsPaused)
+                else if (Timer.CurrentTime.HasValue)
                 {
                     StartResumeButton.Content = Strings.ResumeTimer;
                 }
@@ -163,15 +164,15 @@ namespace Paprika.Windows.Timers
         private void SetupView()
         {
             // The countdown and edit views are exclusive and swap on IsEditView.
-            UiUtility.SetVisible(EditBox, IsEditView);
-            UiUtility.SetVisible(TimerBox, !IsEditView);
+            UIElementExtensions.SetVisible(EditBox, IsEditView);
+            UIElementExtensions.SetVisible(TimerBox, !IsEditView);
             
             // Some buttons are for editing
-            UiUtility.SetVisible(EditButton, !IsEditView);
-            UiUtility.SetVisible(DoneButton, IsEditView);
-            UiUtility.SetVisible(StartResumeButton, !IsEditView);
-            UiUtility.SetVisible(ResetButton, !IsEditView);
-            UiUtility.SetVisible(DeleteButton, IsEditView);
+            UIElementExtensions.SetVisible(EditButton, !IsEditView);
+            UIElementExtensions.SetVisible(DoneButton, IsEditView);
+            UIElementExtensions.SetVisible(StartResumeButton, !IsEditView);
+            UIElementExtensions.SetVisible(ResetButton, !IsEditView);
+            UIElementExtensions.SetVisible(DeleteButton, IsEditView);
             
             if (IsEditView)
             {
@@ -188,7 +189,7 @@ namespace Paprika.Windows.Timers
             if (Timer != null)
             {
                 // Only the branch without a timer closes the window here.
-                Tools.ToolsManager.RemoveTimer(Timer, true);
+                TimerManager.Instance.RemoveTimer(Timer, true);
             }
             else
             {
@@ -203,15 +204,15 @@ namespace Paprika.Windows.Timers
             // If it's adding a new one, don't try to edit Timer
             if (Timer == null)
             {
-                Timer = Tools.ToolsManager.AddTimer(NameEditText.Text, GetSeconds());
+                Timer = TimerManager.Instance.AddTimer(NameEditText.Text, GetSeconds());
                 NameText.Text = Timer.Name;
-                TimeText.Text = Timer.TimeSpanString;
+                TimeText.Text = Timer.FormattedRemaining;
             }
             else
             {
-                Tools.ToolsManager.EditTimer(Timer, NameEditText.Text, GetSeconds());
+                TimerManager.Instance.EditTimer(Timer, NameEditText.Text, GetSeconds());
                 NameText.Text = Timer.Name;
-                TimeText.Text = Timer.TimeSpanString;
+                TimeText.Text = Timer.FormattedRemaining;
             }
 
             OnTimerTick();
