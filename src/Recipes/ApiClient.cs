@@ -220,6 +220,29 @@ namespace Recipes
             return await SendTypedRequestAsync<List<string>>("/recipes/categories", content, cancellationToken);
         }
 
+        /// <summary>
+        /// Items shared with the account, newest first; before and after bound them by date when
+        /// given.
+        /// </summary>
+        public async Task<List<SharedItem>> ListReports(string before, string after)
+        {
+            var query = new List<string>();
+            if (before != null)
+            {
+                query.Add("before=" + Uri.EscapeDataString(before));
+            }
+            if (after != null)
+            {
+                query.Add("after=" + Uri.EscapeDataString(after));
+            }
+            return await SendTypedRequestAsync<List<SharedItem>>("/shared" + (query.Count > 0 ? "?" + string.Join("&", query) : "")) ?? new List<SharedItem>();
+        }
+
+        public Task<JObject> LinkAccount(string last, string first)
+        {
+            return PostFieldsAsync("/shared/seen", new Dictionary<string, string> { ["from"] = last, ["to"] = first });
+        }
+
         public JArray GetClosedItems()
         {
             return GetResource<JArray>(ResourceStrings.Lookup(49089));
