@@ -43,6 +43,7 @@ public sealed partial class FoodIndex : IFoodLinker
             .Distinct(StringComparer.Ordinal)
             .Where(selector.IsAllowedAlias)
             .Select(selector.BuildCandidate)
+            .DefaultIfEmpty((food.Name, null, 0f, new HashSet<string>(StringComparer.Ordinal)))
             .OrderByDescending(candidate => candidate.Item3)
             .ThenBy(candidate => candidate.Item1, StringComparer.Ordinal)
             .First();
