@@ -119,8 +119,6 @@ namespace Telerik.Windows.Controls
 		public double Value { get; }
 		public GridViewLengthUnitType UnitType { get; }
 		public bool IsStar => UnitType == GridViewLengthUnitType.Star;
-		public bool IsAbsolute => UnitType == GridViewLengthUnitType.Pixel;
-		public bool IsAuto => UnitType == GridViewLengthUnitType.Auto;
 		public static implicit operator GridViewLength(double value) => new GridViewLength(value);
 
 		internal GridLength ToGridLength() => UnitType switch
@@ -219,21 +217,19 @@ namespace Telerik.Windows.Controls
 	public class GridViewComboBoxColumn : GridViewBoundColumnBase
 	{
 		public IEnumerable ItemsSource { get; set; }
-		public string DisplayMemberPath { get; set; }
-		public string SelectedValueMemberPath { get; set; }
 
 		internal override FrameworkElement CreateCellEditor(object item)
 		{
 			if (IsReadOnly || DataMemberBinding == null)
 				return null;
-			var box = new ComboBox { ItemsSource = ItemsSource, DisplayMemberPath = DisplayMemberPath, SelectedValuePath = SelectedValueMemberPath };
-			box.SetBinding(string.IsNullOrEmpty(SelectedValueMemberPath) ? Selector.SelectedItemProperty : Selector.SelectedValueProperty, Explicit(DataMemberBinding));
+			var box = new ComboBox { ItemsSource = ItemsSource };
+			box.SetBinding(Selector.SelectedItemProperty, Explicit(DataMemberBinding));
 			return box;
 		}
 
 		internal override void CommitCellEditor(FrameworkElement editor)
 		{
-			(BindingOperations.GetBindingExpression(editor, Selector.SelectedItemProperty) ?? BindingOperations.GetBindingExpression(editor, Selector.SelectedValueProperty))?.UpdateSource();
+			BindingOperations.GetBindingExpression(editor, Selector.SelectedItemProperty)?.UpdateSource();
 		}
 	}
 
@@ -260,18 +256,14 @@ namespace Telerik.Windows.Controls
 	/// <summary>The commands the grid's keyboard command provider can hand back for a key.</summary>
 	public static class RadGridViewCommands
 	{
+		public static readonly RoutedUICommand BeginInsert = new RoutedUICommand("Begin insert", nameof(BeginInsert), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand BeginEdit = new RoutedUICommand("Begin edit", nameof(BeginEdit), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand CommitEdit = new RoutedUICommand("Commit edit", nameof(CommitEdit), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand CancelCellEdit = new RoutedUICommand("Cancel cell edit", nameof(CancelCellEdit), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand CancelRowEdit = new RoutedUICommand("Cancel row edit", nameof(CancelRowEdit), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand MoveNext = new RoutedUICommand("Move next", nameof(MoveNext), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand MovePrevious = new RoutedUICommand("Move previous", nameof(MovePrevious), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand MoveDown = new RoutedUICommand("Move down", nameof(MoveDown), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand MoveUp = new RoutedUICommand("Move up", nameof(MoveUp), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand SelectCurrentUnit = new RoutedUICommand("Select current unit", nameof(SelectCurrentUnit), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand Delete = new RoutedUICommand("Delete", nameof(Delete), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand Copy = new RoutedUICommand("Copy", nameof(Copy), typeof(RadGridViewCommands));
-		public static readonly RoutedUICommand Paste = new RoutedUICommand("Paste", nameof(Paste), typeof(RadGridViewCommands));
 		public static readonly RoutedUICommand ActivateRow = new RoutedUICommand("Activate row", nameof(ActivateRow), typeof(RadGridViewCommands));
 	}
 
@@ -346,7 +338,7 @@ namespace Telerik.Windows.Controls.GridView
 		IEnumerable<ICommand> ProvideCommandsForKey(Key key);
 	}
 
-	/// <summary>Enter commits (or moves down), F2 edits, Escape cancels, Delete deletes.</summary>
+	/// <summary>Enter commits (or activates the row) and moves down, F2 edits, Insert adds a row, Escape cancels, Delete deletes.</summary>
 	public class DefaultKeyboardCommandProvider : IKeyboardCommandProvider
 	{
 		private readonly GridViewDataControl parentGrid;
@@ -363,6 +355,7 @@ namespace Telerik.Windows.Controls.GridView
 					commands.Add(RadGridViewCommands.MoveDown);
 					break;
 				case Key.F2: commands.Add(RadGridViewCommands.BeginEdit); break;
+				case Key.Insert: commands.Add(RadGridViewCommands.BeginInsert); break;
 				case Key.Escape: commands.Add(RadGridViewCommands.CancelCellEdit); break;
 				case Key.Delete: commands.Add(RadGridViewCommands.Delete); break;
 				case Key.Down: commands.Add(RadGridViewCommands.MoveDown); break;
@@ -387,7 +380,14 @@ namespace Telerik.Windows.Controls.GridView
 	public abstract class GridViewRowItem : RadRowItem
 	{
 		public static readonly DependencyProperty IsSelectedProperty = Selector.IsSelectedProperty.AddOwner(typeof(GridViewRowItem),
-			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((GridViewRowItem)d).Background = (bool)e.NewValue ? SystemColors.HighlightBrush : Brushes.Transparent));
+			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((GridViewRowItem)d).OnIsSelectedChanged((bool)e.NewValue)));
+
+		/// <summary>Highlights the row and tells the grid, so selecting a row in code selects its item.</summary>
+		private void OnIsSelectedChanged(bool selected)
+		{
+			Background = selected ? SystemColors.HighlightBrush : Brushes.Transparent;
+			RaiseEvent(new RoutedEventArgs(selected ? Selector.SelectedEvent : Selector.UnselectedEvent, this));
+		}
 		public bool IsSelected { get => (bool)GetValue(IsSelectedProperty); set => SetValue(IsSelectedProperty, value); }
 
 		internal readonly Grid CellsPanel = new Grid();
@@ -587,7 +587,6 @@ namespace Telerik.Windows.Controls.GridView
 		public static readonly DependencyProperty ShowGroupPanelProperty = DependencyProperty.Register(nameof(ShowGroupPanel), typeof(bool), typeof(GridViewDataControl), new PropertyMetadata(true));
 		public static readonly DependencyProperty NewRowPositionProperty = DependencyProperty.Register(nameof(NewRowPosition), typeof(GridViewNewRowPosition), typeof(GridViewDataControl));
 		public static readonly DependencyProperty IsReadOnlyProperty = DependencyProperty.Register(nameof(IsReadOnly), typeof(bool), typeof(GridViewDataControl));
-		public static readonly DependencyProperty CanUserDeleteRowsProperty = DependencyProperty.Register(nameof(CanUserDeleteRows), typeof(bool), typeof(GridViewDataControl), new PropertyMetadata(true));
 		public static readonly DependencyProperty ClipboardCopyModeProperty = DependencyProperty.Register(nameof(ClipboardCopyMode), typeof(GridViewClipboardCopyMode), typeof(GridViewDataControl), new PropertyMetadata(GridViewClipboardCopyMode.Cells));
 		public static readonly DependencyProperty ClipboardPasteModeProperty = DependencyProperty.Register(nameof(ClipboardPasteMode), typeof(GridViewClipboardPasteMode), typeof(GridViewDataControl), new PropertyMetadata(GridViewClipboardPasteMode.None));
 		public static readonly RoutedEvent BeginningEditEvent = EventManager.RegisterRoutedEvent(nameof(BeginningEdit), RoutingStrategy.Bubble, typeof(EventHandler<GridViewBeginningEditRoutedEventArgs>), typeof(GridViewDataControl));
@@ -642,7 +641,6 @@ namespace Telerik.Windows.Controls.GridView
 		public bool ShowGroupPanel { get => (bool)GetValue(ShowGroupPanelProperty); set => SetValue(ShowGroupPanelProperty, value); }
 		public GridViewNewRowPosition NewRowPosition { get => (GridViewNewRowPosition)GetValue(NewRowPositionProperty); set => SetValue(NewRowPositionProperty, value); }
 		public bool IsReadOnly { get => (bool)GetValue(IsReadOnlyProperty); set => SetValue(IsReadOnlyProperty, value); }
-		public bool CanUserDeleteRows { get => (bool)GetValue(CanUserDeleteRowsProperty); set => SetValue(CanUserDeleteRowsProperty, value); }
 		public GridViewClipboardCopyMode ClipboardCopyMode { get => (GridViewClipboardCopyMode)GetValue(ClipboardCopyModeProperty); set => SetValue(ClipboardCopyModeProperty, value); }
 		public GridViewClipboardPasteMode ClipboardPasteMode { get => (GridViewClipboardPasteMode)GetValue(ClipboardPasteModeProperty); set => SetValue(ClipboardPasteModeProperty, value); }
 
@@ -850,6 +848,11 @@ namespace Telerik.Windows.Controls.GridView
 		protected override void OnKeyDown(KeyEventArgs e)
 		{
 			base.OnKeyDown(e);
+			if (!e.Handled && Keyboard.Modifiers == ModifierKeys.Control && CurrentCell?.IsInEditMode != true)
+			{
+				if (e.Key == Key.C && ClipboardCopyMode.HasFlag(GridViewClipboardCopyMode.Cells)) { CopyCells(); e.Handled = true; }
+				else if (e.Key == Key.V && ClipboardPasteMode.HasFlag(GridViewClipboardPasteMode.Cells) && !IsReadOnly) { PasteCells(); e.Handled = true; }
+			}
 			if (e.Handled || KeyboardCommandProvider == null)
 				return;
 			foreach (var command in KeyboardCommandProvider.ProvideCommandsForKey(e.Key))
@@ -857,13 +860,64 @@ namespace Telerik.Windows.Controls.GridView
 					e.Handled = true;
 		}
 
+		private List<GridViewBoundColumnBase> BoundColumns() =>
+			Columns.Where(c => c.IsVisible).OfType<GridViewBoundColumnBase>().Where(c => c.DataMemberBinding is Binding b && b.Path != null).ToList();
+
+		private static string PathOf(GridViewBoundColumnBase column) => ((Binding)column.DataMemberBinding).Path.Path;
+
+		/// <summary>The selected rows' values of the visible bound columns, tab separated, one line a row.</summary>
+		private void CopyCells()
+		{
+			var columns = BoundColumns();
+			var selected = Items.Cast<object>().Where(i => SelectedItems.Contains(i)).ToList();
+			if (selected.Count == 0 || columns.Count == 0)
+				return;
+			var lines = selected.Select(item => string.Join("\t", columns.Select(c => Convert.ToString(TypeDescriptor.GetProperties(item)[PathOf(c)]?.GetValue(item), CultureInfo.CurrentCulture))));
+			Clipboard.SetText(string.Join(Environment.NewLine, lines));
+		}
+
+		/// <summary>Writes the clipboard's tab separated lines into the cells from the current cell on; each changed row ends its edit.</summary>
+		private void PasteCells()
+		{
+			if (CurrentCell == null || !Clipboard.ContainsText())
+				return;
+			var columns = BoundColumns();
+			int firstColumn = columns.IndexOf(CurrentCell.Column as GridViewBoundColumnBase);
+			int firstRow = Items.IndexOf(CurrentCell.ParentRow.Item);
+			if (firstColumn < 0 || firstRow < 0)
+				return;
+			var lines = Clipboard.GetText().Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
+			for (int r = 0; r < lines.Length && firstRow + r < Items.Count; r++)
+			{
+				var item = Items[firstRow + r];
+				var row = ItemContainerGenerator.ContainerFromItem(item) as GridViewRow;
+				row?.OnCellEditBegan();
+				var parts = lines[r].Split('\t');
+				for (int c = 0; c < parts.Length && firstColumn + c < columns.Count; c++)
+				{
+					var column = columns[firstColumn + c];
+					var property = TypeDescriptor.GetProperties(item)[PathOf(column)];
+					if (column.IsReadOnly || property == null || property.IsReadOnly)
+						continue;
+					try { property.SetValue(item, property.Converter.CanConvertFrom(typeof(string)) ? property.Converter.ConvertFromString(null, CultureInfo.CurrentCulture, parts[c]) : parts[c]); }
+					catch (Exception ex) when (ex is FormatException || ex is NotSupportedException || ex is ArgumentException) { }
+				}
+				if (row != null)
+				{
+					row.Build(this);
+					row.OnCellEditEnded(GridViewEditAction.Commit);
+				}
+			}
+		}
+
 		private bool Execute(ICommand command)
 		{
 			if (command == RadGridViewCommands.CommitEdit) return CommitEdit();
 			if (command == RadGridViewCommands.BeginEdit) return BeginEdit();
+			if (command == RadGridViewCommands.BeginInsert) return NewRowPosition != GridViewNewRowPosition.None && !IsReadOnly && BeginInsert();
 			if (command == RadGridViewCommands.CancelCellEdit || command == RadGridViewCommands.CancelRowEdit) return CancelEdit();
 			if (command == RadGridViewCommands.ActivateRow && ItemContainerGenerator.ContainerFromItem(SelectedItem) is GridViewRow row) { RaiseRowActivated(row); return true; }
-			if (command == RadGridViewCommands.Delete && SelectedItems.Count > 0 && !IsReadOnly && CanUserDeleteRows && ItemsSource is IList list && !list.IsReadOnly)
+			if (command == RadGridViewCommands.Delete && SelectedItems.Count > 0 && !IsReadOnly && ItemsSource is IList list && !list.IsReadOnly)
 			{
 				var items = SelectedItems.Cast<object>().ToList();
 				var args = new GridViewDeletingEventArgs(DeletingEvent, this, items);
