@@ -1,6 +1,4 @@
-using Paprika.Shared;
-using Paprika.Shared.Models;
-using Paprika.Shared.Validation;
+using Recipes;
 using Paprika.Windows.Base;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,11 +12,11 @@ namespace Paprika.Windows.Groceries
     /// </summary>
     public partial class EditGroceryItemDialog : BaseWindow
     {
-        private GroupedItem<GroceryItem> Item;
+        private IngredientGroup2<RecipeItem> Item;
         private List<Aisle> Aisles;
-        private List<GroceryList> GroceryLists;
+        private List<ItemList> GroceryLists;
 
-        public EditGroceryItemDialog(GroupedItem<GroceryItem> item)
+        public EditGroceryItemDialog(IngredientGroup2<RecipeItem> item)
         {
             InitializeComponent();
             this.Item = item;
@@ -27,18 +25,18 @@ namespace Paprika.Windows.Groceries
         protected override void WindowLoaded(object sender, System.Windows.RoutedEventArgs e)
         {
             base.WindowLoaded(sender, e);
-            this.IngredientText.Text = this.Item.Ingredient;
+            this.IngredientText.Text = this.Item.IngredientName;
             this.InstructionText.Text = this.Item.Instruction;
             this.QuantityText.Text = this.Item.Quantity;
 
-            this.Aisles = Database.Aisles.GetAll().ToList();
+            this.Aisles = Stores.Identities.FetchAll().ToList();
             this.AisleComboBox.ItemsSource = this.Aisles;
             // -1 leaves no aisle selected when the item's aisle is not in the database list.
-            this.AisleComboBox.SelectedIndex = this.Aisles.FindIndex(aisle => aisle.Uid == this.Item.AisleUid);
+            this.AisleComboBox.SelectedIndex = this.Aisles.FindIndex(aisle => aisle.Uid == this.Item.FirstAisleUid);
 
-            this.GroceryLists = Database.GroceryLists.GetAll().ToList();
+            this.GroceryLists = Stores.Categories.FetchCategories().ToList();
             this.ListComboBox.ItemsSource = this.GroceryLists;
-            this.ListComboBox.SelectedIndex = this.GroceryLists.FindIndex(list => list.Uid == this.Item.GroceryListUid);
+            this.ListComboBox.SelectedIndex = this.GroceryLists.FindIndex(list => list.Uid == this.Item.FirstAltCategory);
         }
 
         private void AcceptClick(object sender, System.Windows.RoutedEventArgs e)
@@ -49,10 +47,10 @@ namespace Paprika.Windows.Groceries
             // Both lookups throw when a combo box has no selection, as SelectedIndex is then -1.
             var aisle = this.Aisles[this.AisleComboBox.SelectedIndex];
             var list = this.GroceryLists[this.ListComboBox.SelectedIndex];
-            GroceryManager.Instance.Update(this.Item, ingredient, instructions, quantity, aisle, list);
+            GroceryService.Instance.SaveIngredients(this.Item, ingredient, instructions, quantity, aisle, list);
             // The aisle is also assigned to this ingredient text in the background, apart from
             // this item's update.
-            Task.Run(() => GroceryManager.Instance.AssignAisle(ingredient, aisle));
+            Task.Run(() => GroceryService.Instance.AssignIngredientAisle(ingredient, aisle));
 
             this.DialogResult = true;
         }

@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using System.Windows;
 using Paprika.Windows.Base;
-using Paprika.Shared.Models;
-using Paprika.Shared.Messages;
+using Recipes;
 using System.Collections.Generic;
-using Paprika.Shared.Repositories;
 using System.Threading.Tasks;
 
 namespace Paprika.Windows.Pantry
@@ -13,7 +11,7 @@ namespace Paprika.Windows.Pantry
     public partial class EditPantryItemDialog : BaseWindow
     {
         private PantryItem Item;
-        private List<PantryAisleItem> Aisles;
+        private List<Aisle> Aisles;
 
         public EditPantryItemDialog(PantryItem item)
         {
@@ -31,7 +29,7 @@ namespace Paprika.Windows.Pantry
             ExpiresPicker.SelectedDate = Item.ExpirationDate;
             // Aisles are reloaded on every load; SelectedIndex is -1 when the item's AisleUid
             // matches no aisle.
-            Aisles = RepositoryManager.PantryAisles.GetAll().ToList();
+            Aisles = Stores.Identities.FetchAll().ToList();
             AisleComboBox.ItemsSource = Aisles;
             AisleComboBox.SelectedIndex = Aisles.FindIndex(FindSelectedAisle);
         }
@@ -47,16 +45,16 @@ namespace Paprika.Windows.Pantry
             Item.ExpirationDate = ExpiresPicker.SelectedDate;
             // HasExpirationDate tracks whether an expiry date was picked; clearing the picker
             // clears both.
-            Item.HasExpirationDate = ExpiresPicker.SelectedDate.HasValue;
+            Item.HasExpiration = ExpiresPicker.SelectedDate.HasValue;
             Item.PurchaseDate = BoughtPicker.SelectedDate;
             Item.AisleUid = aisle.Uid;
             Item.AisleName = aisle.Name;
             // The item is saved before the update message is sent, so listeners see the stored
             // state.
-            RepositoryManager.PantryItems.Save(Item, true);
-            MessageBus.Default.Send(new DbModelMessage(Item, DbModelMessageType.Update, true), typeof(PantryItem));
+            Stores.ItemLists.Save(Item, true);
+            MessageBus.Instance.Publish(new ItemAssignment(Item, ListKind.Updated, true), typeof(PantryItem));
             // Runs in the background after the save; the dialog closes without waiting for it.
-            Task.Run(() => ApplicationManagement.Instance.AddToPantry(Item.Ingredient, aisle));
+            Task.Run(() => GroceryService.Instance.AssignIngredientAisle(Item.Ingredient, aisle));
             DialogResult = true;
         }
 
@@ -65,7 +63,7 @@ namespace Paprika.Windows.Pantry
             DialogResult = false;
         }
 
-        private Boolean FindSelectedAisle(PantryAisleItem item)
+        private Boolean FindSelectedAisle(Aisle item)
         {
             return item.Uid == Item.AisleUid;
         }
