@@ -20,6 +20,20 @@ namespace Paprika.Localization
         public static string rGz => Get(nameof(rGz));
         public static string rHp => Get(nameof(rHp));
         public static string rMw => Get(nameof(rMw));
+
+        // Texts of the timer dialog (Paprika.Windows.Timers.TimerDialog).
+        public static string Timer => Get(nameof(Timer));
+        public static string Hr => Get(nameof(Hr));
+        public static string Min => Get(nameof(Min));
+        public static string Sec => Get(nameof(Sec));
+        public static string PauseTimer => Get(nameof(PauseTimer));
+        public static string ResumeTimer => Get(nameof(ResumeTimer));
+        public static string Start => Get(nameof(Start));
+        public static string Done => Get(nameof(Done));
+        public static string Delete => Get(nameof(Delete));
+        public static string Cancel => Get(nameof(Cancel));
+        public static string EditTimer => Get(nameof(EditTimer));
+        public static string AddTimer => Get(nameof(AddTimer));
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Recipes;
 using Telerik.Windows.Controls;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Timers
 {
