@@ -33,6 +33,21 @@ namespace Paprika.Windows.Base
         {
         }
 
+        /// <summary>
+        /// Shows the window modally from async code: ShowDialog starts through the dispatcher and
+        /// the task completes with its result.
+        /// </summary>
+        public Task<bool?> ShowDialogAsync()
+        {
+            var completion = new TaskCompletionSource<bool?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Dispatcher.BeginInvoke(new System.Action(() =>
+            {
+                try { completion.SetResult(ShowDialog()); }
+                catch (System.Exception ex) { completion.SetException(ex); }
+            }));
+            return completion.Task;
+        }
+
         public void ShowAlert(string title, string message = null)
         {
             global::Recipes.MessageDialogs.ShowAlert(message, title, owner: this);
