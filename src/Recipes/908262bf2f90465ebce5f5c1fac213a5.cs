@@ -49,7 +49,7 @@ namespace Recipes {
             filter.AllCookbooks = true;
             // The filter is strict and covers all cookbooks, so the model holds every pinned
             // recipe. HasPin looks ids up in this model, not in the pins dictionary.
-            var recipes = Stores.MealGroupService.kim(filter);
+            var recipes = Stores.MealGroupService.SearchRecipes(filter);
             Cookbooks = new RecipeListModel(filter);
             Cookbooks.ProcessResults(recipes);
             Cookbooks.RegisterListener();
@@ -57,7 +57,7 @@ namespace Recipes {
         }
         public void Pin(Recipe4 a, PinInfo b) {
             a.IsPinned = true;
-            Stores.MealGroupService.kjc(a);
+            Stores.MealGroupService.SetRecipeFavorite(a);
             pins[a] = b;
             MessageBus.Instance.Publish(new ItemAssignment(a, ListKind.Custom, true), typeof(Recipe4));
         }
@@ -67,9 +67,9 @@ namespace Recipes {
             // pin starts with no selection.
             a.SelectedIngredients = null;
             a.SelectedDirection = null;
-            Stores.MealGroupService.kjc(a);
-            Stores.MealGroupService.kja(a);
-            Stores.MealGroupService.kjb(a);
+            Stores.MealGroupService.SetRecipeFavorite(a);
+            Stores.MealGroupService.SetRecipeRating(a);
+            Stores.MealGroupService.SetRecipeNotes(a);
             pins.Remove(a);
             MessageBus.Instance.Publish(new ItemAssignment(a, ListKind.Custom, true), typeof(Recipe4));
         }

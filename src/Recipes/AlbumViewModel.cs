@@ -232,7 +232,7 @@ namespace Recipes
 		/// </summary>
 		public AlbumViewModel(Recipe4 album, RecipePhoto selected)
 		{
-			Photos = new ObservableCollection<PhotoViewModel>(from photo in (IEnumerable<RecipePhoto>)Stores.PhotoMapper.ForRecipe(album.Uid)
+			Photos = new ObservableCollection<PhotoViewModel>(from photo in (IEnumerable<RecipePhoto>)Stores.PhotoMapper.GetItemsByName(album.Uid)
 												  select CreatePhoto(photo));
 			Album = album;
 			// Album must be set first, because selection may fall back to Album.PhotoLarge.

@@ -117,7 +117,7 @@ namespace Recipes
             {
                 Name = Strings.PopularText,
                 ParentUid = parent?.Model?.Uid,
-                OrderFlag = Stores.RecipeCategories.NextOrderFlag()
+                OrderFlag = Stores.RecipeCategories.NextId()
             };
             // Categories in the default cookbook keep a null CookbookUid, and HeaderKey maps that
             // to the default header.

@@ -323,7 +323,7 @@ namespace Recipes
         RecipeCategory category = categoryRow.Model;
 
         // From here, execute the behind-the-scenes save and broadcast.
-        Stores.RecipeCategories.SaveOrInsert(category, true);
+        Stores.RecipeCategories.Save(category, true);
 
         MessageBus.Instance.Publish(new ItemAssignment(category, ListKind.Custom, true), typeof(RecipeCategory));
       }
@@ -786,7 +786,7 @@ namespace Recipes
       oldCategory.ParentUid = newParentCategory?.Uid;
 
       // Save this new setting. 
-      Stores.RecipeCategories.SaveOrInsert(oldCategory, true);
+      Stores.RecipeCategories.Save(oldCategory, true);
 
       MessageBus.Instance.Publish(new ItemAssignment(oldCategory, ListKind.Custom, true), typeof(RecipeCategory));
 
@@ -796,7 +796,7 @@ namespace Recipes
         if (oldCategoryUid != null)
         {
           // Easier if we just fetch the old parent fresh.
-          RecipeCategory oldParentCategory = Stores.RecipeCategories.Retrieve(oldCategoryUid);
+          RecipeCategory oldParentCategory = Stores.RecipeCategories.FindByName(oldCategoryUid);
           MessageBus.Instance.Publish(new ItemAssignment(oldParentCategory, ListKind.Custom, true), typeof(RecipeCategory));
         }
 
@@ -829,9 +829,9 @@ namespace Recipes
           // recipe is added to the category and marked modified.
           await Task.Run(() =>
           {
-            List<Recipe4> savedRecipes = Stores.MealGroupService.SaveAll(droppedRecipes, recipe =>
+            List<Recipe4> savedRecipes = Stores.MealGroupService.ForEachRecipe(droppedRecipes, recipe =>
             {
-              Stores.MealGroupService.AddToCategory(recipe, droppedOnRow.Model.Uid);
+              Stores.MealGroupService.SetRecipeField(recipe, droppedOnRow.Model.Uid);
               Stores.MealGroupService.MarkModified(recipe);
             }, true);
 
@@ -1003,7 +1003,7 @@ namespace Recipes
           if (category.OrderFlag == i) continue;
 
           category.OrderFlag = i;
-          Stores.RecipeCategories.SaveOrInsert(category, true);
+          Stores.RecipeCategories.Save(category, true);
         }
       });
     }

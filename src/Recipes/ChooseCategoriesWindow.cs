@@ -251,7 +251,7 @@ namespace Recipes {
             // missing; an unknown uid yields an empty name.
             var uid = Cookbook.NullIfLocalOwner(category.Model?.CookbookUid);
             if (uid == null) return CookbookManager.Instance.GetOrCreateDefaultCookbook().DisplayName;
-            return Stores.Cookbooks.FindByUid(uid)?.DisplayName ?? string.Empty;
+            return Stores.Cookbooks.FindByName(uid)?.DisplayName ?? string.Empty;
         }
 
         void ChipClicked(object sender, MouseButtonEventArgs e) {

@@ -54,7 +54,7 @@ internal class CookbookManager
 
     public Paprika.Shared.Models.Cookbook GetOrCreateDefaultCookbook()
     {
-        var cookbook = Stores.Cookbooks.Fetch();
+        var cookbook = Stores.Cookbooks.FindCookbook();
         if (cookbook == null)
             cookbook = CreateDefaultCookbook();
         return cookbook;
@@ -69,7 +69,7 @@ internal class CookbookManager
         var uid = AppSettings2.SelectedCookbook2;
         if (uid != null)
         {
-            var cb = Stores.Cookbooks.FetchByUid(uid);
+            var cb = Stores.Cookbooks.FindByName(uid);
             if (cb != null && cb.Status != ResourceStrings.Lookup(7154))
                 return cb;
         }
@@ -95,7 +95,7 @@ internal class CookbookManager
         if (commonUid == null)
             return GetOrCreateDefaultCookbook();
 
-        return Stores.Cookbooks.FetchByUid(commonUid) ?? GetOrCreateDefaultCookbook();
+        return Stores.Cookbooks.FindByName(commonUid) ?? GetOrCreateDefaultCookbook();
     }
 
     /// <summary>
@@ -109,7 +109,7 @@ internal class CookbookManager
             return;
 
         // Recipes are moved before deletion so none keep pointing at the deleted cookbook.
-        var recipes = Stores.MealGroupService.FetchByCookbook(cookbook).ToList();
+        var recipes = Stores.MealGroupService.GetRecipesInCookbook(cookbook).ToList();
         if (recipes.Count > 0)
         {
             ReassignToCookbook(recipes, GetOrCreateDefaultCookbook(), true);
@@ -120,7 +120,7 @@ internal class CookbookManager
                 {
                     // Reloads each recipe so the trash flag is set on the stored state after the
                     // move.
-                    var materializedRecipe = Stores.MealGroupService.FetchById(recipe.Id);
+                    var materializedRecipe = Stores.MealGroupService.GetById(recipe.Id);
                     if (materializedRecipe != null && !materializedRecipe.InTrash)
                     {
                         materializedRecipe.InTrash = true;
@@ -140,7 +140,7 @@ internal class CookbookManager
         foreach (var incoming in recipes)
         {
             // Derived recipes are reloaded by Id so the stored record is changed and saved.
-            var recipe = incoming.IsDerived ? Stores.MealGroupService.FetchById(incoming.Id) : incoming;
+            var recipe = incoming.IsDerived ? Stores.MealGroupService.GetById(incoming.Id) : incoming;
 
             var changed = false;
             if (cookbook.IsDefault)
@@ -162,7 +162,7 @@ internal class CookbookManager
                 // Categories are read before they are removed, then recreated in the target
                 // cookbook when update is set; without update the recipe leaves with no
                 // categories.
-                var categories = Stores.RecipeCategories.FetchCategories(incoming);
+                var categories = Stores.RecipeCategories.GetCategoriesForIngredient(incoming);
                 Stores.MealGroupService.RemoveAllCategories(incoming);
                 foreach (var category in categories)
                 {
@@ -178,7 +178,7 @@ internal class CookbookManager
     private void AssignCategory(RecipeCategory category, Recipe4 recipe, Paprika.Shared.Models.Cookbook cookbook)
     {
         var rootCategory = GetOrCreateCategory(category, cookbook);
-        Stores.MealGroupService.SetCategory(recipe, rootCategory.Uid);
+        Stores.MealGroupService.SetRecipeField(recipe, rootCategory.Uid);
     }
 
     /// <summary>
@@ -193,7 +193,7 @@ internal class CookbookManager
             parentCategory = GetOrCreateCategory(parent, cookbook);
 
         var name = StringExtensions.ToCleanText(category.Name);
-        var named = Stores.RecipeCategories.FetchCategory(name, parentCategory?.Uid, cookbook);
+        var named = Stores.RecipeCategories.FindCategory(name, parentCategory?.Uid, cookbook);
         if (named != null)
             return named;
 
@@ -220,7 +220,7 @@ internal class CookbookManager
             if (parentCategory == null)
                 return null;
         }
-        return Stores.RecipeCategories.FetchCategory(StringExtensions.ToCleanText(category.Name), parentCategory?.Uid, cookbook);
+        return Stores.RecipeCategories.FindCategory(StringExtensions.ToCleanText(category.Name), parentCategory?.Uid, cookbook);
     }
 
     public bool HasMissingCategories(IEnumerable<RecipeCategory> categories, Paprika.Shared.Models.Cookbook cookbook)
@@ -248,7 +248,7 @@ internal class CookbookManager
         if (category.ParentUid == null)
             return null;
 
-        var p = Stores.RecipeCategories.FetchByUid(category.ParentUid);
+        var p = Stores.RecipeCategories.FindByName(category.ParentUid);
         // Parents that are missing or carry the excluded status are treated as absent, making the
         // category a root.
         if (p == null || p.Status == ResourceStrings.Lookup(7067))

@@ -65,7 +65,7 @@ namespace Recipes
                 }
                 // Paging continues after the last processed Uid until an empty batch comes back,
                 // so the batch must not be empty when Uid is read.
-                batch = Stores.MealGroupService.GetRecipesAfter(BatchSize, batch[batch.Count - 1].Uid);
+                batch = Stores.MealGroupService.GetRecentRecipes(BatchSize, batch[batch.Count - 1].Uid);
             }
         }
 
@@ -76,7 +76,7 @@ namespace Recipes
             {
                 using (ProfileScope scope = Profiler.Begin2(ResourceStrings.Lookup(63587), null))
                 {
-                    List<Recipe4> batch = Stores.MealGroupService.GetRecipesAfter(BatchSize, null);
+                    List<Recipe4> batch = Stores.MealGroupService.GetRecentRecipes(BatchSize, null);
                     // When there are no recipes, no start or stop state is published.
                     if (batch.Count > 0)
                     {

@@ -239,7 +239,7 @@ namespace Recipes
                 return;
             }
 
-            this.ParentHost?.SendPhotoCommandToParent(mediaViewrModel.Album, selectedPhoto.Info);
+            this.ParentHost?.EditRecipe(mediaViewrModel.Album, selectedPhoto.Info);
         }
         
         private void OnContentLoaded(object sender, DependencyPropertyChangedEventArgs e)

@@ -341,7 +341,7 @@ namespace Recipes
             {
                 // An explicitly set value takes precedence. Otherwise the category names are read
                 // from the store on every get.
-                return _categories ?? RecipeCategory.JoinDisplayNames(Stores.RecipeCategories.GetForRecipe(this));
+                return _categories ?? RecipeCategory.JoinDisplayNames(Stores.RecipeCategories.GetCategoriesForIngredient(this));
             }
             set { _categories = value; }
         }
@@ -356,7 +356,7 @@ namespace Recipes
                     return _cookbookName;
                 }
 
-                var cookbook = CookbookUid == null ? null : Stores.Cookbooks.FindByUid(CookbookUid);
+                var cookbook = CookbookUid == null ? null : Stores.Cookbooks.FindByName(CookbookUid);
                 if (cookbook == null)
                 {
                     // A missing or unknown cookbook uid shows as the default cookbook, creating it
@@ -378,7 +378,7 @@ namespace Recipes
             {
                 DeleteLocalReferencingBookmarks();
                 DeleteLocalReferencingPhotos();
-                Stores.MealGroupService.MarkDeleted(this);
+                Stores.MealGroupService.Register(this);
             }
             else
             {
@@ -399,7 +399,7 @@ namespace Recipes
 
         private void DeleteLocalReferencingPhotos()
         {
-            var photos = Stores.PhotoMapper.GetByRecipeUid(Uid);
+            var photos = Stores.PhotoMapper.GetItemsByName(Uid);
             foreach (var photo in photos)
             {
                 photo.DeleteEntity();
@@ -486,7 +486,7 @@ namespace Recipes
             ret.Add(ResourceStrings.Lookup(23774), PhotoLarge);
             ret.Add(ResourceStrings.Lookup(23784), PhotoHash);
             ret.Add(ResourceStrings.Lookup(23412), ImageUrl);
-            ret.Add(ResourceStrings.Lookup(23181), Stores.MealGroupService.GetSelectionValue(this));
+            ret.Add(ResourceStrings.Lookup(23181), Stores.MealGroupService.GetRecipeCategories(this));
 
             // When a photo exists but no hash was stored, the hash is computed from the source
             // bytes at export time. This replaces the null added just above while keeping the key
@@ -532,12 +532,12 @@ namespace Recipes
                     ret.Remove(ResourceStrings.Lookup(24620));
             }
 
-            IEnumerable<RecipeCategory> rs = Stores.RecipeCategories.GetForRecipe(this);
+            IEnumerable<RecipeCategory> rs = Stores.RecipeCategories.GetCategoriesForIngredient(this);
             ret[ResourceStrings.Lookup(24792)] = rs.Select(x => x.DisplayName).ToList();
 
             if (CookbookUid != null)
             {
-                var cookbook = Stores.Cookbooks.FindByUid(CookbookUid);
+                var cookbook = Stores.Cookbooks.FindByName(CookbookUid);
                 // The default cookbook is not embedded, so an import falls back to the importer's
                 // own default.
                 if (cookbook != null && !cookbook.IsDefault)
@@ -560,7 +560,7 @@ namespace Recipes
             var oanImages = new List<OrderedDictionary>();
             // Only photos already downloaded and readable from the cache are embedded. The others
             // are skipped without error.
-            foreach (var photo in Stores.PhotoMapper.GetByRecipeUid(Uid))
+            foreach (var photo in Stores.PhotoMapper.GetItemsByName(Uid))
             {
                 if (photo.IsDownloaded)
                 {
@@ -699,7 +699,7 @@ namespace Recipes
 
             // A derived recipe resolves to the record stored under the same Id, which may be null
             // if that record is not found.
-            var recipeWithUid = Stores.MealGroupService.FindById(Id);
+            var recipeWithUid = Stores.MealGroupService.GetById(Id);
             return recipeWithUid;
         }
 

@@ -305,7 +305,7 @@ namespace Recipes
             var item = (_Layout == MediaKind.Images ? ((System.Windows.Controls.Primitives.Selector)_griddlerItemsControl!)?.SelectedItem : ((Telerik.Windows.Controls.Primitives.ItemsControlSelector)_treeListBox!)?.SelectedItem) as Recipe4;
             if (item != null)
             {
-                ParentHost.OpenRecipe(item);
+                ParentHost.ApplyRecipeAsync(item);
             }
         }
 
@@ -346,7 +346,7 @@ namespace Recipes
                 return;
             }
 
-            ParentHost.OpenEditor(null, false);
+            ParentHost.ShowRecipeEditPanel(null, false);
         }
 
         private void AddFromPhotosClicked(object sender, System.Windows.RoutedEventArgs e)
@@ -426,7 +426,7 @@ namespace Recipes
                     // lists become empty text.
                     recipe.Ingredients = string.Join(ResourceStrings.Lookup(69857), parsed.Ingredients ?? new List<string>());
                     recipe.Directions = string.Join(ResourceStrings.Lookup(69779), parsed.Instructions ?? new List<string>());
-                    ParentHost?.OpenEditor(editor, false);
+                    ParentHost?.ShowRecipeEditPanel(editor, false);
                 }
                 else
                 {
@@ -795,7 +795,7 @@ namespace Recipes
             {
                 ContextMenuExtensions.AddMenuItem(_contextMenu, Strings.StepImageText, MealPlanClicked, null, false, false, true);
 
-                bool onFavorites = Stores.MealGroupService.IsOnFavorites(contextItem);
+                bool onFavorites = Stores.MealGroupService.IsRecipeDeleted(contextItem);
                 ContextMenuExtensions.AddMenuItem(_contextMenu, onFavorites ? Strings.StepTimerText : Strings.StepNoteText, FavoriteClicked, onFavorites, false, false, true);
 
                 bool pinned = PinManager.Instance.GetPinState(contextItem) != null;
@@ -824,7 +824,7 @@ namespace Recipes
             var recipe = _ClickedItem();
             if (recipe != null)
             {
-                ParentHost.OpenEditor(new RecipeEditor(recipe), false);
+                ParentHost.ShowRecipeEditPanel(new RecipeEditor(recipe), false);
                 DeselectItems();
             }
         }
@@ -837,7 +837,7 @@ namespace Recipes
                 PhotoImporter.RunImport(new List<Recipe4> { recipe }, () =>
                 {
                     var editor = RecipeEditor.CreateCopy(recipe);
-                    ParentHost.OpenEditor(editor, false);
+                    ParentHost.ShowRecipeEditPanel(editor, false);
                     DeselectItems();
                 }, System.Windows.Window.GetWindow(this));
             }
@@ -848,7 +848,7 @@ namespace Recipes
             var recipe = _ClickedItem();
             if (recipe != null)
             {
-                ParentHost.OpenRecipe(recipe);
+                ParentHost.ApplyRecipeAsync(recipe);
             }
             DeselectItems();
         }
@@ -873,7 +873,7 @@ namespace Recipes
                 Task.Run(() =>
                 {
                     // Each updated recipe is announced so views refresh.
-                    foreach (var recipe in Stores.MealGroupService.UpdateRecipes(recipes.Select(_BaseRecipe), o => Stores.MealGroupService.AddCategory(o, category.Uid), false))
+                    foreach (var recipe in Stores.MealGroupService.ForEachRecipe(recipes.Select(_BaseRecipe), o => Stores.MealGroupService.SetRecipeField(o, category.Uid), false))
                     {
                         MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Custom, true), typeof(Recipe4));
                     }
@@ -889,11 +889,11 @@ namespace Recipes
             bool onFavorites = (bool)((Telerik.Windows.Controls.RadMenuItem)sender).Tag;
             var recipe = _ClickedItem();
             recipe.OnFavorites = !onFavorites;
-            Stores.MealGroupService.UpdateFavorite(recipe);
+            Stores.MealGroupService.SetRecipeMadeIt(recipe);
 
             // Derived recipes are swapped for their stored recipe before the change is announced,
             // so listeners receive the stored entity.
-            var target = recipe.IsDerived ? Stores.MealGroupService.FetchRecipe(recipe.Id) : recipe;
+            var target = recipe.IsDerived ? Stores.MealGroupService.GetById(recipe.Id) : recipe;
             MessageBus.Instance.Publish(new ItemAssignment(target, ListKind.Custom, true), typeof(Recipe4));
         }
 
@@ -902,7 +902,7 @@ namespace Recipes
         {
             System.Threading.Tasks.Task.Run(() =>
             {
-                foreach (var recipe in Stores.MealGroupService.UpdateRecipes(items.Cast<Recipe4>(), o =>
+                foreach (var recipe in Stores.MealGroupService.ForEachRecipe(items.Cast<Recipe4>(), o =>
                 {
                     o.InTrash = true;
                     Stores.MealGroupService.SaveRecipe(o);
@@ -920,7 +920,7 @@ namespace Recipes
             var recipes = _SelectedItemsInView();
             Task.Run(() =>
             {
-                foreach (var recipe in Stores.MealGroupService.UpdateRecipes(recipes.Cast<Recipe4>(), o =>
+                foreach (var recipe in Stores.MealGroupService.ForEachRecipe(recipes.Cast<Recipe4>(), o =>
                 {
                     o.InTrash = false;
                     Stores.MealGroupService.SaveRecipe(o);
@@ -940,7 +940,7 @@ namespace Recipes
             var recipe = _ClickedItem();
             if (recipe.IsDerived)
             {
-                recipe = Stores.MealGroupService.FetchRecipe(recipe.Id);
+                recipe = Stores.MealGroupService.GetById(recipe.Id);
             }
 
             if (pinned)
@@ -1097,7 +1097,7 @@ namespace Recipes
             if (!NavigationHelper.RequireCookbook(this, cookbookUid, null)) { return; }
 
             var distinctCategories = recipes
-                .SelectMany(o => Stores.RecipeCategories.FetchCategoriesForRecipe(o))
+                .SelectMany(o => Stores.RecipeCategories.GetCategoriesForIngredient(o))
                 .GroupBy(o => o.Uid)
                 .Select(o => o.First())
                 .ToList();
@@ -1164,7 +1164,7 @@ namespace Recipes
         {
             if (!recipe.IsDerived) { return recipe; }
             // A derived recipe is replaced by the stored one with the same id.
-            return Stores.MealGroupService.FetchRecipe(recipe.Id);
+            return Stores.MealGroupService.GetById(recipe.Id);
         }
 
         private System.Collections.Generic.List<Recipe4> _SelectedItemsInView()

@@ -44,7 +44,7 @@ namespace Recipes
                 // ChildCount replaces the cached value without a query.
                 if (!_childCount.HasValue)
                 {
-                    _childCount = Stores.RecipeCategories.GetActiveCountForParent(this);
+                    _childCount = Stores.RecipeCategories.CountRecipes(this);
                 }
 
                 return _childCount.Value;
@@ -86,7 +86,7 @@ namespace Recipes
                 // Children are detached before the parent is archived, so no stored child keeps a
                 // ParentUid that points at an archived row.
                 RecomputeParentChain();
-                Stores.RecipeCategories.Archive(this);
+                Stores.RecipeCategories.Register(this);
             }
             else
             {
@@ -100,22 +100,22 @@ namespace Recipes
         public override void DeleteEntityFromSync()
         {
             RecomputeParentChain();
-            Stores.RecipeCategories.Remove(this);
+            Stores.RecipeCategories.Delete(this);
         }
 
         private void RecomputeParentChain()
         {
             // When the category's cookbook is not found, the default cookbook is used, and it is
             // created if it does not exist yet.
-            RecipeFilter filter = new RecipeFilter(Stores.Cookbooks.GetByUid(CookbookUid) ?? CookbookManager.Instance.GetOrCreateDefaultCookbook());
+            RecipeFilter filter = new RecipeFilter(Stores.Cookbooks.FindByName(CookbookUid) ?? CookbookManager.Instance.GetOrCreateDefaultCookbook());
             filter.ReferenceRecipe = this;
 
-            foreach (RecipeCategory child in Stores.RecipeCategories.GetByScope(filter))
+            foreach (RecipeCategory child in Stores.RecipeCategories.SearchCategories(filter))
             {
                 child.ParentUid = null;
                 // Each child is saved without an index recompute, and an assignment message is
                 // published for every detached child.
-                Stores.RecipeCategories.SaveWithoutIndexRecompute(child, true);
+                Stores.RecipeCategories.Save(child, true);
 
                 MessageBus.Instance.Publish<ItemAssignment>(new ItemAssignment(child, ListKind.Custom, true), typeof(RecipeCategory));
             }

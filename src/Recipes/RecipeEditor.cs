@@ -31,7 +31,7 @@ namespace Recipes
     /// A new recipe with no explicit cookbook choice reports the landing cookbook. Otherwise an
     /// unknown Uid falls back to the default cookbook.
     /// </summary>
-    public Paprika.Shared.Models.Cookbook Cookbook => Data.Id == 0 && !CookbookSelected ? (LandingCookbook) : Stores.Cookbooks.FindByUid(Data.CookbookUid) ?? CookbookManager.Instance.GetOrCreateDefaultCookbook();
+    public Paprika.Shared.Models.Cookbook Cookbook => Data.Id == 0 && !CookbookSelected ? (LandingCookbook) : Stores.Cookbooks.FindByName(Data.CookbookUid) ?? CookbookManager.Instance.GetOrCreateDefaultCookbook();
 
     public NutrientSet Nutrition;
     private NutrientSet originalNutrition;
@@ -80,7 +80,7 @@ namespace Recipes
     {
       // An existing recipe is reloaded from the store by Id, so the caller's instance is not
       // edited directly.
-      Data = a != null ? Stores.MealGroupService.FindById(a.Id) : new();
+      Data = a != null ? Stores.MealGroupService.GetById(a.Id) : new();
       // A new recipe has no stored categories, photos or nutrition to load.
       if (Data.Id == 0)
       {
@@ -88,8 +88,8 @@ namespace Recipes
         Entries = new();
         return;
       }
-      Categories = Stores.RecipeCategories.GetForRecipe(Data).ToList();
-      Entries = Stores.PhotoMapper.GetByRecipeUid(Data.Uid).ToList();
+      Categories = Stores.RecipeCategories.GetCategoriesForIngredient(Data).ToList();
+      Entries = Stores.PhotoMapper.GetItemsByName(Data.Uid).ToList();
       LoadNutrition();
     }
 
@@ -357,7 +357,7 @@ namespace Recipes
     {
       // When IsExisting is true (Id is 0), there is no stored copy. The comparison then runs
       // against an empty Recipe4, so any non-empty field counts as a change.
-      var b = IsExisting ? null : Stores.MealGroupService.FindById(Data.Id);
+      var b = IsExisting ? null : Stores.MealGroupService.GetById(Data.Id);
       var c = b ?? new Recipe4();
       
       // Short fields compare after ToCleanText, with null treated as "".
@@ -389,7 +389,7 @@ namespace Recipes
       if (b != null && NormalizeText(Data.CookbookUid) != NormalizeText(b.CookbookUid))
         return true;
       var source = Categories.Select(a => a.Uid);
-      var enumerable = b == null ? Enumerable.Empty<string>() : Stores.MealGroupService.GetCategoryUids(b);
+      var enumerable = b == null ? Enumerable.Empty<string>() : Stores.MealGroupService.GetRecipeCategories(b);
       // Category membership is compared as a set of Uids. Order and duplicates do not count.
       if (!new HashSet<string>(source).SetEquals(enumerable)) {
         return true;
@@ -416,7 +416,7 @@ namespace Recipes
       // Entry changes cover four cases: new unsaved entries that are not deleted, edits or
       // deletions of stored entries, and a changed relative order among entries present in both
       // lists.
-      var list = a != null ? Stores.PhotoMapper.GetByRecipeUid(a.Uid).ToList() : new();
+      var list = a != null ? Stores.PhotoMapper.GetItemsByName(a.Uid).ToList() : new();
       foreach (var entry in this.Entries)
       {
         var indir = list.Find(a => a.Uid == entry.Uid);
@@ -448,7 +448,7 @@ namespace Recipes
     {
       if (!IsExisting)
         return null;
-      var indq = Stores.MealGroupService.FindDuplicate(Data.Name, Data.Source, Data.Uid);
+      var indq = Stores.MealGroupService.FindRecipeByNameAndSource(Data.Name, Data.Source, Data.Uid);
       return indq == null ? null : string.Format(Strings.CookbookSummaryText, (object)indq.Name);
     }
 
@@ -457,7 +457,7 @@ namespace Recipes
       RecipeEditor result = new RecipeEditor();
       // A derived recipe is replaced by its stored version before copying.
       if (a.IsDerived)
-        a = Stores.MealGroupService.FindById(a.Id);
+        a = Stores.MealGroupService.GetById(a.Id);
       // The copy gets a new name, a new Uid and Id 0, so it saves as a separate recipe.
       result.Data.Name = string.Format(Strings.ProcessingText, (object)a.Name);
       result.Data.Description = a.Description;
@@ -476,7 +476,7 @@ namespace Recipes
       result.Data.SourceUrl = a.SourceUrl;
       result.Data.CookbookUid = PurchaseAccess.GetCookbookName(a.CookbookUid);
       result.CookbookSelected = true;
-      result.Categories = Stores.RecipeCategories.GetForRecipe(a).ToList();
+      result.Categories = Stores.RecipeCategories.GetCategoriesForIngredient(a).ToList();
       // If the target cookbook differs from the source, categories are re-created in the default
       // cookbook.
       if (!Paprika.Shared.Models.Cookbook.SameCookbook(result.Data.CookbookUid, a.CookbookUid))
@@ -484,7 +484,7 @@ namespace Recipes
         var cookbook = CookbookManager.Instance.GetOrCreateDefaultCookbook();
         result.Categories = result.Categories.Select(a => CookbookManager.Instance.GetOrCreateCategory(a, cookbook)).ToList();
       }
-      foreach (var entry in Stores.PhotoMapper.GetByRecipeUid(a.Uid))
+      foreach (var entry in Stores.PhotoMapper.GetItemsByName(a.Uid))
       {
         // Only photos whose files are downloaded are copied. Others cannot be duplicated locally.
         if (entry.IsDownloaded)
@@ -606,7 +606,7 @@ namespace Recipes
       // stored row.
       if (ThumbnailPending || Data.Photo == null)
         return;
-      Recipe4 saved = Stores.MealGroupService.FindByUid(Data.Uid);
+      Recipe4 saved = Stores.MealGroupService.GetRecipeByUid(Data.Uid);
       if (saved != null && saved.Photo == Data.Photo && saved.PhotoHash == Data.PhotoHash)
         Data.PhotoIsUploaded = saved.PhotoIsUploaded;
     }
@@ -650,7 +650,7 @@ namespace Recipes
     {
       // Entries are renumbered from 0 in OrderFlag/Uid order. Deleted or skipped entries do not
       // consume a number, so flags 3, 7 and 9 with the 7 deleted become 0 and 1.
-      var saved = Stores.PhotoMapper.GetByRecipeUid(Data.Uid).ToList();
+      var saved = Stores.PhotoMapper.GetItemsByName(Data.Uid).ToList();
       int order = 0;
       foreach (var entry in Entries.OrderBy(e => e.OrderFlag).ThenBy(e => e.Uid))
       {
@@ -938,15 +938,15 @@ namespace Recipes
     {
       // Only the difference between the stored and the current category Uids is written: removals
       // first, then additions.
-      HashSet<string> oldcat = new HashSet<string>(Stores.MealGroupService.GetCategoryUids(Data));
+      HashSet<string> oldcat = new HashSet<string>(Stores.MealGroupService.GetRecipeCategories(Data));
       HashSet<string> newcat = new HashSet<string>(Categories.Select(a => a.Uid));
 
       if (oldcat != newcat)
       {
         foreach (var irn in oldcat.Except(newcat))
-          Stores.MealGroupService.RemoveCategory(Data, irn);
+          Stores.MealGroupService.SetRecipeValue(Data, irn);
         foreach (var irn in newcat.Except(oldcat))
-          Stores.MealGroupService.AddCategory(Data, irn);
+          Stores.MealGroupService.SetRecipeField(Data, irn);
       }
     }
 

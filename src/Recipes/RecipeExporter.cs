@@ -398,7 +398,7 @@ namespace Recipes
             // One symbol is repeated per whole star; the cast truncates, so a rating of 3.7 gives
             // 3. A negative rating makes Enumerable.Repeat throw.
             result[ResourceStrings.Lookup(127192)] = string.Concat(Enumerable.Repeat(ResourceStrings.Lookup(127181), (int)source.Rating));
-            var categories = Stores.RecipeCategories.ForRecipe(source).ToList();
+            var categories = Stores.RecipeCategories.GetCategoriesForIngredient(source).ToList();
             if (categories.Count > 0)
             {
                 result[ResourceStrings.Lookup(127177)] = true;
@@ -462,7 +462,7 @@ namespace Recipes
                 }
             }
 
-            var recipeImages = Stores.PhotoMapper.ForRecipe(source.Uid).ToList();
+            var recipeImages = Stores.PhotoMapper.GetItemsByName(source.Uid).ToList();
             var imageBaseUrl = "";
             if (model.Alignment == ShareMethod.Airdrop)
             {
@@ -676,7 +676,7 @@ namespace Recipes
             foreach (long recipeId in recipeIds)
             {
                 Dictionary<string, object> recipeData = TemplateModel(
-                    Stores.MealGroupService.GetRecipe(recipeId), model, null, false);
+                    Stores.MealGroupService.GetById(recipeId), model, null, false);
                 var result = RenderTemplate(ResourceStrings.Lookup(187625), recipeData, partials);
                 template.Append(result);
             }
@@ -731,7 +731,7 @@ namespace Recipes
             {
                 long recipeId = recipeIds[i];
                 Dictionary<string, object> recipeData = TemplateModel(
-                    Stores.MealGroupService.GetRecipe(recipeId), model, ResourceStrings.Lookup(190342) + i.ToString(), false);
+                    Stores.MealGroupService.GetById(recipeId), model, ResourceStrings.Lookup(190342) + i.ToString(), false);
                 var result = RenderTemplate(ResourceStrings.Lookup(190339), recipeData, partials);
                 templateContent.Append(result);
             }

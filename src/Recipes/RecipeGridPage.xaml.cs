@@ -103,7 +103,7 @@ public partial class RecipeGridPage : ViewBase {
 	internal static void SaveRecipe(Recipe4 edited) {
 		// Loads the stored copy and copies onto it only the columns editable in the grid, so other
 		// stored fields stay untouched.
-		Recipe4 recipeToSave = Stores.MealGroupService.GetRecipeById(edited.Id);
+		Recipe4 recipeToSave = Stores.MealGroupService.GetById(edited.Id);
 
 		recipeToSave.Name = edited.Name;
 		recipeToSave.PrepTime = edited.PrepTime;
@@ -117,7 +117,7 @@ public partial class RecipeGridPage : ViewBase {
 		// and cook time is reconciled in one pass.
 		recipeToSave.NormalizeTimes();
 
-		Stores.MealGroupService.UpsertRecipe(recipeToSave, true);
+		Stores.MealGroupService.Save(recipeToSave, true);
 
 		MessageBus.Instance.Publish(new ItemAssignment(recipeToSave, ListKind.Custom, true), typeof(Recipe4));
 	}
@@ -134,7 +134,7 @@ public partial class RecipeGridPage : ViewBase {
 			if(RecipeGrid.CurrentCell != null)
 				RecipeGrid.CurrentCell.IsCurrent = false;
 
-			ParentHost?.SelectRecipe(recipe);
+			ParentHost?.ApplyRecipeAsync(recipe);
 		}
 	}
 
@@ -147,10 +147,10 @@ public partial class RecipeGridPage : ViewBase {
 		if(sender is DragReorderBehavior rating)
 			if(rating.DataContext is Recipe4 recipe)
 				if(e.OldValue != e.NewValue) {
-					Recipe4 recipeToSave = Stores.MealGroupService.GetRecipeById(recipe.Id);
+					Recipe4 recipeToSave = Stores.MealGroupService.GetById(recipe.Id);
 					// The double rating is truncated to a whole number, so 3.7 is stored as 3.
 					recipeToSave.Rating = (long)e.NewValue;
-					Stores.MealGroupService.UpsertRecipe(recipeToSave, true);
+					Stores.MealGroupService.Save(recipeToSave, true);
 
 					MessageBus.Instance.Publish(new ItemAssignment(recipeToSave, ListKind.Custom, true), typeof(Recipe4));
 				}

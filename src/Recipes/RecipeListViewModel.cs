@@ -42,7 +42,7 @@ namespace Recipes
             List<Recipe4> recipesFromDb;
             using (Profiler.Begin2("Fetch", QuerySettings.UseSearchCookbooks ? "search" : "filter"))
             {
-                recipesFromDb = Stores.MealGroupService.RecipeQuery(QuerySettings).ToList();
+                recipesFromDb = Stores.MealGroupService.SearchRecipes(QuerySettings).ToList();
             }
 
             var result = new RecipeListModel(QuerySettings);
@@ -53,7 +53,7 @@ namespace Recipes
             {
                 using (Profiler.Begin2("Categories", null))
                 {
-                    result.DisplayNames = Stores.RecipeCategories.ForRecipes(recipesFromDb.Select(r => r.Uid).ToList());
+                    result.DisplayNames = Stores.RecipeCategories.GetRecipeCategoryNames(recipesFromDb.Select(r => r.Uid).ToList());
                 }
             }
 

@@ -227,7 +227,7 @@ namespace Recipes
             // is removed locally straight away.
             if (IsSynced)
             {
-                Stores.PhotoMapper.MarkPendingDeletion(this);
+                Stores.PhotoMapper.Register(this);
             }
             else
             {

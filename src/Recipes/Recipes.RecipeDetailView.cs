@@ -239,7 +239,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
         {
             // The photo list is reloaded from the store instead of patched, so adds, removes and
             // edits of this recipe's photos are all caught by one path.
-            photos = Stores.PhotoMapper.GetPhotos(recipe.Uid).ToList();
+            photos = Stores.PhotoMapper.GetItemsByName(recipe.Uid).ToList();
             ingredientsView.FormFields = photos;
             directionsView.FormFields = photos;
 
@@ -334,12 +334,12 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
             SourceLink.TextDecorations = SourceLink.IsEnabled ? TextDecorations.Underline : null;
         }
 
-        var recipeCategories = Stores.RecipeCategories.GetForRecipe(recipe);
+        var recipeCategories = Stores.RecipeCategories.GetCategoriesForIngredient(recipe);
         categoryText = RecipeCategory.JoinDisplayNames(recipeCategories);
 
         CategoriesText.Text = categoryText;
 
-        var cookbook = recipe.CookbookUid != null ? Stores.Cookbooks.GetByUid(recipe.CookbookUid) : null;
+        var cookbook = recipe.CookbookUid != null ? Stores.Cookbooks.FindByName(recipe.CookbookUid) : null;
         // A missing or unknown cookbook falls back to the default cookbook, which may be created
         // by this call.
         CookbookText.Text = (cookbook ?? CookbookManager.Instance.GetOrCreateDefaultCookbook()).DisplayName;
@@ -349,7 +349,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
     {
         // Photos must be set on both web views before ApplyFormFields, which only runs on refresh
         // so the initial load is not rendered twice.
-        photos = Stores.PhotoMapper.GetPhotos(recipe.Uid).ToList();
+        photos = Stores.PhotoMapper.GetItemsByName(recipe.Uid).ToList();
 
         var source = ImageService.Instance.LoadSourceBitmap(recipe, false);
         ingredientsView.FormFields = photos;
@@ -546,12 +546,12 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
     private void OnCloseClick(object sender, RoutedEventArgs e)
     {
         UnsubscribeEvents();
-        ParentHost.CloseRecipe();
+        ParentHost.HideDetailView();
     }
 
     private void OnEditClick(object sender, RoutedEventArgs e)
     {
-        ParentHost.EditRecipe(new RecipeEditor(recipe), false);
+        ParentHost.ShowRecipeEditPanel(new RecipeEditor(recipe), false);
     }
 
     private void OnImageClick(object sender, MouseButtonEventArgs e)
@@ -560,7 +560,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
         {
             var fileName = recipe.PhotoLarge;
             var photo = fileName != null ? photos.Find(item => item.FileName == fileName) : null;
-            ParentHost.ShowPhoto(photo);
+            ParentHost.ShowLoadingPanel(photo);
         }
         else if (SessionState.AppSettings.ShowThumbnailHint && ImageService.Instance.IsNotDuplicate(recipe, photos))
         {
@@ -614,7 +614,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
     private void OnFavoriteClick(object sender, RoutedEventArgs e)
     {
         recipe.OnFavorites = !recipe.OnFavorites;
-        Stores.MealGroupService.SaveFavorite(recipe);
+        Stores.MealGroupService.SetRecipeMadeIt(recipe);
         UpdateFavoriteIcons();
 
         MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Custom, true), typeof(Recipe4));
@@ -666,7 +666,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
     private void OnTrashClick(object sender, RoutedEventArgs e)
     {
         recipe.InTrash = true;
-        Stores.MealGroupService.MoveToTrash(recipe);
+        Stores.MealGroupService.SetRecipeRead(recipe);
         // Trash is published as Pantry, so this view's own OnRecipeChanged ignores it.
         MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Pantry, true), typeof(Recipe4));
     }
@@ -691,7 +691,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
     private void DuplicateRecipe()
     {
         var editor = RecipeEditor.CreateCopy(recipe);
-        ParentHost.EditRecipe(editor, false);
+        ParentHost.ShowRecipeEditPanel(editor, false);
     }
 
     private void OnPinClick(object sender, RoutedEventArgs e)
@@ -732,21 +732,21 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
     public void SelectedIngredientsChanged(string selection)
     {
         recipe.SelectedIngredients = selection;
-        Stores.MealGroupService.SaveSelectedIngredients(recipe);
+        Stores.MealGroupService.SetRecipeRating(recipe);
     }
 
     public void SelectedDirectionChanged(int index)
     {
         // A negative index clears the stored selection, saved as null instead of a number.
         recipe.SelectedDirection = index >= 0 ? index.ToString() : null;
-        Stores.MealGroupService.SaveSelectedDirection(recipe);
+        Stores.MealGroupService.SetRecipeNotes(recipe);
     }
 
     public async void ImageClicked(string uid)
     {
         var photo = photos.Find(item => item.Uid == uid);
         // `photo` is null when the uid is not in the list, since Find returns the default.
-        if (photo.IsDownloaded) ParentHost.ShowPhoto(photo);
+        if (photo.IsDownloaded) ParentHost.ShowLoadingPanel(photo);
         else
         {
             if (!SessionState.AppSettings.IsDebug)
@@ -769,11 +769,11 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
         var uid = StringExtensions.UrlDecode(link.Replace(ResourceStrings.Lookup(74116), ""));
         if (!string.IsNullOrEmpty(uid))
         {
-            var id = Stores.MealGroupService.FindIdByUid(uid);
+            var id = Stores.MealGroupService.GetRecipeByUid(uid)?.Id;
             var linkedRecipe = id.HasValue ? Stores.MealGroupService.GetById(id.Value) : null;
             if (linkedRecipe is not null && !linkedRecipe.InTrash)
             {
-                ParentHost.ShowRecipe(linkedRecipe);
+                ParentHost.ApplyRecipeAsync(linkedRecipe);
             }
             else
             {
@@ -814,7 +814,7 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
         // The scale is stored as numerator and denominator joined by the looked-up separator, so
         // 3/2 is saved as those two numbers, not as a decimal.
         recipe.Scale = $"{fraction.Numerator}{ResourceStrings.Lookup(73849)}{fraction.Denominator}";
-        Stores.MealGroupService.SaveScale(recipe);
+        Stores.MealGroupService.SetRecipeHash(recipe);
 
         UpdateCategoryInfo();
         RenderIngredients();

@@ -16,9 +16,9 @@ public class SearchQueryBuilder
     private int _parameterIndex;
 
     private Func<List<string>, List<string>> _categoryFilter =
-        names => Stores.RecipeCategories.khl(names.Select(name => new RecipeCategory { Uid = name }).ToList());
+        names => Stores.RecipeCategories.GetCategoryNames(names.Select(name => new RecipeCategory { Uid = name }).ToList());
 
-    private Func<string, Cookbook> _resolveCookbook = uid => Stores.Cookbooks.kfb(uid);
+    private Func<string, Cookbook> _resolveCookbook = uid => Stores.Cookbooks.FindByName(uid);
 
     #endregion
 

@@ -333,7 +333,7 @@ public class RecipeFilter3 : EntityFilter
     if( recipe.Status == ResourceStrings.Lookup( 22438 ) ) return false;
 
     if( Criteria != null )
-    { if( ! Stores.MealGroupService.kji( recipe, Criteria ) ) return false;
+    { if( ! Stores.MealGroupService.IsRecipeInGroup( recipe, Criteria ) ) return false;
     }
     else
     { var val = SingleValue;
@@ -361,15 +361,15 @@ public class RecipeFilter3 : EntityFilter
           break;
         case RecipeFilter2.Quick:
           // Quick keeps only recipes with no categories at all.
-          if( Stores.MealGroupService.kjp( recipe ).ToList().Count > 0 ) return false;
+          if( Stores.MealGroupService.GetRecipeCategories( recipe ).ToList().Count > 0 ) return false;
           break;
       }
     }
     else if( x is RecipeCategory category )
-    { if( ! Stores.MealGroupService.kjp( recipe ).ToList().Contains( category.Uid ) ) return false; }
+    { if( ! Stores.MealGroupService.GetRecipeCategories( recipe ).ToList().Contains( category.Uid ) ) return false; }
     else if( x is List<RecipeCategory> list )
     {
-      var cat = Stores.MealGroupService.kjp( recipe ).ToList();
+      var cat = Stores.MealGroupService.GetRecipeCategories( recipe ).ToList();
       // Match-all needs every chosen uid present in the recipe's categories; otherwise one shared
       // uid is enough.
       if( MatchAllCategories )
