@@ -87,66 +87,6 @@ namespace Recipes
     Airdrop,
   }
 
-  public enum ImportSource
-  {
-    File,
-    Url,
-    Clipboard,
-  }
-
-  public enum CookState
-  {
-    Raw,
-    Prepped,
-    Cooking,
-    Cooked,
-  }
-
-  public enum SearchScope
-  {
-    All,
-    Favorites,
-  }
-
-  public enum RatingFilter
-  {
-    Any,
-    OneStar,
-    TwoStars,
-    ThreeStars,
-  }
-
-  public enum MealSlot
-  {
-    Breakfast,
-    Lunch,
-    Dinner,
-    Snack,
-    Dessert,
-  }
-
-  public enum ImageSize
-  {
-    ThumbnailOnly,
-    Medium,
-    None,
-  }
-
-  public enum ListSection
-  {
-    Lunch,
-    Dinner,
-    Snacks,
-  }
-
-  public enum ListFilter
-  {
-    Lunch,
-    Dinner,
-    Snacks,
-    Everything,
-  }
-
   public enum ToggleOption
   {
     Off,

@@ -11,15 +11,15 @@ namespace Recipes
         private void ReadOptions()
         {
             settings.Measure = MeasureSystemExtensions.All[paperSizeCombo.SelectedIndex];
-            settings.Orientation = MeasureExtensions.All[paperFormatCombo.SelectedIndex];
+            settings.Orientation = MeasureExtensions.AllValues[paperFormatCombo.SelectedIndex];
             settings.LabelStyle = NutritionLabelExtensions.All[orientationCombo.SelectedIndex];
             settings.Portion = PortionSizeExtensions.All[pageSizeCombo.SelectedIndex];
             settings.Font = FontFamilyExtensions.All[scalingCombo.SelectedIndex];
-            settings.Colors = StatusExtensions.All[rangeCombo.SelectedIndex];
-            settings.Display = ImageSizeExtensions.All[pageLayoutCombo.SelectedIndex];
+            settings.Colors = StatusExtensions.AllValues[rangeCombo.SelectedIndex];
+            settings.Display = ImageSizeExtensions.AllValues[pageLayoutCombo.SelectedIndex];
             settings.Thumbnails = ThumbnailModeExtensions.All[cardStyleCombo.SelectedIndex];
             settings.ThumbnailSize = ThumbnailSizeExtensions.All[thumbnailSizeCombo.SelectedIndex];
-            settings.ThumbnailPosition = ThumbnailExtensions.All[thumbnailPositionCombo.SelectedIndex];
+            settings.ThumbnailPosition = ThumbnailExtensions.AllValues[thumbnailPositionCombo.SelectedIndex];
             settings.Layout = ThumbnailLayoutExtensions.All[thumbnailLabelCombo.SelectedIndex];
             settings.Padding = Convert.ToDecimal(scaleUpDown.Value);
             settings.Spacing = Convert.ToDecimal(marginUpDown.Value);

@@ -83,8 +83,8 @@ namespace Recipes
 			// no selection.
 			this.paperSizeCombo.SelectedIndex = MeasureSystemExtensions.All.IndexOf(settings.Measure);
 
-			this.paperFormatCombo.ItemsSource = MeasureExtensions.All.Select(op => MeasureExtensions.GetTitle(op));
-			this.paperFormatCombo.SelectedIndex = MeasureExtensions.All.IndexOf(settings.Orientation);
+			this.paperFormatCombo.ItemsSource = MeasureExtensions.AllValues.Select(op => MeasureExtensions.GetTitle(op));
+			this.paperFormatCombo.SelectedIndex = MeasureExtensions.AllValues.IndexOf(settings.Orientation);
 
 			this.orientationCombo.ItemsSource = NutritionLabelExtensions.All.Select(op => NutritionLabelExtensions.GetTitle(op));
 			this.orientationCombo.SelectedIndex = NutritionLabelExtensions.All.IndexOf(settings.LabelStyle);
@@ -95,11 +95,11 @@ namespace Recipes
 			this.scalingCombo.ItemsSource = FontFamilyExtensions.All.Select(op => FontFamilyExtensions.GetTitle(op));
 			this.scalingCombo.SelectedIndex = FontFamilyExtensions.All.IndexOf(settings.Font);
 
-			this.rangeCombo.ItemsSource = StatusExtensions.All.Select(op => StatusExtensions.GetTitle(op));
-			this.rangeCombo.SelectedIndex = StatusExtensions.All.IndexOf(settings.Colors);
+			this.rangeCombo.ItemsSource = StatusExtensions.AllValues.Select(op => StatusExtensions.GetTitle(op));
+			this.rangeCombo.SelectedIndex = StatusExtensions.AllValues.IndexOf(settings.Colors);
 
-			this.pageLayoutCombo.ItemsSource = ImageSizeExtensions.All.Select(op => ImageSizeExtensions.GetTitle(op));
-			this.pageLayoutCombo.SelectedIndex = ImageSizeExtensions.All.IndexOf(settings.Display);
+			this.pageLayoutCombo.ItemsSource = ImageSizeExtensions.AllValues.Select(op => ImageSizeExtensions.GetTitle(op));
+			this.pageLayoutCombo.SelectedIndex = ImageSizeExtensions.AllValues.IndexOf(settings.Display);
 
 			this.cardStyleCombo.ItemsSource = ThumbnailModeExtensions.All.Select(op => ThumbnailModeExtensions.GetTitle(op));
 			this.cardStyleCombo.SelectedIndex = ThumbnailModeExtensions.All.IndexOf(settings.Thumbnails);
@@ -107,8 +107,8 @@ namespace Recipes
 			this.thumbnailSizeCombo.ItemsSource = ThumbnailSizeExtensions.All.Select(op => ThumbnailSizeExtensions.GetTitle(op));
 			this.thumbnailSizeCombo.SelectedIndex = ThumbnailSizeExtensions.All.IndexOf(settings.ThumbnailSize);
 
-			this.thumbnailPositionCombo.ItemsSource = ThumbnailExtensions.All.Select(op => ThumbnailExtensions.GetTitle(op));
-			this.thumbnailPositionCombo.SelectedIndex = ThumbnailExtensions.All.IndexOf(settings.ThumbnailPosition);
+			this.thumbnailPositionCombo.ItemsSource = ThumbnailExtensions.AllValues.Select(op => ThumbnailExtensions.GetTitle(op));
+			this.thumbnailPositionCombo.SelectedIndex = ThumbnailExtensions.AllValues.IndexOf(settings.ThumbnailPosition);
 
 			this.thumbnailLabelCombo.ItemsSource = ThumbnailLayoutExtensions.All.Select(op => ThumbnailLayoutExtensions.GetTitle(op));
 			this.thumbnailLabelCombo.SelectedIndex = ThumbnailLayoutExtensions.All.IndexOf(settings.Layout);
@@ -365,7 +365,7 @@ namespace Recipes
 				return (new Size(width, height), CoreWebView2PrintOrientation.Landscape);
 			}
 
-			switch (MeasureExtensions.All[paperFormatCombo.SelectedIndex])
+			switch (MeasureExtensions.AllValues[paperFormatCombo.SelectedIndex])
 			{
 				// Sizes are in inches; the metric formats are converted, for example 210 mm / 25.4
 				// = 8.27.
