@@ -241,7 +241,7 @@ namespace Recipes
             }
         }
 
-        private sealed class QuantityResolver3
+        private sealed partial class QuantityResolver3
         {
             public Dictionary<string, Measurement> IngredientsByName;
             public Dictionary<string, IngredientSpan> SpansByName;
@@ -293,7 +293,7 @@ namespace Recipes
 
                 // Reads Value of the parse result directly, so a quantity span whose text parses
                 // without a value gives null here, the same as a missing quantity.
-                return AmountParser.ParseIngredientQuantity(quantitySpan.Text).Value;
+                return AmountParser.ParseIngredientQuantity(quantitySpan.Text).Amount;
             }
 
             /// <summary>Converts a mass amount of the named ingredient into grams.</summary>
@@ -466,7 +466,7 @@ namespace Recipes
             }
         }
 
-        private sealed class NameBoundsPair
+        private sealed partial class NameBoundsPair
         {
             public string Name;
             public string Alias;
