@@ -254,15 +254,15 @@ namespace Recipes
         }
         public void ApplyFirstFormat()
         {
-            ApplyListFormat(ListKind.Heading);
+            ApplyListFormat(TextEditing.ListKind.Heading);
         }
         public void ApplySecondFormat()
         {
-            ApplyListFormat(ListKind.Bullet);
+            ApplyListFormat(TextEditing.ListKind.Bullet);
         }
         public void ApplyThirdFormat()
         {
-            ApplyListFormat(ListKind.Numbered);
+            ApplyListFormat(TextEditing.ListKind.Numbered);
         }
         public void FormatWholeText()
         {
@@ -279,7 +279,7 @@ namespace Recipes
             EditorTextBox.Text = result.Text;
             EditorTextBox.Select(result.CaretStart, 0);
         }
-        private void ApplyListFormat(ListKind kind)
+        private void ApplyListFormat(TextEditing.ListKind kind)
         {
             if (EditorTextBox == null)
             {

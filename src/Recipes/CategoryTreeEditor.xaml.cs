@@ -832,7 +832,7 @@ namespace Recipes
             List<Recipe4> savedRecipes = Stores.MealGroupService.ForEachRecipe(droppedRecipes, recipe =>
             {
               Stores.MealGroupService.SetRecipeField(recipe, droppedOnRow.Model.Uid);
-              Stores.MealGroupService.MarkModified(recipe);
+              Stores.MealGroupService.SaveRecipe(recipe);
             }, true);
 
             foreach (Recipe4 recipe in savedRecipes)

@@ -187,7 +187,7 @@ namespace Recipes {
 		/// update or move and not added twice.
 		/// </summary>
 		public void OnChanged(ItemAssignment change) {
-			if (change.Kind == ListKind.Default) {
+			if (change.Kind == ListKind.Shopping) {
 				IdentifiedModel entity = change.Target as IdentifiedModel;
 				if (entity != null && ContainsEntity(entity) == true) {
 					change = new ItemAssignment(change.Target, ListKind.Custom, change.IsActive);
@@ -203,7 +203,7 @@ namespace Recipes {
 				if (ContainsEntity(entity) == true) {
 					kind = ChangeKind.Removed;
 				}
-			} else if (change.Kind == ListKind.Default) {
+			} else if (change.Kind == ListKind.Shopping) {
 				// Because == binds tighter than ??, this reads Evaluate(entity) ?? true. With no
 				// filter, every entity counts as a match.
 				if (this.Filter?.Evaluate(entity) ?? true == true) {

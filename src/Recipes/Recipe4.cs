@@ -394,7 +394,7 @@ namespace Recipes
             // DeleteEntity leaves in place.
             ImageService.Instance.DeleteFolderByKey(Uid);
             Stores.Settings.DeleteSetting(Uid);
-            Stores.MealGroupService.Remove(this);
+            Stores.MealGroupService.Delete(this);
         }
 
         private void DeleteLocalReferencingPhotos()

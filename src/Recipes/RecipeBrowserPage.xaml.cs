@@ -302,7 +302,7 @@ namespace Recipes
 
             // Reads the selection of the list or images control; in the grid layout the selected
             // item comes from the tree list field.
-            var item = (_Layout == MediaKind.Images ? ((System.Windows.Controls.Primitives.Selector)_griddlerItemsControl!)?.SelectedItem : ((Telerik.Windows.Controls.Primitives.ItemsControlSelector)_treeListBox!)?.SelectedItem) as Recipe4;
+            var item = (_Layout == MediaKind.Images ? ((System.Windows.Controls.Primitives.Selector)_griddlerItemsControl!)?.SelectedItem : _treeListBox?.SelectedItem) as Recipe4;
             if (item != null)
             {
                 ParentHost.ApplyRecipeAsync(item);
@@ -691,7 +691,7 @@ namespace Recipes
 
             // The items are taken on the UI thread; only deletion and notification run in the
             // background.
-            var items = viewModel.Collection.GetAllItems();
+            var items = viewModel.Collection.Flatten();
             await Task.Run(() =>
             {
                 foreach (Recipe4 recipe in items)

@@ -540,7 +540,7 @@ namespace Recipes
         return CookbookManager.Instance.GetOrCreateCategory(a, b);
       // Unordered categories reuse an existing one with the same cleaned name in the target
       // cookbook if present. Otherwise the object is retargeted in place.
-      var ind = Stores.RecipeCategories.FindByName(StringExtensions.ToCleanText(a.Name), null, b);
+      var ind = Stores.RecipeCategories.FindCategory(StringExtensions.ToCleanText(a.Name), null, b);
       if (ind != null)
         return ind;
       a.CookbookUid = (b.IsDefault ? null : b.Uid);

@@ -29,7 +29,7 @@ public partial class RecipeGridPage : ViewBase {
 		lookup["Difficulty"] = new SortDescriptor<Recipe4, uint>() { SortingExpression = x => GetDifficultyUint(x) };
 		lookup["Rating"] = new SortDescriptor<Recipe4, long>() { SortingExpression = x => x.Rating };
 		lookup["Source"] = new SortDescriptor<Recipe4, string>() { SortingExpression = x => x.Source };
-		lookup["Ingredients"] = new SortDescriptor<Recipe4, string>() { SortingExpression = x => x.ConnectedIngredients };
+		lookup["Ingredients"] = new SortDescriptor<Recipe4, string>() { SortingExpression = x => x.Ingredients };
 		lookup["CookbookName"] = new SortDescriptor<Recipe4, string>() { SortingExpression = x => x.CookbookName };
 		lookup["Created"] = new SortDescriptor<Recipe4, DateTime?>() { SortingExpression = x => x.Created };
 
@@ -232,7 +232,7 @@ public partial class RecipeGridPage : ViewBase {
 
 		var result = MethodBodyRewriter.Instance.RewriteMethodBody(servings, true);
 
-		return result.ReturnValue?.Quantity?.ToDouble();
+		return result.Ingredient?.Quantity?.ToDouble();
 	}
 
 	internal static SortKey MakeSortKey(string text) {

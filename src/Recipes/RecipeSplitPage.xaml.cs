@@ -17,7 +17,7 @@ public partial class RecipeSplitPage : ViewBase {
 		base.ControlLoaded(sender, e);
 		// The handler is attached on every load, so loading the page twice subscribes
 		// CategorySelected twice.
-		CategoriesView.CookbookHost.CategorySelected += CategoryList.CategorySelected;
+		CategoriesView.CookbookHost.ItemSelected += CategoryList.CategorySelected;
 		// Restoring after the base load lets the saved split between the cookbook menu and the
 		// list override the 1:3 default from the XAML.
 		LayoutStateManager.Instance.RestoreColumnWidths(LayoutStateManager.Key.RecipesSplitViewState, ContentGrid);

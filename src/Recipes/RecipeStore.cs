@@ -285,7 +285,7 @@ public class RecipeStore : EntityRepository<Recipe4>
                 sql += ResourceStrings.Lookup(181710);
                 break;
             default:
-                sql += filter.Sort.ToOrderByClause();
+                sql += filter.Sort.Describe();
                 break;
         }
         return (sql, parameters);

@@ -90,7 +90,7 @@ public class SearchEditor
         search.ParsedRules = Criteria;
         search.SortOrder = SinceDate?.Encoded;
         Stores.Items.Save(search, true);
-        MessageBus.Instance.Publish(new ItemAssignment(search, isNew ? ListKind.Added : ListKind.Custom, true), typeof(SavedSearch));
+        MessageBus.Instance.Publish(new ItemAssignment(search, isNew ? ListKind.Shopping : ListKind.Custom, true), typeof(SavedSearch));
         // Identifier and baseline are set only after the store save, so a throwing save leaves the
         // editor unsaved.
         Identifier = search.Uid;

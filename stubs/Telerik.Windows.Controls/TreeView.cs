@@ -280,7 +280,7 @@ namespace Telerik.Windows.Controls
 		private TextBox editor;
 
 		public bool? IsChecked { get => (bool?)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
-		public bool IsInEditMode { get => (bool)GetValue(IsInEditModeProperty); private set => SetValue(IsInEditModeProperty, value); }
+		public bool IsInEditMode { get => (bool)GetValue(IsInEditModeProperty); set => SetValue(IsInEditModeProperty, value); }
 		public bool IsDragOver { get => (bool)GetValue(IsDragOverProperty); set => SetValue(IsDragOverProperty, value); }
 		/// <summary>False keeps this item out of in-place editing even in an editable tree.</summary>
 		public bool IsEditable { get => (bool)GetValue(IsEditableProperty); set => SetValue(IsEditableProperty, value); }
@@ -475,6 +475,9 @@ namespace Telerik.Windows.Controls
 
 namespace Telerik.Windows.Controls.TreeView
 {
+	/// <summary>The panel tree items are laid out on; its attached virtualization mode is the WPF one.</summary>
+	public class TreeViewPanel : VirtualizingStackPanel { }
+
 	/// <summary>What a tree drag carries (under Key): the dragged item and where it would drop.</summary>
 	public class TreeViewDragDropOptions
 	{
