@@ -377,12 +377,12 @@ public static class RecipeExtensions
         switch (b)
         {
             case RecipeColumn.Categories:
-                names = a.Select(x => Stores.RecipeCategories.FindByUid(x))
+                names = a.Select(x => Stores.RecipeCategories.FindByName(x))
                     .Where(x => x != null && x.Status != ResourceStrings.Lookup(63507))
                     .Select(x => x.DisplayName);
                 break;
             case RecipeColumn.Cookbooks:
-                names = a.Select(x => Stores.Cookbooks.FindByUid(x))
+                names = a.Select(x => Stores.Cookbooks.FindByName(x))
                     .Where(x => x != null && x.Status != ResourceStrings.Lookup(63529))
                     .Select(x => x.DisplayName);
                 break;

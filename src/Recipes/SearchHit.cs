@@ -1060,7 +1060,7 @@ namespace Recipes
 
                 if (RecipeUid != null)
                 {
-                    string recipeName = Stores.MealGroupService.FindByUid(RecipeUid)?.DisplayName;
+                    string recipeName = Stores.MealGroupService.GetRecipeByUid(RecipeUid)?.DisplayName;
                     if (recipeName != null)
                     {
                         retval = recipeName;

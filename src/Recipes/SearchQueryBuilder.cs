@@ -147,7 +147,7 @@ public class SearchQueryBuilder
 
     private string CompileText(Condition condition, string column)
     {
-        string text = condition.Value.ibf;
+        string text = condition.Value.TextOrEmpty;
         // Blank text makes the condition a fixed fragment, except for Quick and Spicy, which
         // ignore the text and test only the column.
         if (string.IsNullOrWhiteSpace(text) && condition.Comparison != RecipeFilterFlags.Quick && condition.Comparison != RecipeFilterFlags.Spicy)
@@ -185,21 +185,21 @@ public class SearchQueryBuilder
         {
             case RecipeFilterFlags.Baked:
                 // Each comparison adds exactly one parameter from the single numeric value.
-                return column + ResourceStrings.Lookup(2647) + AddParameter(condition.Value.ibg);
+                return column + ResourceStrings.Lookup(2647) + AddParameter(condition.Value.PrimaryNumber);
             case RecipeFilterFlags.Grilled:
-                return column + ResourceStrings.Lookup(2637) + AddParameter(condition.Value.ibg);
+                return column + ResourceStrings.Lookup(2637) + AddParameter(condition.Value.PrimaryNumber);
             case RecipeFilterFlags.Soup:
-                return column + ResourceStrings.Lookup(2630) + AddParameter(condition.Value.ibg);
+                return column + ResourceStrings.Lookup(2630) + AddParameter(condition.Value.PrimaryNumber);
             case RecipeFilterFlags.Salad:
-                return column + ResourceStrings.Lookup(2626) + AddParameter(condition.Value.ibg);
+                return column + ResourceStrings.Lookup(2626) + AddParameter(condition.Value.PrimaryNumber);
             case RecipeFilterFlags.Dessert:
-                return column + ResourceStrings.Lookup(2686) + AddParameter(condition.Value.ibg);
+                return column + ResourceStrings.Lookup(2686) + AddParameter(condition.Value.PrimaryNumber);
             case RecipeFilterFlags.Breakfast:
-                return column + ResourceStrings.Lookup(2683) + AddParameter(condition.Value.ibg);
+                return column + ResourceStrings.Lookup(2683) + AddParameter(condition.Value.PrimaryNumber);
             case RecipeFilterFlags.Drink:
                 // Drink is a range test: the minimum and the maximum each get their own parameter,
                 // and both bounds are tested against the same column.
-                var (min, max) = condition.Value.ibh;
+                var (min, max) = condition.Value.RangeBounds;
                 return $"{column}{ResourceStrings.Lookup(2686)}{AddParameter(min)}{ResourceStrings.Lookup(2676)}{column}{ResourceStrings.Lookup(2683)}{AddParameter(max)}";
             default:
                 return ResourceStrings.Lookup(1896);
@@ -210,7 +210,7 @@ public class SearchQueryBuilder
     {
         // The servings value is read before the switch, so it is read even for the Drink case,
         // which uses the range instead.
-        double value = condition.Value.ibg;
+        double value = condition.Value.PrimaryNumber;
         switch (condition.Comparison)
         {
             case RecipeFilterFlags.Baked:
@@ -228,7 +228,7 @@ public class SearchQueryBuilder
             case RecipeFilterFlags.Breakfast:
                 return ResourceStrings.Lookup(7469) + AddParameter(value);
             case RecipeFilterFlags.Drink:
-                var (min, max) = condition.Value.ibh;
+                var (min, max) = condition.Value.RangeBounds;
                 return $"{ResourceStrings.Lookup(7849)}{ResourceStrings.Lookup(7506)}{AddParameter(min)}{ResourceStrings.Lookup(7688)}{ResourceStrings.Lookup(1892)}{ResourceStrings.Lookup(1997)}{AddParameter(max)}";
             default:
                 return ResourceStrings.Lookup(7634);
@@ -294,28 +294,28 @@ public class SearchQueryBuilder
             case RecipeFilterFlags.Beef:
             {
                 // An empty name list yields a fixed fragment before the filter is called.
-                if (condition.Value.ibi.Count == 0)
+                if (condition.Value.ItemsOrEmpty.Count == 0)
                     return ResourceStrings.Lookup(12073);
                 // When the names expand to no categories the fixed fallback is returned.
-                var categories = CategoryFilter(condition.Value.ibi);
+                var categories = CategoryFilter(condition.Value.ItemsOrEmpty);
                 if (categories.Count != 0)
                     return CategoriesExists(categories);
                 return ResourceStrings.Lookup(11525);
             }
             case RecipeFilterFlags.Pork:
             {
-                if (condition.Value.ibi.Count == 0)
+                if (condition.Value.ItemsOrEmpty.Count == 0)
                     return ResourceStrings.Lookup(12073);
                 // Each name is expanded and tested separately, so one name that expands to nothing
                 // does not empty the whole test.
-                var labels = condition.Value.ibi.Select(CompileCategoryLabel);
+                var labels = condition.Value.ItemsOrEmpty.Select(CompileCategoryLabel);
                 return string.Join(ResourceStrings.Lookup(11573), labels.Select(label => ResourceStrings.Lookup(61932) + label + ResourceStrings.Lookup(61930)));
             }
             case RecipeFilterFlags.Eggs:
             {
                 // Unlike Beef, an empty name list is passed to the filter here, and an empty
                 // result gives the fixed fragment.
-                var categories = CategoryFilter(condition.Value.ibi);
+                var categories = CategoryFilter(condition.Value.ItemsOrEmpty);
                 if (categories.Count != 0)
                     return ResourceStrings.Lookup(12076) + CategoriesExists(categories);
                 return ResourceStrings.Lookup(12073);
@@ -355,7 +355,7 @@ public class SearchQueryBuilder
     {
         // Identifiers that do not resolve, or whose cookbook has the excluded status, are dropped
         // silently; an input of only such identifiers behaves like an empty one.
-        var cookbooks = condition.Value.ibi
+        var cookbooks = condition.Value.ItemsOrEmpty
             .Select(ResolveCookbook)
             .Where(cookbook => cookbook != null && cookbook.Status != ResourceStrings.Lookup(61928))
             .ToList();

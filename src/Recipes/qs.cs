@@ -273,7 +273,7 @@ namespace Recipes
 				}
 				else
 				{
-					RecipeCategory category = Stores.RecipeCategories.FindByUid(id);
+					RecipeCategory category = Stores.RecipeCategories.FindByName(id);
 					// A category is skipped when its status matches the looked-up value, or when
 					// it belongs to a different cookbook than the view. The selection then falls
 					// back to the All filter.

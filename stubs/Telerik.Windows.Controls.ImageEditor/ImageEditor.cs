@@ -20,8 +20,8 @@ namespace Telerik.Windows.Media.Imaging
 	/// <summary>An editable bitmap.</summary>
 	public class RadBitmap
 	{
-		public RadBitmap(BitmapSource source) { Bitmap = source; }
-		public BitmapSource Bitmap { get; }
+		public RadBitmap(BitmapSource source) { Bitmap = source as WriteableBitmap ?? new WriteableBitmap(source); }
+		public WriteableBitmap Bitmap { get; }
 		public int Width => Bitmap?.PixelWidth ?? 0;
 		public int Height => Bitmap?.PixelHeight ?? 0;
 	}

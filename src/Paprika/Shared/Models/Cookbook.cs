@@ -92,7 +92,7 @@ namespace Paprika.Shared.Models {
 
         public string DisplayName {
             get {
-                if (Name == Strings.Default_Cookbook)
+                if (Name == ResourceStrings.Lookup(6958))
                     return Strings.MyCookbook;
                 else
                     return Name ?? "";
@@ -150,12 +150,12 @@ namespace Paprika.Shared.Models {
                 return;
             }
 
-            Stores.Cookbooks.TruncateSharedInfo(this);
+            Stores.Cookbooks.Sync(this);
             Stores.Cookbooks.Delete(this);
         }
 
         private void DeleteRecipes() {
-            List<Recipe4> recipes = Stores.MealGroupService.FetchRecipesInCookbook(this).ToList();
+            List<Recipe4> recipes = Stores.MealGroupService.GetRecipesInCookbook(this).ToList();
             // Only creates or fetches the default cookbook when there are recipes to move.
             if (recipes.Count > 0) {
                 CookbookManager.Instance.ReassignToCookbook(recipes, CookbookManager.Instance.GetOrCreateDefaultCookbook(), true);
