@@ -27,13 +27,13 @@ public class CookbookFilter : EntityFilter
     {
         get
         {
-            // Name sorts by name, then order flag; ByOrder sorts the other way round. Anything
+            // Name sorts by name, then order flag; Id sorts the other way round. Anything
             // else returns null.
             switch (SortKey)
             {
                 case ItemGrouping.Name:
                     return new CompositeSortComparer(new IComparer<object>[] {new StringSortComparer<Paprika.Shared.Models.Cookbook>(x => x.Name, true), new LongSortComparer<Paprika.Shared.Models.Cookbook>(x => x.OrderFlag, true)});
-                case ItemGrouping.ByOrder:
+                case ItemGrouping.Id:
                     return new CompositeSortComparer(new IComparer<object>[] {new LongSortComparer<Paprika.Shared.Models.Cookbook>(x => x.OrderFlag, true), new StringSortComparer<Paprika.Shared.Models.Cookbook>(x => x.Name, true)});
             }
 

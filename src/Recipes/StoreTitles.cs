@@ -11,7 +11,7 @@ public static class StoreTitles
         {
             case ItemGrouping.Name:
                 return Strings.Name;
-            case ItemGrouping.ByOrder:
+            case ItemGrouping.Id:
                 return Strings.SendSuccessText;
         }
 
