@@ -60,7 +60,7 @@ namespace Recipes {
          // The text fields are copied into Document first so that the validity check sees what the
          // cook typed.
          UpdateRecipeFromTextFields();
-         if (!Document.IsValid) {
+         if (!Document.HasBasicInfo) {
             // An invalid recipe returns Active without showing the dialog.
             return ItemState.Active; //no need to prompt if it's not valid.
          }
@@ -83,7 +83,7 @@ namespace Recipes {
          // The fields are pushed into Document before Update, and then reloaded so the form shows
          // the updated state.
          UpdateRecipeFromTextFields();
-         Document.Update(Data, r);
+         Document.ApplyImport(Data, r);
          UpdateFields();
       }
       public void ClearForm() {

@@ -966,7 +966,7 @@ namespace Recipes
       Data.CookTime = MergeText(Data.CookTime, b.CookTime, replace);
       Data.TotalTime = MergeText(Data.TotalTime, b.TotalTime, replace);
       Data.Servings = MergeText(Data.Servings, b.Servings, replace);
-      Data.Ingredients = MergeLines(Data.Ingredients, b.Ingredients, " ", replace);
+      Data.Ingredients = MergeLines(Data.Ingredients, b.Ingredients, Environment.NewLine, replace);
       Data.Directions = MergeLines(Data.Directions, b.Instructions, Environment.NewLine, replace);
     }
 

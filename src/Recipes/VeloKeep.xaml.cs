@@ -405,8 +405,8 @@ namespace Recipes
             this.PhotoMenu.Items.Clear();
             foreach (PhotoViewModel photo in ViewModel.VisiblePhotos)
             {
-                // A photo is shown as checked when its ird matches the album's inf value.
-                bool isChecked = photo.Info.ird == ViewModel.Source.Album.inf;
+                // A photo is shown as checked when it is the recipe's large photo.
+                bool isChecked = photo.Info.FileName == ViewModel.Source.Data.PhotoLarge;
                 ContextMenuExtensions.AddMenuItem(this.PhotoMenu, photo.Name, null, photo, false, isChecked, photo.IsDownloaded);
             }
         }
