@@ -66,7 +66,7 @@ internal class PhotoFileDialog
                             // Only a locally created editor is marked dirty; a caller-supplied
                             // album is left untouched.
                             editor?.MarkCookbookDirty();
-                            MessageDialogs.ShowAlert(Strings.CookbookDeleteText);
+                            MessageDialogs.ShowAlert(Strings.CookbookDeleteText, null);
                             return;
                         }
 

@@ -43,7 +43,7 @@ public partial class RecipeListWithMenuControl : RecipeListView
     private void OnApplyCategoryClicked(object sender, RoutedEventArgs e)
     {
         var recipe = ContextMenuExtensions.GetClickedDataContext<RadListBoxItem>(this.CategoryContextMenu) as Recipe4;
-        this.ParentHost?.SelectRecipe(recipe);
+        this.ParentHost?.ApplyRecipeAsync(recipe);
     }
 
     /// <summary>
@@ -53,7 +53,7 @@ public partial class RecipeListWithMenuControl : RecipeListView
     {
         var recipe = RoutedEventArgsExtensions.GetDataContextOfType<RadListBoxItem>(e) as Recipe4;
         if (recipe is not null) {
-            this.ParentHost?.SelectRecipe(recipe);
+            this.ParentHost?.ApplyRecipeAsync(recipe);
         }
     }
 }
