@@ -289,7 +289,7 @@ public static class CategoryUtils
         // reads.
         foreach (var category in (categories ?? Enumerable.Empty<RecipeCategory>()).Where(IsUnordered).ToList())
         {
-            category.OrderFlag = Stores.RecipeCategories.NextOrderFlag();
+            category.OrderFlag = Stores.RecipeCategories.NextId();
             Stores.RecipeCategories.Save(category, true);
             MessageBus.Instance.Publish(new ItemAssignment(category, ListKind.Shopping, true), typeof(RecipeCategory));
             count++;

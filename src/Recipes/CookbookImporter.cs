@@ -48,7 +48,7 @@ internal class CookbookImporter : JsonRecipeParser
 		// The limit is checked once for the whole batch before anything is written. Duplicate uids
 		// and recipes already stored are not counted.
 		CheckLimit(CountNewRecipes(recipeUids.Select((JToken token) => (string)token)));
-		Cookbook cookbook = Stores.Cookbooks.FindByUid(source.Cookbook.SharedUid);
+		Cookbook cookbook = Stores.Cookbooks.FindByName(source.Cookbook.SharedUid);
 		if (cookbook == null)
 		{
 			cookbook = new Cookbook
@@ -89,7 +89,7 @@ internal class CookbookImporter : JsonRecipeParser
 			{
 				continue;
 			}
-			RecipeCategory category = Stores.RecipeCategories.FindByUid(categoryUid);
+			RecipeCategory category = Stores.RecipeCategories.FindByName(categoryUid);
 			// Categories already present and not in that status are announced with a different
 			// ListKind than new or revived ones. The kind is decided before a new object is
 			// created.
@@ -216,7 +216,7 @@ internal class CookbookImporter : JsonRecipeParser
 					string categoryUid = (string)token;
 					if (categoryUid != null && categories.TryGetValue(categoryUid, out var category))
 					{
-						Stores.MealGroupService.AddCategory(recipe, category.Uid);
+						Stores.MealGroupService.SetRecipeField(recipe, category.Uid);
 					}
 				}
 			}

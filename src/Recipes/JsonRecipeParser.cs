@@ -453,7 +453,7 @@ public class JsonRecipeParser : RecipeImporter
 
         // An existing cookbook is reused as stored; name and order from the JSON apply only when
         // it is created.
-        var existing = Stores.Cookbooks.FindByUid(cookbookUid);
+        var existing = Stores.Cookbooks.FindByName(cookbookUid);
         if (existing != null)
             return existing;
 

@@ -169,7 +169,7 @@ namespace Recipes
 				}
 				if (this.Entry.RecipeUid != null)
 				{
-					this.SelectedRecipe = Stores.MealGroupService.GetRecipe(this.Entry.RecipeUid);
+					this.SelectedRecipe = Stores.MealGroupService.GetRecipeByUid(this.Entry.RecipeUid);
 					this.RecipeButton.Content = ((this.SelectedRecipe != null) ? this.SelectedRecipe.DisplayName : null);
 					this.MealTypeCombo.Text = this.Entry.Scale;
 				}

@@ -59,7 +59,7 @@ namespace Recipes {
             get {
                 // The group is looked up once and cached. A null result is not cached, so an
                 // ungrouped meal or a failed lookup repeats the check on every read.
-                return this.group ?? (this.group = IsUngrouped ? null : Stores.MealGroupService.GetByUid(this.Meal.RecipeUid));
+                return this.group ?? (this.group = IsUngrouped ? null : Stores.MealGroupService.GetRecipeByUid(this.Meal.RecipeUid));
             }
         }
 

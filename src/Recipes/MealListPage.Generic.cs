@@ -167,13 +167,13 @@ public abstract class MealListPage<T> : ViewBase<T>, IMealPlanView where T : Boo
     protected void PushNotesToRecipe(MealPlanEntry? meal)
     {
         if (meal is not null && meal.RecipeUid is not null) {
-            var recipe = Stores.MealGroupService.FindByUid(meal.RecipeUid);
+            var recipe = Stores.MealGroupService.GetRecipeByUid(meal.RecipeUid);
             if (recipe is not null) {
                 if (!String.IsNullOrEmpty(meal.Scale)) {
                     recipe.Scale = meal.Scale;
                 }
 
-                this.ParentHost?.SelectRecipe(recipe);
+                this.ParentHost?.ApplyRecipeAsync(recipe);
             }
         }
     }

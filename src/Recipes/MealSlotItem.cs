@@ -87,7 +87,7 @@ public class MealSlotItem : BoolSortComparer, IHighlightable, IStepDescriptor
         {
             // Loaded once on first access; for custom entries or a missing recipe it stays null
             // and the lookup runs again on each access.
-            return this._recipe ?? (this._recipe = this.IsCustom ? null : Stores.MealGroupService.GetRecipe(this.Meal.RecipeUid));
+            return this._recipe ?? (this._recipe = this.IsCustom ? null : Stores.MealGroupService.GetRecipeByUid(this.Meal.RecipeUid));
         }
     }
 }

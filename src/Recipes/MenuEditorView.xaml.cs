@@ -386,7 +386,7 @@ namespace Recipes
         {
             if (day != null && day.RecipeUid != null)
             {
-                Recipe4? recipe = Stores.MealGroupService.Find(day.RecipeUid);
+                Recipe4? recipe = Stores.MealGroupService.GetRecipeByUid(day.RecipeUid);
 
                 if (recipe != null)
                 {
@@ -396,7 +396,7 @@ namespace Recipes
                     {
                         recipe.Scale = day.Scale;
                     }
-                    ParentHost?.OpenRecipe(recipe);
+                    ParentHost?.ApplyRecipeAsync(recipe);
                 }
             }
         }

@@ -128,7 +128,7 @@ namespace Recipes
             SessionState settings = SessionState.AppSettings;
             // The sync email is only consulted in debug sessions; otherwise ownership comes from
             // the stored address alone.
-            return Notice.Create(kind, currentEmail, EmailAddress.Stored, settings.IsDebug ? settings.SyncEmail : null, DateHelper.ParseDate(AppSettings2.LastSyncedDate2), Stores.MealGroupService.CountUnsynced());
+            return Notice.Create(kind, currentEmail, EmailAddress.Stored, settings.IsDebug ? settings.SyncEmail : null, DateHelper.ParseDate(AppSettings2.LastSyncedDate2), Stores.MealGroupService.CountPendingRecipes());
         }
 
         public static HighlightedEmail CreateReminder(bool suppressed, EmailAddress signedIn, int count)
@@ -151,7 +151,7 @@ namespace Recipes
             {
                 return null;
             }
-            return Notice.CreateReminder(false, stored, Stores.MealGroupService.CountUnsynced());
+            return Notice.CreateReminder(false, stored, Stores.MealGroupService.CountPendingRecipes());
         }
     }
 }

@@ -509,7 +509,7 @@ public partial class RecipeEditorWindow : DialogWindow {
         // Uids that don't resolve, and categories whose Status matches the looked-up string, are
         // dropped. No remaining categories gives RecipeFilter2.All, one gives that single
         // category, and more than one gives the list.
-        List<RecipeCategory> categories = uids.Select(uid => Stores.RecipeCategories.kfb(uid)).Where(category => category != null && category.Status != ResourceStrings.Lookup(68142)).ToList();
+        List<RecipeCategory> categories = uids.Select(uid => Stores.RecipeCategories.FindByName(uid)).Where(category => category != null && category.Status != ResourceStrings.Lookup(68142)).ToList();
         if (categories.Count == 0) {
             return RecipeFilter2.All;
         }

@@ -197,7 +197,7 @@ namespace Recipes {
         protected RecipeCategory AssignCategory(string name, Recipe4 recipe, Paprika.Shared.Models.Cookbook cookbook) {
             RecipeCategory category = this.GetOrCreateCategory(name, cookbook);
             if (category != null) {
-                Stores.MealGroupService.AddCategory(recipe, category.Uid);
+                Stores.MealGroupService.SetRecipeField(recipe, category.Uid);
             }
             return category;
         }
@@ -213,7 +213,7 @@ namespace Recipes {
             }
             Paprika.Shared.Models.Cookbook cookbook;
             if (!this.cookbooksByUid.TryGetValue(cookbookUid, out cookbook)) {
-                cookbook = Stores.Cookbooks.FindByUid(cookbookUid) ?? this.DefaultCookbook;
+                cookbook = Stores.Cookbooks.FindByName(cookbookUid) ?? this.DefaultCookbook;
                 this.cookbooksByUid[cookbookUid] = cookbook;
             }
             return cookbook;

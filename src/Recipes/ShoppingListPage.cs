@@ -132,7 +132,7 @@ namespace Recipes
                     // not found, the entry adds nothing.
                     if (menuItem.RecipeUid != null)
                     {
-                        Recipe4 recipe = Stores.MealGroupService.FindByKey(menuItem.RecipeUid);
+                        Recipe4 recipe = Stores.MealGroupService.GetRecipeByUid(menuItem.RecipeUid);
                         if (recipe != null)
                         {
                             foreach (string ing in recipe.ParseIngredientLines(menuItem.Scale))
@@ -154,7 +154,7 @@ namespace Recipes
                 {
                     if (itemList.RecipeUid != null)
                     {
-                        Recipe4 recipe = Stores.MealGroupService.FindByKey(itemList.RecipeUid);
+                        Recipe4 recipe = Stores.MealGroupService.GetRecipeByUid(itemList.RecipeUid);
                         if (recipe != null)
                         {
                             foreach (string ing in recipe.ParseIngredientLines(itemList.Scale))

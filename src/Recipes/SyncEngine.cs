@@ -225,7 +225,7 @@ internal class SyncEngine
       using (ProfileScope ofSubSync = Profiler.Begin2(ResourceStrings.Lookup(41382), section))
       {
         JArray remoteRecipes = ApiClient.Instance.GetGroceries();
-        List<Recipe4> localRecipes = Stores.MealGroupService.ListAllRecipes();
+        List<Recipe4> localRecipes = Stores.MealGroupService.GetAllRecipes();
         // A later duplicate Uid in the local list overwrites the earlier entry, so only the last
         // one is merged.
         Dictionary<string, Recipe4> recipesByUid = new Dictionary<string, Recipe4>(localRecipes.Count);
@@ -399,7 +399,7 @@ internal class SyncEngine
       recipe.PhotoIsDownloaded = false;
       recipe.PhotoIsUploaded = false;
     }
-    HashSet<string> currentCategories = new HashSet<string>(Stores.MealGroupService.GetCategoryUids(recipe));
+    HashSet<string> currentCategories = new HashSet<string>(Stores.MealGroupService.GetRecipeCategories(recipe));
     // The remote record must carry this key. A missing key makes details[...] null, and ToObject
     // would then throw.
     HashSet<string> remoteCategories = new HashSet<string>(details[ResourceStrings.Lookup(50504)].ToObject<List<string>>());
@@ -408,9 +408,9 @@ internal class SyncEngine
     if (currentCategories != remoteCategories)
     {
       foreach (string categoryUid in currentCategories.Except(remoteCategories))
-        Stores.MealGroupService.RemoveCategory(recipe, categoryUid);
+        Stores.MealGroupService.SetRecipeValue(recipe, categoryUid);
       foreach (string categoryUid in remoteCategories.Except(currentCategories))
-        Stores.MealGroupService.AddCategory(recipe, categoryUid);
+        Stores.MealGroupService.SetRecipeField(recipe, categoryUid);
     }
     string cookbookUid = (string) details[ResourceStrings.Lookup(50550)];
     if (cookbookUid != null)

@@ -105,7 +105,7 @@ public partial class MealSlotDialog : DialogWindow
 
             if (this.Meal.RecipeUid != null)
             {
-                this.Recipe = Stores.MealGroupService.GetRecipe(this.Meal.RecipeUid);
+                this.Recipe = Stores.MealGroupService.GetRecipeByUid(this.Meal.RecipeUid);
                 this.PickRecipeButton.Content = this.Recipe?.DisplayName;
                 this.PortionCombo.Text = this.Meal.Scale;
             }
