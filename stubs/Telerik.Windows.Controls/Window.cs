@@ -47,6 +47,8 @@ namespace Telerik.Windows.Controls
 		/// <summary>The window (or control inside one) this window stays above.</summary>
 		public ContentControl Owner { get; set; }
 		public bool? DialogResult { get; set; }
+		public bool HideMinimizeButton { get; set; }
+		public bool HideMaximizeButton { get; set; }
 		public bool IsOpen => host != null;
 
 		public event EventHandler<WindowClosedEventArgs> Closed;
