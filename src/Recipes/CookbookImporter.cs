@@ -253,7 +253,7 @@ internal class CookbookImporter : JsonRecipeParser
 				TraceLog.LogError(ResourceStrings.Lookup(14287) + recipe.Uid);
 				continue;
 			}
-			RecipePhoto photo = Stores.PhotoMapper.FindByUid(uid);
+			RecipePhoto photo = Stores.PhotoMapper.FindByName(uid);
 			if (photo != null)
 			{
 				UpdatePhoto(photo, token, orderFlag);

@@ -334,7 +334,7 @@ public class JsonRecipeParser : RecipeImporter
                 // The file name without extension is the photo uid, for example "ab12.jpg" becomes
                 // "ab12".
                 var imageUid = System.IO.Path.GetFileNameWithoutExtension(fileName);
-                var persistedPhoto = Stores.PhotoMapper.FindByUid(imageUid);
+                var persistedPhoto = Stores.PhotoMapper.FindByName(imageUid);
                 if (persistedPhoto != null)
                 {
                     // Update photo, since it exists in db
