@@ -41,7 +41,7 @@ namespace Recipes
         {
             get
             {
-                if (this.Kind != Visibility2.Visible)
+                if (this.Kind != Visibility2.Shown)
                 {
                     return Strings.QuickShareText;
                 }
@@ -52,7 +52,7 @@ namespace Recipes
         {
             get
             {
-                if (this.Kind != Visibility2.Visible || this.Recipient == null)
+                if (this.Kind != Visibility2.Shown || this.Recipient == null)
                 {
                     return null;
                 }
@@ -102,7 +102,7 @@ namespace Recipes
             {
                 paragraphs.Add(String.Format(Strings.SearchHintText, count));
             }
-            if (kind == Visibility2.Visible)
+            if (kind == Visibility2.Shown)
             {
                 paragraphs.Add(Notice.Labeled(Strings.SearchHistoryText, current));
                 // With a known owner the closing advice differs from the case where ownership is

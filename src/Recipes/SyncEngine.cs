@@ -310,7 +310,7 @@ internal class SyncEngine
             recipe.PhotoIsUploaded = true;
           // Overrides are cleared and the change announced only when the store reports the record
           // still exists.
-          if (Stores.MealGroupService.Exists(recipe, uploaded))
+          if (Stores.MealGroupService.DeleteRecipe(recipe, uploaded))
           {
             Stores.Settings.DeleteUnlockedSetting(recipe.Uid);
             MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Custom, true), typeof(Recipe4));
@@ -512,7 +512,7 @@ internal class SyncEngine
           photo.IsSynced = true;
           if (uploaded)
             photo.IsUploaded = true;
-          if (Stores.PhotoMapper.Exists(photo, uploaded))
+          if (Stores.PhotoMapper.FindWithFlag(photo, uploaded))
             MessageBus.Instance.Publish(new ItemAssignment(photo, ListKind.Custom, true), typeof(RecipePhoto));
         }
         else if (photo.Status == ResourceStrings.Lookup(62300))
