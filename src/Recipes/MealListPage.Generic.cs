@@ -173,7 +173,7 @@ public abstract class MealListPage<T> : ViewBase<T>, IMealPlanView where T : Boo
                     recipe.Scale = meal.Scale;
                 }
 
-                this.ParentHost?.SelectRecipe(recipe);
+                this.ParentHost?.ApplyRecipeAsync(recipe);
             }
         }
     }

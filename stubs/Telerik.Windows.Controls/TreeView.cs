@@ -504,6 +504,9 @@ namespace Telerik.Windows.Controls
 
 namespace Telerik.Windows.Controls.TreeView
 {
+	/// <summary>The panel tree items are laid out on; its attached virtualization mode is the WPF one.</summary>
+	public class TreeViewPanel : VirtualizingStackPanel { }
+
 	/// <summary>What a tree drag carries (under Key): the dragged item and where it would drop.</summary>
 	public class TreeViewDragDropOptions
 	{
