@@ -396,7 +396,7 @@ namespace Recipes
                     {
                         recipe.Scale = day.Scale;
                     }
-                    ParentHost?.OpenRecipe(recipe);
+                    ParentHost?.ApplyRecipeAsync(recipe);
                 }
             }
         }

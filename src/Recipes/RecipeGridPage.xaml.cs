@@ -29,7 +29,7 @@ public partial class RecipeGridPage : ViewBase {
 		lookup["Difficulty"] = new SortDescriptor<Recipe4, uint>() { SortingExpression = x => GetDifficultyUint(x) };
 		lookup["Rating"] = new SortDescriptor<Recipe4, long>() { SortingExpression = x => x.Rating };
 		lookup["Source"] = new SortDescriptor<Recipe4, string>() { SortingExpression = x => x.Source };
-		lookup["Ingredients"] = new SortDescriptor<Recipe4, string>() { SortingExpression = x => x.ConnectedIngredients };
+		lookup["Ingredients"] = new SortDescriptor<Recipe4, string>() { SortingExpression = x => x.Ingredients };
 		lookup["CookbookName"] = new SortDescriptor<Recipe4, string>() { SortingExpression = x => x.CookbookName };
 		lookup["Created"] = new SortDescriptor<Recipe4, DateTime?>() { SortingExpression = x => x.Created };
 
@@ -103,7 +103,7 @@ public partial class RecipeGridPage : ViewBase {
 	internal static void SaveRecipe(Recipe4 edited) {
 		// Loads the stored copy and copies onto it only the columns editable in the grid, so other
 		// stored fields stay untouched.
-		Recipe4 recipeToSave = Stores.MealGroupService.GetRecipeById(edited.Id);
+		Recipe4 recipeToSave = Stores.MealGroupService.GetById(edited.Id);
 
 		recipeToSave.Name = edited.Name;
 		recipeToSave.PrepTime = edited.PrepTime;
@@ -117,7 +117,7 @@ public partial class RecipeGridPage : ViewBase {
 		// and cook time is reconciled in one pass.
 		recipeToSave.NormalizeTimes();
 
-		Stores.MealGroupService.UpsertRecipe(recipeToSave, true);
+		Stores.MealGroupService.Save(recipeToSave, true);
 
 		MessageBus.Instance.Publish(new ItemAssignment(recipeToSave, ListKind.Custom, true), typeof(Recipe4));
 	}
@@ -134,7 +134,7 @@ public partial class RecipeGridPage : ViewBase {
 			if(RecipeGrid.CurrentCell != null)
 				RecipeGrid.CurrentCell.IsCurrent = false;
 
-			ParentHost?.SelectRecipe(recipe);
+			ParentHost?.ApplyRecipeAsync(recipe);
 		}
 	}
 
@@ -147,10 +147,10 @@ public partial class RecipeGridPage : ViewBase {
 		if(sender is DragReorderBehavior rating)
 			if(rating.DataContext is Recipe4 recipe)
 				if(e.OldValue != e.NewValue) {
-					Recipe4 recipeToSave = Stores.MealGroupService.GetRecipeById(recipe.Id);
+					Recipe4 recipeToSave = Stores.MealGroupService.GetById(recipe.Id);
 					// The double rating is truncated to a whole number, so 3.7 is stored as 3.
 					recipeToSave.Rating = (long)e.NewValue;
-					Stores.MealGroupService.UpsertRecipe(recipeToSave, true);
+					Stores.MealGroupService.Save(recipeToSave, true);
 
 					MessageBus.Instance.Publish(new ItemAssignment(recipeToSave, ListKind.Custom, true), typeof(Recipe4));
 				}
@@ -232,7 +232,7 @@ public partial class RecipeGridPage : ViewBase {
 
 		var result = MethodBodyRewriter.Instance.RewriteMethodBody(servings, true);
 
-		return result.ReturnValue?.Quantity?.ToDouble();
+		return result.Ingredient?.Quantity?.ToDouble();
 	}
 
 	internal static SortKey MakeSortKey(string text) {
