@@ -22,7 +22,7 @@ namespace Recipes
         /// </summary>
         protected override void PerformLoad()
         {
-            IEnumerable<Cookbook> results = Stores.Cookbooks.FetchCookbooks(Filter);
+            IEnumerable<Cookbook> results = Stores.Cookbooks.Query(Filter);
             NameSortKind<Cookbook> collection = new(Filter);
             collection.ProcessResults(results);
             Collection = collection;
@@ -34,9 +34,9 @@ namespace Recipes
             newCookbook.Name = Strings.NewCookbook;
             // The order flag is taken from the store before the first save, so the new cookbook
             // already has a position in manual order.
-            newCookbook.OrderFlag = Stores.Cookbooks.GetTopOrderFlag();
+            newCookbook.OrderFlag = Stores.Cookbooks.NextId();
             newCookbook.Created = DateTimeExtensions.TruncateToSecond(DateTime.Now);
-            Stores.Cookbooks.UpdateCookbook(newCookbook, true);
+            Stores.Cookbooks.Save(newCookbook, true);
             MessageBus.Instance.Publish(new ItemAssignment(newCookbook, ListKind.Shopping, false), typeof(Cookbook));
             // CheckViewItem starts an inline rename when this cookbook's tree item is prepared,
             // and CheckEditStatus clears it afterwards.
@@ -55,9 +55,9 @@ namespace Recipes
             AutomationExtensions.SetAutomationId(RenameMenuItem, ResourceStrings.Lookup(97487));
             AutomationExtensions.SetAutomationId(EditMenuItem, ResourceStrings.Lookup(97526));
             // The reorder menu acts only while IsManualOrder holds, and it saves each cookbook it
-            // changes through UpdateCookbook.
+            // changes through Save.
             ReorderMenu.AttachContextMenu<Cookbook>(CookbookTree, ContextMenu, GetCollection,
-                cookbook => Stores.Cookbooks.UpdateCookbook(cookbook, true), IsManualOrder);
+                cookbook => Stores.Cookbooks.Save(cookbook, true), IsManualOrder);
         }
 
         protected override void ControlLoaded(object sender, RoutedEventArgs e)
@@ -95,7 +95,7 @@ namespace Recipes
         {
             if (e.NewValue is Cookbook currentCookbook)
             {
-                Stores.Cookbooks.UpdateCookbook(currentCookbook, true);
+                Stores.Cookbooks.Save(currentCookbook, true);
                 MessageBus.Instance.Publish(new ItemAssignment(currentCookbook, ListKind.Custom, true), typeof(Cookbook));
             }
 
@@ -255,7 +255,7 @@ namespace Recipes
                 {
                     Cookbook cookbook = items[i] as Cookbook;
                     cookbook.OrderFlag = i;
-                    Stores.Cookbooks.UpdateCookbook(cookbook, true);
+                    Stores.Cookbooks.Save(cookbook, true);
                 }
             }
 

@@ -94,20 +94,20 @@ namespace Recipes
             }
         }
         /// <summary>
-        /// Accepts only the three exact, case-sensitive spellings with no separators. Anything
-        /// else, including null or empty, yields Start, so parsing never throws.
+        /// Accepts only the three exact, case-sensitive spellings GetName writes. Anything else,
+        /// including null or empty, yields Start, so parsing never throws.
         /// </summary>
         public static TimerAction ParseExportFormat(string value)
         {
-            if (value == "NameRatingCategories")
+            if (value == "Name,Rating,Categories")
             {
                 return TimerAction.Start;
             }
-            if (value == "NameRatingSource")
+            if (value == "Name,Rating,Source")
             {
                 return TimerAction.Pause;
             }
-            if (value == "NameCategoriesSource")
+            if (value == "Name,Categories,Source")
             {
                 return TimerAction.Stop;
             }

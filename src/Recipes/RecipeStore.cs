@@ -127,19 +127,6 @@ public class RecipeStore : EntityRepository<Recipe4>
         return Database.QueryScalar<long>(sql, parameters) > 0;
     }
 
-    /// <summary>
-    /// Recipes created since midnight, counted against the free daily limit.
-    /// </summary>
-    public int GetTodayCount()
-    {
-        var sql = "SELECT COUNT(*) FROM " + tableName + " WHERE created >= @today";
-        var parameters = new Dictionary<string, object>
-        {
-            { "today", DateTime.Today }
-        };
-        return Database.QueryScalar<int>(sql, parameters);
-    }
-
     public string GetRecipeUidById(long id)
     {
         var sql = ResourceStrings.Lookup(119809);

@@ -18,6 +18,12 @@ using Telerik.Windows.Data;
 
 namespace Telerik.Windows.Data
 {
+	/// <summary>A group of a grouped view and its items.</summary>
+	public interface IGroup
+	{
+		IEnumerable Items { get; }
+	}
+
 	public interface ISortDescriptor
 	{
 		ListSortDirection SortDirection { get; set; }

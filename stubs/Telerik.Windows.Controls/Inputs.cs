@@ -186,6 +186,13 @@ namespace Telerik.Windows.Controls
 		public static readonly RoutedEvent SelectionChangedEvent = EventManager.RegisterRoutedEvent(nameof(SelectionChanged), RoutingStrategy.Bubble, typeof(SelectionChangedEventHandler), typeof(RadCalendar));
 		public event SelectionChangedEventHandler SelectionChanged { add => AddHandler(SelectionChangedEvent, value); remove => RemoveHandler(SelectionChangedEvent, value); }
 
+		/// <summary>Selection mode in list terms: Single picks one date, Multiple and Extended pick ranges.</summary>
+		public new SelectionMode SelectionMode
+		{
+			get => base.SelectionMode == CalendarSelectionMode.SingleDate ? SelectionMode.Single : SelectionMode.Extended;
+			set => base.SelectionMode = value == SelectionMode.Single ? CalendarSelectionMode.SingleDate : CalendarSelectionMode.MultipleRange;
+		}
+
 		protected override void OnSelectedDatesChanged(SelectionChangedEventArgs e)
 		{
 			base.OnSelectedDatesChanged(e);
