@@ -1,3 +1,4 @@
+using System.Numerics;
 using Recipes;
 using Xunit;
 
@@ -22,5 +23,53 @@ public class RecipesTests
 
         Assert.True(group.ContainsField(RecipeColumn.CookTime));
         Assert.False(group.ContainsField(RecipeColumn.Notes));
+    }
+
+    [Fact]
+    public void NotesMarkdownRendersBoldAndItalicInsideAnEncodedParagraph()
+    {
+        var html = new DocumentRenderer().ToHtml("Stir **well** & *slowly*", RecipeField.Notes);
+
+        Assert.Equal("<p class='para paraspacing-'>Stir <strong>well</strong> &amp; <em>slowly</em></p>", html);
+    }
+
+    [Fact]
+    public void LineStartsDecideHeadingsAndListsAndLongNumbersRestartAtOne()
+    {
+        var renderer = new DocumentRenderer();
+
+        Assert.StartsWith("<h2>", renderer.ToHtml("## Tips", RecipeField.Notes));
+        Assert.Equal("<p class='para paraspacing-'>#Tips</p>", renderer.ToHtml("#Tips", RecipeField.Notes));
+        Assert.StartsWith("<ol start=\"3\"", renderer.ToHtml("3. Chop", RecipeField.Notes));
+        Assert.Equal("<ul><li class='para paraspacing-'>Chop</li></ul>", renderer.ToHtml("- Chop", RecipeField.Notes));
+        Assert.Equal("<ol><li class='para paraspacing-'>x</li></ol>", renderer.ToHtml("1234567890. x", RecipeField.Notes));
+    }
+
+    [Fact]
+    public void PlainTextDropsEmphasisMarkers()
+    {
+        var text = new DocumentRenderer().ToPlainText("Boil **water**, add *salt*", RecipeField.Title, true, true);
+
+        Assert.Equal("Boil water, add salt", text);
+    }
+
+    [Fact]
+    public void FractionArithmeticStaysExactInLowestTerms()
+    {
+        var sum = new Fraction(1, 6) + new Fraction(1, 4);
+        Assert.Equal((new BigInteger(5), new BigInteger(12)), (sum.Numerator, sum.Denominator));
+        Assert.Equal("1 1/2", (new Fraction(3, 4) * new Fraction(2)).ToMixedString());
+        Assert.Equal("-3/2", new Fraction(6, -4).ToString());
+        Assert.Equal("2/3", (new Fraction(1, 3) / new Fraction(1, 2)).ToString());
+        Assert.Equal("3/4", Fraction.ParseNumber("0.75").ToString());
+        Assert.Equal("123456789012345678901", Fraction.ParseNumber("123456789012345678901").ToString());
+    }
+
+    [Fact]
+    public void LinkFinderReturnsAddressesWithoutTrailingPunctuation()
+    {
+        var links = LinkFinder.FindLinks("See www.example.com/pie, or https://a.example.org/x?y=1.");
+
+        Assert.Equal([(4, 23, "www.example.com/pie", "http://www.example.com/pie"), (28, 55, "https://a.example.org/x?y=1", "https://a.example.org/x?y=1")], links);
     }
 }

@@ -99,4 +99,85 @@ public class SyncTests
     {
         Assert.Equal(blocked, PurchaseRules.IsPremiumBlocked(mode, trialAvailable));
     }
+
+    [Fact]
+    public void UnpaidModeIsRefusedAndOnlyPremiumOpensFeaturesOutsideCookbooks()
+    {
+        var saved = PurchaseAccess.PurchaseModeProvider;
+        try
+        {
+            PurchaseAccess.PurchaseModeProvider = () => PurchaseMode.Free;
+            Assert.False(PurchaseAccess.HasAccess(SearchResultKind.Cookbooks));
+            Assert.False(PurchaseAccess.HasAccess(SearchResultKind.Category));
+
+            PurchaseAccess.PurchaseModeProvider = () => PurchaseMode.Standard;
+            Assert.True(PurchaseAccess.HasAccess(SearchResultKind.Cookbooks));
+            Assert.False(PurchaseAccess.HasAccess(SearchResultKind.Category));
+
+            PurchaseAccess.PurchaseModeProvider = () => PurchaseMode.Premium;
+            Assert.True(PurchaseAccess.HasAccess(SearchResultKind.Category));
+        }
+        finally
+        {
+            PurchaseAccess.PurchaseModeProvider = saved;
+        }
+    }
+
+    [Fact]
+    public async Task RefreshedSubscriptionOpensTheLinkTheServerNames()
+    {
+        var nav = await SubscriptionNavigation.ResolveSubscriptionAsync(() => Task.FromResult(new ProductInfo { Kind = KeyKind.Alpha, Url = "https://example.test/manage" }), true, null);
+
+        Assert.Equal("https://example.test/manage", nav.Url);
+        Assert.Null(nav.Message);
+    }
+
+    [Fact]
+    public async Task SubscriptionFallbackWinsWithoutRefreshOrOnFailureAndServerErrorsAreShown()
+    {
+        var fetched = false;
+        var cached = await SubscriptionNavigation.ResolveSubscriptionAsync(() => { fetched = true; return Task.FromResult(new ProductInfo()); }, false, "https://example.test/cached");
+        Assert.False(fetched);
+        Assert.Equal("https://example.test/cached", cached.Url);
+
+        var failed = await SubscriptionNavigation.ResolveSubscriptionAsync(() => throw new HttpRequestException("down"), true, "https://example.test/cached");
+        Assert.Equal("https://example.test/cached", failed.Url);
+
+        var refused = await SubscriptionNavigation.ResolveSubscriptionAsync(() => throw new ApiErrorException(ApiErrorException.AccessDeniedCode, "no such account"), true, null);
+        Assert.Null(refused.Url);
+        Assert.Equal("no such account", refused.Message);
+    }
+
+    private static OfferReporter Reporter(Func<string, Task<bool>> check, bool premium = false) => new(new MemoryOfferStore())
+    {
+        DeviceIdProvider = () => "device-1",
+        IsPremiumProvider = () => premium,
+        IsEnabledProvider = () => true,
+        IsSuppressedProvider = () => false,
+        ConnectivityCheck = check,
+    };
+
+    [Fact]
+    public async Task ConnectivityProbeAsksForThisDevice()
+    {
+        string asked = null;
+        var channel = await Reporter(id => { asked = id; return Task.FromResult(true); }).ProbeConnectivityAsync();
+
+        Assert.Equal("device-1", asked);
+        Assert.Equal(ShareChannel.Link, channel);
+    }
+
+    [Fact]
+    public async Task ConnectivityProbeTellsRetryableFailuresFromMissingDevices()
+    {
+        Assert.Equal(ShareChannel.Message, await Reporter(_ => Task.FromResult(false)).ProbeConnectivityAsync());
+        Assert.Equal(ShareChannel.Copy, await Reporter(_ => throw new HttpStatusException(503, "busy")).ProbeConnectivityAsync());
+        Assert.Equal(ShareChannel.Copy, await Reporter(_ => throw new HttpStatusException(429, "slow down")).ProbeConnectivityAsync());
+        Assert.Equal(ShareChannel.Message, await Reporter(_ => throw new HttpStatusException(404, "gone")).ProbeConnectivityAsync());
+        Assert.Equal(ShareChannel.Copy, await Reporter(_ => throw new TaskCanceledException()).ProbeConnectivityAsync());
+
+        var called = false;
+        Assert.Equal(ShareChannel.Copy, await Reporter(_ => { called = true; return Task.FromResult(true); }, premium: true).ProbeConnectivityAsync());
+        Assert.False(called);
+    }
 }
