@@ -47,4 +47,15 @@ public class PlanningTests
         Assert.Null(paused.CompletionDate);
         Assert.Equal(480, paused.RemainingSeconds);
     }
+
+    // Timers are added or edited only with a finite, positive duration.
+    [Fact]
+    public void TimerDurationMustBeFiniteAndPositive()
+    {
+        Assert.True(TimerManager.IsValidDuration(1));
+        Assert.False(TimerManager.IsValidDuration(0));
+        Assert.False(TimerManager.IsValidDuration(-5));
+        Assert.False(TimerManager.IsValidDuration(double.NaN));
+        Assert.False(TimerManager.IsValidDuration(double.PositiveInfinity));
+    }
 }
