@@ -252,7 +252,7 @@ namespace Recipes {
                     // The whole whitespace run after the break is consumed, spaces included, so
                     // indentation at the start of the next line is dropped.
                     int end = SkipWhitespace();
-                    string breaks = StringExtensions.Slice(markdown, position, end).Replace("", "");
+                    string breaks = StringExtensions.Slice(markdown, position, end).Replace("\r", "");
                     // Description fields split into a new paragraph at any whitespace run reaching
                     // length 1; other fields need 2. Past the threshold, the surplus becomes
                     // BreakCount on the paragraph before the run: length 4 with threshold 2 gives

@@ -45,6 +45,18 @@ public class RecipesTests
         Assert.Equal("<ol><li class='para paraspacing-'>x</li></ol>", renderer.ToHtml("1234567890. x", RecipeField.Notes));
     }
 
+    // Text typed in the editor has Windows line breaks: a blank line starts a new paragraph, a single break does not.
+    [Fact]
+    public void BlankLinesSplitParagraphsWithWindowsLineBreaks()
+    {
+        var renderer = new DocumentRenderer();
+
+        string twoParagraphs = renderer.ToHtml("Boil.\r\n\r\nServe.", RecipeField.Notes);
+        Assert.Equal(2, twoParagraphs.Split("<p ").Length - 1);
+        string oneParagraph = renderer.ToHtml("Boil.\r\nServe.", RecipeField.Notes);
+        Assert.Equal(1, oneParagraph.Split("<p ").Length - 1);
+    }
+
     [Fact]
     public void PlainTextDropsEmphasisMarkers()
     {
