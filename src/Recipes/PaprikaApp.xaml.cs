@@ -31,7 +31,7 @@ public partial class MainApplication : Application
         DispatcherUnhandledException += OnDispatcherUnhandledException;
         // Crash reporting is initialized only when no custom data root was given on the command
         // line.
-        if (!AppPaths.HasCustomDataRoot) SentrySdk.Init(o => { o.Dsn = "YOUR_SENTRY_DSN"; o.IsGlobalModeEnabled = true; /*Track session health for crash-free users*/ o.AutoSessionTracking = true; });
+        if (!AppPaths.HasCustomDataRoot) SentrySdk.Init(o => { o.Dsn = Paprika.Properties.Resources.SentryDsn; o.IsGlobalModeEnabled = true; /*Track session health for crash-free users*/ o.AutoSessionTracking = true; });
     }
     public void Activate()
     {

@@ -17,6 +17,9 @@ namespace Paprika.Properties
 
         internal static string LiteLLMDefaultModel => null;
 
+        // DSN of the error-reporting service (Sentry); empty leaves crash reporting off.
+        internal static string SentryDsn => "";
+
         // Names of the mail providers and connection security modes, shown in the mail settings and
         // stored as the chosen setting (MailProviderExtensions, SecurityModeExtensions).
         internal static string lng_custom => "SMTP";

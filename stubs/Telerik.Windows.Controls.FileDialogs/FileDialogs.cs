@@ -68,11 +68,11 @@ namespace Telerik.Windows.Controls.FileDialogs
 			Fill();
 		}
 
-		/// <summary>The patterns of the FilterIndex-th (1-based) "name|patterns" pair of Filter.</summary>
+		/// <summary>The patterns of the FilterIndex-th (0-based) "name|patterns" pair of Filter.</summary>
 		private string[] Patterns()
 		{
 			var parts = (Filter ?? "").Split('|');
-			int pair = Math.Max(1, FilterIndex) - 1;
+			int pair = Math.Max(0, FilterIndex);
 			if (parts.Length < 2 || pair * 2 + 1 >= parts.Length)
 				return new[] { "*" };
 			return parts[pair * 2 + 1].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

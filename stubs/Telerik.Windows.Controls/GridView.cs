@@ -605,6 +605,7 @@ namespace Telerik.Windows.Controls.GridView
 		private readonly GridViewHeaderRow headerRow = new GridViewHeaderRow();
 		private readonly string sizeScope = "g" + Guid.NewGuid().ToString("N");
 		private GridViewCell currentCell;
+		private object inserted;
 		private int refreshDeferrals;
 
 		protected GridViewDataControl()
@@ -707,6 +708,7 @@ namespace Telerik.Windows.Controls.GridView
 			if (args.Cancel || args.NewObject == null || ItemsSource is not IList list || list.IsReadOnly)
 				return false;
 			list.Insert(NewRowPosition == GridViewNewRowPosition.Bottom ? list.Count : 0, args.NewObject);
+			inserted = args.NewObject;
 			return true;
 		}
 
@@ -778,8 +780,14 @@ namespace Telerik.Windows.Controls.GridView
 
 		internal void RaiseRowActivated(GridViewRowItem row) => RaiseEvent(new RowEventArgs(RowActivatedEvent, row));
 
-		internal void RaiseRowEditEnded(GridViewRow row, GridViewEditAction action, IDictionary<string, object> oldValues) =>
-			RaiseEvent(new GridViewRowEditEndedEventArgs(RowEditEndedEvent, row, action, GridViewEditOperationType.Edit, oldValues));
+		/// <summary>Edits of the row BeginInsert added are reported as Insert until one of them is committed.</summary>
+		internal void RaiseRowEditEnded(GridViewRow row, GridViewEditAction action, IDictionary<string, object> oldValues)
+		{
+			var operation = row.Item != null && row.Item == inserted ? GridViewEditOperationType.Insert : GridViewEditOperationType.Edit;
+			if (operation == GridViewEditOperationType.Insert && action == GridViewEditAction.Commit)
+				inserted = null;
+			RaiseEvent(new GridViewRowEditEndedEventArgs(RowEditEndedEvent, row, action, operation, oldValues));
+		}
 
 		internal void SortBy(GridViewColumn column)
 		{

@@ -379,7 +379,7 @@ namespace Telerik.Windows.Controls
 			if (editor != null || !IsEditable)
 				return false;
 			headerBeforeEdit = Header;
-			editor = new TextBox { Text = Header as string ?? Item?.ToString() ?? Header?.ToString() ?? "", MinWidth = 60 };
+			editor = new TextBox { Text = Header as string ?? DisplayProperty?.GetValue(Item) as string ?? Item?.ToString() ?? Header?.ToString() ?? "", MinWidth = 60 };
 			editor.KeyDown += (s, e) =>
 			{
 				if (e.Key == Key.Enter) { CommitEdit(); e.Handled = true; }
@@ -399,10 +399,18 @@ namespace Telerik.Windows.Controls
 			if (editor == null)
 				return false;
 			var newValue = editor.Text;
+			var property = DisplayProperty;
+			var oldValue = headerBeforeEdit is string ? headerBeforeEdit : property?.GetValue(Item) ?? Item?.ToString();
+			// A bound item takes the new text in the property DisplayMemberPath names, and Edited hands on the item.
+			property?.SetValue(Item, newValue);
 			EndEdit();
-			ParentTreeView?.OnItemEdited(this, headerBeforeEdit is string ? headerBeforeEdit : Item?.ToString(), newValue);
+			ParentTreeView?.OnItemEdited(this, oldValue, property != null ? Item : newValue);
 			return true;
 		}
+
+		/// <summary>The writable property of the bound item that the tree's DisplayMemberPath names, if any.</summary>
+		private System.Reflection.PropertyInfo DisplayProperty =>
+			headerBeforeEdit is not string && Item is object item && ParentTreeView?.DisplayMemberPath is { Length: > 0 } path && item.GetType().GetProperty(path) is { CanWrite: true } p ? p : null;
 
 		public bool CancelEdit()
 		{

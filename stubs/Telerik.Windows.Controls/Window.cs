@@ -112,6 +112,24 @@ namespace Telerik.Windows.Controls
 				window.Show();
 		}
 
+		/// <summary>
+		/// While shown, Width, Height, Left and Top set on this window go to the host; the content's own size goes back to
+		/// filling the host once the setter's caller has run, so a value read right after it is set is still there.
+		/// </summary>
+		protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+		{
+			base.OnPropertyChanged(e);
+			if (host == null || e.NewValue is not double value || double.IsNaN(value))
+				return;
+			if (e.Property == LeftProperty) host.Left = value;
+			else if (e.Property == TopProperty) host.Top = value;
+			else if (e.Property == WidthProperty || e.Property == HeightProperty)
+			{
+				host.SetValue(e.Property, value);
+				Dispatcher.BeginInvoke(new Action(() => { if (host != null) SetCurrentValue(e.Property, double.NaN); }));
+			}
+		}
+
 		/// <summary>Width, Height, Left and Top take the host's (restored) bounds before PreviewClosed, so handlers can save them.</summary>
 		private void OnHostClosing(object sender, CancelEventArgs e)
 		{

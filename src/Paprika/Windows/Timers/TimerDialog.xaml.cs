@@ -206,6 +206,8 @@ namespace Paprika.Windows.Timers
             if (Timer == null)
             {
                 Timer = TimerManager.Instance.AddTimer(NameEditText.Text, GetSeconds());
+                // A duration the timer manager refuses adds no timer, so the edit view stays.
+                if (Timer == null) { IsEditView = true; return; }
                 NameText.Text = Timer.Name;
                 TimeText.Text = Timer.FormattedRemaining;
             }
