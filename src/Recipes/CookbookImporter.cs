@@ -301,7 +301,7 @@ internal class CookbookImporter : JsonRecipeParser
 
 /// <summary>
 /// Recipes or a cookbook shared with this account, as CookbookImporter reads them: the share's uid,
-/// its kind and, for a cookbook, the shared cookbook's record.
+/// its kind and, for a cookbook, the shared cookbook's record or, for a recipe list, its recipes.
 /// </summary>
 public class SharedItem
 {
@@ -310,6 +310,13 @@ public class SharedItem
 	public string Uid { get; set; }
 
 	public SharedCookbookRecord Cookbook { get; set; }
+
+	public List<UidNamePair> Recipes { get; set; }
+
+	/// <summary>
+	/// Shown in the sharing list: the cookbook's name, or the names of the shared recipes.
+	/// </summary>
+	public string Name => Cookbook?.Name ?? string.Join(", ", Recipes?.Select(recipe => recipe.Name) ?? []);
 
 	/// <summary>
 	/// When the item was shared; the sharing list pages by it.

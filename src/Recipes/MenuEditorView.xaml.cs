@@ -67,7 +67,7 @@ namespace Recipes
         private void btnSave_Click(object sender, RoutedEventArgs e)
         {
             // Plans that are new at save time are published as Shopping and existing ones as
-            // Custom, and MenuCreated below fires only while the kind is still Custom.
+            // Custom, and MenuCreated below fires only for a new plan.
             ListKind event_type = ListKind.Custom;
 
             MealPlan? menu = viewModel.Menu;
@@ -95,7 +95,7 @@ namespace Recipes
             ShowViewer();
             Fetch();
             
-            if (event_type == ListKind.Custom)
+            if (event_type == ListKind.Shopping)
             {
                 MenuCreated?.Invoke(this, menu);
             }

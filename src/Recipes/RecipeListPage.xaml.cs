@@ -44,6 +44,7 @@ public partial class RecipeListPage : ViewBase<EmptyStateListViewModel>
 		{
 			Mode = ImportProgressWindow.ImportMode.Import,
 			Options = viewModel.SelectedItem,
+			ImportedRecipes = viewModel.SelectedItem.Recipes,
 			Owner = Window.GetWindow(this)
 		}.ShowDialogAsync();
 	}
