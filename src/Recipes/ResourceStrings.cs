@@ -12,6 +12,8 @@ namespace Recipes {
         {
             return ResourceStrings.ResourceTable.Instance.Get(value);
         }
+        // The other version's models (src/Paprika/Shared) read the table as StringResources.Get.
+        public static string Get(int value) => Lookup(value);
         public static string XorDecode(int value)
         {
             var source = "ïâÎá".ToCharArray();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using AppStrings = Paprika.Localization.Strings;
 
 namespace Paprika.Shared.Models
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using AppStrings = Paprika.Localization.Strings;
 
 namespace Paprika.Shared.Models {
     /// <summary>
@@ -35,7 +36,7 @@ namespace Paprika.Shared.Models {
                     if (iAisle != null) return iAisle.DisplayName;
                 }
 
-                if (AisleString != null) return AppStrings.FixCapital(AisleString);
+                if (AisleString != null) return global::Recipes.StringExtensions.Capitalize(AisleString);
 
                 return AppStrings.UncategorizedAisle;
             }

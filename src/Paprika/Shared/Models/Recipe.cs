@@ -1,3 +1,5 @@
+using StringResources = Recipes.ResourceStrings;
+
 namespace Paprika.Shared.Models
 {
     using System;

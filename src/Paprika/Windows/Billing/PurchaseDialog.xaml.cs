@@ -6,6 +6,7 @@ using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 using Paprika.Repository;
 using Paprika.Windows.Dialogs;
+using s = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Billing
 {

@@ -15,6 +15,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Paprika.Windows.Utilities;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Browser
 {

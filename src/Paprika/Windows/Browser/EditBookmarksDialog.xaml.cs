@@ -4,6 +4,7 @@ using Recipes;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
+using s = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Browser
 {
@@ -47,8 +48,8 @@ namespace Paprika.Windows.Browser
             if (selected.Count == 0) return;
 
             // One selected row picks the singular wording and two or more pick the plural.
-            var format = selected.Count > 1 ? Strings.SeasoningText : Strings.BrothText;
-            if (!await UIElementExtensions.ConfirmAsync(this, format, Strings.MarinadeText, null, null)) return;
+            var format = selected.Count > 1 ? s.Plural_DeleteBookmarks : s.Singular_DeleteBookmarks;
+            if (!await UIElementExtensions.ConfirmAsync(this, format, s.Delete, null, null)) return;
             foreach (var bookmark in selected)
             {
                 bookmark.DeleteEntity();
@@ -72,7 +73,7 @@ namespace Paprika.Windows.Browser
         {
             // New rows start with placeholder title and URL. OrderFlag is read again in
             // UpdateEntity when the insert is committed.
-            f.NewObject = new Bookmark { Title = Strings.CookbookTagText, Url = ResourceStrings.Lookup(192313), OrderFlag = Stores.Searches.NextId() };
+            f.NewObject = new Bookmark { Title = s.BlankSheet, Url = ResourceStrings.Lookup(192313), OrderFlag = Stores.Searches.NextId() };
         }
 
         void GridViewRowEditEnded(object e, GridViewRowEditEndedEventArgs f)

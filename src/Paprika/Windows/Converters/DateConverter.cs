@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Data;
 using Paprika.Helpers;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Converters
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Data;
 using Paprika.Recipe;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Converters
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Data;
 using Paprika.Shared.Models;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Converters
 {

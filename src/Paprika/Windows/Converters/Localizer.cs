@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
+using s = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Converters
 {
@@ -13,7 +14,7 @@ namespace Paprika.Windows.Converters
 		/// </summary>
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			string translation = Shared.Models.s.Localize(value as string);
+			string translation = s.Localize(value as string);
 			if (parameter is string tokens)
 			{
 				// Any other parameter string leaves the translation unchanged.

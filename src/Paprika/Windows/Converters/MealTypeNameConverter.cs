@@ -4,6 +4,7 @@ using System.Windows.Data;
 using Paprika.Shared.Models;
 using Paprika.Windows.Menus;
 using Paprika.Windows.Meals;
+using s = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Converters
 {
@@ -22,7 +23,7 @@ namespace Paprika.Windows.Converters
 				MenuItem mi = mevm.Item;
 				MealType mt = mi.mealType();
 				// A missing meal type or display name shows the localized "None" label.
-				return mt?.DisplayName ?? Shared.Models.s.None;
+				return mt?.DisplayName ?? s.None;
 			}
 			else
 			{

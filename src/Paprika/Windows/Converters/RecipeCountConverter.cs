@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using Paprika.Shared.Models;
+using s = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Converters
 {

@@ -2,6 +2,8 @@ using System.Windows;
 using Paprika.Localization;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
+using HelpersLoc = Paprika.Localization.Strings;
+using InformationLoc = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

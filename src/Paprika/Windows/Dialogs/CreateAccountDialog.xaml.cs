@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using Paprika.Shared.Models;
 using Paprika.Windows.Base;
 using Newtonsoft.Json.Linq;
+using strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Paprika.Shared.Models;
 using Paprika.Windows.Base;
+using strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.FileDialogs;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

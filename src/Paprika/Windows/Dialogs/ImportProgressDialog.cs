@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using static Paprika.Engine.Import.Importer;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

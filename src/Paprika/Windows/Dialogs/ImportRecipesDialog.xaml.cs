@@ -10,6 +10,8 @@ using Paprika.Repository;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.FileDialogs;
+using HelpersLoc = Paprika.Localization.Strings;
+using FormatsLoc = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using Paprika.CloudConversion;
 using Paprika.Utilities;
 using Paprika.Windows.Base;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

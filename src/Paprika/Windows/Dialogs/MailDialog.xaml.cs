@@ -8,6 +8,7 @@ using Paprika.Utilities;
 using Paprika.Windows.Base;
 using Paprika.Recipe;
 using Paprika.Helpers;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

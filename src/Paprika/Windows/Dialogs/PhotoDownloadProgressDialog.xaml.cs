@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Windows;
 using Paprika.Utilities;
 using Paprika.Windows.Base;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

@@ -10,6 +10,7 @@ using Telerik.Windows.Controls;
 using CefSharp;
 using CefSharp.Wpf;
 using Paprika.Cloud.Sync;
+using SettingsLoc = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {

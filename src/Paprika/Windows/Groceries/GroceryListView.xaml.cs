@@ -15,6 +15,7 @@ using System.Windows.Input;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
+using Strings = Paprika.Localization.Strings;
 namespace Paprika.Windows.Groceries {
     /// <summary>
     /// Interaction logic for GroceryListView.xaml

@@ -11,6 +11,7 @@ using Paprika.Shared.Models;
 using Paprika.Utility;
 using Paprika.Windows.Base;
 using Paprika.Windows.Helper;
+using Strings = Paprika.Localization.Strings;
 
 #endregion
 

@@ -10,6 +10,7 @@ using Paprika.Windows.Data;
 using Paprika.Windows.Groceries;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Meals
 {

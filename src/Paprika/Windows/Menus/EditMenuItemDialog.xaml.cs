@@ -9,6 +9,7 @@ namespace Paprika.Windows.Menus
 	using Shared.Models;
 	using MenuItem = Shared.Models.MenuItem;
 	using Recipe = Shared.Models.Recipe;
+	using Strings = Paprika.Localization.Strings;
 
 	public partial class EditMenuItemDialog : BaseWindow
 	{

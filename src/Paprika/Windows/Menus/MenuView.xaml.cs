@@ -12,6 +12,7 @@ using Paprika.Recipes;
 using Paprika.Shared.Models;
 using Paprika.Windows.Base;
 using Paprika.Windows.Groceries;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Menus
 {

@@ -25,6 +25,7 @@ using Paprika.Windows.Menu;
 using Paprika.Windows.Utility;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Pantry
 {

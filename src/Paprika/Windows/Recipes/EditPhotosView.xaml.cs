@@ -54,8 +54,8 @@ namespace Paprika.Windows.Recipes
             ViewModel.RefreshPhotoCollection();
             ViewModel.UpdateNumPhotos();
 
-            EmptyView.Title = Properties.Resources.ThereAreNoPhotos;
-            EmptyView.Description = Properties.Resources.ClickAddPhotoButton;
+            EmptyView.Title = Localization.Strings.ThereAreNoPhotos;
+            EmptyView.Description = Localization.Strings.ClickAddPhotoButton;
 
             // Runs after NumPhotos is refreshed so the empty view matches the loaded photos.
             UpdateEmptyView();
@@ -142,7 +142,7 @@ namespace Paprika.Windows.Recipes
                 catch (OutOfMemoryException)
                 {
                     global::Recipes.TraceLog.LogInfo("" + fileName);
-                    RadWindow.Alert(Properties.Resources.InvalidImageFile);
+                    RadWindow.Alert(Localization.Strings.InvalidImageFile);
                     return;
                 }
 
@@ -155,7 +155,7 @@ namespace Paprika.Windows.Recipes
                 RadWindow.Alert(new DialogParameters
                 {
                     Content = ex.Message,
-                    Header = Properties.Resources.AppName
+                    Header = Localization.Strings.AppName
                 });
             }
         }
@@ -170,13 +170,13 @@ namespace Paprika.Windows.Recipes
 
             if (!ApplicationState.CurrentUser.IsDemoUser)
             {
-                CrossWindowMessaging.ShowMessageDialog(Properties.Resources.DemoUserWarning, Properties.Resources.AppName, null);
+                CrossWindowMessaging.ShowMessageDialog(Localization.Strings.DemoUserWarning, Localization.Strings.AppName, null);
                 return;
             }
 
             if (context.IsMainPhoto)
             {
-                var choice = await CrossWindowMessaging.ShowMessageDialog(context.IsMainPhotoMessage ?? "", Properties.Resources.AppName, null, Properties.Resources.Ok, Properties.Resources.Cancel);
+                var choice = await CrossWindowMessaging.ShowMessageDialog(context.IsMainPhotoMessage ?? "", Localization.Strings.AppName, null, Localization.Strings.Ok, Localization.Strings.Cancel);
                 if (!choice)
                 {
                     return;
@@ -302,10 +302,10 @@ namespace Paprika.Windows.Recipes
         {
             RadMenuHelper.ClearMenu(PhotoContextMenu);
 
-            RadMenuHelper.AddItem(PhotoContextMenu, Properties.Resources.AddPhoto, AddPhoto_Click, null, false, false, true);
+            RadMenuHelper.AddItem(PhotoContextMenu, Localization.Strings.AddPhoto, AddPhoto_Click, null, false, false, true);
             if (Clipboard.ContainsImage())
             {
-                RadMenuHelper.AddItem(PhotoContextMenu, Properties.Resources.Paste, Paste_Click, null, false, false, true);
+                RadMenuHelper.AddItem(PhotoContextMenu, Localization.Strings.Paste, Paste_Click, null, false, false, true);
             }
         }
 

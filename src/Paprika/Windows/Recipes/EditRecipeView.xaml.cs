@@ -20,6 +20,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
+using Strings = Paprika.Localization.Strings;
 // ReSharper disable AssignNullToNotNullAttribute
 // ReSharper disable CompareOfFloatsByEqualityOperator
 // ReSharper disable PossibleInvalidOperationException

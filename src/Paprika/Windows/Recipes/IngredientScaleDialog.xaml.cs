@@ -42,14 +42,14 @@ namespace Paprika.Windows.Recipes
         string[] scaleList = new string[]
         {
             "",
-            Properties.Resources.HalfInDecimal,
-            Properties.Resources.OneInDecimal,
-            Properties.Resources.TwoInDecimal,
-            Properties.Resources.ThreeInDecimal,
-            Properties.Resources.FourInDecimal,
-            Properties.Resources.FiveInDecimal,
-            Properties.Resources.PinchInDecimal,
-            Properties.Resources.SmidgeInDecimal
+            Localization.Strings.HalfInDecimal,
+            Localization.Strings.OneInDecimal,
+            Localization.Strings.TwoInDecimal,
+            Localization.Strings.ThreeInDecimal,
+            Localization.Strings.FourInDecimal,
+            Localization.Strings.FiveInDecimal,
+            Localization.Strings.PinchInDecimal,
+            Localization.Strings.SmidgeInDecimal
         };
 
         public IngredientScaleDialog()

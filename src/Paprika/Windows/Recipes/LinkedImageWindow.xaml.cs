@@ -11,6 +11,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using Paprika.Shared.Models;
 using Telerik.Windows.Controls;
+using s = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Recipes
 {

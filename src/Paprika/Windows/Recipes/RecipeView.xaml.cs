@@ -23,6 +23,7 @@ using Paprika.Windows.Recipes.Edit;
 using Paprika.Windows.Timers;
 using Telerik.Windows.Controls;
 using IOPath = System.IO.Path;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Recipes
 {

@@ -13,6 +13,7 @@ using System.Windows.Input;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Data;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Recipes
 {

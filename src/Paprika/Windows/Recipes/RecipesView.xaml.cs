@@ -21,6 +21,7 @@ using Paprika.Windows.Dialogs;
 using Paprika.Windows.Emailing;
 using Paprika.Windows.Groceries;
 using Paprika.Windows.Meals;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Recipes
 {

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using Paprika.Windows.Base;
 using Recipes;
+using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Settings
 {
@@ -114,7 +115,7 @@ namespace Paprika.Windows.Settings
 				return;
 
 			AppSettings2.BrowserGpuEnabled2 = show;
-			UIElementExtensions.ShowWarning(this, Strings.EmailDateText, Strings.SkipText, null);
+			UIElementExtensions.ShowWarning(this, Strings.VisualSettingsChanged, Strings.Settings, null);
 		}
 
 		private void RenderModeComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -126,7 +127,7 @@ namespace Paprika.Windows.Settings
 				return;
 
 			AppSettings2.RenderMode2 = show;
-			UIElementExtensions.ShowWarning(this, Strings.EmailDateText, Strings.SkipText, null);
+			UIElementExtensions.ShowWarning(this, Strings.VisualSettingsChanged, Strings.Settings, null);
 		}
 
 		#endregion

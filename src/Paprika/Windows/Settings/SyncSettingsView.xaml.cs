@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using Paprika.Shared.Network;
 using Paprika.Windows.Base;
 using Paprika.Windows.Billing;
+using Texts = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Settings
 {

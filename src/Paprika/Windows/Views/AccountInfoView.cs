@@ -142,21 +142,21 @@ namespace Paprika.Windows.Views
                     // earlier failure until it ends.
                     if (isSyncing)
                     {
-                        StatusText.Text = Paprika.Resources.Strings.Syncing;
+                        StatusText.Text = Paprika.Localization.Strings.Syncing;
                         global::Recipes.UIElementExtensions.SetVisible(StatusText, true);
                         global::Recipes.UIElementExtensions.SetVisible(Indicator, true);
                         return;
                     }
                     if (!string.IsNullOrEmpty(error))
                     {
-                        StatusText.Text = Paprika.Resources.Strings.SyncFailed;
+                        StatusText.Text = Paprika.Localization.Strings.SyncFailed;
                         global::Recipes.UIElementExtensions.SetVisible(StatusText, true);
                         global::Recipes.UIElementExtensions.SetVisible(SyncErrorIcon, true);
                         return;
                     }
                     if (lastModified != null)
                     {
-                        StatusText.Text = Paprika.Resources.Strings.LastSynced + ": " + lastModified.Value.ToRelativeDateString();
+                        StatusText.Text = Paprika.Localization.Strings.LastSynced + ": " + lastModified.Value.ToRelativeDateString();
                         global::Recipes.UIElementExtensions.SetVisible(StatusText, true);
                         global::Recipes.UIElementExtensions.SetVisible(SyncIcon, true);
                         return;
@@ -164,7 +164,7 @@ namespace Paprika.Windows.Views
                 }
                 else
                 {
-                    SetupSyncText.Text = Paprika.Resources.Strings.SetUpSync;
+                    SetupSyncText.Text = Paprika.Localization.Strings.SetUpSync;
                     global::Recipes.UIElementExtensions.SetVisible(SetupSyncText, true);
                 }
                 // Reached with credentials but no error and no parsable last-sync time, or with no
@@ -173,7 +173,7 @@ namespace Paprika.Windows.Views
             }
             else
             {
-                SetupSyncText.Text = Paprika.Resources.Strings.UnlockFullVersion;
+                SetupSyncText.Text = Paprika.Localization.Strings.UnlockFullVersion;
                 global::Recipes.UIElementExtensions.SetVisible(SetupSyncText, true);
                 global::Recipes.UIElementExtensions.SetVisible(UnlockIcon, true);
             }

@@ -4,6 +4,7 @@ using System.Windows;
 using Paprika.Windows.Base;
 using CefSharp;
 using CefSharp.Wpf;
+using LocalizationStrings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Recipes.Markdown
 {

@@ -7,6 +7,7 @@ using Paprika.Windows.Base;
 using Paprika.Windows.Photos;
 using Paprika.Windows.Views;
 using Telerik.Windows.Controls;
+using LocalizationStrings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Recipes.Markdown
 {
