@@ -58,6 +58,19 @@ namespace Recipes
 
         private async Task<string> SendAsync(string path, HttpContent content, CancellationToken? cancellationToken, HttpMethod method)
         {
+            using var response = await SendCheckedAsync(path, content, cancellationToken, method);
+            return await response.Content.ReadAsStringAsync();
+        }
+
+        /// <summary>Downloads a synced photo's file, with the account's credentials like every other call.</summary>
+        public async Task<byte[]> DownloadPhoto(string uid, CancellationToken? cancellationToken)
+        {
+            using var response = await SendCheckedAsync("/photos/" + uid + "/download", null, cancellationToken, null);
+            return await response.Content.ReadAsByteArrayAsync();
+        }
+
+        private async Task<HttpResponseMessage> SendCheckedAsync(string path, HttpContent content, CancellationToken? cancellationToken, HttpMethod method)
+        {
             using var request = new HttpRequestMessage(method ?? (content == null ? HttpMethod.Get : HttpMethod.Post), ServerEndpoint.Default.ConnectionString + path);
             request.Content = content;
             if (Mode == Theme.Dark)
@@ -70,12 +83,13 @@ namespace Recipes
                 request.Headers.Authorization = new AuthenticationHeaderValue("Basic", credentials);
             }
 
-            using var response = await httpClient.SendAsync(request, cancellationToken ?? CancellationToken.None);
-            string body = await response.Content.ReadAsStringAsync();
+            var response = await httpClient.SendAsync(request, cancellationToken ?? CancellationToken.None);
             if (response.IsSuccessStatusCode)
             {
-                return body;
+                return response;
             }
+            string body = await response.Content.ReadAsStringAsync();
+            response.Dispose();
 
             JObject error = null;
             try
@@ -146,9 +160,14 @@ namespace Recipes
         {
             using var form = new MultipartFormDataContent
             {
-                { new StringContent(offer?.Kind.ToString() ?? ""), "offer" },
+                { new StringContent(offer == null ? "" : EnumNameExtensions.GetName(offer.Kind)), "offer" },
+                { new StringContent(offer == null ? "" : EnumNameExtensions.GetName(offer.Placement)), "placement" },
                 { new StringContent(enableUpgrade.ToString()), "upgrade" }
             };
+            if (offer?.SubPlacement != null)
+            {
+                form.Add(new StringContent(EnumNameExtensions.GetName(offer.SubPlacement.Value)), "sub_placement");
+            }
             AddMultipartParts(form, receipt);
             return await SendTypedRequestAsync<LinkInfo>("/purchase/checkout", form);
         }

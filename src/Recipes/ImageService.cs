@@ -413,8 +413,7 @@ namespace Recipes
             {
                 try
                 {
-                    string url = ServerEndpoint.Default.ConnectionString + string.Format(ResourceStrings.Lookup(48364), photo.Uid);
-                    byte[] bytes = await DownloadBytesAsync(url, cts.Token);
+                    byte[] bytes = await ApiClient.Instance.DownloadPhoto(photo.Uid, cts.Token);
                     Write(StoredPath(photo.RecipeUid, photo.FileName), bytes);
                     photo.IsDownloaded = true;
                     photo.IsDownloadErrored = false;

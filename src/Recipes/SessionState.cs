@@ -47,7 +47,7 @@ namespace Recipes
 
         /// <summary>
         /// Starts a sync in the background unless one runs or no account is signed in. A sync the
-        /// user asked for runs as <see cref="Severity.Info"/>, others as <see cref="Severity.Warning"/>;
+        /// user asked for runs as <see cref="Severity.Warning"/>, others as <see cref="Severity.Info"/>;
         /// <paramref name="reportErrors"/> false keeps the error out of the stored sync error.
         /// </summary>
         public void StartSync(bool userInitiated, bool reportErrors)
@@ -68,7 +68,7 @@ namespace Recipes
             {
                 try
                 {
-                    current.StartSync(userInitiated ? Severity.Info : Severity.Warning, account);
+                    current.StartSync(userInitiated ? Severity.Warning : Severity.Info, account);
                     if (!reportErrors && AppSettings2.SyncError2 != null)
                         AppSettings2.SyncError2 = previousError;
                 }
@@ -117,10 +117,14 @@ namespace Recipes
             AppSettings2.SyncToken2 = token;
             AppSettings2.SyncError2 = null;
             MessageBus.Instance.Publish(new SyncQueue());
+            MessageBus.Instance.Publish(new ShoppingListDraft());
             StartSync(true, true);
         }
 
-        /// <summary>Signs out: stops a running sync and forgets the account's credentials.</summary>
+        /// <summary>
+        /// Signs out: stops a running sync, forgets the account's credentials and the subscription
+        /// the account granted.
+        /// </summary>
         public void Disconnect()
         {
             lock (sync)
@@ -131,7 +135,9 @@ namespace Recipes
             AppSettings2.SyncEmail = null;
             AppSettings2.SyncError2 = null;
             AppSettings2.SyncStackTrace2 = null;
+            SubscriptionManager.Instance.ClearSubscription();
             MessageBus.Instance.Publish(new SyncQueue());
+            MessageBus.Instance.Publish(new PantryDraft());
         }
 
         private static JwtSecurityToken ReadToken(string token)

@@ -471,6 +471,7 @@ public class SubscriptionStatus
 
         // Passing null disposes the timer without scheduling a new one.
         updateSubscriptionExpiry(null);
+        RecheckLocalSubscriptionStatus();
     }
 
     protected ECDsaSecurityKey GetSigningKey()

@@ -7,12 +7,14 @@ using Xunit;
 
 namespace Paprika.Tests;
 
+[Collection(nameof(ServerEndpoint))]
 public class SyncTests
 {
     /// <summary>
-    /// Serves one HTTP reply on 127.0.0.1 and returns the address and the task serving it.
+    /// Serves one HTTP reply on 127.0.0.1 and returns the address and the task serving it, which
+    /// gives the request's head.
     /// </summary>
-    private static (Uri uri, Task served) ServeOnce(string status, byte[] body)
+    private static (Uri uri, Task<string> served) ServeOnce(string status, byte[] body)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -22,11 +24,14 @@ public class SyncTests
             using var client = await listener.AcceptTcpClientAsync();
             using var stream = client.GetStream();
             var request = new byte[4096];
-            await stream.ReadAtLeastAsync(request, 1, false);
+            int length = 0, read;
+            do length += read = await stream.ReadAsync(request.AsMemory(length));
+            while (read > 0 && !Encoding.ASCII.GetString(request, 0, length).Contains("\r\n\r\n"));
             var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
             await stream.WriteAsync(head);
             await stream.WriteAsync(body);
             listener.Stop();
+            return Encoding.ASCII.GetString(request, 0, length);
         });
         return (uri, served);
     }
@@ -80,6 +85,34 @@ public class SyncTests
         Assert.NotEqual(first, second);
         Assert.Equal("receipt body", StringCipher.Decrypt(first, "pw"));
         Assert.Equal("receipt body", StringCipher.Decrypt(second, "pw"));
+
+        string withWrongPassword = null;
+        try { withWrongPassword = StringCipher.Decrypt(first, "other pw"); } catch (System.Security.Cryptography.CryptographicException) { }
+        Assert.NotEqual("receipt body", withWrongPassword);
+    }
+
+    [Fact]
+    public async Task SyncedPhotoIsDownloadedWithTheAccountTokenFromTheDownloadPath()
+    {
+        var settings = typeof(AppSettings2).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        var endpoint = ServerEndpoint.Default;
+        var body = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3 };
+        var (uri, served) = ServeOnce("200 OK", body);
+        try
+        {
+            settings.SetValue(null, new Dictionary<string, string> { ["SyncEmail"] = "\"cook@example.test\"", ["SyncToken"] = "\"token-1\"" });
+            ServerEndpoint.Default = new ServerEndpoint(Alignment.Center, uri.Host, uri.Port);
+
+            Assert.Equal(body, await ApiClient.Instance.DownloadPhoto("photo-1", null));
+            string request = await served;
+            Assert.StartsWith("GET /photos/photo-1/download ", request);
+            Assert.Contains("Authorization: Bearer token-1\r\n", request);
+        }
+        finally
+        {
+            settings.SetValue(null, null);
+            ServerEndpoint.Default = endpoint;
+        }
     }
 
     [Fact]
