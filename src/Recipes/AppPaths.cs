@@ -27,8 +27,8 @@ namespace Recipes
         /// <summary>Folder of downloaded state such as the cached page-extractor manifest.</summary>
         public static string StateDirectory => Path.Combine(DataDirectory, "State");
 
-        /// <summary>Scratch folder for files handed to other programs and images not yet saved.</summary>
-        public static string TempDirectory => Path.Combine(DataDirectory, "Temp");
+        /// <summary>Folder the recipe pages are served from: the recipes' saved images, as &lt;recipe uid&gt;/&lt;file name&gt;.</summary>
+        public static string TempDirectory => Path.Combine(DataDirectory, "Images");
 
         /// <summary>Folder of the recipe cache.</summary>
         public static string PluginDirectory => Path.Combine(DataDirectory, "Cache");

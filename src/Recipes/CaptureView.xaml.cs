@@ -45,11 +45,10 @@ namespace Recipes
             set { editorTextBox = value; }
         }
 
-        private RadPanelBarItem panelBarItem;
         public RadPanelBarItem PanelBarItem
         {
-            get { return panelBarItem; }
-            set { panelBarItem = value; }
+            get { return (RadPanelBarItem)GetValue(PanelBarItemProperty); }
+            set { SetValue(PanelBarItemProperty, value); }
         }
 
         private double buttonWidth;

@@ -15,9 +15,10 @@ namespace Recipes
 {
     /// <summary>
     /// Image files of recipes and their photos, and image downloads.
-    /// Files live in <c>Images/&lt;recipe uid&gt;/&lt;file name&gt;</c> under the data root. New or
-    /// edited files first go to a pending folder under <see cref="AppPaths.TempDirectory"/> and are
-    /// moved in when the recipe is saved (CommitSource, CommitItem, ReencodeStoredFileAsync);
+    /// Files live in <c>&lt;recipe uid&gt;/&lt;file name&gt;</c> under <see cref="AppPaths.TempDirectory"/>,
+    /// the folder the recipe pages are served from. New or edited files first go to a pending
+    /// folder under the data root's Temp folder and are moved in when the recipe is saved
+    /// (CommitSource, CommitItem, ReencodeStoredFileAsync);
     /// whatever is still pending at exit is discarded (ClearAllFiles).
     /// </summary>
     public class ImageService
@@ -52,9 +53,9 @@ namespace Recipes
             set => userAgent = value;
         }
 
-        private static string ImagesRoot => Path.Combine(AppPaths.DataDirectory, "Images");
+        private static string ImagesRoot => AppPaths.TempDirectory;
 
-        private static string PendingRoot => Path.Combine(AppPaths.TempDirectory, "Images");
+        private static string PendingRoot => Path.Combine(AppPaths.DataDirectory, "Temp", "Images");
 
         private static string StoredPath(string uid, string fileName) => Path.Combine(ImagesRoot, uid, fileName);
 
@@ -283,15 +284,18 @@ namespace Recipes
 
         #region Folders
 
-        /// <summary>Deletes all image files of a recipe, stored and pending.</summary>
-        public void DeleteItemFolder(string recipeUid)
+        /// <summary>Deletes the recipe's working folder of pending image files; stored files stay.</summary>
+        public void DeleteItemFolder(string recipeUid) => DeleteFolders(Path.Combine(PendingRoot, recipeUid));
+
+        /// <summary>Deletes all image files of a deleted recipe, stored and pending.</summary>
+        public void DeleteFolderByKey(string recipeUid) => DeleteFolders(Path.Combine(ImagesRoot, recipeUid), Path.Combine(PendingRoot, recipeUid));
+
+        private static void DeleteFolders(params string[] dirs)
         {
-            foreach (string dir in new[] { Path.Combine(ImagesRoot, recipeUid), Path.Combine(PendingRoot, recipeUid) })
+            foreach (string dir in dirs)
                 if (Directory.Exists(dir))
                     Directory.Delete(dir, true);
         }
-
-        public void DeleteFolderByKey(string recipeUid) => DeleteItemFolder(recipeUid);
 
         /// <summary>Deletes the recipe image file, pending or stored.</summary>
         public void DeleteFile(string fileName, string recipeUid, bool pendingFile)

@@ -109,7 +109,8 @@ namespace Recipes {
                 return name;
             }
 
-            return $"<img class='photo' src='{renderer.Prefix}{photo.RecipeUid}/{photo.FileName}' alt='{name}' />";
+            // A click reports the photo's uid to the host, as RecipeWebView reads imageClicked.
+            return $"<img class='photo' src='{renderer.Prefix}{photo.RecipeUid}/{photo.FileName}' alt='{name}' onclick='Paprika.imageClicked(\"{photo.Uid}\")' />";
         }
 
         public string RenderText(DocumentRenderer renderer) {

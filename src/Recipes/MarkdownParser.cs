@@ -156,8 +156,8 @@ namespace Recipes {
         }
 
         public string ToPlainText(string markdown, RecipeField format, bool removeHeadings = false, bool mergeParagraphs = false) {
-            // Unlike ToHtml, the input here is neither normalized nor encoded.
-            var document = parser!.Parse(markdown, format);
+            // As in ToHtml, line breaks are normalized first; unlike ToHtml, the input is not encoded.
+            var document = parser!.Parse(StringExtensions.NormalizeLineBreaks(markdown), format);
 
             // Headings are dropped before rendering, so their [NEWPARA] markers never reach the
             // text.

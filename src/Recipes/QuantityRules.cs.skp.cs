@@ -84,7 +84,7 @@ public class Rule
         _type = type;
         _units = units;
 
-        var parts = RegexExtensions.MatchValues(_wordBreak, units).ToList();
+        var parts = _wordBreak.Split(units).ToList();
 
         var lastPart = parts.Last();
         var match = _wordLimit.Match(lastPart);

@@ -905,7 +905,7 @@ namespace Recipes
                 foreach (var recipe in Stores.MealGroupService.ForEachRecipe(items.Cast<Recipe4>(), o =>
                 {
                     o.InTrash = true;
-                    Stores.MealGroupService.SaveRecipe(o);
+                    Stores.MealGroupService.SetRecipeRead(o);
                 }, true))
                 {
                     MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Custom, true), typeof(Recipe4));
@@ -923,7 +923,7 @@ namespace Recipes
                 foreach (var recipe in Stores.MealGroupService.ForEachRecipe(recipes.Cast<Recipe4>(), o =>
                 {
                     o.InTrash = false;
-                    Stores.MealGroupService.SaveRecipe(o);
+                    Stores.MealGroupService.SetRecipeRead(o);
                 }, true))
                 {
                     MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Custom, true), typeof(Recipe4));

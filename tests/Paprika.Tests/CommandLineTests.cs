@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Paprika.Tests;
 
+[Collection(nameof(AppPaths))]
 public class CommandLineTests
 {
     [Fact]

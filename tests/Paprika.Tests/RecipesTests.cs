@@ -77,11 +77,60 @@ public class RecipesTests
         Assert.Equal("123456789012345678901", Fraction.ParseNumber("123456789012345678901").ToString());
     }
 
+    // Text typed in the editor has Windows line breaks; they come out as '\n', and the paragraph under a removed heading stays.
+    [Fact]
+    public void PlainTextOfWindowsLineBreaksKeepsTheParagraphUnderARemovedHeading()
+    {
+        var text = new DocumentRenderer().ToPlainText("## Pancakes\r\nMix **gently**.\r\n\r\n- flour\r\n- milk", RecipeField.Notes, true, true);
+
+        Assert.Equal("Mix gently.\n- flour\n- milk", text);
+    }
+
+    // Rule texts are split on '$' and whitespace; a part in angle brackets matches text, any other a mark name.
+    [Fact]
+    public void QuantityRuleTextSplitsIntoTextAndMarkKeys()
+    {
+        var rule = new Rule("MeasurementText", "<of> TextSplit");
+
+        Assert.Equal([("of", ReminderKind.Recurring), ("TextSplit", ReminderKind.Once)], rule.Patterns.Select(k => (k.Text, k.Kind)));
+    }
+
     [Fact]
     public void LinkFinderReturnsAddressesWithoutTrailingPunctuation()
     {
         var links = LinkFinder.FindLinks("See www.example.com/pie, or https://a.example.org/x?y=1.");
 
         Assert.Equal([(4, 23, "www.example.com/pie", "http://www.example.com/pie"), (28, 55, "https://a.example.org/x?y=1", "https://a.example.org/x?y=1")], links);
+    }
+}
+
+// ImageService reads AppPaths.CustomDataRoot, which CommandLineTests also sets.
+[Collection(nameof(AppPaths))]
+public class PhotoFolderTests
+{
+    // The recipe page is served from AppPaths.TempDirectory and addresses a photo as <recipe uid>/<file>.
+    // Every save and close of the editor removes the recipe's working folder; saved photos stay until the recipe is deleted.
+    [Fact]
+    public void SavedPhotosSitWhereThePagesAreServedAndOutliveTheWorkingFolder()
+    {
+        string dataRoot = AppPaths.CustomDataRoot;
+        AppPaths.CustomDataRoot = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        try
+        {
+            string uid = Guid.NewGuid().ToString(), served = Path.Combine(AppPaths.TempDirectory, uid, "a.jpg");
+            Directory.CreateDirectory(Path.GetDirectoryName(served));
+            File.WriteAllBytes(served, [1]);
+
+            ImageService.Instance.DeleteItemFolder(uid);
+            Assert.True(File.Exists(served));
+
+            ImageService.Instance.DeleteFolderByKey(uid);
+            Assert.False(File.Exists(served));
+        }
+        finally
+        {
+            Directory.Delete(AppPaths.DataDirectory, true);
+            AppPaths.CustomDataRoot = dataRoot;
+        }
     }
 }
