@@ -3,7 +3,8 @@ using Xunit;
 
 namespace Paprika.Tests;
 
-[Collection(nameof(ServerEndpoint))]
+// The command line sets the server endpoint and the data folder, which other tests set too.
+[Collection(nameof(CommandLine))]
 public class CommandLineTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Paprika.Tests;
 
-[Collection(nameof(ServerEndpoint))]
+[Collection(nameof(CommandLine))]
 public class SyncTests
 {
     /// <summary>
