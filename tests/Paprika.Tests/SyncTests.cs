@@ -124,13 +124,14 @@ public class SyncTests
     }
 
     [Theory]
-    [InlineData(PurchaseMode.Premium, true, false)]
-    [InlineData(PurchaseMode.Standard, false, true)]
-    [InlineData(PurchaseMode.Free, false, false)]
-    [InlineData(PurchaseMode.Free, true, true)]
-    public void PremiumUpgradeIsBlockedUnlessAlreadyPremium(PurchaseMode mode, bool trialAvailable, bool blocked)
+    // The modes go in as numbers: with the enum itself as theory data the runner never found this test.
+    [InlineData((int)PurchaseMode.Premium, true, false)]
+    [InlineData((int)PurchaseMode.Standard, false, true)]
+    [InlineData((int)PurchaseMode.Free, false, false)]
+    [InlineData((int)PurchaseMode.Free, true, true)]
+    public void PremiumUpgradeIsBlockedUnlessAlreadyPremium(int mode, bool trialAvailable, bool blocked)
     {
-        Assert.Equal(blocked, PurchaseRules.IsPremiumBlocked(mode, trialAvailable));
+        Assert.Equal(blocked, PurchaseRules.IsPremiumBlocked((PurchaseMode)mode, trialAvailable));
     }
 
     [Fact]
