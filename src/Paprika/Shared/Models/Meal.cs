@@ -6,6 +6,7 @@ using System.Linq.Expressions;
 using System.Collections;
 using System.Data.Common;
 using System.Runtime.CompilerServices;
+using Recipes;
 
 namespace Paprika.Shared.Models {
     /// <summary>
@@ -35,7 +36,7 @@ namespace Paprika.Shared.Models {
                 if (this.Name != null) {
                     return this.Name;
                 }
-                else if (Store.Recipes.Get(this.Scale) is Recipe tRecipe) {
+                else if (Stores.MealGroupService.GetRecipeByUid(this.Scale) is Recipe4 tRecipe) {
                     return tRecipe.DisplayName;
                 }
                 return "";
@@ -48,21 +49,21 @@ namespace Paprika.Shared.Models {
         /// </summary>
         public String DateString => this.Date.Value.ToShortDateString();
 
-        public string MealTypeName => MealTypes.Current.ForMeal(this).DisplayName;
+        public string MealTypeName => CategoryRegistry.Instance.GetOrCreateCategory((ApiResponse.SlotTime)MealType).DisplayName;
 
         #region Overriden Methods
 
         /// <summary>
         /// The key order here is the order of the record's entries. The date goes out as "meal_day"
-        /// through YMDFromMD.
+        /// through DateHelper.FormatDate.
         /// </summary>
         public override OrderedDictionary ToDictionary() {
             return new OrderedDictionary {
-                { "uid", UID }
-                , { "isLocal", isLocal }
+                { "uid", Uid }
+                , { "isLocal", IsSynced }
                 , { "name", Name }
                 , { "recipe_uid", RecipeId }
-                , { "meal_day", Date.YMDFromMD() }
+                , { "meal_day", DateHelper.FormatDate(Date, false) }
                 , { "meal_type", MealType }
                 , { "scale", Scale }
                 , { "description", Description }
@@ -75,9 +76,9 @@ namespace Paprika.Shared.Models {
         /// </summary>
         public Meal Copy() {
             Meal nCopy = new Meal();
-            nCopy.SyncState = SyncState;
-            nCopy.UID = UID;
-            nCopy.isLocal = isLocal;
+            nCopy.Status = Status;
+            nCopy.Uid = Uid;
+            nCopy.IsSynced = IsSynced;
             nCopy.Created = Created;
             nCopy.Name = Name;
             nCopy.RecipeId = RecipeId;
@@ -90,12 +91,12 @@ namespace Paprika.Shared.Models {
         }
 
         /// <summary>
-        /// Local entries are queued for deletion. Other entries are removed from the store right
-        /// away.
+        /// Synced entries are marked deleted, so the deletion syncs. Other entries are removed from
+        /// the store right away.
         /// </summary>
         public override void DeleteEntity() {
-            if (this.isLocal) {
-                Store.Meals.EnqueueDelete(this);
+            if (this.IsSynced) {
+                Store.Meals.Register(this);
             }
             else {
                 this.DeleteEntityFromSync();
@@ -133,7 +134,7 @@ namespace Paprika.Shared.Models {
 
             // Compares by day, not by exact DateTime, so two times on the same day show as one
             // date.
-            if (!DateCompare.IsSameDay(iBeginDate.Value, iEndDate.Value)) {
+            if (!DateTimeExtensions.IsSameDay(iBeginDate.Value, iEndDate.Value)) {
                 string iString = String.Format("{0} - {1}", iBeginDateStr, iEndDateStr);
                 return iString;
             }

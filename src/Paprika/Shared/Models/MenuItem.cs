@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using Recipes;
 
 namespace Paprika.Shared.Models
 {
@@ -40,8 +41,8 @@ namespace Paprika.Shared.Models
         /// </summary>
         public override OrderedDictionary ToDictionary() {
             return new OrderedDictionary {
-                { "uid", this.UID }
-                , { "isLocal", this.isLocal }
+                { "uid", this.Uid }
+                , { "isLocal", this.IsSynced }
                 , {"name", this.Name}
                 , {"recipe_uid", this.RecipeUid}
                 , { "menu_day", this.Day }
@@ -53,12 +54,12 @@ namespace Paprika.Shared.Models
 
 
         /// <summary>
-        /// Local entries are queued for deletion. Other entries are deleted from the menu store at
-        /// once.
+        /// Synced entries are marked deleted, so the deletion syncs. Other entries are deleted from
+        /// the menu store at once.
         /// </summary>
         public override void DeleteEntity() {
-            if (this.isLocal) {
-                Store.Menus.EnqueueDelete(this);
+            if (this.IsSynced) {
+                Store.Menus.Register(this);
             }
             else {
                 this.DeleteEntityFromSync();

@@ -1,17 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using Recipes;
 
 namespace Paprika.Shared.Models {
     /// <summary>
     /// A pantry stock entry with aisle, dates and stock state, plus short texts for display.
     /// </summary>
-    public class PantryItem : CMS, IToggle {
+    public class PantryItem : CMS, IGroceryItem {
         public string Quantity { get; set; }
 
         public string Ingredient { get; set; }
 
-        public string AisleString { get; set; }
+        public string AisleName { get; set; }
 
         public string AisleUid { get; set; }
 
@@ -30,12 +31,12 @@ namespace Paprika.Shared.Models {
         public string AisleTitle {
             get {
                 if (AisleUid != null) {
-                    Aisle iAisle = Model.Pantry.Aisle_WithUid(AisleUid);
+                    Aisle iAisle = GroceryService.Instance.FindAisle(AisleUid);
 
                     if (iAisle != null) return iAisle.DisplayName;
                 }
 
-                if (AisleString != null) return AppStrings.FixCapital(AisleString);
+                if (AisleName != null) return AppStrings.FixCapital(AisleName);
 
                 return AppStrings.UncategorizedAisle;
             }
@@ -47,7 +48,7 @@ namespace Paprika.Shared.Models {
         public long AisleOrderFlag {
             get {
                 if (AisleUid != null) {
-                    Aisle iAisle = Model.Pantry.Aisle_WithUid(AisleUid);
+                    Aisle iAisle = GroceryService.Instance.FindAisle(AisleUid);
 
                     if (iAisle != null) return iAisle.OrderFlag;
                 }
@@ -69,15 +70,15 @@ namespace Paprika.Shared.Models {
                         return AppStrings.Expired;
                     }
 
-                    if (DateCompare.IsSameDay(DateTime.Today, this.ExpirationDate.Value)) {
+                    if (DateTimeExtensions.IsSameDay(DateTime.Today, this.ExpirationDate.Value)) {
                         return AppStrings.ExpiresToday;
                     }
 
-                    if (DateCompare.IsOneDayApart(DateTime.Today, this.ExpirationDate.Value)) {
+                    if (DateTimeExtensions.IsSameDay(DateTime.Today.NextDay(), this.ExpirationDate.Value)) {
                         return AppStrings.ExpiresTomorrow;
                     }
 
-                    if (DateCompare.IsWithinWeek(DateTime.Today, this.ExpirationDate.Value)) {
+                    if (DateTimeExtensions.IsSameWeek(DateTime.Today, this.ExpirationDate.Value)) {
                         return AppStrings.ExpiresThisWeek;
                     }
 
@@ -99,11 +100,11 @@ namespace Paprika.Shared.Models {
                         return AppStrings.PurchasedToday;
                     }
 
-                    if (DateCompare.IsOneDayApart(DateTime.Today, this.PurchaseDate.Value)) {
+                    if (DateTimeExtensions.IsSameDay(DateTime.Today.PreviousDay(), this.PurchaseDate.Value)) {
                         return AppStrings.PurchasedYesterday;
                     }
 
-                    if (DateCompare.IsWithinWeek(DateTime.Today, this.PurchaseDate.Value)) {
+                    if (DateTimeExtensions.IsSameWeek(DateTime.Today, this.PurchaseDate.Value)) {
                         return AppStrings.PurchasedThisWeek;
                     }
 
@@ -127,15 +128,16 @@ namespace Paprika.Shared.Models {
         #region Overriden Methods
 
         /// <summary>
-        /// Dates go out through YMDFromMD. The aisle is sent both as free text and as a uid.
+        /// Dates go out through DateHelper.FormatDate. The aisle is sent both as free text and as a
+        /// uid.
         /// </summary>
         public override OrderedDictionary ToDictionary() {
             return new OrderedDictionary {
-                { "uid", this.UID }
-                , { "isLocal", this.isLocal }
-                , { "aisle", this.AisleString }
-                , { "expiration", this.ExpirationDate.YMDFromMD() }
-                , { "purchase_date", this.PurchaseDate.YMDFromMD() }
+                { "uid", this.Uid }
+                , { "isLocal", this.IsSynced }
+                , { "aisle", this.AisleName }
+                , { "expiration", DateHelper.FormatDate(this.ExpirationDate, false) }
+                , { "purchase_date", DateHelper.FormatDate(this.PurchaseDate, false) }
                 , { "is_expanded", this.IsExpanded }
                 , { "ingredient", this.Ingredient }
                 , { "in_stock", this.InStock }
@@ -146,12 +148,12 @@ namespace Paprika.Shared.Models {
 
 
         /// <summary>
-        /// Local entries are queued for deletion. Other entries are deleted from the pantry store
-        /// at once.
+        /// Synced entries are marked deleted, so the deletion syncs. Other entries are deleted from
+        /// the pantry store at once.
         /// </summary>
         public override void DeleteEntity() {
-            if (this.isLocal) {
-                Store.Pantry.EnqueueDelete(this);
+            if (this.IsSynced) {
+                Store.Pantry.Register(this);
             }
             else {
                 this.DeleteEntityFromSync();

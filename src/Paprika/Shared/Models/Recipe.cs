@@ -7,11 +7,12 @@ namespace Paprika.Shared.Models
     using System.Numerics;
     using Database;
     using Ingredients;
+    using global::Recipes;
 
     /// <summary>
     /// Describes a recipe.
     /// </summary>
-    public class Recipe : SyncEntity
+    public class Recipe : SyncableEntity
     {
         public const string PrimaryKeyField = "id";
 
@@ -215,8 +216,8 @@ namespace Paprika.Shared.Models
         {
             get
             {
-                if (Name == null || Sync.Utilities.HasText(Name) == false)
-                    return Constants.RecipeWithoutName;
+                if (Name == null || StringExtensions.HasContent(Name) == false)
+                    return global::Recipes.Strings.ThumbnailFormatText;
 
                 return Name;
             }
@@ -228,14 +229,14 @@ namespace Paprika.Shared.Models
         /// </summary>
         public Recipe()
         {
-            this.Created = DBConvert.ToDateTime(DateTime.Now);
+            this.Created = DateTimeExtensions.TruncateToSecond(DateTime.Now);
         }
 
         public override void DeleteEntity()
         {
-            // With sync disabled, the local delete path is taken instead. It clears meal links and
+            // An unsynced recipe takes the local delete path instead. It clears meal links and
             // photos and also drops cached images, but records no sync deletion.
-            if (IsSyncEnabled == false)
+            if (IsSynced == false)
             {
                 DeleteEntityFromSync();
                 return;
@@ -246,7 +247,7 @@ namespace Paprika.Shared.Models
             DeleteReferencedInMealPlans();
             DeleteRecipePhotos();
 
-            DBEngine.Recipes.DeleteWithSync<Recipe>(this);
+            Store.Recipes.Register(this);
         }
 
         public override void DeleteEntityFromSync()
@@ -254,11 +255,11 @@ namespace Paprika.Shared.Models
             DeleteReferencedInMealPlans();
             DeleteRecipePhotos();
 
-            // Cached images are keyed by WebSyncID. This runs before the row is deleted, while the
+            // Cached images are keyed by Uid. This runs before the row is deleted, while the
             // ID is still at hand.
-            ProvideSharedThumbFile.Instance.DeleteCachedImagesFromRecipe(WebSyncID);
+            ImageService.Instance.DeleteFolderByKey(Uid);
 
-            DBEngine.Recipes.Delete(this);
+            Store.Recipes.Delete(this);
         }
        
         /// <summary>
@@ -266,7 +267,7 @@ namespace Paprika.Shared.Models
         /// </summary>
         private void DeleteRecipePhotos()
         {
-            foreach (var photo in DBEngine.RecipePhotos.GetMany(WebSyncID))
+            foreach (var photo in Stores.PhotoMapper.GetItemsByName(Uid))
             {
                 photo.DeleteEntity();
             }
@@ -279,29 +280,29 @@ namespace Paprika.Shared.Models
         private void DeleteReferencedInMealPlans()
         {
             // Remove the recipe reference from any associated Meals
-            foreach (var rm in DBEngine.Meals.GetMany(WebSyncID))
+            foreach (var rm in Stores.Sessions.FindByToken(Uid))
             {
                 // The meal keeps the recipe's Name, not DisplayName, so a nameless recipe leaves
                 // the meal with a null or blank name.
                 rm.Name = this.Name;
-                rm.RecipeID = null;
+                rm.RecipeUid = null;
 
                 // Each change is saved and then broadcast as an Update, so open views refresh the
                 // unlinked meal.
-                DBEngine.Meals.Save<Meal>(rm, true);
-                SendDataMessage.Instance.Send<MealData>(
-                    new MealData(rm, SyncMode.Update, true), typeof(Meal));
+                Stores.Sessions.Save(rm, true);
+                MessageBus.Instance.Publish(
+                    new ItemAssignment(rm, ListKind.Updated, true), typeof(MealPlanEntry));
             }
 
-            foreach (var mi in DBEngine.MenuItems.GetMany(WebSyncID))
+            foreach (var mi in Stores.Images.FindByName2(Uid))
             {
                 mi.Name = this.Name;
-                mi.RecipeID = null;
+                mi.RecipeUid = null;
 
-                DBEngine.MenuItems.Save<MenuItem>(mi, true);
+                Stores.Images.Save(mi, true);
 
-                SendDataMessage.Instance.Send<MealData>(
-                    new MealData(mi, SyncMode.Update, true), typeof(MenuItem));
+                MessageBus.Instance.Publish(
+                    new ItemAssignment(mi, ListKind.Updated, true), typeof(MealPlanEntry2));
             }
         }
 
@@ -317,9 +318,9 @@ namespace Paprika.Shared.Models
                 // filtered, the result is trimmed and cut to 235 characters, which leaves room for
                 // a path and extension.
                 if (!string.IsNullOrEmpty(Name))
-                    return Sync.Utilities.Truncate(Sync.Utilities.FilterForFileSafeChars(Name).Trim(), 235);
+                    return StringExtensions.Truncate(StringExtensions.RemoveInvalidFileNameChars(Name).Trim(), 235);
 
-                return Constants.RecipeWithoutName;
+                return global::Recipes.Strings.ThumbnailFormatText;
             }
         }
 
@@ -332,11 +333,11 @@ namespace Paprika.Shared.Models
                 if (string.IsNullOrEmpty(Scale))
                     return null;
 
-                return Fraction.Parse(Scale);
+                return Fraction.ParseWithParser(Scale);
             }
         }
 
-        public string GetScaledIngredients(UnitSystem? unitSystem = null)
+        public string GetScaledIngredients(ImportMode? unitSystem = null)
         {
             if (string.IsNullOrEmpty(this.Ingredients))
                 return this.Ingredients;
@@ -347,8 +348,8 @@ namespace Paprika.Shared.Models
             if (scale.ToDouble() == 1d && !unitSystem.HasValue)
                 return this.Ingredients;
 
-            var scaler = new IngredientScaler();
-            return scaler.Scale(this.Ingredients, scale, unitSystem);
+            var scaler = new PlaceholderRewriter();
+            return scaler.RewriteAll(this.Ingredients, scale, unitSystem);
         }
 
         public string GetScaledServings()
@@ -361,8 +362,8 @@ namespace Paprika.Shared.Models
             // 1/2 becomes "2". No unit conversion is ever applied here.
             if (scale.ToDouble() != 1d)
             {
-                var scaler = new IngredientScaler();
-                return scaler.Scale(Servings, scale, null);
+                var scaler = new PlaceholderRewriter();
+                return scaler.RewriteAll(Servings, scale, null);
             }
 
             return Servings;
@@ -376,11 +377,11 @@ namespace Paprika.Shared.Models
             // The lines come from the scaled text, so they follow the recipe's current Scale.
             // Blank lines are dropped after trimming.
             var scaled = GetScaledIngredients(null);
-            var cleaner = new RecipeTextCleaner();
-            var text = cleaner.Clean(scaled, RecipeField.Ingredients, true, true);
+            var cleaner = new DocumentRenderer();
+            var text = cleaner.ToPlainText(scaled, RecipeField.Title, true, true);
 
             var lines = new List<string>();
-            foreach (var rawLine in Sync.Utilities.SplitLines(text, LineSplitOptions.None))
+            foreach (var rawLine in StringExtensions.Split5(text, DisplayMode.Light))
             {
                 var line = rawLine.Trim();
                 if (line.Length > 0)
@@ -393,10 +394,10 @@ namespace Paprika.Shared.Models
         {
             var dict = new OrderedDictionary
             {
-                ["uid"] = this.WebSyncID,
-                [StringResources.Get(5828)] = this.SyncStatus == StringResources.Get(5828),
-                [ "created"] = Created.HasValue ? DateFormatter.ToString(Created.Value) : DateFormatter.ToString(DateTime.Now),
-                [StringResources.Get(13036)] = this.Hash,
+                ["uid"] = this.Uid,
+                [StringResources.Get(5828)] = this.Status == StringResources.Get(5828),
+                [ "created"] = Created.HasValue ? DateHelper.FormatDate(Created.Value, false) : DateHelper.FormatDate(DateTime.Now, false),
+                [StringResources.Get(13036)] = this.SyncHash,
                 ["name"] = Name,
                 ["description"] = Description,
                 ["ingredients"] = Ingredients,
@@ -419,16 +420,16 @@ namespace Paprika.Shared.Models
                 ["nutritional"] = Nutritional,
                 [StringResources.Get(12583)] = ImageKey,
                 [StringResources.Get(12766)] = ThumbHash,
-                [ "categories"] = DBEngine.Recipes.BuildNameArrayFromRecipe(this)
+                [ "categories"] = Stores.MealGroupService.GetRecipeCategories(Stores.MealGroupService.GetRecipeByUid(Uid))
             };
 
-            // When a stored image has no thumbnail key yet, a thumbnail is built and encoded in
-            // its place. A null result keeps the ImageKey entry null.
+            // When a stored image has no key yet, the key is computed from the image's bytes in its
+            // place. A null result keeps the ImageKey entry null.
             if (ImageHash != null && ImageKey == null)
             {
-                var dataBytes = ProvideSharedThumbFile.Instance.CreateRecipeThumb(this, forceLoad:false);
+                var dataBytes = ImageService.Instance.ReadSourceBytes(Stores.MealGroupService.GetRecipeByUid(Uid), false);
                 if (dataBytes != null)
-                    dict[StringResources.Get(12583)] = ProvideSharedThumbFile.Instance.EncodeThumb(dataBytes);
+                    dict[StringResources.Get(12583)] = ImageService.Instance.ComputeSha256Hex(dataBytes);
             }
             
             return dict;
@@ -446,32 +447,32 @@ namespace Paprika.Shared.Models
             dict.Remove(StringResources.Get(12603));
             dict.Remove("in_trash");
 
-            var categories = DBEngine.RecipeCategories.GetForRecipe(this);
+            var categories = Stores.RecipeCategories.GetCategoriesForIngredient(Stores.MealGroupService.GetRecipeByUid(Uid));
             // In the shared form, categories are replaced by the category display names, not the
-            // value from BuildNameArrayFromRecipe.
+            // value from GetRecipeCategories.
             dict["categories"] = categories.Select(c => c.DisplayName).ToList();
 
-            // The thumbnail is sent as plain Base64 under photo_thumb, unlike the ImageKey entry,
-            // which goes through EncodeThumb.
-            var dataBytes = ProvideSharedThumbFile.Instance.CreateRecipeThumb(this, forceLoad:false);
+            // The image is sent as plain Base64 under photo_thumb, unlike the ImageKey entry, which
+            // holds its hash.
+            var dataBytes = ImageService.Instance.ReadSourceBytes(Stores.MealGroupService.GetRecipeByUid(Uid), false);
             if (dataBytes != null )
                 dict["photo_thumb"] = Convert.ToBase64String(dataBytes);
 
             // Provide the associates photo payloads to be embedded
             var photos = new List<OrderedDictionary>();
-            foreach (var photo in DBEngine.RecipePhotos.GetMany(WebSyncID))
+            foreach (var photo in Stores.PhotoMapper.GetItemsByName(Uid))
             {
                 // Only photos already on disk with loadable data are embedded. Others are skipped
                 // silently, so "photos" can be an empty list but is never missing.
                 if (photo.IsDownloaded)
                 {
-                    var photoBytes = ProvideSharedThumbFile.Instance.LoadPhotoData(photo);
+                    var photoBytes = ImageService.Instance.ReadCachedBytes(photo);
                     if (photoBytes != null)
                     {
                         var photoDict = new OrderedDictionary();
                         photoDict["name"] = photo.Name;
                         photoDict[StringResources.Get(12795)] = photo.FileName;
-                        photoDict[StringResources.Get(13036)] = photo.Hash;
+                        photoDict[StringResources.Get(13036)] = photo.PhotoHash;
                         photoDict[StringResources.Get(5854)] = Convert.ToBase64String(photoBytes);
                         photos.Add(photoDict);
                     }

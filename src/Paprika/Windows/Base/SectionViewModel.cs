@@ -4,7 +4,7 @@ using Paprika.Shared.Utils;
 
 namespace Paprika.Windows.Base
 {
-    public class SectionViewModel : BaseViewModel
+    public class SectionViewModel : global::Recipes.ObservableModel
     {
         private SectionInfo _section;
 
@@ -23,7 +23,7 @@ namespace Paprika.Windows.Base
             Section = section;
             // HasItems is set from the item count at construction only and is not updated when
             // that list changes.
-            HasItems = section.GroceryItems.Count > 0;
+            HasItems = section.Children.Count > 0;
         }
 
         public SectionInfo Section

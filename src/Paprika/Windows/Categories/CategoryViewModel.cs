@@ -8,7 +8,7 @@ namespace Paprika.Windows.Categories
     /// Tree node for either a recipe category or an app-level filter; which constructor ran decides
     /// which backing field is set.
     /// </summary>
-    public class CategoryViewModel:BaseViewModel
+    public class CategoryViewModel:global::Recipes.ObservableModel
     {
         private CategoryFilter _category;
 
@@ -29,7 +29,7 @@ namespace Paprika.Windows.Categories
                 // which has no other public setter.
                 _recipeCategory = value;
                 CategoryUid = value.uid;
-                OnPropertyChanged(nameof(Name));
+                RaisePropertyChanged(nameof(Name));
             }
         }
 
@@ -41,7 +41,7 @@ namespace Paprika.Windows.Categories
         public ObservableCollection<CategoryViewModel> Subcategories
         {
             get => _subCategories;
-            set => SetProperty(ref _subCategories, value);
+            set => SetField(ref _subCategories, value);
         }
 
         // Category unrelated to an actual Paprika category, but a filter used by the application to filter recipes in
@@ -86,7 +86,7 @@ namespace Paprika.Windows.Categories
                 if (_recipeCategory.Name != value)
                 {
                     _recipeCategory.Name = value;
-                    OnPropertyChanged(nameof(Name));
+                    RaisePropertyChanged(nameof(Name));
                 }
             }
         }
@@ -105,7 +105,7 @@ namespace Paprika.Windows.Categories
         public bool IsChecked
         {
             get => _isChecked;
-            set => SetProperty(ref _isChecked, value);
+            set => SetField(ref _isChecked, value);
         }
 
 
@@ -114,7 +114,7 @@ namespace Paprika.Windows.Categories
         public bool IsExpanded
         {
             get => _isExpanded;
-            set => SetProperty(ref _isExpanded, value);
+            set => SetField(ref _isExpanded, value);
         }
 
         public CategoryViewModel(Category category)

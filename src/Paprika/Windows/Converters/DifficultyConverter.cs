@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Data;
-using Paprika.Recipe;
 
 namespace Paprika.Windows.Converters
 {
@@ -10,7 +9,7 @@ namespace Paprika.Windows.Converters
         {
             string difficulty = value as string;
             // Null or invalid difficulty values display as an empty string.
-            if (difficulty == null || !DifficultyUtility.IsValid(difficulty))
+            if (difficulty == null || !global::Recipes.StringExtensions.HasContent(difficulty))
                 return "";
 
             return Strings.GetDifficulty(difficulty);
@@ -18,10 +17,10 @@ namespace Paprika.Windows.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // Rejects the same values as Convert, so the check uses DifficultyUtility in both
+            // Rejects the same values as Convert, so the check uses HasContent in both
             // directions.
             string difficulty = value as string;
-            if (difficulty == null || !DifficultyUtility.IsValid(difficulty))
+            if (difficulty == null || !global::Recipes.StringExtensions.HasContent(difficulty))
                 return "";
 
             return Strings.GetReverseDifficulty(difficulty);

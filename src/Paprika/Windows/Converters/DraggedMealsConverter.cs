@@ -9,7 +9,7 @@ namespace Paprika.Windows.Converters
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            List<Meal> meals = value as List<Meal>;
+            List<global::Recipes.MealPlanEntry> meals = value as List<global::Recipes.MealPlanEntry>;
             // Non-list values return null, so the drag label stays empty.
             if (meals == null)
                 return null;

@@ -9,7 +9,7 @@ namespace Paprika.Windows.Converters
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            List<Recipe> recipes = value as List<Recipe>;
+            List<global::Recipes.Recipe4> recipes = value as List<global::Recipes.Recipe4>;
             // Non-list values return null.
             if (recipes == null)
                 return null;

@@ -1,8 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Data;
-using Paprika.Windows.Meals;
-using Paprika.Windows.Menus;
+using MealViewModel = Recipes.MealItemViewModel;
+using MenuItemViewModel = Recipes.MealSlotItem;
 
 namespace Paprika.Windows.Converters
 {
@@ -25,7 +25,7 @@ namespace Paprika.Windows.Converters
             MenuItemViewModel menuItemViewModel = value as MenuItemViewModel;
             if (menuItemViewModel != null)
             {
-                if (menuItemViewModel.Item.RecipeUid == null)
+                if (menuItemViewModel.Meal.RecipeUid == null)
                     return FontStyles.Italic;
                 else
                     return FontStyles.Normal;

@@ -2,8 +2,9 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using Paprika.Shared.Models;
-using Paprika.Windows.Meals;
-using Paprika.Windows.Menus;
+using Recipes;
+using MealViewModel = Recipes.MealItemViewModel;
+using MenuItemViewModel = Recipes.MealSlotItem;
 
 namespace Paprika.Windows.Converters
 {
@@ -18,15 +19,15 @@ namespace Paprika.Windows.Converters
 			// items.
 			if (value is MealViewModel mem)
 			{
-				Meal meal = mem.Meal;
-				return AppBrushes.FromColor(meal.mealType().Color);
+				MealPlanEntry meal = mem.Meal;
+				return ThemeBrushes.ParseBrush(CategoryRegistry.Instance.ResolveCategory(meal).Color);
 			}
 			else if (value is MenuItemViewModel mevm)
 			{
-				MenuItem mi = mevm.Item;
-				MealType mt = mi.mealType();
+				MealPlanEntry2 mi = mevm.Meal;
+				ApiResponse mt = CategoryRegistry.Instance.ResolveCategory(mi);
 				// A menu item without a meal type falls back to the default brush.
-				return mt != null ? AppBrushes.FromColor(mt.Color) : AppBrushes.Default;
+				return mt != null ? ThemeBrushes.ParseBrush(mt.Color) : ThemeBrushes.TertiaryBrush;
 			}
 			else
 			{

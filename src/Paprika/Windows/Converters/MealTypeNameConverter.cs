@@ -2,8 +2,9 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using Paprika.Shared.Models;
-using Paprika.Windows.Menus;
-using Paprika.Windows.Meals;
+using Recipes;
+using MenuItemViewModel = Recipes.MealSlotItem;
+using MealViewModel = Recipes.MealItemViewModel;
 
 namespace Paprika.Windows.Converters
 {
@@ -14,13 +15,13 @@ namespace Paprika.Windows.Converters
 			// Meals are expected to always have a meal type; menu items may have none.
 			if (value is MealViewModel mem)
 			{
-				Meal meal = mem.Meal;
-				return meal.mealType().DisplayName;
+				MealPlanEntry meal = mem.Meal;
+				return CategoryRegistry.Instance.ResolveCategory(meal).DisplayName;
 			}
 			else if (value is MenuItemViewModel mevm)
 			{
-				MenuItem mi = mevm.Item;
-				MealType mt = mi.mealType();
+				MealPlanEntry2 mi = mevm.Meal;
+				ApiResponse mt = CategoryRegistry.Instance.ResolveCategory(mi);
 				// A missing meal type or display name shows the localized "None" label.
 				return mt?.DisplayName ?? Shared.Models.s.None;
 			}

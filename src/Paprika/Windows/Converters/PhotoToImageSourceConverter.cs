@@ -13,8 +13,8 @@ namespace Paprika.Windows.Converters
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
 			// Hard cast: a null or non-recipe value throws here.
-			Recipe r = (Recipe)value;
-			if (r.RecipeImage() is BitmapSource image)
+			global::Recipes.Recipe4 r = (global::Recipes.Recipe4)value;
+			if (global::Recipes.ImageService.Instance.LoadSourceBitmap(r, false) is BitmapSource image)
 				return image;
 			else
 			{

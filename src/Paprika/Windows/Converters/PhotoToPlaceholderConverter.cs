@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using Paprika.Shared.Models;
-using Paprika.Windows.Photos;
+using PhotoViewModel = Recipes.PhotoViewModel;
 
 namespace Paprika.Windows.Converters
 {
@@ -23,7 +23,7 @@ namespace Paprika.Windows.Converters
 				{
 					string filename = "ic_fab_photo_c24x24";
 					// An in-progress download shows a download icon instead of the photo icon.
-					if (viewModel.downloading)
+					if (viewModel.IsDownloading)
 					{
 						filename = "ic_file_download_c24x24";
 					}

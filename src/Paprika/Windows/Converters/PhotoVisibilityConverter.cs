@@ -11,14 +11,14 @@ namespace Paprika.Windows.Converters
 	{
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			if (value is Recipe r)
+			if (value is global::Recipes.Recipe4 r)
 			{
 				// A recipe with a photo is always shown; without one, visibility follows the image
 				// placeholder setting.
-				if (r?.RecipeImage() != null)
+				if (global::Recipes.ImageService.Instance.LoadSourceBitmap(r, false) != null)
 					return Visibility.Visible;
 				else
-					return BindableSettings.ShowImagePlaceholder ? Visibility.Visible : Visibility.Collapsed;
+					return global::Recipes.AppSettings2.ShowImagePlaceholder2 ? Visibility.Visible : Visibility.Collapsed;
 			}
 			// Non-recipe values return null rather than a Visibility.
 			return null;

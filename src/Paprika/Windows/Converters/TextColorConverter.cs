@@ -20,7 +20,7 @@ namespace Paprika.Windows.Converters
                 highlight = (bool)value;
 
             if (highlight)
-                return Utilities.HighlightTextBrush;
+                return SystemColors.HighlightTextBrush;
             else
                 return highlighted;
         }

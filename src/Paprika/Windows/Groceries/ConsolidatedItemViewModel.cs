@@ -2,7 +2,7 @@ using Telerik.Windows.Controls.GridView;
 
 namespace Paprika.Windows.Groceries
 {
-    public class ConsolidatedItemViewModel : BaseViewModel
+    public class ConsolidatedItemViewModel : global::Recipes.ObservableModel
     {
         private Consolidation<GroceryItem> _item;
 

@@ -5,7 +5,7 @@ using Paprika.Windows.Base;
 
 namespace Paprika.Windows.Groceries
 {
-    public partial class GroceriesSplitView : BaseControl, IPrintable
+    public partial class GroceriesSplitView : BaseControl, global::Recipes.IPrintable
     {
         public GroceriesSplitView()
         {

@@ -19,7 +19,7 @@ namespace Paprika.Windows.Groceries {
     /// <summary>
     /// Interaction logic for GroceryListView.xaml
     /// </summary>
-    public partial class GroceryListView : Paprika.Windows.ListViewBase<Paprika.Windows.GroceryListViewModel>, Paprika.Windows.IPrintableView {
+    public partial class GroceryListView : Paprika.Windows.ListViewBase<Paprika.Windows.GroceryListViewModel>, global::Recipes.IPrintable {
         GroceryListViewMode viewMode;
         RadContextMenu contextMenu;
         Dictionary<string, string> originalValues;

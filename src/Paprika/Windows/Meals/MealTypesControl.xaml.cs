@@ -12,7 +12,7 @@ namespace Paprika.Windows.Meals
 	/// <summary>
 	/// Interaction logic for MealTypesControl.xaml
 	/// </summary>
-	public partial class MealTypesControl : Control<MealTypesViewModel>
+	public partial class MealTypesControl : Base.BaseControl<MealTypesViewModel>
 	{
 		public MealTypesControl()
 		{

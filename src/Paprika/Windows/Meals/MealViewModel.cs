@@ -3,7 +3,7 @@ namespace Paprika.Windows.Meals
 	/// <summary>
 	/// Wraps a meal with the highlight and selection state the planner lists bind to.
 	/// </summary>
-	public class MealViewModel : ObservableObject, ISelectableViewModel
+	public class MealViewModel : global::Recipes.ObservableModel, global::Recipes.IHighlightable
 	{
 		private bool _isHighlighted;
 		private bool _isSelected;
@@ -14,13 +14,13 @@ namespace Paprika.Windows.Meals
 		{
 			get { return _isHighlighted; }
 			// The empty name raises a change for all properties, not just this one.
-			set { SetProperty(ref _isHighlighted, value, ""); }
+			set { SetField(ref _isHighlighted, value, ""); }
 		}
 
 		public bool IsSelected
 		{
 			get { return _isSelected; }
-			set { SetProperty(ref _isSelected, value, ""); }
+			set { SetField(ref _isSelected, value, ""); }
 		}
 
 		public MealViewModel(Paprika.Shared.Models.Meal meal)

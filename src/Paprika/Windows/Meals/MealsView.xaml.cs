@@ -16,7 +16,7 @@ namespace Paprika.Windows.Meals
 	/// <summary>
 	/// Interaction logic for Meals.xaml
 	/// </summary>
-	public partial class MealsView : TabSubsectionControl<MealViewType>, IPrintable
+	public partial class MealsView : global::Recipes.KeyedPanelSwitcher<MealViewType>, global::Recipes.IPrintable
 	{
 		public MealsView() : base()
 		{

@@ -7,7 +7,7 @@ namespace Paprika.Windows.Menus
 	/// Wraps a menu item for display; only IsHighlighted raises change notification, so replacing
 	/// Item does not refresh bindings.
 	/// </summary>
-	public class MenuItemViewModel : BaseViewModel
+	public class MenuItemViewModel : global::Recipes.ObservableModel
 	{
 		private MenuItem menuItem;
 		private bool isHighlighted;

@@ -18,7 +18,7 @@ namespace Paprika.Windows.Menus
     /// <summary>
     /// Interaction logic for MenuView.xaml
     /// </summary>
-    public partial class MenuView : BaseControl<MenuViewModel>, IPrintable
+    public partial class MenuView : BaseControl<MenuViewModel>, global::Recipes.IPrintable
     {
         #region Variables
 

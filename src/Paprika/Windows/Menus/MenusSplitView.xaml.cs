@@ -12,7 +12,7 @@ namespace Paprika.Windows.Menus
     /// <summary>
     /// Interaction logic for MenusSplitView.xaml
     /// </summary>
-    public partial class MenusSplitView : BaseControl, IPrintable
+    public partial class MenusSplitView : BaseControl, global::Recipes.IPrintable
     {
         #region Initialization
 

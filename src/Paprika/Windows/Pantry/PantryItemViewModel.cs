@@ -4,7 +4,7 @@ using Paprika.Shared.Models;
 
 namespace Paprika.Windows.Pantry
 {
-    public class PantryItemViewModel : Paprika.Windows.Base.VersionBaseObservableObject
+    public class PantryItemViewModel : global::Recipes.ObservableModel
     {
         private PantryItem _item;
 

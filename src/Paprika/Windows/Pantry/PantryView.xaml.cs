@@ -31,7 +31,7 @@ namespace Paprika.Windows.Pantry
   /// <summary>
   /// Interaction logic for PantryView.xaml
   /// </summary>
-  public partial class PantryView : PageBase<PantryContext>, IPrintable
+  public partial class PantryView : PageBase<PantryContext>, global::Recipes.IPrintable
   {
 
     #region Properties

@@ -8,7 +8,7 @@ namespace Paprika.Windows.Photos
     /// Wraps a Photo record for binding; most setters write straight through to that record and
     /// notify only when the value really changes.
     /// </summary>
-    public class PhotoViewModel : VersionBaseObservableObject
+    public class PhotoViewModel : global::Recipes.ObservableModel
     {
         private Photo _photo = null;
         private PhotoGalleryViewModel _gallery = null;

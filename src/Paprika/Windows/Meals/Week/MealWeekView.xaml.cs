@@ -15,7 +15,7 @@ namespace Paprika.Windows.Meals.Week
 	/// <summary>
 	/// Interaction logic for MealWeekView.xaml
 	/// </summary>
-	public partial class MealWeekView : MealControl<MealWeekViewModel>
+	public partial class MealWeekView : MealView<MealWeekViewModel>
 	{
 		private MealDropManager _dropManager;
 		private MealsView _mealsView;
