@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Data;
-using Paprika.Helpers;
 using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Converters
