@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using Paprika.Shared.Network;
 using Paprika.Windows.Base;
 using Paprika.Windows.Billing;
+using Recipes;
 using Texts = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Settings
@@ -33,22 +34,22 @@ namespace Paprika.Windows.Settings
             
             // Plan check wins over login state: without a sync plan only the upgrade panel shows,
             // even for a signed-in user. With a plan, IsLoggedIn picks ManageSync or Login.
-            SetControl(ConfigManager.Shared.HasSyncPlan ? (Synchronizer.Shared.IsLoggedIn ? ControlState.ManageSync : ControlState.Login) : ControlState.DisabledSync);
-            SetSyncing(Synchronizer.Shared.IsSyncing);
+            SetControl(SubscriptionManager.Instance.CurrentMode != Paprika.Shared.Billing.PurchaseMode.Free ? (SessionState.AppSettings.IsDebug ? ControlState.ManageSync : ControlState.Login) : ControlState.DisabledSync);
+            SetSyncing(SessionState.AppSettings.IsSyncing);
             SetSyncInfo();
             
             // Subscribed on each load and removed in ControlUnloaded, so one subscription is live
             // per load; a load without a matching unload would register the handlers twice.
-            ThreadManager.Shared.Subscribe<SyncStartedEvent>(OnSyncStarted);
-            ThreadManager.Shared.Subscribe<SyncCompleteEvent>(OnSyncComplete);
+            MessageBus.Instance.Subscribe<ResultHolder>(OnSyncStarted);
+            MessageBus.Instance.Subscribe<OperationResult>(OnSyncComplete);
             
-            var currentUpdate = SyncUtil.GetSyncUpdate(Settings.SyncUpdate);
+            var currentUpdate = ModeExtensions.ParseMode(AppSettings2.SyncUpdate2);
             // Items come from SyncUtil.SyncUpdates in order, so a combo index maps straight back
             // to an entry of that list in OnSyncUpdateChanged.
-            SyncUpdateComboBox.ItemsSource = SyncUtil.SyncUpdates.Select(x => SyncUtil.GetSyncUpdateToString(x));
+            SyncUpdateComboBox.ItemsSource = ModeExtensions.AllModes.Select(x => ModeExtensions.GetTitle(x));
             // IndexOf gives -1 when the stored setting is not in SyncUpdates, which leaves nothing
             // selected; OnSyncUpdateChanged ignores that index.
-            SyncUpdateComboBox.SelectedIndex = SyncUtil.SyncUpdates.IndexOf(currentUpdate);
+            SyncUpdateComboBox.SelectedIndex = ModeExtensions.AllModes.IndexOf(currentUpdate);
         }
         
         /// <summary>
@@ -59,8 +60,8 @@ namespace Paprika.Windows.Settings
         {
             base.ControlUnloaded(sender, e);
             
-            ThreadManager.Shared.UnsubscribeSync<SyncStartedEvent>(OnSyncStarted);
-            ThreadManager.Shared.UnsubscribeSync<SyncCompleteEvent>(OnSyncComplete);
+            MessageBus.Instance.Unsubscribe<ResultHolder>(OnSyncStarted);
+            MessageBus.Instance.Unsubscribe<OperationResult>(OnSyncComplete);
         }
         
         private async void LoginButton_OnClick(object sender, RoutedEventArgs e)
@@ -90,10 +91,10 @@ namespace Paprika.Windows.Settings
                 
                 try
                 {
-                    var deviceId = ConfigManager.Shared.GetDeviceId();
+                    var deviceId = AppSettings2.InstallUid2;
                     if (deviceId == null) { throw new Exception($"{nameof(deviceId)} mustn't be null!"); }
                     
-                    var result = await SyncManager.Shared.Login(email, password, deviceId);
+                    var result = await ApiClient.Instance.SubmitRecord(email, password, SubscriptionManager.Instance.FindActivePurchase(), null);
                     // Assumes the response holds a "token" field; if it is absent the cast yields
                     // null and no login happens, without any warning.
                     token = (string)result["token"];
@@ -102,7 +103,7 @@ namespace Paprika.Windows.Settings
                 {
                     // Request failures are shown to the user here; the outer filter only logs what
                     // escapes this block.
-                    ShowWarning(ExceptionUtil.GetMessage(ex));
+                    ShowWarning(ExceptionExtensions.GetFullMessage(ex));
                 }
                 finally
                 {
@@ -117,7 +118,7 @@ namespace Paprika.Windows.Settings
                     Login(email, token);
                 }
             }
-            catch (Exception ex) when (LogUtil.Track(ex)) {}
+            catch (Exception ex) { TraceLog.LogError(ex.Message, ex); }
         }
         
         private void CancelLoginButton_OnClick(object sender, RoutedEventArgs e)
@@ -155,7 +156,7 @@ namespace Paprika.Windows.Settings
                 
                 try
                 {
-                    await SyncManager.Shared.ResetPassword(email);
+                    await ApiClient.Instance.DeleteItem(email);
                     
                     ShowWarning(Texts.PasswordResetSuccess, Texts.PasswordResetTitle);
                     // Only reached on success; a failure keeps the reset panel open so the email
@@ -164,7 +165,7 @@ namespace Paprika.Windows.Settings
                 }
                 catch (Exception ex)
                 {
-                    ShowWarning(ExceptionUtil.GetMessage(ex));
+                    ShowWarning(ExceptionExtensions.GetFullMessage(ex));
                 }
                 finally
                 {
@@ -173,7 +174,7 @@ namespace Paprika.Windows.Settings
                     ResetIndicator.Hide();
                 }
             }
-            catch (Exception ex) when (LogUtil.Track(ex)) {}
+            catch (Exception ex) { TraceLog.LogError(ex.Message, ex); }
         }
         
         private void CancelResetButton_OnClick(object sender, RoutedEventArgs e)
@@ -189,14 +190,14 @@ namespace Paprika.Windows.Settings
                 {
                     // Runs only after the user confirms; a cancelled dialog leaves the account
                     // untouched.
-                    Synchronizer.Shared.Logout();
+                    SessionState.AppSettings.Disconnect();
                     
                     SetControl(ControlState.Login);
                     
                     ShowWarning(Texts.BackupLogoutSuccess, Texts.BackupTitle);
                 }
             }
-            catch (Exception ex) when (LogUtil.Track(ex)) {}
+            catch (Exception ex) { TraceLog.LogError(ex.Message, ex); }
         }
         
         /// <summary>
@@ -205,7 +206,7 @@ namespace Paprika.Windows.Settings
         /// </summary>
         private void SyncNowButton_OnClick(object sender, RoutedEventArgs e)
         {
-            Synchronizer.Shared.Sync(true, true);
+            SessionState.AppSettings.StartSync(true, true);
         }
         
         private void UpgradeButton_OnClick(object sender, RoutedEventArgs e)
@@ -264,15 +265,15 @@ namespace Paprika.Windows.Settings
                 
                 try
                 {
-                    var deviceId = ConfigManager.Shared.GetDeviceId();
+                    var deviceId = AppSettings2.InstallUid2;
                     if (deviceId == null) { throw new Exception($"{nameof(deviceId)} mustn't be null!"); }
                     
-                    var result = await SyncManager.Shared.Signup(email, password, deviceId);
+                    var result = await ApiClient.Instance.SubmitRecordPair(string.Empty, email, password, SubscriptionManager.Instance.FindActivePurchase(), null);
                     token = (string)result["token"];
                 }
                 catch (Exception ex)
                 {
-                    ShowWarning(ExceptionUtil.GetMessage(ex));
+                    ShowWarning(ExceptionExtensions.GetFullMessage(ex));
                 }
                 finally
                 {
@@ -288,7 +289,7 @@ namespace Paprika.Windows.Settings
                     ShowWarning(Texts.SignUpSuccess, Texts.Done);
                 }
             }
-            catch (Exception ex) when (LogUtil.Track(ex)) {}
+            catch (Exception ex) { TraceLog.LogError(ex.Message, ex); }
         }
         
         private void OnSyncUpdateChanged(object sender, SelectionChangedEventArgs e)
@@ -297,16 +298,16 @@ namespace Paprika.Windows.Settings
             // no match; it must not index SyncUpdates.
             if (SyncUpdateComboBox.SelectedIndex < 0) { return; }
             
-            var selectedUpdate = SyncUtil.SyncUpdates[SyncUpdateComboBox.SelectedIndex];
-            Synchronizer.Shared.SetSyncUpdate(selectedUpdate);
+            var selectedUpdate = ModeExtensions.AllModes[SyncUpdateComboBox.SelectedIndex];
+            SessionState.AppSettings.SetSyncDirection(selectedUpdate);
         }
         
-        private void OnSyncStarted(SyncStartedEvent e)
+        private void OnSyncStarted(ResultHolder e)
         {
             SetSyncing(true);
         }
         
-        private void OnSyncComplete(SyncCompleteEvent e)
+        private void OnSyncComplete(OperationResult e)
         {
             // Info is refreshed before the button is enabled again, so the last-synced time and
             // status are current once Sync Now becomes clickable.
@@ -334,10 +335,10 @@ namespace Paprika.Windows.Settings
         
         private void SetSyncInfo()
         {
-            SyncEmailLabel.Content = Synchronizer.Shared.CurrentEmail;
-            LastSyncedLabel.Content = GetLastSyncedString(Settings.LastSync);
+            SyncEmailLabel.Content = SessionState.AppSettings.SyncEmail;
+            LastSyncedLabel.Content = GetLastSyncedString(AppSettings2.LastSyncedDate2);
             // A null SyncError is shown as success.
-            SyncStatusLabel.Content = Settings.SyncError ?? Texts.Success;
+            SyncStatusLabel.Content = AppSettings2.SyncError2 ?? Texts.Success;
         }
         
         private void SetSyncing(bool syncing)
@@ -347,9 +348,13 @@ namespace Paprika.Windows.Settings
             SyncIndicator.Visibility = syncing ? Visibility.Visible : Visibility.Collapsed;
         }
         
+        private void ShowWarning(string message, string title = null) => UIElementExtensions.ShowWarning(this, message, title);
+
+        private Task<bool> ShowConfirm(string message, string title) => UIElementExtensions.ConfirmAsync(this, message, title);
+
         private void Login(string email, string token)
         {
-            Synchronizer.Shared.Login(email, token);
+            SessionState.AppSettings.SaveCredentials(email, token);
             // Set directly rather than through SetSyncInfo, so the last-synced time and status
             // keep their old values until the next sync completes.
             SyncEmailLabel.Content = email;
@@ -361,8 +366,8 @@ namespace Paprika.Windows.Settings
             // Both a missing value and one LocalTime cannot parse show Never.
             if (backupDate == null) { return Texts.Never; }
             
-            var date = LocalTime.GetTime(backupDate);
-            return date != null ? date.Value.Readable() : Texts.Never;
+            var date = DateHelper.ParseDate(backupDate);
+            return date != null ? date.Value.FormatYearMonth() : Texts.Never;
         }
         #endregion
     }
