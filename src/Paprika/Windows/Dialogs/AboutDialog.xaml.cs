@@ -1,4 +1,5 @@
 using System.Windows;
+using Recipes;
 using Paprika.Localization;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
@@ -26,9 +27,9 @@ namespace Paprika.Windows.Dialogs
         {
             base.WindowLoaded(sender, e);
 
-            this.VersionLabel.Text = string.Format(HelpersLoc.VersionFormat, BuildInfo.GetCombinedVersion());
+            this.VersionLabel.Text = string.Format(HelpersLoc.VersionFormat, AppInfo.GetAppVersion());
 
-            if (Licensing.Instance.IsLicensed)
+            if (SubscriptionManager.Instance.HasStandardAccess)
             {
                 this.SetupLicenseInformation();
             }
@@ -53,10 +54,10 @@ namespace Paprika.Windows.Dialogs
 
         private void SetupLicenseInformation()
         {
-            var license = Licensing.Instance.GetLicenseInformation();
+            var license = SubscriptionManager.Instance.FindActivePurchase();
 
-            this.LicenseLabel.Text = string.Format(InformationLoc.LicensedTo, license.LicenseeType.Name);
-            this.LicenseNumberTextBox.Text = license.LicenseNumber;
+            this.LicenseLabel.Text = string.Format(InformationLoc.LicensedTo, license.UserProfile.Name);
+            this.LicenseNumberTextBox.Text = license.UserProfile.AccountUid;
             this.LicenseNumberTextBox.Visibility = Visibility.Visible;
         }
 

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using Paprika.Shared.Models;
 using Paprika.Windows.Base;
 using Newtonsoft.Json.Linq;
+using Recipes;
 using strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
@@ -55,16 +56,15 @@ namespace Paprika.Windows.Dialogs
 				SignupButton.IsEnabled = false;
 				CancelButton.IsEnabled = false;
 
-				Utility.AddGlobalBusyIndicator(Indicator);
+				Indicator.Show();
 				try
 				{
-					var csrf_token = CsrfTokenSource.Instance.GetToken();
-					if (csrf_token == null) throw new Exception("Failed to obtain CSRF token, please try again later");
-
-					var session = await CloudClient.Instance.CreateAccount(email, passwd, csrf_token);
+					var session = await ApiClient.Instance.SubmitRecordPair(string.Empty, email, passwd, SubscriptionManager.Instance.FindActivePurchase(), null);
+					AppSettings2.AccountStatus2 = (string)session[ResourceStrings.Lookup(173790)];
+					SubscriptionManager.Instance.ApplyToken(AppSettings2.AccountStatus2);
 					// A null result leaves l_token null, so no login happens and no message is
 					// shown.
-					l_token = (string)session["result"];
+					l_token = (string)session[ResourceStrings.Lookup(173765)];
 				}
 				catch (Exception ex)
 				{
@@ -74,7 +74,7 @@ namespace Paprika.Windows.Dialogs
 				{
 					SignupButton.IsEnabled = true;
 					CancelButton.IsEnabled = true;
-					Utility.RemoveGlobalBusyIndicator(Indicator);
+					Indicator.Hide();
 				}
 
 				// Login runs after the finally block, so the buttons and busy indicator are
@@ -94,7 +94,7 @@ namespace Paprika.Windows.Dialogs
 
 		private void DoLogin(string email, string token)
 		{
-			AccountSession.Instance.Login(email, token);
+			SessionState.AppSettings.SaveCredentials(email, token);
 			DialogResult = true;
 		}
 	}

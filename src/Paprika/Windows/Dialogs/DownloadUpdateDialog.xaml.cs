@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Windows;
+using Recipes;
 using Paprika.Localization;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
@@ -113,14 +114,14 @@ namespace Paprika.Windows.Dialogs
             }
             else
             {
-                var hashMatches = this._fileName.MD5Hash()
+                var hashMatches = AppPaths.ComputeFileHash(this._fileName)
                                                 .Equals(
                                                     this.MD5Hash,
                                                     StringComparison.OrdinalIgnoreCase
                                                 );
                 if (!hashMatches)
                 {
-                    this.ShowError(InformationLoc.HashCheckFailed);
+                    this.ShowError(InformationLoc.HashCheckFailed, null);
                     this.Close();
                     return;
                 }

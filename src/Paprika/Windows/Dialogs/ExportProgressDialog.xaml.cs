@@ -2,21 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Paprika.Shared.Models;
 using Paprika.Windows.Base;
+using Recipes;
+using Recipe = Paprika.Shared.Models.Recipe;
 using strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
 {
-	public partial class ExportProgressDialog : IExportObserver
+	public partial class ExportProgressDialog : ExportTaskBase.IExportProgress
 	{
-		public CookWareType CookWare { get; set; }
+		public ItemFlag CookWare { get; set; }
 		public List<Recipe> Recipes { get; set; }
 		public object Categories { get; set; }
-		public ExportFormat Format { get; set; }
+		public DensityMode Format { get; set; }
 		public bool ExportImages { get; set; } = true;
 		public string ExportFilePath { get; set; }
 
@@ -107,15 +110,15 @@ namespace Paprika.Windows.Dialogs
 
 		private int ExportFile()
 		{
-			var exporter = new RecipeExporter();
-			exporter.Observer = this;
+			var exporter = new ExportService();
+			exporter.Progress = this;
 			exporter.CancellationToken = m_cancelTask.Token;
 
 			// CookBook exports the categories; every other type exports the recipe list.
-			if (CookWare == CookWareType.CookBook)
+			if (CookWare == ItemFlag.Off)
 				return exporter.Export(Categories, Format, ExportFilePath, ExportImages);
 			else
-				return exporter.Export(Recipes, Format, ExportFilePath, ExportImages);
+				return exporter.Export(Recipes.Select(recipe => Stores.MealGroupService.GetRecipeByUid(recipe.Uid)), Format, ExportFilePath, ExportImages);
 		}
 	}
 }

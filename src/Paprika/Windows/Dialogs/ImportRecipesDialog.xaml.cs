@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Paprika.Importer;
 using Paprika.Localization;
-using Paprika.Repository;
+using Recipes;
+using Format = Recipes.RecipeReader.RecipeSource;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.FileDialogs;
@@ -69,12 +69,12 @@ namespace Paprika.Windows.Dialogs
         {
             base.WindowLoaded(sender, e);
 
-            this.Explorer.Filter = FileImporter.Filter;
-            this.Explorer.FilterIndex = FileImporter.Formats.Count;
+            this.Explorer.Filter = SourceExtensions.Summary;
+            this.Explorer.FilterIndex = SourceExtensions.AllSources.Count;
 
             this._selectedFileDescriptor.AddValueChanged(this.Explorer, this.OnSelectedFileChanged);
 
-            var folderPath = AppSetting.ImportFolderPath;
+            var folderPath = AppSettings2.LastImportPath2;
 
             if (string.IsNullOrEmpty(folderPath) || !Directory.Exists(folderPath))
             {
@@ -88,7 +88,7 @@ namespace Paprika.Windows.Dialogs
             }
 
             this.FormatComboBox.ItemsSource =
-            FileImporter.Formats.Select(format => FileImporter.FormatToString(format));
+            SourceExtensions.AllSources.Select(format => SourceExtensions.GetTitle(format));
 
             this.FormatComboBox.EmptyText =
             $@"{HelpersLoc.NoneSelectedPlaceholder}{Environment.NewLine}({FormatsLoc.AutomaticallyDetect})";
@@ -117,18 +117,18 @@ namespace Paprika.Windows.Dialogs
                 return;
             }
 
-            var detectedFormats = FileImporter.FormatsForExtension(extension);
+            var detectedFormats = SourceExtensions.GetSourcesWithName(extension);
 
             if (detectedFormats.Count == 1)
             {
                 this._doneInitializing = false;
                 this.FormatComboBox.SelectedIndex =
-                FileImporter.Formats.IndexOf(detectedFormats[0]);
+                SourceExtensions.AllSources.IndexOf(detectedFormats[0]);
                 this._doneInitializing = true;
             }
             else if (this.Format != null)
             {
-                if (!FileImporter.ExtensionsForFormat(this.Format.Value).Contains(extension))
+                if (!SourceExtensions.GetDomains(this.Format.Value).Contains(extension))
                 {
                     this.FormatComboBox.SelectedIndex = -1;
                 }
@@ -140,16 +140,16 @@ namespace Paprika.Windows.Dialogs
             bool isValidFormat =
             this.FormatComboBox.SelectedIndex >= 0
             && this.FormatComboBox.SelectedIndex
-               < FileImporter.Formats.Count;
+               < SourceExtensions.AllSources.Count;
 
             if (!isValidFormat)
             {
                 this.Format = null;
-                this.Explorer.FilterIndex = FileImporter.Formats.Count;
+                this.Explorer.FilterIndex = SourceExtensions.AllSources.Count;
             }
             else
             {
-                this.Format = FileImporter.Formats[this.FormatComboBox.SelectedIndex];
+                this.Format = SourceExtensions.AllSources[this.FormatComboBox.SelectedIndex];
 
                 if (this._doneInitializing)
                 {
@@ -164,30 +164,30 @@ namespace Paprika.Windows.Dialogs
 
             if (string.IsNullOrEmpty(selectedFileName))
             {
-                this.ShowError(HelpersLoc.NoFileSelected);
+                this.ShowError(HelpersLoc.NoFileSelected, null);
                 return;
             }
 
             if (this.Format == null)
             {
                 // guess format...
-                var potentialFormats = FileImporter.FormatsForExtension(
+                var potentialFormats = SourceExtensions.GetSourcesWithName(
                     Path.GetExtension(selectedFileName).ToLower().TrimStart(new[] { '.' })
                 );
 
                 if (potentialFormats.Count == 0)
                 {
-                    this.ShowError(HelpersLoc.CouldntDetectFormat);
+                    this.ShowError(HelpersLoc.CouldntDetectFormat, null);
                 }
                 else
                 {
-                    this.ShowError(HelpersLoc.ToImportSelectFormat);
+                    this.ShowError(HelpersLoc.ToImportSelectFormat, null);
                 }
 
                 return;
             }
 
-            AppSetting.ImportFolderPath = Path.GetDirectoryName(selectedFileName);
+            AppSettings2.LastImportPath2 = Path.GetDirectoryName(selectedFileName);
             this.DialogResult = true;
         }
 

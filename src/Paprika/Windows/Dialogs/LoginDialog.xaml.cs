@@ -3,8 +3,7 @@ using System.Windows;
 using CefSharp;
 using CefSharp.Wpf;
 using Newtonsoft.Json.Linq;
-using Paprika.CloudConversion;
-using Paprika.Utilities;
+using Recipes;
 using Paprika.Windows.Base;
 using Strings = Paprika.Localization.Strings;
 
@@ -33,12 +32,12 @@ namespace Paprika.Windows.Dialogs
 
             if (email.Length == 0)
             {
-                ShowMessage(Strings.CloudLoginEmailMissing);
+                this.ShowMessage(Strings.CloudLoginEmailMissing);
                 return;
             }
             if (password.Length == 0)
             {
-                ShowMessage(Strings.CloudLoginPasswordMissing);
+                this.ShowMessage(Strings.CloudLoginPasswordMissing);
                 return;
             }
 
@@ -50,19 +49,17 @@ namespace Paprika.Windows.Dialogs
             // twice or closed mid-login.
             this.LoginButton.IsEnabled = false;
             this.CancelButton.IsEnabled = false;
-            Utility.StartProgressBar(this.Indicator);
+            this.Indicator.Show();
             try
             {
-                CloudCacheManager cacheManager = CloudCache.CacheManager;
-                if (cacheManager == null)
-                    throw new Exception("Unable to get CacheManager");
-
-                JObject result = await CloudClient.Login(email, password, cacheManager);
-                token = (string)result["token"];
+                JObject result = await ApiClient.Instance.SubmitRecord(email, password, SubscriptionManager.Instance.FindActivePurchase(), null);
+                AppSettings2.AccountStatus2 = (string)result[ResourceStrings.Lookup(166222)];
+                SubscriptionManager.Instance.ApplyToken(AppSettings2.AccountStatus2);
+                token = (string)result[ResourceStrings.Lookup(166243)];
             }
             catch (Exception exception)
             {
-                ShowMessage(exception.Message);
+                this.ShowMessage(exception.Message);
             }
             finally
             {
@@ -70,14 +67,14 @@ namespace Paprika.Windows.Dialogs
                 // for another try.
                 this.LoginButton.IsEnabled = true;
                 this.CancelButton.IsEnabled = true;
-                Utility.StopProgressBar(this.Indicator);
+                this.Indicator.Hide();
             }
 
             // Success handling runs after the finally block, so the success message appears with
             // the buttons already re-enabled and the progress bar stopped.
             if (token != null)
             {
-                ShowMessage(Strings.CloudLoginSuccess, Strings.Success);
+                this.ShowMessage(Strings.CloudLoginSuccess, Strings.Success);
                 Login(email, token);
             }
         }
@@ -89,7 +86,7 @@ namespace Paprika.Windows.Dialogs
 
         private void Login(string email, string token)
         {
-            PaprikaApp.Settings.Login(email, token);
+            SessionState.AppSettings.SaveCredentials(email, token);
             this.DialogResult = true;
         }
     }

@@ -3,11 +3,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using System.Windows;
-using Paprika.Mail;
-using Paprika.Utilities;
 using Paprika.Windows.Base;
-using Paprika.Recipe;
-using Paprika.Helpers;
+using Recipes;
+using MealPlanAttachments = Recipes.RecipeExport;
 using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
@@ -38,12 +36,12 @@ namespace Paprika.Windows.Dialogs
 
         protected override void WindowLoaded(object sender, RoutedEventArgs e)
         {
-            this.ToText.Text = PaprikaApp.Settings.LastMailDialogEmail;
+            this.ToText.Text = AppSettings2.DefaultRecipeEmail2;
             this.SubjectText.Text = this.Subject;
             if (this.mealPlanAttachments == null)
                 this.attachmentsLabel.Visibility = Visibility.Hidden;
             else
-                this.attachmentsLabel.Text = this.mealPlanAttachments.GetAttachmentNamesForEmail();
+                this.attachmentsLabel.Text = this.mealPlanAttachments.GetCountLabel();
         }
 
         protected override void WindowUnloaded(object sender, RoutedEventArgs e)
@@ -56,9 +54,9 @@ namespace Paprika.Windows.Dialogs
 
         private async void SendButtonClicked(object e, RoutedEventArgs f)
         {
-            if (!Utility.CheckNetwork())
+            if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
             {
-                ShowMessage(Strings.ErrorNoInternet, Strings.Error);
+                this.ShowMessage(Strings.ErrorNoInternet, Strings.Error);
                 return;
             }
 
@@ -87,31 +85,31 @@ namespace Paprika.Windows.Dialogs
                 }
                 catch(Exception ex)
                 {
-                    UnifiedLogger.LogWarn("Exception during parse: " + ex.Message);
+                    TraceLog.LogWarning("Exception during parse: " + ex.Message);
                 }
             }
 
             try
             {
-                Utility.StartProgressBar(this.Indicator);
+                this.Indicator.Show();
                 this.SendButton.IsEnabled = false;
 
                 // On success the dialog closes; on failure the handlers below decide what the user
                 // sees.
-                await MailComposer.Shared.Send(subject, this.HtmlBody, to, this.mealPlanAttachments, _cancellationTokenSource.Token);
+                await MailSender.SendMailAsync(subject, this.HtmlBody, to, this.mealPlanAttachments, _cancellationTokenSource.Token);
                 
                 this.Close();
             }
             catch (TaskCanceledException)
             {
                 // A cancelled send only logs a warning, with no message box.
-                UnifiedLogger.LogWarn("Send cancelled");
+                TraceLog.LogWarning("Send cancelled");
             }
             catch (Exception exception)
             {
-                Utility.StopProgressBar(this.Indicator);
+                this.Indicator.Hide();
                 this.SendButton.IsEnabled = true;
-                ShowMessage(exception.Message);
+                this.ShowMessage(exception.Message);
             }
         }
 

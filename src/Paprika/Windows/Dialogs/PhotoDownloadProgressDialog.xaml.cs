@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Windows;
-using Paprika.Utilities;
 using Paprika.Windows.Base;
 using Strings = Paprika.Localization.Strings;
 

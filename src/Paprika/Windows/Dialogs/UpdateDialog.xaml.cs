@@ -4,12 +4,11 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Paprika.Localization;
-using Paprika.Repository.Data;
+using Recipes;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 using CefSharp;
 using CefSharp.Wpf;
-using Paprika.Cloud.Sync;
 using SettingsLoc = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
@@ -114,20 +113,20 @@ namespace Paprika.Windows.Dialogs
         {
             var versionName = this.NewVersion.ToString(3);
 
-            AppSetting.IgnoredVersion = versionName;
-            AppSetting.CheckForUpdates = true;
+            AppSettings2.LastKnownVersion2 = versionName;
+            AppSettings2.SkipCurrentVersion2 = true;
 
             this.Close();
         }
 
         private void NotNowButton_Click(object sender, RoutedEventArgs e)
         {
-            var ignoreUntil = $@"{DateTime.Now.AddDays(7).ToDatabaseDateTimeString()}";
+            var ignoreUntil = DateHelper.FormatDate(DateTime.Now.AddDays(7));
 
-            AppSetting.IgnoredVersion = this.NewVersion.ToString(3);
-            AppSetting.CheckForUpdates = false;
+            AppSettings2.LastKnownVersion2 = this.NewVersion.ToString(3);
+            AppSettings2.SkipCurrentVersion2 = false;
 
-            AppSetting.IgnoreUntil = ignoreUntil;
+            AppSettings2.UpdateReminderDate2 = ignoreUntil;
 
             this.Close();
         }
