@@ -3,6 +3,8 @@ using Paprika.Shared.Database.Queries;
 using Paprika.Shared.Models;
 using Paprika.Windows.Base;
 using Paprika.Windows.Categories;
+using Recipes;
+using Recipe = Paprika.Shared.Models.Recipe;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -26,7 +28,7 @@ namespace Paprika.Windows.Dialogs
     /// </summary>
     private ExplorerControl _explorerControl;
 
-    public ExportType ExportType { get; set; }
+    public ItemFlag ExportType { get; set; }
 
     public List<Recipe> Recipes { get; set; }
 
@@ -38,7 +40,7 @@ namespace Paprika.Windows.Dialogs
       set => _Categories = value;
     }
 
-    public ExportFormat Format
+    public DensityMode Format
     {
       get => _Format;
       set => _Format = value;
@@ -62,7 +64,7 @@ namespace Paprika.Windows.Dialogs
         var fileName = FileText.Text;
         switch (Format)
         {
-          case ExportFormat.Paprika:
+          case DensityMode.Compact:
           {
             if (Path.GetExtension(FileText.Text).ToLower() != ".paprikarecipes")
               fileName += ".paprikarecipes";
@@ -70,7 +72,7 @@ namespace Paprika.Windows.Dialogs
             break;
           }
 
-          case ExportFormat.Mela:
+          case DensityMode.Comfortable:
           {
             break;
           }
@@ -86,8 +88,8 @@ namespace Paprika.Windows.Dialogs
     /// window.
     /// </summary>
     private DependencyPropertyDescriptor _SelectedFileNameChangeHandler = DependencyPropertyDescriptor.FromProperty(ExplorerControl.SelectedFileNameProperty, typeof(ExplorerControl));
-    private object _Categories = CategoryFilter.AllRecipes;
-    private ExportFormat _Format = ExportFormat.Paprika;
+    private object _Categories = RecipeFilter2.All;
+    private DensityMode _Format = DensityMode.Compact;
     private bool _Unicode = true;
 
     public ExportRecipesDialog()
@@ -103,20 +105,20 @@ namespace Paprika.Windows.Dialogs
       RefreshCategories();
 
       // Index 0 is Paprika and 1 is Mela, matching the item order in the XAML combo box.
-      FormatComboBox.SelectedIndex = Format == ExportFormat.Paprika ? 0 : 1;
+      FormatComboBox.SelectedIndex = Format == DensityMode.Compact ? 0 : 1;
       UnicodeCheckBox.IsChecked = Unicode;
 
-      var fileNameGenerator = new ExportFileNameGenerator();
+      var fileNameGenerator = new ExportService();
       switch (ExportType)
       {
-        case ExportType.Categories:
+        case ItemFlag.Off:
         {
-          FileText.Text = fileNameGenerator.GetFileName(Format);
+          FileText.Text = fileNameGenerator.BuildTimestampFolder(Format);
           break;
         }
-        case ExportType.Recipes:
+        case ItemFlag.On:
         {
-          FileText.Text = fileNameGenerator.GetFileName(Recipes, Format);
+          FileText.Text = fileNameGenerator.RenderIndex(Recipes.Select(recipe => Stores.MealGroupService.GetRecipeByUid(recipe.Uid)).ToList(), Format);
           CategoryLabel.SetVisible(false);
           CategoryButton.SetVisible(false);
           break;
@@ -124,7 +126,7 @@ namespace Paprika.Windows.Dialogs
       }
 
       // Falls back to the desktop when the remembered folder is empty or no longer exists.
-      var CurrentDirectory = WindowSettings.MyDocuments;
+      var CurrentDirectory = AppSettings2.LastExportPath2;
       if (!string.IsNullOrEmpty(CurrentDirectory) &&
           Directory.Exists(CurrentDirectory))
       {
@@ -139,17 +141,17 @@ namespace Paprika.Windows.Dialogs
     private async void OK_Click(object sender, RoutedEventArgs e)
     {
       if (string.IsNullOrEmpty(FileText.Text) == true ||
-          !StringHelper.IsValidFileName(FileText.Text))
+          !StringExtensions.IsValidFileName(FileText.Text))
       {
-        this.Alert(Strings.AlertIllegalPath, null);
+        this.ShowMessage(Strings.AlertIllegalPath, null);
         return;
       }
 
       // Paprika writes a single file, so only an existing file counts as a clash here.
-      if (Format == ExportFormat.Paprika &&
+      if (Format == DensityMode.Compact &&
           File.Exists(FileName) == true)
       {
-        if ((await this.QuestionAsync(Strings.QuestionOverwriteRecipe, Strings.Overwrite)) == true)
+        if ((await this.ConfirmAsync(Strings.QuestionOverwriteRecipe, Strings.Overwrite)) == true)
         {
           try
           {
@@ -158,7 +160,7 @@ namespace Paprika.Windows.Dialogs
           }
           catch (Exception ex)
           {
-            this.Alert(ex.Message, null);
+            this.ShowMessage(ex.Message, null);
           }
         }
         else
@@ -168,10 +170,10 @@ namespace Paprika.Windows.Dialogs
       }
 
       // Mela writes a folder, which is removed recursively with everything in it before export.
-      if (Format == ExportFormat.Mela &&
+      if (Format == DensityMode.Comfortable &&
           Directory.Exists(FileName) == true)
       {
-        if ((await this.QuestionAsync(Strings.QuestionOverwriteFolder, Strings.Overwrite)) == true)
+        if ((await this.ConfirmAsync(Strings.QuestionOverwriteFolder, Strings.Overwrite)) == true)
         {
           try
           {
@@ -179,7 +181,7 @@ namespace Paprika.Windows.Dialogs
           }
           catch (Exception ex)
           {
-            this.Alert(ex.Message, null);
+            this.ShowMessage(ex.Message, null);
           }
         }
         else
@@ -188,18 +190,19 @@ namespace Paprika.Windows.Dialogs
         }
       }
 
+      Unicode = UnicodeCheckBox.IsChecked == true;
       // Remembers the chosen folder for the next time this dialog opens.
-      WindowSettings.MyDocuments = Path.GetDirectoryName(FileName);
+      AppSettings2.LastExportPath2 = Path.GetDirectoryName(FileName);
 
       var window = new ExportProgressDialog()
       {
         Owner = Owner,
         Categories = Categories,
         Format = Format,
-        Unicode = Unicode,
-        FileName = FileName,
+        ExportImages = Unicode,
+        ExportFilePath = FileName,
         Recipes = Recipes,
-        ExportType = ExportType
+        CookWare = ExportType
       };
       // Set before the progress dialog is shown, so this dialog's result is already fixed however
       // the export ends.
@@ -247,7 +250,7 @@ namespace Paprika.Windows.Dialogs
 
     private void FormatComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-      var IndexedFormat = FormatComboBox.SelectedIndex == 0 ? ExportFormat.Paprika : ExportFormat.Mela;
+      var IndexedFormat = FormatComboBox.SelectedIndex == 0 ? DensityMode.Compact : DensityMode.Comfortable;
       // Rebuilds the explorer only on a real change, since switching between file and folder
       // browsing needs a new control.
       if (this.Format != IndexedFormat)
@@ -255,6 +258,17 @@ namespace Paprika.Windows.Dialogs
         this.Format = IndexedFormat;
         RefreshExplorer();
       }
+    }
+
+    /// <summary>
+    /// Shows the chosen categories on the category button: a preset filter or a list of categories.
+    /// </summary>
+    private void RefreshCategories()
+    {
+      if (Categories is RecipeFilter2 filter)
+        CategoryText.Text = SortKindExtensions.GetTitle(filter);
+      else if (Categories is List<RecipeCategory> categories)
+        CategoryText.Text = RecipeCategory.GetTitle(categories);
     }
 
     private void RefreshExplorer()
@@ -268,11 +282,11 @@ namespace Paprika.Windows.Dialogs
       }
 
       _explorerControl = new ExplorerControl();
-      _explorerControl.IsFolderBrowser = Format == ExportFormat.Mela;
+      _explorerControl.IsFolderBrowser = Format == DensityMode.Comfortable;
       _explorerControl.ExpandToCurrentDirectory = true;
 
       // Mela gets no filter because the control then browses folders only.
-      if (Format == ExportFormat.Paprika)
+      if (Format == DensityMode.Compact)
       {
         _explorerControl.Filter = "Paprika Recipes|*.paprikarecipes";
       }

@@ -1,8 +1,5 @@
-using Paprika.Engine.Import.Base;
 using Paprika.Messages;
 using Paprika.Shared.Database;
-using Paprika.Shared.Extensions;
-using Paprika.Shared.Logging;
 using Paprika.Windows.Base;
 using Paprika.Windows.Billing;
 using System;
@@ -10,7 +7,8 @@ using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using static Paprika.Engine.Import.Importer;
+using Recipes;
+using Format = Recipes.RecipeReader.RecipeSource;
 using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs
@@ -18,7 +16,7 @@ namespace Paprika.Windows.Dialogs
   /// <summary>
   /// Interaction logic for ImportProgressDialog.xaml
   /// </summary>
-  public partial class ImportProgressDialog : BaseWindow, IImportProgressDialog
+  public partial class ImportProgressDialog : BaseWindow, RecipeImporter.IImportProgress
   {
     public string Filename
     {
@@ -97,12 +95,12 @@ namespace Paprika.Windows.Dialogs
         // task before it starts as well as while it runs.
         var (TotalRecipes, FailedRecipes) = await Task.Run(() =>
         {
-          var importer = new Engine.Import.Importer
+          var importer = new RecipeReader
           {
-            ImportProgressDialog = this,
-            Token = _CancellationTokenSource.Token
+            Options = this,
+            Cancellation = _CancellationTokenSource.Token
           };
-          return importer.Import(Filename, Format);
+          return importer.ReadRecipe(Filename, Format);
         },
         _CancellationTokenSource.Token);
 
@@ -128,7 +126,7 @@ namespace Paprika.Windows.Dialogs
         else
         {
           Title = Strings.ImportProgressDialogTitleFailed;
-          MessageText.Text = string.Format(Strings.Error_UnknownImportFormat, Paprika.Engine.Import.Import.GetFormatName(Format));
+          MessageText.Text = string.Format(Strings.Error_UnknownImportFormat, SourceExtensions.GetTitle(Format));
           ProgressBar.Visibility = Visibility.Collapsed;
         }
 
@@ -143,7 +141,7 @@ namespace Paprika.Windows.Dialogs
         Title = Strings.ImportProgressDialogTitleCanceled;
         MessageText.Text = Strings.ImportProgressDialogTitleCanceled;
       }
-      catch (UpgradeException)
+      catch (ImportCanceledException)
       {
         // The progress dialog closes and the purchase window opens modeless under the same owner.
         var window = new PurchaseDialog(false, true)
