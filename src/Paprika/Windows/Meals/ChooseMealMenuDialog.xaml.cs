@@ -1,8 +1,8 @@
 using System;
 using System.Windows;
 
-using Paprika.Menus;
 using Paprika.Windows.Base;
+using Menu = Recipes.MealPlan;
 
 namespace Paprika.Windows.Meals
 {

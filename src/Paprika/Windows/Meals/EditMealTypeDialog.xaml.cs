@@ -9,10 +9,10 @@ using System.Media;
 using System.Windows.Markup;
 using System.Windows.Media.Animation;
 using Telerik.Windows.Controls;
-using Paprika.Shared;
-using Paprika.Shared.Models;
-using Paprika.Utility;
 using Paprika.Windows.Base;
+using Recipes;
+using MealType = Recipes.ApiResponse;
+using LabeledColor = Recipes.BoundedCache;
 
 #endregion
 
@@ -29,8 +29,8 @@ namespace Paprika.Windows.Meals {
 		/// <summary>
 		/// Computed but not read in the code shown.
 		/// </summary>
-		private readonly DateTime monday = DateManager.GetFirstDayOfWeek(DateTime.Today);
-		private readonly List<LabeledColor> colors = MealType.Colors;
+		private readonly DateTime monday = DateTime.Today.StartOfWeek();
+		private readonly List<LabeledColor> colors = MealType.SlotChoices;
 
 		#endregion
 
@@ -45,7 +45,7 @@ namespace Paprika.Windows.Meals {
 			ColorComboBox.ItemsSource = colors;
 			// A null Type or an unknown colour finds no match, so the first colour is chosen
 			// instead.
-			var index = colors.FindIndex(color => StringUtils.AreEqual(color.Hex, Type?.Color));
+			var index = colors.FindIndex(color => ThemeBrushes.AreColorsEqual(color.Key, Type?.Color));
 
 			if (index == -1) {
 				index = 0;
@@ -55,7 +55,7 @@ namespace Paprika.Windows.Meals {
 		}
 
 		private void SaveButtonClick(object sender, RoutedEventArgs e) {
-			ActionType actionType;
+			ListKind actionType;
 
 			var name = NameText.Text;
 
@@ -66,10 +66,10 @@ namespace Paprika.Windows.Meals {
 
 			if (Type == null) {
 				// A new type takes the current maximum order flag as its position.
-				Type = new MealType { OrderFlag = Database.MealTypes.GetMaxOrderFlag() };
-				actionType = ActionType.Add;
+				Type = new MealType { OrderFlag = Stores.Devices.NextId() };
+				actionType = ListKind.Shopping;
 			} else {
-				actionType = ActionType.Update;
+				actionType = ListKind.Custom;
 			}
 
 			// Name is written only when the text differs from DisplayName, so an unchanged display
@@ -78,11 +78,11 @@ namespace Paprika.Windows.Meals {
 				Type.Name = name;
 			}
 
-			Type.Color = colors[ColorComboBox.SelectedIndex].Hex;
+			Type.Color = colors[ColorComboBox.SelectedIndex].Key;
 
-			Database.MealTypes.Save(Type, true);
+			Stores.Devices.Save(Type, true);
 
-			MessageManager.Default.Send(new DatabaseMessage(Type, actionType, useDelay: true), typeof(MealType));
+			MessageBus.Instance.Publish(new ItemAssignment(Type, actionType, true), typeof(MealType));
 
 			DialogResult = true;
 		}

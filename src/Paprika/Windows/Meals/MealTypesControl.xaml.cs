@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Windows;
-using Paprika.Shared.Models;
+using Recipes;
+using MealType = Recipes.ApiResponse;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.TreeView;
@@ -42,7 +43,7 @@ namespace Paprika.Windows.Meals
 
 			// Delete stays disabled when the click fell outside an item or the type is not
 			// deletable.
-			DeleteContextMenuItem.IsEnabled = selectedItem != null && selectedItem.IsDeletable;
+			DeleteContextMenuItem.IsEnabled = selectedItem != null && selectedItem.IsCustom;
 		}
 
 		private void EditType_Click(object e, RoutedEventArgs f)
@@ -53,14 +54,14 @@ namespace Paprika.Windows.Meals
 				// Editing works on a copy, so the listed type stays unchanged until the dialog
 				// saves.
 				Owner = Window.GetWindow(this),
-				Type = mealType?.Copy()
+				Type = mealType?.Clone()
 			}.ShowDialog();
 		}
 
 		private void DeleteType_Click(object e, RoutedEventArgs f)
 		{
 			var mealType = TreeView.SelectedItem as MealType;
-			if (mealType != null && mealType.IsDeletable)
+			if (mealType != null && mealType.IsCustom)
 			{
 				ConfirmDelete(mealType);
 			}
@@ -72,7 +73,7 @@ namespace Paprika.Windows.Meals
 				as TreeViewDragDropOptions;
 			if (dragDropOptions != null && dragDropOptions.DropAction == DropAction.Move)
 			{
-				var list = ViewModel.Collection.ToList<object>();
+				var list = ViewModel.Collection.Cast<object>().ToList();
 
 				var sourceType = dragDropOptions.DragSourceItem.Item as MealType;
 				// Index in the list taken before the move, so it points at the source's old slot.
@@ -105,7 +106,7 @@ namespace Paprika.Windows.Meals
 				{
 					var type = list[i] as MealType;
 					type.OrderFlag = i;
-					MealTypes.Save(type, true);
+					Stores.Devices.Save(type, true);
 				}
 			}
 			f.Handled = true;

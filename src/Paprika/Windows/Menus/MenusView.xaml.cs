@@ -5,7 +5,7 @@ namespace Paprika.Windows.Menus
 	using System.Windows.Controls;
 	using System.Windows.Input;
 	using Base;
-	using Shared.Models;
+	using Menu = global::Recipes.MealPlan;
 	using Telerik.Windows.Controls;
 
 	public partial class MenusView : BaseControl<MenusState>
