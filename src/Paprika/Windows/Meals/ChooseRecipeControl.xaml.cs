@@ -3,10 +3,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Paprika.Shared;
-using Paprika.Shared.Extensions;
-using Paprika.Utility;
 using Paprika.Windows.Base;
-using Paprika.Windows.Helper;
 using Telerik.Windows.Controls;
 
 #endregion
@@ -22,10 +19,10 @@ namespace Paprika.Windows.Meals {
 		/// handler reads them; setting them afterwards would leave them unused on load.
 		/// </summary>
 		protected override void ControlLoaded(object sender, RoutedEventArgs e) {
-			FocusOn = RecipesListBox;
-			IndexBackBindableControl = RecipesSearchBox;
+			RecipeListBox = RecipesListBox;
+			SearchBox = RecipesSearchBox;
 
-			IndexForwardBindableControl = CategoryTreeView;
+			CategoryTreeView.CategorySelected += CategorySelected;
 
 			base.ControlLoaded(sender, e);
 		}

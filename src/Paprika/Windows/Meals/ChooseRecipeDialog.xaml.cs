@@ -2,7 +2,7 @@
 
 using System.Windows;
 using System.Windows.Controls;
-using Paprika.Shared.Models;
+using Recipe = Recipes.Recipe4;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 

@@ -2,10 +2,9 @@
 
 using System.Windows;
 using Paprika.Shared;
-using Paprika.Shared.Extensions;
-using Paprika.Shared.Models;
-using Paprika.Utility;
 using Paprika.Windows.Base;
+using Recipes;
+using Recipe = Recipes.Recipe4;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 
@@ -18,10 +17,10 @@ namespace Paprika.Windows.Meals {
         }
 
         protected override void ControlLoaded(object sender, RoutedEventArgs e) {
-            FocusOn = RecipesListBox;
-            IndexBackBindableControl = RecipesSearchBox;
+            RecipeListBox = RecipesListBox;
+            SearchBox = RecipesSearchBox;
 
-            IndexForwardBindableControl = CategoryTreeView;
+            CategoryTreeView.CategorySelected += CategorySelected;
 
             base.ControlLoaded(sender, e);
         }
@@ -31,16 +30,16 @@ namespace Paprika.Windows.Meals {
         /// double-click so the state refreshes then too.
         /// </summary>
         private void ContextMenuOpened(object sender, RoutedEventArgs e) {
-            if (ContextMenu.GetClickedElement<RadListBoxItem>() is Recipe recipe)
+            if (ContextMenu.GetClickedDataContext<RadListBoxItem>() is Recipe recipe)
                 OpenRecipeContextMenuItem.IsEnabled = true;
             else
                 OpenRecipeContextMenuItem.IsEnabled = false;
         }
 
         private void OpenRecipeContextMenuItemClick(object sender, RoutedEventArgs e) {
-            if (ContextMenu.GetClickedElement<RadListBoxItem>() is Recipe recipe) {
+            if (ContextMenu.GetClickedDataContext<RadListBoxItem>() is Recipe recipe) {
                 // Null-conditional call: when no owning view is set, the click does nothing.
-                OwnControlView?.OpenRecipe(recipe);
+                ParentHost?.ApplyRecipeAsync(recipe);
             }
         }
     }

@@ -6,11 +6,13 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Paprika.Shared;
-using Paprika.Shared.Models;
-using Paprika.Utility;
 using Paprika.Windows.Base;
-using Paprika.Windows.Helper;
+using Recipes;
+using Meal = Recipes.MealPlanEntry;
+using MealKind = Paprika.Shared.Models.Meal.MType;
+using MealType = Recipes.ApiResponse;
+using MenuControl = Recipes.MealPlan;
+using Recipe = Recipes.Recipe4;
 using Strings = Paprika.Localization.Strings;
 
 #endregion
@@ -21,7 +23,7 @@ namespace Paprika.Windows.Meals {
 
 		public Meal Meal { get; set; }
 		public DateTime? Date { get; set; }
-		public Meal.Type Type { get; set; }
+		public MealKind Type { get; set; }
 		public Recipe Recipe { get; set; }
 		public MenuControl Menu { get; set; }
 
@@ -33,7 +35,7 @@ namespace Paprika.Windows.Meals {
 
 		#endregion
 
-		public EditMealDialog(Meal.Type type) {
+		public EditMealDialog(MealKind type) {
 			InitializeComponent();
 			Type = type;
 		}
@@ -44,28 +46,28 @@ namespace Paprika.Windows.Meals {
 			Title = Meal == null ? Strings.AddMeal : Strings.EditMeal;
 
 			switch (Type) {
-				case Meal.Type.Recipe:
+				case MealKind.Recipe:
 					FirstFieldLabel.Text = Strings.Recipe;
 					break;
-				case Meal.Type.Note:
+				case MealKind.Note:
 					FirstFieldLabel.Text = Strings.Note;
 					break;
-				case Meal.Type.Menu:
+				case MealKind.Menu:
 					FirstFieldLabel.Text = Strings.Menu;
 					break;
 			}
 
-			RecipeButton.Visibility = Type == Meal.Type.Recipe ? Visibility.Visible : Visibility.Collapsed;
-			NoteText.Visibility = Type == Meal.Type.Note ? Visibility.Visible : Visibility.Collapsed;
-			MenuButton.Visibility = Type == Meal.Type.Menu ? Visibility.Visible : Visibility.Collapsed;
+			RecipeButton.Visibility = Type == MealKind.Recipe ? Visibility.Visible : Visibility.Collapsed;
+			NoteText.Visibility = Type == MealKind.Note ? Visibility.Visible : Visibility.Collapsed;
+			MenuButton.Visibility = Type == MealKind.Menu ? Visibility.Visible : Visibility.Collapsed;
 
 			if (Meal != null) {
 				Calendar.SelectedDate = Meal.Date;
-				if (Type == Meal.Type.Note) {
+				if (Type == MealKind.Note) {
 					NoteText.Text = Meal.Name;
 				}
-				if (Meal.RecipeId != null) {
-					Recipe = Database.Recipes.ById(Meal.RecipeId);
+				if (Meal.RecipeUid != null) {
+					Recipe = Stores.MealGroupService.GetRecipeByUid(Meal.RecipeUid);
 					RecipeButton.Content = Recipe?.DisplayName;
 				}
 			} else {
@@ -80,27 +82,27 @@ namespace Paprika.Windows.Meals {
 
 			// An existing meal keeps its own type; a new meal defaults to the last used type, and
 			// stays null when none is stored.
-			var selectedTypeId = Meal?.TypeId ?? SettingsManager.Settings.GetLastMealType()?.Id;
+			var selectedTypeId = Meal?.TypeUid ?? CategoryRegistry.Instance.GetDefaultCategory()?.Uid;
 
-			mealTypes = Database.MealTypes.All().ToList();
+			mealTypes = Stores.Devices.FetchAll();
 
 			TypeComboBox.ItemsSource = mealTypes;
 			// FindIndex returns -1 when no type matches, leaving the combo box without a
 			// selection.
-			TypeComboBox.SelectedIndex = mealTypes.FindIndex(mealType => mealType.Id == selectedTypeId);
+			TypeComboBox.SelectedIndex = mealTypes.FindIndex(mealType => mealType.Uid == selectedTypeId);
 
 			// The early returns mean only the Note type reaches the focus call below.
 			switch (Type) {
-				case Meal.Type.Recipe:
+				case MealKind.Recipe:
 					SaveButton.IsEnabled = Recipe != null;
 					return;
-				case Meal.Type.Menu:
+				case MealKind.Menu:
 					SaveButton.IsEnabled = Menu != null;
-					TypeComboBox.IsEnabled = Menu != null && Menu.UseTypes;
+					TypeComboBox.IsEnabled = Menu != null && Menu.HasUntypedEntries;
 					return;
 			}
 
-			if (Type == Meal.Type.Note) {
+			if (Type == MealKind.Note) {
 				NoteText.Focus();
 			}
 		}
@@ -119,7 +121,7 @@ namespace Paprika.Windows.Meals {
 		private void ChooseMenuButtonClick(object sender, RoutedEventArgs e) {
 			var dialog = new ChooseMealMenuDialog {Owner = this};
 
-			dialog.OpenMenu += DialogOpenMenu;
+			dialog.MenuSelected += DialogOpenMenu;
 			dialog.ShowDialog();
 		}
 
@@ -131,31 +133,29 @@ namespace Paprika.Windows.Meals {
 			var date = Calendar.SelectedDate ?? DateTime.Today;
 			var name = NoteText.Text;
 
-			if (Type == Meal.Type.Recipe || Type == Meal.Type.Note) {
+			if (Type == MealKind.Recipe || Type == MealKind.Note) {
 				var meal = Meal;
-				var actionType = ActionType.Update;
+				var actionType = ListKind.Custom;
 
 				if (meal == null) {
-					// A new meal gets its date id from the chosen date; an edited meal keeps its
-					// stored DateId even if the date changes.
-					meal = new Meal {DateId = Database.Meals.GetIdByDate(date)};
-					actionType = ActionType.Add;
+					meal = new Meal();
+					actionType = ListKind.Shopping;
 				}
 
 				// For Recipe meals, Recipe is dereferenced here, so Save must stay disabled while
 				// it is null.
-				meal.Name = Type == Meal.Type.Note ? name : Recipe.DisplayName;
+				meal.Name = Type == MealKind.Note ? name : Recipe.DisplayName;
 				meal.Date = date;
-				meal.RecipeId = Type == Meal.Type.Recipe ? Recipe?.Id : null;
-				meal.TypeId = selectedMealType.Id;
-				meal.OrderFlag = SettingsManager.Settings.NextOrderFlag(selectedMealType);
-				Database.MealTypes.SetLastUsed(selectedMealType);
+				meal.RecipeUid = Type == MealKind.Recipe ? Recipe?.Uid : null;
+				meal.TypeUid = selectedMealType.Uid;
+				meal.OrderFlag = Stores.Sessions.NextId(date);
+				Stores.Devices.Touch(selectedMealType);
 
-				Database.Meals.Save(meal, true);
+				Stores.Sessions.Save(meal, true);
 
-				MessageManager.Default.Send(new DatabaseMessage(meal, actionType, useDelay: true), typeof(Meal));
-			} else if (Type == Meal.Type.Menu) {
-				var menuItems = Database.MenuItems.AllByMenuId(Menu.Id).ToList();
+				MessageBus.Instance.Publish(new ItemAssignment(meal, actionType, true), typeof(Meal));
+			} else if (Type == MealKind.Menu) {
+				var menuItems = Stores.Images.FindByPath(Menu.Uid).ToList();
 
 				// Refuses an empty menu and keeps the dialog open instead of closing with nothing
 				// added.
@@ -168,24 +168,23 @@ namespace Paprika.Windows.Meals {
 
 				foreach (var menuItem in menuItems) {
 					// A menu item's own mapped type wins; the selected type is only the fallback.
-					var newMealType = SettingsManager.Settings.MapMealType(menuItem) ?? selectedMealType;
+					var newMealType = CategoryRegistry.Instance.ResolveCategory(menuItem) ?? selectedMealType;
 
 					var meal = new Meal {
 						Name = menuItem.Name,
 						Date = start.AddDays(menuItem.Day - 1),
-						RecipeId = menuItem.RecipeId,
-						DateId = Database.Meals.GetIdByDate(start.AddDays(menuItem.Day - 1)),
-						TypeId = newMealType.Id,
-						OrderFlag = SettingsManager.Settings.NextOrderFlag(newMealType),
+						RecipeUid = menuItem.RecipeUid,
+						TypeUid = newMealType.Uid,
+						OrderFlag = Stores.Sessions.NextId(start.AddDays(menuItem.Day - 1)),
 					};
 
-					if (Menu.UseTypes) {
-						Database.MealTypes.SetLastUsed(selectedMealType);
+					if (Menu.HasUntypedEntries) {
+						Stores.Devices.Touch(selectedMealType);
 					}
 
-					Database.Meals.Save(meal);
+					Stores.Sessions.Save(meal);
 
-					MessageManager.Default.Send(new DatabaseMessage(meal, ActionType.Add, useDelay: true), typeof(Meal));
+					MessageBus.Instance.Publish(new ItemAssignment(meal, ListKind.Shopping, true), typeof(Meal));
 				}
 			}
 
@@ -200,12 +199,12 @@ namespace Paprika.Windows.Meals {
 		/// Unsubscribes at once so the chooser dialog is not kept referenced by this handler.
 		/// </summary>
 		private void DialogOpenMenu(object sender, MenuControl e) {
-			(sender as ChooseMealMenuDialog).OpenMenu -= DialogOpenMenu;
+			(sender as ChooseMealMenuDialog).MenuSelected -= DialogOpenMenu;
 
 			Menu = e;
 			SaveButton.IsEnabled = Menu != null;
 			MenuButton.Content = Menu != null ? Menu.Name : Strings.ChooseMenu;
-			TypeComboBox.IsEnabled = Menu != null && Menu.UseTypes;
+			TypeComboBox.IsEnabled = Menu != null && Menu.HasUntypedEntries;
 		}
 	}
 }

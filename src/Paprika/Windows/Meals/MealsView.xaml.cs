@@ -2,12 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Paprika.Recipe;
-using Paprika.Shared.Models;
-using Paprika.Sync;
-using Paprika.Utilities;
-using Paprika.Windows.Data;
 using Paprika.Windows.Groceries;
+using Recipes;
+using Meal = Recipes.MealPlanEntry;
+using MealKind = Paprika.Shared.Models.Meal.MType;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Strings = Paprika.Localization.Strings;
@@ -17,7 +15,7 @@ namespace Paprika.Windows.Meals
 	/// <summary>
 	/// Interaction logic for Meals.xaml
 	/// </summary>
-	public partial class MealsView : global::Recipes.KeyedPanelSwitcher<MealViewType>, global::Recipes.IPrintable
+	public partial class MealsView : Base.TabSubsectionControl<MealViewType>, global::Recipes.IPrintable
 	{
 		public MealsView() : base()
 		{
@@ -29,11 +27,11 @@ namespace Paprika.Windows.Meals
 		{
 			base.ControlLoaded(sender, e);
 
-			SubsectionPanel = Grid;
+			ContentPanel = Grid;
 			// The saved mode is cast straight to the enum and also indexes the radio buttons
 			// below, so it must match a button's position.
-			var viewMode = (MealViewType)Settings.LastMealViewMode;
-			SwitchSubsection(viewMode);
+			var viewMode = (MealViewType)AppSettings2.MealPlannerView2;
+			Show2(viewMode);
 
 			((RadRadioButton)ViewModeRadioButtons.ChildrenOfType<RadRadioButton>().ToList()[
 				(int)viewMode]).IsChecked = true;
@@ -41,32 +39,32 @@ namespace Paprika.Windows.Meals
 
 		private void AddRecipes_Clicked(object e, RoutedEventArgs f)
 		{
-			AddMeal(Paprika.Shared.Models.Meal.Kind.Recipe);
+			AddMeal(MealKind.Recipe);
 		}
 
 		private void AddNote_Clicked(object e, RoutedEventArgs f)
 		{
-			AddMeal(Paprika.Shared.Models.Meal.Kind.Note);
+			AddMeal(MealKind.Note);
 		}
 
 		private void AddMenu_Clicked(object e, RoutedEventArgs f)
 		{
-			AddMeal(Paprika.Shared.Models.Meal.Kind.Menu);
+			AddMeal(MealKind.Menu);
 		}
 
 		private void ViewMode_Click(object e, RoutedEventArgs f)
 		{
 			var viewModeButton = (RadRadioButton)e;
 			var viewMode = (MealViewType)viewModeButton.Tag;
-			SwitchSubsection(viewMode);
-			Settings.LastMealViewMode = (int)viewMode;
+			Show2(viewMode);
+			AppSettings2.MealPlannerView2 = (int)viewMode;
 		}
 
 		private void Menu_Opened(object e, RoutedEventArgs f)
 		{
 			// A view that has not loaded yet would have no meals to count, so the menu is left as
 			// it was.
-			var listbox = CurrentView as FrameworkElement;
+			var listbox = CurrentControl as FrameworkElement;
 			if (listbox != null && !listbox.IsLoaded)
 			{
 				return;
@@ -76,7 +74,7 @@ namespace Paprika.Windows.Meals
 			// The items are rebuilt on every opening so the selected count and its enabled state
 			// stay current.
 			AddToGroceryListMenu.Items.Clear();
-			switch (CurrentMode)
+			switch (SelectedKey)
 			{
 				case MealViewType.Day:
 					groupItemText = Strings.ChooseDayIngredientsMenu;
@@ -91,19 +89,19 @@ namespace Paprika.Windows.Meals
 
 			// Tag true marks the whole day, week or month entry; ChooseIngredients_Clicked reads
 			// the tag to pick all meals or only the selected ones.
-			Controls.AddItem(AddToGroceryListMenu, groupItemText, ChooseIngredients_Clicked, true, false, false, true);
-			Controls.AddSpaceSeparator(AddToGroceryListMenu);
+			ContextMenuExtensions.AddMenuItem(AddToGroceryListMenu, groupItemText, ChooseIngredients_Clicked, true, false, false, true);
+			ContextMenuExtensions.AddSeparator(AddToGroceryListMenu);
 
 			var selectedMeals = GetSelectedMeals();
 			var selectedItemText = string.Format("{0} ({1})", Strings.ChooseSelectedIngredientsMenu, selectedMeals.Count);
 			// Tag false, enabled only when at least one meal is selected.
-			Controls.AddItem(AddToGroceryListMenu, selectedItemText, ChooseIngredients_Clicked, false, false, false, selectedMeals.Count > 0);
+			ContextMenuExtensions.AddMenuItem(AddToGroceryListMenu, selectedItemText, ChooseIngredients_Clicked, false, false, false, selectedMeals.Count > 0);
 		}
 
 		private void ChooseIngredients_Clicked(object e, RoutedEventArgs f)
 		{
 			var isGroup = (bool)((RadMenuItem)e).Tag;
-			List<Paprika.Shared.Models.Meal> meals = isGroup ? GetAllMeals() : GetSelectedMeals();
+			List<Meal> meals = isGroup ? GetAllMeals() : GetSelectedMeals();
 			new ChooseIngredientsDialog
 			{
 				Meals = meals,
@@ -120,17 +118,17 @@ namespace Paprika.Windows.Meals
 		{
 			var meals = GetAllMeals();
 			// The subject lists the meals then always ends with an ellipsis.
-			var subject = Strings.EmailMealsSubject + ":" + Paprika.Shared.Models.Meal.ListToString(meals) + "...";
-			var body = Shared.Controls.RecipeBodyControl.ToString(meals, false);
+			var subject = Strings.EmailMealsSubject + ":" + Meal.FormatDateRange(meals) + "...";
+			var body = RecipeExporter.RenderMealPlan(meals, false);
 
-			Emailer.Send(subject, body, null);
+			MailSender.Send(subject, body, null);
 		}
 
 		public bool CanPrint => true;
 		public void Print()
 		{
-			var html = Shared.Controls.RecipeBodyControl.ToString(GetAllMeals(), false);
-			DevicePrinter.Instance.Print(html);
+			var html = RecipeExporter.RenderMealPlan(GetAllMeals(), false);
+			PrintService.Instance.ShowHtmlAsync(html);
 		}
 		#endregion
 
@@ -142,23 +140,23 @@ namespace Paprika.Windows.Meals
 		/// </summary>
 		public void RefreshWeek(System.DateTime date)
 		{
-			((Week.MealWeekView)GetView(MealViewType.Week)).ShowWeek(date);
-			((Month.MealMonthView)GetView(MealViewType.Month)).SetMonthContaining(date);
+			((Week.MealWeekView)GetOrCreateControl(MealViewType.Week)).ShowWeek(date);
+			((Month.MealMonthView)GetOrCreateControl(MealViewType.Month)).MonthLoaded(date);
 		}
 
 		public void RefreshDay(System.DateTime date)
 		{
-			((Day.MealDayView)GetView(MealViewType.Day)).SetDay(date);
-			((Month.MealMonthView)GetView(MealViewType.Month)).SetMonthContaining(date);
+			((Day.MealDayView)GetOrCreateControl(MealViewType.Day)).SetDate(date);
+			((Month.MealMonthView)GetOrCreateControl(MealViewType.Month)).MonthLoaded(date);
 		}
 
 		public void RefreshMonth(System.DateTime date)
 		{
-			((Day.MealDayView)GetView(MealViewType.Day)).SetDay(date);
-			((Week.MealWeekView)GetView(MealViewType.Week)).ShowWeek(date);
+			((Day.MealDayView)GetOrCreateControl(MealViewType.Day)).SetDate(date);
+			((Week.MealWeekView)GetOrCreateControl(MealViewType.Week)).ShowWeek(date);
 		}
 
-		private void AddMeal(Paprika.Shared.Models.Meal.Kind kind)
+		private void AddMeal(MealKind kind)
 		{
 			// Queued on the dispatcher so the modal dialog opens after the current click finishes.
 			Dispatcher.BeginInvoke(new System.Action(() =>
@@ -186,15 +184,15 @@ namespace Paprika.Windows.Meals
 			return null;
 		}
 
-		private List<Paprika.Shared.Models.Meal> GetAllMeals()
+		private List<Meal> GetAllMeals()
 		{
-			var mealControl = (CurrentView as IMealControl);
+			var mealControl = (CurrentControl as IMealPlanView);
 			return mealControl.GetAllMeals();
 		}
 
-		private List<Paprika.Shared.Models.Meal> GetSelectedMeals()
+		private List<Meal> GetSelectedMeals()
 		{
-			var mealControl = (CurrentView as IMealControl);
+			var mealControl = (CurrentControl as IMealPlanView);
 			return mealControl.GetSelectedMeals();
 		}
 		#endregion

@@ -5,17 +5,19 @@ namespace Paprika.Windows.Menus
 	using System.Windows;
 	using Base;
 	using Meals;
-	using Shared.Logic;
-	using Shared.Models;
-	using MenuItem = Shared.Models.MenuItem;
-	using Recipe = Shared.Models.Recipe;
+	using global::Recipes;
+	using Menu = global::Recipes.MealPlan;
+	using MenuItem = global::Recipes.MealPlanEntry2;
+	using MenuItemKind = Shared.Models.MenuItem.MType;
+	using MealType = global::Recipes.ApiResponse;
+	using Recipe = global::Recipes.Recipe4;
 	using Strings = Paprika.Localization.Strings;
 
 	public partial class EditMenuItemDialog : BaseWindow
 	{
 		private Menu menu;
 		private MenuItem theItem;
-		private MenuItem.ItemType itemType;
+		private MenuItemKind itemType;
 		private Recipe theRecipe;
 		private List<MealType> mealTypes;
 
@@ -43,7 +45,7 @@ namespace Paprika.Windows.Menus
 			}
 		}
 
-		public MenuItem.ItemType TheItemType
+		public MenuItemKind TheItemType
 		{
 			get
 			{
@@ -67,7 +69,7 @@ namespace Paprika.Windows.Menus
 			}
 		}
 
-		public EditMenuItemDialog(MenuItem.ItemType type)
+		public EditMenuItemDialog(MenuItemKind type)
 		{
 			InitializeComponent();
 			TheItemType = type;
@@ -81,16 +83,16 @@ namespace Paprika.Windows.Menus
 
 			switch (TheItemType)
 			{
-				case MenuItem.ItemType.Recipe:
+				case MenuItemKind.Recipe:
 					FirstFieldLabel.Text = Strings.Recipe;
 					break;
-				case MenuItem.ItemType.Note:
+				case MenuItemKind.Note:
 					FirstFieldLabel.Text = Strings.Note;
 					break;
 			}
 
-			RecipeButton.Visibility = TheItemType == MenuItem.ItemType.Recipe ? Visibility.Visible : Visibility.Collapsed;
-			NoteText.Visibility = TheItemType == MenuItem.ItemType.Note ? Visibility.Visible : Visibility.Collapsed;
+			RecipeButton.Visibility = TheItemType == MenuItemKind.Recipe ? Visibility.Visible : Visibility.Collapsed;
+			NoteText.Visibility = TheItemType == MenuItemKind.Note ? Visibility.Visible : Visibility.Collapsed;
 
 			// With no menu the day list still holds one day, so day 1 is always selectable.
 			var days = this.Menu?.Days ?? 1;
@@ -101,14 +103,14 @@ namespace Paprika.Windows.Menus
 
 			if (this.Item != null)
 			{
-				if (this.TheItemType == MenuItem.ItemType.Note)
+				if (this.TheItemType == MenuItemKind.Note)
 				{
 					NoteText.Text = this.Item.Name;
 				}
 
-				if (this.Item.RecipeUID != null)
+				if (this.Item.RecipeUid != null)
 				{
-					this.Recipe = Paprika.RecipeManager.Recipes.GetRecipeWithUID(this.Item.RecipeUID);
+					this.Recipe = Stores.MealGroupService.GetRecipeByUid(this.Item.RecipeUid);
 					RecipeButton.Content = this.Recipe?.DisplayName;
 				}
 
@@ -119,20 +121,20 @@ namespace Paprika.Windows.Menus
 
 			// An existing item keeps its own meal type; a new item starts on the user's default,
 			// and if neither matches a loaded type FindIndex gives -1 and nothing is selected.
-			var currentMealTypeUId = this.Item?.MealTypeUID ?? PaprikaApp.CurrentUser.GetDefaultMealType()?.UID;
+			var currentMealTypeUId = this.Item?.TypeUid ?? CategoryRegistry.Instance.GetDefaultCategory()?.Uid;
 
-			mealTypes = Paprika.RecipeManager.MealTypes.GetAllMealTypes();
+			mealTypes = Stores.Devices.FetchAll();
 			this.TypeComboBox.ItemsSource = mealTypes;
-			this.TypeComboBox.SelectedIndex = mealTypes.FindIndex(mt => mt.UID == currentMealTypeUId);
+			this.TypeComboBox.SelectedIndex = mealTypes.FindIndex(mt => mt.Uid == currentMealTypeUId);
 
 			// A recipe item cannot be saved until a recipe is known, either loaded from the item
 			// or chosen in the picker.
-			if (this.itemType == MenuItem.ItemType.Recipe)
+			if (this.itemType == MenuItemKind.Recipe)
 			{
 				this.SaveButton.IsEnabled = this.Recipe != null;
 			}
 
-			if (this.TheItemType == MenuItem.ItemType.Note)
+			if (this.TheItemType == MenuItemKind.Note)
 			{
 				this.NoteText.Focus();
 			}
@@ -159,35 +161,32 @@ namespace Paprika.Windows.Menus
 			var note = NoteText.Text;
 
 			var item = this.Item;
-			var settableAction = EventType.Update ;
+			var settableAction = ListKind.Custom ;
 
 			if (item == null)
 			{
 				item = new MenuItem();
-				item.MenuUID = Menu.UID;
-				// A new item inherits the trash state of its menu so it is not shown outside a
-				// trashed menu.
-				item.IsInTrash = Paprika.RecipeManager.MenuItems.IsUidInTrash(Menu.UID);
+				item.MenuUid = Menu.Uid;
 
-				settableAction = EventType.Add;
+				settableAction = ListKind.Shopping;
 			}
 
 			// For recipe items the name is the recipe's display name, which relies on Save being
 			// enabled only once Recipe is set.
-			item.Name = this.TheItemType == MenuItem.ItemType.Note ? note : this.Recipe.DisplayName;
+			item.Name = this.TheItemType == MenuItemKind.Note ? note : this.Recipe.DisplayName;
 			// Note items never keep a recipe link, even when editing an item that had one.
-			item.RecipeUID = this.TheItemType == MenuItem.ItemType.Recipe ? Recipe?.UID : null;
-			item.MealTypeUID = mealType.UID;
+			item.RecipeUid = this.TheItemType == MenuItemKind.Recipe ? Recipe?.Uid : null;
+			item.TypeUid = mealType.Uid;
 			item.Day = DayComboBox.SelectedIndex + 1;
 
 			// The meal type's last-used time is updated before the item is saved and the change is
 			// announced.
-			Paprika.RecipeManager.MealTypes.UpdatedLastUsed(mealType);
-			Paprika.RecipeManager.MenuItems.Save(item, true);
+			Stores.Devices.Touch(mealType);
+			Stores.Images.Save(item, true);
 
-			var messenger = MessageManager.Messenger;
+			var messenger = MessageBus.Instance;
 			// Listeners learn whether this was an add or an update through settableAction.
-			messenger.Send(new RecordedSettableMessage(item, settableAction, true), typeof(MenuItem));
+			messenger.Publish(new ItemAssignment(item, settableAction, true), typeof(MenuItem));
 
 			this.DialogResult = true;
 		}

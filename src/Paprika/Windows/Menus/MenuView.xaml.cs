@@ -6,10 +6,13 @@ using System.Windows;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 
-using Paprika.Menus;
-using Paprika.Models;
-using Paprika.Recipes;
-using Paprika.Shared.Models;
+using Recipes;
+using MenuViewModel = Paprika.Menus.MenuViewModel;
+using Menu = Recipes.MealPlan;
+using MenuItem = Recipes.MealPlanEntry2;
+using MenuItemKind = Paprika.Shared.Models.MenuItem.MType;
+using MealType = Recipes.ApiResponse;
+using TagTouchSelector = Recipes.MealListDragDropHandler;
 using Paprika.Windows.Base;
 using Paprika.Windows.Groceries;
 using Strings = Paprika.Localization.Strings;
@@ -67,9 +70,9 @@ namespace Paprika.Windows.Menus
             base.ViewModelLoaded();
 
             _tagTouchSelector.Collection = ViewModel.Collection;
-            _tagTouchSelector.Selector = ViewModel.Items;
+            _tagTouchSelector.ListModel = ViewModel.Items;
 
-            _tagTouchSelector.Menu = ViewModel.Menu;
+            _tagTouchSelector.Plan = ViewModel.Menu;
         }
         
         #endregion
@@ -78,15 +81,15 @@ namespace Paprika.Windows.Menus
 
         private void SaveButton_Click(object e, RoutedEventArgs f)
         {
-            var changeType = CollectionViewItemChangedMessage.ChangedType.Update;
+            var changeType = ListKind.Custom;
             var menu = ViewModel.Menu;
 
             // No current menu means the edit pane is creating one, which is then broadcast as an
             // Add rather than an Update.
             if (menu == null)
             {
-                menu = new Menu() { OrderFlag = Collections.Menus.NextOrderFlag() };
-                changeType = CollectionViewItemChangedMessage.ChangedType.Add;
+                menu = new Menu() { OrderFlag = Stores.Reminders.NextId() };
+                changeType = ListKind.Shopping;
             }
 
             menu.Name = NameTextBox.Text;
@@ -94,9 +97,9 @@ namespace Paprika.Windows.Menus
             // The stepper can be empty; a cleared value falls back to one day so Days is never
             // null.
             menu.Days = (long?)DaysStepper.Value ?? 1;
-            Collections.Menus.Save(menu, true);
+            Stores.Reminders.Save(menu, true);
 
-            Core.MessageBus.Send(new CollectionViewItemChangedMessage(menu, changeType), typeof(Menu));
+            MessageBus.Instance.Publish(new ItemAssignment(menu, changeType), typeof(Menu));
 
             DisplayMenu_Show();
 
@@ -104,7 +107,7 @@ namespace Paprika.Windows.Menus
 
             // Fetch runs before MenuChanged so the view model holds the saved menu when listeners
             // react to it.
-            if (changeType == CollectionViewItemChangedMessage.ChangedType.Add)
+            if (changeType == ListKind.Shopping)
             {
                 MenuChanged?.Invoke(this, menu);
             }
@@ -122,12 +125,12 @@ namespace Paprika.Windows.Menus
 
         private void AddButton_Click(object e, RoutedEventArgs f)
         {
-            AddItem(MenuItem.Kind.Recipe);
+            AddItem(MenuItemKind.Recipe);
         }
 
         private void NewNoteButton_Click(object e, RoutedEventArgs f)
         {
-            AddItem(MenuItem.Kind.Note);
+            AddItem(MenuItemKind.Note);
         }
 
         private void ActionsButton_DropDownOpened(object e, RoutedEventArgs f)
@@ -138,13 +141,13 @@ namespace Paprika.Windows.Menus
             var menu = AddToGroceryListMenu.Items;
 
             menu.Clear();
-            uiElt.AddItem(AddToGroceryListMenu, Strings.AddAllItemsToGroceryList, new RadRoutedEventHandler(AddIngredients_Click), true, false, false, true);
-            uiElt.SetRestRow(AddToGroceryListMenu);
+            ContextMenuExtensions.AddMenuItem(AddToGroceryListMenu, Strings.AddAllItemsToGroceryList, new RadRoutedEventHandler(AddIngredients_Click), true, false, false, true);
+            ContextMenuExtensions.AddSeparator(AddToGroceryListMenu);
 
             var selectedItems = GetSelectedItems();
             menuText = string.Format(Strings.AddFormat2, Strings.AddXItemsToGroceryList, selectedItems.Count);
             // The second entry is enabled only when at least one item is selected.
-            uiElt.AddItem(AddToGroceryListMenu, menuText, new RadRoutedEventHandler(AddIngredients_Click), false, false, false, (selectedItems.Count > 0));
+            ContextMenuExtensions.AddMenuItem(AddToGroceryListMenu, menuText, new RadRoutedEventHandler(AddIngredients_Click), false, false, false, (selectedItems.Count > 0));
         }
 
         private void AddIngredients_Click(object e, RoutedEventArgs f)
@@ -167,14 +170,14 @@ namespace Paprika.Windows.Menus
         {
             // Share the menu
             var title = ViewModel.Menu.Name;
-            var message = MenuHtmlGenerator.Generate(ViewModel.Menu, ViewModel.Collection.Bookmarks, false);
-            ShareHandler.Send(title, message, null);
+            var message = RecipeExporter.RenderInstructionSteps(ViewModel.Menu, ViewModel.Collection.Groups, false);
+            MailSender.Send(title, message, null);
         }
 
         private void ContextMenu_Show(object e, RoutedEventArgs f)
         {
             var menu = _contextMenu;
-            uiElt.ClearItems(menu);
+            ContextMenuExtensions.ClearItems(menu);
 
             MenuItem gotTopItem = GetTopItem();
 
@@ -192,40 +195,40 @@ namespace Paprika.Windows.Menus
             {
                 if (editable)
                 {
-                    uiElt.AddItem(menu, Strings.Edit, new RadRoutedEventHandler(ContextEdit_Click));
+                    ContextMenuExtensions.AddMenuItem(menu, Strings.Edit, new RadRoutedEventHandler(ContextEdit_Click));
                 }
 
-                uiElt.AddItem(menu, Strings.Delete, new RadRoutedEventHandler(ContextDelete_Click));
-                uiElt.SetRestRow(menu);
+                ContextMenuExtensions.AddMenuItem(menu, Strings.Delete, new RadRoutedEventHandler(ContextDelete_Click));
+                ContextMenuExtensions.AddSeparator(menu);
 
-                var mealTypeMenu = uiElt.AddItem(menu, Strings.MealType, null, false, false, false);
+                var mealTypeMenu = ContextMenuExtensions.AddMenuItem(menu, Strings.MealType, null, false, false, false);
 
-                foreach (var item in Collections.MealTypes.All())
+                foreach (var item in Stores.Devices.FetchAll())
                 {
                     // Each meal-type entry carries its MealType as Tag, and the one matching the
                     // clicked item is checked.
-                    uiElt.AddItem(mealTypeMenu, item.DisplayName, new RadRoutedEventHandler(MealType_Click), item, true, gotTopItem?.MealType == item.UID);
+                    ContextMenuExtensions.AddMenuItem(mealTypeMenu, item.DisplayName, new RadRoutedEventHandler(MealType_Click), item, true, gotTopItem?.TypeUid == item.Uid);
                 }
 
                 // The None entry has a null Tag, which MealType_Click turns into clearing the meal
                 // type.
-                uiElt.AddItem(mealTypeMenu, Strings.None, new RadRoutedEventHandler(MealType_Click), null, true, gotTopItem != null && gotTopItem.MealType == null);
+                ContextMenuExtensions.AddMenuItem(mealTypeMenu, Strings.None, new RadRoutedEventHandler(MealType_Click), null, true, gotTopItem != null && gotTopItem.TypeUid == null);
 
                 // Days
-                var daysMenu = uiElt.AddItem(menu, Strings.Day, null, false, false, false);
+                var daysMenu = ContextMenuExtensions.AddMenuItem(menu, Strings.Day, null, false, false, false);
                 // Day entries run from 1 to the menu's day count; with no menu or no count one day
                 // is offered. For Days = 3 the entries are 1, 2, 3.
                 var days = (ViewModel?.Menu?.Days).GetValueOrDefault(1);
 
                 foreach (var day in Enumerable.Range(1, (int)days).Select(i => (long)i).ToList())
                 {
-                    uiElt.AddItem(daysMenu, day.ToString(), new RadRoutedEventHandler(ChangeDay_Click), day, true, gotTopItem?.Day == day);
+                    ContextMenuExtensions.AddMenuItem(daysMenu, day.ToString(), new RadRoutedEventHandler(ChangeDay_Click), day, true, gotTopItem?.Day == day);
                 }
 
-                if (editable && gotTopItem.RecipeUID != null)
+                if (editable && gotTopItem.RecipeUid != null)
                 {
-                    uiElt.SetRestRow(_contextMenu);
-                    uiElt.AddItem(menu, Strings.OpenRecipe, new RadRoutedEventHandler(OpenRecipe_Click));
+                    ContextMenuExtensions.AddSeparator(_contextMenu);
+                    ContextMenuExtensions.AddMenuItem(menu, Strings.OpenRecipe, new RadRoutedEventHandler(OpenRecipe_Click));
                 }
             }
         }
@@ -240,7 +243,7 @@ namespace Paprika.Windows.Menus
 
             if (menuItem != null)
             {
-                var kind = (menuItem.RecipeUID != null) ? MenuItem.Kind.Recipe : MenuItem.Kind.Note;
+                var kind = (menuItem.RecipeUid != null) ? MenuItemKind.Recipe : MenuItemKind.Note;
 
                 var dlg = new EditMenuItemDialog(kind)
                 {
@@ -271,11 +274,11 @@ namespace Paprika.Windows.Menus
             var menuItems = GetSelectedItems();
             foreach (var menuItem in menuItems)
             {
-                if (menuItem.MealType != mealType?.UID)
+                if (menuItem.TypeUid != mealType?.Uid)
                 {
-                    menuItem.MealType = mealType?.UID;
-                    Collections.MenuItems.Save(menuItem, true);
-                    Core.MessageBus.Send(new CollectionViewItemChangedMessage(menuItem, CollectionViewItemChangedMessage.ChangedType.Update), typeof(MenuItem));
+                    menuItem.TypeUid = mealType?.Uid;
+                    Stores.Images.Save(menuItem, true);
+                    MessageBus.Instance.Publish(new ItemAssignment(menuItem, ListKind.Custom), typeof(MenuItem));
                 }
             }
         }
@@ -292,8 +295,8 @@ namespace Paprika.Windows.Menus
                 if (menuItem.Day != day)
                 {
                     menuItem.Day = day;
-                    Collections.MenuItems.Save(menuItem, true);
-                    Core.MessageBus.Send(new CollectionViewItemChangedMessage(menuItem, CollectionViewItemChangedMessage.ChangedType.Update), typeof(MenuItem));
+                    Stores.Images.Save(menuItem, true);
+                    MessageBus.Instance.Publish(new ItemAssignment(menuItem, ListKind.Custom), typeof(MenuItem));
                 }
             }
         }
@@ -302,13 +305,13 @@ namespace Paprika.Windows.Menus
         {
             var menuItem = GetTopItem();
 
-            if (menuItem != null && menuItem.RecipeUID != null)
+            if (menuItem != null && menuItem.RecipeUid != null)
             {
-                var recipe = Collections.Recipes.Get(menuItem.RecipeUID);
+                var recipe = Stores.MealGroupService.GetRecipeByUid(menuItem.RecipeUid);
 
                 if (recipe != null)
                 {
-                    ParentSplitViewWindow?.OpenRecipe(recipe);
+                    ParentHost?.ApplyRecipeAsync(recipe);
                 }
             }
         }
@@ -355,16 +358,16 @@ namespace Paprika.Windows.Menus
         {
             if (CanPrint)
             {
-                var html = MenuHtmlGenerator.Generate(ViewModel.Menu, ViewModel.Collection.Bookmarks, false);
+                var html = RecipeExporter.RenderInstructionSteps(ViewModel.Menu, ViewModel.Collection.Groups, false);
 
-                PrintHelper.Shared.PrintHtml(html);
+                PrintService.Instance.ShowHtmlAsync(html);
             }
         }
 
         /// <summary>
         /// Does nothing without a current menu, as every new item must belong to one.
         /// </summary>
-        void AddItem(MenuItem.Kind kind)
+        void AddItem(MenuItemKind kind)
         {
             if (ViewModel.Menu == null)
             {
@@ -384,18 +387,29 @@ namespace Paprika.Windows.Menus
             }));
         }
 
+        private void ListBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            var menuItem = (RoutedEventArgsExtensions.GetDataContextOfType<RadListBoxItem>(e) as MealSlotItem)?.Meal;
+            var recipe = menuItem?.RecipeUid != null ? Stores.MealGroupService.GetRecipeByUid(menuItem.RecipeUid) : null;
+
+            if (recipe != null)
+            {
+                ParentHost?.ApplyRecipeAsync(recipe);
+            }
+        }
+
         void DisplayMenu_Show()
         {
-            VisibilityHelper.SetVisible(DisplayMenu, true);
-            VisibilityHelper.SetVisible(EditMenu, false);
+            UIElementExtensions.SetVisible(DisplayMenu, true);
+            UIElementExtensions.SetVisible(EditMenu, false);
 
             Grid_Update();
         }
 
         void EditMenu_Show()
         {
-            VisibilityHelper.SetVisible(DisplayMenu, false);
-            VisibilityHelper.SetVisible(EditMenu, true);
+            UIElementExtensions.SetVisible(DisplayMenu, false);
+            UIElementExtensions.SetVisible(EditMenu, true);
 
             Grid_Update();
         }
@@ -408,8 +422,8 @@ namespace Paprika.Windows.Menus
             // creating a new menu still shows the form.
             var showEmptyView = (menu == null) && (EditMenu.Visibility != Visibility.Visible);
 
-            VisibilityHelper.SetVisible(Grid, !showEmptyView);
-            VisibilityHelper.SetVisible(MenuEmptyView, showEmptyView);
+            UIElementExtensions.SetVisible(Grid, !showEmptyView);
+            UIElementExtensions.SetVisible(MenuEmptyView, showEmptyView);
 
             AddButton.IsEnabled = (ViewModel.Menu != null);
             ActionsButton.IsEnabled = (ViewModel.Menu != null);
@@ -417,15 +431,15 @@ namespace Paprika.Windows.Menus
 
         List<MenuItem> GetAllItems()
         {
-            var selectedItems = ViewModel.Collection.GetItems().Cast<MenuItem>().ToList();
+            var selectedItems = ViewModel.Collection.Flatten().Cast<MenuItem>().ToList();
 
             return selectedItems;
         }
 
         List<MenuItem> GetSelectedItems()
         {
-            var selectedItems = ListBox.SelectedItems.OfType<MenuItemViewModel>()
-                                                     .Select(e => e.Item)
+            var selectedItems = ListBox.SelectedItems.OfType<MealSlotItem>()
+                                                     .Select(e => e.Meal)
                                                      .ToList();
 
             return selectedItems;
@@ -435,8 +449,8 @@ namespace Paprika.Windows.Menus
         {
             // Finds the list box item the context menu was opened on, which may differ from the
             // selection.
-            var menuListBoxItem = uiElt.ContainerFromElement<RadListBoxItem>(_contextMenu);
-            return (menuListBoxItem as MenuItemViewModel)?.Item;
+            var menuListBoxItem = _contextMenu.GetClickedDataContext<RadListBoxItem>();
+            return (menuListBoxItem as MealSlotItem)?.Meal;
         }
 
         #endregion

@@ -2,10 +2,8 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 
-using Paprika.Menus;
-using Paprika.Recipes;
-using Paprika.Store;
 using Paprika.Windows.Base;
+using Recipes;
 
 namespace Paprika.Windows.Menus
 {
@@ -27,20 +25,20 @@ namespace Paprika.Windows.Menus
 
             // MenusView and MenuView notify each other: the list drives which menu is shown, and a
             // menu created in MenuView is passed back to the list.
-            MenusView.MenuChanged += MenuView.SelectedMenu_Changed;
-            MenusView.MenuDeleted += MenuView.SelectedMenuChanged_MenuDeleted;
-            MenuView.MenuChanged  += MenusView.MenuView_Changed;
+            MenusView.SelectedMenuChanged += MenuView.SelectedMenu_Changed;
+            MenusView.AddMenuRequested += MenuView.SelectedMenuChanged_MenuDeleted;
+            MenuView.MenuChanged  += MenusView.SetSelectedMenu;
 
             // Split layout state is restored on load and detached on close so it is saved once the
             // window goes away.
-            Settings.Shared.AttachWindowState(Settings.Key.MenusSplitViewState, SplitView);
+            LayoutStateManager.Instance.RestoreColumnWidths(LayoutStateManager.Key.MenusSplitViewState, SplitView);
         }
 
         protected override void WindowClosing( object sender, CancelEventArgs e )
         {
             base.WindowClosing( sender, e );
 
-            Settings.Shared.DetachWindowState(Settings.Key.MenusSplitViewState, SplitView);
+            LayoutStateManager.Instance.SaveColumnWidths(LayoutStateManager.Key.MenusSplitViewState, SplitView);
         }
 
         #endregion

@@ -5,9 +5,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using Telerik.Windows.Controls;
-using Paprika.ViewModel;
-using Paprika.Model;
-using Paprika.Shared.Models;
+using Recipes;
+using Meal = Recipes.MealPlanEntry;
+using MealsGroup = Recipes.ScheduleDragHandler;
 using Paprika.Windows.Meals.Day;
 
 namespace Paprika.Windows.Meals.Day {
@@ -27,12 +27,12 @@ namespace Paprika.Windows.Meals.Day {
         /// </summary>
         protected override void ControlLoaded(object sender, RoutedEventArgs e) {
             base.ControlLoaded(sender, e);
-            if (mDate.HasValue) {
-                ViewModel.SetDate(mDate.Value);
+            if (PasteDate.HasValue) {
+                ViewModel.SetDate(PasteDate.Value);
             }
             Fetch();
             SetWeekNumber();
-            RadContextMenu.SetContextMenu(ListBox, ContextMenu);
+            RadContextMenu.SetContextMenu(ListBox, MealContextMenu);
             // The group helper is created only after the list box exists; ViewModelLoaded
             // dereferences it, so it must run after this.
             mMealsGroup = new MealsGroup(ListBox);
@@ -41,21 +41,21 @@ namespace Paprika.Windows.Meals.Day {
         protected override void ViewModelLoaded() {
             base.ViewModelLoaded();
             mMealsGroup.Collection = ViewModel.Collection;
-            mMealsGroup.Meals = ViewModel.Meals;
-            mMealsGroup.Date = ViewModel.Date;
+            mMealsGroup.ListModel = ViewModel.Meals;
+            mMealsGroup.DropDate = ViewModel.SelectedDate;
         }
 
         /// <summary>
         /// Day navigation moves this view first, then tells the parent view the resulting date.
         /// </summary>
         private void PreviousButton_Clicked(object sender, RoutedEventArgs e) {
-            SetDate(DateHelper.PrevDay(ViewModel.Date));
-            mMealsView.ChangeCurrentDate(ViewModel.Date);
+            SetDate(DateTimeExtensions.PreviousDay(ViewModel.SelectedDate));
+            mMealsView.RefreshWeek(ViewModel.SelectedDate);
         }
 
         private void NextButton_Clicked(object sender, RoutedEventArgs e) {
-            SetDate(DateHelper.NextDay(ViewModel.Date));
-            mMealsView.ChangeCurrentDate(ViewModel.Date);
+            SetDate(DateTimeExtensions.NextDay(ViewModel.SelectedDate));
+            mMealsView.RefreshWeek(ViewModel.SelectedDate);
         }
 
         /// <summary>
@@ -63,43 +63,43 @@ namespace Paprika.Windows.Meals.Day {
         /// currently shown date.
         /// </summary>
         protected override void PasteClicked(object sender, RoutedEventArgs e) {
-            RadListBoxItem item = ContextMenu.GetClickedElement<RadListBoxItem>();
+            RadListBoxItem item = MealContextMenu.GetClickedElement<RadListBoxItem>();
 
-            var viewModel = mMealsGroup.GetViewModelByItem(item);
+            var viewModel = mMealsGroup.GetIndexPath(item);
             // A right-click outside any meal item gives no group, so nothing is pasted.
             if (viewModel == null) return;
 
-            if (mCopiedMeals == null) return;
+            if (CopiedEntries == null) return;
 
-            MealsGroupViewModel collection = ViewModel.Collection as MealsGroupViewModel;
-            MealGroup groupMeal = collection.MealsGroups[viewModel.Group];
+            AisleSectionedList collection = ViewModel.Collection as AisleSectionedList;
+            ApiResponse groupMeal = collection.Aisles[viewModel.Section];
 
             // Each copy is a new Meal, so the copied originals are left untouched; only name and
             // state carry over, while date and group come from the paste target.
-            foreach (Meal meal in mCopiedMeals) {
+            foreach (Meal meal in CopiedEntries) {
                 Meal newMeal = new Meal();
                 newMeal.Name = meal.Name;
-                newMeal.Date = ViewModel.Date;
-                newMeal.State = meal.State;
-                newMeal.GroupId = ((IMealGroup)groupMeal).GroupId;
-                newMeal.GroupKind = MealGroupKinds.Instance.GetKind(groupMeal);
+                newMeal.Date = ViewModel.SelectedDate;
+                newMeal.RecipeUid = meal.RecipeUid;
+                newMeal.TypeUid = groupMeal.Uid;
+                newMeal.OriginalType = CategoryRegistry.Instance.GetOrder(groupMeal);
 
                 // The index is read again for every meal, so each one is ordered after whatever
                 // the previous pass saved.
-                newMeal.Index = Database.Meals.GetMaxIndex(ViewModel.Date);
+                newMeal.OrderFlag = Stores.Sessions.NextId(ViewModel.SelectedDate);
 
-                Database.Meals.Save(newMeal);
+                Stores.Sessions.Save(newMeal);
 
                 // The add message is sent per saved meal so listeners can update without a full
                 // refetch.
-                AppMessenger.Default.Send(new MsgMeal(newMeal, MsgMeal.Kind.Add, true), typeof(Meal));
+                MessageBus.Instance.Publish(new ItemAssignment(newMeal, ListKind.Shopping, true), typeof(Meal));
             }
 
             DeselectAll();
         }
 
         public override Meal GetRightClickedMeal() {
-            MealViewModel viewModel = ContextMenu.GetClickedItem<RadListBoxItem>() as MealViewModel;
+            MealItemViewModel viewModel = MealContextMenu.GetClickedDataContext<RadListBoxItem>() as MealItemViewModel;
             return viewModel?.Meal;
         }
 
@@ -109,13 +109,36 @@ namespace Paprika.Windows.Meals.Day {
 
         public override List<Meal> GetSelectedMeals() {
             return ListBox.SelectedItems
-                          .OfType<MealViewModel>()
+                          .OfType<MealItemViewModel>()
                           .Select(x => x.Meal)
                           .ToList();
         }
 
         public override void DeselectAll() {
             ListBox.SelectedItems.Clear();
+        }
+
+        public override DateTime? GetDateForPaste() {
+            return ViewModel?.SelectedDate;
+        }
+
+        public override void ShowPrevious() {
+            PreviousButton_Clicked(this, null);
+        }
+
+        public override void ShowNext() {
+            NextButton_Clicked(this, null);
+        }
+
+        public override DateTime CurrentDate => ViewModel.SelectedDate;
+
+        public override void ShowDate(DateTime date) {
+            SetDate(date);
+            mMealsView.RefreshWeek(ViewModel.SelectedDate);
+        }
+
+        private void ListBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+            PushNotesToRecipe((RoutedEventArgsExtensions.GetDataContextOfType<RadListBoxItem>(e) as MealItemViewModel)?.Meal);
         }
 
 
@@ -130,7 +153,7 @@ namespace Paprika.Windows.Meals.Day {
                 SetWeekNumber();
                 Fetch();
             } else {
-                mDate = date;
+                PasteDate = date;
             }
         }
 
@@ -139,7 +162,7 @@ namespace Paprika.Windows.Meals.Day {
         /// Shows the full long date text in the header.
         /// </summary>
         private void SetWeekNumber() {
-            HeaderText.Text = ViewModel.Date.ToLongDateString();
+            HeaderText.Text = ViewModel.SelectedDate.ToLongDateString();
         }
     }
 }

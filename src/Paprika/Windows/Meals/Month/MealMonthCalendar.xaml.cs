@@ -4,8 +4,9 @@ using System.Windows.Media;
 using System.Numerics;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Paprika.Model.Meals.Month;
-using Paprika.Shared.Models;
+using Recipes;
+using IMonth = Recipes.DayCell;
+using Meal = Recipes.MealPlanEntry;
 using Telerik.Windows.Controls;
 using Point = System.Windows.Point;
 using Rect = System.Windows.Rect;
@@ -43,7 +44,7 @@ namespace Paprika.Windows.Meals.Month {
         /// </summary>
         private void Item_MouseDown(object sender, MouseButtonEventArgs e) {
             mPreviousTextBlock = e.OriginalSource as TextBlock;
-            MealViewModel viewModel = mPreviousTextBlock?.DataContext as MealViewModel;
+            MealItemViewModel viewModel = mPreviousTextBlock?.DataContext as MealItemViewModel;
             if (viewModel == null) {
                 return;
             }
@@ -113,7 +114,7 @@ namespace Paprika.Windows.Meals.Month {
 
             this.mSelectionStartPoint = null;
             Rectangle selectionBox = SelectionBox;
-            UIExtensions.SetVisible(selectionBox, false);
+            UIElementExtensions.SetVisible(selectionBox, false);
 
             List<TextBlock> textBlocks = GetTextBlocks();
             if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift)) {
@@ -150,7 +151,7 @@ namespace Paprika.Windows.Meals.Month {
             }
 
             if (SelectionBox.Width > 0 && SelectionBox.Height > 0) {
-                UIExtensions.SetVisible(SelectionBox, true);
+                UIElementExtensions.SetVisible(SelectionBox, true);
             } 
         } 
 
@@ -165,7 +166,7 @@ namespace Paprika.Windows.Meals.Month {
         private void SetSelection(List<TextBlock> textBlocks, TextBlock previousTextBlock = null) {
             foreach (var textBlock in textBlocks) {
                 if (textBlock == previousTextBlock) continue;
-                MealViewModel viewModel = textBlock.DataContext as MealViewModel;
+                MealItemViewModel viewModel = textBlock.DataContext as MealItemViewModel;
                 viewModel.IsSelected = false;    
             }
         }
@@ -192,7 +193,7 @@ namespace Paprika.Windows.Meals.Month {
                 if (!selectionRect.IntersectsWith(textBlockRect)) {
                     continue;
                 }
-                MealViewModel viewModel = textBlock.DataContext as MealViewModel;
+                MealItemViewModel viewModel = textBlock.DataContext as MealItemViewModel;
                 viewModel.IsSelected = true;    
             }
         }

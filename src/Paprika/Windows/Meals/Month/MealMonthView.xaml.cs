@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Paprika.Shared;
-using Paprika.Shared.Models;
+using Recipes;
+using Meal = Recipes.MealPlanEntry;
+using Recipe = Recipes.Recipe4;
+using EpochDateCell = Recipes.DayCell;
 using Telerik.Windows.Controls;
 using Telerik.Windows.DragDrop;
 
@@ -19,6 +21,8 @@ namespace Paprika.Windows.Meals.Month
         /// </summary>
         private readonly MealsView MealsView;
 
+        private bool HasLoaded;
+
         public MealMonthView(MealsView mealsView)
         {
             InitializeComponent();
@@ -34,10 +38,10 @@ namespace Paprika.Windows.Meals.Month
 
             // A month requested before load is stored in Date, so apply it now that the ViewModel
             // exists.
-            if (this.Date.HasValue)
+            if (this.PasteDate.HasValue)
             {
-                var date = this.Date.Value;
-                this.ViewModel.SetCurrentMonth(date);
+                var date = this.PasteDate.Value;
+                this.ViewModel.SetWeek(date);
             }
 
             this.Fetch();
@@ -45,8 +49,8 @@ namespace Paprika.Windows.Meals.Month
 
             // Handlers are attached on every load, while only the week start subscription is
             // removed on unload.
-            RadContextMenu.SetContextMenu(this.MonthCalendar, this.RightClickedContextMenu);
-            this.MonthCalendar.OnMealChanged += this.OnMealChanged;
+            RadContextMenu.SetContextMenu(this.MonthCalendar, this.MealContextMenu);
+            this.MonthCalendar.MealDoubleClicked += this.OnMealChanged;
 
             // The final true argument also receives events that child elements already marked
             // handled, so drags starting or ending on inner meal elements still arrive.
@@ -69,38 +73,56 @@ namespace Paprika.Windows.Meals.Month
 
             // A week start change rebuilds the current month, because header dates and cell layout
             // depend on the first weekday.
-            global::Recipes.MessageBus.Instance.Subscribe<WeekStartDay>(this.WeekStart, AppSettings.Key.WeekStartDay);
+            global::Recipes.MessageBus.Instance.Subscribe<KeyHolder>(this.WeekStart, AppSettings2.Key.WeekStartDay);
         }
 
         protected override void ControlUnloaded(object sender, System.Windows.RoutedEventArgs e)
         {
             base.ControlUnloaded(sender, e);
-            global::Recipes.MessageBus.Instance.Unsubscribe<WeekStartDay>(this.WeekStart, AppSettings.Key.WeekStartDay);
+            global::Recipes.MessageBus.Instance.Unsubscribe<KeyHolder>(this.WeekStart, AppSettings2.Key.WeekStartDay);
         }
 
         private void PreviousMonth(object sender, System.Windows.RoutedEventArgs e)
         {
             // Fetch runs inside MonthLoaded(date), so CurrentMonth already holds the new month
             // when the owner is notified.
-            this.MonthLoaded(MonthCalendarHelper.PreviousMonth(this.ViewModel.CurrentMonth));
-            this.MealsView.EpochDateChanged(this.ViewModel.CurrentMonth);
+            this.MonthLoaded(DateTimeExtensions.PreviousMonth(this.ViewModel.WeekStart));
+            this.MealsView.RefreshMonth(this.ViewModel.WeekStart);
         }
 
         private void NextMonth(object sender, System.Windows.RoutedEventArgs e)
         {
-            this.MonthLoaded(MonthCalendarHelper.NextMonth(this.ViewModel.CurrentMonth));
-            this.MealsView.EpochDateChanged(this.ViewModel.CurrentMonth);
+            this.MonthLoaded(DateTimeExtensions.NextMonth(this.ViewModel.WeekStart));
+            this.MealsView.RefreshMonth(this.ViewModel.WeekStart);
+        }
+
+        public override void ShowPrevious()
+        {
+            this.PreviousMonth(this, null);
+        }
+
+        public override void ShowNext()
+        {
+            this.NextMonth(this, null);
+        }
+
+        public override DateTime CurrentDate => this.ViewModel.WeekStart;
+
+        public override void ShowDate(DateTime date)
+        {
+            this.MonthLoaded(date);
+            this.MealsView.RefreshMonth(date);
         }
 
         private void OnMealChanged(object sender, Meal e)
         {
-            this.MealChanged(e);
+            this.PushNotesToRecipe(e);
         }
 
         protected void OnDragInitialize(object sender, DragInitializeEventArgs e)
         {
             var methodKey = "OnDragInitializeMonth";
-            Logger.MethodStart(methodKey);
+            TraceLog.LogInfo(methodKey);
             var selectedMeals = this.GetSelectedMeals();
             // Empty selection leaves the event unhandled, so no drag starts.
             if (selectedMeals.Count == 0)
@@ -110,7 +132,7 @@ namespace Paprika.Windows.Meals.Month
 
             var payload = DragDropPayloadManager.GeneratePayload(null);
             // Only Meal.Key is set; OnDragDrop treats this payload as a move of existing meals.
-            payload.SetData(Meal.Key, selectedMeals);
+            payload.SetData(Meal.Separator, selectedMeals);
             e.AllowedEffects = System.Windows.DragDropEffects.Move;
             e.Data = payload;
             e.DragVisual = new DragVisual
@@ -129,7 +151,7 @@ namespace Paprika.Windows.Meals.Month
         protected void OnDragEnter(object sender, DragEventArgs e)
         {
             var methodKey = "OnDragEnterMonth";
-            Logger.MethodStart(methodKey);
+            TraceLog.LogInfo(methodKey);
 
             // A drop or hover outside any day cell finds no cell, and the drop is ignored.
             var cell = this.GetCell(e);
@@ -142,7 +164,7 @@ namespace Paprika.Windows.Meals.Month
         protected void OnDragLeave(object sender, DragEventArgs e)
         {
             var methodKey = "OnDragLeaveMonth";
-            Logger.MethodStart(methodKey);
+            TraceLog.LogInfo(methodKey);
 
             var cell = this.GetCell(e);
             if (cell != null)
@@ -154,7 +176,7 @@ namespace Paprika.Windows.Meals.Month
         protected void OnDragDrop(object sender, DragEventArgs e)
         {
             var methodKey = "OnDragDropMonth";
-            Logger.MethodStart(methodKey);
+            TraceLog.LogInfo(methodKey);
 
             var cell = this.GetCell(e);
             if (cell == null)
@@ -163,8 +185,8 @@ namespace Paprika.Windows.Meals.Month
             }
             cell.IsHighlighted = false;
 
-            var recipes = DragDropPayloadManager.GetDataFromObject(e.Data, Recipe.Key) as List<Recipe>;
-            var meals = DragDropPayloadManager.GetDataFromObject(e.Data, Meal.Key) as List<Meal>;
+            var recipes = DragDropPayloadManager.GetDataFromObject(e.Data, Recipe.LegacyKey) as List<Recipe>;
+            var meals = DragDropPayloadManager.GetDataFromObject(e.Data, Meal.Separator) as List<Meal>;
             // Recipes win when a payload carries both kinds of data, and meals are then skipped.
             if (recipes != null)
             {
@@ -181,22 +203,22 @@ namespace Paprika.Windows.Meals.Month
         {
             // Every dropped recipe gets the default meal type; the drop does not let the user
             // choose one.
-            var mealType = MealTypeStore.Instance.GetDefault();
-            var typeNumber = MealTypeStore.Instance.GetNumber(mealType);
+            var mealType = CategoryRegistry.Instance.GetDefaultCategory();
+            var typeNumber = CategoryRegistry.Instance.GetOrder(mealType);
 
             foreach (var recipe in recipes)
             {
                 var meal = new Meal();
                 meal.Name = recipe.DisplayName;
                 meal.Date = cell.Date;
-                meal.EntityUid = recipe.Uid;
+                meal.RecipeUid = recipe.Uid;
                 meal.TypeUid = mealType.Uid;
-                meal.Type = typeNumber;
+                meal.OriginalType = typeNumber;
                 // Queried per recipe after the previous save, so several recipes dropped together
                 // get increasing order flags on that day.
-                meal.OrderFlag = Database.Meals.NextOrderFlag(cell.Date);
-                Database.Meals.Save(meal);
-                global::Recipes.MessageBus.Instance.Publish(new EpochActiveModel(meal, ModelAction.Add, true), typeof(Meal));
+                meal.OrderFlag = Stores.Sessions.NextId(cell.Date);
+                Stores.Sessions.Save(meal);
+                global::Recipes.MessageBus.Instance.Publish(new ItemAssignment(meal, ListKind.Shopping, true), typeof(Meal));
             }
         }
 
@@ -207,10 +229,10 @@ namespace Paprika.Windows.Meals.Month
             {
                 // The copy, not the dragged instance, is saved and broadcast as an Update, so
                 // listeners replace the meal by identity.
-                var copy = meal.Copy();
+                var copy = meal.Clone();
                 copy.Date = date;
-                Database.Meals.Save(copy, true);
-                global::Recipes.MessageBus.Instance.Publish(new EpochActiveModel(copy, ModelAction.Update, true), typeof(Meal));
+                Stores.Sessions.Save(copy, true);
+                global::Recipes.MessageBus.Instance.Publish(new ItemAssignment(copy, ListKind.Custom, true), typeof(Meal));
             }
         }
 
@@ -227,12 +249,12 @@ namespace Paprika.Windows.Meals.Month
         public override Meal GetRightClickedMeal()
         {
             // Returns null when the right-clicked text block's context is not a MealViewModel.
-            return (this.RightClickedContextMenu.GetControl<System.Windows.Controls.TextBlock>() as MealViewModel)?.Meal;
+            return (this.MealContextMenu.GetClickedDataContext<System.Windows.Controls.TextBlock>() as MealItemViewModel)?.Meal;
         }
 
         public override List<Meal> GetAllMeals()
         {
-            return this.ViewModel.Collection.GetItems().Cast<Meal>().ToList();
+            return this.ViewModel.Collection.Flatten().Cast<Meal>().ToList();
         }
 
         public override List<Meal> GetSelectedMeals()
@@ -251,12 +273,12 @@ namespace Paprika.Windows.Meals.Month
 
         public override void DeselectAll()
         {
-            this.MonthCalendar.DeselectAll();
+            this.MonthCalendar.DeSelectAll();
         }
 
         public override DateTime? GetDateForPaste()
         {
-            var cell = this.MonthCalendar.ContextMenuCell;
+            var cell = this.MonthCalendar.Month;
             if (cell == null)
             {
                 return default(DateTime?);
@@ -264,9 +286,9 @@ namespace Paprika.Windows.Meals.Month
             return cell.Date;
         }
 
-        private void WeekStart(WeekStartDay day)
+        private void WeekStart(KeyHolder day)
         {
-            var date = this.ViewModel.CurrentMonth;
+            var date = this.ViewModel.WeekStart;
             this.MonthLoaded(date);
         }
 
@@ -274,20 +296,20 @@ namespace Paprika.Windows.Meals.Month
         {
             if (this.ViewModel != null)
             {
-                this.ViewModel.SetCurrentMonth(date);
+                this.ViewModel.SetWeek(date);
                 this.MonthLoaded();
                 this.Fetch();
                 return;
             }
 
             // Before load there is no ViewModel, so the date is kept and applied in ControlLoaded.
-            this.Date = date;
+            this.PasteDate = date;
         }
 
         private void MonthLoaded()
         {
-            this.HeaderText.Text = MonthCalendarHelper.HeaderText(this.ViewModel.CurrentMonth);
-            this.HeaderDates.ItemsSource = MonthCalendarHelper.HeaderDates(this.ViewModel.CurrentMonth);
+            this.HeaderText.Text = DateTimeExtensions.FormatTimeOnly(this.ViewModel.WeekStart);
+            this.HeaderDates.ItemsSource = DateTimeExtensions.GetWeekDays(this.ViewModel.WeekStart);
         }
     }
 }

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using Paprika.Shared.Models;
-using Paprika.Utilities;
-using Paprika.Windows.Data;
-using Paprika.Windows.Meals.Day;
+using Recipes;
+using Meal = Recipes.MealPlanEntry;
+using MealDropManager = Recipes.MealDragHandler;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 
@@ -34,26 +33,26 @@ namespace Paprika.Windows.Meals.Week
 
 			// A week asked for before the view model existed is applied now, before the first
 			// fetch.
-			if (_lastViewRequest.HasValue)
+			if (PasteDate.HasValue)
 			{
-				ViewModel.SetWeekStartingAt(_lastViewRequest.Value);
+				ViewModel.SetDate(PasteDate.Value);
 			}
 			Fetch();
 			SetDate();
 
-			Telerik.Windows.Controls.RadContextMenu.SetContextMenu(ListBox, _contextMenu);
+			Telerik.Windows.Controls.RadContextMenu.SetContextMenu(ListBox, MealContextMenu);
 			_dropManager = new MealDropManager(ListBox);
 
 			// A new week start day moves the week boundaries, so the current week is rebuilt; the
 			// observer is removed on unload.
-			NotificationCenter.Current.AddObserver<SettingChangedNotification>(WeekStartDayChanged, Settings.Key.WeekStartDay);
+			MessageBus.Instance.Subscribe<KeyHolder>(WeekStartDayChanged, AppSettings2.Key.WeekStartDay);
 		}
 
 		protected override void ControlUnloaded(object sender, RoutedEventArgs e)
 		{
 			base.ControlUnloaded(sender, e);
 
-			NotificationCenter.Current.RemoveObserver<SettingChangedNotification>(WeekStartDayChanged, Settings.Key.WeekStartDay);
+			MessageBus.Instance.Unsubscribe<KeyHolder>(WeekStartDayChanged, AppSettings2.Key.WeekStartDay);
 		}
 
 		protected override void ViewModelLoaded()
@@ -65,36 +64,36 @@ namespace Paprika.Windows.Meals.Week
 				// The drop manager gets the freshly loaded collections so drops act on the current
 				// week.
 				_dropManager.Collection = ViewModel.Collection;
-				_dropManager.Meals = ViewModel.Meals;
+				_dropManager.ListModel = ViewModel.Meals;
 			}
 		}
 
 		private void Previous_Clicked(object e, RoutedEventArgs f)
 		{
-			ShowWeek(Date.PreviousWeek(ViewModel.Date));
+			ShowWeek(DateTimeExtensions.PreviousWeek(ViewModel.Date));
 			// The day view follows to the week's date after paging.
 			_mealsView.RefreshDay(ViewModel.Date);
 		}
 
 		private void Next_Clicked(object e, RoutedEventArgs f)
 		{
-			ShowWeek(Date.NextWeek(ViewModel.Date));
+			ShowWeek(DateTimeExtensions.NextWeek(ViewModel.Date));
 			_mealsView.RefreshDay(ViewModel.Date);
 		}
 
-		public override Paprika.Shared.Models.Meal GetRightClickedMeal()
+		public override Meal GetRightClickedMeal()
 		{
-			return (Controls.GetClickedItem<RadListBoxItem>(_contextMenu) as MealViewModel)?.Meal;
+			return (MealContextMenu.GetClickedDataContext<RadListBoxItem>() as MealItemViewModel)?.Meal;
 		}
 
-		public override List<Paprika.Shared.Models.Meal> GetAllMeals()
+		public override List<Meal> GetAllMeals()
 		{
-			return ViewModel.Collection.Enumerated().OfType<Paprika.Shared.Models.Meal>().ToList();
+			return ViewModel.Collection.Flatten().OfType<Meal>().ToList();
 		}
 
-		public override List<Paprika.Shared.Models.Meal> GetSelectedMeals()
+		public override List<Meal> GetSelectedMeals()
 		{
-			return ListBox.SelectedItems.OfType<MealViewModel>().Select(e => e.Meal).ToList();
+			return ListBox.SelectedItems.OfType<MealItemViewModel>().Select(e => e.Meal).ToList();
 		}
 
 		public override void DeselectAll()
@@ -104,9 +103,9 @@ namespace Paprika.Windows.Meals.Week
 
 		public override System.Nullable<System.DateTime> GetDateForPaste()
 		{
-			var clickedItem = _contextMenu.GetClickedElement<RadListBoxItem>() as RadListBoxItem;
+			var clickedItem = MealContextMenu.GetClickedElement<RadListBoxItem>() as RadListBoxItem;
 
-			MealIndexPath indexPath = _dropManager.GetIndexPath(clickedItem);
+			GridPosition indexPath = _dropManager.GetIndexPath(clickedItem);
 			if (indexPath == null)
 			{
 				return null;
@@ -114,12 +113,30 @@ namespace Paprika.Windows.Meals.Week
 
 			// Section of the clicked item picks the day; a click off any item gives null so
 			// nothing is pasted.
-			return (ViewModel.Collection as MealCollection).Dates[indexPath.Section];
+			return (ViewModel.Collection as DateSectionedList).Dates[indexPath.Section];
 		}
 		#endregion
 
 		#region Methods
-		private void WeekStartDayChanged(SettingChangedNotification notification)
+		public override void ShowPrevious()
+		{
+			Previous_Clicked(this, null);
+		}
+
+		public override void ShowNext()
+		{
+			Next_Clicked(this, null);
+		}
+
+		public override DateTime CurrentDate => ViewModel.Date;
+
+		public override void ShowDate(DateTime date)
+		{
+			ShowWeek(date);
+			_mealsView.RefreshDay(ViewModel.Date);
+		}
+
+		private void WeekStartDayChanged(KeyHolder notification)
 		{
 			ShowWeek(ViewModel.Date);
 		}
@@ -128,20 +145,20 @@ namespace Paprika.Windows.Meals.Week
 		{
 			if (ViewModel != null)
 			{
-				ViewModel.SetWeekStartingAt(date);
+				ViewModel.SetDate(date);
 				SetDate();
 				Fetch();
 			}
 			else
 			{
 				// Stored until ControlLoaded can apply it.
-				_lastViewRequest = date;
+				PasteDate = date;
 			}
 		}
 
 		private void SetDate()
 		{
-			HeaderText.Text = Date.GetWeek(ViewModel.Date);
+			HeaderText.Text = DateTimeExtensions.GetWeekRangeText(ViewModel.Date);
 		}
 		#endregion
 	}
