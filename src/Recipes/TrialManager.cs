@@ -36,7 +36,7 @@ namespace Recipes
 			this.offerProvider = offers;
 		}
 
-		private static string BuildTrialUrl(OfferDescriptor offer)
+		internal static string BuildTrialUrl(OfferDescriptor offer)
 		{
 			// Each value is escaped with EscapeDataString so it cannot break the query string.
 			string url = ResourceStrings.Lookup(180475) + System.Uri.EscapeDataString(AppSettings2.InstallUid2);

@@ -1,5 +1,5 @@
-using Paprika.Utils;
 using Paprika.Windows.Base;
+using Recipes;
 
 namespace Paprika.Windows.Billing
 {
@@ -15,12 +15,12 @@ namespace Paprika.Windows.Billing
 
         void OpenRecoverySite(object sender, System.Windows.RoutedEventArgs e)
         {
-            Platform.OpenUrl(Paths.LicenseKeyRecoveryUrl);
+            TrialManager.OpenThirdLink();
         }
 
         void OpenPurchaseSite(object sender, System.Windows.RoutedEventArgs e)
         {
-            Platform.OpenUrl(Paths.PurchaseUrl);
+            SystemHelper.OpenUrl(TrialManager.BuildTrialUrl(null));
         }
 
         void CloseButtonClick(object sender, System.Windows.RoutedEventArgs e)

@@ -1,10 +1,9 @@
 using System;
 using System.Windows;
 using Newtonsoft.Json.Linq;
-using Paprika.Utils;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
-using Paprika.Repository;
+using Recipes;
 using Paprika.Windows.Dialogs;
 using s = Paprika.Localization.Strings;
 
@@ -51,12 +50,12 @@ namespace Paprika.Windows.Billing
             if (HideActivation)
             {
                 ErrorText.Text = s.PaprikaCloudSyncUnavailable;
-                UiUtils.Show(ErrorText, true);
+                UIElementExtensions.SetVisible(ErrorText, true);
             }
             else if (HideSync)
             {
                 ErrorText.Text = s.CredentialSwitchRequired;
-                UiUtils.Show(ErrorText, true);
+                UIElementExtensions.SetVisible(ErrorText, true);
             }
 
             OtherAppsText.Text = $"{s.AlsoAvailableOn}\u2028\u2028{s.RestartTheseApplications}";
@@ -68,9 +67,9 @@ namespace Paprika.Windows.Billing
             SetEntry(Entry.LicenseKey);
         }
 
-        void ActivationLinkClick(object sender, RoutedEventArgs e)
+        async void ActivationLinkClick(object sender, RoutedEventArgs e)
         {
-            Platform.OpenUrl(Paths.ActivationInfoUrl);
+            await ActivationHelper.ActivateAsync(this);
         }
 
         /// <summary>
@@ -125,12 +124,12 @@ namespace Paprika.Windows.Billing
 
         void BuyLicenseKeyClick(object sender, RoutedEventArgs e)
         {
-            Platform.OpenUrl(Paths.PurchaseUrl);
+            SystemHelper.OpenUrl(TrialManager.BuildTrialUrl(null));
         }
 
         void RecoverLicenseKeyClick(object sender, RoutedEventArgs e)
         {
-            Platform.OpenUrl(Paths.LicenseKeyRecoveryUrl);
+            TrialManager.OpenThirdLink();
         }
 
         async void Validate()
@@ -148,41 +147,36 @@ namespace Paprika.Windows.Billing
             // validation is running. The finally block turns it back on and hides the indicator on
             // both success and failure.
             RightButton.IsEnabled = false;
-            UiUtils.Show(Indicator);
+            UIElementExtensions.Show(Indicator);
             JObject validation = null;
             try
             {
-                validation = await Config.Server.ValidateAsync(key, Platform.GetMachineID(), Environment.MachineName,
-                    DeviceInfo.UUIDString(), Purchase.Version);
+                validation = await SubscriptionManager.Instance.SendRequestAsync(key, SystemHelper.GetOrCreateInstanceId(), Environment.MachineName,
+                    AppInfo.GetOsVersion());
             }
             catch (Exception exception)
             {
-                Alert(Errors.MessageFor(exception));
+                UIElementExtensions.ShowMessage(this, ExceptionExtensions.GetFullMessage(exception));
                 // Returning here means validation is never null below.
                 return;
             }
             finally
             {
                 RightButton.IsEnabled = true;
-                UiUtils.Hide(Indicator);
+                UIElementExtensions.Hide(Indicator);
             }
 
-            var responseKey = (string)validation[Purchase.Keys.ResponseKey];
-            var signature = (string)validation[Purchase.Keys.Signature];
-            var licenseValidation = new PurchaseValidation { Key = responseKey, Signature = signature };
-            // Identifier is read back from the Details of the same response before the hardware
-            // check.
-            licenseValidation.Identifier = licenseValidation.Details.Identifier;
+            var licenseValidation = new PurchaseReceipt((string)validation["jwt"], (string)validation["userId"]);
             // The server's answer alone is not enough. Activation also needs
-            // Purchase.Hardware.Validate to accept the returned key and signature.
-            if (!Purchase.Hardware.Validate(licenseValidation))
+            // TryActivateSubscription to accept the returned receipt and its signature.
+            if (!SubscriptionManager.Instance.TryActivateSubscription(licenseValidation))
             {
-                Alert(s.UnrecognizedLicenseKey);
+                UIElementExtensions.ShowMessage(this, s.UnrecognizedLicenseKey);
                 return;
             }
 
             SetEntry(Entry.Activated);
-            ShareImports.UserProfiles(true);
+            SyncEmailJob.SyncEmailAsync(true);
         }
 
         /// <summary>
@@ -192,11 +186,11 @@ namespace Paprika.Windows.Billing
         void SetEntry(Entry entry)
         {
             purchaseEntry = entry;
-            UiUtils.Show(ActivationPanel, entry == Entry.Activation);
-            UiUtils.Show(LicenseKeyPanel, entry == Entry.LicenseKey);
-            UiUtils.Show(ActivatedPanel, entry == Entry.Activated);
-            UiUtils.Show(SyncPanel, entry == Entry.CloudSync);
-            UiUtils.Show(OtherDevicesPanel, entry == Entry.OtherDevices);
+            UIElementExtensions.SetVisible(ActivationPanel, entry == Entry.Activation);
+            UIElementExtensions.SetVisible(LicenseKeyPanel, entry == Entry.LicenseKey);
+            UIElementExtensions.SetVisible(ActivatedPanel, entry == Entry.Activated);
+            UIElementExtensions.SetVisible(SyncPanel, entry == Entry.CloudSync);
+            UIElementExtensions.SetVisible(OtherDevicesPanel, entry == Entry.OtherDevices);
             switch (entry)
             {
                 case Entry.Activation:
