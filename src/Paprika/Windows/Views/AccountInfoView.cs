@@ -4,6 +4,8 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using Recipes;
+using Paprika.Shared.Billing;
 
 namespace Paprika.Windows.Views
 {
@@ -21,17 +23,17 @@ namespace Paprika.Windows.Views
             base.ControlLoaded(sender, e);
 
             // Seeds the flag from the current state because a sync may already be running before
-            // this view subscribes to SyncStarted.
-            isSyncing = CloudSync.Instance.IsSyncing;
+            // this view subscribes to ResultHolder (sync started).
+            isSyncing = SessionState.AppSettings.IsSyncing;
             UpdateOrientation();
 
-            global::Recipes.MessageBus.Instance.Subscribe<CloudSyncCredentialsChanged>(OnPropertyChangedHandler);
-            global::Recipes.MessageBus.Instance.Subscribe<CloudSyncCountChanged>(OnPropertyChangedHandler);
-            global::Recipes.MessageBus.Instance.Subscribe<SyncStarted>(OnSyncHandler);
-            global::Recipes.MessageBus.Instance.Subscribe<SyncEnded>(OnSyncHandler);
-            global::Recipes.MessageBus.Instance.Subscribe<SyncChanged>(OnPropertyChangedHandler);
-            global::Recipes.MessageBus.Instance.Subscribe<AddOnChanged>(OnPropertyChangedHandler);
-            global::Recipes.MessageBus.Instance.Subscribe<IntegrationChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<SyncQueue>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<ClientHolder>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<ResultHolder>(OnSyncHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<OperationResult>(OnSyncHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<ShoppingListDraft>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<PurchaseModeHolder>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Subscribe<PantryDraft>(OnPropertyChangedHandler);
         }
 
         /// <summary>
@@ -42,13 +44,13 @@ namespace Paprika.Windows.Views
         {
             base.ControlUnloaded(sender, e);
 
-            global::Recipes.MessageBus.Instance.Unsubscribe<CloudSyncCredentialsChanged>(OnPropertyChangedHandler);
-            global::Recipes.MessageBus.Instance.Unsubscribe<CloudSyncCountChanged>(OnPropertyChangedHandler);
-            global::Recipes.MessageBus.Instance.Unsubscribe<SyncStarted>(OnSyncHandler);
-            global::Recipes.MessageBus.Instance.Unsubscribe<SyncEnded>(OnSyncHandler);
-            global::Recipes.MessageBus.Instance.Unsubscribe<SyncChanged>(OnPropertyChangedHandler);
-            global::Recipes.MessageBus.Instance.Unsubscribe<AddOnChanged>(OnPropertyChangedHandler);
-            global::Recipes.MessageBus.Instance.Unsubscribe<IntegrationChanged>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<SyncQueue>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<ClientHolder>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<ResultHolder>(OnSyncHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<OperationResult>(OnSyncHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<ShoppingListDraft>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<PurchaseModeHolder>(OnPropertyChangedHandler);
+            global::Recipes.MessageBus.Instance.Unsubscribe<PantryDraft>(OnPropertyChangedHandler);
         }
 
         /// <summary>
@@ -57,59 +59,59 @@ namespace Paprika.Windows.Views
         /// </summary>
         private void OnAddButtonClick(object sender, RoutedEventArgs e)
         {
-            if (!StoreMonitor.Instance.IsUnlocked)
+            if (SubscriptionManager.Instance.CurrentMode == PurchaseMode.Free)
             {
                 // Owned by the host window so the modal dialog stays on top of it.
                 PurchaseDialog purchaseDialog = new PurchaseDialog(false, false) { Owner = Window.GetWindow(this) };
                 purchaseDialog.ShowDialog();
             }
-            else if (!CloudSync.Instance.HasSyncCredentials)
+            else if (!SessionState.AppSettings.IsDebug)
             {
-                global::Recipes.MessageBus.Instance.Publish(new AccountTypeRequested(true));
+                global::Recipes.MessageBus.Instance.Publish(new EnabledFlag(true));
             }
             else
             {
-                CloudSync.Instance.RequestSync(true, true);
+                SessionState.AppSettings.StartSync(true, true);
             }
         }
 
         /// <summary>
-        /// SyncStarted and SyncEnded carry no state; only the flag they toggle changes what
+        /// ResultHolder (sync started) and OperationResult (sync ended) are not read; only the flag they toggle changes what
         /// UpdateOrientation shows.
         /// </summary>
-        private void OnSyncHandler(SyncStarted e)
+        private void OnSyncHandler(ResultHolder e)
         {
             isSyncing = true;
             UpdateOrientation();
         }
 
-        private void OnSyncHandler(SyncEnded e)
+        private void OnSyncHandler(OperationResult e)
         {
             isSyncing = false;
             UpdateOrientation();
         }
 
-        private void OnPropertyChangedHandler(AddOnChanged e)
+        private void OnPropertyChangedHandler(PurchaseModeHolder e)
         {
             UpdateOrientation();
         }
 
-        private void OnPropertyChangedHandler(SyncChanged e)
+        private void OnPropertyChangedHandler(ShoppingListDraft e)
         {
             UpdateOrientation();
         }
 
-        private void OnPropertyChangedHandler(IntegrationChanged e)
+        private void OnPropertyChangedHandler(PantryDraft e)
         {
             UpdateOrientation();
         }
 
-        private void OnPropertyChangedHandler(CloudSyncCredentialsChanged e)
+        private void OnPropertyChangedHandler(SyncQueue e)
         {
             UpdateOrientation();
         }
 
-        private void OnPropertyChangedHandler(CloudSyncCountChanged e)
+        private void OnPropertyChangedHandler(ClientHolder e)
         {
             UpdateOrientation();
         }
@@ -129,15 +131,15 @@ namespace Paprika.Windows.Views
             global::Recipes.UIElementExtensions.SetVisible(SyncErrorIcon, false);
             global::Recipes.UIElementExtensions.SetVisible(UnlockIcon, false);
 
-            if (StoreMonitor.Instance.IsUnlocked)
+            if (SubscriptionManager.Instance.CurrentMode != PurchaseMode.Free)
             {
-                if (CloudSync.Instance.HasSyncCredentials)
+                if (SessionState.AppSettings.IsDebug)
                 {
                     global::Recipes.UIElementExtensions.SetVisible(EmailText, true);
-                    EmailText.Text = CloudSync.Instance.AccountEmail;
+                    EmailText.Text = SessionState.AppSettings.SyncEmail;
 
-                    string error = SystemValues.SyncError;
-                    DateTime? lastModified = DateTimeParser.Parse(SystemValues.SyncLastModified);
+                    string error = AppSettings2.SyncError2;
+                    DateTime? lastModified = DateHelper.ParseDate(AppSettings2.LastSyncedDate2);
                     // Syncing is checked before the stored error, so a sync in progress hides an
                     // earlier failure until it ends.
                     if (isSyncing)
@@ -156,7 +158,7 @@ namespace Paprika.Windows.Views
                     }
                     if (lastModified != null)
                     {
-                        StatusText.Text = Paprika.Localization.Strings.LastSynced + ": " + lastModified.Value.ToRelativeDateString();
+                        StatusText.Text = Paprika.Localization.Strings.LastSynced + ": " + lastModified.Value.FormatMonthDay();
                         global::Recipes.UIElementExtensions.SetVisible(StatusText, true);
                         global::Recipes.UIElementExtensions.SetVisible(SyncIcon, true);
                         return;
