@@ -1,11 +1,10 @@
 using CefSharp;
-using Paprika.Shared.Extensions;
 using Paprika.Windows.Base;
 using Paprika.Windows.Billing;
 using Telerik.Windows.Controls;
 using CefSharp.Wpf;
 using Newtonsoft.Json.Linq;
-using Paprika.Recipe;
+using Recipes;
 using System;
 using System.Dynamic;
 using System.Threading.Tasks;
@@ -14,20 +13,19 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using Paprika.Windows.Utilities;
 using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Browser
 {
-    public partial class BrowserView : BaseControl, ILifeSpanHandler, IContextMenuHandler, IEditRecipeHost
+    public partial class BrowserView : BaseControl, ILifeSpanHandler, IContextMenuHandler, IEditRecipeListener
     {
         private ChromiumWebBrowser _chromiumWebBrowser;
         private Binding _backButtonBinding;
         private Binding _forwardButtonBinding;
-        private RecipeView.RecipeView _editView;
+        private RecipeEditor _editView;
         private ImageSource _clipboardImageDefaultImage;
 
-        private string _address = Configurations.DefaultAgent;
+        private string _address = AppSettings2.DefaultBrowserUrl2;
 
         private bool _pendingLoad;
 
@@ -44,12 +42,23 @@ namespace Paprika.Windows.Browser
 
         private Lazy<string> extractRecipeJavascript => new Lazy<string>(() =>
         {
-            return Common.ReadStringResource("Paprika.Windows.Core.Resources.DetectRecipe.js");
+            return AppPaths.ReadResourceText("Paprika.Windows.Core.Resources.DetectRecipe.js");
         });
 
         public BrowserView()
         {
             InitializeComponent();
+        }
+
+        // The program's recipe editor panel that hosts this view, as ViewBase.ParentHost finds it.
+        private RecipeEditHost ParentHost
+        {
+            get
+            {
+                for (DependencyObject parent = VisualTreeHelper.GetParent(this); parent != null; parent = VisualTreeHelper.GetParent(parent))
+                    if (parent is RecipeEditHost host) return host;
+                return null;
+            }
         }
 
         // -----------------------------------------------------------------------
@@ -62,7 +71,7 @@ namespace Paprika.Windows.Browser
             InitializeBrowser();
             // Registering with Shell lets other views navigate or focus this browser through the
             // public methods.
-            Shell.Browser = this;
+            if (ParentHost != null) ParentHost.Listener = this;
             // The markup's clipboard icon is kept so SetUiStatus can restore it when the recipe
             // has no image.
             _clipboardImageDefaultImage = ClipboardImage.Source;
@@ -154,7 +163,7 @@ namespace Paprika.Windows.Browser
                 Clipboard.Clear();
                 // Line endings are normalized to the recipe's own newline before the text is
                 // stored.
-                text = text.Replace(Environment.NewLine, Const.NewLine).Trim();
+                text = text.Replace(Environment.NewLine, ResourceStrings.Lookup(167053)).Trim();
                 // The editor only opens when the field already held a value, so the first capture
                 // into an empty field just fills it in the background; this is checked before
                 // ApplyText overwrites the field.
@@ -168,7 +177,7 @@ namespace Paprika.Windows.Browser
 
             if (showEditor)
             {
-                Shell.ShowEditRecipe(_editView, true);
+                ParentHost?.ShowRecipeEditPanel(_editView, true);
             }
             SetUiStatus();
         }
@@ -178,7 +187,7 @@ namespace Paprika.Windows.Browser
             string text = null;
             try
             {
-                var response = await _chromiumWebBrowser.EvaluateScriptAsync(Const.JavaScriptGetSelectedText);
+                var response = await _chromiumWebBrowser.EvaluateScriptAsync(ResourceStrings.Lookup(184932));
                 text = (string)response.Result;
             }
             catch (Exception ex)
@@ -204,7 +213,7 @@ namespace Paprika.Windows.Browser
 
         private bool HasValue(RadToggleButton button)
         {
-            var recipe = _editView?.Recipe;
+            var recipe = _editView?.Data;
             if (recipe == null)
             {
                 return false;
@@ -212,43 +221,43 @@ namespace Paprika.Windows.Browser
 
             if (button == NameButton)
             {
-                return recipe.Name.HasText();
+                return recipe.Name.HasContent();
             }
             if (button == PrepButton)
             {
-                return recipe.PrepTime.HasText();
+                return recipe.PrepTime.HasContent();
             }
             if (button == CookButton)
             {
-                return recipe.CookTime.HasText();
+                return recipe.CookTime.HasContent();
             }
             if (button == TotalButton)
             {
-                return recipe.TotalTime.HasText();
+                return recipe.TotalTime.HasContent();
             }
             if (button == ServingsButton)
             {
-                return recipe.Servings.HasText();
+                return recipe.Servings.HasContent();
             }
             if (button == DescriptionButton)
             {
-                return recipe.Description.HasText();
+                return recipe.Description.HasContent();
             }
             if (button == IngredientsButton)
             {
-                return recipe.Ingredients.HasText();
+                return recipe.Ingredients.HasContent();
             }
             if (button == DirectionsButton)
             {
-                return recipe.Directions.HasText();
+                return recipe.Directions.HasContent();
             }
             if (button == NotesButton)
             {
-                return recipe.Notes.HasText();
+                return recipe.Notes.HasContent();
             }
             if (button == NutritionButton)
             {
-                return recipe.Nutrition.HasText();
+                return recipe.NutritionalInfo.HasContent();
             }
             return false;
         }
@@ -258,7 +267,7 @@ namespace Paprika.Windows.Browser
             CancelEdit();
         }
 
-        private void DownloadButtonClick(object sender, RoutedEventArgs e)
+        private async void DownloadButtonClick(object sender, RoutedEventArgs e)
         {
             // A running download or image operation blocks a second one, which also covers Ctrl+S
             // through SaveCommand.
@@ -269,7 +278,7 @@ namespace Paprika.Windows.Browser
 
             // Downloading needs a purchase; otherwise the purchase dialog opens modeless and
             // nothing is downloaded.
-            if (!PurchaseManager.Instance.IsPurchased())
+            if (!SubscriptionManager.Instance.CanAct())
             {
                 new PurchaseDialog(false, true) { Owner = Window.GetWindow(this) }.Show();
                 return;
@@ -277,9 +286,9 @@ namespace Paprika.Windows.Browser
 
             // With unsaved edits the button acts as Save and the recipe is discarded from the
             // panel afterwards; only an unmodified state starts a new download.
-            if (_editView?.IsModified == true)
+            if (_editView?.HasData == true)
             {
-                _editView.SaveRecipe();
+                await _editView.SaveAsync();
                 _editView = null;
                 SetUiStatus();
             }
@@ -293,11 +302,11 @@ namespace Paprika.Windows.Browser
         {
             if (_editView == null)
             {
-                _editView = new RecipeView.RecipeView(null);
+                _editView = new RecipeEditor(null);
             }
 
             UpdateRecipeSourceInfo();
-            Shell.ShowEditRecipe(_editView, true);
+            ParentHost?.ShowRecipeEditPanel(_editView, true);
         }
 
         private void AddressBarTextBoxKeyUp(object sender, KeyEventArgs e)
@@ -326,17 +335,17 @@ namespace Paprika.Windows.Browser
 
             // Input with a file or http prefix is used as typed; the http prefix check also covers
             // https.
-            if (str.StartsWith(Const.IncludedProtocolFile) || str.StartsWith(Const.IncludedProtocolHttp))
+            if (str.StartsWith(ResourceStrings.Lookup(176328)) || str.StartsWith(ResourceStrings.Lookup(176358)))
             {
                 uri = str;
             }
-            else if (str.Contains(Const.NewLine) || !str.Contains(Const.Dot))
+            else if (str.Contains(ResourceStrings.Lookup(176353)) || !str.Contains(ResourceStrings.Lookup(182941)))
             {
-                uri = string.Format(Const.DuckDuckGoSearchTemplate, str);
+                uri = string.Format(ResourceStrings.Lookup(182396), str);
             }
             else
             {
-                uri = str.StartsWith(Const.DefaultProtocol) ? str : string.Format(Const.DefaultProtocolTemplate, str);
+                uri = str.StartsWith(ResourceStrings.Lookup(182296)) ? str : string.Format(ResourceStrings.Lookup(182293), str);
             }
 
             // Before the control is loaded there is no browser, so the address is kept and
@@ -365,7 +374,7 @@ namespace Paprika.Windows.Browser
         {
             var browserSettings = new BrowserSettings
             {
-                Plugins = Configurations.OptFlashPluginEnabled ? CefState.Enabled : CefState.Disabled
+                Plugins = AppSettings2.BrowserPluginsEnabled2 ? CefState.Enabled : CefState.Disabled
             };
 
             _chromiumWebBrowser = new ChromiumWebBrowser
@@ -417,7 +426,7 @@ namespace Paprika.Windows.Browser
         {
             if (_editView != null)
             {
-                _editView.EditCanceled();
+                _editView.MarkCookbookDirty();
                 _editView = null;
                 SetUiStatus();
             }
@@ -427,32 +436,32 @@ namespace Paprika.Windows.Browser
         {
             if (_editView == null)
             {
-                _editView = new RecipeView.RecipeView(null);
+                _editView = new RecipeEditor(null);
             }
 
-            var recipe = _editView.Recipe;
+            var recipe = _editView.Data;
 
             // Short fields are replaced and forced to a single line, while the long fields below
             // are appended so repeated captures build up a list.
             if (button == NameButton)
             {
-                recipe.Name = text.ToSingleLine();
+                recipe.Name = text.ToCleanText();
             }
             else if (button == PrepButton)
             {
-                recipe.PrepTime = text.ToSingleLine();
+                recipe.PrepTime = text.ToCleanText();
             }
             else if (button == CookButton)
             {
-                recipe.CookTime = text.ToSingleLine();
+                recipe.CookTime = text.ToCleanText();
             }
             else if (button == TotalButton)
             {
-                recipe.TotalTime = text.ToSingleLine();
+                recipe.TotalTime = text.ToCleanText();
             }
             else if (button == ServingsButton)
             {
-                recipe.Servings = text.ToSingleLine();
+                recipe.Servings = text.ToCleanText();
             }
 
             if (button == DescriptionButton)
@@ -475,7 +484,7 @@ namespace Paprika.Windows.Browser
             }
             else if (button == NutritionButton)
             {
-                recipe.Nutrition = Append(recipe.Nutrition, Environment.NewLine + Environment.NewLine);
+                recipe.NutritionalInfo = Append(recipe.NutritionalInfo, Environment.NewLine + Environment.NewLine);
             }
 
             // The source is set only when the recipe has none, so a captured field never replaces
@@ -494,25 +503,25 @@ namespace Paprika.Windows.Browser
         {
             // The download button label follows unsaved changes: Save while edits exist, Download
             // otherwise.
-            var hasChanges = _editView?.IsModified ?? false;
+            var hasChanges = _editView?.HasData ?? false;
             this.DownloadButtonText.Text = hasChanges ? Strings.Save : Strings.Download;
 
-            var recipe = _editView?.Recipe;
+            var recipe = _editView?.Data;
 
-            NameButton.IsChecked = recipe != null && recipe.Name.HasText();
-            DescriptionButton.IsChecked = recipe != null && recipe.Description.HasText();
-            IngredientsButton.IsChecked = recipe != null && recipe.Ingredients.HasText();
-            DirectionsButton.IsChecked = recipe != null && recipe.Directions.HasText();
-            PrepButton.IsChecked = recipe != null && recipe.PrepTime.HasText();
-            CookButton.IsChecked = recipe != null && recipe.CookTime.HasText();
-            TotalButton.IsChecked = recipe != null && recipe.TotalTime.HasText();
-            NutritionButton.IsChecked = recipe != null && recipe.Nutrition.HasText();
-            NotesButton.IsChecked = recipe != null && recipe.Notes.HasText();
-            ServingsButton.IsChecked = recipe != null && recipe.Servings.HasText();
+            NameButton.IsChecked = recipe != null && recipe.Name.HasContent();
+            DescriptionButton.IsChecked = recipe != null && recipe.Description.HasContent();
+            IngredientsButton.IsChecked = recipe != null && recipe.Ingredients.HasContent();
+            DirectionsButton.IsChecked = recipe != null && recipe.Directions.HasContent();
+            PrepButton.IsChecked = recipe != null && recipe.PrepTime.HasContent();
+            CookButton.IsChecked = recipe != null && recipe.CookTime.HasContent();
+            TotalButton.IsChecked = recipe != null && recipe.TotalTime.HasContent();
+            NutritionButton.IsChecked = recipe != null && recipe.NutritionalInfo.HasContent();
+            NotesButton.IsChecked = recipe != null && recipe.Notes.HasContent();
+            ServingsButton.IsChecked = recipe != null && recipe.Servings.HasContent();
 
             // The recipe's own image replaces the clipboard icon when present; without one the
             // icon returns to its 14 by 14 faded look matching the markup.
-            var newImage = recipe == null ? null : Platform.Current.CreateImageFromRecipe(recipe, true);
+            var newImage = recipe == null ? null : ImageService.Instance.LoadSourceBitmap(recipe, true);
             ClipboardImage.Source = newImage ?? _clipboardImageDefaultImage;
             if (newImage != null)
             {
@@ -533,13 +542,13 @@ namespace Paprika.Windows.Browser
 
         private void UpdateRecipeSourceInfo()
         {
-            if (_editView?.Recipe == null)
+            if (_editView?.Data == null)
             {
                 return;
             }
 
             // A whitespace-only source URL counts as missing.
-            if (_editView.Recipe.SourceUrl == null || _editView.Recipe.SourceUrl.Trim().Length == 0)
+            if (_editView.Data.SourceUrl == null || _editView.Data.SourceUrl.Trim().Length == 0)
             {
                 var url = _chromiumWebBrowser.Address;
                 if (url == null)
@@ -549,8 +558,8 @@ namespace Paprika.Windows.Browser
 
                 // ToLaunchUrl may give null, in which case the raw address is kept as the display
                 // source.
-                _editView.Recipe.Source = url.ToLaunchUrl() ?? url;
-                _editView.Recipe.SourceUrl = url;
+                _editView.Data.Source = url.ExtractHost() ?? url;
+                _editView.Data.SourceUrl = url;
             }
         }
 
@@ -559,7 +568,7 @@ namespace Paprika.Windows.Browser
         // -----------------------------------------------------------------------
         #region Implementation of EditRecipe controls
 
-        public void EditRecipeSaved(RecipeView.RecipeView info)
+        public void EditRecipeSaved(RecipeEditor info)
         {
             CancelEdit();//resets UI to initial state
         }
@@ -569,7 +578,7 @@ namespace Paprika.Windows.Browser
             CancelEdit();//resets UI to initial state
         }
 
-        public void EditRecipeCollapsed(RecipeView.RecipeView info)
+        public void EditRecipeCollapsed(RecipeEditor info)
         {
             // The collapsed editor is kept so later captures continue filling the same recipe.
             _editView = info;
@@ -603,7 +612,7 @@ namespace Paprika.Windows.Browser
 
             // Only the main frame updates the address bar, and the blank page is ignored so it
             // never overwrites the address shown to the user.
-            if (!e.Frame.IsMain || e.Browser.MainFrame.Url == Const.BlankPageUrl)
+            if (!e.Frame.IsMain || e.Browser.MainFrame.Url == ResourceStrings.Lookup(176611))
             {
                 return;
             }
@@ -626,12 +635,12 @@ namespace Paprika.Windows.Browser
                 // The real agent is read from the page once, the first time a main frame finishes
                 // while the stored value still equals the default, and later loads skip the
                 // script.
-                if (Platform.Current.UserAgent == Const.DefaultUserAgent)
+                if (ImageService.Instance.UserAgent == ResourceStrings.Lookup(182219))
                 {
                     try
                     {
-                        var response = await _chromiumWebBrowser.EvaluateScriptAsync(Const.JavaScriptUserAgent);
-                        Platform.Current.UserAgent = (string)response.Result;
+                        var response = await _chromiumWebBrowser.EvaluateScriptAsync("navigator.userAgent");
+                        ImageService.Instance.UserAgent = (string)response.Result;
                     }
                     catch (Exception ex)
                     {
@@ -667,11 +676,11 @@ namespace Paprika.Windows.Browser
 
         private void UpdateLoadingState()
         {
-            UiHelper.SetVisible(RefreshIcon, !IsLoading);
-            UiHelper.SetVisible(StopIcon, IsLoading);
+            UIElementExtensions.SetVisible(RefreshIcon, !IsLoading);
+            UIElementExtensions.SetVisible(StopIcon, IsLoading);
             // The progress bar sits inside the address box, so it is hidden while the user types
             // there, and the right padding reserves 40 units for it only when shown.
-            UiHelper.SetVisible(Indicator, IsLoading && !AddressBarTextBox.IsFocused);
+            UIElementExtensions.SetVisible(Indicator, IsLoading && !AddressBarTextBox.IsFocused);
             //right space for progressbar
             AddressBarTextBox.Padding = new Thickness(4, 2, Indicator.IsVisible ? 40 : 4, 2);
         }
@@ -713,18 +722,17 @@ namespace Paprika.Windows.Browser
         private RadContextMenu CreateBookmarksMenu()
         {
             var menu = new RadContextMenu();
-            var addBookmark = UiUtils.AddItem(menu, Strings.AddBookmark + Const.Dots, AddBookmarksMenuClick, null, false, false, true);
-            var editBookmarks = UiUtils.AddItem(menu, Strings.EditBookmarks + Const.Dots, EditBookmarksClick, null, false, false, true);
-            UiUtils.AddSeparator(menu);
+            var addBookmark = ContextMenuExtensions.AddMenuItem(menu, Strings.AddBookmark + ResourceStrings.Lookup(181834), AddBookmarksMenuClick, null, false, false, true);
+            var editBookmarks = ContextMenuExtensions.AddMenuItem(menu, Strings.EditBookmarks + ResourceStrings.Lookup(181834), EditBookmarksClick, null, false, false, true);
+            ContextMenuExtensions.AddSeparator(menu);
             // The add-to-home entry is a regular bookmark item whose tag is a fixed placeholder
             // URL passed to NavigateTo like any other.
-            UiUtils.AddItem(menu, Strings.AddToHome, BookmarkMenuItemClick, Const.FakeAddToHomeBookmarkUrl, false, false, true);
-            UiUtils.AddSeparator(menu);
+            ContextMenuExtensions.AddMenuItem(menu, Strings.AddToHome, BookmarkMenuItemClick, ResourceStrings.Lookup(181830), false, false, true);
+            ContextMenuExtensions.AddSeparator(menu);
 
-            var provider = new ORMProvider();
-            foreach (var item in Repositories.Bookmarks.GetAll(provider))
+            foreach (var item in Stores.Searches.Search(new TextFilter()))
             {
-                UiUtils.AddItem(menu, item.Title, BookmarkMenuItemClick, item.Url, false, false, true);
+                ContextMenuExtensions.AddMenuItem(menu, item.Title, BookmarkMenuItemClick, item.Url, false, false, true);
             }
             return menu;
         }
@@ -733,8 +741,8 @@ namespace Paprika.Windows.Browser
         {
             var dlg = new AddBookmarkDialog
             {
-                pageTitle = _chromiumWebBrowser.Title,
-                pageUrl = _chromiumWebBrowser.Address,
+                BookmarkTitle = _chromiumWebBrowser.Title,
+                BookmarkUrl = _chromiumWebBrowser.Address,
                 Owner = Window.GetWindow(this)
             };
             dlg.ShowDialog();
@@ -786,6 +794,7 @@ namespace Paprika.Windows.Browser
                 // Width 1000 and a 400 wide pop-up gives X = 100 + 300 = 400.
                 Dispatcher.Invoke(new Action(() =>
                 {
+                    var mainWindow = Window.GetWindow(this);
                     x = (int)mainWindow.Left + (int)(mainWindow.Width - windowInfo.Width) / 2;
                     y = (int)mainWindow.Top + (int)(mainWindow.Height - windowInfo.Height) / 2;
                 }));
@@ -929,13 +938,13 @@ namespace Paprika.Windows.Browser
             // Choosing a photo with no recipe in progress starts a new empty one.
             if (_editView == null)
             {
-                _editView = new RecipeView.RecipeView(null);
+                _editView = new RecipeEditor(null);
             }
             BusyIndicator.IsBusy = true;
             try
             {
-                var bytes = await Platform.Current.GetPhotoBytesAsync(tag);
-                _editView.AddPhoto(bytes, Platform.ExifOrientation.Normal, true);
+                var bytes = await ImageService.Instance.DownloadBytesWithReferrerAsync(tag, null);
+                await _editView.AddPhotoAsync(bytes, ImageService.ExifOrientation.Normal, true);
                 SetUiStatus();
             }
             catch (Exception ex)
@@ -976,7 +985,7 @@ namespace Paprika.Windows.Browser
             }
             catch
             {
-                fileName = Const.DefaultImageFileName;
+                fileName = ResourceStrings.Lookup(185086);
             }
 
             var dialog = new Microsoft.Win32.SaveFileDialog
@@ -992,8 +1001,8 @@ namespace Paprika.Windows.Browser
             BusyIndicator.IsBusy = true;
             try
             {
-                var bytes = await Platform.Current.GetPhotoBytesAsync(tag);
-                Platform.Current.SaveBytes(bytes, dialog.FileName);
+                var bytes = await ImageService.Instance.DownloadBytesWithReferrerAsync(tag, null);
+                await ImageService.Instance.WriteBytesAsync(bytes, dialog.FileName);
             }
             catch (Exception ex)
             {
@@ -1015,10 +1024,10 @@ namespace Paprika.Windows.Browser
             BusyIndicator.IsBusy = true;
             try
             {
-                var bytes = await Platform.Current.GetPhotoBytesAsync(tag);
+                var bytes = await ImageService.Instance.DownloadBytesWithReferrerAsync(tag, null);
                 // The bytes are turned into an image source because the clipboard takes an image,
                 // not raw file data.
-                Clipboard.SetImage(Platform.Current.BytesToImageSource(bytes));
+                Clipboard.SetImage(ImageService.Instance.DecodeBitmap(bytes, 0));
             }
             catch (Exception ex)
             {
@@ -1051,38 +1060,38 @@ namespace Paprika.Windows.Browser
                 string jsonLd = (string)rawData.jsonLd;
 
                 global::Recipes.TraceLog.LogInfo("Parsing recipe");
-                var jObject = await RecipeParser.Instance.ParseAsync(address, jsonLd, html);
+                var jObject = await ApiClient.Instance.GetAccount(address, html, jsonLd);
 
                 // A fresh editor replaces any previous unmodified one, since Save is offered
                 // instead whenever edits exist.
-                _editView = new RecipeView.RecipeView(null);
-                var recipe = _editView.Recipe;
+                _editView = new RecipeEditor(null);
+                var recipe = _editView.Data;
                 SetInitialValuesForManuallyImportedRecipe(recipe, jObject, address);
                 global::Recipes.TraceLog.LogInfo("Manually Imported, Name: " + recipe.Name + " , url: " + address);
-                if (!string.IsNullOrEmpty(recipe.PhotoUrl))
+                if (!string.IsNullOrEmpty(recipe.ImageUrl))
                 {
-                    global::Recipes.TraceLog.LogInfo("Name of the photo: " + recipe.PhotoUrl);
+                    global::Recipes.TraceLog.LogInfo("Name of the photo: " + recipe.ImageUrl);
 
                     // A failing photo download does not abort the import; the recipe still opens,
                     // with its thumbnail removed.
                     try
                     {
-                        var photo = await Platform.Current.GetPhotoBytesAsync(recipe.PhotoUrl);
-                        _editView.SetPhoto(photo, recipe.PhotoUrl, null);
+                        var photo = await ImageService.Instance.DownloadBytesWithReferrerAsync(recipe.ImageUrl, null);
+                        await _editView.AddThumbnailAsync(photo, recipe.ImageUrl, null);
                     }
                     catch (Exception e)
                     {
-                        global::Recipes.TraceLog.LogError("Saving image failed: " + recipe.PhotoUrl + " : " + e.Message);
+                        global::Recipes.TraceLog.LogError("Saving image failed: " + recipe.ImageUrl + " : " + e.Message);
                         _editView.DeleteThumbnail();
                     }
                 }
 
-                Shell.ShowEditRecipe(_editView, true);
+                ParentHost?.ShowRecipeEditPanel(_editView, true);
             }
             catch (Exception ex)
             {
                 BusyIndicator.IsBusy = false;
-                global::Recipes.TraceLog.LogInfo("Downloading recipe failed", ex);
+                global::Recipes.TraceLog.LogError("Downloading recipe failed", ex);
                 ShowError(Strings.UnsuccessfulDownloadMessage, Strings.UnsuccessfulDownload);
             }
             finally
@@ -1095,7 +1104,7 @@ namespace Paprika.Windows.Browser
         /// Each field is copied as given; a key missing from the parsed data leaves that field
         /// null.
         /// </summary>
-        private void SetInitialValuesForManuallyImportedRecipe(Paprika.Shared.Models.Recipe info, JToken data, string sourceUrl)
+        private void SetInitialValuesForManuallyImportedRecipe(Recipe4 info, JToken data, string sourceUrl)
         {
             info.Name = (string)data["name"];
             info.CookTime = (string)data["cook_time"];
@@ -1106,12 +1115,12 @@ namespace Paprika.Windows.Browser
             info.Ingredients = (string)data["ingredients"];
             info.Directions = (string)data["directions"];
             info.Notes = (string)data["notes"];
-            info.Nutrition = (string)data["nutritional_info"];
+            info.NutritionalInfo = (string)data["nutritional_info"];
             info.Description = (string)data["description"];
             // Source holds the display form of the URL, SourceUrl the raw address.
-            info.Source = sourceUrl.ToCommentSource();
+            info.Source = sourceUrl.SafeExtractHost();
             info.SourceUrl = sourceUrl;
-            info.PhotoUrl = (string)data["image_url"];
+            info.ImageUrl = (string)data["image_url"];
         }
 
         #endregion
