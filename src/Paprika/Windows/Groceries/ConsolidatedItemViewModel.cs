@@ -4,12 +4,12 @@ namespace Paprika.Windows.Groceries
 {
     public class ConsolidatedItemViewModel : global::Recipes.ObservableModel
     {
-        private Consolidation<GroceryItem> _item;
+        private global::Recipes.IngredientGroup2<global::Recipes.RecipeItem> _item;
 
         /// <summary>
         /// Gets or sets the consolidated item.
         /// </summary>
-        public Consolidation<GroceryItem> Item
+        public global::Recipes.IngredientGroup2<global::Recipes.RecipeItem> Item
         {
             get => _item; set
             {
@@ -19,7 +19,7 @@ namespace Paprika.Windows.Groceries
 
         public ConsolidatedItemViewModel(object _item)
         {
-            this.Item = (Consolidation<GroceryItem>)_item;
+            this.Item = (global::Recipes.IngredientGroup2<global::Recipes.RecipeItem>)_item;
         }
     }
 }

@@ -70,7 +70,7 @@ namespace Paprika.Windows.Pantry
                         lines.Add(new Run("\n"));
                     }
                     Run run = new Run(Localization.Strings.OutOfStock);
-                    run.Foreground = App.PaprikaRed;
+                    run.Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(global::Recipes.AccentColors.Red));
                     lines.Add(run);
                 }
                 return lines;
