@@ -5,6 +5,8 @@ using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.TreeView;
 using Telerik.Windows.DragDrop;
 using Telerik.Windows.DragDrop.Behaviors;
+using Recipes;
+using GroceryAisle = Recipes.Aisle;
 
 namespace Paprika.Windows.Groceries
 {
@@ -28,21 +30,21 @@ namespace Paprika.Windows.Groceries
         {
             if( e.NewValue is GroceryAisle groceryAisle )
             {
-                Database.GroceryAisles.Save( groceryAisle, syncNow: true );
-                Services.Messages.Send( new Message( groceryAisle, MessageTypes.Update, waitForNetwork: true ), typeof( GroceryAisle ) );
+                Stores.Identities.Save( groceryAisle, true );
+                MessageBus.Instance.Publish( new ItemAssignment( groceryAisle, ListKind.Updated, true ), typeof( GroceryAisle ) );
             }
 
             // Clearing the pending edit prevents ItemPrepared from reopening the editor when the
             // container is recycled.
-            ViewModel.GroceryAisleEdited = null;
+            ViewModel.SelectedItem = null;
         }
 
         private void ItemPrepared( object sender, RadTreeViewItemPreparedEventArgs e )
         {
             RadTreeViewItem preparedItem = e.PreparedItem;
-            // A newly created aisle is set as GroceryAisleEdited, so its container enters edit
+            // A newly created aisle is set as SelectedItem, so its container enters edit
             // mode as soon as it is realised.
-            if( ViewModel.GroceryAisleEdited == ( preparedItem.Item as GroceryAisle ) )
+            if( ViewModel.SelectedItem == ( preparedItem.Item as GroceryAisle ) )
             {
                 preparedItem.BeginEdit();
             }
@@ -131,7 +133,7 @@ namespace Paprika.Windows.Groceries
                 if( items[ i ] is GroceryAisle groceryAisle )
                 {
                     groceryAisle.OrderFlag = i;
-                    Database.GroceryAisles.Save( groceryAisle, syncNow: true );
+                    Stores.Identities.Save( groceryAisle, true );
                 }
 
                 i = i + 1;
@@ -142,9 +144,12 @@ namespace Paprika.Windows.Groceries
             e.Handled = true;
         }
 
+        /// <summary>
+        /// Closes the window that hosts the control; unloading then releases the view model.
+        /// </summary>
         public void Close()
         {
-            ViewModel.Close();
+            Window.GetWindow( this )?.Close();
         }
     }
 }

@@ -11,8 +11,7 @@ namespace Paprika.Windows.Groceries
 
         private void Close_OnClick( object sender, RoutedEventArgs e )
         {
-            // The dialog's close button only closes the view model; the window itself is not
-            // closed here.
+            // The control closes this window, which unloads it and releases its view model.
             GroceryAislesControl.Close();
         }
     }
