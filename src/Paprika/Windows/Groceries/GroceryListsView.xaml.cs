@@ -3,7 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using JetBrains.Annotations;
-using Paprika.Windows.Shopping_List;
+using Recipes;
+using GroceryList = Recipes.ItemList;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.TreeView;
 
@@ -33,7 +34,7 @@ namespace Paprika.Windows.Groceries
 
         private void AisleButton_OnClick( object sender, RoutedEventArgs e )
         {
-            ViewModel.EditAisles();
+            new GroceryAislesDialog { Owner = Window.GetWindow( this ) }.ShowDialog();
         }
 
         #region GroceryListContextMenu
@@ -55,19 +56,19 @@ namespace Paprika.Windows.Groceries
         {
             if( e.NewValue is GroceryList groceryList )
             {
-                Database.GroceryLists.Save( groceryList, syncNow: true );
-                Services.Messages.Send( new Message( groceryList, MessageTypes.Update, waitForNetwork: true ), typeof( GroceryList ) );
+                Stores.Categories.Save( groceryList, true );
+                MessageBus.Instance.Publish( new ItemAssignment( groceryList, ListKind.Updated, true ), typeof( GroceryList ) );
             }
 
             // Cleared after any edit, saved or not, so later container preparation does not
             // restart editing.
-            ViewModel.GroceryListEdited = null;
+            ViewModel.EditingItem = null;
         }
 
         private void TreeView_OnItemPrepared( object sender, RadTreeViewItemPreparedEventArgs e )
         {
             RadTreeViewItem preparedItem = e.PreparedItem;
-            if( ViewModel.GroceryListEdited == ( preparedItem.Item as GroceryList ) )
+            if( ViewModel.EditingItem == ( preparedItem.Item as GroceryList ) )
             {
                 preparedItem.BeginEdit();
             }
@@ -88,6 +89,15 @@ namespace Paprika.Windows.Groceries
             _lastRtvi = clickedItem;
         }
 
+        private void TreeView_OnPreviewMouseDown( object sender, MouseButtonEventArgs e )
+        {
+            // A click outside every item commits a pending rename.
+            if( e.FindParentOfType<RadTreeViewItem>() == null && TreeView.SelectedContainer?.IsInEditMode == true )
+            {
+                TreeView.SelectedContainer.CommitEdit();
+            }
+        }
+
         private void ContextMenu_OnOpened( object sender, RoutedEventArgs e )
         {
             // Right-clicking selects the item under the pointer so Edit and Delete act on it
@@ -101,7 +111,7 @@ namespace Paprika.Windows.Groceries
             EditContextMenuItem.IsEnabled = selectedGroceryList != null;
             // A null selection gives null, which is not false, so Delete stays disabled with
             // nothing selected as well as for the master list.
-            DeleteContextMenuItem.IsEnabled = selectedGroceryList?.IsMasterList == false;
+            DeleteContextMenuItem.IsEnabled = selectedGroceryList?.IsDefault == false;
         }
 
         private void EditContextMenuItem_Click( object sender, RoutedEventArgs e )
@@ -117,7 +127,7 @@ namespace Paprika.Windows.Groceries
             GroceryList groceryList = TreeView.SelectedItem as GroceryList;
             // Repeats the master-list check because the Delete command reaches this handler
             // without the context menu.
-            if( groceryList == null || groceryList.IsMasterList )
+            if( groceryList == null || groceryList.IsDefault )
             {
                 return;
             }
