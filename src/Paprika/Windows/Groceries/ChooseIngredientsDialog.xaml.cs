@@ -2,9 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Paprika.Shared;
-using Paprika.Shared.Models;
-using Paprika.Shared.Validation;
+using Recipes;
+using ChooseIngredientsViewModel = Recipes.ShoppingListPage;
+using GroceryItem = Recipes.RecipeItem;
+using GroceryList = Recipes.ItemList;
+using Meal = Recipes.MealPlanEntry;
+using MenuItem = Recipes.MealPlanEntry2;
+using PantryItem = Recipes.PantryItem;
+using Recipe = Recipes.Recipe4;
 using Paprika.Windows.Base;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
@@ -61,12 +66,12 @@ namespace Paprika.Windows.Groceries
             WindowStateStore.Instance.Restore(WindowStateStore.Key.ChooseIngredientsWindowState, this, false);
             this.ViewModel = new ChooseIngredientsViewModel();
             this.ViewModel.Recipes = this.Recipes;
-            this.ViewModel.Meals = this.Meals;
-            this.ViewModel.Pantry = this.Pantry;
-            this.ViewModel.MenuItems = this.MenuItems;
-            // Subscribed before GetAll so the selection step cannot miss the load notification.
-            this.ViewModel.OnLoaded += this.OnLoaded;
-            this.ViewModel.GetAll();
+            this.ViewModel.RecipeEntries = this.Meals;
+            this.ViewModel.ManualItems = this.Pantry;
+            this.ViewModel.ItemEntries = this.MenuItems;
+            // Subscribed before Load so the selection step cannot miss the load notification.
+            this.ViewModel.ViewModelLoaded += this.OnLoaded;
+            this.ViewModel.Load();
 
             this.DataContext = this.ViewModel;
 
@@ -80,50 +85,51 @@ namespace Paprika.Windows.Groceries
 
         private void OnLoaded()
         {
-            // Only group headers are preselected, and only those not marked excluded.
+            // Only group headers are preselected, and only those not marked as in stock.
             foreach (var item in this.ViewModel.Collection)
             {
-                var headerItem = item as GroupedItem<GroceryItem>;
-                if (headerItem != null && !headerItem.IsExcluded)
+                var headerItem = item as IngredientGroup2<GroceryItem>;
+                if (headerItem != null && !headerItem.IsMarked)
                 {
                     this.GridView.SelectedItems.Add(headerItem);
                 }
             }
 
-            this.ListComboBox.ItemsSource = this.ViewModel.GroceryLists;
-            // Yields -1 when the view model's list is not among GroceryLists, leaving nothing
+            this.ListComboBox.ItemsSource = this.ViewModel.Aisles;
+            // Yields -1 when the view model's list is not among Aisles, leaving nothing
             // selected.
-            this.ListComboBox.SelectedIndex = this.ViewModel.GroceryLists.FindIndex(
-                new Predicate<GroceryList>(e => e.Uid == this.ViewModel.List.Uid)
+            this.ListComboBox.SelectedIndex = this.ViewModel.Aisles.FindIndex(
+                new Predicate<GroceryList>(e => e.Uid == this.ViewModel.DefaultAisle.Uid)
             );
 
-            this.EmptyView.Title = EmptyTitles.Groceries;
+            this.EmptyView.Title = Paprika.Localization.Strings.Groceries;
             this.EmptyView.SetVisible(this.ViewModel.Collection.Count == 0);
         }
         public void Reload()
         {
-            GroupDescriptor descriptor = new GroupDescriptor();
-            descriptor.Member = nameof(Grouping.Name);
+            var descriptor = new GroupDescriptor<IngredientGroup2<GroceryItem>, string, string>();
+            descriptor.GroupingExpression = item => item.FirstAisleTitle;
+            descriptor.GroupSortingExpression = group => group.Key;
             descriptor.SortDirection = System.ComponentModel.ListSortDirection.Ascending;
             this.GridView.GroupDescriptors.Clear();
             this.GridView.GroupDescriptors.Add(descriptor);
         }
         private void AcceptClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            var selectedItems = this.GridView.SelectedItems.Cast<GroupedItem<GroceryItem>>();
+            var selectedItems = this.GridView.SelectedItems.Cast<IngredientGroup2<GroceryItem>>();
             // Throws when no list is selected, because SelectedIndex is then -1.
-            var list = this.ViewModel.GroceryLists[this.ListComboBox.SelectedIndex];
+            var list = this.ViewModel.Aisles[this.ListComboBox.SelectedIndex];
 
             var chosen = new List<GroceryItem>();
             // Positions continue after the list's current end: with next position 7 and three
             // items, they get 7, 8 and 9.
-            var position = Database.GroceryItems.GetNextPosition(list.Uid);
+            var position = Stores.RecipeEntries.NextId(list.Uid);
             foreach (var item in selectedItems)
             {
-                foreach (var groceryItem in item.Items)
+                foreach (var groceryItem in item.Members)
                 {
-                    groceryItem.GroceryListUid = list.Uid;
-                    groceryItem.Position = position;
+                    groceryItem.ListUid = list.Uid;
+                    groceryItem.OrderFlag = position;
                     chosen.Add(groceryItem);
                     position++;
                 }
@@ -135,16 +141,16 @@ namespace Paprika.Windows.Groceries
             {
                 foreach (var groceryItem in chosen)
                 {
-                    Database.GroceryItems.Save(groceryItem);
-                    global::Recipes.MessageBus.Instance.Publish(new EpochActiveModel(groceryItem, ModelAction.Add, true), typeof(GroceryItem));
+                    Stores.RecipeEntries.Save(groceryItem);
+                    global::Recipes.MessageBus.Instance.Publish(new ItemAssignment(groceryItem, ListKind.Added, true), typeof(GroceryItem));
                 }
 
-                AppSettings.LastChosenGroceryList = list.Uid;
+                AppSettings2.LastUsedGroceryList2 = list.Uid;
             });
 
-            // Reports each chosen header's index in ViewModel.GroceryItems, or -1 when it is
+            // Reports each chosen header's index in ViewModel.ShoppingEntries, or -1 when it is
             // absent there.
-            var ints = selectedItems.Select(selected => this.ViewModel.GroceryItems.IndexOf(selected)).ToList();
+            var ints = selectedItems.Select(selected => this.ViewModel.ShoppingEntries.IndexOf(selected)).ToList();
             var @event = this.OnGroceryItemsChosen;
             if (@event != null)
             {
