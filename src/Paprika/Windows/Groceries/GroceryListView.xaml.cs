@@ -1,7 +1,10 @@
-using Paprika.Recipe;
-using Paprika.Repository;
-using Paprika.Shared.Database.Queries;
-using Paprika.Store;
+using Recipes;
+using GroceryItem = Recipes.RecipeItem;
+using GroceryList = Recipes.ItemList;
+using GrocerySortOrder = Recipes.RepositoryBase;
+using PurchasedFilter = Recipes.ConflictPolicy;
+using RecipeFilter = Recipes.ReminderRepeat;
+using SettingChangedMessage = Recipes.KeyHolder;
 using Paprika.Windows.Views;
 using System;
 using System.Collections.Generic;
@@ -15,6 +18,7 @@ using System.Windows.Input;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
+using Telerik.Windows.Data;
 using Strings = Paprika.Localization.Strings;
 namespace Paprika.Windows.Groceries {
     /// <summary>
@@ -39,15 +43,16 @@ namespace Paprika.Windows.Groceries {
             contextMenu.Opened += ContextMenuOpened;
             RadContextMenu.SetContextMenu(GridView, contextMenu);
             RadContextMenu.SetContextMenu(ListBox, contextMenu);
-            ViewModel.Query.Purchased = (PurchasedFilter)Settings.Grocery_Purchased;
-            ViewModel.Query.SortOrder = (GrocerySortOrder)Settings.Grocery_SortOrder;
+            ViewModel.ListContext.Presence = (PurchasedFilter)AppSettings2.GroceryListPurchasedFilter2;
+            ViewModel.ListContext.Sort = (GrocerySortOrder)AppSettings2.GrocerySortOrder2;
             Fetch();
             ApplySortOrder();
             UpdateFiltersLabel();
-            MessageBus.Default.Subscribe<SettingChangedMessage>(ConsolidationChanged, Settings.Key.GroceryListConsolidation);
-            MessageBus.Default.Subscribe<SettingChangedMessage>(ShowRecipesChanged, Settings.Key.GroceryListShowRecipes);
+            ViewModel.IngredientAdded += IngredientAdded;
+            MessageBus.Instance.Subscribe<SettingChangedMessage>(ConsolidationChanged, AppSettings2.Key.GroceryListConsolidation);
+            MessageBus.Instance.Subscribe<SettingChangedMessage>(ShowRecipesChanged, AppSettings2.Key.GroceryListShowRecipes);
             ViewMode = GroceryListViewMode.List;
-            GroceryListViewMode savedViewMode = (GroceryListViewMode)(Settings.GroceryList_ViewMode);
+            GroceryListViewMode savedViewMode = (GroceryListViewMode)(AppSettings2.GroceryListView2);
             // The layout starts in List, so UpdateViewMode only needs to run when the saved mode
             // differs from it.
             if (ViewMode != savedViewMode) {
@@ -58,88 +63,98 @@ namespace Paprika.Windows.Groceries {
             // because the saved mode is used as an index into them; a saved value outside that
             // range throws here.
             ViewModeRadioButtons.ChildrenOfType<RadRadioButton>().ToList()[(int)ViewMode].IsChecked = true;
-            GridView.KeyboardCommandProvider = new GroceryGridKeyboardCommandProvider(GridView);
-            LayoutStore.Default.Restore(LayoutStore.Key.GroceryGridViewState, GridView);
-            EntryText.FilteringBehavior = new GroceryFilteringBehavior();
+            GridView.KeyboardCommandProvider = new CustomKeyboardCommandProvider(GridView);
+            LayoutStateManager.Instance.RestoreGridColumns(LayoutStateManager.Key.GroceryGridViewState, GridView);
+            EntryText.FilteringBehavior = new RecipeFilterBehavior();
         }
         protected override void ControlUnloaded(object sender, RoutedEventArgs e) {
+            if (ViewModel != null) ViewModel.IngredientAdded -= IngredientAdded;
             base.ControlUnloaded(sender, e);
-            MessageBus.Default.Unsubscribe<SettingChangedMessage>(ConsolidationChanged, Settings.Key.GroceryListConsolidation);
-            MessageBus.Default.Unsubscribe<SettingChangedMessage>(ShowRecipesChanged, Settings.Key.GroceryListShowRecipes);
+            MessageBus.Instance.Unsubscribe<SettingChangedMessage>(ConsolidationChanged, AppSettings2.Key.GroceryListConsolidation);
+            MessageBus.Instance.Unsubscribe<SettingChangedMessage>(ShowRecipesChanged, AppSettings2.Key.GroceryListShowRecipes);
         }
         protected override void WindowClosing(object sender, CancelEventArgs e) {
             base.WindowClosing(sender, e);
-            LayoutStore.Default.Save(LayoutStore.Key.GroceryGridViewState, GridView);
+            LayoutStateManager.Instance.SaveColumnWidths(LayoutStateManager.Key.GroceryGridViewState, GridView);
         }
         void ViewModeButtonClicked(object sender, RoutedEventArgs e) {
             ViewMode = (GroceryListViewMode)((RadRadioButton)sender).Tag;
             UpdateViewMode();
-            Settings.GroceryList_ViewMode = (int)ViewMode;
+            AppSettings2.GroceryListView2 = (int)ViewMode;
         }
         void UpdateViewMode() {
             ListBox.SetVisible(ViewMode == GroceryListViewMode.List);
             GridView.SetVisible(ViewMode == GroceryListViewMode.Grid);
         }
-        protected override void CollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
-            base.CollectionChanged(sender, e);
-            // Only item-bearing changes are handled, and only the first new item is checked; Reset
-            // and Remove never reach the selection step.
-            if ((e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Replace || e.Action == NotifyCollectionChangedAction.Move) && e.NewItems[0] is ConsolidatedItem<GroceryItem>) {
-                // LastMovedGroceryItem is reset after one use so later collection changes do not
-                // keep jumping the selection back to it.
-                if (ViewModel.LastMovedGroceryItem != null) {
-                    SelectItem(ViewModel.LastMovedGroceryItem);
-                    ViewModel.LastMovedGroceryItem = null;
-                }
+        /// <summary>
+        /// The grid groups by aisle or by recipe as the sort order says, and sorts by ingredient
+        /// within each group.
+        /// </summary>
+        void ApplySortOrder() {
+            GridView.GroupDescriptors.Clear();
+            if (ViewModel.ListContext.Sort == GrocerySortOrder.Metric) {
+                GridView.GroupDescriptors.Add(new GroupDescriptor<IngredientRow, string, long> { GroupingExpression = row => row.Entry.FirstAisleTitle, GroupSortingExpression = g => g.ElementAt(0).Entry.FirstAisleOrderFlag, SortDirection = ListSortDirection.Ascending });
+            } else if (ViewModel.ListContext.Sort == GrocerySortOrder.Imperial) {
+                GridView.GroupDescriptors.Add(new GroupDescriptor<IngredientRow, string, string> { GroupingExpression = row => row.Entry.Category, GroupSortingExpression = g => g.ElementAt(0).Entry.Group, SortDirection = ListSortDirection.Ascending });
             }
+            GridView.SortDescriptors.Clear();
+            GridView.SortDescriptors.Add(new SortDescriptor<IngredientRow, string> { SortingExpression = row => row.IngredientName, SortDirection = ListSortDirection.Ascending });
+        }
+        /// <summary>
+        /// The view model raises this when an added item's group arrives in its collection, and
+        /// resets LastAddedIngredient afterwards so later collection changes do not keep jumping
+        /// the selection back to it.
+        /// </summary>
+        void IngredientAdded(object sender, EventArgs e) {
+            SelectItem(ViewModel.LastAddedIngredient);
         }
         public void ListSelected(object sender, GroceryList list) {
-            ViewModel.Query.List = list;
+            ViewModel.ListContext.Unit = list;
             Fetch();
-            Settings.GroceryList_List = list.Uid;
+            AppSettings2.LastViewedGroceryList2 = list.Uid;
         }
         void EntryTextKeyUp(object sender, System.Windows.Input.KeyEventArgs e) {
             if (e.Key == Key.Return) {
                 if (!String.IsNullOrEmpty(EntryText.SearchText)) {
-                    ViewModel.AddGroceryItem(EntryText.SearchText);
+                    ViewModel.AddIngredientsFromText(EntryText.SearchText);
                     ClearEntryText();
                 }
             }
         }
         void GridViewRowEditEnded(object sender, GridViewRowEditEndedEventArgs e) {
             if (e.EditAction == Telerik.Windows.Controls.GridView.GridViewEditAction.Cancel) return;
-            if (ViewModel.Collection.IsEmpty) return;
-            var item = (e.EditedItem as ConsolidatedItemViewModel).Item;
+            if (ViewModel.Collection.Count == 0) return;
+            var item = (e.EditedItem as IngredientRow).Entry;
             // originalValues is filled in GridViewBeginningEdit; this assumes every committed row
             // edit was preceded by a beginning edit, otherwise the lookup fails on null.
             bool quantityChanged = (originalValues[Strings.Quantity] != item.Quantity);
             // Only text changes are written back, so an edit that leaves quantity, instruction and
             // ingredient as they were saves nothing.
-            if (quantityChanged || (originalValues[Strings.Instruction] != item.Instruction) || (originalValues[Strings.Ingredient] != item.Ingredient)) {
+            if (quantityChanged || (originalValues[Strings.Instruction] != item.Instruction) || (originalValues[Strings.Ingredient] != item.IngredientName)) {
                 // The aisle and list are looked up from the values captured before the edit, so
-                // UpdateItems can match the stored items by their old state.
-                var aisle = GroceryService.Default.FindAisle(originalValues[Strings.AisleUid]);
-                var list = Repositories.GroceryLists.FindByUid(originalValues[Strings.ListUid], null);
-                GroceryService.Default.UpdateItems(item.Items.ToList(), item.Ingredient, item.Instruction, item.Quantity, aisle, list, originalValues);
+                // SaveIngredients can match the stored items by their old state.
+                var aisle = GroceryService.Instance.FindAisle(originalValues[Strings.AisleUid]);
+                var list = Stores.Categories.FindByName(originalValues[Strings.ListUid]);
+                GroceryService.Instance.SaveIngredients(item.Members.ToList(), item.IngredientName, item.Instruction, item.Quantity, aisle, list, originalValues);
             }
             // Cleared after every committed edit so values from one row never carry over to the
             // next.
             originalValues = null;
         }
         void GridViewBeginningEdit(object sender, Telerik.Windows.Controls.GridViewBeginningEditRoutedEventArgs e) {
-            var item = (((System.Windows.FrameworkElement)(e.Row)).DataContext as ConsolidatedItemViewModel).Item;
+            var item = (((System.Windows.FrameworkElement)(e.Row)).DataContext as IngredientRow).Entry;
             // Captures the row's values before editing; GridViewRowEditEnded compares against them
-            // and passes them to UpdateItems.
+            // and passes them to SaveIngredients.
             originalValues = new Dictionary<string, string>() {
                 { Strings.Quantity, item.Quantity},
                 { Strings.Instruction, item.Instruction},
-                { Strings.Ingredient, item.Ingredient},
-                { Strings.AisleUid, item.AisleUid},
-                { Strings.ListUid, item.ListUid}
+                { Strings.Ingredient, item.IngredientName},
+                { Strings.AisleUid, item.FirstAisleUid},
+                { Strings.ListUid, item.FirstAltCategory}
             };
         }
         void GridViewRowActivated(object sender, Telerik.Windows.Controls.GridView.RowEventArgs e) {
-            var viewModel = ((System.Windows.FrameworkElement)(e.Row)).DataContext as ConsolidatedItemViewModel;
+            var viewModel = ((System.Windows.FrameworkElement)(e.Row)).DataContext as IngredientRow;
             if (viewModel != null) {
                 // Selection and the current cell are cleared before the dialog opens so the grid
                 // does not keep the activated row in edit focus.
@@ -147,7 +162,19 @@ namespace Paprika.Windows.Groceries {
                 if (GridView.CurrentCell != null) {
                     GridView.CurrentCell.IsCurrent = false;
                 }
-                new EditGroceryItemDialog(viewModel.Item) { Owner = Window.GetWindow(this) }.ShowDialog();
+                new EditGroceryItemDialog(viewModel.Entry) { Owner = Window.GetWindow(this) }.ShowDialog();
+            }
+        }
+        void ListBoxMouseDoubleClick(object sender, MouseButtonEventArgs e) {
+            var row = e.GetDataContextOfType<RadListBoxItem>() as IngredientRow;
+            if (row != null) {
+                new EditGroceryItemDialog(row.Entry) { Owner = Window.GetWindow(this) }.ShowDialog();
+            }
+        }
+        void GridViewPreviewMouseDown(object sender, MouseButtonEventArgs e) {
+            // A click outside every row commits a pending cell edit.
+            if (e.GetDataContextOfType<GridViewRowItem>() == null && GridView.CurrentCell != null && GridView.CurrentCell.IsInEditMode) {
+                GridView.CurrentCell.CommitEdit();
             }
         }
         void GridViewDeleting(object sender, Telerik.Windows.Controls.GridViewDeletingEventArgs e) {
@@ -162,30 +189,30 @@ namespace Paprika.Windows.Groceries {
         void ContextMenuOpened(object sender, RoutedEventArgs e) {
             // The menu is rebuilt on every open because its items depend on the clicked row and
             // the current selection.
-            GridView.PrepareForContextMenu();
+            GridView.SelectClickedRow();
             contextMenu.ClearItems();
             var contextItem = GetContextItem();
             var selectedItems = GetSelectedItems();
             if (contextItem != null) {
-                contextMenu.AddItem(Strings.Edit, EditClicked, null, false, false, true);
+                contextMenu.AddMenuItem(Strings.Edit, EditClicked, null, false, false, true);
             }
             if (selectedItems.Count > 0) {
-                contextMenu.AddItem(Strings.Delete, DeleteClicked, null, false, false, true);
+                contextMenu.AddMenuItem(Strings.Delete, DeleteClicked, null, false, false, true);
                 contextMenu.AddSeparator();
-                var aisleMenu = contextMenu.AddItem(Strings.Aisle, null, null, false, false, true);
-                foreach (var aisle in Repositories.Aisles.All()) {
+                var aisleMenu = contextMenu.AddMenuItem(Strings.Aisle, null, null, false, false, true);
+                foreach (var aisle in Stores.Identities.FetchAll()) {
                     // Each aisle entry is checked only when it matches the row that was
                     // right-clicked, not the whole selection.
-                    aisleMenu.AddItem(aisle.DisplayName, AisleClicked, aisle, true, contextItem?.AisleUid == aisle.Uid, true);
+                    aisleMenu.AddMenuItem(aisle.DisplayName, AisleClicked, aisle, true, contextItem?.FirstAisleUid == aisle.Uid, true);
                 }
-                var listMenu = contextMenu.AddItem(Strings.List, null, null, false, false, true);
-                foreach (var list in Repositories.GroceryLists.All()) {
-                    listMenu.AddItem(list.DisplayName, ListClicked, list, true, (list.Uid == contextItem?.ListUid), true);
+                var listMenu = contextMenu.AddMenuItem(Strings.List, null, null, false, false, true);
+                foreach (var list in Stores.Categories.FetchCategories()) {
+                    listMenu.AddMenuItem(list.DisplayName, ListClicked, list, true, (list.Uid == contextItem?.FirstAltCategory), true);
                 }
                 contextMenu.AddSeparator();
                 // The Purchased check mirrors the clicked row; with no clicked row it shows
                 // unchecked.
-                contextMenu.AddItem(Strings.Purchased, PurchasedClicked, null, false, contextItem?.Purchased ?? false, true);
+                contextMenu.AddMenuItem(Strings.Purchased, PurchasedClicked, null, false, contextItem?.IsFlagged ?? false, true);
             }
         }
         void PurchasedClicked(object sender, RoutedEventArgs e) {
@@ -193,25 +220,25 @@ namespace Paprika.Windows.Groceries {
             foreach (var consolidated in GetSelectedItems()) {
                 // The new value is the opposite of the menu check state, so every selected item
                 // ends up the same even if they differed before.
-                consolidated.Purchased = !menuItem.IsChecked;
+                consolidated.IsFlagged = !menuItem.IsChecked;
             }
         }
         void AisleClicked(object sender, RoutedEventArgs e) {
             var aisle = (Aisle)((RadMenuItem)sender).Tag;
             foreach (var consolidated in GetSelectedItems()) {
-                // Items is copied with ToList because saving and sending the change message can
+                // Members is copied with ToList because saving and sending the change message can
                 // alter the consolidated group while it is walked.
-                foreach (var item in consolidated.Items.ToList()) {
+                foreach (var item in consolidated.Members.ToList()) {
                     // Items already in the chosen aisle are skipped, so picking the current aisle
                     // causes no saves or messages.
                     if (item.AisleUid != aisle.Uid) {
                         item.AisleUid = aisle.Uid;
                         item.AisleName = aisle.Name;
-                        Repositories.GroceryItems.Save(item, true);
-                        MessageBus.Default.Send(new EntityChangedMessage(item, EntityChange.Update, true), typeof(GroceryItem));
+                        Stores.RecipeEntries.Save(item, true);
+                        MessageBus.Instance.Publish(new ItemAssignment(item, ListKind.Updated, true), typeof(GroceryItem));
                         // The ingredient's aisle is remembered so later items with the same
                         // ingredient go to the same aisle.
-                        GroceryService.Default.SaveIngredientAisle(item.Ingredient, aisle);
+                        GroceryService.Instance.AssignIngredientAisle(item.Ingredient, aisle);
                     }
                 }
             }
@@ -219,13 +246,13 @@ namespace Paprika.Windows.Groceries {
         void ListClicked(object sender, RoutedEventArgs e) {
             var list = (GroceryList)((RadMenuItem)sender).Tag;
             foreach (var consolidated in GetSelectedItems()) {
-                foreach (var item in consolidated.Items.ToList()) {
+                foreach (var item in consolidated.Members.ToList()) {
                     // Items already on the chosen list are skipped, which avoids needless saves
                     // and messages.
                     if (item.ListUid != list.Uid) {
                         item.ListUid = list.Uid;
-                        Repositories.GroceryItems.Save(item, true);
-                        MessageBus.Default.Send(new EntityChangedMessage(item, EntityChange.Update, true), typeof(GroceryItem));
+                        Stores.RecipeEntries.Save(item, true);
+                        MessageBus.Instance.Publish(new ItemAssignment(item, ListKind.Updated, true), typeof(GroceryItem));
                     }
                 }
             }
@@ -245,7 +272,7 @@ namespace Paprika.Windows.Groceries {
             var selectedItems = GetSelectedItems();
             List<GroceryItem> items = new List<GroceryItem>();
             foreach (var consolidated in selectedItems) {
-                foreach (var item in consolidated.Items) {
+                foreach (var item in consolidated.Members) {
                     items.Add(item);
                 }
             }
@@ -255,23 +282,23 @@ namespace Paprika.Windows.Groceries {
             }
         }
         async void ClearCheckedClicked(object sender, RoutedEventArgs e) {
-            if (await ConfirmAsync(Strings.ClearGroceryListMessage, Strings.ClearGroceryList, null, null)) {
+            if (await this.ConfirmAsync(Strings.ClearGroceryListMessage, Strings.ClearGroceryList, null, null)) {
                 // The work runs off the UI thread once confirmed; declining does nothing.
                 await Task.Run(() => ClearChecked());
             }
         }
         async void ClearListClicked(object sender, RoutedEventArgs e) {
-            if (await ConfirmAsync(Strings.ClearGroceryListMessage, Strings.ClearGroceryList, null, null)) {
+            if (await this.ConfirmAsync(Strings.ClearGroceryListMessage, Strings.ClearGroceryList, null, null)) {
                 await Task.Run(() => ClearList());
             }
         }
         async void MoveCheckedToPantryClicked(object sender, RoutedEventArgs e) {
-            if (await ConfirmAsync(Strings.MoveToPantryList, Strings.MoveToPantry, null, null)) {
+            if (await this.ConfirmAsync(Strings.MoveToPantryList, Strings.MoveToPantry, null, null)) {
                 await Task.Run(() => MoveCheckedToPantry());
             }
         }
         async void MoveListToPantryClicked(object sender, RoutedEventArgs e) {
-            if (await ConfirmAsync(Strings.MoveToPantryList, Strings.MoveToPantry, null, null)) {
+            if (await this.ConfirmAsync(Strings.MoveToPantryList, Strings.MoveToPantry, null, null)) {
                 await Task.Run(() => MoveListToPantry());
             }
         }
@@ -279,26 +306,26 @@ namespace Paprika.Windows.Groceries {
             Print();
         }
         void ShareClicked(object sender, RoutedEventArgs e) {
-            // Share and Print do nothing unless the view model allows sharing, which is also what
+            // Share and Print do nothing until the view model has loaded, which is also what
             // CanPrint reports.
-            if (ViewModel.CanBeShared) {
-                var listName = ViewModel.Query.List.DisplayName;
-                var text = GroceryListFormatter.Format(ViewModel.Collection.GroupedItems, listName, false);
-                ShareService.Send(listName, text, null);
+            if (ViewModel.IsLoaded) {
+                var listName = ViewModel.ListContext.Unit.DisplayName;
+                var text = RecipeExporter.RenderIngredientGroups(ViewModel.Collection.Groups, listName, false);
+                MailSender.Send(listName, text, null);
             }
         }
         void SortMenuOpened(object sender, RoutedEventArgs e) {
             for (int index = 0; index < SortMenu.Items.Count; index++) {
                 RadMenuItem menuItem = (RadMenuItem)(SortMenu.Items[index]);
                 GrocerySortOrder sortOrder = (GrocerySortOrder)(menuItem.Tag);
-                bool isChecked = ViewModel.Query.SortOrder == sortOrder;
+                bool isChecked = ViewModel.ListContext.Sort == sortOrder;
                 menuItem.IsChecked = isChecked;
             }
         }
         void SortOrderClicked(object sender, RoutedEventArgs e) {
             var menuItem = (RadMenuItem)(sender);
-            ViewModel.Query.SortOrder = (GrocerySortOrder)menuItem.Tag;
-            Settings.Grocery_SortOrder = (int)(ViewModel.Query.SortOrder);
+            ViewModel.ListContext.Sort = (GrocerySortOrder)menuItem.Tag;
+            AppSettings2.GrocerySortOrder2 = (int)(ViewModel.ListContext.Sort);
             // Sort order is applied before fetching so the new results come back in the chosen
             // order.
             ApplySortOrder();
@@ -306,21 +333,39 @@ namespace Paprika.Windows.Groceries {
         }
         void FiltersMenuOpened(object sender, RoutedEventArgs e) {
             PurchasedMenu.Items.Clear();
-            foreach (var purchasedFilter in PurchasedFilters.Values) {
-                PurchasedMenu.AddItem(PurchasedFilters.DisplayName(purchasedFilter), FilterMenuItemClicked, purchasedFilter, true, ViewModel.Query.Purchased == purchasedFilter, true);
+            foreach (var purchasedFilter in CategoryTitles.AllCategories) {
+                PurchasedMenu.AddMenuItem(CategoryTitles.GetTitle(purchasedFilter), FilterMenuItemClicked, purchasedFilter, true, ViewModel.ListContext.Presence == purchasedFilter, true);
             }
             RecipesMenu.Items.Clear();
-            foreach (var recipeFilter in RecipeFilters.Values) {
-                RecipesMenu.AddItem(RecipeFilters.DisplayName(recipeFilter), FilterMenuItemClicked, recipeFilter, true, ViewModel.Query.Recipe == recipeFilter, true);
+            foreach (var recipeFilter in GroupByLabels.GroupByOptions) {
+                RecipesMenu.AddMenuItem(GroupByLabels.GetTitle(recipeFilter), FilterMenuItemClicked, recipeFilter, true, ViewModel.ListContext.GroupBy == recipeFilter, true);
             }
             // Recipe names are appended after the fixed recipe filters and are read for the
             // current list each time the menu opens.
-            foreach (var recipeName in Repositories.GroceryItems.RecipeNames(ViewModel.Query.List).ToList()) {
-                RecipesMenu.AddItem(recipeName, FilterMenuItemClicked, recipeName, true, ViewModel.Query.Recipe == RecipeFilter.Recipe && ViewModel.Query.RecipeName == recipeName, true);
+            foreach (var recipeName in Stores.RecipeEntries.FetchRecipeNames(ViewModel.ListContext.Unit).ToList()) {
+                RecipesMenu.AddMenuItem(recipeName, FilterMenuItemClicked, recipeName, true, ViewModel.ListContext.GroupBy == RecipeFilter.Weekly && ViewModel.ListContext.Category == recipeName, true);
             }
         }
+        /// <summary>
+        /// The Tag's type tells the menus apart: a purchased filter is saved for the next load, a
+        /// recipe filter and a recipe name last while the view is open.
+        /// </summary>
+        void FilterMenuItemClicked(object sender, RoutedEventArgs e) {
+            var tag = ((RadMenuItem)sender).Tag;
+            if (tag is PurchasedFilter purchased) {
+                ViewModel.ListContext.Presence = purchased;
+                AppSettings2.GroceryListPurchasedFilter2 = (int)purchased;
+            } else if (tag is RecipeFilter recipe) {
+                ViewModel.ListContext.GroupBy = recipe;
+            } else if (tag is string recipeName) {
+                ViewModel.ListContext.GroupBy = RecipeFilter.Weekly;
+                ViewModel.ListContext.Category = recipeName;
+            }
+            UpdateFiltersLabel();
+            Fetch();
+        }
         void ConsolidationChanged(SettingChangedMessage message) {
-            (ViewModel.Collection as GroceryCollection).Consolidate = Settings.GroceryList_Consolidation;
+            (ViewModel.Collection as EntityListModel).SelectedOnly = AppSettings2.GroceryListConsolidation2;
             Fetch();
         }
         void ShowRecipesChanged(SettingChangedMessage message) {
@@ -328,21 +373,21 @@ namespace Paprika.Windows.Groceries {
         }
         public bool CanPrint {
             get {
-                return ViewModel.CanBeShared;
+                return ViewModel.IsLoaded;
             }
         }
         public void Print() {
-            if (ViewModel.CanBeShared) {
-                var listName = ViewModel.Query.List.DisplayName;
-                var text = GroceryListFormatter.Format(ViewModel.Collection.GroupedItems, listName, false);
-                PrintService.Default.Print(text);
+            if (ViewModel.IsLoaded) {
+                var listName = ViewModel.ListContext.Unit.DisplayName;
+                var text = RecipeExporter.RenderIngredientGroups(ViewModel.Collection.Groups, listName, false);
+                PrintService.Instance.ShowHtmlAsync(text);
             }
         }
         void SearchBoxTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) {
             // Fetching only on a real change avoids refetching when the text is set to what the
             // query already holds.
-            if (ViewModel.Query.SearchText != SearchBox.Text) {
-                ViewModel.Query.SearchText = SearchBox.Text;
+            if (ViewModel.ListContext.Search != SearchBox.Text) {
+                ViewModel.ListContext.Search = SearchBox.Text;
                 Fetch();
             }
         }
@@ -354,15 +399,15 @@ namespace Paprika.Windows.Groceries {
             // filter and a recipe name both set give "label A, B".
             var label = $"{Strings.FiltersLabel} ";
             List<string> filters = new List<string> { };
-            if (ViewModel.Query.Purchased != PurchasedFilter.All) {
-                filters.Add(PurchasedFilters.DisplayName(ViewModel.Query.Purchased));
+            if (ViewModel.ListContext.Presence != default(PurchasedFilter)) {
+                filters.Add(CategoryTitles.GetTitle(ViewModel.ListContext.Presence));
             }
-            // NotRecipe shows its display name, while Recipe shows the chosen recipe's name
+            // Daily shows its display name, while Weekly shows the chosen recipe's name
             // instead.
-            if (ViewModel.Query.Recipe == RecipeFilter.NotRecipe) {
-                filters.Add(RecipeFilters.DisplayName(RecipeFilter.NotRecipe));
-            } else if (ViewModel.Query.Recipe == RecipeFilter.Recipe) {
-                filters.Add(ViewModel.Query.RecipeName);
+            if (ViewModel.ListContext.GroupBy == RecipeFilter.Daily) {
+                filters.Add(GroupByLabels.GetTitle(RecipeFilter.Daily));
+            } else if (ViewModel.ListContext.GroupBy == RecipeFilter.Weekly) {
+                filters.Add(ViewModel.ListContext.Category);
             }
             if (filters.Count == 0) {
                 label += Strings.None;
@@ -375,13 +420,13 @@ namespace Paprika.Windows.Groceries {
         /// Selection comes from whichever control is visible; an unknown mode returns null rather
         /// than an empty list.
         /// </summary>
-        List<ConsolidatedItem<GroceryItem>> GetSelectedItems() {
+        List<IngredientGroup2<GroceryItem>> GetSelectedItems() {
             var mode = ViewMode;
             switch (mode) {
             case GroceryListViewMode.Grid:
-                return GridView.SelectedItems.OfType<ConsolidatedItemViewModel>().Select(viewModel => viewModel.Item).ToList();
+                return GridView.SelectedItems.OfType<IngredientRow>().Select(viewModel => viewModel.Entry).ToList();
             case GroceryListViewMode.List:
-                return ListBox.SelectedItems.OfType<ConsolidatedItemViewModel>().Select(viewModel => viewModel.Item).ToList();
+                return ListBox.SelectedItems.OfType<IngredientRow>().Select(viewModel => viewModel.Entry).ToList();
             default: return null;
             }
         }
@@ -389,23 +434,23 @@ namespace Paprika.Windows.Groceries {
         /// The context item is the row under the right-click, which may differ from the selection;
         /// null when the click was not on a row.
         /// </summary>
-        ConsolidatedItem<GroceryItem> GetContextItem() {
+        IngredientGroup2<GroceryItem> GetContextItem() {
             var mode = ViewMode;
             switch (mode) {
             case GroceryListViewMode.List:
-                ConsolidatedItemViewModel listItem = contextMenu.GetClickedDataContext<RadListBoxItem>() as ConsolidatedItemViewModel;
+                IngredientRow listItem = contextMenu.GetClickedDataContext<RadListBoxItem>() as IngredientRow;
                 if (listItem == null) { return null; }
-                return listItem.Item;
+                return listItem.Entry;
             case GroceryListViewMode.Grid:
-                ConsolidatedItemViewModel gridItem = contextMenu.GetClickedDataContext<GridViewRowItem>() as ConsolidatedItemViewModel;
+                IngredientRow gridItem = contextMenu.GetClickedDataContext<GridViewRowItem>() as IngredientRow;
                 if (gridItem == null) { return null; }
-                return gridItem.Item;
+                return gridItem.Entry;
             default: return null;
             }
         }
         public void SelectItem(GroceryItem item) {
-            var collection = ViewModel.Collection as GroceryCollection;
-            var consolidated = collection.FindConsolidated(item);
+            var collection = ViewModel.Collection as EntityListModel;
+            var consolidated = collection.FindEntry(item);
             if (consolidated == null) { return; }
             switch (ViewMode) {
             case GroceryListViewMode.List:
@@ -427,16 +472,16 @@ namespace Paprika.Windows.Groceries {
         }
         void ClearChecked() {
             // The flag chooses checked items only (true) or the whole list (false).
-            GroceryService.Default.ClearGroceryList(ViewModel.Query.List, true);
+            GroceryService.Instance.RemoveItemsFromList(ViewModel.ListContext.Unit, true);
         }
         void ClearList() {
-            GroceryService.Default.ClearGroceryList(ViewModel.Query.List, false);
+            GroceryService.Instance.RemoveItemsFromList(ViewModel.ListContext.Unit, false);
         }
         void MoveCheckedToPantry() {
-            PantryService.Default.MoveToPantry(ViewModel.Query.List, true);
+            PantryService.Instance.AddPurchasedItems(ViewModel.ListContext.Unit, PantryService.Instance.GetSelectedLocationOrDefault(), true, false, AppSettings2.TransferPantryQuantity2);
         }
         void MoveListToPantry() {
-            PantryService.Default.MoveToPantry(ViewModel.Query.List, false);
+            PantryService.Instance.AddPurchasedItems(ViewModel.ListContext.Unit, PantryService.Instance.GetSelectedLocationOrDefault(), false, false, AppSettings2.TransferPantryQuantity2);
         }
     }
 }
