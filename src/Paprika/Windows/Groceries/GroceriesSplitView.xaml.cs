@@ -18,9 +18,9 @@ namespace Paprika.Windows.Groceries
 
             // Selecting a list in the left pane pushes it to the right pane; the subscription is
             // made on load, after both child views exist.
-            GroceryListsView.GroceryListSelected += GroceryListView.OnGroceryListSelected;
+            GroceryListsView.GroceryListSelected += GroceryListView.ListSelected;
 
-            AutoSave.Instance.Register( AutoSave.Key.GroceriesSplitViewState, SplitView );
+            global::Recipes.LayoutStateManager.Instance.RestoreColumnWidths( global::Recipes.LayoutStateManager.Key.GroceriesSplitViewState, SplitView );
         }
 
         protected override void WindowClosing( object sender, CancelEventArgs e )
@@ -29,7 +29,7 @@ namespace Paprika.Windows.Groceries
 
             // Saving the grid on close keeps the splitter position for the next session; loading
             // registered the same key.
-            AutoSave.Instance.Save( AutoSave.Key.GroceriesSplitViewState, SplitView );
+            global::Recipes.LayoutStateManager.Instance.SaveColumnWidths( global::Recipes.LayoutStateManager.Key.GroceriesSplitViewState, SplitView );
         }
 
         public bool CanPrint => GroceryListView.CanPrint;
