@@ -10,21 +10,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Paprika.Shared.Database.Queries;
-using Paprika.Shared.Execution;
-using Paprika.Shared.IO.Paths;
-using Paprika.Shared.Models;
-using Paprika.Shared.Models.Groceries;
-using Paprika.Shared.Utility;
-using Paprika.Shared.Utility.Extensions;
 using Paprika.Windows.Core;
-using Paprika.Windows.Core.Interfaces;
-using Paprika.Windows.Core.Store;
 using Paprika.Windows.Groceries;
-using Paprika.Windows.Menu;
-using Paprika.Windows.Utility;
+using Recipes;
+using PantrySortOrder = Recipes.StockStatus;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
+using Telerik.Windows.Data;
 using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Pantry
@@ -101,10 +93,11 @@ namespace Paprika.Windows.Pantry
 
       // The saved sort order is applied before the first Fetch so the initial list is already in
       // that order.
-      Context.Query.SortOrder = (PantrySortOrder) Settings.PantrySortOrder;
+      Context.Configuration.Field = (PantrySortOrder) AppSettings2.PantrySortOrder2;
 
       Fetch();
       UpdateSortIndicator();
+      Context.ListChanged += ListChanged;
 
 
       //
@@ -114,7 +107,7 @@ namespace Paprika.Windows.Pantry
 
       // List is the default; the display is updated only when the saved mode differs, since the
       // XAML already shows the list and hides the grid.
-      var viewMode = (PantryViewMode) Settings.PantryViewMode;
+      var viewMode = (PantryViewMode) AppSettings2.PantryView2;
       if (PantryViewMode != viewMode)
       {
 
@@ -132,20 +125,30 @@ namespace Paprika.Windows.Pantry
       //
       // Disable certain keyboard events from the grid view
       //
-      GridView.KeyboardCommandProvider = new FilterKeyboardCommandProvider(GridView);
+      GridView.KeyboardCommandProvider = new CustomKeyboardCommandProvider(GridView);
 
 
 
       // The grid layout is loaded after the view mode is set up and saved on close, so column
       // changes last across sessions.
-      GridState.Default.LoadLayout(GridState.Key.PantryGridViewState, GridView);
+      LayoutStateManager.Instance.RestoreGridColumns(LayoutStateManager.Key.PantryGridViewState, GridView);
 
 
       //
       // Filter for the PantryItem entry
       //
-      EntryText.FilteringBehavior = new RestockablePantryFilter();
+      EntryText.FilteringBehavior = new RecipeFilterBehavior();
 
+    }
+
+
+
+    /// <inheritdoc />
+    protected override void ControlUnloaded(object sender, RoutedEventArgs e)
+    {
+      if (Context != null)
+        Context.ListChanged -= ListChanged;
+      base.ControlUnloaded(sender, e);
     }
 
 
@@ -156,7 +159,7 @@ namespace Paprika.Windows.Pantry
       base.WindowClosing(sender, e);
       // The layout is saved after base.WindowClosing so it records the grid as it stands when the
       // window closes.
-      GridState.Default.SaveLayout(GridState.Key.PantryGridViewState, GridView);
+      LayoutStateManager.Instance.SaveColumnWidths(LayoutStateManager.Key.PantryGridViewState, GridView);
     }
 
     #endregion
@@ -179,7 +182,7 @@ namespace Paprika.Windows.Pantry
       UpdateGridDisplay();
 
       // The chosen mode is stored as an int and cast back when the page next loads.
-      Settings.PantryViewMode = (int) PantryViewMode;
+      AppSettings2.PantryView2 = (int) PantryViewMode;
 
     }
 
@@ -204,34 +207,18 @@ namespace Paprika.Windows.Pantry
 
 
     /// <summary>
-    /// When something has been added, removed, or updated to a collection
+    /// When an added item has shown up in the collection
     /// </summary>
     // ------------------------------------------------------------------------------
-    protected override void CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+    void ListChanged(object sender, EventArgs e)
     {
 
-      base.CollectionChanged(sender, e);
-
       //
-      // Select the pending item once it shows up in the collection
+      // Select the pending item once it shows up in the collection; the context raises this for
+      // the first PantryItem of a change and clears CurrentItem afterwards, so later adds do not
+      // reselect it.
       //
-      if (e.Action == NotifyCollectionChangedAction.Add ||
-          e.Action == NotifyCollectionChangedAction.Replace ||
-          e.Action == NotifyCollectionChangedAction.Move)
-      {
-        // Only the first new item is checked, so a batch add selects the pending item as soon as
-        // any PantryItem arrives in it; PendingSelection is cleared afterwards so later adds do
-        // not reselect it.
-        if (e.NewItems[0] is PantryItem && Context.PendingSelection != null)
-        {
-
-          Select(Context.PendingSelection);
-
-          Context.PendingSelection = null;
-
-
-        }
-      }
+      Select(Context.CurrentItem);
 
     }
 
@@ -261,7 +248,7 @@ namespace Paprika.Windows.Pantry
         // An empty entry is ignored, so pressing Return in a blank box adds nothing.
         if (!string.IsNullOrEmpty(EntryText.SearchText))
         {
-          Context.Entry(EntryText.SearchText);
+          Context.AddFromText(EntryText.SearchText);
           ClearEntry();
         }
 
@@ -288,21 +275,21 @@ namespace Paprika.Windows.Pantry
       //
       // Cancelled
       //
-      if (e.EditAction != GridViewEditAction.Commit || Context.Collection.IsSaving)
+      if (e.EditAction != GridViewEditAction.Commit || Context.Collection.IsUpdatingSections)
         return;
 
 
       // Saving is skipped when neither Quantity nor Ingredient changed, so committing an untouched
       // row writes nothing and sends no update.
-      var NowItem = (e.EditedItem as PantryItemViewModel).Item;
+      var NowItem = (e.EditedItem as ItemViewModel).Item;
       if ((string) e.OldValues["Quantity"] == NowItem.Quantity &&
           (string) e.OldValues["Ingredient"] == NowItem.Ingredient)
         return;
 
 
-      DataStore.Shared.Save(NowItem);
+      Stores.ItemLists.Save(NowItem, true);
 
-      global::Recipes.MessageBus.Instance.Publish(new CrudRequest(NowItem, CrudAction.Update), typeof(PantryItem));
+      global::Recipes.MessageBus.Instance.Publish(new ItemAssignment(NowItem, ListKind.Updated, true), typeof(PantryItem));
 
     }
 
@@ -317,7 +304,7 @@ namespace Paprika.Windows.Pantry
     void OnRowActivated(object sender, RowEventArgs e)
     {
 
-      var item = (e.Row.DataContext as PantryItemViewModel);
+      var item = (e.Row.DataContext as ItemViewModel);
       if (item == null)
         return;
 
@@ -332,6 +319,39 @@ namespace Paprika.Windows.Pantry
       // Selection and the current cell are cleared before the modal dialog opens, so no row stays
       // highlighted once it closes.
       new EditPantryItemDialog(item.Item) {Owner = Window.GetWindow(this)}.ShowDialog();
+
+    }
+
+
+
+    // ------------------------------------------------------------------------------
+    /// <summary>
+    /// When a row of the list box has been double clicked
+    /// </summary>
+    // ------------------------------------------------------------------------------
+    void OnListBoxDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+
+      var item = e.GetDataContextOfType<RadListBoxItem>() as ItemViewModel;
+      if (item == null)
+        return;
+
+      new EditPantryItemDialog(item.Item) {Owner = Window.GetWindow(this)}.ShowDialog();
+
+    }
+
+
+
+    // ------------------------------------------------------------------------------
+    /// <summary>
+    /// A click outside every row commits a pending cell edit
+    /// </summary>
+    // ------------------------------------------------------------------------------
+    void OnGridViewPreviewMouseDown(object sender, MouseButtonEventArgs e)
+    {
+
+      if (e.GetDataContextOfType<GridViewRowItem>() == null && GridView.CurrentCell != null && GridView.CurrentCell.IsInEditMode)
+        GridView.CurrentCell.CommitEdit();
 
     }
 
@@ -352,14 +372,14 @@ namespace Paprika.Windows.Pantry
     void OnCheckBoxUpdated(object sender, RoutedEventArgs e)
     {
 
-      var NowItem = (sender as CheckBox).DataContext as PantryItemViewModel;
+      var NowItem = (sender as CheckBox).DataContext as ItemViewModel;
       if (NowItem == null)
         return;
 
       // The checkbox binding has already changed InStock, so this saves the new value.
-      DataStore.Shared.Save(NowItem.Item);
+      Stores.ItemLists.Save(NowItem.Item, true);
 
-      global::Recipes.MessageBus.Instance.Publish(new CrudRequest(NowItem.Item, CrudAction.Update), typeof(PantryItem));
+      global::Recipes.MessageBus.Instance.Publish(new ItemAssignment(NowItem.Item, ListKind.Updated, true), typeof(PantryItem));
 
     }
 
@@ -416,7 +436,7 @@ namespace Paprika.Windows.Pantry
 
       // This must run before the menu is rebuilt so the grid selection matches the row that was
       // right-clicked.
-      GridView.PrepareForContextMenu();
+      GridView.SelectClickedRow();
 
       _ContextMenu.ClearItems();
 
@@ -431,7 +451,7 @@ namespace Paprika.Windows.Pantry
       // not looking for a collection
       if (NowItem != null)
       {
-        _ContextMenu.AddItem(Strings.Edit, OnEditEntry);
+        _ContextMenu.AddMenuItem(Strings.Edit, OnEditEntry);
       }
 
 
@@ -441,22 +461,22 @@ namespace Paprika.Windows.Pantry
       if (NowItems.Count <= 0)
         return;
 
-      _ContextMenu.AddItem(Strings.Delete, OnDelete);
+      _ContextMenu.AddMenuItem(Strings.Delete, OnDelete);
 
       _ContextMenu.AddSeparator();
 
 
 
       // Aisles
-      var SubMenu = _ContextMenu.AddItem(Strings.Aisle);
+      var SubMenu = _ContextMenu.AddMenuItem(Strings.Aisle);
 
-      foreach (Aisle NowObject in DataStore.Aisles.All())
+      foreach (Aisle NowObject in Stores.Identities.FetchAll())
       {
 
         // The check mark reflects the clicked item alone; other selected items may belong to
         // different aisles.
-        _ContextMenu.AddItem(SubMenu, NowObject.DisplayName, OnChangeAisles,
-          checkable: true, data: NowObject,
+        SubMenu.AddMenuItem(NowObject.DisplayName, OnChangeAisles,
+          isCheckable: true, tag: NowObject,
           isChecked: (NowItem != null && NowItem.AisleUid == NowObject.Uid));
       }
     }
@@ -491,13 +511,13 @@ namespace Paprika.Windows.Pantry
 
 
           // Save to database
-          DataStore.Shared.Save(NowItem);
+          Stores.ItemLists.Save(NowItem, true);
 
           // broadcast change
-          global::Recipes.MessageBus.Instance.Publish(new CrudRequest(NowItem, CrudAction.Update), typeof(PantryItem));
+          global::Recipes.MessageBus.Instance.Publish(new ItemAssignment(NowItem, ListKind.Updated, true), typeof(PantryItem));
 
           // Update internal dictionary
-          DictionaryCache.Shared.PutAisle(NowItem.Ingredient, Item);
+          GroceryService.Instance.AssignIngredientAisle(NowItem.Ingredient, Item);
 
         }
       }
@@ -625,7 +645,7 @@ namespace Paprika.Windows.Pantry
       // Printing and emailing do nothing when the collection is empty, matching CanPrint.
       if (Context.HasCollectionItems)
       {
-        Printer.Shared.Print(Context.Collection.Items.IntoHtml(false));
+        PrintService.Instance.ShowHtmlAsync(RecipeExporter.RenderIngredientsTable(Context.Collection.Groups, false));
       }
     }
 
@@ -655,7 +675,7 @@ namespace Paprika.Windows.Pantry
 
       if (Context.HasCollectionItems)
       {
-        Messaging.Send(Strings.Pantry, Context.Collection.Items.IntoHtml(false), null);
+        MailSender.Send(Strings.Pantry, RecipeExporter.RenderIngredientsTable(Context.Collection.Groups, false), null);
       }
     }
 
@@ -684,7 +704,7 @@ namespace Paprika.Windows.Pantry
         var mode = (PantrySortOrder) NowItem.Tag;
 
 
-        NowItem.IsChecked = Context.Query.SortOrder == mode;
+        NowItem.IsChecked = Context.Configuration.Field == mode;
 
       }
 
@@ -697,11 +717,40 @@ namespace Paprika.Windows.Pantry
 
       var item = (RadMenuItem) sender;
 
-      Context.Query.SortOrder = (PantrySortOrder) item.Tag;
+      Context.Configuration.Field = (PantrySortOrder) item.Tag;
 
-      Settings.PantrySortOrder = (int) Context.Query.SortOrder;
+      AppSettings2.PantrySortOrder2 = (int) Context.Configuration.Field;
       UpdateSortIndicator();
       Fetch();
+
+    }
+
+
+    /// <summary>
+    /// The grid shows the sort order as its grouping, with items by ingredient in each group.
+    /// </summary>
+    void UpdateSortIndicator()
+    {
+
+      GridView.GroupDescriptors.Clear();
+      switch (Context.Configuration.Field)
+      {
+        case PantrySortOrder.Available:
+          GridView.GroupDescriptors.Add(new GroupDescriptor<ItemViewModel, string, long> {GroupingExpression = vm => vm.Item.AisleTitle, GroupSortingExpression = g => g.ElementAt(0).Item.AisleOrderFlag, SortDirection = System.ComponentModel.ListSortDirection.Ascending});
+          break;
+        case PantrySortOrder.Low:
+          GridView.GroupDescriptors.Add(new GroupDescriptor<ItemViewModel, string, DateTime?> {GroupingExpression = vm => vm.Item.PurchaseStatus, GroupSortingExpression = g => g.ElementAt(0).Item.PurchaseDate, SortDirection = System.ComponentModel.ListSortDirection.Descending});
+          break;
+        case PantrySortOrder.Unavailable:
+          GridView.GroupDescriptors.Add(new GroupDescriptor<ItemViewModel, string, DateTime?> {GroupingExpression = vm => vm.Item.ExpirationStatus, GroupSortingExpression = g => g.ElementAt(0).Item.ExpirationDate, SortDirection = System.ComponentModel.ListSortDirection.Ascending});
+          break;
+        case PantrySortOrder.InStock:
+          GridView.GroupDescriptors.Add(new GroupDescriptor<ItemViewModel, string, bool> {GroupingExpression = vm => vm.Item.InStockTitle, GroupSortingExpression = g => g.ElementAt(0).Item.InStock, SortDirection = System.ComponentModel.ListSortDirection.Ascending});
+          break;
+      }
+
+      GridView.SortDescriptors.Clear();
+      GridView.SortDescriptors.Add(new SortDescriptor<ItemViewModel, string> {SortingExpression = vm => vm.Ingredient, SortDirection = System.ComponentModel.ListSortDirection.Ascending});
 
     }
     #endregion
@@ -720,12 +769,12 @@ namespace Paprika.Windows.Pantry
 
       // Fetching only when the text really differs avoids a refetch when the same text is set
       // again.
-      var HasChanged = Context.Query.SearchText != SearchBox.Text;
+      var HasChanged = Context.Configuration.Search != SearchBox.Text;
 
       if (HasChanged)
       {
 
-        Context.Query.SearchText = SearchBox.Text;
+        Context.Configuration.Search = SearchBox.Text;
         Fetch();
 
       }
@@ -765,7 +814,7 @@ namespace Paprika.Windows.Pantry
 
       // AllItems is used rather than the visible items, so the current search text does not narrow
       // what gets moved.
-      var items = Context.Collection.AllItems().Cast<PantryItem>();
+      var items = Context.Collection.Flatten().Cast<PantryItem>();
 
 
 
@@ -800,8 +849,8 @@ namespace Paprika.Windows.Pantry
       // OnIngredientMove maps onto this list.
       _ItemsToSaveAfterFetch = items.ToList();
 
-      var dialog = new ChooseIngredientsDialog {Ingredients = items};
-      dialog.OnSelectComplete += OnIngredientMove;
+      var dialog = new ChooseIngredientsDialog {Pantry = items};
+      dialog.OnGroceryItemsChosen += OnIngredientMove;
       dialog.Owner = Window.GetWindow(this);
       dialog.ShowDialog();
 
@@ -818,14 +867,14 @@ namespace Paprika.Windows.Pantry
     async void OnIngredientMove(object sender, List<int> e)
     {
 
-      (sender as ChooseIngredientsDialog).OnSelectComplete -= OnIngredientMove;
+      (sender as ChooseIngredientsDialog).OnGroceryItemsChosen -= OnIngredientMove;
 
       // if for whatever reason, we are missing this data
       if (_ItemsToSaveAfterFetch == null) return;
 
       // e holds positions chosen in the dialog and is applied to the list captured when the dialog
       // opened, so the indexes stay valid even if the collection refetches meanwhile.
-      var Tmp = _ItemsToSaveAfterFetch.ElementsAt(e);
+      var Tmp = _ItemsToSaveAfterFetch.SelectByIndices(e);
 
       // Deletes run off the UI thread so a long selection does not freeze the page; the handler is
       // async void, so an exception thrown inside this task is not caught by any caller.
@@ -835,7 +884,7 @@ namespace Paprika.Windows.Pantry
         foreach (var NowObject in Tmp)
         {
           NowObject.DeleteEntity();
-          global::Recipes.MessageBus.Instance.Publish(new CrudRequest(NowObject, CrudAction.Delete), typeof(PantryItem));
+          global::Recipes.MessageBus.Instance.Publish(new ItemAssignment(NowObject, ListKind.Pantry, true), typeof(PantryItem));
         }
 
       });
@@ -864,13 +913,13 @@ namespace Paprika.Windows.Pantry
       {
         // When in grid mode
         case PantryViewMode.Grid:
-          return GridView.SelectedItems.OfType<PantryItemViewModel>().Select(e => e.Item).ToList();
+          return GridView.SelectedItems.OfType<ItemViewModel>().Select(e => e.Item).ToList();
 
 
 
         // When in list mode
         case PantryViewMode.List:
-          return ListBox.SelectedItems.OfType<PantryItemViewModel>().Select(e => e.Item).ToList();
+          return ListBox.SelectedItems.OfType<ItemViewModel>().Select(e => e.Item).ToList();
 
 
         default:
@@ -902,15 +951,15 @@ namespace Paprika.Windows.Pantry
       {
         // When in grid mode
         case PantryViewMode.Grid:
-          // This reads the element under the context menu click, not the selection, so it can be
+          // This reads the row under the context menu click, not the selection, so it can be
           // null when the menu opens over empty space.
-          return (_ContextMenu.GetClickedElement<GridViewRowItem>() as PantryItemViewModel)?.Item;
+          return (_ContextMenu.GetClickedDataContext<GridViewRowItem>() as ItemViewModel)?.Item;
 
 
 
         // When in list mode
         case PantryViewMode.List:
-          return (_ContextMenu.GetClickedElement<RadListBoxItem>() as PantryItemViewModel)?.Item;
+          return (_ContextMenu.GetClickedDataContext<RadListBoxItem>() as ItemViewModel)?.Item;
 
 
         default:
@@ -964,7 +1013,7 @@ namespace Paprika.Windows.Pantry
         case PantryViewMode.Grid:
           // The grid binds to wrapper view models, so the matching wrapper is looked up instead of
           // selecting the PantryItem itself.
-          var gridItem = Context.GridCollection.FindByItem(item);
+          var gridItem = Context.GridCollection.FindViewModel(item);
 
           GridView.SelectedItem = gridItem;
           GridView.ScrollIntoView(gridItem);
