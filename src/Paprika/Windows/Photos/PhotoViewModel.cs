@@ -1,6 +1,6 @@
 using System.Windows.Media.Imaging;
-using Paprika.Shared.Models;
-using Paprika.Windows.Base;
+using Photo = Recipes.RecipePhoto;
+using PhotoGalleryViewModel = Recipes.AlbumViewModel;
 
 namespace Paprika.Windows.Photos
 {
@@ -47,7 +47,7 @@ namespace Paprika.Windows.Photos
             // changes.
             if (photo.IsDownloaded)
             {
-                _bitmapSource = DataAccess.RecipeDAO.Instance.LoadPhoto(photo);
+                _bitmapSource = global::Recipes.ImageService.Instance.LoadCachedBitmap(photo, 0);
             }
         }
 
@@ -64,7 +64,7 @@ namespace Paprika.Windows.Photos
         {
             get
             {
-                return Photo.UniqueId;
+                return Photo.Uid;
             }
         }
 
@@ -126,19 +126,19 @@ namespace Paprika.Windows.Photos
                     RaisePropertyChanged(nameof(IsDownloaded));
                     // The bitmap is reloaded after the flag flips, and BitmapSource raises its own
                     // change notification so the image refreshes.
-                    BitmapSource = DataAccess.RecipeDAO.Instance.LoadPhoto(Photo);
+                    BitmapSource = global::Recipes.ImageService.Instance.LoadCachedBitmap(Photo, 0);
                 }
             }
         }
 
         public bool IsLinked
         {
-            get { return Photo.IsLinked; }
+            get { return Photo.IsDownloadErrored; }
             set
             {
-                if (Photo.IsLinked != value)
+                if (Photo.IsDownloadErrored != value)
                 {
-                    Photo.IsLinked = value;
+                    Photo.IsDownloadErrored = value;
                     RaisePropertyChanged(nameof(IsLinked));
                 }
             }
@@ -146,12 +146,12 @@ namespace Paprika.Windows.Photos
 
         public string LinkedUrl
         {
-            get { return Photo.LinkedUrl; }
+            get { return Photo.DownloadError; }
             set
             {
-                if (Photo.LinkedUrl != value)
+                if (Photo.DownloadError != value)
                 {
-                    Photo.LinkedUrl = value;
+                    Photo.DownloadError = value;
                     RaisePropertyChanged(nameof(LinkedUrl));
                 }
             }
@@ -159,12 +159,12 @@ namespace Paprika.Windows.Photos
 
         public bool IsPrimary
         {
-            get { return Photo.IsPrimary; }
+            get { return Photo.IsPendingDeletion; }
             set
             {
-                if (Photo.IsPrimary != value)
+                if (Photo.IsPendingDeletion != value)
                 {
-                    Photo.IsPrimary = value;
+                    Photo.IsPendingDeletion = value;
                     RaisePropertyChanged(nameof(IsPrimary));
                 }
             }
