@@ -8,9 +8,9 @@ namespace Paprika.Windows.Photos
 {
     public partial class EditPhotoNameDialog : Base.BaseWindow
     {
-        public PhotoViewModel Photo = null;
+        public global::Recipes.PhotoViewModel Photo = null;
 
-        public EditPhotoNameDialog(PhotoViewModel photo)
+        public EditPhotoNameDialog(global::Recipes.PhotoViewModel photo)
         {
             InitializeComponent();
             Photo = photo;
