@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Paprika.Shared.Models;
+using Recipe = Recipes.Recipe4;
 using Paprika.Windows.Converters;
 
 namespace Paprika.Windows.Photos
@@ -51,7 +51,7 @@ namespace Paprika.Windows.Photos
 
         private void UpdateImage()
         {
-            var image = DataAccess.RecipeDAO.Instance.GetRecipeImage(Recipe, false);
+            var image = global::Recipes.ImageService.Instance.LoadSourceBitmap(Recipe, false);
             if (image != null)
             {
                 var source = image;
