@@ -1,8 +1,5 @@
 using Newtonsoft.Json;
-using Paprika.Repository;
-using Paprika.Types;
 using Paprika.Windows.Base;
-using Paprika.Windows.Controls;
 using System;
 using System.Threading;
 using System.Windows;
@@ -46,8 +43,8 @@ namespace Paprika.Windows.Recipes
             {
                 var downloadUrl = ImageUri.AbsoluteUri;
 
-                byte[] bytes = await ez.gjf.bou(downloadUrl, cancellationTokenSource.Token);
-                var bitmapSource = ez.gjf.gxa(bytes);
+                byte[] bytes = await global::Recipes.ImageService.Instance.DownloadBytesAsync(downloadUrl, cancellationTokenSource.Token);
+                var bitmapSource = global::Recipes.ImageService.Instance.DecodeBitmap(bytes, 0);
 
                 LinkedImage.Source = bitmapSource;
                 LinkedImage.Visibility = Visibility.Visible;
