@@ -1,7 +1,9 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using Paprika.Shared.Models;
+using Photo = Recipes.RecipePhoto;
+using PhotoGalleryViewModel = Recipes.AlbumViewModel;
+using Recipe = Recipes.Recipe4;
 using Paprika.Windows.Recipes;
 
 namespace Paprika.Windows.Photos
@@ -43,14 +45,14 @@ namespace Paprika.Windows.Photos
             DataContext = Model;
             // Loaded can fire again after Unloaded, so OnShow and LoadThumbnails may run more than
             // once per instance, paired with OnHide.
-            Model.OnShow();
-            Model.LoadThumbnails();
+            Model.Subscribe();
+            Model.ReleaseBitmaps();
         }
 
         protected override void ControlUnloaded(object sender, RoutedEventArgs e)
         {
             base.ControlUnloaded(sender, e);
-            Model.OnHide();
+            Model.Unsubscribe();
         }
 
         private void onBackButtonClicked(object sender, RoutedEventArgs e)
@@ -61,39 +63,39 @@ namespace Paprika.Windows.Photos
         private void LinkButton_Click(object sender, RoutedEventArgs e)
         {
             LinkedImageWindow window = new LinkedImageWindow();
-            window.LinkedUrl = Model.ImageUri;
+            window.ImageUri = Model.ImageUri;
             window.Owner = Window.GetWindow(this);
             // ActiveDialog holds the modal window only while ShowDialog blocks and is cleared once
             // it returns.
-            ActiveDialog = window;
+            ModalWindow = window;
             window.ShowDialog();
-            ActiveDialog = null;
+            ModalWindow = null;
         }
 
         private async void DownloadPhoto_Click(object sender, RoutedEventArgs e)
         {
-            PhotoViewModel pvm = ThumbnailListBox.SelectedItem as PhotoViewModel;
+            global::Recipes.PhotoViewModel pvm = ThumbnailListBox.SelectedItem as global::Recipes.PhotoViewModel;
             if (pvm != null)
             {
                 // The premium check comes first, so users without premium see the upsell message
                 // and nothing downloads, linked or not.
-                if (!AuthenticationHelper.Instance.HasPremium)
+                if (global::Recipes.SubscriptionManager.Instance.CurrentMode != Paprika.Shared.Billing.PurchaseMode.Premium)
                 {
-                    ShowMessage(Localization.Strings.PremiumFeatureDownloadPhotos, Localization.Strings.DownloadPhoto);
+                    ShowAlert(Localization.Strings.DownloadPhoto, Localization.Strings.PremiumFeatureDownloadPhotos);
                     return;
                 }
-                else if (pvm.IsLinked)
+                else if (pvm.IsDownloadErrored)
                 {
-                    // Linked photos need a confirmation showing the link, or generic download text
-                    // when there is no URL.
-                    if (await ShowMessage(pvm.LinkedUrl ?? Localization.Strings.Download, Localization.Strings.DownloadPhoto, Localization.Strings.Yes, Localization.Strings.Cancel))
+                    // A photo whose download failed needs a confirmation showing the error, or
+                    // generic download text when there is none.
+                    if (await ShowConfirmation(Localization.Strings.DownloadPhoto, pvm.DownloadErrorMessage ?? Localization.Strings.Download, Localization.Strings.Yes, Localization.Strings.Cancel))
                     {
-                        DataAccess.RecipeDAO.Instance.DownloadPhoto(pvm.Photo, true);
+                        global::Recipes.ImageService.Instance.QueueForDownload(pvm.Info, true);
                     }
                 }
                 else
                 {
-                    DataAccess.RecipeDAO.Instance.DownloadPhoto(pvm.Photo, true);
+                    global::Recipes.ImageService.Instance.QueueForDownload(pvm.Info, true);
                 }
             }
         }
