@@ -1,26 +1,14 @@
 using Mustache;
-using Paprika.Data;
-using Paprika.Exception;
-using Paprika.Extensions;
-using Paprika.Microdata;
 using Paprika.Properties;
-using Paprika.Recipe;
-using Paprika.Repository;
-using Paprika.Shell;
-using Paprika.Store;
 using Paprika.Twain;
-using Paprika.Update;
-using Paprika.Utility;
 using Paprika.Windows.Base;
-using Paprika.Windows.Browsers;
 using Paprika.Windows.Commands;
-using Paprika.Windows.Data;
-using Paprika.Windows.MenuPlanner.ShoppingList;
-using Paprika.Windows.Recipes.MenuGallery;
 using Paprika.Windows.Views;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
+using Fraction = Recipes.Fraction;
+using Unit = Recipes.ImportMode;
 
 namespace Paprika.Windows.Recipes
 {
@@ -63,7 +51,7 @@ namespace Paprika.Windows.Recipes
 
             // Falls back to a factor of 1 when Text cannot be parsed, so an empty or bad value
             // shows as "1".
-            Fraction fraction = Fraction.ParseMixedFraction(Text);
+            Fraction fraction = Fraction.ParseWithParser(Text);
             if (fraction is null)
             {
                 fraction = new Fraction(1);
@@ -77,11 +65,11 @@ namespace Paprika.Windows.Recipes
             {
                 ConvertComboBox.SelectedIndex = 0;
             }
-            else if (Unit == Recipe.Unit.Us)
+            else if (Unit == global::Recipes.ImportMode.Replace)
             {
                 ConvertComboBox.SelectedIndex = 1;
             }
-            else if (Unit == Recipe.Unit.Metric)
+            else if (Unit == global::Recipes.ImportMode.Merge)
             {
                 ConvertComboBox.SelectedIndex = 2;
             }
@@ -100,11 +88,11 @@ namespace Paprika.Windows.Recipes
             }
             else if (ConvertComboBox.SelectedIndex == 1)
             {
-                Unit = Recipe.Unit.Us;
+                Unit = global::Recipes.ImportMode.Replace;
             }
             else if (ConvertComboBox.SelectedIndex == 2)
             {
-                Unit = Recipe.Unit.Metric;
+                Unit = global::Recipes.ImportMode.Merge;
             }
 
             DialogResult = true;
