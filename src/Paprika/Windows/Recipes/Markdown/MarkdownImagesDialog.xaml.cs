@@ -8,18 +8,20 @@ using Paprika.Windows.Photos;
 using Paprika.Windows.Views;
 using Telerik.Windows.Controls;
 using LocalizationStrings = Paprika.Localization.Strings;
+using ImagesViewModel = Recipes.AlbumViewModel;
+using Photo = Recipes.RecipePhoto;
 
 namespace Paprika.Windows.Recipes.Markdown
 {
     public partial class MarkdownImagesDialog : BaseWindow
     {
-        public Recipe Recipe;
+        public global::Recipes.RecipeEditor Recipe;
         private ImagesViewModel ViewModel;
         public List<Photo> SelectedPhotos
         {
             // Photos come back in their recipe Order, not the order the user clicked them, so
             // inserted markdown follows the recipe's photo sequence.
-            get { return ListBox.SelectedItems.Cast<PhotoViewModel>().Select(photoVm => photoVm.Photo).OrderBy(photo => photo.Order).ToList(); }
+            get { return ListBox.SelectedItems.Cast<global::Recipes.PhotoViewModel>().Select(photoVm => photoVm.Info).OrderBy(photo => photo.OrderFlag).ToList(); }
         }
 
         public MarkdownImagesDialog()
@@ -35,8 +37,8 @@ namespace Paprika.Windows.Recipes.Markdown
             ViewModel = new ImagesViewModel(Recipe);
             DataContext = ViewModel;
             var hasItems = ViewModel.NumPhotos > 0;
-            ListBox.Show(hasItems);
-            EmptyView.Show(!hasItems);
+            global::Recipes.UIElementExtensions.SetVisible(ListBox, hasItems);
+            global::Recipes.UIElementExtensions.SetVisible(EmptyView, !hasItems);
             EmptyView.Title = LocalizationStrings.MarkdownNoImagesTitle;
             EmptyView.Description = LocalizationStrings.MarkdownNoImagesDescription;
             // With no photos only the empty view shows and Insert stays disabled, so
