@@ -39,7 +39,7 @@ namespace Paprika.Windows.Recipes.Markdown
         {
             // The setting's font size is converted to pixels and rounded up, so the help page uses
             // whole-pixel text at least as large as the setting.
-            var fontSize = NumberHelper.Ceiling(NumberHelper.ToPixels(Settings.FontSize));
+            var fontSize = Math.Ceiling(global::Recipes.FontFamilyExtensions.GetLineHeight(global::Recipes.FontFamilyExtensions.FromName(global::Recipes.AppSettings2.FontSize2)));
             var model = new Dictionary<String, Object>
             {
                 {"MarkdownBold", LocalizationStrings.Bold},
@@ -52,7 +52,7 @@ namespace Paprika.Windows.Recipes.Markdown
             };
             // The template receives localized labels and the font size; the page is built only
             // after the browser exists, because LoadHtml needs an initialized browser.
-            var result = TemplateManager.Render("MarkdownHelp", model, null);
+            var result = global::Recipes.RecipeExporter.RenderTemplate("MarkdownHelp", model, null);
             this.WebView.LoadHtml(result, false);
         }
 
