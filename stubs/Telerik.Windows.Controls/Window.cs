@@ -165,6 +165,7 @@ namespace Telerik.Windows.Controls
 
 	public class RadWindow : WindowBase
 	{
+		public static void Alert(object content) => Alert(new DialogParameters { Content = content });
 		public static void Alert(DialogParameters parameters) => ShowPredefined(parameters, false);
 		public static void Confirm(DialogParameters parameters) => ShowPredefined(parameters, true);
 

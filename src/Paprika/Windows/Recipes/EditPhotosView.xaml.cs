@@ -1,11 +1,5 @@
 using Microsoft.Win32;
-using Paprika.Data;
-using Paprika.Extensions;
-using Paprika.Recipe;
-using Paprika.Repository;
-using Paprika.Security;
 using Paprika.Twain;
-using Paprika.Utility;
 using Paprika.Windows.Base;
 using Paprika.Windows.Commands;
 using Paprika.Windows.Photos;
@@ -20,6 +14,8 @@ using System.Windows.Media.Imaging;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.TileView;
+using EditPhotosViewModel = Recipes.AlbumViewModel;
+using PhotoViewModel = Recipes.PhotoViewModel;
 
 namespace Paprika.Windows.Recipes
 {
@@ -51,8 +47,8 @@ namespace Paprika.Windows.Recipes
             // ViewModel must be assigned before the control loads, because it becomes the
             // DataContext here and is used right after.
             this.DataContext = ViewModel;
-            ViewModel.RefreshPhotoCollection();
-            ViewModel.UpdateNumPhotos();
+            ViewModel.Subscribe();
+            ViewModel.ReleaseBitmaps();
 
             EmptyView.Title = Localization.Strings.ThereAreNoPhotos;
             EmptyView.Description = Localization.Strings.ClickAddPhotoButton;
@@ -69,17 +65,17 @@ namespace Paprika.Windows.Recipes
         {
             base.ControlUnloaded(sender, e);
 
-            ViewModel.ControlUnloaded();
+            ViewModel.Unsubscribe();
         }
 
         private void TileView_TileDragEnded(object sender, TileViewDragEventArgs e)
         {
-            // After a drag, each tile's on-screen position becomes the photo's OrderNumber, so the
+            // After a drag, each tile's on-screen position becomes the photo's OrderFlag, so the
             // saved order matches the layout.
             foreach (PhotoViewModel photo in TileView.Items)
             {
                 var tile = (RadTileViewItem)TileView.ItemContainerGenerator.ContainerFromItem(photo);
-                photo.OrderNumber = tile.Position;
+                photo.OrderFlag = tile.Position;
             }
         }
 
@@ -98,7 +94,7 @@ namespace Paprika.Windows.Recipes
             global::Recipes.UIElementExtensions.SetVisible(EmptyView, !hasPhotos);
         }
 
-        private void AddPastedPhoto()
+        private async void AddPastedPhoto()
         {
             // Returns null when the clipboard holds no image, in which case nothing is added.
             BitmapSource image = Clipboard.GetImage();
@@ -107,13 +103,13 @@ namespace Paprika.Windows.Recipes
                 return;
             }
 
-            ViewModel.AddPhoto(image);
+            await ViewModel.AddBitmapAsync(image);
             // Clearing only after a successful add means the same image cannot be pasted twice.
             Clipboard.Clear();
             UpdateEmptyView();
         }
 
-        private void SelectPhotoFiles()
+        private async void SelectPhotoFiles()
         {
             OpenFileDialog dialog = new OpenFileDialog();
             dialog.Multiselect = true;
@@ -123,12 +119,12 @@ namespace Paprika.Windows.Recipes
             {
                 foreach (string fileName in dialog.FileNames)
                 {
-                    AddPhoto(fileName);
+                    await AddPhoto(fileName);
                 }
             }
         }
 
-        private void AddPhoto(string fileName)
+        private async System.Threading.Tasks.Task AddPhoto(string fileName)
         {
             try
             {
@@ -146,7 +142,7 @@ namespace Paprika.Windows.Recipes
                     return;
                 }
 
-                ViewModel.AddPhoto(fileName);
+                await ViewModel.AddFileAsync(fileName);
                 UpdateEmptyView();
             }
             catch (System.Exception ex)
@@ -168,22 +164,22 @@ namespace Paprika.Windows.Recipes
                 return;
             }
 
-            if (!ApplicationState.CurrentUser.IsDemoUser)
+            if (!global::Recipes.SessionState.AppSettings.IsDebug)
             {
-                CrossWindowMessaging.ShowMessageDialog(Localization.Strings.DemoUserWarning, Localization.Strings.AppName, null);
+                global::Recipes.MessageDialogs.ShowSimpleAlert(Localization.Strings.DemoUserWarning, Localization.Strings.AppName, null);
                 return;
             }
 
-            if (context.IsMainPhoto)
+            if (context.IsDownloadErrored)
             {
-                var choice = await CrossWindowMessaging.ShowMessageDialog(context.IsMainPhotoMessage ?? "", Localization.Strings.AppName, null, Localization.Strings.Ok, Localization.Strings.Cancel);
+                var choice = await global::Recipes.MessageDialogs.ConfirmAsync(context.DownloadErrorMessage ?? "", Localization.Strings.AppName, (Window)null, Localization.Strings.Ok, Localization.Strings.Cancel);
                 if (!choice)
                 {
                     return;
                 }
             }
 
-            PaprikaUtility.Instance.DeletePhoto(context.Photo, true);
+            global::Recipes.ImageService.Instance.QueueForDownload(context.Info, true);
 
         }
 
@@ -220,7 +216,7 @@ namespace Paprika.Windows.Recipes
             }
 
             // The static handler reaches the owning view model through the photo itself.
-            context.EditPhotosViewModel.RemovePhoto(context);
+            context.Owner.MarkPendingDeletion(context);
 
             // Refreshing the collection view makes the tiles drop the removed photo at once.
             RadTileView TileView = tile.ParentTileView;
@@ -231,26 +227,26 @@ namespace Paprika.Windows.Recipes
             TileView.GetVisualParent<EditPhotosView>().UpdateEmptyView();
         }
 
-        private void SetAsThumbnail_Click(object sender, RadRoutedEventArgs e)
+        private async void SetAsThumbnail_Click(object sender, RadRoutedEventArgs e)
         {
-            // Tag holds the PhotoViewModel that was passed to RadMenuHelper.AddItem when the menu
+            // Tag holds the PhotoViewModel that was passed to AddMenuItem when the menu
             // was built.
             PhotoViewModel photoViewModel = (e.Source as RadMenuItem).Tag as PhotoViewModel;
 
-            ViewModel.SetThumbnail(photoViewModel);
+            await ViewModel.RemovePhotoAsync(photoViewModel);
 
         }
 
         private void ChooseThumbnail_DropDownOpening(object sender, RoutedEventArgs e)
         {
             // The list is rebuilt on every opening so it reflects renames, additions and removals.
-            // The photo whose Id equals the recipe's Thumbnail is checked.
+            // The photo whose file is the recipe's large photo is checked.
             ChooseThumbContextMenu.Items.Clear();
 
-            foreach (PhotoViewModel photo in ViewModel.PhotoViewModels)
+            foreach (PhotoViewModel photo in ViewModel.VisiblePhotos)
             {
-                bool isChecked = photo.Photo.Id == ViewModel.RecipeViewModel.Recipe.Thumbnail;
-                RadMenuHelper.AddItem(ChooseThumbContextMenu, photo.Name, null, photo, false, isChecked, true);
+                bool isChecked = photo.Info.FileName == ViewModel.Source.Data.PhotoLarge;
+                global::Recipes.ContextMenuExtensions.AddMenuItem(ChooseThumbContextMenu, photo.Name, null, photo, false, isChecked, true);
             }
         }
 
@@ -271,7 +267,7 @@ namespace Paprika.Windows.Recipes
             AddPastedPhoto();
         }
 
-        private void BaseControl_Drop(object sender, DragEventArgs e)
+        private async void BaseControl_Drop(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
@@ -280,7 +276,7 @@ namespace Paprika.Windows.Recipes
                 string[] photos = e.Data.GetData(DataFormats.FileDrop, true) as string[];
                 foreach (string f in photos)
                 {
-                    AddPhoto(f);
+                    await AddPhoto(f);
                 }
 
                 // Marked handled only for file drops; other data passes through.
@@ -300,12 +296,12 @@ namespace Paprika.Windows.Recipes
 
         private void PhotoContextMenu_Opened(object sender, RoutedEventArgs e)
         {
-            RadMenuHelper.ClearMenu(PhotoContextMenu);
+            global::Recipes.ContextMenuExtensions.ClearItems(PhotoContextMenu);
 
-            RadMenuHelper.AddItem(PhotoContextMenu, Localization.Strings.AddPhoto, AddPhoto_Click, null, false, false, true);
+            global::Recipes.ContextMenuExtensions.AddMenuItem(PhotoContextMenu, Localization.Strings.AddPhoto, AddPhoto_Click, null, false, false, true);
             if (Clipboard.ContainsImage())
             {
-                RadMenuHelper.AddItem(PhotoContextMenu, Localization.Strings.Paste, Paste_Click, null, false, false, true);
+                global::Recipes.ContextMenuExtensions.AddMenuItem(PhotoContextMenu, Localization.Strings.Paste, Paste_Click, null, false, false, true);
             }
         }
 
