@@ -1,15 +1,9 @@
-using Paprika.Recipe;
-using Paprika.Recipe.Markdown;
-using Paprika.Recipe.ViewModels;
 using Paprika.Shared.Database.Queries;
 using Paprika.Windows.Base;
 using Paprika.Windows.Categories;
-using Paprika.Windows.Categories.Chooser;
 using Paprika.Windows.Commands;
 using Paprika.Windows.Billing;
-using Paprika.Windows.Errors;
 using Paprika.Windows.Meals;
-using Paprika.Windows.Messages;
 using Paprika.Windows.Recipes.Markdown;
 using System;
 using System.Collections.Generic;
@@ -21,6 +15,10 @@ using System.Windows.Input;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Strings = Paprika.Localization.Strings;
+using RecipeViewModel = Recipes.RecipeEditor;
+using RecipeEditViewModel = Recipes.AlbumViewModel;
+using RecipeCategory = Recipes.RecipeCategory;
+using static Recipes.StringExtensions;
 // ReSharper disable AssignNullToNotNullAttribute
 // ReSharper disable CompareOfFloatsByEqualityOperator
 // ReSharper disable PossibleInvalidOperationException
@@ -97,20 +95,20 @@ namespace Paprika.Windows.Recipes
 
         private void LoadFromRecipe()
         {
-            var recipe = ViewModel.Recipe;
+            var recipe = ViewModel.Data;
             NameTextBox.Text = recipe.Name;
             PrepTextBox.Text = recipe.PrepTime;
             CookTextBox.Text = recipe.CookTime;
             TotalTextBox.Text = recipe.TotalTime;
             ServingsTextBox.Text = recipe.Servings;
-            DifficultyComboBox.Text = RecipeHelpers.AsDifficultyDisplay(recipe.Difficulty);
+            DifficultyComboBox.Text = global::Recipes.Strings.MapSpecialValueToKey(recipe.Difficulty);
             SourceTextBox.Text = recipe.Source;
             SourceUrlTextBox.Text = recipe.SourceUrl;
             IngredientsTextBox.Text = recipe.Ingredients;
             DescriptionTextBox.Text = recipe.Description;
             DirectionsTextBox.Text = recipe.Directions;
             NotesTextBox.Text = recipe.Notes;
-            NutritionTextBox.Text = recipe.Nutrition;
+            NutritionTextBox.Text = recipe.NutritionalInfo;
             Rating.Value = recipe.Rating;
 
             // Runs after the text boxes are filled, since expansion depends on their contents.
@@ -120,13 +118,13 @@ namespace Paprika.Windows.Recipes
 
         private void WriteToRecipe()
         {
-            var recipe = ViewModel.Recipe;
+            var recipe = ViewModel.Data;
             recipe.Name = NameTextBox.Text;
             recipe.Description = DescriptionTextBox.Text;
             recipe.Ingredients = IngredientsTextBox.Text;
             recipe.Directions = DirectionsTextBox.Text;
             recipe.Notes = NotesTextBox.Text;
-            recipe.Nutrition = NutritionTextBox.Text;
+            recipe.NutritionalInfo = NutritionTextBox.Text;
             // A cleared rating has a null Value and is stored as 0.
             recipe.Rating = (int)(Rating.Value ?? 0);
             recipe.Servings = ServingsTextBox.Text;
@@ -135,23 +133,23 @@ namespace Paprika.Windows.Recipes
             recipe.TotalTime = TotalTextBox.Text;
             recipe.Source = SourceTextBox.Text;
             recipe.SourceUrl = SourceUrlTextBox.Text;
-            recipe.Difficulty = RecipeHelpers.ParseDifficulty(DifficultyComboBox.Text);
+            recipe.Difficulty = global::Recipes.Strings.MapKeyToSpecialValue(DifficultyComboBox.Text);
         }
 
         private void EditCategoriesClick(object sender, RoutedEventArgs e)
         {
-            var dlg = new EditCategoriesDialog(EditCategoriesContext.EditRecipe) {
-                CategoriesSelection = ViewModel.Categories.Count > 0
+            var dlg = new EditCategoriesDialog(CategoriesDialogMode.EditRecipe) {
+                SelectedCategories = ViewModel.Categories.Count > 0
                     ? ViewModel.Categories
                     : CategoryFilter.Uncategorized,
                 Owner = Window.GetWindow(this)
             };
-            // CurrentChildWindow is set while a modal dialog is open and cleared when it returns.
-            CurrentChildWindow = dlg;
+            // ModalWindow is set while a modal dialog is open and cleared when it returns.
+            ModalWindow = dlg;
             if (dlg.ShowDialog() == true)
             {
                 // Any other selection type leaves the categories unchanged.
-                switch (dlg.CategoriesSelection)
+                switch (dlg.SelectedCategories)
                 {
                     case CategoryFilter filter when filter == CategoryFilter.Uncategorized:
                         ViewModel.Categories = new List<RecipeCategory>();
@@ -162,7 +160,7 @@ namespace Paprika.Windows.Recipes
                         break;
                 }
             }
-            CurrentChildWindow = null;
+            ModalWindow = null;
         }
 
         public Task<bool> Cancel()
@@ -184,7 +182,7 @@ namespace Paprika.Windows.Recipes
                     {
                         // Photo changes are dropped only when the user confirms the discard; on
                         // Cancel the editor and its buffer stay as they are.
-                        ViewModel.ClearImageBufferAndMarkModified();
+                        ViewModel.MarkCookbookDirty();
                         CancelClick?.Invoke(this, null);
                     }
                     // TrySetResult allows for Closed firing more than once without throwing.
@@ -199,15 +197,15 @@ namespace Paprika.Windows.Recipes
             Cancel();
         }
 
-        private void SaveAndCloseClick(object sender, RoutedEventArgs e)
+        private async void SaveAndCloseClick(object sender, RoutedEventArgs e)
         {
             // An Id of 0 marks a recipe not yet saved, so the upgrade check applies only to new
             // recipes; edits to existing ones always save.
-            if (ViewModel.Recipe.Id == 0 && !FeatureChecker.Instance.CanAddRecipe())
+            if (ViewModel.Data.Id == 0 && !global::Recipes.SubscriptionManager.Instance.CanAct())
             {
                 // Nothing is written or saved on this path and the editor stays open with its text
                 // intact.
-                new PurchaseDialog(isExpired: false, showDismissButton: true)
+                new PurchaseDialog(false, true)
                 {
                     Owner = Window.GetWindow(this)
                 }.Show();
@@ -216,7 +214,7 @@ namespace Paprika.Windows.Recipes
             // Control text must be copied into the recipe before Save, since the text boxes are
             // not bound to it.
             WriteToRecipe();
-            ViewModel.Save();
+            await ViewModel.SaveAsync();
             AddNewRecipeClick?.Invoke(this, ViewModel);
         }
 
@@ -248,12 +246,12 @@ namespace Paprika.Windows.Recipes
 
         private static void OnBold(object target, ExecutedRoutedEventArgs e)
         {
-            ((MarkdownTools)target).Bold();
+            ((MarkdownTools)target).MakeBold();
         }
 
         private static void OnItalic(object target, ExecutedRoutedEventArgs e)
         {
-            ((MarkdownTools)target).Italic();
+            ((MarkdownTools)target).MakeItalic();
         }
 
         private static void OnInsertLink(object target, ExecutedRoutedEventArgs e)
@@ -262,18 +260,18 @@ namespace Paprika.Windows.Recipes
             var dlg = new MarkdownLinkDialog();
             // Selected text, trimmed, becomes the link text; blank selections leave the dialog
             // field as it is.
-            var selectedText = tools.SourceTextBox.SelectedText?.Trim();
-            if (!string.IsNullOrEmpty(selectedText)) dlg.TextContent = selectedText;
+            var selectedText = tools.EditorTextBox.SelectedText?.Trim();
+            if (!string.IsNullOrEmpty(selectedText)) dlg.TitleText = selectedText;
 
             dlg.Owner = Window.GetWindow(tools);
             // Assumes the tools sit inside an EditRecipeView; a different host would leave parent
             // null.
             var parent = tools.GetVisualParent<EditRecipeView>();
-            parent.CurrentChildWindow = dlg;
+            parent.ModalWindow = dlg;
             var result = dlg.ShowDialog();
             if (result == true)
-                tools.InsertLink(dlg.TextContent, dlg.LinkAddress);
-            parent.CurrentChildWindow = null;
+                tools.InsertImage(dlg.TitleText, dlg.UrlText);
+            parent.ModalWindow = null;
         }
 
         private static void OnInsertPhotos(object target, ExecutedRoutedEventArgs e)
@@ -282,15 +280,15 @@ namespace Paprika.Windows.Recipes
             var dlg = new MarkdownImagesDialog();
             var parent = tools.GetVisualParent<EditRecipeView>();
             var viewModel = parent.ViewModel;
-            dlg.ViewModel = viewModel;
+            dlg.Recipe = viewModel;
             dlg.Owner = Window.GetWindow(tools);
-            parent.CurrentChildWindow = dlg;
+            parent.ModalWindow = dlg;
             var result = dlg.ShowDialog();
             // An empty selection inserts nothing even when the dialog returns OK.
-            if (result == true && dlg.Selection.Count > 0)
-                tools.InsertImages(dlg.Selection);
+            if (result == true && dlg.SelectedPhotos.Count > 0)
+                tools.InsertLinks(dlg.SelectedPhotos);
 
-            parent.CurrentChildWindow = null;
+            parent.ModalWindow = null;
         }
 
         private static void OnInsertRecipe(object target, ExecutedRoutedEventArgs e)
@@ -300,9 +298,9 @@ namespace Paprika.Windows.Recipes
             chooser.SaveButton.Content = Strings.Insert;
             chooser.Owner = Window.GetWindow(tools);
             var parent = tools.GetVisualParent<EditRecipeView>();
-            parent.CurrentChildWindow = chooser;
+            parent.ModalWindow = chooser;
             var result = chooser.ShowDialog();
-            // This return skips the reset of CurrentChildWindow, leaving the chooser referenced
+            // This return skips the reset of ModalWindow, leaving the chooser referenced
             // after it closes.
             if (result != true || chooser.Recipe == null) return;
             tools.InsertRecipe(chooser.Recipe);
@@ -313,9 +311,9 @@ namespace Paprika.Windows.Recipes
             var tools = (MarkdownTools)target;
             var help = new MarkdownHelpDialog {Owner = Window.GetWindow(tools)};
             var parent = tools.GetVisualParent<EditRecipeView>();
-            parent.CurrentChildWindow = help;
+            parent.ModalWindow = help;
             help.ShowDialog();
-            parent.CurrentChildWindow = null;
+            parent.ModalWindow = null;
         }
 
         #endregion Markdown editor commands

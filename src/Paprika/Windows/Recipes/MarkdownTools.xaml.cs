@@ -140,7 +140,7 @@ namespace Paprika.Windows.Recipes
             DoMarkdownOperation("** ");
         }
 
-        public void InsertLinks(List<global::Recipes.Recipe4> items)
+        public void InsertLinks(List<global::Recipes.RecipePhoto> items)
         {
             var links = new List<string>();
 
