@@ -1,6 +1,4 @@
-using Paprika.Repository.EntityInterfaces;
-using Paprika.Shared.Database.Queries;
-using Paprika.Shared.Models;
+using Recipes;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -24,9 +22,9 @@ namespace Paprika.Windows.Categories
         }
 
         public event EventHandler<object> CategorySelected;
-        private List<CategoryFilter> _filterCategories = new List<CategoryFilter>() { CategoryFilter.AllRecipes, CategoryFilter.MostRecent, CategoryFilter.TopRated, CategoryFilter.Favorites, CategoryFilter.Uncategorized, CategoryFilter.Trash };
+        private List<RecipeFilter2> _filterCategories = new List<RecipeFilter2>() { RecipeFilter2.All, RecipeFilter2.Easy, RecipeFilter2.Medium, RecipeFilter2.Hard, RecipeFilter2.Quick, RecipeFilter2.Favorite };
         
-        public List<CategoryFilter> FilterCategories
+        public List<RecipeFilter2> FilterCategories
         {
             get { return _filterCategories; }
             set { _filterCategories = value; }
@@ -53,32 +51,56 @@ namespace Paprika.Windows.Categories
 
             // The filter list has to be set before Fetch so the built-in entries are included when
             // the tree is built.
-            DataManager.FilterCategories = FilterCategories;
+            DataManager.Presets = FilterCategories;
             Fetch();
             // Reloads the tree when the alphabetize setting changes. The listener is removed on
             // unload so it does not pile up across reloads.
-            Messenger.Default.AddListener<SettingChangedMessage>(OnSettingChanged, Settings.Key.AlphabetizeCategories);
+            MessageBus.Instance.Subscribe<KeyHolder>(OnSettingChanged, AppSettings2.Key.AlphabetizeCategories);
+        }
+
+        /// <summary>
+        /// Checks the selection handed in before the tree loaded, expanding the parents of nested
+        /// categories.
+        /// </summary>
+        protected override void ViewModelLoaded()
+        {
+            base.ViewModelLoaded();
+
+            if (SelectedCategory is RecipeFilter2 filter)
+            {
+                var row = DataManager.Categories.FirstOrDefault(o => o.IsPreset && o.Preset == filter);
+                if (row != null)
+                    row.IsChecked = true;
+            }
+            else if (SelectedCategory is IEnumerable<RecipeCategory> categories)
+            {
+                foreach (var row in categories.Select(GetViewModel).Where(o => o != null))
+                {
+                    row.IsChecked = true;
+                    ExpandParents(row);
+                }
+            }
         }
 
         protected override void ControlUnloaded(object sender, RoutedEventArgs e)
         {
             base.ControlUnloaded(sender, e);
-            Messenger.Default.RemoveListener<SettingChangedMessage>(OnSettingChanged, Settings.Key.AlphabetizeCategories);
+            MessageBus.Instance.Unsubscribe<KeyHolder>(OnSettingChanged, AppSettings2.Key.AlphabetizeCategories);
         }
 
         private void TreeView_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             // dynamic lets item hold either the filter or the Category, so CategorySelected
             // receives whichever one applies.
-            dynamic item = TreeView.SelectedItem as CategoryViewModel;
+            dynamic item = TreeView.SelectedItem as CategoryItem;
             if (item != null)
             {
-                if(item.IsBuiltInFilter == true)
+                if(item.IsPreset == true)
                 {
-                    item = item.BuiltInFilter;
+                    item = item.Preset;
                 } else
                 {
-                    item = item.Category;
+                    item = item.Model;
                 }
 
                 CategorySelected?.Invoke(this, item);
@@ -87,20 +109,20 @@ namespace Paprika.Windows.Categories
 
         void treeView_Edited(object sender, RadTreeViewItemEditedEventArgs e)
         {
-            CategoryViewModel category = e.NewValue as CategoryViewModel;
+            CategoryItem category = e.NewValue as CategoryItem;
             if(category != null)
             {
-                var cat = category.Category;
+                var cat = category.Model;
                 if (cat != null)
                 {
-                    Repository.Categories.Save(cat, true);
-                    global::Recipes.MessageBus.Instance.Publish(new DataOperationMessage(cat, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
+                    Stores.RecipeCategories.Save(cat, true);
+                    MessageBus.Instance.Publish(new ItemAssignment(cat, ListKind.Custom, true), typeof(RecipeCategory));
                 }
             }
 
             // The pending edit is cleared even when the edit did not produce a category view
             // model.
-            DataManager._itemEditing = null;
+            DataManager.NewlyAdded = null;
         }
 
         void treeView_ItemPrepared(object sender, RadTreeViewItemPreparedEventArgs e)
@@ -108,16 +130,16 @@ namespace Paprika.Windows.Categories
             RadTreeViewItem item = e.PreparedItem;
             if(item != null)
             {
-                CategoryViewModel category = item.Item as CategoryViewModel;
-                // A newly added category is marked in DataManager._itemEditing, so its container
+                CategoryItem category = item.Item as CategoryItem;
+                // A newly added category is marked in DataManager.NewlyAdded, so its container
                 // starts in edit mode as soon as it is created.
-                if(DataManager._itemEditing == category)
+                if(DataManager.NewlyAdded == category)
                 {
                     item.BeginEdit();
                 }
 
-                // Built-in filters have no Category and cannot be renamed.
-                item.IsEditable = category.Category != null;
+                // Built-in filters have no category and cannot be renamed.
+                item.IsEditable = category.Model != null;
             }
         }
 
@@ -129,7 +151,7 @@ namespace Paprika.Windows.Categories
                 return;
             }
 
-            CategoryViewModel cat = item.Item as CategoryViewModel;
+            CategoryItem cat = item.Item as CategoryItem;
 
             if (cat == null)
                 return;
@@ -143,12 +165,12 @@ namespace Paprika.Windows.Categories
             // A built-in filter is exclusive, so every other checked entry is cleared. Checking a
             // real category clears only the built-in filters, so several categories can stay
             // checked together.
-            if (cat.IsBuiltInFilter)
+            if (cat.IsPreset)
             {
                 SelectCategory(cat);
             } else
             {
-                DeselectAllBuiltInFilters();
+                DeselectAllPresets();
             }
 
             cat.IsChecked = true;
@@ -164,7 +186,7 @@ namespace Paprika.Windows.Categories
                 return;
             }
 
-            CategoryViewModel cat = item.Item as CategoryViewModel;
+            CategoryItem cat = item.Item as CategoryItem;
 
             if (cat == null)
                 return;
@@ -177,7 +199,7 @@ namespace Paprika.Windows.Categories
 
             // At least one entry must stay checked. When the last one is unchecked, the first root
             // is checked again. That entry is the first filter while the filter list is not empty.
-            if(DataManager.Categories.CheckedItems().Count == 0)
+            if(DataManager.Categories.GetCheckedItems().Count == 0)
             {
                 var first = DataManager.Categories[0];
                 first.IsChecked = true;
@@ -194,8 +216,8 @@ namespace Paprika.Windows.Categories
             // for real categories.
             if(_itemEditing != null && _itemEditing == item)
             {
-                var cat = item.Item as CategoryViewModel;
-                if (cat != null && cat.Category != null)
+                var cat = item.Item as CategoryItem;
+                if (cat != null && cat.Model != null)
                 {
                     item.IsInEditMode = true;
                 }
@@ -204,13 +226,24 @@ namespace Paprika.Windows.Categories
             _itemEditing = item;
         }
 
+        /// <summary>
+        /// A click outside the items ends an inline rename.
+        /// </summary>
+        private void TreeView_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (RoutedEventArgsExtensions.GetDataContextOfType<RadTreeViewItem>(e) == null && TreeView.SelectedContainer?.IsInEditMode == true)
+            {
+                TreeView.SelectedContainer.CommitEdit();
+            }
+        }
+
         void ContextMenu_Opened(object sender, RoutedEventArgs e)
         {
             var item = ContextMenu.GetClickedElement<RadTreeViewItem>();
 
             var tmp = item != null ? item.Item : null;
 
-            CategoryViewModel vm = tmp as CategoryViewModel;
+            CategoryItem vm = tmp as CategoryItem;
 
             if(vm != null)
             {
@@ -220,8 +253,8 @@ namespace Paprika.Windows.Categories
             }
 
             // Edit and Delete stay disabled on built-in filters and on empty space.
-            EditContextMenuItem.IsEnabled = vm?.Category != null;
-            DeleteContextMenuItem.IsEnabled = vm?.Category != null;
+            EditContextMenuItem.IsEnabled = vm?.Model != null;
+            DeleteContextMenuItem.IsEnabled = vm?.Model != null;
         }
 
         void NewCategoryContextMenuItem_Click(object sender, RoutedEventArgs e)
@@ -240,12 +273,12 @@ namespace Paprika.Windows.Categories
         
         void DeleteContextMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            var selected = TreeView.SelectedItem as CategoryViewModel;
+            var selected = TreeView.SelectedItem as CategoryItem;
             if(selected != null)
             {
-                if(selected.Category != null)
+                if(selected.Model != null)
                 {
-                    ConfirmDelete(selected.Category);
+                    ConfirmDelete(selected.Model);
                 }
             }
         }
@@ -263,14 +296,72 @@ namespace Paprika.Windows.Categories
         void treeView_DragInitialize(object sender, DragInitializeEventArgs e)
         {
             var options = DragDropPayloadManager.GetDataFromObject(e.Data, TreeViewDragDropOptions.Key) as TreeViewDragDropOptions;
-            var vm = options?.DragSourceItem?.Item as CategoryViewModel;
+            var vm = options?.DragSourceItem?.Item as CategoryItem;
             // Built-in filters cannot be dragged.
-            if(vm?.IsBuiltInFilter == true)
+            if(vm?.IsPreset == true)
             {
                 e.Cancel = true;
             }
         }
 
+
+        void treeView_DragOver(object sender, Telerik.Windows.DragDrop.DragEventArgs e)
+        {
+            var options = DragDropPayloadManager.GetDataFromObject(e.Data, TreeViewDragDropOptions.Key) as TreeViewDragDropOptions;
+            if (options != null)
+            {
+                // A category may not be dropped on a built-in filter.
+                if ((options.DropTargetItem?.Item as CategoryItem)?.IsPreset == true)
+                {
+                    options.DropAction = DropAction.None;
+                    options.UpdateDragVisual();
+                }
+                return;
+            }
+
+            // Recipes can be dropped on a real category of their own cookbook.
+            var item = RoutedEventArgsExtensions.FindParentOfType<RadTreeViewItem>(e);
+            var recipes = DragDropPayloadManager.GetDataFromObject(e.Data, Recipe4.LegacyKey) as List<Recipe4>;
+            if (item == null || recipes == null)
+                return;
+            var category = (item.Item as CategoryItem)?.Model;
+            var droppable = category != null && !(item.Item is CookbookHeader) && recipes.All(category.IsInCookbook);
+            e.Effects = droppable ? DragDropEffects.Move | DragDropEffects.Scroll : DragDropEffects.None;
+            item.IsDragOver = droppable;
+            e.Handled = true;
+        }
+
+        void treeView_DragLeave(object sender, Telerik.Windows.DragDrop.DragEventArgs e)
+        {
+            var item = RoutedEventArgsExtensions.FindParentOfType<RadTreeViewItem>(e);
+            if (item != null)
+                item.IsDragOver = false;
+        }
+
+        /// <summary>
+        /// Files the recipes dropped on a category in that category.
+        /// </summary>
+        async void treeView_Drop(object sender, Telerik.Windows.DragDrop.DragEventArgs e)
+        {
+            var item = RoutedEventArgsExtensions.FindParentOfType<RadTreeViewItem>(e);
+            var recipes = DragDropPayloadManager.GetDataFromObject(e.Data, Recipe4.LegacyKey) as List<Recipe4>;
+            var category = (item?.Item as CategoryItem)?.Model;
+            if (item != null)
+                item.IsDragOver = false;
+            if (recipes == null || category == null || item.Item is CookbookHeader || !recipes.All(category.IsInCookbook))
+                return;
+
+            await Task.Run(() =>
+            {
+                var saved = Stores.MealGroupService.ForEachRecipe(recipes, recipe =>
+                {
+                    Stores.MealGroupService.SetRecipeField(recipe, category.Uid);
+                    Stores.MealGroupService.SaveRecipe(recipe);
+                }, true);
+                foreach (var recipe in saved)
+                    MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Custom, true), typeof(Recipe4));
+            });
+        }
 
         void treeView_DragDropCompleted(object sender, DragDropCompletedEventArgs e)
         {
@@ -283,25 +374,25 @@ namespace Paprika.Windows.Categories
 
             if (dropAction == DropAction.Move)
             {
-                CategoryViewModel vm = options.DragSourceItem.Item as CategoryViewModel;
+                CategoryItem vm = options.DragSourceItem.Item as CategoryItem;
 
-                var target = options.DropTargetItem?.Item as CategoryViewModel;
+                var target = options.DropTargetItem?.Item as CategoryItem;
 
                 // A drop Inside makes the target item the new parent. Before or After makes the
                 // target's own parent the new parent, and a null parent means the category becomes
                 // a root.
-                var parentTarget = (options.DropPosition == Telerik.Windows.Controls.DropPosition.Inside ? options.DropTargetItem?.Item : options.DropTargetItem?.ParentItem?.Item) as CategoryViewModel;
+                var parentTarget = (options.DropPosition == Telerik.Windows.Controls.DropPosition.Inside ? options.DropTargetItem?.Item : options.DropTargetItem?.ParentItem?.Item) as CategoryItem;
 
-                var category = vm.Category;
-                var parentCategory = parentTarget?.Category;
-                if (Settings.AlphabetizeCategories == false)
+                var category = vm.Model;
+                var parentCategory = parentTarget?.Model;
+                if (AppSettings2.AlphabetizeCategories2 == false)
                 {
                     // Sibling order is taken from the tree after the drop, so each category's
                     // index becomes its OrderFlag. Null entries are skipped so they do not take up
                     // an index.
-                    List<Category> cats = (parentTarget != null ? parentTarget.Subcategories.ToList() : DataManager.Categories.Roots)
+                    List<RecipeCategory> cats = (parentTarget != null ? parentTarget.Subcategories.ToList() : DataManager.Categories.TopLevelCategories)
                         .Where(o => o != null)
-                        .Select(o => o.Category)
+                        .Select(o => o.Model)
                         .ToList();
 
                     ReOrderSiblings(cats);
@@ -313,40 +404,40 @@ namespace Paprika.Windows.Categories
                     // and OrderFlag is left untouched.
                     if (parentTarget != null)
                     {
-                        var comparer = DataManager.Categories.GetComparer();
-                        CollectionHelper.Sort(parentTarget.Subcategories, comparer, 0);
+                        var comparer = DataManager.Categories.CreateComparer();
+                        ObservableCollectionExtensions.SortInPlace(parentTarget.Subcategories, comparer, 0);
                     }
                     else
-                        DataManager.Categories.Sort();
+                        DataManager.Categories.SortAll();
                 }
 
 
 
                 // Nothing is saved or sent when only the position among siblings changed. The
                 // order is handled by ReOrderSiblings or by sorting above.
-                string oldParent = category.ParentCategoryUid;
+                string oldParent = category.ParentUid;
                 string newParent = parentCategory?.Uid;
                 if (oldParent != newParent)
                 {
-                    category.ParentCategoryUid = parentCategory?.Uid;
+                    category.ParentUid = parentCategory?.Uid;
 
-                    Repository.Categories.Save(category, true);
-                    global::Recipes.MessageBus.Instance.Publish(new DataOperationMessage(category, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
+                    Stores.RecipeCategories.Save(category, true);
+                    MessageBus.Instance.Publish(new ItemAssignment(category, ListKind.Custom, true), typeof(RecipeCategory));
 
-                    if (category.ParentCategoryUid != oldParent)
+                    if (category.ParentUid != oldParent)
                     {
                         if (oldParent != null)
                         {
                             // The old parent is loaded from the repository, because only its Uid
                             // is stored on the moved category.
-                            Category old = Repository.Categories.GetByUid(oldParent);
+                            RecipeCategory old = Stores.RecipeCategories.FindByName(oldParent);
 
-                            global::Recipes.MessageBus.Instance.Publish(new DataOperationMessage(old, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
+                            MessageBus.Instance.Publish(new ItemAssignment(old, ListKind.Custom, true), typeof(RecipeCategory));
                         }
 
                         if (parentCategory != null)
                         {
-                            global::Recipes.MessageBus.Instance.Publish(new DataOperationMessage(parentCategory, DataOperationMessage.Operation.Update, true), typeof(Paprika.Shared.Models.Category));
+                            MessageBus.Instance.Publish(new ItemAssignment(parentCategory, ListKind.Custom, true), typeof(RecipeCategory));
                         }
                     }
                 }
@@ -356,18 +447,18 @@ namespace Paprika.Windows.Categories
 
         #endregion
 
-        void OnSettingChanged(SettingChangedMessage s)
+        void OnSettingChanged(KeyHolder s)
         {
             Fetch();
         }
 
         public void AddNew()
         {
-            CategoryViewModel item = TreeView.SelectedItem as CategoryViewModel;
+            CategoryItem item = TreeView.SelectedItem as CategoryItem;
 
             // The new category goes under the selected item. Its parent is then expanded so the
             // new entry is visible.
-            DataManager.NewCategory(item);
+            DataManager.AddCategory(item);
 
             if (item != null)
             {
@@ -378,23 +469,31 @@ namespace Paprika.Windows.Categories
             }
         }
 
+        /// <summary>
+        /// Reloads the tree with the current filter entries.
+        /// </summary>
+        public void RefreshFilters()
+        {
+            Fetch();
+        }
+
         public object GetCategory()
         {
-            var vms = DataManager.Categories.CheckedItems();
+            var vms = DataManager.Categories.GetCheckedItems();
 
             // Returns the filter itself only when it is the single checked entry. Otherwise it
             // returns a list of the checked real categories, which may be empty.
-            if(vms.Count == 1 && vms[0].IsBuiltInFilter)
+            if(vms.Count == 1 && vms[0].IsPreset)
             {
-                return vms[0].BuiltInFilter;
+                return vms[0].Preset;
             }
 
-            return vms.Where(o => o.IsBuiltInFilter == false).Select(o => o.Category).ToList(); 
+            return vms.Where(o => o.IsPreset == false).Select(o => o.Model).ToList(); 
         }
 
-        void SelectCategory(CategoryViewModel category)
+        void SelectCategory(CategoryItem category)
         {
-            foreach (var item in DataManager.Categories.CheckedItems())
+            foreach (var item in DataManager.Categories.GetCheckedItems())
             {
                 if (item == category)
                     continue;
@@ -402,30 +501,30 @@ namespace Paprika.Windows.Categories
             }
         }
 
-        void DeselectAllBuiltInFilters()
+        void DeselectAllPresets()
         {
             // A copy is made before the loop, because unchecking changes the result of
             // CheckedItems.
-            foreach(var item in DataManager.Categories.CheckedItems().ToList().Where(o => o.IsBuiltInFilter).ToList())
+            foreach(var item in DataManager.Categories.GetCheckedItems().ToList().Where(o => o.IsPreset).ToList())
             {
                 item.IsChecked = false;
             }
         }
 
-        void ExpandParents(CategoryViewModel category)
+        void ExpandParents(CategoryItem category)
         {
-            CategoryViewModel parent = DataManager.Categories.GetParent(category.Category);
+            CategoryItem parent = DataManager.Categories.FindByParent(category.Model);
 
             // The loop stops when a category names itself as its parent, which keeps such data
             // from looping forever.
-            while (parent != null && parent.Category.Uid != parent.Category.ParentCategoryUid)
+            while (parent != null && parent.Model.Uid != parent.Model.ParentUid)
             {
                 parent.IsExpanded = true;
-                parent = DataManager.Categories.GetParent(parent.Category);
+                parent = DataManager.Categories.FindByParent(parent.Model);
             }
         }
 
-        void ReOrderSiblings(List<Category> cats)
+        void ReOrderSiblings(List<RecipeCategory> cats)
         {
             // Saves run on a worker thread so the drop handler does not block. Only categories
             // whose OrderFlag differs from their new index are saved. For example, moving the
@@ -439,15 +538,15 @@ namespace Paprika.Windows.Categories
                     if (tmp != i)
                     {
                         cat.OrderFlag = i;
-                        Repository.Categories.Save(cat, true);
+                        Stores.RecipeCategories.Save(cat, true);
                     }
                 }
             });
         }
 
-        CategoryViewModel GetViewModel(Category category)
+        CategoryItem GetViewModel(RecipeCategory category)
         {
-            return DataManager.Categories.GetViewModel(category);
+            return DataManager.Categories.FindByUid(category);
         }
     }
 }

@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using Paprika.Shared.Database.Queries;
+using Recipes;
 
 namespace Paprika.Windows.Categories
 {
@@ -10,17 +10,17 @@ namespace Paprika.Windows.Categories
     /// </summary>
     public class CategoryViewModel:global::Recipes.ObservableModel
     {
-        private CategoryFilter _category;
+        private RecipeFilter2 _category;
 
-        public CategoryFilter CategoryFilter
+        public RecipeFilter2 CategoryFilter
         {
             get => _category;
             set => _category = value;
         }
         
-        private Category _recipeCategory;
+        private RecipeCategory _recipeCategory;
 
-        public Category RecipeCategory
+        public RecipeCategory RecipeCategory
         {
             get => _recipeCategory;
             set
@@ -28,7 +28,7 @@ namespace Paprika.Windows.Categories
                 // The value is dereferenced, so null throws; this setter also fills CategoryUid,
                 // which has no other public setter.
                 _recipeCategory = value;
-                CategoryUid = value.uid;
+                CategoryUid = value.Uid;
                 RaisePropertyChanged(nameof(Name));
             }
         }
@@ -71,7 +71,7 @@ namespace Paprika.Windows.Categories
                     return _recipeCategory.DisplayName;
                 }
 
-                return _category.GetName();
+                return _category.GetTitle();
             }
             // Renaming applies only to recipe categories; on filter nodes the assignment is
             // silently ignored.
@@ -117,7 +117,7 @@ namespace Paprika.Windows.Categories
             set => SetField(ref _isExpanded, value);
         }
 
-        public CategoryViewModel(Category category)
+        public CategoryViewModel(RecipeCategory category)
         {
             RecipeCategory = category;
             Subcategories = new ObservableCollection<CategoryViewModel>();
@@ -126,7 +126,7 @@ namespace Paprika.Windows.Categories
         /// <summary>
         /// Leaves RecipeCategory, CategoryUid and Subcategories unset.
         /// </summary>
-        public CategoryViewModel(CategoryFilter category)
+        public CategoryViewModel(RecipeFilter2 category)
         {
             CategoryFilter = category;
         }

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using Paprika.Shared.Database.Queries;
+using Recipes;
 using Paprika.Windows.Base;
 
 namespace Paprika.Windows.Categories
@@ -14,9 +14,9 @@ namespace Paprika.Windows.Categories
     /// </summary>
     public partial class EditCategoriesDialog : BaseWindow
     {
-        private CategoriesDialogMode _dialogMode;
+        private Priority _dialogMode;
 
-        public CategoriesDialogMode DialogMode
+        public Priority DialogMode
         {
             get => _dialogMode;
             set => _dialogMode = value;
@@ -30,7 +30,7 @@ namespace Paprika.Windows.Categories
             set => _selectedCategories = value;
         }
 
-        public EditCategoriesDialog( CategoriesDialogMode dialogMode)
+        public EditCategoriesDialog( Priority dialogMode)
         {
             InitializeComponent();
 
@@ -50,7 +50,7 @@ namespace Paprika.Windows.Categories
             CategoriesTreeView.TreeView.IsOptionElementsEnabled = true;
             
             // Selection needs to happen once all the items are loaded
-            CategoriesTreeView.SelectedCategories = SelectedCategories;
+            CategoriesTreeView.SelectedCategory = SelectedCategories;
             
 
             // Each mode adds its own filter entries: edit gets only Uncategorized, filtering gets
@@ -58,23 +58,23 @@ namespace Paprika.Windows.Categories
             // Categories unassigned.
             switch (DialogMode)
             {
-                case CategoriesDialogMode.EditRecipe:
-                    CategoriesTreeView.Categories = new List<CategoryFilter> { CategoryFilter.Uncategorized };
+                case Priority.Low:
+                    CategoriesTreeView.FilterCategories = new List<RecipeFilter2> { RecipeFilter2.Quick };
                     break;
-                case CategoriesDialogMode.FilterRecipes:
-                    CategoriesTreeView.Categories = new List<CategoryFilter>
+                case Priority.Medium:
+                    CategoriesTreeView.FilterCategories = new List<RecipeFilter2>
                     {
-                        CategoryFilter.AllRecipes,
-                        CategoryFilter.Favorites,
-                        CategoryFilter.Uncategorized,
-                        CategoryFilter.Trash
+                        RecipeFilter2.All,
+                        RecipeFilter2.Hard,
+                        RecipeFilter2.Quick,
+                        RecipeFilter2.Favorite
                     };
                     break;
-                case CategoriesDialogMode.Export:
-                    CategoriesTreeView.Categories = new List<CategoryFilter>
+                case Priority.High:
+                    CategoriesTreeView.FilterCategories = new List<RecipeFilter2>
                     {
-                        CategoryFilter.AllRecipes,
-                        CategoryFilter.Favorites
+                        RecipeFilter2.All,
+                        RecipeFilter2.Hard
                     };
 
                     break;
@@ -95,7 +95,7 @@ namespace Paprika.Windows.Categories
         {
             // Read before DialogResult is set, because setting it closes the window and callers
             // read SelectedCategories afterwards.
-            SelectedCategories = CategoriesTreeView.GetSelectedItems();
+            SelectedCategories = CategoriesTreeView.GetCategory();
 
             DialogResult = true;
         }
