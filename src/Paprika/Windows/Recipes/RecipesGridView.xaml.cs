@@ -1,6 +1,5 @@
-using Paprika.Shared.Models;
-using Paprika.Utility.Sync;
 using Paprika.Windows.Base;
+using Recipes;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -14,6 +13,7 @@ using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Data;
 using Strings = Paprika.Localization.Strings;
+using Recipe = Recipes.Recipe4;
 
 namespace Paprika.Windows.Recipes
 {
@@ -36,17 +36,17 @@ namespace Paprika.Windows.Recipes
 
         private SortDescriptor<Recipe, double> prepTimeSortDescriptor = new SortDescriptor<Recipe, double>
         {
-            SortingExpression = r => PaprikaMain.ParseMinutes(r.PrepTime)
+            SortingExpression = r => r.PrepTime.ParseDoubleOrDefault()
         };
 
         private SortDescriptor<Recipe, double> cookTimeSortDescriptor = new SortDescriptor<Recipe, double>
         {
-            SortingExpression = r => PaprikaMain.ParseMinutes(r.CookTime)
+            SortingExpression = r => r.CookTime.ParseDoubleOrDefault()
         };
 
         private SortDescriptor<Recipe, double> totalTimeSortDescriptor = new SortDescriptor<Recipe, double>
         {
-            SortingExpression = r => PaprikaMain.ParseMinutes(r.TotalTime)
+            SortingExpression = r => r.TotalTime.ParseDoubleOrDefault()
         };
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace Paprika.Windows.Recipes
         private void radGridView_RowEditEnded(object sender, GridViewRowEditEndedEventArgs e)
         {
             // Edits to a read-only collection are neither saved nor queued for sync.
-            if (this.DataContext is CollectionViewModelBase viewModel && viewModel.Collection.IsReadOnly)
+            if (this.DataContext is RecipeListViewModel viewModel && viewModel.Collection.IsUpdatingSections)
             {
                 return;
             }
@@ -86,7 +86,7 @@ namespace Paprika.Windows.Recipes
                 // The edited row is copied onto the stored recipe, so fields the grid does not
                 // show are kept as they were. Rating is not copied here; rating_ValueChanged saves
                 // it on its own.
-                Recipe modelRecipe = DataStore.Recipes.LoadByUID(recipe.UID);
+                Recipe modelRecipe = Stores.MealGroupService.GetRecipeByUid(recipe.Uid);
 
                 modelRecipe.Name = recipe.Name;
                 modelRecipe.PrepTime = recipe.PrepTime;
@@ -96,18 +96,18 @@ namespace Paprika.Windows.Recipes
                 modelRecipe.Difficulty = recipe.Difficulty;
                 modelRecipe.Source = recipe.Source;
 
-                DataStore.Recipes.Save(modelRecipe);
+                Stores.MealGroupService.Save(modelRecipe, true);
                 // The recipe is saved before the sync message is sent, so the queued update
                 // carries the stored values.
-                global::Recipes.MessageBus.Instance.Publish(new SyncMessage(modelRecipe, Operation.Update), typeof(Recipe));
+                MessageBus.Instance.Publish(new ItemAssignment(modelRecipe, ListKind.Custom, true), typeof(Recipe));
             }
         }
 
         void radGridView_RowActivated(object sender, RowEventArgs e)
         {
-            if (this.DataContext is CollectionViewModelBase viewModel && viewModel.IsTrashCategory)
+            if (this.DataContext is RecipeListViewModel viewModel && viewModel.IsTrashCategory)
             {
-                base.ShowErrorLabel(Strings.RestoreRecipeFromTrashToEdit, null);
+                this.ShowMessage(Strings.RestoreRecipeFromTrashToEdit, null);
                 return;
             }
 
@@ -121,14 +121,13 @@ namespace Paprika.Windows.Recipes
                     GridView.CurrentCell.IsCurrent = false;
                 }
 
-                CookedState state = this.ControlState;
-                state?.OpenRecipe(recipe);
+                this.ParentOfType<RecipeEditHost>()?.ApplyRecipeAsync(recipe);
             }
         }
 
         private void rating_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double?> e)
         {
-            if (this.DataContext is CollectionViewModelBase viewModel && viewModel.IsTrashCategory)
+            if (this.DataContext is RecipeListViewModel viewModel && viewModel.IsTrashCategory)
             {
                 return;
             }
@@ -138,19 +137,19 @@ namespace Paprika.Windows.Recipes
             // new are equal, so no save or sync happens without a real change.
             if (rating != null && e.OldValue != null && e.NewValue != null && e.OldValue != e.NewValue)
             {
-                Recipe modeledRecipe = DataStore.Recipes.LoadByUID(rating.UID);
+                Recipe modeledRecipe = Stores.MealGroupService.GetRecipeByUid(rating.Uid);
                 // The fractional part of the new value is dropped by the cast, so 3.5 is stored as
                 // 3.
                 modeledRecipe.Rating = (long)e.NewValue;
-                DataStore.Recipes.Save(modeledRecipe);
+                Stores.MealGroupService.Save(modeledRecipe, true);
 
-                global::Recipes.MessageBus.Instance.Publish(new SyncMessage(modeledRecipe, Operation.Update), typeof(Recipe));
+                MessageBus.Instance.Publish(new ItemAssignment(modeledRecipe, ListKind.Custom, true), typeof(Recipe));
             }
         }
 
         void radGridView_Sorting(object sender, GridViewSortingEventArgs e)
         {
-            if (!(e.DataControl.ItemsSource is ICustomSortable))
+            if (!(e.DataControl.ItemsSource is RecipeListModel))
             {
                 e.Cancel = true;
                 // Canceling tells the grid not to sort the source itself; a source that is not
@@ -234,8 +233,8 @@ namespace Paprika.Windows.Recipes
 
             // The layout is restored after the combo box gets its items and before the keyboard
             // provider is swapped in. It is saved again when the window closes.
-            Preferences.Shared.LoadState(Preferences.Key.RecipesGridViewState, this.GridView);
-            GridView.KeyboardCommandProvider = new GridViewCopyPasteKeyboardCommandProvider(GridView);
+            LayoutStateManager.Instance.RestoreGridColumns(LayoutStateManager.Key.RecipesGridViewState, this.GridView);
+            GridView.KeyboardCommandProvider = new CustomKeyboardCommandProvider(GridView);
             GridView.ClipboardCopyMode = GridViewClipboardCopyMode.Cells;
             GridView.ClipboardPasteMode = GridViewClipboardPasteMode.Cells;
         }
@@ -243,7 +242,7 @@ namespace Paprika.Windows.Recipes
         protected override void WindowClosing(object sender, CancelEventArgs e)
         {
             base.WindowClosing(sender, e);
-            Preferences.Shared.SaveState(Preferences.Key.RecipesGridViewState, this.GridView);
+            LayoutStateManager.Instance.SaveColumnWidths(LayoutStateManager.Key.RecipesGridViewState, this.GridView);
         }
 
         private static uint difficultyCook(Recipe e)
@@ -252,7 +251,7 @@ namespace Paprika.Windows.Recipes
             // Trimmed, lower-cased text is compared to the localized difficulty strings, so " EASY
             // " matches the same way "easy" does.
             if (string.IsNullOrWhiteSpace(difficulty)) return 0;
-            else if (!PaprikaMain.HasText(difficulty)) return 0;
+            else if (!difficulty.HasContent()) return 0;
             else if (difficulty == Strings.EasyDifficulty) return 1;
             else if (difficulty == Strings.MediumDifficulty) return 2;
             else if (difficulty == Strings.HardDifficulty) return 3;
@@ -263,22 +262,21 @@ namespace Paprika.Windows.Recipes
         {
             string servings = e.Servings?.Trim();
             if (string.IsNullOrWhiteSpace(servings)) return -1;
-            else if (!PaprikaMain.HasText(servings)) return -1;
+            else if (!servings.HasContent()) return -1;
 
             // With the matched text removed, the remainder is parsed as an ingredient quantity. No
             // quantity gives 0.
             servings = rangeRegex.Replace(servings, "").Trim();
 
-            Ingredient ingredient = IngredientParser.Shared.ParseIngredient(servings, true).IParse;
-            Fraction quantity = ingredient?.Quantity;
-            return quantity != null ? quantity.Double() : 0;
+            var quantity = MethodBodyRewriter.Instance.RewriteMethodBody(servings, true).Ingredient?.Quantity;
+            return quantity != null ? quantity.ToDouble() : 0;
         }
 
         private void radGridView_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             // In the trash, mouse presses on the grid and mouse releases on a rating are
             // swallowed, so nothing can be selected or rated there.
-            if (this.DataContext is CollectionViewModelBase viewModel && viewModel.IsTrashCategory)
+            if (this.DataContext is RecipeListViewModel viewModel && viewModel.IsTrashCategory)
             {
                 e.Handled = true;
                 return;
