@@ -1,7 +1,7 @@
-using Paprika.Shared.Models;
-using Paprika.Shared.Utils;
-using Paprika.Utils;
+using Microsoft.Web.WebView2.Core;
 using Paprika.Windows.Base;
+using Recipes;
+using Recipe = Recipes.Recipe4;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,14 +21,14 @@ namespace Paprika.Windows.Recipes
 
         public List<Recipe> Recipes { get; set; }
 
-        public CookbookItem? CookbookItem { get; set; }
+        public ImportMode? Conversion { get; set; }
 
         #endregion Public Properties
 
         #region Private Fields
 
         private bool _savePrintHtml;
-        private PrintParameters _printParameters = new PrintParameters();
+        private AppSettings _printParameters = new AppSettings();
 
         #endregion Private Fields
 
@@ -53,44 +53,44 @@ namespace Paprika.Windows.Recipes
             base.WindowLoaded(sender, e);
 
             // print parameters
-            this._printParameters.Load();
-            // Source and CookbookItem are set after Load so that values restored from storage
+            this._printParameters.LoadFromStore();
+            // Source and Conversion are set after Load so that values restored from storage
             // cannot overwrite them.
-            this._printParameters.Source = PrintSource.Recipes;
-            this._printParameters.CookbookItem = this.CookbookItem;
+            this._printParameters.Alignment = ShareMethod.Link;
+            this._printParameters.Score = this.Conversion;
 
             // set collection sources
-            this.PageTypeComboBox.ItemsSource = PageTypeUtils.All.Select(pageType => PageTypeUtils.GetTitle(pageType));
-            this.PaperSizeComboBox.ItemsSource = PaperSizeUtils.All.Select(paperSize => PaperSizeUtils.GetTitle(paperSize));
-            this.OrientationComboBox.ItemsSource = OrientationUtils.All.Select(orientation => OrientationUtils.GetTitle(orientation));
-            this.CardSizeComboBox.ItemsSource = CardSizeUtils.All.Select(cardSize => CardSizeUtils.GetTitle(cardSize));
-            this.FontSizeComboBox.ItemsSource = FontSizeUtils.All.Select(fontSize => FontSizeUtils.GetTitle(fontSize));
-            this.DividerTypeComboBox.ItemsSource = DividerTypeUtils.All.Select(dividerType => DividerTypeUtils.GetTitle(dividerType));
-            this.LayoutTypeComboBox.ItemsSource = LayoutTypeUtils.All.Select(layoutType => LayoutTypeUtils.GetTitle(layoutType));
-            this.PhotoTypeComboBox.ItemsSource = PhotoTypeUtils.All.Select(photoType => PhotoTypeUtils.GetTitle(photoType));
-            this.ThumbnailSizeComboBox.ItemsSource = ImageSizeUtils.All.Select(imageSize => ImageSizeUtils.GetTitle(imageSize));
-            this.ThumbnailPositionComboBox.ItemsSource = ThumbnailPositionUtils.All.Select(position => ThumbnailPositionUtils.GetTitle(position));
-            this.PhotoSizeComboBox.ItemsSource = PhotoSizeUtils.All.Select(photoSize => PhotoSizeUtils.GetTitle(photoSize));
+            this.PageTypeComboBox.ItemsSource = MeasureSystemExtensions.All.Select(pageType => MeasureSystemExtensions.GetTitle(pageType));
+            this.PaperSizeComboBox.ItemsSource = MeasureExtensions.AllValues.Select(paperSize => MeasureExtensions.GetTitle(paperSize));
+            this.OrientationComboBox.ItemsSource = NutritionLabelExtensions.All.Select(orientation => NutritionLabelExtensions.GetTitle(orientation));
+            this.CardSizeComboBox.ItemsSource = PortionSizeExtensions.All.Select(cardSize => PortionSizeExtensions.GetTitle(cardSize));
+            this.FontSizeComboBox.ItemsSource = FontFamilyExtensions.All.Select(fontSize => FontFamilyExtensions.GetTitle(fontSize));
+            this.DividerTypeComboBox.ItemsSource = StatusExtensions.AllValues.Select(dividerType => StatusExtensions.GetTitle(dividerType));
+            this.LayoutTypeComboBox.ItemsSource = ImageSizeExtensions.AllValues.Select(layoutType => ImageSizeExtensions.GetTitle(layoutType));
+            this.PhotoTypeComboBox.ItemsSource = ThumbnailModeExtensions.All.Select(photoType => ThumbnailModeExtensions.GetTitle(photoType));
+            this.ThumbnailSizeComboBox.ItemsSource = ThumbnailSizeExtensions.All.Select(imageSize => ThumbnailSizeExtensions.GetTitle(imageSize));
+            this.ThumbnailPositionComboBox.ItemsSource = ThumbnailExtensions.AllValues.Select(position => ThumbnailExtensions.GetTitle(position));
+            this.PhotoSizeComboBox.ItemsSource = ThumbnailLayoutExtensions.All.Select(photoSize => ThumbnailLayoutExtensions.GetTitle(photoSize));
 
             // initialize page settings
-            this.PageTypeComboBox.SelectedIndex = PageTypeUtils.All.IndexOf(this._printParameters.PageType);
-            this.PaperSizeComboBox.SelectedIndex = PaperSizeUtils.All.IndexOf(this._printParameters.PaperSize);
-            this.OrientationComboBox.SelectedIndex = OrientationUtils.All.IndexOf(this._printParameters.Orientation);
-            this.CardSizeComboBox.SelectedIndex = CardSizeUtils.All.IndexOf(this._printParameters.CardSize);
-            this.FontSizeComboBox.SelectedIndex = FontSizeUtils.All.IndexOf(this._printParameters.FontSize);
-            this.DividerTypeComboBox.SelectedIndex = DividerTypeUtils.All.IndexOf(this._printParameters.DividerType);
-            this.LayoutTypeComboBox.SelectedIndex = LayoutTypeUtils.All.IndexOf(this._printParameters.LayoutType);
-            this.PhotoTypeComboBox.SelectedIndex = PhotoTypeUtils.All.IndexOf(this._printParameters.PhotoType);
-            this.ThumbnailSizeComboBox.SelectedIndex = ImageSizeUtils.All.IndexOf(this._printParameters.ThumbnailSize);
-            this.ThumbnailPositionComboBox.SelectedIndex = ThumbnailPositionUtils.All.IndexOf(this._printParameters.ThumbnailPosition);
-            this.PhotoSizeComboBox.SelectedIndex = PhotoSizeUtils.All.IndexOf(this._printParameters.PhotoSize);
+            this.PageTypeComboBox.SelectedIndex = MeasureSystemExtensions.All.IndexOf(this._printParameters.Measure);
+            this.PaperSizeComboBox.SelectedIndex = MeasureExtensions.AllValues.IndexOf(this._printParameters.Orientation);
+            this.OrientationComboBox.SelectedIndex = NutritionLabelExtensions.All.IndexOf(this._printParameters.LabelStyle);
+            this.CardSizeComboBox.SelectedIndex = PortionSizeExtensions.All.IndexOf(this._printParameters.Portion);
+            this.FontSizeComboBox.SelectedIndex = FontFamilyExtensions.All.IndexOf(this._printParameters.Font);
+            this.DividerTypeComboBox.SelectedIndex = StatusExtensions.AllValues.IndexOf(this._printParameters.Colors);
+            this.LayoutTypeComboBox.SelectedIndex = ImageSizeExtensions.AllValues.IndexOf(this._printParameters.Display);
+            this.PhotoTypeComboBox.SelectedIndex = ThumbnailModeExtensions.All.IndexOf(this._printParameters.Thumbnails);
+            this.ThumbnailSizeComboBox.SelectedIndex = ThumbnailSizeExtensions.All.IndexOf(this._printParameters.ThumbnailSize);
+            this.ThumbnailPositionComboBox.SelectedIndex = ThumbnailExtensions.AllValues.IndexOf(this._printParameters.ThumbnailPosition);
+            this.PhotoSizeComboBox.SelectedIndex = ThumbnailLayoutExtensions.All.IndexOf(this._printParameters.Layout);
 
             // set current parameters
-            this.PageMarginStepper.Value = Convert.ToDouble(this._printParameters.PageMargins);
-            this.CardMarginStepper.Value = Convert.ToDouble(this._printParameters.CardMargins);
-            this.ShowInfoCheckbox.IsChecked = this._printParameters.ShowInfo;
+            this.PageMarginStepper.Value = Convert.ToDouble(this._printParameters.Spacing);
+            this.CardMarginStepper.Value = Convert.ToDouble(this._printParameters.Padding);
+            this.ShowInfoCheckbox.IsChecked = this._printParameters.ShowImages;
             this.ShowNotesCheckbox.IsChecked = this._printParameters.ShowNotes;
-            this.ShowNutritionCheckbox.IsChecked = this._printParameters.ShowNutrition;
+            this.ShowNutritionCheckbox.IsChecked = this._printParameters.ShowHeader;
 
             // subscribe to change events
             this.PageTypeComboBox.SelectionChanged += this.OptionChanged;
@@ -112,43 +112,52 @@ namespace Paprika.Windows.Recipes
         private async void Print(object sender, RoutedEventArgs e)
         {
             // print parameters
-            this._printParameters.PageType = PageTypeUtils.All[this.PageTypeComboBox.SelectedIndex];
-            this._printParameters.PhotoType = PhotoTypeUtils.All[this.PhotoTypeComboBox.SelectedIndex];
-            this._printParameters.PaperSize = PaperSizeUtils.All[this.PaperSizeComboBox.SelectedIndex];
-            this._printParameters.Orientation = OrientationUtils.All[this.OrientationComboBox.SelectedIndex];
-            this._printParameters.CardSize = CardSizeUtils.All[this.CardSizeComboBox.SelectedIndex];
-            this._printParameters.FontSize = FontSizeUtils.All[this.FontSizeComboBox.SelectedIndex];
-            this._printParameters.DividerType = DividerTypeUtils.All[this.DividerTypeComboBox.SelectedIndex];
-            this._printParameters.LayoutType = LayoutTypeUtils.All[this.LayoutTypeComboBox.SelectedIndex];
-            this._printParameters.ThumbnailSize = ImageSizeUtils.All[this.ThumbnailSizeComboBox.SelectedIndex];
-            this._printParameters.ThumbnailPosition = ThumbnailPositionUtils.All[this.ThumbnailPositionComboBox.SelectedIndex];
-            this._printParameters.PhotoSize = PhotoSizeUtils.All[this.PhotoSizeComboBox.SelectedIndex];
+            this._printParameters.Measure = MeasureSystemExtensions.All[this.PageTypeComboBox.SelectedIndex];
+            this._printParameters.Thumbnails = ThumbnailModeExtensions.All[this.PhotoTypeComboBox.SelectedIndex];
+            this._printParameters.Orientation = MeasureExtensions.AllValues[this.PaperSizeComboBox.SelectedIndex];
+            this._printParameters.LabelStyle = NutritionLabelExtensions.All[this.OrientationComboBox.SelectedIndex];
+            this._printParameters.Portion = PortionSizeExtensions.All[this.CardSizeComboBox.SelectedIndex];
+            this._printParameters.Font = FontFamilyExtensions.All[this.FontSizeComboBox.SelectedIndex];
+            this._printParameters.Colors = StatusExtensions.AllValues[this.DividerTypeComboBox.SelectedIndex];
+            this._printParameters.Display = ImageSizeExtensions.AllValues[this.LayoutTypeComboBox.SelectedIndex];
+            this._printParameters.ThumbnailSize = ThumbnailSizeExtensions.All[this.ThumbnailSizeComboBox.SelectedIndex];
+            this._printParameters.ThumbnailPosition = ThumbnailExtensions.AllValues[this.ThumbnailPositionComboBox.SelectedIndex];
+            this._printParameters.Layout = ThumbnailLayoutExtensions.All[this.PhotoSizeComboBox.SelectedIndex];
             // The stepper's Value is double?. Convert.ToDecimal gives 0 for null, which matches
             // the stepper's Minimum.
-            this._printParameters.CardMargins = Convert.ToDecimal(this.CardMarginStepper.Value);
-            this._printParameters.PageMargins = Convert.ToDecimal(this.PageMarginStepper.Value);
+            this._printParameters.Padding = Convert.ToDecimal(this.CardMarginStepper.Value);
+            this._printParameters.Spacing = Convert.ToDecimal(this.PageMarginStepper.Value);
             // IsChecked is bool?. An indeterminate or null state is treated as false.
-            this._printParameters.ShowInfo = this.ShowInfoCheckbox.IsChecked == true;
+            this._printParameters.ShowImages = this.ShowInfoCheckbox.IsChecked == true;
             this._printParameters.ShowNotes = this.ShowNotesCheckbox.IsChecked == true;
-            this._printParameters.ShowNutrition = this.ShowNutritionCheckbox.IsChecked == true;
+            this._printParameters.ShowHeader = this.ShowNutritionCheckbox.IsChecked == true;
 
             // save parameters
-            this._printParameters.Save();
+            this._printParameters.SaveToStore();
 
             // recipe ids
             long[] recipeIds = this.Recipes.Select(recipe => recipe.Id).ToArray();
 
             // generate html
-            string printHtml = await Task.Run(() => this._printParameters.PageType == PageType.Normal
-                ? PrintHtml.GetRecipesHtml(recipeIds, this._printParameters)
-                : PrintHtml.GetIndexCardsHtml(recipeIds, this._printParameters));
+            string printHtml = await Task.Run(() => this._printParameters.Measure == ImportSource.File
+                ? RecipeExporter.RenderRecipeList(recipeIds, this._printParameters)
+                : RecipeExporter.RenderPrintableRecipes(recipeIds, this._printParameters));
 
             // write to file
             if (this._savePrintHtml)
-                File.WriteAllText(Path.Combine(AppPaths.APP_CHROMIUM_HOME, "Print.html"), printHtml, System.Text.Encoding.UTF8);
+                File.WriteAllText(Path.Combine(AppPaths.DataDirectory, "Print.html"), printHtml, System.Text.Encoding.UTF8);
 
-            // print
-            App.ChromiumManager.Print(printHtml, this._printParameters);
+            // print: the page is rendered off screen and sent to the default printer
+            using (var host = new WebViewHost())
+            {
+                await host.NavigateAndAwait(printHtml, ResourceStrings.Lookup(96043), this._printParameters.Measure != ImportSource.File, TimeSpan.FromSeconds(20));
+                var printSettings = host.CoreWebView.Environment.CreatePrintSettings();
+                printSettings.Orientation = this._printParameters.LabelStyle == SearchScope.Favorites ? CoreWebView2PrintOrientation.Landscape : CoreWebView2PrintOrientation.Portrait;
+                printSettings.ShouldPrintBackgrounds = true;
+                var status = await host.CoreWebView.PrintAsync(printSettings);
+                if (status != CoreWebView2PrintStatus.Succeeded)
+                    TraceLog.LogError(ResourceStrings.Lookup(72641) + status);
+            }
 
             // close
             this.DialogResult = true;
@@ -173,32 +182,32 @@ namespace Paprika.Windows.Recipes
         /// </summary>
         private void OptionChanged()
         {
-            PageType pageType = PageTypeUtils.All[this.PageTypeComboBox.SelectedIndex];
-            PhotoType photoType = PhotoTypeUtils.All[this.PhotoTypeComboBox.SelectedIndex];
+            ImportSource pageType = MeasureSystemExtensions.All[this.PageTypeComboBox.SelectedIndex];
+            ImageSize photoType = ThumbnailModeExtensions.All[this.PhotoTypeComboBox.SelectedIndex];
 
             // page settings - disabled for index cards
-            bool pageEnabled = pageType != PageType.IndexCard;
+            bool pageEnabled = pageType != ImportSource.Url;
             this.PaperSizeComboBox.IsEnabled = pageEnabled;
             this.OrientationComboBox.IsEnabled = pageEnabled;
             this.PageMarginStepper.IsEnabled = pageEnabled;
 
             // index card settings
-            this.CardSizeComboBox.IsEnabled = pageType != PageType.Normal;
-            this.CardMarginStepper.IsEnabled = pageType != PageType.Normal;
+            this.CardSizeComboBox.IsEnabled = pageType != ImportSource.File;
+            this.CardMarginStepper.IsEnabled = pageType != ImportSource.File;
             // A divider only separates recipes, so at least two recipes are needed. Recipes must
             // be non-null before the window loads.
             this.DividerTypeComboBox.IsEnabled = this.Recipes.Count > 1;
 
             // image settings
-            bool photoEnabled = pageType == PageType.Normal && photoType != PhotoType.None;
-            this.LayoutTypeComboBox.IsEnabled = pageType == PageType.Normal;
-            this.PhotoTypeComboBox.IsEnabled = pageType == PageType.Normal;
+            bool photoEnabled = pageType == ImportSource.File && photoType != ImageSize.None;
+            this.LayoutTypeComboBox.IsEnabled = pageType == ImportSource.File;
+            this.PhotoTypeComboBox.IsEnabled = pageType == ImportSource.File;
             this.ThumbnailSizeComboBox.IsEnabled = photoEnabled;
             this.PhotoSizeComboBox.IsEnabled = photoEnabled;
             this.ThumbnailPositionComboBox.IsEnabled = photoEnabled;
 
             // instructions
-            UIElementExtensions.SetVisible(this.IndexCardInstructions, pageType == PageType.IndexCard);
+            UIElementExtensions.SetVisible(this.IndexCardInstructions, pageType == ImportSource.Url);
         }
 
         #endregion Private Event Handlers
