@@ -8,26 +8,21 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using CefSharp;
-using Paprika.Chrome;
 using Paprika.Shared.Models;
-using Paprika.Shared.Utils;
-using Paprika.Store;
-using Paprika.Store.Conditions;
-using Paprika.Utils;
 using Paprika.Windows.Base;
 using Paprika.Windows.Dialogs;
 using Paprika.Windows.Groceries;
 using Paprika.Windows.Meals;
-using Paprika.Windows.Recipes.Edit;
 using Paprika.Windows.Timers;
+using Recipes;
 using Telerik.Windows.Controls;
-using IOPath = System.IO.Path;
+using Photo = Recipes.RecipePhoto;
+using Recipe = Recipes.Recipe4;
 using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Recipes
 {
-    public partial class RecipeView : BaseControl, IRecipeWebView
+    public partial class RecipeView : BaseControl, IWebViewBridge
     {
         /// <summary>
         /// Shortcuts are bound in the XAML command bindings: Ctrl+E runs the edit handler and
@@ -63,9 +58,9 @@ namespace Paprika.Windows.Recipes
             get => _recipe;
             set
             {
-                if (value.IsPartial)
+                if (value.IsDerived)
                 {
-                    _recipe = Database.Recipes.LoadOne(value.id, null);
+                    _recipe = Stores.MealGroupService.GetById(value.Id);
                 }
                 else
                 {
@@ -73,7 +68,7 @@ namespace Paprika.Windows.Recipes
                 }
 
                 // The web views only exist after ControlLoaded, so refreshing before then would
-                // hit null views. A null from LoadOne also skips the refresh.
+                // hit null views. A null from GetById also skips the refresh.
                 if (!IsLoaded || _recipe == null)
                 {
                     return;
@@ -88,7 +83,7 @@ namespace Paprika.Windows.Recipes
 
         private string _categories;
         private List<Photo> _photos;
-        private RecipeViewState _viewState;
+        private PinInfo _viewState;
         private RecipeWebView _ingredientsWebView;
         private RecipeWebView _directionsWebView;
 
@@ -101,13 +96,13 @@ namespace Paprika.Windows.Recipes
         {
             base.ControlLoaded(sender, e);
 
-            _ingredientsWebView = new RecipeWebView(RecipeWebView.ContentTypes.Ingredients, RecipeScrollViewer);
+            _ingredientsWebView = new RecipeWebView(RecipeWebView.ContentKind.Ingredients, RecipeScrollViewer);
             IngredientsWebViewContainer.Children.Add(_ingredientsWebView);
-            _ingredientsWebView.Host = this;
+            _ingredientsWebView.Listener = this;
 
-            _directionsWebView = new RecipeWebView(RecipeWebView.ContentTypes.Directions, RecipeScrollViewer);
+            _directionsWebView = new RecipeWebView(RecipeWebView.ContentKind.Directions, RecipeScrollViewer);
             DirectionsWebViewContainer.Children.Add(_directionsWebView);
-            _directionsWebView.Host = this;
+            _directionsWebView.Listener = this;
 
             // Messaging is registered before the first load so that photo and recipe updates
             // arriving during it are not missed. LoadDataFromDatabase fills _photos before
@@ -138,11 +133,11 @@ namespace Paprika.Windows.Recipes
 
         private void InitializeMessaging()
         {
-            MessageHub.Default.Register<ModelMessage>(Action_Message_Recipe, typeof(Recipe));
-            MessageHub.Default.Register<ModelMessage>(Action_Message_Photo, typeof(Photo));
-            MessageHub.Default.Register<PhotoDownloadedMessage>(Action_Message_PhotoDownloaded);
+            MessageBus.Instance.Subscribe<ItemAssignment>(Action_Message_Recipe, typeof(Recipe));
+            MessageBus.Instance.Subscribe<ItemAssignment>(Action_Message_Photo, typeof(Photo));
+            MessageBus.Instance.Subscribe<ScheduleEntry>(Action_Message_PhotoDownloaded);
             // Only font size changes are handled here; other settings do not re-render the view.
-            MessageHub.Default.Register<SettingChangedMessage>(Action_Message_FontSizeChanged, ViewSettings.Key.FontSize);
+            MessageBus.Instance.Subscribe<KeyHolder>(Action_Message_FontSizeChanged, AppSettings2.Key.FontSize);
 
             ImageBorder.PreviewMouseLeftButtonUp += Action_Image_Click;
 
@@ -156,10 +151,10 @@ namespace Paprika.Windows.Recipes
 
         private void CleanUpMessaging()
         {
-            MessageHub.Default.Unregister<ModelMessage>(Action_Message_Recipe, typeof(Recipe));
-            MessageHub.Default.Unregister<ModelMessage>(Action_Message_Photo, typeof(Photo));
-            MessageHub.Default.Unregister<PhotoDownloadedMessage>(Action_Message_PhotoDownloaded);
-            MessageHub.Default.Unregister<SettingChangedMessage>(Action_Message_FontSizeChanged, ViewSettings.Key.FontSize);
+            MessageBus.Instance.Unsubscribe<ItemAssignment>(Action_Message_Recipe, typeof(Recipe));
+            MessageBus.Instance.Unsubscribe<ItemAssignment>(Action_Message_Photo, typeof(Photo));
+            MessageBus.Instance.Unsubscribe<ScheduleEntry>(Action_Message_PhotoDownloaded);
+            MessageBus.Instance.Unsubscribe<KeyHolder>(Action_Message_FontSizeChanged, AppSettings2.Key.FontSize);
 
             ImageBorder.PreviewMouseLeftButtonUp -= Action_Image_Click;
 
@@ -171,30 +166,30 @@ namespace Paprika.Windows.Recipes
 
         private void Action_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            _ingredientsWebView.UpdateHeight();
-            _directionsWebView.UpdateHeight();
+            _ingredientsWebView.Refresh();
+            _directionsWebView.Refresh();
         }
 
-        private void Action_Message_PhotoDownloaded(PhotoDownloadedMessage message)
+        private void Action_Message_PhotoDownloaded(ScheduleEntry message)
         {
             // Only photos already in the current list are replaced. A download for a photo of
             // another recipe gives -1 and is ignored.
-            var index = _photos.FindIndex(p => p.uid == message.Photo.uid);
+            var index = _photos.FindIndex(p => p.Uid == message.Item.Uid);
 
             if (index > -1)
             {
-                _photos[index] = message.Photo;
+                _photos[index] = message.Item;
                 LoadPhotosFromList(updated: true);
             }
         }
 
-        private void Action_Message_Photo(ModelMessage message)
+        private void Action_Message_Photo(ItemAssignment message)
         {
-            var photo = message.Model as Photo;
+            var photo = message.Target as Photo;
 
             // Photo messages for any recipe arrive here, so anything not belonging to the shown
             // recipe is filtered out.
-            if (photo == null || photo.RecipeUid != Recipe.uid)
+            if (photo == null || photo.RecipeUid != Recipe.Uid)
             {
                 return;
             }
@@ -203,9 +198,9 @@ namespace Paprika.Windows.Recipes
 
             // The photo list is reloaded and handed to both views before re-rendering, because the
             // HTML refers to photos from that list.
-            _photos = Database.Photos.ForRecipe(Recipe.uid).ToList();
-            _ingredientsWebView.Photos = _photos;
-            _directionsWebView.Photos = _photos;
+            _photos = Stores.PhotoMapper.GetItemsByName(Recipe.Uid).ToList();
+            _ingredientsWebView.FormFields = _photos;
+            _directionsWebView.FormFields = _photos;
 
             LoadIngredientsWebView();
             LoadDirectionsWebView();
@@ -219,16 +214,16 @@ namespace Paprika.Windows.Recipes
             // replacing entries in _photos cannot break the enumeration.
             foreach (var photo in _photos.ToList())
             {
-                Images.Instance.Download(photo, false);
+                ImageService.Instance.QueueForDownload(photo, false);
             }
         }
 
-        private void Action_Message_Recipe(ModelMessage message)
+        private void Action_Message_Recipe(ItemAssignment message)
         {
-            var recipe = message.Model as Recipe;
+            var recipe = message.Target as Recipe;
 
             // Only updates to the shown recipe are applied. Deletes are handled elsewhere.
-            if (recipe != null && recipe.uid == Recipe.uid && message.Type == ModelMessageType.Update)
+            if (recipe != null && recipe.Uid == Recipe.Uid && message.Kind == ListKind.Custom)
             {
                 Action_Recipe_Updated(Recipe, recipe);
             }
@@ -238,7 +233,7 @@ namespace Paprika.Windows.Recipes
         {
             // A pinned recipe keeps its conversion state. Otherwise a fresh state starts with no
             // conversion.
-            _viewState = PinnedRecipes.Instance.GetState(Recipe) ?? new RecipeViewState();
+            _viewState = PinManager.Instance.GetPinState(Recipe) ?? new PinInfo();
 
             LoadRecipeText();
             LoadPhotosFromList(false);
@@ -258,8 +253,8 @@ namespace Paprika.Windows.Recipes
             TotalText.Text = Recipe.TotalTime;
             DifficultyText.Text = Strings.Localize(Recipe.Difficulty);
 
-            var servings = Recipe.ServingsText();
-            var scale = Recipe.ScaleValue;
+            var servings = Recipe.ScaledServings(false);
+            var scale = Recipe.ScaleAmount;
 
             // A null scale and a scale of exactly 1 both count as unscaled, so no "Scaled" suffix
             // is added.
@@ -270,23 +265,23 @@ namespace Paprika.Windows.Recipes
 
             ServingsText.Text = servings;
 
-            var lastPrepared = Database.Meals.LastPrepared(Recipe);
+            var lastPrepared = Stores.Sessions.FindLastUsed(Recipe);
             
             if (lastPrepared != null)
             {
                 LastPreparedText.Text = lastPrepared.Value.ToShortDateString();
             }
 
-            PrepBlock.Visibility = Recipe.PrepTime != null && Recipe.PrepTime.HasData() ? Visibility.Visible : Visibility.Collapsed;
-            CookBlock.Visibility = Recipe.CookTime != null && Recipe.CookTime.HasData() ? Visibility.Visible : Visibility.Collapsed;
-            TotalBlock.Visibility = Recipe.TotalTime != null && Recipe.TotalTime.HasData() ? Visibility.Visible : Visibility.Collapsed;
-            DifficultyBlock.Visibility = Recipe.Difficulty != null && Recipe.Difficulty.HasData() ? Visibility.Visible : Visibility.Collapsed;
+            PrepBlock.Visibility = Recipe.PrepTime != null && Recipe.PrepTime.HasContent() ? Visibility.Visible : Visibility.Collapsed;
+            CookBlock.Visibility = Recipe.CookTime != null && Recipe.CookTime.HasContent() ? Visibility.Visible : Visibility.Collapsed;
+            TotalBlock.Visibility = Recipe.TotalTime != null && Recipe.TotalTime.HasContent() ? Visibility.Visible : Visibility.Collapsed;
+            DifficultyBlock.Visibility = Recipe.Difficulty != null && Recipe.Difficulty.HasContent() ? Visibility.Visible : Visibility.Collapsed;
             ServingsBlock.Visibility = !String.IsNullOrEmpty(servings) ? Visibility.Visible : Visibility.Collapsed;
             LastPreparedBlock.Visibility = lastPrepared != null ? Visibility.Visible : Visibility.Collapsed;
             
             // An explicit source name wins. Otherwise the domain of the source URL is shown, for
             // example a bare host name.
-            var textSource = Recipe.Source != null && Recipe.Source.HasData() ? Recipe.Source : Recipe.SourceUrl.Domain();
+            var textSource = Recipe.Source != null && Recipe.Source.HasContent() ? Recipe.Source : StringExtensions.SafeExtractHost(Recipe.SourceUrl);
             
             if (String.IsNullOrWhiteSpace(textSource))
             {
@@ -308,27 +303,27 @@ namespace Paprika.Windows.Recipes
                 }
                 else
                 {
-                    var brush = (SolidColorBrush)App.Current.FindResource("BodyForegroundBrush");
+                    var brush = (SolidColorBrush)Application.Current.FindResource("BodyForegroundBrush");
                     SourceText.Foreground = brush;
 
                     SourceHyperlink.TextDecorations = null;
                 }
             }
 
-            var categories = Database.Categories.ForRecipe(Recipe);
-            _categories = Category.JoinNames(categories);
+            var categories = Stores.RecipeCategories.GetCategoriesForIngredient(Recipe);
+            _categories = RecipeCategory.JoinDisplayNames(categories);
             CategoriesText.Text = _categories;
         }
 
         private void LoadFavoritesState()
         {
-            FavoritesBorderIcon.SetVisible(!Recipe.Favorite);
-            FavoritesIcon.SetVisible(Recipe.Favorite);
+            FavoritesBorderIcon.SetVisible(!Recipe.OnFavorites);
+            FavoritesIcon.SetVisible(Recipe.OnFavorites);
         }
 
         private void LoadScaleText()
         {
-            var scale = Recipe.ScaleValue ?? new Fraction(BigInteger.One);
+            var scale = Recipe.ScaleAmount ?? new Fraction(BigInteger.One);
 
             var texts = new List<string>();
 
@@ -336,12 +331,12 @@ namespace Paprika.Windows.Recipes
             // When both a scale and a conversion exist, they appear on separate lines.
             if (scale != new Fraction(BigInteger.One))
             {
-                texts.Add($"{Strings.Scale} {scale.Description()}");
+                texts.Add($"{Strings.Scale} {scale.ToMixedString()}");
             }
 
-            if (_viewState.Conversion.HasValue)
+            if (_viewState.Kind.HasValue)
             {
-                texts.Add($"{Strings.Converted} {MeasurementSystems.Describe(_viewState.Conversion.Value)}");
+                texts.Add($"{Strings.Converted} {GroupKindExtensions.GetTitle(_viewState.Kind.Value)}");
             }
 
             ScaleText.Text = texts.Count > 0 ? String.Join(Environment.NewLine, texts) : Strings.NotScaled;
@@ -349,8 +344,8 @@ namespace Paprika.Windows.Recipes
 
         private void LoadIngredientsWebView()
         {
-            var ingredientsHtml = RecipeHtml.Render(Recipe, true, _viewState.Conversion, _photos);
-            _ingredientsWebView.Render(ingredientsHtml, PhotoPath);
+            var ingredientsHtml = RecipeExporter.BuildRecipeBody(Recipe, true, _viewState.Kind, _photos, Stores.Settings.GetSettingValue(Recipe.Uid));
+            _ingredientsWebView.LoadPage(ingredientsHtml, PhotoPath);
         }
 
         /// <summary>
@@ -359,8 +354,8 @@ namespace Paprika.Windows.Recipes
         /// </summary>
         private async void LoadDirectionsWebView()
         {
-            var directionsHtml = RecipeHtml.Render(Recipe, true, false, _photos);
-            _directionsWebView.Render(directionsHtml, PhotoPath);
+            var directionsHtml = RecipeExporter.BuildDetailsSection(Recipe, true, false, _photos);
+            _directionsWebView.LoadPage(directionsHtml, PhotoPath);
 
             var recipe = Recipe;
             var fullDirectionsHtml = await Task.Run(() => BuildFullDirectionsHtml());
@@ -370,7 +365,7 @@ namespace Paprika.Windows.Recipes
             // prevents showing a previous recipe's directions.
             if (fullDirectionsHtml != directionsHtml && _directionsWebView != null && ReferenceEquals(recipe, Recipe))
             {
-                _directionsWebView.Render(fullDirectionsHtml, PhotoPath);
+                _directionsWebView.LoadPage(fullDirectionsHtml, PhotoPath);
             }
         }
 
@@ -380,16 +375,16 @@ namespace Paprika.Windows.Recipes
         /// </summary>
         private string BuildFullDirectionsHtml()
         {
-            return RecipeHtml.Render(Recipe, true, true, _photos);
+            return RecipeExporter.BuildDetailsSection(Recipe, true, true, _photos);
         }
 
         private void LoadPhotosFromList(bool updated = false)
         {
-            _photos = Database.Photos.ForRecipe(Recipe.uid).ToList();
-            var image = Images.Instance.FirstImage(Recipe, false);
+            _photos = Stores.PhotoMapper.GetItemsByName(Recipe.Uid).ToList();
+            var image = ImageService.Instance.LoadSourceBitmap(Recipe, false);
 
-            _ingredientsWebView.Photos = _photos;
-            _directionsWebView.Photos = _photos;
+            _ingredientsWebView.FormFields = _photos;
+            _directionsWebView.FormFields = _photos;
 
             RecipeImage.Source = image;
             RecipeImage.Visibility = image != null ? Visibility.Visible : Visibility.Collapsed;
@@ -404,8 +399,8 @@ namespace Paprika.Windows.Recipes
             // new list anyway.
             if (updated)
             {
-                _ingredientsWebView.PhotoUpdate();
-                _directionsWebView.PhotoUpdate();
+                _ingredientsWebView.ApplyFormFields();
+                _directionsWebView.ApplyFormFields();
             }
         }
 
@@ -415,7 +410,9 @@ namespace Paprika.Windows.Recipes
             RecipePhotoCountGrid.Visibility = _photos.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private string PhotoPath => Recipe == null ? null : Images.Instance.PhotoPath(Recipe);
+        private RecipeEditHost ParentHost => this.ParentOfType<RecipeEditHost>();
+
+        private string PhotoPath => Recipe == null ? null : ImageService.Instance.BuildSourcePath(Recipe);
 
         private void UpdateSelections()
         {
@@ -423,8 +420,8 @@ namespace Paprika.Windows.Recipes
             // Unpinned recipes always open with nothing selected.
             if (Recipe.IsPinned)
             {
-                _ingredientsWebView.SelectedIngredients = Recipe.selected_ingredients;
-                _directionsWebView.SelectedDirection = Recipe.selected_direction;
+                _ingredientsWebView.SelectedIngredients = Recipe.SelectedIngredients;
+                _directionsWebView.SelectedDirection = Recipe.SelectedDirection;
             }
             else
             {
@@ -438,8 +435,8 @@ namespace Paprika.Windows.Recipes
             var dialog = new IngredientScaleDialog();
             dialog.Owner = Window.GetWindow(this);
             dialog.Scale = Recipe.Scale;
-            dialog.Conversion = _viewState.Conversion;
-            ChildWindow = dialog;
+            dialog.Conversion = _viewState.Kind;
+            ModalWindow = dialog;
             bool? result = dialog.ShowDialog();
 
             if (result == true)
@@ -451,13 +448,13 @@ namespace Paprika.Windows.Recipes
                     ScaleIngredientsRecipe(dialog.Scale);
                 }
 
-                if (_viewState.Conversion != dialog.Conversion)
+                if (_viewState.Kind != dialog.Conversion)
                 {
                     ConvertIngredients(dialog.Conversion);
                 }
             }
 
-            ChildWindow = null;
+            ModalWindow = null;
         }
 
         public void WebViewLoaded(RecipeWebView webView)
@@ -469,91 +466,96 @@ namespace Paprika.Windows.Recipes
             }
         }
 
+        public void WebViewFailed(RecipeWebView webView, string message)
+        {
+            global::Recipes.TraceLog.LogError(message);
+        }
+
         public void SelectedIngredientsChanged(string newIngredients)
         {
-            Recipe.selected_ingredients = newIngredients;
-            Database.Recipes.SaveSelectedIngredients(Recipe);
+            Recipe.SelectedIngredients = newIngredients;
+            Stores.MealGroupService.SetRecipeRating(Recipe);
         }
 
         public void SelectedDirectionChanged(int newDirection)
         {
             // A negative index means no direction is selected and is stored as null.
-            Recipe.selected_direction = newDirection >= 0 ? newDirection.ToString() : null;
-            Database.Recipes.SaveSelectedDirection(Recipe);
+            Recipe.SelectedDirection = newDirection >= 0 ? newDirection.ToString() : null;
+            Stores.MealGroupService.SetRecipeNotes(Recipe);
         }
 
         public async void ImageClicked(string uid)
         {
-            var photo = _photos.Find(p => p.uid == uid);
+            var photo = _photos.Find(p => p.Uid == uid);
 
             // A downloaded photo opens straight away. Otherwise downloading needs a signed-in
             // account, and some photos ask for confirmation first.
             if (photo.IsDownloaded)
             {
-                Navigator.Open(photo);
+                ParentHost.ShowLoadingPanel(photo);
                 return;
             }
 
-            if (!Account.Current.IsSignedIn)
+            if (!SessionState.AppSettings.IsDebug)
             {
-                MessageDialogs.Show(Strings.SignInToDownloadPhotos, Strings.DownloadPhoto, null);
+                MessageDialogs.ShowSimpleAlert(Strings.SignInToDownloadPhotos, Strings.DownloadPhoto, null);
                 return;
             }
 
-            if (photo.RequiresConfirmation)
+            if (photo.IsDownloadErrored)
             {
-                var confirmed = await ShowMessage(photo.DownloadPrompt ?? "Download this photo?", Strings.DownloadPhoto, Strings.Download, Strings.Cancel);
+                var confirmed = await this.ConfirmAsync(photo.DownloadError ?? "Download this photo?", Strings.DownloadPhoto, Strings.Download, Strings.Cancel);
 
                 if (confirmed)
                 {
-                    Images.Instance.Download(photo, true);
+                    ImageService.Instance.QueueForDownload(photo, true);
                 }
 
                 return;
             }
 
-            Images.Instance.Download(photo, true);
+            ImageService.Instance.QueueForDownload(photo, true);
         }
 
         private void Action_BrowserLink_Clicked(object sender, RoutedEventArgs e)
         {
-            MessageHub.Default.Send(new OpenUrlMessage(OpenTarget.Browser, Recipe.SourceUrl, false, false));
+            UrlLauncher.OpenLink(Recipe.SourceUrl);
         }
 
         public void TimerClicked(string time, double x, double y)
         {
             var dialog = new TimerDialog();
 
-            dialog.Subject = Recipe.DisplayName;
-            dialog.TimeSeconds = Convert.ToDouble(time);
+            dialog.TimerName = Recipe.DisplayName;
+            dialog.Time = Convert.ToDouble(time);
             dialog.Owner = Window.GetWindow(this);
-            ChildWindow = dialog;
+            ModalWindow = dialog;
             dialog.ShowDialog();
-            ChildWindow = null;
+            ModalWindow = null;
         }
 
         public void LinkClicked(string browserUrl)
         {
-            MessageHub.Default.Send(new OpenUrlMessage(OpenTarget.Browser, browserUrl, false, false));
+            UrlLauncher.OpenLink(browserUrl);
         }
 
         public void RecipeLinkClicked(string recipeLink)
         {
             // The "#" characters are stripped before the uid is extracted. A link without a uid
             // does nothing.
-            var recipeUid = recipeLink.Replace("#", "").RecipeLinkUid();
+            var recipeUid = StringExtensions.UrlDecode(recipeLink.Replace("#", "").Replace(ResourceStrings.Lookup(74116), ""));
 
             if (String.IsNullOrEmpty(recipeUid))
             {
                 return;
             }
 
-            var recipeLinkRecipeId = Database.Recipes.IdForUid(recipeUid);
-            var recipe = recipeLinkRecipeId.HasValue ? Database.Recipes.LoadOne(recipeLinkRecipeId.Value, null) : null;
+            var recipeLinkRecipeId = Stores.MealGroupService.GetRecipeByUid(recipeUid)?.Id;
+            var recipe = recipeLinkRecipeId.HasValue ? Stores.MealGroupService.GetById(recipeLinkRecipeId.Value) : null;
 
             if (recipe != null && !recipe.InTrash)
             {
-                Navigator.Open(recipe);
+                ParentHost.ApplyRecipeAsync(recipe);
                 return;
             }
 
@@ -579,12 +581,12 @@ namespace Paprika.Windows.Recipes
         /// </summary>
         private void Action_Recipe_Updated(Recipe old, Recipe updated)
         {
-            if (updated.IsPartial)
+            if (updated.IsDerived)
             {
-                updated = Database.Recipes.LoadOne(updated.id, null);
+                updated = Stores.MealGroupService.GetById(updated.Id);
             }
 
-            if (updated.status == ModelStatus.Deleted)
+            if (updated.Status == ResourceStrings.Lookup(73991))
             {
                 return;
             }
@@ -597,7 +599,7 @@ namespace Paprika.Windows.Recipes
             // The new recipe is stored before re-rendering because every Load method reads Recipe.
             _recipe = updated;
 
-            if (old.Favorite != updated.Favorite)
+            if (old.OnFavorites != updated.OnFavorites)
             {
                 LoadFavoritesState();
             }
@@ -623,7 +625,7 @@ namespace Paprika.Windows.Recipes
 
         private void ScaleIngredientsRecipe(string newScale)
         {
-            var scale = Fraction.Parse(newScale);
+            var scale = Fraction.ParseWithParser(newScale);
 
             // An unparsable or zero scale resets to 1, so ingredients never render multiplied by
             // zero. The scale is stored as "numerator/denominator", for example 3/2 for one and a
@@ -634,25 +636,25 @@ namespace Paprika.Windows.Recipes
             }
 
             Recipe.Scale = $"{scale.Numerator}/{scale.Denominator}";
-            Database.Recipes.SaveScale(Recipe);
+            Stores.MealGroupService.SetRecipeHash(Recipe);
             LoadScaleText();
             LoadIngredientsWebView();
             LoadRecipeText();
             // The update message reaches this view too; since Scale already matches,
             // Action_Recipe_Updated only refreshes the text.
-            MessageHub.Default.Send(new ModelMessage(Recipe, ModelMessageType.Update, true), typeof(Recipe));
+            MessageBus.Instance.Publish(new ItemAssignment(Recipe, ListKind.Custom, true), typeof(Recipe));
         }
 
-        public void ConvertIngredients(MeasurementSystem? conversion)
+        public void ConvertIngredients(ImportMode? conversion)
         {
             // Converting again to the same system is a no-op, so the ingredients are not
             // re-rendered.
-            if (_viewState.Conversion == conversion)
+            if (_viewState.Kind == conversion)
             {
                 return;
             }
 
-            _viewState.Conversion = conversion;
+            _viewState.Kind = conversion;
             LoadScaleText();
             LoadIngredientsWebView();
         }
@@ -661,7 +663,7 @@ namespace Paprika.Windows.Recipes
         {
             // Header sizes are offsets from the user's base size. For example, with a base of 14
             // the title is 17, the detail lines 12 and the ingredients header 15.
-            var size = (float)FontSizeHelper.ConvertFontSizeToNumber(FontSizeHelper.Parse(ViewSettings.FontSize));
+            var size = (float)FontFamilyExtensions.GetLineHeight(FontFamilyExtensions.FromName(AppSettings2.FontSize2));
 
             NameText.FontSize = size + 3f;
             CategoriesText.FontSize = size - 2f;
@@ -680,12 +682,12 @@ namespace Paprika.Windows.Recipes
             // Messaging is unregistered before navigating away so that the view stops reacting
             // even if the unload comes later.
             CleanUpMessaging();
-            Navigator.Back();
+            ParentHost.HideDetailView();
         }
 
         private void Action_Edit_Button_Click(object sender, RoutedEventArgs e)
         {
-            Navigator.Open(new EditRecipeRequest(Recipe), false);
+            ParentHost.ShowRecipeEditPanel(new RecipeEditor(Recipe), false);
         }
 
         private void Action_Image_Click(object sender, MouseButtonEventArgs e)
@@ -695,18 +697,18 @@ namespace Paprika.Windows.Recipes
             if (_photos.Count > 0)
             {
                 Photo photo = null;
-                var photoName = Recipe.Photo;
+                var photoName = Recipe.PhotoLarge;
 
                 if (photoName != null)
                 {
-                    photo = _photos.Find(p => p.Filename == photoName);
+                    photo = _photos.Find(p => p.FileName == photoName);
                 }
 
-                Navigator.Open(photo);
+                ParentHost.ShowLoadingPanel(photo);
                 return;
             }
 
-            var imageUri = UrlHelper.ToUri(Recipe.ImageUrl);
+            var imageUri = AlbumViewModel.ParseUri(Recipe.ImageUrl);
 
             if (imageUri != null)
             {
@@ -721,31 +723,31 @@ namespace Paprika.Windows.Recipes
                 Recipes = new List<Recipe> { Recipe },
                 Owner = Window.GetWindow(this)
             };
-            ChildWindow = dialog;
+            ModalWindow = dialog;
 
             dialog.ShowDialog();
-            ChildWindow = null;
+            ModalWindow = null;
         }
 
         private void Action_Meal_Button_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new EditMealDialog(Meal.Kind.Recipe);
+            var dialog = new EditMealDialog(Meal.Type.Recipe);
             dialog.Recipe = Recipe;
             dialog.Owner = Window.GetWindow(this);
-            ChildWindow = dialog;
+            ModalWindow = dialog;
             dialog.ShowDialog();
-            ChildWindow = null;
+            ModalWindow = null;
         }
 
         private void Action_Favorite_Button_Click(object sender, RoutedEventArgs e)
         {
-            Recipe.Favorite = !Recipe.Favorite;
+            Recipe.OnFavorites = !Recipe.OnFavorites;
 
-            Database.Recipes.SaveFavorite(Recipe);
+            Stores.MealGroupService.SetRecipeMadeIt(Recipe);
 
             LoadFavoritesState();
 
-            MessageHub.Default.Send(new ModelMessage(Recipe, ModelMessageType.Update, true), typeof(Recipe));
+            MessageBus.Instance.Publish(new ItemAssignment(Recipe, ListKind.Custom, true), typeof(Recipe));
         }
 
         private void Action_PrintMenuItem_Click(object sender, RoutedEventArgs e)
@@ -755,7 +757,7 @@ namespace Paprika.Windows.Recipes
 
         private void Action_ShareMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            RecipeActionGuard.Run(new List<Recipe> { Recipe }, ShareByEmail, Window.GetWindow(this));
+            PhotoImporter.RunImport(new List<Recipe> { Recipe }, ShareByEmail, Window.GetWindow(this));
         }
 
         private void Action_TrashMenuItem_Click(object sender, RoutedEventArgs e)
@@ -763,31 +765,31 @@ namespace Paprika.Windows.Recipes
             // Trashing sends a Delete message rather than an Update, so this view's own update
             // handler does not react to it.
             Recipe.InTrash = true;
-            Database.Recipes.SaveTrash(Recipe);
-            MessageHub.Default.Send(new ModelMessage(Recipe, ModelMessageType.Delete, true), typeof(Recipe));
+            Stores.MealGroupService.SetRecipeRead(Recipe);
+            MessageBus.Instance.Publish(new ItemAssignment(Recipe, ListKind.Pantry, true), typeof(Recipe));
         }
 
         private void Action_ExportMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            RecipeActionGuard.Run(new List<Recipe> { Recipe }, ShowExportDialog, Window.GetWindow(this));
+            PhotoImporter.RunImport(new List<Recipe> { Recipe }, ShowExportDialog, Window.GetWindow(this));
         }
 
         private void Action_PinMenuItem_Click(object sender, RoutedEventArgs e)
         {
             if (Recipe.IsPinned)
             {
-                PinnedRecipes.Instance.Unpin(Recipe);
+                PinManager.Instance.Unpin(Recipe);
                 return;
             }
 
             // A pin always starts from an empty view state, so the current conversion is not
             // carried over.
-            PinnedRecipes.Instance.Pin(Recipe, new RecipeViewState());
+            PinManager.Instance.Pin(Recipe, new PinInfo());
         }
 
         private void Action_DuplicateMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            RecipeActionGuard.Run(new List<Recipe> { Recipe }, DuplicateRecipe, Window.GetWindow(this));
+            PhotoImporter.RunImport(new List<Recipe> { Recipe }, DuplicateRecipe, Window.GetWindow(this));
         }
 
         private void Action_ContextMenu_Opened(object sender, RoutedEventArgs e)
@@ -795,7 +797,7 @@ namespace Paprika.Windows.Recipes
             PinContextMenuItem.Header = Recipe.IsPinned ? Strings.UnpinRecipe : Strings.PinRecipe;
         }
 
-        private void Action_Message_FontSizeChanged(SettingChangedMessage message)
+        private void Action_Message_FontSizeChanged(KeyHolder message)
         {
             LoadIngredientsWebView();
             LoadDirectionsWebView();
@@ -817,12 +819,12 @@ namespace Paprika.Windows.Recipes
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 var dialog = new PrintRecipeDialog();
-                dialog.Conversion = _viewState.Conversion;
+                dialog.Conversion = _viewState.Kind;
                 dialog.Recipes = new List<Recipe> { Recipe };
                 dialog.Owner = Window.GetWindow(this);
-                ChildWindow = dialog;
+                ModalWindow = dialog;
                 dialog.ShowDialog();
-                ChildWindow = null;
+                ModalWindow = null;
             }));
         }
 
@@ -838,18 +840,18 @@ namespace Paprika.Windows.Recipes
             try
             {
                 var subject = Recipe.DisplayName;
-                var options = new HtmlOptions();
-                options.Layout = HtmlLayout.Email;
-                options.FontSize = Paprika.Shared.Utils.FontSize.Medium;
-                options.PageMargins = 0.10m;
-                var html = RecipeHtml.Render(new long[] { Recipe.id }, options);
-                var attachment = new RecipeAttachment(Recipe);
-                Dispatcher.BeginInvoke(new Action(() => RecipeMailer.Send(subject, html, attachment)));
+                var options = new AppSettings();
+                options.Alignment = ShareMethod.Email;
+                options.Font = MealSlot.Dinner;
+                options.Spacing = 0.10m;
+                var html = RecipeExporter.RenderRecipeList(new long[] { Recipe.Id }, options);
+                var attachment = new RecipeExport(Recipe);
+                Dispatcher.BeginInvoke(new Action(() => MailSender.Send(subject, html, attachment)));
             }
             catch (Exception ex)
             {
                 global::Recipes.TraceLog.LogError(ex.Message);
-                Dispatcher.BeginInvoke(new Action(() => ShowMessage(ex.Message, null)));
+                Dispatcher.BeginInvoke(new Action(() => this.ShowMessage(ex.Message, null)));
             }
         }
 
@@ -859,14 +861,14 @@ namespace Paprika.Windows.Recipes
             dialog.Owner = Window.GetWindow(this);
             dialog.ExportType = ExportType.Selected;
             dialog.Recipes = new List<Recipe> { Recipe };
-            ChildWindow = dialog;
+            ModalWindow = dialog;
             dialog.ShowDialog();
-            ChildWindow = null;
+            ModalWindow = null;
         }
 
         private void DuplicateRecipe()
         {
-            Navigator.Open(EditRecipeRequest.Duplicate(Recipe), false);
+            ParentHost.ShowRecipeEditPanel(RecipeEditor.CreateCopy(Recipe), false);
         }
     }
 }

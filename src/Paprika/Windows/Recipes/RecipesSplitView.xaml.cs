@@ -1,23 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using Microsoft.AppCenter.Crashes;
-using Paprika.Recipe;
-using Paprika.Windows.Browse;
 using Paprika.Windows.Base;
-using Paprika.Windows.Categories;
-using Paprika.Windows.Options;
-using Telerik.Windows.Controls;
-using Paprika.Mail;
-using Paprika.Repository;
-using Paprika.Windows.Mail;
-using Paprika.Entity;
-using Telerik.Windows;
-using Paprika.Windows.MealPlanning;
-using Paprika.Print;
-using Paprika.Microsoft.OneDrive;
-using Paprika.RecipeEntity;
+using Recipes;
 
 namespace Paprika.Windows.Recipes
 {
@@ -50,10 +34,10 @@ namespace Paprika.Windows.Recipes
          // Choosing a category in the tree calls RecipesView.CategorySelected, which is how the
          // list gets filtered. This is wired in Loaded, where both named child views from the XAML
          // already exist.
-         CategoriesView.CategoryTreeView.CategorySelectedEvent += RecipesView.CategorySelected;
+         CategoriesView.CategoryTreeView.CategorySelected += RecipesView.CategorySelected;
          // Restores the SplitView layout saved by WindowClosing under this key.
-         Config.PaprikaWindowState.WindowState(
-            Config.Key.RecipesSplitViewState,
+         LayoutStateManager.Instance.RestoreColumnWidths(
+            LayoutStateManager.Key.RecipesSplitViewState,
             SplitView);
       }
 
@@ -71,8 +55,8 @@ namespace Paprika.Windows.Recipes
             e);
          // Saves under the same key that ControlLoaded reads, so the layout restored on the next
          // open is the one left here; the two keys must stay identical.
-         Config.PaprikaWindowState.WindowSize(
-            Config.Key.RecipesSplitViewState,
+         LayoutStateManager.Instance.SaveColumnWidths(
+            LayoutStateManager.Key.RecipesSplitViewState,
             SplitView);
       }
    }

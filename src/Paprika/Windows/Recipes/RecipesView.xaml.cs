@@ -8,19 +8,15 @@ using System.Windows.Controls;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.DragDrop;
-using Paprika.Recipe;
-using Paprika.Shared;
 using Paprika.Shared.Database.Queries;
-using Paprika.Shared.Extensions;
 using Paprika.Shared.Models;
-using Paprika.Shared.Settings;
 using Paprika.Windows.Base;
 using Paprika.Windows.Billing;
 using Paprika.Windows.Categories;
 using Paprika.Windows.Dialogs;
-using Paprika.Windows.Emailing;
 using Paprika.Windows.Groceries;
 using Paprika.Windows.Meals;
+using Recipes;
 using Strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Recipes
@@ -32,7 +28,7 @@ namespace Paprika.Windows.Recipes
 		/// <summary>
 		/// True only when the active category filter is the trash filter.
 		/// </summary>
-		private bool IsTrashCategory => Query.Filter.Category is CategoryFilter categoryFilter && categoryFilter == CategoryFilter.Trash;
+		private bool IsTrashCategory => viewModel.QuerySettings.SingleValue is RecipeFilter2 categoryFilter && categoryFilter == RecipeFilter2.Favorite;
 
 		public RecipesView()
 		{
@@ -42,7 +38,7 @@ namespace Paprika.Windows.Recipes
 		protected override void ControlLoaded(object sender, RoutedEventArgs e)
 		{
 			SearchBox = RecipesSearchBox;
-			ListBox = RecipesListBox;
+			RecipeListBox = RecipesListBox;
 			EmptyView = RecipesEmptyView;
 
 			MenuContext = new RadContextMenu();
@@ -57,7 +53,7 @@ namespace Paprika.Windows.Recipes
 
 			base.ControlLoaded(sender, e);
 
-			EmptyView.BorderButtonClicked += EmptyViewButtonClicked;
+			EmptyView.ButtonClicked += EmptyViewButtonClicked;
 
 			SetEmptyViewCaptions();
 
@@ -67,7 +63,7 @@ namespace Paprika.Windows.Recipes
 
 			// The saved setting is an int cast straight to the enum; a stored value outside the
 			// enum leaves every view hidden and makes the radio button index throw.
-			var savedMode = (RecipesViewMode)DeviceSettings.RecipesViewMode;
+			var savedMode = (RecipesViewMode)AppSettings2.RecipesView2;
 
 			if (CurrentViewMode != savedMode)
 			{
@@ -83,10 +79,19 @@ namespace Paprika.Windows.Recipes
 			RecipesGridView.GridView.Deleting += OnGridViewDeleting;
 		}
 
+		/// <summary>
+		/// The grid reads the trash state from the view model, so it is set with each category.
+		/// </summary>
+		public override void CategorySelected(object sender, object item)
+		{
+			base.CategorySelected(sender, item);
+			viewModel.IsTrashCategory = IsTrashCategory;
+		}
+
 		protected override void OnDragInitialize(object sender, DragInitializeEventArgs e)
 		{
 			var selecteds = GetSelectedRecipes();
-			AddDraggedData(selecteds, e);
+			InitializeDrag(selecteds, e);
 		}
 
 		private void OnViewModeChecked(object sender, RoutedEventArgs e)
@@ -101,7 +106,7 @@ namespace Paprika.Windows.Recipes
 			CurrentViewMode = requestedMode;
 			ToggleViewMode();
 
-			DeviceSettings.RecipesViewMode = (int)CurrentViewMode;
+			AppSettings2.RecipesView2 = (int)CurrentViewMode;
 		}
 
 		private void ToggleViewMode()
@@ -119,19 +124,19 @@ namespace Paprika.Windows.Recipes
 			EmptyView.Title = Strings.NoRecipes;
 			// Captions depend on search mode, so they are refreshed whenever search starts or is
 			// cancelled.
-			EmptyView.Description = Query.Filter.SearchMode ? Strings.NoRecipesFoundDescription : Strings.GetStartedByAddingRecipe;
-			EmptyView.BorderButtonText = Query.Filter.SearchMode ? Strings.CancelSearch : Strings.AddRecipe;
+			EmptyView.Description = viewModel.QuerySettings.UseSearchCookbooks ? Strings.NoRecipesFoundDescription : Strings.GetStartedByAddingRecipe;
+			EmptyView.ButtonTitle = viewModel.QuerySettings.UseSearchCookbooks ? Strings.CancelSearch : Strings.AddRecipe;
 		}
 
 		private void EmptyViewButtonClicked()
 		{
-			if (Query.Filter.SearchMode)
+			if (viewModel.QuerySettings.UseSearchCookbooks)
 			{
 				CancelSearch();
 				return;
 			}
 
-			global::Recipes.MessageBus.Instance.Publish(new NavigateToPane(Panes.Browser, null, false, false));
+			MessageBus.Instance.Publish(new DownloadItem(ImageQuality.Medium, null, false, false, false, null));
 		}
 
 		private void OnRecipeClicked(object sender, RoutedEventArgs e)
@@ -141,28 +146,28 @@ namespace Paprika.Windows.Recipes
 
 			if (isTrash)
 			{
-				Alert(Strings.RecipesInTrashCannotBeOpened);
+				this.ShowMessage(Strings.RecipesInTrashCannotBeOpened);
 				return;
 			}
 
 			var mode = CurrentViewMode;
 			// The Grid view is not checked here; in Grid mode the list box's selection is read.
 			var selectedItem = mode == RecipesViewMode.Images ? RecipesImagesListBox.SelectedItem : RecipesListBox.SelectedItem;
-			var recipe = selectedItem as Shared.Models.Recipe;
+			var recipe = selectedItem as Recipe4;
 
 			if (recipe == null)
 			{
 				return;
 			}
 
-			Navigator.ShowRecipe(recipe);
+			ParentHost.ApplyRecipeAsync(recipe);
 		}
 
 		private void OnAddClicked(object sender, RoutedEventArgs e)
 		{
 			// Adding recipes requires a license; otherwise the purchase dialog is shown without
 			// blocking.
-			if (!PurchaseManager.Instance.IsLicensed())
+			if (!SubscriptionManager.Instance.CanAct())
 			{
 				var dialog = new PurchaseDialog(false, true) { Owner = Window.GetWindow(this) };
 
@@ -171,7 +176,7 @@ namespace Paprika.Windows.Recipes
 				return;
 			}
 
-			Navigator.ShowRecipe((RecipeDraft)null, false);
+			ParentHost.ShowRecipeEditPanel(null, false);
 		}
 
 		protected override void StartSearch()
@@ -195,7 +200,7 @@ namespace Paprika.Windows.Recipes
 
 		private void OnSearchCategoryClicked(object sender, RoutedEventArgs e)
 		{
-			var dialog = new EditCategoriesDialog(CategoryKind.Recipes) { Categories = Query.Filter.Categories, Owner = Window.GetWindow(this) };
+			var dialog = new EditCategoriesDialog(Priority.Medium) { SelectedCategories = viewModel.QuerySettings.MultiValue, Owner = Window.GetWindow(this) };
 			var ok = dialog.ShowDialog();
 
 			if (ok != true)
@@ -203,7 +208,7 @@ namespace Paprika.Windows.Recipes
 				return;
 			}
 
-			Query.Filter.Categories = dialog.Categories;
+			viewModel.QuerySettings.MultiValue = dialog.SelectedCategories;
 
 			AddRemoveSearchContext();
 			Fetch();
@@ -211,8 +216,8 @@ namespace Paprika.Windows.Recipes
 
 		private void OnCategoryMenuOpened(object sender, RoutedEventArgs e)
 		{
-			(SearchCategoryMenu.Items[0] as RadMenuItem).IsChecked = Query.Filter.CategoryAnd;
-			(SearchCategoryMenu.Items[1] as RadMenuItem).IsChecked = !Query.Filter.CategoryAnd;
+			(SearchCategoryMenu.Items[0] as RadMenuItem).IsChecked = viewModel.QuerySettings.MatchAllCategories;
+			(SearchCategoryMenu.Items[1] as RadMenuItem).IsChecked = !viewModel.QuerySettings.MatchAllCategories;
 		}
 
 		private void OnCategoryMenuItemClick(object sender, RadRoutedEventArgs e)
@@ -221,7 +226,7 @@ namespace Paprika.Windows.Recipes
 
 			// The first menu item means "all categories" (AND); any other item selects "any
 			// category".
-			Query.Filter.CategoryAnd = ReferenceEquals(menuItem, SearchCategoryMenu.Items[0] as RadMenuItem);
+			viewModel.QuerySettings.MatchAllCategories = ReferenceEquals(menuItem, SearchCategoryMenu.Items[0] as RadMenuItem);
 
 			AddRemoveSearchContext();
 			Fetch();
@@ -232,8 +237,8 @@ namespace Paprika.Windows.Recipes
 			for (var i = 0; i < SearchContextMenu.Items.Count; i++)
 			{
 				var menuItem = (RadMenuItem)SearchContextMenu.Items[i];
-				var searchContext = (RecipeSearchContext)menuItem.Tag;
-				var isChecked = Query.Filter.SearchContext.Contains(searchContext);
+				var searchContext = (ShoppingField)(RecipeSearchContext)menuItem.Tag;
+				var isChecked = viewModel.QuerySettings.SearchFields.Contains(searchContext);
 
 				menuItem.IsChecked = isChecked;
 			}
@@ -242,47 +247,47 @@ namespace Paprika.Windows.Recipes
 		private void OnSearchContextMenuItemClick(object sender, RadRoutedEventArgs e)
 		{
 			var item = (RadMenuItem)e.OriginalSource;
-			var searchContext = (RecipeSearchContext)item.Tag;
-			var hasContext = Query.Filter.SearchContext.Contains(searchContext);
+			var searchContext = (ShoppingField)(RecipeSearchContext)item.Tag;
+			var hasContext = viewModel.QuerySettings.SearchFields.Contains(searchContext);
 
 			if (hasContext)
 			{
-				Query.Filter.SearchContext.Remove(searchContext);
+				viewModel.QuerySettings.SearchFields.Remove(searchContext);
 			}
 			else
 			{
-				Query.Filter.SearchContext.Add(searchContext);
+				viewModel.QuerySettings.SearchFields.Add(searchContext);
 			}
 
 			AddRemoveSearchContext();
 			Fetch();
 
 			// The chosen search fields are saved as enum names so they persist across sessions.
-			DeviceSettings.RecipesSearchContext = Query.Filter.SearchContext.Select(context => context.ToString()).ToList();
+			AppSettings2.RecipeSearchContext2 = viewModel.QuerySettings.SearchFields.Select(context => context.GetName()).ToList();
 		}
 
 		private void AddRemoveSearchContext()
 		{
 			var texts = new List<string>();
 
-			foreach (var context in RecipeSearchContexts.All)
+			foreach (var context in ColumnSelection.AllColumns)
 			{
-				if (!Query.Filter.SearchContext.Contains(context))
+				if (!viewModel.QuerySettings.SearchFields.Contains(context))
 				{
 					continue;
 				}
 
-				texts.Add(context.AsString());
+				texts.Add(context.GetTitle());
 			}
 
 			SearchContextsText.Text = string.Join(", ", texts);
-			SearchCategoryText.Text = Query.Filter.Categories.AsString();
-			SearchCategoryMatchButton.Content = Query.Filter.CategoryAnd ? Strings.AllCategories : Strings.AnyCategory;
+			SearchCategoryText.Text = RecipeCategory.GetTitle(viewModel.QuerySettings.MultiValue);
+			SearchCategoryMatchButton.Content = viewModel.QuerySettings.MatchAllCategories ? Strings.AllCategories : Strings.AnyCategory;
 		}
 
 		private async void OnEmptyTrashClicked(object sender, RoutedEventArgs e)
 		{
-			var delete = await Confirm(Strings.EmptyTrashMessage, Strings.EmptyTrash);
+			var delete = await this.ConfirmAsync(Strings.EmptyTrashMessage, Strings.EmptyTrash);
 
 			if (!delete)
 			{
@@ -291,13 +296,13 @@ namespace Paprika.Windows.Recipes
 
 			// All recipes of the current query are read on the UI thread; the loop then skips
 			// those not marked deleted.
-			var recipes = Query.Collection.GetAll();
+			var recipes = viewModel.Collection.Flatten();
 
 			await Task.Run(() =>
 						   {
-								foreach (Shared.Models.Recipe recipe in recipes)
+								foreach (Recipe4 recipe in recipes)
 								{
-									if (!recipe.IsDeleted)
+									if (!recipe.InTrash)
 									{
 										continue;
 									}
@@ -306,7 +311,7 @@ namespace Paprika.Windows.Recipes
 									// lists drop the recipe.
 									recipe.DeleteEntity();
 
-									global::Recipes.MessageBus.Instance.Publish(new DatabaseChange(recipe, Operation.Delete, true), typeof(Shared.Models.Recipe));
+									MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Pantry, true), typeof(Recipe4));
 								}
 						   });
 		}
@@ -317,7 +322,7 @@ namespace Paprika.Windows.Recipes
 			{
 				var menuItem = (RadMenuItem)SortMenu.Items[i];
 				var sortOrder = (RecipeSortOrder)menuItem.Tag;
-				var isChecked = Query.Filter.SortOrder == sortOrder;
+				var isChecked = viewModel.QuerySettings.SortField == (RecipeSortKey)sortOrder;
 
 				menuItem.IsChecked = isChecked;
 			}
@@ -327,9 +332,9 @@ namespace Paprika.Windows.Recipes
 		{
 			var item = (RadMenuItem)sender;
 
-			Query.Filter.SortOrder = (RecipeSortOrder)item.Tag;
-			// The sort order is saved as its int value and read back in RestoreQuerySettings.
-			DeviceSettings.RecipesSortOrder = (int)Query.Filter.SortOrder;
+			viewModel.QuerySettings.Sort = new SortOrder2((RecipeSortKey)(RecipeSortOrder)item.Tag);
+			// The sort order is saved encoded and read back in RestoreQuerySettings.
+			AppSettings2.RecipeSortOrder2 = (int)viewModel.QuerySettings.Sort.Encoded;
 
 			Fetch();
 		}
@@ -337,7 +342,7 @@ namespace Paprika.Windows.Recipes
 		private void OnContextMenuOpened(object sender, RoutedEventArgs e)
 		{
 			var grid = RecipesGridView.GridView;
-			grid.PrepareForContextMenu();
+			grid.SelectClickedRow();
 
 			MenuContext.ClearItems();
 
@@ -354,7 +359,7 @@ namespace Paprika.Windows.Recipes
 			// exported from this menu.
 			if (IsTrashCategory)
 			{
-				MenuContext.AddItem(Strings.RestoreSelected, MenuContext_RestoreArchived);
+				MenuContext.AddMenuItem(Strings.RestoreSelected, MenuContext_RestoreArchived);
 
 				return;
 			}
@@ -362,7 +367,7 @@ namespace Paprika.Windows.Recipes
 			//Open
 			if (items.Count == 1)
 			{
-				MenuContext.AddItem(Strings.OpenRecipe, MenuContext_Open);
+				MenuContext.AddMenuItem(Strings.OpenRecipe, MenuContext_Open);
 
 				MenuContext.AddSeparator();
 			}
@@ -370,57 +375,57 @@ namespace Paprika.Windows.Recipes
 			//Edit
 			if (items.Count == 1)
 			{
-				MenuContext.AddItem(Strings.Edit, MenuContext_Edit);
+				MenuContext.AddMenuItem(Strings.Edit, MenuContext_Edit);
 			}
 
 			//Print
-			MenuContext.AddItem(Strings.Print, MenuContext_Print);
+			MenuContext.AddMenuItem(Strings.Print, MenuContext_Print);
 
 			//Email
-			MenuContext.AddItem(Strings.Email, MenuContext_Email);
+			MenuContext.AddMenuItem(Strings.Email, MenuContext_Email);
 
 			if (items.Count == 1)
 			{
 				//Duplicate
-				MenuContext.AddItem(Strings.Duplicate, MenuContext_Duplicate);
+				MenuContext.AddMenuItem(Strings.Duplicate, MenuContext_Duplicate);
 			}
 
 			MenuContext.AddSeparator();
 
 			//Add to grocery list
-			MenuContext.AddItem(Strings.AddToGroceryList, MenuContext_AddToGroceryList);
+			MenuContext.AddMenuItem(Strings.AddToGroceryList, MenuContext_AddToGroceryList);
 
 			if (items.Count == 1)
 			{
 				//Plan as main meal
-				MenuContext.AddItem(Strings.PlanAsMainMeal, MenuContext_AddToMealPlan);
+				MenuContext.AddMenuItem(Strings.PlanAsMainMeal, MenuContext_AddToMealPlan);
 
 				//Mark as read/unread
 
-				var isRead = Database.Recipes.IsRead(recipe);
+				var isRead = Stores.MealGroupService.IsRecipeDeleted(recipe);
 
 				// The current read state travels in the item's tag; MenuContext_MarkRead stores
 				// its negation, so the item toggles.
-				MenuContext.AddItem(isRead ? Strings.MarkUnread : Strings.MarkRead, MenuContext_MarkRead, isRead);
+				MenuContext.AddMenuItem(isRead ? Strings.MarkUnread : Strings.MarkRead, MenuContext_MarkRead, isRead);
 
 				//Pin
-				var isPinned = PinManager.Instance.GetPin(recipe) != null;
+				var isPinned = PinManager.Instance.GetPinState(recipe) != null;
 
 				// The tag is true when a pin already exists, which MenuContext_Pin reads as a
 				// request to unpin.
-				MenuContext.AddItem(isPinned ? Strings.Unpin : Strings.PinRecipe, MenuContext_Pin, isPinned);
+				MenuContext.AddMenuItem(isPinned ? Strings.Unpin : Strings.PinRecipe, MenuContext_Pin, isPinned);
 			}
 
 			MenuContext.AddSeparator();
 
 			//Export
 
-			MenuContext.AddItem($"{Strings.Export}...", MenuContext_ExportRecipe);
+			MenuContext.AddMenuItem($"{Strings.Export}...", MenuContext_ExportRecipe);
 
 			MenuContext.AddSeparator();
 
 			//Delete
-			MenuContext.AddItem(Strings.Delete, MenuContext_Delete);
+			MenuContext.AddMenuItem(Strings.Delete, MenuContext_Delete);
 		}
 
 		private void MenuContext_Edit(object sender, RoutedEventArgs e)
@@ -430,7 +435,7 @@ namespace Paprika.Windows.Recipes
 				return;
 			}
 
-			Navigator.ShowRecipe(new RecipeDraft(selectedRecipe), false);
+			ParentHost.ShowRecipeEditPanel(new RecipeEditor(selectedRecipe), false);
 
 			ClearSelection();
 		}
@@ -444,11 +449,11 @@ namespace Paprika.Windows.Recipes
 				return;
 			}
 
-			ActionGuard.Run(new List<Shared.Models.Recipe> { recipe }, () =>
+			PhotoImporter.RunImport(new List<Recipe4> { recipe }, () =>
 			{
-				var duplicated = RecipeDraft.Duplicate(recipe);
+				var duplicated = RecipeEditor.CreateCopy(recipe);
 
-				Navigator.ShowRecipe(duplicated, false);
+				ParentHost.ShowRecipeEditPanel(duplicated, false);
 
 				ClearSelection();
 			}, Window.GetWindow(this));
@@ -458,7 +463,7 @@ namespace Paprika.Windows.Recipes
 		{
 			if (GetSelectedRecipe() is { } selectedRecipe)
 			{
-				Navigator.ShowRecipe(selectedRecipe);
+				ParentHost.ApplyRecipeAsync(selectedRecipe);
 			}
 
 			ClearSelection();
@@ -484,17 +489,17 @@ namespace Paprika.Windows.Recipes
 
 			// Tag true means the recipe was read, so this writes false; for example a read recipe
 			// becomes unread.
-			recipe.IsRead = !markRead;
-			Database.Recipes.SaveRecipe(recipe);
+			recipe.OnFavorites = !markRead;
+			Stores.MealGroupService.SetRecipeMadeIt(recipe);
 
 			// Partial recipes are reloaded in full before the change is broadcast, so listeners
 			// receive complete data.
-			if (recipe.IsPartial)
+			if (recipe.IsDerived)
 			{
-				recipe = Database.Recipes.GetRecipe(recipe.Id, null);
+				recipe = Stores.MealGroupService.GetById(recipe.Id);
 			}
 
-			global::Recipes.MessageBus.Instance.Publish(new DatabaseChange(recipe, Operation.Update, true), typeof(Shared.Models.Recipe));
+			MessageBus.Instance.Publish(new ItemAssignment(recipe, ListKind.Custom, true), typeof(Recipe4));
 		}
 
 		private void MenuContext_RestoreArchived(object sender, RoutedEventArgs e)
@@ -507,12 +512,12 @@ namespace Paprika.Windows.Recipes
 			{
 				foreach (var recipe in recipes)
 				{
-					recipe.IsDeleted = false;
-					Database.Recipes.UpdateRecipe(recipe);
+					recipe.InTrash = false;
+					Stores.MealGroupService.SetRecipeRead(recipe);
 
-					var updated = recipe.IsPartial ? Database.Recipes.GetRecipe(recipe.Id, null) : recipe;
+					var updated = recipe.IsDerived ? Stores.MealGroupService.GetById(recipe.Id) : recipe;
 
-					global::Recipes.MessageBus.Instance.Publish(new DatabaseChange(updated, Operation.Update, true), typeof(Shared.Models.Recipe));
+					MessageBus.Instance.Publish(new ItemAssignment(updated, ListKind.Custom, true), typeof(Recipe4));
 				}
 			});
 
@@ -525,18 +530,18 @@ namespace Paprika.Windows.Recipes
 			// OnEmptyTrashClicked removes them for good.
 			Task.Run(() =>
 			{
-				foreach (var item in objects.Cast<Shared.Models.Recipe>())
+				foreach (var item in objects.Cast<Recipe4>())
 				{
 					var local = item;
 
-					local.IsDeleted = true;
-					Database.Recipes.UpdateRecipe(local);
+					local.InTrash = true;
+					Stores.MealGroupService.SetRecipeRead(local);
 
 					// Listeners get the full recipe, so partial items are reloaded after the
 					// update.
-					var updated = local.IsPartial ? Database.Recipes.GetRecipe(local.Id, null) : local;
+					var updated = local.IsDerived ? Stores.MealGroupService.GetById(local.Id) : local;
 
-					global::Recipes.MessageBus.Instance.Publish(new DatabaseChange(updated, Operation.Update, true), typeof(Shared.Models.Recipe));
+					MessageBus.Instance.Publish(new ItemAssignment(updated, ListKind.Custom, true), typeof(Recipe4));
 				}
 			});
 
@@ -549,9 +554,9 @@ namespace Paprika.Windows.Recipes
 			var recipe = GetSelectedRecipe();
 
 			// Pinning needs the full recipe, so a partially loaded one is fetched by id first.
-			if (recipe.IsPartial)
+			if (recipe.IsDerived)
 			{
-				recipe = Database.Recipes.GetRecipe(recipe.Id, null);
+				recipe = Stores.MealGroupService.GetById(recipe.Id);
 			}
 
 			if (pin)
@@ -560,7 +565,7 @@ namespace Paprika.Windows.Recipes
 			}
 			else
 			{
-				PinManager.Instance.Pin(recipe, new PinOptions());
+				PinManager.Instance.Pin(recipe, new PinInfo());
 			}
 		}
 
@@ -568,7 +573,7 @@ namespace Paprika.Windows.Recipes
 		{
 			// The dialog receives fully loaded recipes; partial ones are reloaded by id because
 			// ingredients may be missing.
-			var recipes = GetSelectedRecipes().Select(i => i.IsPartial ? Database.Recipes.GetRecipe(i.Id, null) : i);
+			var recipes = GetSelectedRecipes().Select(i => i.IsDerived ? Stores.MealGroupService.GetById(i.Id) : i);
 
 			new ChooseIngredientsDialog { Recipes = recipes.ToList(), Owner = Window.GetWindow(this) }.ShowDialog();
 
@@ -579,7 +584,7 @@ namespace Paprika.Windows.Recipes
 		{
 			var selectedRecipe = GetSelectedRecipe();
 
-			new EditMealDialog(Meal.MealKind.Recipe) { Recipe = selectedRecipe, Owner = Window.GetWindow(this) }.ShowDialog();
+			new EditMealDialog(Meal.Type.Recipe) { Recipe = selectedRecipe, Owner = Window.GetWindow(this) }.ShowDialog();
 
 			ClearSelection();
 		}
@@ -598,7 +603,7 @@ namespace Paprika.Windows.Recipes
 
 		private void MenuContext_Email(object sender, RoutedEventArgs e)
 		{
-			var recipes = GetSelectedRecipes().Select(r => r.IsPartial ? Database.Recipes.GetRecipe(r.Id, null) : r).ToList();
+			var recipes = GetSelectedRecipes().Select(r => r.IsDerived ? Stores.MealGroupService.GetById(r.Id) : r).ToList();
 
 			if (recipes.Count == 0)
 			{
@@ -607,25 +612,25 @@ namespace Paprika.Windows.Recipes
 
 			// The email is built on a worker thread; SendEmail marshals the composer and any error
 			// alert back through the Dispatcher.
-			ActionGuard.Run(recipes, () => Task.Run(() => SendEmail(recipes)), Window.GetWindow(this));
+			PhotoImporter.RunImport(recipes, () => Task.Run(() => SendEmail(recipes)), Window.GetWindow(this));
 
 			ClearSelection();
 		}
 
-		private void SendEmail(List<Shared.Models.Recipe> recipes)
+		private void SendEmail(List<Recipe4> recipes)
 		{
 			try
 			{
 				string html = null;
 				// This combined attachment is replaced in the single-recipe branch below.
-				var attachment = new RecipeAttachment(recipes);
+				var attachment = new RecipeExport(recipes);
 				string subject = null;
 
-				var options = new PrintOptions
+				var options = new AppSettings
 				{
-					Layout = PrintLayout.Full,
-					FontSize = Shared.Utils.FontSize.Medium,
-					PageMargins = 0.10m
+					Alignment = ShareMethod.Email,
+					Font = MealSlot.Dinner,
+					Spacing = 0.10m
 				};
 
 				// A single recipe gets its name as subject, rendered HTML as body and its own
@@ -636,8 +641,8 @@ namespace Paprika.Windows.Recipes
 					var recipe = recipes[0];
 
 					subject = recipe.DisplayName;
-					html = RecipeHtml.Render(new[] { recipe.Id }, options);
-					attachment = new RecipeAttachment(recipe);
+					html = RecipeExporter.RenderRecipeList(new[] { recipe.Id }, options);
+					attachment = new RecipeExport(recipe);
 				}
 				else
 				{
@@ -647,33 +652,33 @@ namespace Paprika.Windows.Recipes
 
 				// EmailComposer is invoked on the UI thread because this method runs inside
 				// Task.Run.
-				Dispatcher.BeginInvoke(new Action(() => EmailComposer.Send(subject, html, attachment)));
+				Dispatcher.BeginInvoke(new Action(() => MailSender.Send(subject, html, attachment)));
 			}
 			catch (Exception ex)
 			{
 				// Any failure while rendering is logged and shown to the user instead of escaping
 				// the background task.
-				global::Recipes.TraceLog.LogError(ex.Message);
+				TraceLog.LogError(ex.Message);
 
-				Dispatcher.BeginInvoke(new Action(() => Alert(ex.Message)));
+				Dispatcher.BeginInvoke(new Action(() => this.ShowMessage(ex.Message)));
 			}
 		}
 
 		private void MenuContext_ExportRecipe(object sender, RoutedEventArgs e)
 		{
-			var recipes = GetSelectedRecipes().Select(r => r.IsPartial ? Database.Recipes.GetRecipe(r.Id, null) : r).ToList();
+			var recipes = GetSelectedRecipes().Select(r => r.IsDerived ? Stores.MealGroupService.GetById(r.Id) : r).ToList();
 
 			if (recipes.Count == 0)
 			{
 				return;
 			}
 
-			ActionGuard.Run(recipes, () =>
+			PhotoImporter.RunImport(recipes, () =>
 			{
 				new ExportRecipesDialog
 				{
 					Owner = Window.GetWindow(this),
-					Context = ExportContext.Recipes,
+					ExportType = ExportType.Recipes,
 					Recipes = recipes
 				}.ShowDialog();
 			}, Window.GetWindow(this));
@@ -698,13 +703,13 @@ namespace Paprika.Windows.Recipes
 		/// Returns null for a view mode outside the three known ones, so callers that read Count
 		/// would throw in that case.
 		/// </summary>
-		private List<Shared.Models.Recipe> GetSelectedRecipes()
+		private List<Recipe4> GetSelectedRecipes()
 		{
 			return CurrentViewMode switch
 			{
-				RecipesViewMode.Grid => RecipesGridView.GridView.SelectedItems.OfType<Shared.Models.Recipe>().ToList(),
-				RecipesViewMode.List => RecipesListBox.SelectedItems.OfType<Shared.Models.Recipe>().ToList(),
-				RecipesViewMode.Images => RecipesImagesListBox.SelectedItems.OfType<Shared.Models.Recipe>().ToList(),
+				RecipesViewMode.Grid => RecipesGridView.GridView.SelectedItems.OfType<Recipe4>().ToList(),
+				RecipesViewMode.List => RecipesListBox.SelectedItems.OfType<Recipe4>().ToList(),
+				RecipesViewMode.Images => RecipesImagesListBox.SelectedItems.OfType<Recipe4>().ToList(),
 				_ => null
 			};
 		}
@@ -713,13 +718,13 @@ namespace Paprika.Windows.Recipes
 		/// Returns the recipe under the row the context menu was opened on, which can differ from
 		/// the selection; null when the menu was not opened over a recipe row.
 		/// </summary>
-		private Shared.Models.Recipe GetSelectedRecipe()
+		private Recipe4 GetSelectedRecipe()
 		{
 			return CurrentViewMode switch
 			{
-				RecipesViewMode.Grid => MenuContext.GetContextMenuElement<GridViewRowItem>() as Shared.Models.Recipe,
-				RecipesViewMode.List => MenuContext.GetContextMenuElement<RadListBoxItem>() as Shared.Models.Recipe,
-				RecipesViewMode.Images => MenuContext.GetContextMenuElement<ListBoxItem>() as Shared.Models.Recipe,
+				RecipesViewMode.Grid => MenuContext.GetClickedDataContext<GridViewRowItem>() as Recipe4,
+				RecipesViewMode.List => MenuContext.GetClickedDataContext<RadListBoxItem>() as Recipe4,
+				RecipesViewMode.Images => MenuContext.GetClickedDataContext<ListBoxItem>() as Recipe4,
 				_ => null
 			};
 		}
@@ -735,7 +740,7 @@ namespace Paprika.Windows.Recipes
 
 		protected override void RestoreQuerySettings()
 		{
-			Query.Filter.SortOrder = (RecipeSortOrder)DeviceSettings.RecipesSortOrder;
+			viewModel.QuerySettings.Sort = SortOrder2.FromEncoded(AppSettings2.RecipeSortOrder2) ?? new SortOrder2(RecipeSortKey.Name);
 		}
 	}
 }
