@@ -138,7 +138,7 @@ namespace Paprika.Windows.Categories
                     item.BeginEdit();
                 }
 
-                // Built-in filters have no category and cannot be renamed.
+                // Built-in filters have no Category and cannot be renamed.
                 item.IsEditable = category.Model != null;
             }
         }
