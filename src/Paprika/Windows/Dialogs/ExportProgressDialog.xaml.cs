@@ -8,7 +8,7 @@ using System.Windows;
 using Paprika.Shared.Models;
 using Paprika.Windows.Base;
 using Recipes;
-using Recipe = Paprika.Shared.Models.Recipe;
+using Recipe = Recipes.Recipe4;
 using strings = Paprika.Localization.Strings;
 
 namespace Paprika.Windows.Dialogs

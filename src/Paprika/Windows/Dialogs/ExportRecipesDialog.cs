@@ -4,7 +4,7 @@ using Paprika.Shared.Models;
 using Paprika.Windows.Base;
 using Paprika.Windows.Categories;
 using Recipes;
-using Recipe = Paprika.Shared.Models.Recipe;
+using Recipe = Recipes.Recipe4;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -217,12 +217,12 @@ namespace Paprika.Windows.Dialogs
 
     private void CategoryButton_Click(object sender, RoutedEventArgs e)
     {
-      var editCategories = new EditCategoriesDialog(WindowMode.Export);
-      editCategories.Categories = Categories;
+      var editCategories = new EditCategoriesDialog(Priority.High);
+      editCategories.SelectedCategories = Categories;
       editCategories.Owner = this;
       if (editCategories.ShowDialog() == true)
       {
-        Categories = editCategories.Categories;
+        Categories = editCategories.SelectedCategories;
         RefreshCategories();
       }
     }

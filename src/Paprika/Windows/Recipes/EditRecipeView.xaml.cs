@@ -138,10 +138,10 @@ namespace Paprika.Windows.Recipes
 
         private void EditCategoriesClick(object sender, RoutedEventArgs e)
         {
-            var dlg = new EditCategoriesDialog(CategoriesDialogMode.EditRecipe) {
+            var dlg = new EditCategoriesDialog(global::Recipes.Priority.Low) {
                 SelectedCategories = ViewModel.Categories.Count > 0
                     ? ViewModel.Categories
-                    : CategoryFilter.Uncategorized,
+                    : global::Recipes.RecipeFilter2.Quick,
                 Owner = Window.GetWindow(this)
             };
             // ModalWindow is set while a modal dialog is open and cleared when it returns.
@@ -151,7 +151,7 @@ namespace Paprika.Windows.Recipes
                 // Any other selection type leaves the categories unchanged.
                 switch (dlg.SelectedCategories)
                 {
-                    case CategoryFilter filter when filter == CategoryFilter.Uncategorized:
+                    case global::Recipes.RecipeFilter2 filter when filter == global::Recipes.RecipeFilter2.Quick:
                         ViewModel.Categories = new List<RecipeCategory>();
                         break;
 

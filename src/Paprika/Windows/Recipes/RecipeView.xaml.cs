@@ -434,8 +434,8 @@ namespace Paprika.Windows.Recipes
         {
             var dialog = new IngredientScaleDialog();
             dialog.Owner = Window.GetWindow(this);
-            dialog.Scale = Recipe.Scale;
-            dialog.Conversion = _viewState.Kind;
+            dialog.Text = Recipe.Scale;
+            dialog.Unit = _viewState.Kind;
             ModalWindow = dialog;
             bool? result = dialog.ShowDialog();
 
@@ -443,14 +443,14 @@ namespace Paprika.Windows.Recipes
             {
                 // The scale and the conversion are applied independently. The scale is saved to
                 // the database, while the conversion only lives in the per-view state.
-                if (Recipe.Scale != dialog.Scale)
+                if (Recipe.Scale != dialog.Text)
                 {
-                    ScaleIngredientsRecipe(dialog.Scale);
+                    ScaleIngredientsRecipe(dialog.Text);
                 }
 
-                if (_viewState.Kind != dialog.Conversion)
+                if (_viewState.Kind != dialog.Unit)
                 {
-                    ConvertIngredients(dialog.Conversion);
+                    ConvertIngredients(dialog.Unit);
                 }
             }
 
@@ -731,7 +731,7 @@ namespace Paprika.Windows.Recipes
 
         private void Action_Meal_Button_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new EditMealDialog(Meal.Type.Recipe);
+            var dialog = new EditMealDialog(global::Paprika.Shared.Models.Meal.MType.Recipe);
             dialog.Recipe = Recipe;
             dialog.Owner = Window.GetWindow(this);
             ModalWindow = dialog;
@@ -859,7 +859,7 @@ namespace Paprika.Windows.Recipes
         {
             var dialog = new ExportRecipesDialog();
             dialog.Owner = Window.GetWindow(this);
-            dialog.ExportType = ExportType.Selected;
+            dialog.ExportType = global::Recipes.ItemFlag.On;
             dialog.Recipes = new List<Recipe> { Recipe };
             ModalWindow = dialog;
             dialog.ShowDialog();

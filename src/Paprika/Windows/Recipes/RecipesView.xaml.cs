@@ -584,7 +584,7 @@ namespace Paprika.Windows.Recipes
 		{
 			var selectedRecipe = GetSelectedRecipe();
 
-			new EditMealDialog(Meal.Type.Recipe) { Recipe = selectedRecipe, Owner = Window.GetWindow(this) }.ShowDialog();
+			new EditMealDialog(global::Paprika.Shared.Models.Meal.MType.Recipe) { Recipe = selectedRecipe, Owner = Window.GetWindow(this) }.ShowDialog();
 
 			ClearSelection();
 		}
@@ -678,7 +678,7 @@ namespace Paprika.Windows.Recipes
 				new ExportRecipesDialog
 				{
 					Owner = Window.GetWindow(this),
-					ExportType = ExportType.Recipes,
+					ExportType = global::Recipes.ItemFlag.On,
 					Recipes = recipes
 				}.ShowDialog();
 			}, Window.GetWindow(this));
