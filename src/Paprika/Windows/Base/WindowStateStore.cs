@@ -14,7 +14,8 @@ namespace Paprika.Windows.Base
     {
         public enum Key
         {
-            ChooseIngredientsWindowState
+            ChooseIngredientsWindowState,
+            ChooseCategoriesWindowsState
         }
 
         public static WindowStateStore Instance { get; } = new WindowStateStore();

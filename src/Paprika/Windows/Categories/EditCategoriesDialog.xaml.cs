@@ -44,7 +44,7 @@ namespace Paprika.Windows.Categories
         {
             base.WindowLoaded(sender, e);
             
-            WindowStateManager.Instance.OpenWindowMaximized(WindowStateManager.Key.ChooseCategoriesWindowsState, this, false);
+            WindowStateStore.Instance.Restore(WindowStateStore.Key.ChooseCategoriesWindowsState, this, false);
 
             // The tree receives the selection before its categories are assigned.
             CategoriesTreeView.TreeView.IsOptionElementsEnabled = true;
@@ -88,7 +88,7 @@ namespace Paprika.Windows.Categories
         /// </summary>
         private void WindowClosing(object sender, CancelEventArgs e)
         {
-            WindowStateManager.Instance.SaveWindowState(WindowStateManager.Key.ChooseCategoriesWindowsState, this);
+            WindowStateStore.Instance.Save(WindowStateStore.Key.ChooseCategoriesWindowsState, this);
         }
         
         private void Accept(object sender, RoutedEventArgs e)
