@@ -31,7 +31,8 @@ namespace Telerik.Windows.Controls
 
 	/// <summary>
 	/// Tree view with SelectionChanged/PreviewSelectionChanged (a handled preview keeps the old selection), ItemClick,
-	/// ItemPrepared, check boxes (IsOptionElementsEnabled) and in-place editing of headers (F2 when IsEditable).
+	/// ItemPrepared, check boxes (IsOptionElementsEnabled) and in-place editing of headers (F2 when IsEditable), in the
+	/// ItemEditTemplate for bound items when the tree has one.
 	/// </summary>
 	public class RadTreeView : System.Windows.Controls.TreeView
 	{
@@ -176,6 +177,13 @@ namespace Telerik.Windows.Controls
 				OnItemPrepared(container);
 		}
 
+		/// <summary>A container given up while editing cancels its edit first.</summary>
+		protected override void ClearContainerForItemOverride(DependencyObject element, object item)
+		{
+			(element as RadTreeViewItem)?.AbandonEdit();
+			base.ClearContainerForItemOverride(element, item);
+		}
+
 		internal void OnItemPrepared(RadTreeViewItem container)
 		{
 			container.ParentTreeView = this;
@@ -246,6 +254,15 @@ namespace Telerik.Windows.Controls
 	/// <summary>A check box bound to the item's IsChecked, before the item's own header template.</summary>
 	internal sealed class OptionTemplate : DataTemplate
 	{
+		/// <summary>The check box before the header itself: an editor standing in for the header during an in-place edit.</summary>
+		internal static readonly OptionTemplate ForEditor = Sealed(new OptionTemplate(null, null));
+
+		private static OptionTemplate Sealed(OptionTemplate template)
+		{
+			template.Seal();
+			return template;
+		}
+
 		public OptionTemplate(DataTemplate inner, string displayMemberPath)
 		{
 			var panel = new FrameworkElementFactory(typeof(StackPanel));
@@ -279,8 +296,8 @@ namespace Telerik.Windows.Controls
 		public static readonly new RoutedEvent ExpandedEvent = EventManager.RegisterRoutedEvent("Expanded", RoutingStrategy.Bubble, typeof(RadRoutedEventHandler), typeof(RadTreeViewItem));
 		public static readonly new RoutedEvent CollapsedEvent = EventManager.RegisterRoutedEvent("Collapsed", RoutingStrategy.Bubble, typeof(RadRoutedEventHandler), typeof(RadTreeViewItem));
 
-		private object headerBeforeEdit;
-		private TextBox editor;
+		private object headerBeforeEdit, templateBeforeEdit, selectorBeforeEdit;
+		private FrameworkElement editor;
 
 		public bool? IsChecked { get => (bool?)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
 		/// <summary>Setting it begins (true) or commits (false) the in-place edit.</summary>
@@ -328,6 +345,12 @@ namespace Telerik.Windows.Controls
 				tree.OnItemPrepared(container);
 		}
 
+		protected override void ClearContainerForItemOverride(DependencyObject element, object item)
+		{
+			(element as RadTreeViewItem)?.AbandonEdit();
+			base.ClearContainerForItemOverride(element, item);
+		}
+
 		protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
 		{
 			base.OnMouseLeftButtonUp(e);
@@ -358,7 +381,6 @@ namespace Telerik.Windows.Controls
 			base.OnKeyDown(e);
 		}
 
-		/// <summary>Replaces the header with a text box holding its text; Enter or leaving the box commits, Escape cancels.</summary>
 		private bool switching;
 
 		private void OnIsInEditModeChanged(bool editing)
@@ -374,37 +396,92 @@ namespace Telerik.Windows.Controls
 
 		public bool BeginEdit() => !IsInEditMode && StartEdit();
 
+		/// <summary>
+		/// Replaces the header with an editor: for a bound item in a tree with an ItemEditTemplate, that template shown
+		/// for the item; otherwise a text box holding the header's text. Enter or leaving the editor commits, Escape
+		/// cancels. While editing, the header's template and template selector (from the tree's ItemTemplate or
+		/// DisplayMemberPath) step aside so the editor itself shows; the check box of IsOptionElementsEnabled stays.
+		/// </summary>
 		private bool StartEdit()
 		{
 			if (editor != null || !IsEditable)
 				return false;
 			headerBeforeEdit = Header;
-			editor = new TextBox { Text = Header as string ?? DisplayProperty?.GetValue(Item) as string ?? Item?.ToString() ?? Header?.ToString() ?? "", MinWidth = 60 };
-			editor.KeyDown += (s, e) =>
-			{
-				if (e.Key == Key.Enter) { CommitEdit(); e.Handled = true; }
-				else if (e.Key == Key.Escape) { CancelEdit(); e.Handled = true; }
-			};
-			editor.LostKeyboardFocus += (s, e) => CommitEdit();
+			if (ParentTreeView?.ItemEditTemplate is DataTemplate editTemplate && headerBeforeEdit is not UIElement && Item is object item && item is not UIElement)
+				editor = new ContentPresenter { Content = item, ContentTemplate = editTemplate };
+			else
+				editor = new TextBox { Text = Header as string ?? DisplayProperty?.GetValue(Item) as string ?? Item?.ToString() ?? Header?.ToString() ?? "", MinWidth = 60 };
+			editor.KeyDown += OnEditorKeyDown;
+			editor.LostKeyboardFocus += OnEditorLostKeyboardFocus;
+			editor.Loaded += OnEditorLoaded;
 			SetMode(true);
+			templateBeforeEdit = ReadLocalValue(HeaderTemplateProperty);
+			selectorBeforeEdit = ReadLocalValue(HeaderTemplateSelectorProperty);
+			SetValue(HeaderTemplateProperty, HeaderTemplate is OptionTemplate ? OptionTemplate.ForEditor : null);
+			SetValue(HeaderTemplateSelectorProperty, null);
 			Header = editor;
-			editor.Loaded += (s, e) => { editor.Focus(); editor.SelectAll(); };
 			return true;
+		}
+
+		private void OnEditorKeyDown(object sender, KeyEventArgs e)
+		{
+			if (e.Key == Key.Enter) { CommitEdit(); e.Handled = true; }
+			else if (e.Key == Key.Escape) { CancelEdit(); e.Handled = true; }
+		}
+
+		/// <summary>Keyboard focus leaving the editor (not just moving inside it) commits.</summary>
+		private void OnEditorLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+		{
+			if (editor?.IsKeyboardFocusWithin == false)
+				CommitEdit();
+		}
+
+		/// <summary>Puts the keyboard in the editor's first text box (or first focusable element) with its text selected.</summary>
+		private void OnEditorLoaded(object sender, RoutedEventArgs e)
+		{
+			if (editor == null || editor.IsKeyboardFocusWithin)
+				return;
+			var target = FirstDescendant<TextBox>(editor) ?? FirstDescendant<UIElement>(editor, d => d.Focusable && d.IsEnabled);
+			if (target?.Focus() == true && target is TextBox box)
+				box.SelectAll();
+		}
+
+		private static T FirstDescendant<T>(DependencyObject root, Func<T, bool> match = null) where T : DependencyObject
+		{
+			if (root is T self && (match == null || match(self)))
+				return self;
+			for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+				if (FirstDescendant(VisualTreeHelper.GetChild(root, i), match) is T found)
+					return found;
+			return null;
 		}
 
 		public bool CommitEdit() => editor != null && FinishEdit();
 
 		private bool FinishEdit()
 		{
-			if (editor == null)
+			var closing = TakeEditor();
+			if (closing == null)
 				return false;
-			var newValue = editor.Text;
-			var property = DisplayProperty;
-			var oldValue = headerBeforeEdit is string ? headerBeforeEdit : property?.GetValue(Item) ?? Item?.ToString();
-			// A bound item takes the new text in the property DisplayMemberPath names, and Edited hands on the item.
-			property?.SetValue(Item, newValue);
-			EndEdit();
-			ParentTreeView?.OnItemEdited(this, oldValue, property != null ? Item : newValue);
+			object oldValue, newValue;
+			if (closing is TextBox box)
+			{
+				var text = box.Text;
+				var property = DisplayProperty;
+				oldValue = headerBeforeEdit is string ? headerBeforeEdit : property?.GetValue(Item) ?? Item?.ToString();
+				// A bound item takes the new text in the property DisplayMemberPath names, and Edited hands on the item.
+				property?.SetValue(Item, text);
+				newValue = property != null ? Item : text;
+			}
+			else
+			{
+				// The edit template's two-way bindings write the values typed into them to the item, which Edited hands on.
+				foreach (var binding in System.Windows.Data.BindingOperations.GetSourceUpdatingBindings(closing))
+					binding.UpdateSource();
+				oldValue = newValue = Item;
+			}
+			EndEdit(closing, true);
+			ParentTreeView?.OnItemEdited(this, oldValue, newValue);
 			return true;
 		}
 
@@ -412,12 +489,35 @@ namespace Telerik.Windows.Controls
 		private System.Reflection.PropertyInfo DisplayProperty =>
 			headerBeforeEdit is not string && Item is object item && ParentTreeView?.DisplayMemberPath is { Length: > 0 } path && item.GetType().GetProperty(path) is { CanWrite: true } p ? p : null;
 
-		public bool CancelEdit()
+		public bool CancelEdit() => CancelEdit(true);
+
+		/// <summary>Cancels an edit of a container the tree gives up, leaving the keyboard where it is.</summary>
+		internal void AbandonEdit() => CancelEdit(false);
+
+		private bool CancelEdit(bool refocus)
 		{
-			if (editor == null)
+			var closing = TakeEditor();
+			if (closing == null)
 				return false;
-			EndEdit();
+			// Values typed into the edit template go back to the item's, so a later loss of focus writes nothing.
+			foreach (var binding in System.Windows.Data.BindingOperations.GetSourceUpdatingBindings(closing))
+				binding.UpdateTarget();
+			EndEdit(closing, refocus);
 			return true;
+		}
+
+		/// <summary>Ends the edit in progress for the editor's events and for further commits and cancels; the editor stays shown until EndEdit.</summary>
+		private FrameworkElement TakeEditor()
+		{
+			var closing = editor;
+			editor = null;
+			if (closing != null)
+			{
+				closing.KeyDown -= OnEditorKeyDown;
+				closing.LostKeyboardFocus -= OnEditorLostKeyboardFocus;
+				closing.Loaded -= OnEditorLoaded;
+			}
+			return closing;
 		}
 
 		private void SetMode(bool editing)
@@ -428,11 +528,25 @@ namespace Telerik.Windows.Controls
 			switching = was;
 		}
 
-		private void EndEdit()
+		/// <summary>Puts back the header and its template and selector as they were; a container whose editor had the keyboard gets it back.</summary>
+		private void EndEdit(FrameworkElement closing, bool refocus)
 		{
+			bool hadFocus = refocus && closing.IsKeyboardFocusWithin;
 			SetMode(false);
+			Restore(HeaderTemplateProperty, templateBeforeEdit);
+			Restore(HeaderTemplateSelectorProperty, selectorBeforeEdit);
 			Header = headerBeforeEdit;
-			editor = null;
+			headerBeforeEdit = templateBeforeEdit = selectorBeforeEdit = null;
+			if (hadFocus)
+				Focus();
+		}
+
+		private void Restore(DependencyProperty property, object localValue)
+		{
+			if (localValue == DependencyProperty.UnsetValue)
+				ClearValue(property);
+			else
+				SetValue(property, localValue);
 		}
 
 		/// <summary>The data item this container shows.</summary>
