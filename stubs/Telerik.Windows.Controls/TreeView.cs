@@ -177,13 +177,6 @@ namespace Telerik.Windows.Controls
 				OnItemPrepared(container);
 		}
 
-		/// <summary>A container given up while editing cancels its edit first.</summary>
-		protected override void ClearContainerForItemOverride(DependencyObject element, object item)
-		{
-			(element as RadTreeViewItem)?.AbandonEdit();
-			base.ClearContainerForItemOverride(element, item);
-		}
-
 		internal void OnItemPrepared(RadTreeViewItem container)
 		{
 			container.ParentTreeView = this;
@@ -254,15 +247,6 @@ namespace Telerik.Windows.Controls
 	/// <summary>A check box bound to the item's IsChecked, before the item's own header template.</summary>
 	internal sealed class OptionTemplate : DataTemplate
 	{
-		/// <summary>The check box before the header itself: an editor standing in for the header during an in-place edit.</summary>
-		internal static readonly OptionTemplate ForEditor = Sealed(new OptionTemplate(null, null));
-
-		private static OptionTemplate Sealed(OptionTemplate template)
-		{
-			template.Seal();
-			return template;
-		}
-
 		public OptionTemplate(DataTemplate inner, string displayMemberPath)
 		{
 			var panel = new FrameworkElementFactory(typeof(StackPanel));
@@ -345,12 +329,6 @@ namespace Telerik.Windows.Controls
 				tree.OnItemPrepared(container);
 		}
 
-		protected override void ClearContainerForItemOverride(DependencyObject element, object item)
-		{
-			(element as RadTreeViewItem)?.AbandonEdit();
-			base.ClearContainerForItemOverride(element, item);
-		}
-
 		protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
 		{
 			base.OnMouseLeftButtonUp(e);
@@ -400,7 +378,7 @@ namespace Telerik.Windows.Controls
 		/// Replaces the header with an editor: for a bound item in a tree with an ItemEditTemplate, that template shown
 		/// for the item; otherwise a text box holding the header's text. Enter or leaving the editor commits, Escape
 		/// cancels. While editing, the header's template and template selector (from the tree's ItemTemplate or
-		/// DisplayMemberPath) step aside so the editor itself shows; the check box of IsOptionElementsEnabled stays.
+		/// DisplayMemberPath) step aside so the editor itself shows.
 		/// </summary>
 		private bool StartEdit()
 		{
@@ -417,7 +395,7 @@ namespace Telerik.Windows.Controls
 			SetMode(true);
 			templateBeforeEdit = ReadLocalValue(HeaderTemplateProperty);
 			selectorBeforeEdit = ReadLocalValue(HeaderTemplateSelectorProperty);
-			SetValue(HeaderTemplateProperty, HeaderTemplate is OptionTemplate ? OptionTemplate.ForEditor : null);
+			SetValue(HeaderTemplateProperty, null);
 			SetValue(HeaderTemplateSelectorProperty, null);
 			Header = editor;
 			return true;
@@ -436,22 +414,19 @@ namespace Telerik.Windows.Controls
 				CommitEdit();
 		}
 
-		/// <summary>Puts the keyboard in the editor's first text box (or first focusable element) with its text selected.</summary>
+		/// <summary>Puts the keyboard in the editor's first text box with its text selected.</summary>
 		private void OnEditorLoaded(object sender, RoutedEventArgs e)
 		{
-			if (editor == null || editor.IsKeyboardFocusWithin)
-				return;
-			var target = FirstDescendant<TextBox>(editor) ?? FirstDescendant<UIElement>(editor, d => d.Focusable && d.IsEnabled);
-			if (target?.Focus() == true && target is TextBox box)
+			if (editor != null && FirstTextBox(editor) is TextBox box && box.Focus())
 				box.SelectAll();
 		}
 
-		private static T FirstDescendant<T>(DependencyObject root, Func<T, bool> match = null) where T : DependencyObject
+		private static TextBox FirstTextBox(DependencyObject root)
 		{
-			if (root is T self && (match == null || match(self)))
-				return self;
+			if (root is TextBox box)
+				return box;
 			for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
-				if (FirstDescendant(VisualTreeHelper.GetChild(root, i), match) is T found)
+				if (FirstTextBox(VisualTreeHelper.GetChild(root, i)) is TextBox found)
 					return found;
 			return null;
 		}
@@ -480,7 +455,7 @@ namespace Telerik.Windows.Controls
 					binding.UpdateSource();
 				oldValue = newValue = Item;
 			}
-			EndEdit(closing, true);
+			EndEdit();
 			ParentTreeView?.OnItemEdited(this, oldValue, newValue);
 			return true;
 		}
@@ -489,12 +464,7 @@ namespace Telerik.Windows.Controls
 		private System.Reflection.PropertyInfo DisplayProperty =>
 			headerBeforeEdit is not string && Item is object item && ParentTreeView?.DisplayMemberPath is { Length: > 0 } path && item.GetType().GetProperty(path) is { CanWrite: true } p ? p : null;
 
-		public bool CancelEdit() => CancelEdit(true);
-
-		/// <summary>Cancels an edit of a container the tree gives up, leaving the keyboard where it is.</summary>
-		internal void AbandonEdit() => CancelEdit(false);
-
-		private bool CancelEdit(bool refocus)
+		public bool CancelEdit()
 		{
 			var closing = TakeEditor();
 			if (closing == null)
@@ -502,7 +472,7 @@ namespace Telerik.Windows.Controls
 			// Values typed into the edit template go back to the item's, so a later loss of focus writes nothing.
 			foreach (var binding in System.Windows.Data.BindingOperations.GetSourceUpdatingBindings(closing))
 				binding.UpdateTarget();
-			EndEdit(closing, refocus);
+			EndEdit();
 			return true;
 		}
 
@@ -528,17 +498,14 @@ namespace Telerik.Windows.Controls
 			switching = was;
 		}
 
-		/// <summary>Puts back the header and its template and selector as they were; a container whose editor had the keyboard gets it back.</summary>
-		private void EndEdit(FrameworkElement closing, bool refocus)
+		/// <summary>Puts back the header and its template and selector as they were.</summary>
+		private void EndEdit()
 		{
-			bool hadFocus = refocus && closing.IsKeyboardFocusWithin;
 			SetMode(false);
 			Restore(HeaderTemplateProperty, templateBeforeEdit);
 			Restore(HeaderTemplateSelectorProperty, selectorBeforeEdit);
 			Header = headerBeforeEdit;
 			headerBeforeEdit = templateBeforeEdit = selectorBeforeEdit = null;
-			if (hadFocus)
-				Focus();
 		}
 
 		private void Restore(DependencyProperty property, object localValue)
