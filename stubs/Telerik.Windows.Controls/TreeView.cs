@@ -31,7 +31,8 @@ namespace Telerik.Windows.Controls
 
 	/// <summary>
 	/// Tree view with SelectionChanged/PreviewSelectionChanged (a handled preview keeps the old selection), ItemClick,
-	/// ItemPrepared, check boxes (IsOptionElementsEnabled) and in-place editing of headers (F2 when IsEditable).
+	/// ItemPrepared, check boxes (IsOptionElementsEnabled) and in-place editing of headers (F2 when IsEditable), in the
+	/// ItemEditTemplate for bound items when the tree has one.
 	/// </summary>
 	public class RadTreeView : System.Windows.Controls.TreeView
 	{
@@ -279,8 +280,8 @@ namespace Telerik.Windows.Controls
 		public static readonly new RoutedEvent ExpandedEvent = EventManager.RegisterRoutedEvent("Expanded", RoutingStrategy.Bubble, typeof(RadRoutedEventHandler), typeof(RadTreeViewItem));
 		public static readonly new RoutedEvent CollapsedEvent = EventManager.RegisterRoutedEvent("Collapsed", RoutingStrategy.Bubble, typeof(RadRoutedEventHandler), typeof(RadTreeViewItem));
 
-		private object headerBeforeEdit;
-		private TextBox editor;
+		private object headerBeforeEdit, templateBeforeEdit, selectorBeforeEdit;
+		private FrameworkElement editor;
 
 		public bool? IsChecked { get => (bool?)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
 		/// <summary>Setting it begins (true) or commits (false) the in-place edit.</summary>
@@ -358,7 +359,6 @@ namespace Telerik.Windows.Controls
 			base.OnKeyDown(e);
 		}
 
-		/// <summary>Replaces the header with a text box holding its text; Enter or leaving the box commits, Escape cancels.</summary>
 		private bool switching;
 
 		private void OnIsInEditModeChanged(bool editing)
@@ -374,37 +374,89 @@ namespace Telerik.Windows.Controls
 
 		public bool BeginEdit() => !IsInEditMode && StartEdit();
 
+		/// <summary>
+		/// Replaces the header with an editor: for a bound item in a tree with an ItemEditTemplate, that template shown
+		/// for the item; otherwise a text box holding the header's text. Enter or leaving the editor commits, Escape
+		/// cancels. While editing, the header's template and template selector (from the tree's ItemTemplate or
+		/// DisplayMemberPath) step aside so the editor itself shows.
+		/// </summary>
 		private bool StartEdit()
 		{
 			if (editor != null || !IsEditable)
 				return false;
 			headerBeforeEdit = Header;
-			editor = new TextBox { Text = Header as string ?? DisplayProperty?.GetValue(Item) as string ?? Item?.ToString() ?? Header?.ToString() ?? "", MinWidth = 60 };
-			editor.KeyDown += (s, e) =>
-			{
-				if (e.Key == Key.Enter) { CommitEdit(); e.Handled = true; }
-				else if (e.Key == Key.Escape) { CancelEdit(); e.Handled = true; }
-			};
-			editor.LostKeyboardFocus += (s, e) => CommitEdit();
+			if (ParentTreeView?.ItemEditTemplate is DataTemplate editTemplate && headerBeforeEdit is not UIElement && Item is object item && item is not UIElement)
+				editor = new ContentPresenter { Content = item, ContentTemplate = editTemplate };
+			else
+				editor = new TextBox { Text = Header as string ?? DisplayProperty?.GetValue(Item) as string ?? Item?.ToString() ?? Header?.ToString() ?? "", MinWidth = 60 };
+			editor.KeyDown += OnEditorKeyDown;
+			editor.LostKeyboardFocus += OnEditorLostKeyboardFocus;
+			editor.Loaded += OnEditorLoaded;
 			SetMode(true);
+			templateBeforeEdit = ReadLocalValue(HeaderTemplateProperty);
+			selectorBeforeEdit = ReadLocalValue(HeaderTemplateSelectorProperty);
+			SetValue(HeaderTemplateProperty, null);
+			SetValue(HeaderTemplateSelectorProperty, null);
 			Header = editor;
-			editor.Loaded += (s, e) => { editor.Focus(); editor.SelectAll(); };
 			return true;
+		}
+
+		private void OnEditorKeyDown(object sender, KeyEventArgs e)
+		{
+			if (e.Key == Key.Enter) { CommitEdit(); e.Handled = true; }
+			else if (e.Key == Key.Escape) { CancelEdit(); e.Handled = true; }
+		}
+
+		/// <summary>Keyboard focus leaving the editor (not just moving inside it) commits.</summary>
+		private void OnEditorLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+		{
+			if (editor?.IsKeyboardFocusWithin == false)
+				CommitEdit();
+		}
+
+		/// <summary>Puts the keyboard in the editor's first text box with its text selected.</summary>
+		private void OnEditorLoaded(object sender, RoutedEventArgs e)
+		{
+			if (editor != null && FirstTextBox(editor) is TextBox box && box.Focus())
+				box.SelectAll();
+		}
+
+		private static TextBox FirstTextBox(DependencyObject root)
+		{
+			if (root is TextBox box)
+				return box;
+			for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+				if (FirstTextBox(VisualTreeHelper.GetChild(root, i)) is TextBox found)
+					return found;
+			return null;
 		}
 
 		public bool CommitEdit() => editor != null && FinishEdit();
 
 		private bool FinishEdit()
 		{
-			if (editor == null)
+			var closing = TakeEditor();
+			if (closing == null)
 				return false;
-			var newValue = editor.Text;
-			var property = DisplayProperty;
-			var oldValue = headerBeforeEdit is string ? headerBeforeEdit : property?.GetValue(Item) ?? Item?.ToString();
-			// A bound item takes the new text in the property DisplayMemberPath names, and Edited hands on the item.
-			property?.SetValue(Item, newValue);
+			object oldValue, newValue;
+			if (closing is TextBox box)
+			{
+				var text = box.Text;
+				var property = DisplayProperty;
+				oldValue = headerBeforeEdit is string ? headerBeforeEdit : property?.GetValue(Item) ?? Item?.ToString();
+				// A bound item takes the new text in the property DisplayMemberPath names, and Edited hands on the item.
+				property?.SetValue(Item, text);
+				newValue = property != null ? Item : text;
+			}
+			else
+			{
+				// The edit template's two-way bindings write the values typed into them to the item, which Edited hands on.
+				foreach (var binding in System.Windows.Data.BindingOperations.GetSourceUpdatingBindings(closing))
+					binding.UpdateSource();
+				oldValue = newValue = Item;
+			}
 			EndEdit();
-			ParentTreeView?.OnItemEdited(this, oldValue, property != null ? Item : newValue);
+			ParentTreeView?.OnItemEdited(this, oldValue, newValue);
 			return true;
 		}
 
@@ -414,10 +466,28 @@ namespace Telerik.Windows.Controls
 
 		public bool CancelEdit()
 		{
-			if (editor == null)
+			var closing = TakeEditor();
+			if (closing == null)
 				return false;
+			// Values typed into the edit template go back to the item's, so a later loss of focus writes nothing.
+			foreach (var binding in System.Windows.Data.BindingOperations.GetSourceUpdatingBindings(closing))
+				binding.UpdateTarget();
 			EndEdit();
 			return true;
+		}
+
+		/// <summary>Ends the edit in progress for the editor's events and for further commits and cancels; the editor stays shown until EndEdit.</summary>
+		private FrameworkElement TakeEditor()
+		{
+			var closing = editor;
+			editor = null;
+			if (closing != null)
+			{
+				closing.KeyDown -= OnEditorKeyDown;
+				closing.LostKeyboardFocus -= OnEditorLostKeyboardFocus;
+				closing.Loaded -= OnEditorLoaded;
+			}
+			return closing;
 		}
 
 		private void SetMode(bool editing)
@@ -428,11 +498,22 @@ namespace Telerik.Windows.Controls
 			switching = was;
 		}
 
+		/// <summary>Puts back the header and its template and selector as they were.</summary>
 		private void EndEdit()
 		{
 			SetMode(false);
+			Restore(HeaderTemplateProperty, templateBeforeEdit);
+			Restore(HeaderTemplateSelectorProperty, selectorBeforeEdit);
 			Header = headerBeforeEdit;
-			editor = null;
+			headerBeforeEdit = templateBeforeEdit = selectorBeforeEdit = null;
+		}
+
+		private void Restore(DependencyProperty property, object localValue)
+		{
+			if (localValue == DependencyProperty.UnsetValue)
+				ClearValue(property);
+			else
+				SetValue(property, localValue);
 		}
 
 		/// <summary>The data item this container shows.</summary>
