@@ -417,18 +417,8 @@ namespace Telerik.Windows.Controls
 		/// <summary>Puts the keyboard in the editor's first text box with its text selected.</summary>
 		private void OnEditorLoaded(object sender, RoutedEventArgs e)
 		{
-			if (editor != null && FirstTextBox(editor) is TextBox box && box.Focus())
+			if (editor != null && (editor as TextBox ?? editor.FindChildByType<TextBox>()) is TextBox box && box.Focus())
 				box.SelectAll();
-		}
-
-		private static TextBox FirstTextBox(DependencyObject root)
-		{
-			if (root is TextBox box)
-				return box;
-			for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
-				if (FirstTextBox(VisualTreeHelper.GetChild(root, i)) is TextBox found)
-					return found;
-			return null;
 		}
 
 		public bool CommitEdit() => editor != null && FinishEdit();
