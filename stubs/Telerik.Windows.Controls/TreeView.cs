@@ -244,7 +244,7 @@ namespace Telerik.Windows.Controls
 		}
 	}
 
-	/// <summary>A check box bound to the item's IsChecked, before the item's own header template.</summary>
+	/// <summary>A check box showing and setting the item's IsChecked, before the item's own header template.</summary>
 	internal sealed class OptionTemplate : DataTemplate
 	{
 		public OptionTemplate(DataTemplate inner, string displayMemberPath)
@@ -255,7 +255,10 @@ namespace Telerik.Windows.Controls
 			check.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
 			check.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 4, 0));
 			check.SetBinding(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty,
-				new System.Windows.Data.Binding(nameof(RadTreeViewItem.IsChecked)) { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.FindAncestor, typeof(RadTreeViewItem), 1), Mode = System.Windows.Data.BindingMode.TwoWay });
+				new System.Windows.Data.Binding(nameof(RadTreeViewItem.IsChecked)) { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.FindAncestor, typeof(RadTreeViewItem), 1), Mode = System.Windows.Data.BindingMode.OneWay });
+			// A click sets the row's current value, so a binding that a container style gives IsChecked stays in place.
+			check.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler((sender, e) =>
+				((CheckBox)sender).ParentOfType<RadTreeViewItem>()?.SetCurrentValue(RadTreeViewItem.IsCheckedProperty, ((CheckBox)sender).IsChecked)));
 			panel.AppendChild(check);
 			var content = new FrameworkElementFactory(typeof(ContentPresenter));
 			content.SetBinding(ContentPresenter.ContentProperty, new System.Windows.Data.Binding(inner == null && !string.IsNullOrEmpty(displayMemberPath) ? displayMemberPath : "."));
