@@ -38,7 +38,7 @@ namespace Paprika.Shared.Models
         #region Overriden Methods
 
         /// <summary>
-        /// "scale" is filled from RecipeUidString, not from Scale.
+        /// "scale" is filled from Scale.
         /// </summary>
         public override OrderedDictionary ToDictionary() {
             return new OrderedDictionary {
@@ -47,7 +47,7 @@ namespace Paprika.Shared.Models
                 , {"name", this.Name}
                 , {"recipe_uid", this.RecipeUid}
                 , { "menu_day", this.Day }
-                , { "scale", this.RecipeUidString }
+                , { "scale", this.Scale }
                 , {"description", this.Description}
 
             };
