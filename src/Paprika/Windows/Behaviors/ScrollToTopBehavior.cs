@@ -79,7 +79,7 @@ namespace Paprika.Windows.Behaviors
                     {
                         if (itemsControl.ItemContainerGenerator.Status == GeneratorStatus.ContainersGenerated)
                         {
-                            itemsControl.FindChildByType<ScrollViewer>().ScrollToTop();
+                            itemsControl.FindChildByType<ScrollViewer>()?.ScrollToTop();
                             // Detaching after the first successful scroll means later generator
                             // changes, such as virtualization, do not scroll again.
                             itemsControl.ItemContainerGenerator.StatusChanged -= OnStatusChanged;
