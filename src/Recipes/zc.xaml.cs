@@ -161,7 +161,12 @@ public partial class MealSlotDialog : DialogWindow
 
     private void OnSave(object sender, RoutedEventArgs e)
     {
-        // Throws when no meal type is selected (index -1).
+        // Nothing is saved until a meal type is selected.
+        if (this.MealTypeCombo.SelectedIndex < 0)
+        {
+            return;
+        }
+
         ApiResponse mealType = this.mealTypes[this.MealTypeCombo.SelectedIndex];
         string name = this.NameTextBox.Text;
 

@@ -156,7 +156,12 @@ namespace Paprika.Windows.Menus
 
 		private void SaveClick(object sender, RoutedEventArgs e)
 		{
-			// Assumes a meal type is selected; an index of -1 here throws.
+			// Nothing is saved until a meal type is selected.
+			if (TypeComboBox.SelectedIndex < 0)
+			{
+				return;
+			}
+
 			var mealType = mealTypes[TypeComboBox.SelectedIndex];
 			var note = NoteText.Text;
 
