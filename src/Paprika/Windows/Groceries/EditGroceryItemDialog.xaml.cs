@@ -44,7 +44,13 @@ namespace Paprika.Windows.Groceries
             var ingredient = this.IngredientText.Text;
             var instructions = this.InstructionText.Text;
             var quantity = this.QuantityText.Text;
-            // Both lookups throw when a combo box has no selection, as SelectedIndex is then -1.
+            // Both combo boxes need a selection; with either at -1 Save does nothing and the
+            // dialog stays open.
+            if (this.AisleComboBox.SelectedIndex < 0 || this.ListComboBox.SelectedIndex < 0)
+            {
+                return;
+            }
+
             var aisle = this.Aisles[this.AisleComboBox.SelectedIndex];
             var list = this.GroceryLists[this.ListComboBox.SelectedIndex];
             GroceryService.Instance.SaveIngredients(this.Item, ingredient, instructions, quantity, aisle, list);

@@ -36,8 +36,12 @@ namespace Paprika.Windows.Pantry
 
         private void HandleSaveClick(Object sender, RoutedEventArgs e)
         {
-            // With no aisle selected the index is -1 and this indexer throws, so saving needs an
-            // aisle chosen.
+            // With no aisle selected the index is -1; Save does nothing and the dialog stays open
+            // until an aisle is chosen.
+            if (AisleComboBox.SelectedIndex < 0)
+            {
+                return;
+            }
             var aisle = Aisles[AisleComboBox.SelectedIndex];
             Item.Quantity = QuantityText.Text;
             Item.Ingredient = IngredientText.Text;
