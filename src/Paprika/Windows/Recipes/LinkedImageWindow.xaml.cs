@@ -50,7 +50,7 @@ namespace Paprika.Windows.Recipes
                 LinkedImage.Visibility = Visibility.Visible;
                 Title = ImageUri.Host.Replace("www.", "").Replace("upload.", "..");
             }
-            catch (Exception ee)
+            catch (System.Exception ee)
             {
                 ErrorMessageLabel.Text = ee.Message;
                 ErrorMessageLabel.Visibility = Visibility.Visible;
