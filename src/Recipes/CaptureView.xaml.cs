@@ -125,6 +125,10 @@ namespace Recipes
         protected override void ControlLoaded(object sender, RoutedEventArgs e)
         {
             base.ControlLoaded(sender, e);
+            if (EditorTextBox == null)
+            {
+                return;
+            }
             // Copy and paste on the editor are replaced: they apply the leading and trailing
             // markers instead of using the clipboard.
             EditorTextBox.CommandBindings.Add(new CommandBinding(EditCommands.CopyCommand, OnCopyCommandExecuted));
