@@ -286,8 +286,16 @@ namespace Recipes
                         ReplaceModel(category);
                     break;
                 case NotifyCollectionChangedAction.Reset:
-                    // Reset only clears the visible list; itemsByUid and the headers are kept.
+                    // Reset rebuilds everything from the source: the list, itemsByUid and the
+                    // headers' subcategories are cleared, then repopulated.
                     Clear();
+                    itemsByUid.Clear();
+                    foreach (CookbookHeader header in headersByCookbook.Values)
+                    {
+                        header.Subcategories.Clear();
+                        header.Refresh();
+                    }
+                    Populate();
                     break;
             }
         }
