@@ -27,7 +27,7 @@ namespace Recipes {
                 // A shortcut that parses to zero tokens is neither a single nor a path and is
                 // silently ignored.
                 if (keys.Count == 1) {
-                    singles.Add(shortcut);
+                    singles.Add(keys[0]);
                 } else if (keys.Count > 1) {
                     string first = keys[0];
  
