@@ -91,6 +91,7 @@ namespace Recipes
 				{
 					// The buffer is copied under the lock so replay can run outside it.
 					pending = new List<ItemAssignment>(pendingItems);
+					pendingItems = null;
 				}
 				if (finished || stopped)
 				{
@@ -114,7 +115,10 @@ namespace Recipes
 			{
 				lock (syncRoot)
 				{
-					UnregisterListener();
+					if (loadDepth == 0)
+					{
+						UnregisterListener();
+					}
 				}
 			}
 			base.OnLoadFinished();
