@@ -141,14 +141,14 @@ namespace Recipes {
 				Measurement2 step = unitSteps[unit];
 				if (!(a.ToDouble() >= step.Quantity)) break;
 				// The name before mapping is the one checked against the group aliases; the loop
-				// then continues from the step's own name.
+				// then continues from the mapped name.
 				string c = MapUnitForGroup(b, step.Notes);
 				Fraction d = ConvertQuantity(a, unit, c);
 				if (d == null) break;
 				v = true;
 				a = d;
 				b = c;
-				unit = step.Notes;
+				unit = this.ResolveName(c);
 			}
 			return (v, a, b);
 		}
