@@ -53,7 +53,8 @@ namespace Recipes {
         }
 
         private void OnMealMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
-            if (e.ChangedButton != System.Windows.Input.MouseButton.Left)
+            // During a rectangle drag the event is left unhandled so it bubbles to the grid.
+            if (e.ChangedButton != System.Windows.Input.MouseButton.Left || this.dragStart.HasValue)
                 return;
             System.Collections.Generic.List<System.Windows.Controls.TextBlock> textBlocks = this.GetMealTextBlocks();
             // Holding Shift adds to the selection. Without Shift, every meal except the pressed

@@ -72,7 +72,8 @@ namespace Paprika.Windows.Meals.Month {
         /// selected. The field is then cleared so a later empty-area release cannot reuse it.
         /// </summary>
         private void Grid_MouseDown(object sender, MouseButtonEventArgs e) {
-            if (e.ChangedButton != MouseButton.Left) {
+            // During a box drag the event is left unhandled so it bubbles to the grid.
+            if (e.ChangedButton != MouseButton.Left || this.mSelectionStartPoint.HasValue) {
                 return;
             }
 
