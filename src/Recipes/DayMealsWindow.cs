@@ -85,7 +85,7 @@ namespace Recipes
         {
             SetDate(date);
 
-            calendarPage.RefreshSecondAndThirdViews(viewModel.SelectedDate);
+            calendarPage.RefreshSecondAndThirdViews(viewModel?.SelectedDate ?? date);
         }
 
         private void OnMealDoubleClick(object a, RoutedEventArgs b)
