@@ -26,9 +26,9 @@ public class DownloadStatusImageConverter : MarkupConverter<DownloadStatusImageC
 			return null;
 		}
 		// The error image replaces the default only when the download failed.
-		var imageName = "circleerror64dark";
+		var imageName = "warningsign64";
 		if (state.IsDownloadErrored) {
-			imageName = "warningsign64";
+			imageName = "circleerror64dark";
 		}
 		return new ImageResourceConverter().Convert(imageName, targetType, parameter, culture);
 	}
