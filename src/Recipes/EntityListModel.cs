@@ -78,6 +78,7 @@ public class EntityListModel : NameSortKind<RecipeItem>
     {
         EntitiesById = new Dictionary<long, RecipeItem>();
         EntitiesByKey = new Dictionary<string, RecipeItem>();
+        _groupsById = new Dictionary<long, IngredientGroup2<RecipeItem>>();
         Groups = new List<Group3>();
         Group3 currentSection = null;
         IngredientIndex<RecipeItem> index = null;
@@ -215,7 +216,7 @@ public class EntityListModel : NameSortKind<RecipeItem>
                             RemoveFromSections(oldGroup, sections);
                             _groupsById[item.Id] = group;
                         }
-                        else if (IsOrderChanged(oldGroup, oldGroup))
+                        else if (IsOrderChanged(oldGroup, group))
                         {
                             changes.Add((NameSortKind<RecipeItem>.ChangeKind.Moved, oldGroup, oldGroup));
                             RemoveFromSections(oldGroup, sections);
