@@ -33,7 +33,15 @@ namespace Recipes {
             case NotifyCollectionChangedAction.Replace:
                 // A replaced item is mapped past any placeholders before it.
                 int index = ToViewIndex(e.OldStartingIndex);
-                this.SetItem(index, CreateViewModel(e.NewItems[0]));
+                object newItem = CreateViewModel(e.NewItems[0]);
+                this.SetItem(index, newItem);
+                bool hasPlaceholder = index + 1 < this.Count && base[index + 1] is EmptyPlaceholder;
+                bool needsPlaceholder = newItem is NodeViewModel && !((NodeViewModel)newItem).HasObjects;
+                if (hasPlaceholder && !needsPlaceholder) {
+                    this.RemoveAt(index + 1);
+                } else if (!hasPlaceholder && needsPlaceholder) {
+                    this.Insert(index + 1, (object)new EmptyPlaceholder());
+                }
                 return;
             // Reset only clears the list and does not rebuild it from Collection.
             case System.Collections.Specialized.NotifyCollectionChangedAction.Reset:
