@@ -313,7 +313,7 @@ public static partial class IngredientLinker
             {
                 // Measurements that share an applied name with this container also count as
                 // linked.
-                if (entry.Value.Count > 0 && entry.Value.Overlaps(scope.Graph.ChildrenByName[scope.container.Name]))
+                if (entry.Key != scope.container.Name && entry.Value.Count > 0 && entry.Value.Overlaps(scope.Graph.ChildrenByName[scope.container.Name]))
                 {
                     linked.Add(entry.Key);
                 }
