@@ -345,8 +345,14 @@ public static partial class IngredientLinker
         }
 
         scope.TargetIngredientId = productSources.Single();
-        // Single throws when no measurement, or more than one, has the target ingredient as key.
-        Measurement measurement = scope.Graph.Equipment.Single(scope.IsTargetIngredient);
+        // Exactly one measurement must have the target ingredient as key.
+        Measurement[] targetMeasurements = scope.Graph.Equipment.Where(scope.IsTargetIngredient).Take(2).ToArray();
+        if (targetMeasurements.Length != 1)
+        {
+            return (scope.Graph, false);
+        }
+
+        Measurement measurement = targetMeasurements[0];
         // Only a unit-less quantity whose span can be found qualifies.
         if (measurement.Quantity == null || measurement.Unit != null || !spansByKey.TryGetValue(measurement.Quantity, out IngredientSpan quantitySpan))
         {
