@@ -137,7 +137,7 @@ namespace Recipes
             var excluded = ids.ToHashSet(System.StringComparer.Ordinal);
             excluded.UnionWith(excludedNames);
             Dictionary<string, string> aliases = new(System.StringComparer.Ordinal);
-            string ResolveAlias(string key) => aliases.TryGetValue(key, out var target) ? target : key;
+            string ResolveAlias(string key) => aliases.TryGetValue(key, out var target) && target != key ? ResolveAlias(target) : key;
             var semantics = line.Allergens.ToList();
             // Repeats until stable: a semantic left with no tags is itself excluded, and one left
             // with a single tag becomes an alias for that tag. Each change can empty or shrink
@@ -245,7 +245,7 @@ namespace Recipes
             var excluded = ids.ToHashSet(System.StringComparer.Ordinal);
             excluded.UnionWith(excludedNames);
             Dictionary<string, string> aliases = new(System.StringComparer.Ordinal);
-            string ResolveAlias(string key) => aliases.TryGetValue(key, out var target) ? target : key;
+            string ResolveAlias(string key) => aliases.TryGetValue(key, out var target) && target != key ? ResolveAlias(target) : key;
             var semantics = line.Allergens.ToList();
             while (true)
             {
