@@ -46,6 +46,7 @@ namespace Recipes
                 pairState.FirstKey = RecipeValidator.FormatSpanKey(pair.Item1);
                 pairState.SecondKey = RecipeValidator.FormatSpanKey(pair.Item2);
                 if (state.Names.Contains(pairState.FirstKey) || state.Names.Contains(pairState.SecondKey)) { continue; }
+                if (pair.Item1.End > pair.Item2.Start) { continue; }
                 var between = Encoding.UTF8.GetString(state.Bytes[pair.Item1.End..pair.Item2.Start]);
                 var openIndex = between.LastIndexOf('(');
                 // The second span must sit inside a bracket left open before it: the last '('
