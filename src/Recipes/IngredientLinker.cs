@@ -97,7 +97,7 @@ namespace Recipes
             // never collide with existing spans.
             var nextId = line.Ingredients.Count == 0 ? 0 : line.Ingredients.Max(span => span.Id) + 1;
             var modified = false;
-            var quantityPattern = new Regex(@"\b(?:one|two|three|four|five|six|seven|eight|nine|ten)\b", RegexOptions.CultureInvariant);
+            var quantityPattern = new Regex(@"\b(?<quantity>one|two|three|four|five|six|seven|eight|nine|ten)\b\s+(?<word>.*\S)\s*$", RegexOptions.CultureInvariant);
             foreach (var unitSpan in line.Ingredients.Where(span => span.Label == Paprika.Shared.Nutrition.SpanLabel.Unit))
             {
                 var unitKey = RecipeValidator.FormatSpanKey(unitSpan);
