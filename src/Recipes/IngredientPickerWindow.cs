@@ -109,7 +109,9 @@ namespace Recipes
 
             List<RecipeItem> outputList = new();
 
-            // Throws when no list is selected, since SelectedIndex is -1.
+            // Nothing is added when no list is selected, since SelectedIndex is -1.
+            if (GroupSelector.SelectedIndex < 0) return;
+
             ItemList targetList = viewModel.Aisles[GroupSelector.SelectedIndex];
 
             // Fetched once and incremented locally, so the added items keep selection order after

@@ -117,7 +117,12 @@ namespace Paprika.Windows.Groceries
         private void AcceptClick(object sender, System.Windows.RoutedEventArgs e)
         {
             var selectedItems = this.GridView.SelectedItems.Cast<IngredientGroup2<GroceryItem>>();
-            // Throws when no list is selected, because SelectedIndex is then -1.
+            // Nothing is added when no list is selected, since SelectedIndex is then -1.
+            if (this.ListComboBox.SelectedIndex < 0)
+            {
+                return;
+            }
+
             var list = this.ViewModel.Aisles[this.ListComboBox.SelectedIndex];
 
             var chosen = new List<GroceryItem>();
