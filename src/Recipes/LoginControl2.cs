@@ -163,7 +163,7 @@ namespace Recipes {
                 AppSettings2.SmtpUseSsl2 = useSsl;
             }
 
-            string connectionType = SecurityModeExtensions.GetName(SecurityModeExtensions.Modes[ServerComboBox.SelectedIndex]);
+            string connectionType = ServerComboBox.SelectedIndex >= 0 ? SecurityModeExtensions.GetName(SecurityModeExtensions.Modes[ServerComboBox.SelectedIndex]) : AppSettings2.SmtpConnectionType2;
 
             if (connectionType != AppSettings2.SmtpConnectionType2) {
                 AppSettings2.SmtpConnectionType2 = connectionType;

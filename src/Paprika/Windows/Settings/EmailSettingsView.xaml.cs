@@ -79,7 +79,7 @@ namespace Paprika.Windows.Settings
 			{
 				AppSettings2.SmtpUseSsl2 = useSmtpSsl;
 			}
-			var stype = SecurityModeExtensions.GetName(SecurityModeExtensions.Modes[SmtpConnectionTypeComboBox.SelectedIndex]);
+			var stype = SmtpConnectionTypeComboBox.SelectedIndex >= 0 ? SecurityModeExtensions.GetName(SecurityModeExtensions.Modes[SmtpConnectionTypeComboBox.SelectedIndex]) : AppSettings2.SmtpConnectionType2;
 			if (stype != AppSettings2.SmtpConnectionType2)
 			{
 				AppSettings2.SmtpConnectionType2 = stype;
