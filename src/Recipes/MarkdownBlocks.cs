@@ -177,7 +177,7 @@ namespace Recipes {
             string text = string.Join("", Items.Select(item => item.RenderText(renderer)));
 
             for (int i = 0; i < BreakCount; i++) {
-                text += "<br>";
+                text += "[NEWPARA]";
             }
 
             return text;
