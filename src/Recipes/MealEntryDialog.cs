@@ -245,9 +245,13 @@ namespace Recipes
 
 		private void OkButton_Click(object sender, RoutedEventArgs e)
 		{
-			// This indexes the loaded categories by the combo's selection, so it assumes a
-			// category is selected; an index of -1 would throw.
-			ApiResponse category = this.categories[this.RecipeCombo.SelectedIndex];
+			// This takes the loaded category at the combo's selection; with no selection the
+			// dialog stays open unless a template needs no chosen category.
+			ApiResponse category = (this.RecipeCombo.SelectedIndex >= 0) ? this.categories[this.RecipeCombo.SelectedIndex] : null;
+			if (category == null && (this.Mode != MealPlanEntry.EntryKind.Note || this.SelectedTemplate.HasUntypedEntries))
+			{
+				return;
+			}
 			// With no calendar selection, the entry goes on today.
 			DateTime date = this.Calendar.SelectedDate ?? DateTime.Today;
 			string text = this.NameTextBox.Text;

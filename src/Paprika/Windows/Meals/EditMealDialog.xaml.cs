@@ -126,8 +126,12 @@ namespace Paprika.Windows.Meals {
 		}
 
 		private void SaveButtonClick(object sender, RoutedEventArgs e) {
-			// Assumes a type is selected; an index of -1 would throw here.
-			var selectedMealType = mealTypes[TypeComboBox.SelectedIndex];
+			// Takes the loaded type at the combo's selection; with no selection the dialog stays
+			// open unless a menu needs no chosen type.
+			var selectedMealType = TypeComboBox.SelectedIndex >= 0 ? mealTypes[TypeComboBox.SelectedIndex] : null;
+			if (selectedMealType == null && (Type != MealKind.Menu || Menu.HasUntypedEntries)) {
+				return;
+			}
 
 			// No calendar selection saves the meal for today.
 			var date = Calendar.SelectedDate ?? DateTime.Today;
