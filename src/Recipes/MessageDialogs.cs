@@ -77,6 +77,14 @@ namespace Recipes
         /// </summary>
         public static Task<bool> ConfirmAsync(string message, string header, Window? owner = null, string? okButtonText = null, string? cancelButtonText = null)
         {
+            var dispatcher = Application.Current.Dispatcher;
+            if (!dispatcher.CheckAccess())
+            {
+                // The text block must be created on the UI thread, so a call from another thread
+                // is passed to the dispatcher.
+                return dispatcher.InvokeAsync(() => ConfirmAsync(message, header, owner, okButtonText, cancelButtonText)).Task.Unwrap();
+            }
+
             return ConfirmAsync(CreateTextBlock(message), header, owner, okButtonText, cancelButtonText);
         }
 
