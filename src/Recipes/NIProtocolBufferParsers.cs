@@ -40,9 +40,13 @@ namespace Recipes
 					// Picture entries are looked up under a fixed folder prefix joined to the file
 					// name attribute; GetEntry returns null when no entry has that name, so Open
 					// is only reached for names present in the archive.
-					using (System.IO.Stream entryStream = archive.GetEntry(ResourceStrings.Lookup(23607) + fileName).Open())
+					System.IO.Compression.ZipArchiveEntry pictureEntry = archive.GetEntry(ResourceStrings.Lookup(23607) + fileName);
+					if (pictureEntry != null)
 					{
-						return StreamExtensions.ToByteArray(entryStream);
+						using (System.IO.Stream entryStream = pictureEntry.Open())
+						{
+							return StreamExtensions.ToByteArray(entryStream);
+						}
 					}
 				}
 			}
@@ -185,7 +189,7 @@ namespace Recipes
 								// Each of the three attributes is trimmed; parts that are empty
 								// after trimming are skipped, so a line with only a name produces
 								// just the name.
-								if (ingr.Trim().Length > 0)
+								if (ingr != null && ingr.Trim().Length > 0)
 								{
 									igrName.Add(ingr.Trim());
 								}
@@ -195,7 +199,7 @@ namespace Recipes
 								string group = string.Join(ResourceStrings.Lookup(15551), igrName);
 								// A marked group row gets a suffix appended so it can be told
 								// apart from ordinary ingredient lines in the joined list.
-								ingredients.Add(groupItem.Equals(ResourceStrings.Lookup(15049)) ? (group + ResourceStrings.Lookup(14654)) : group);
+								ingredients.Add(ResourceStrings.Lookup(15049).Equals(groupItem) ? (group + ResourceStrings.Lookup(14654)) : group);
 							}
 						}
 						else if (elem.Equals(ResourceStrings.Lookup(14802)))
