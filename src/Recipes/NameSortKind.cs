@@ -440,13 +440,13 @@ namespace Recipes {
 		}
 		
 		/// <summary>
-		/// Row 0 here is the header, so rows are offset by one compared with the item rows in
-		/// Groups. Returns null when the index is past the end.
+		/// With grouping, row 0 here is the header, so rows are offset by one compared with the
+		/// item rows in Groups. Returns null when the index is past the end.
 		/// </summary>
 		public GridPosition GetPosition(int flatIndex) {
 			int end = 0;
 			for (int index = 0; index < Groups.Count; index++) {
-				int size = Groups[index].Items.Count + 1;
+				int size = Groups[index].Items.Count + (HasGroups ? 1 : 0);
 				end += size;
 				int start = end - size;
 				if (flatIndex >= start && flatIndex < end) {
