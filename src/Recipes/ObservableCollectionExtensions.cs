@@ -25,9 +25,13 @@ public static class ObservableCollectionExtensions
         for (var i = 0; i < sorted.Count; i++)
         {
             // Move keeps bindings attached to the same instances instead of resetting the
-            // collection. IndexOf finds the first equal item, so duplicate values can be matched
-            // to the wrong position. Each pass costs O(n), giving O(n²) overall.
-            var originalIndex = collection.IndexOf(sorted[i]);
+            // collection. The search starts at i, so items already placed are never matched
+            // again. Each pass costs O(n), giving O(n²) overall.
+            var originalIndex = i;
+            while (!EqualityComparer<TCollectionType>.Default.Equals(collection[originalIndex], sorted[i]))
+            {
+                originalIndex++;
+            }
             if (originalIndex != i)
             {
                 collection.Move(originalIndex, i);
