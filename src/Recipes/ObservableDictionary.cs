@@ -67,8 +67,9 @@ public class ObservableDictionary<TVal> : ObservableCollection<TVal> {
                 AddMapped(e.NewItems[0]);
                 break;
             case NotifyCollectionChangedAction.Reset:
-                // Reset clears the values but not Lookup, and does not re-read the source.
+                // Reset clears the values and Lookup, then re-reads the source.
                 Clear();
+                Rebuild();
                 break;
             default:
                 break;
