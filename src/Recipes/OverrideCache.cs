@@ -62,7 +62,21 @@ namespace Recipes
             int startGeneration = generation;
             pendingKey = cacheKey;
             pendingTask = task;
-            RecipeAnalysisResult result = await task;
+            RecipeAnalysisResult result;
+            try
+            {
+                result = await task;
+            }
+            catch
+            {
+                // A failed analysis frees its own pending slot so the next load of the key starts again.
+                if (pendingTask == task)
+                {
+                    pendingKey = null;
+                    pendingTask = null;
+                }
+                throw;
+            }
             // A Reset happened while this ran, so the result goes back to this caller but never
             // repopulates the cleared cache.
             if (startGeneration != generation) return result;
