@@ -180,7 +180,7 @@ public class PageData
 	}
 
 	static readonly HashSet<string> TrackingHosts = new(StringComparer.OrdinalIgnoreCase)
-	{ "fbclid", "igsh", "si", "feature", "t" };
+	{ "facebook.com", "instagram.com", "tiktok.com", "pinterest.com", "twitter.com", "x.com" };
 	static readonly HashSet<string> TrackingParameters = new(StringComparer.OrdinalIgnoreCase)
 	{ "t", "s", "t_o", "triedsw", "fbclid", "igshid",
 		"trigger_version", "trigger_type", "trigger_payload",
