@@ -105,12 +105,12 @@ namespace Recipes
             }
 
             var inlineFraction = System.Text.RegularExpressions.Regex.Match(text, ResourceStrings.Lookup(43929), System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-            if (inlineFraction.Success && decimal.TryParse(inlineFraction.Groups[2].Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var fractionDenominator))
+            if (inlineFraction.Success && decimal.TryParse(inlineFraction.Groups[2].Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var fractionDenominator) && fractionDenominator != decimal.Zero)
             {
                 var wholeNumberPortion = inlineFraction.Groups[1].Success ? decimal.Parse(inlineFraction.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 0m;
                 // Only the denominator is read, so the numerator is always 1. Example: whole 2 and
-                // denominator 4 give 2.25. A zero denominator throws DivideByZeroException here
-                // because it is not checked.
+                // denominator 4 give 2.25. A zero denominator fails the check above and falls
+                // through instead of throwing.
                 value = wholeNumberPortion + 1m / fractionDenominator;
                 return true;
             }
