@@ -38,7 +38,7 @@ namespace Recipes
         {
             var result = new ProgressWindow(message)
             {
-                Owner = Window.GetWindow(owner)
+                Owner = owner is null ? null : Window.GetWindow(owner)
             };
             result.CreateAndWaitAsync();
             return result;
