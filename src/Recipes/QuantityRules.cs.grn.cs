@@ -89,9 +89,8 @@ public class Fraction
             d = n % d;
             n = t;
         }
-        // Dividing by n*sign makes the numerator's sign cancel, so only the magnitude is reduced
-        // and the sign is kept.
-        Numerator /= n * sign;
+        // Dividing by the positive gcd n reduces only the magnitude, so the sign is kept.
+        Numerator /= n;
         Denominator /= n;
     }
 
@@ -287,7 +286,7 @@ public class Fraction
 
         if (str == "baker’s dozen")
         {
-            return new Fraction(12);
+            return new Fraction(13);
         }
 
         return null;
