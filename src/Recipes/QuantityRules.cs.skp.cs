@@ -75,9 +75,10 @@ public class Rule
     private readonly int _units_limit = 100;
     private readonly List<RuleKey> _segments = new List<RuleKey>();
     /// <summary>
-    /// The rule text is split on '$' and whitespace. A last part of the form "$:N" sets the
-    /// priority, which defaults to 100. A part written as &lt;x&gt; is matched literally as text,
-    /// and any other part is matched against the mark name.
+    /// The rule text is split on '$' (with the spacing before it) and whitespace. A last part of
+    /// the form "$:N", left as ":N" by the split, sets the priority, which defaults to 100. A part
+    /// written as &lt;x&gt; is matched literally as text, and any other part is matched against
+    /// the mark name.
     /// </summary>
     public Rule(string type, string units)
     {
@@ -152,7 +153,7 @@ public class Rule
         return true;
     }
 
-    private static Regex _wordLimit = new Regex(@"^\s*\$:(\d+)\s*$");
-    private static Regex _wordBreak = new Regex(@"\$|\s");
+    private static Regex _wordLimit = new Regex(@"^\s*\$?:(\d+)\s*$");
+    private static Regex _wordBreak = new Regex(@"\s*\$|\s");
     private static Regex _markerMatch = new Regex(@"^<(.*)>$");
 }
