@@ -104,6 +104,11 @@ public partial class RecipeAisleDialog : DialogWindow
 
 	private void ok_Click(object sender, RoutedEventArgs e)
 	{
+		if (AisleCombo.SelectedIndex < 0)
+		{
+			return;
+		}
+
 		DialogResult = true;
 
 		Close();
