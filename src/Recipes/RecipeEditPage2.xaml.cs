@@ -11,6 +11,7 @@ namespace Recipes {
    /// </summary>
    public partial class RecipeEditPage2 : RecipeEditor2 {
       public PhotoEditorView CurrentRecipe { set; get; } = null;
+      private bool _savingPhotos = false;
       public RecipeEditPage2() {
          InitializeComponent();
          AutomationExtensions.SetAutomationName(cancelButton, "Undo View Changes");
@@ -115,9 +116,14 @@ namespace Recipes {
       /// Pending photos are awaited before the base save, so they are stored before the recipe is.
       /// </summary>
       protected override async void SaveClicked(object sender, RoutedEventArgs e) {
-         if (IsSaving) return;
+         if (IsSaving || _savingPhotos) return;
          if (CurrentRecipe != null) {
-            await CurrentRecipe.SavePhotosAsync();
+            _savingPhotos = true;
+            try {
+               await CurrentRecipe.SavePhotosAsync();
+            } finally {
+               _savingPhotos = false;
+            }
          }
          base.SaveClicked(sender, e);
       }
