@@ -109,7 +109,7 @@ namespace Recipes
       var b = Data.ToDictionary();
       b[(object)"recipe_uid"] = Data.Id;
       b[(object)"note"] = Data.IsSynced;
-      b[(object)"cookbook_uid"] = Data.PhotoIsUploaded;
+      b[(object)"cookbook"] = Data.PhotoIsUploaded;
       b[(object)"cookbook_id"] = Data.PhotoIsDownloaded;
       b[(object)"cookbook_name"] = Data.SelectedIngredients;
       b[(object)"cookbook_full"] = Data.SelectedDirection;
@@ -137,7 +137,7 @@ namespace Recipes
         {
           ["uid"] = (object)a.Uid,
           ["name"] = (object)a.Name,
-          ["cookbook_id"] = (object)a.CookbookUid
+          ["cookbook_uid"] = (object)a.CookbookUid
         })
         .ToList();
       if (Nutrition != null)
