@@ -213,6 +213,7 @@ public partial class RecipeEditorWindow : DialogWindow {
         // The root group gets no delete callback, so it never shows a delete button and can't be
         // removed.
         ingredientsPanel.Children.Add(BuildGroup(ViewModel.Criteria, null));
+        RefreshPrimaryButton();
     }
 
     private System.Windows.UIElement BuildGroup(Group2 group, System.Action? onDelete) {
@@ -222,6 +223,7 @@ public partial class RecipeEditorWindow : DialogWindow {
         Telerik.Windows.Controls.RadComboBox logicComboBox = new Telerik.Windows.Controls.RadComboBox{ItemsSource = new[] { Strings.DateValueText, Strings.ListValueText }, SelectedIndex = group.Logic == Group2.GroupLogic.All ? 0 : 1, MinWidth = 70};
         logicComboBox.SelectionChanged += (sender, e) => {
             group.Logic = logicComboBox.SelectedIndex == 0 ? Group2.GroupLogic.All : Group2.GroupLogic.Any;
+            RefreshPrimaryButton();
         };
         AutomationProperties.SetName(logicComboBox, Strings.PrintFooterText);
         header.Children.Add(logicComboBox);
@@ -381,6 +383,7 @@ public partial class RecipeEditorWindow : DialogWindow {
             }
             RecipeFilterFlags previous = condition.Comparison;
             condition.Comparison = comparisons[comparisonComboBox.SelectedIndex];
+            RefreshPrimaryButton();
             // The row is rebuilt only when the value editors would change: the comparison gains or
             // loses a value, or it switches into or out of the range comparison (Drink).
             if (RecipeExtensions.HasValueOption(previous) != RecipeExtensions.HasValueOption(condition.Comparison) || previous == RecipeFilterFlags.Drink || condition.Comparison == RecipeFilterFlags.Drink) {
@@ -426,13 +429,14 @@ public partial class RecipeEditorWindow : DialogWindow {
                 difficultyComboBox.SelectionChanged += (sender, e) => {
                     if (difficultyComboBox.SelectedIndex >= 0) {
                         condition.Value = FilterValue.FromText(difficultyOptions[difficultyComboBox.SelectedIndex]);
+                        RefreshPrimaryButton();
                     }
                 };
                 editors.Add(difficultyComboBox);
             } else {
                 System.Windows.Controls.TextBox valueTextBox = new System.Windows.Controls.TextBox(){Text = condition.Value.TextOrEmpty, MinWidth = 160, VerticalContentAlignment = System.Windows.VerticalAlignment.Center, Margin = new System.Windows.Thickness(0, 0, 6, 0)};
                 AutomationProperties.SetName(valueTextBox, Strings.PrintPreviewText);
-                valueTextBox.TextChanged += (sender, e) => condition.Value = FilterValue.FromText(valueTextBox.Text);
+                valueTextBox.TextChanged += (sender, e) => { condition.Value = FilterValue.FromText(valueTextBox.Text); RefreshPrimaryButton(); };
                 editors.Add(valueTextBox);
             }
             break;
@@ -470,7 +474,7 @@ public partial class RecipeEditorWindow : DialogWindow {
         }
         AutomationProperties.SetName(numericUpDown, Strings.PrintPreviewText);
         // A cleared box reports null, which is stored as 0.
-        numericUpDown.ValueChanged += (sender, e) => onChanged(numericUpDown.Value.GetValueOrDefault());
+        numericUpDown.ValueChanged += (sender, e) => { onChanged(numericUpDown.Value.GetValueOrDefault()); RefreshPrimaryButton(); };
         return numericUpDown;
     }
 
@@ -483,6 +487,7 @@ public partial class RecipeEditorWindow : DialogWindow {
             List<string> items = RecipeExtensions.SortedItemsFor(condition.Value.ItemsOrEmpty, condition.Field);
             string placeholder = condition.Field == RecipeColumn.Categories ? Strings.AllCategories : Strings.AllCookbooks;
             listButton.Content = new System.Windows.Controls.TextBlock{Text = items.Count > 0 ? string.Join(ResourceStrings.Lookup(67918), items) : placeholder, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis};
+            RefreshPrimaryButton();
         }
 
         RefreshButtonText();
