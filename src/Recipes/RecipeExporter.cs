@@ -102,9 +102,9 @@ namespace Recipes
             // thread renders it.
             page = page.Replace(ResourceStrings.Lookup(13720), Thread.CurrentThread.CurrentUICulture.Name);
             page = page.Replace(ResourceStrings.Lookup(13711), firstValue);
-            // Plain ToString uses the current culture, so a fractional value may come out with a
-            // comma as the decimal separator in some cultures.
-            page = page.Replace(ResourceStrings.Lookup(18995), lhsWidth.ToString());
+            // The width is formatted with the invariant culture, so a fractional value always uses
+            // a point as the decimal separator.
+            page = page.Replace(ResourceStrings.Lookup(18995), InvariantFormat(lhsWidth));
             page = page.Replace(ResourceStrings.Lookup(19129), secondValue);
             page = page.Replace(ResourceStrings.Lookup(18779), rhsWidth.ToString());
             page = page.Replace(ResourceStrings.Lookup(18761), author);
