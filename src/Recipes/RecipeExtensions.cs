@@ -114,9 +114,9 @@ public static class RecipeExtensions
     /// </summary>
     public static void ToggleField(this Condition a, RecipeColumn b)
     {
-        // The check uses the current Field, not b, so a condition on a non-text field always
+        // The check uses both the current Field and b, so a non-text field on either side always
         // switches wholesale.
-        if (!IsTextField(a.Field))
+        if (!IsTextField(a.Field) || !IsTextField(b))
         {
             SetSingleField(a, b);
             return;
