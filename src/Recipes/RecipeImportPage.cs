@@ -192,8 +192,10 @@ namespace Recipes
 
                 // Take the text selected in the page, falling back to the clipboard
                 var text = await GetPageTextAsync();
+                var fromClipboard = false;
                 if (string.IsNullOrEmpty(text)) {
                     text = Paste();
+                    fromClipboard = true;
                 }
                 else {
                     // This runs only when the page supplied the text; it is started without
@@ -205,7 +207,7 @@ namespace Recipes
                 if (!string.IsNullOrEmpty(text)) {
                     // The clipboard is cleared once its text is consumed, so the same text is not
                     // applied again on the next toggle click.
-                    Clipboard.Clear();
+                    if (fromClipboard) Clipboard.Clear();
                     text = text.Replace(ResourceStrings.Lookup(167055), ResourceStrings.Lookup(167053)).Trim();
 
                     // Open the editor when the field already had something in it

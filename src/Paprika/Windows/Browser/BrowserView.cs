@@ -146,9 +146,11 @@ namespace Paprika.Windows.Browser
         {
             var button = (RadToggleButton)sender;
             var text = await GetSelectedTextAsync();
+            var fromClipboard = false;
             if (string.IsNullOrEmpty(text))
             {
                 text = GetClipboardText();
+                fromClipboard = true;
             }
             else
             {
@@ -158,9 +160,12 @@ namespace Paprika.Windows.Browser
             var showEditor = false;
             if (!string.IsNullOrEmpty(text))
             {
-                // The clipboard is cleared after use so the same clipboard text is not applied
-                // again by the next button click.
-                Clipboard.Clear();
+                // Clipboard text is cleared after use so the same clipboard text is not applied
+                // again by the next button click; text taken from the page leaves it untouched.
+                if (fromClipboard)
+                {
+                    Clipboard.Clear();
+                }
                 // Line endings are normalized to the recipe's own newline before the text is
                 // stored.
                 text = text.Replace(Environment.NewLine, ResourceStrings.Lookup(167053)).Trim();
