@@ -78,6 +78,7 @@ namespace Recipes
                 viewModel.QuerySettings.MultiValue = item;
             }
 
+            UpdateCategoryTitle();
             Fetch();
         }
 
