@@ -121,7 +121,11 @@ namespace Recipes
                 Aisle draggedGrocery = options.DragSourceItem.Item as Aisle;
                 int draggedIndex = items.IndexOf(draggedGrocery);
                 Aisle dropTarget = options.DropTargetItem?.Item as Aisle;
-                if (dropTarget == null) return;
+                if (dropTarget == null)
+                {
+                    e.Handled = true;
+                    return;
+                }
                 int dropIndex = items.IndexOf(dropTarget);
                 if (options.DropPosition == DropPosition.After)
                 {
