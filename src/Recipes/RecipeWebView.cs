@@ -520,9 +520,9 @@ namespace Recipes
       int reports = heightReports;
       double height = await MeasureHeightAsync();
 
-      // A failed measurement returns 0. That value is still applied as Height when no report
-      // arrived during the wait.
-      if (!isDisposed && reports == heightReports)
+      // A failed measurement returns 0 and is not applied. A measured value is applied as Height
+      // only when no report arrived during the wait.
+      if (!isDisposed && reports == heightReports && height > 0)
         Height = height;
     }
 
