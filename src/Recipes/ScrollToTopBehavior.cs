@@ -53,7 +53,7 @@ namespace Recipes {
             temp = (d, h) => {
                 if (ic.IsVisible && ic.ItemContainerGenerator.Status == GeneratorStatus.ContainersGenerated) {
                     // Find first ScrollViewer that control has and scroll it to top
-                    ic.FindChildByType<ScrollViewer>().ScrollToTop();
+                    ic.FindChildByType<ScrollViewer>()?.ScrollToTop();
                     // The handler removes itself after scrolling once, so later generator status
                     // changes do not scroll again.
                     ic.ItemContainerGenerator.StatusChanged -= temp;
