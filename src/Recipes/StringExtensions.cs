@@ -77,7 +77,7 @@ namespace Recipes
         public static bool IsNumeric(this string value)
         {
             // A single character passes the first check on its own, before the pattern is tried.
-            if (value.Length == 1 && CharExtensions.IsWordCharacter(value[0]))
+            if (value.Length == 1 && char.IsDigit(value[0]))
                 return true;
 
             // The pattern accepts an optional leading minus, optional integer digits and an
@@ -139,7 +139,7 @@ namespace Recipes
         {
             string result = url;
 
-            if (!url.StartsWith("https:"))
+            if (!url.StartsWith("https:") && !url.StartsWith("http:"))
             {
                 url = "https:" + url;
             }
@@ -334,8 +334,8 @@ namespace Recipes
         public static bool IsValidFileName(this string fileName)
         {
             Regex regex = new Regex($"^[^{Regex.Escape(new string(Path.GetInvalidFileNameChars()))}]+$");
-            // The result is inverted: true means the name holds an invalid character or is empty.
-            return !regex.IsMatch(fileName); // true if invalid
+            // True means the name is non-empty and holds no invalid character.
+            return regex.IsMatch(fileName); // true if valid
         }
 
         public static string UrlEncode(this string input)
