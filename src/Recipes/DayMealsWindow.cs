@@ -41,9 +41,10 @@ namespace Recipes
 
             RadContextMenu.SetContextMenu(mealListBox, MealContextMenu);
 
-            // Created here, so ViewModelLoaded must not run before ControlLoaded or dragHandler is
-            // still null.
-            dragHandler = new(mealListBox);
+            // Created on the first load only, so ViewModelLoaded must not run before ControlLoaded
+            // or dragHandler is still null. A later load reuses it, so its drop handlers are not
+            // registered on the list box again.
+            dragHandler ??= new(mealListBox);
         }
 
         protected override void ViewModelLoaded()

@@ -27,8 +27,9 @@ namespace Recipes {
             UpdateTitle();
             Telerik.Windows.Controls.RadContextMenu.SetContextMenu(mealListBox, MealContextMenu);
             // ViewModelLoaded assigns collections to this handler, so it depends on the handler
-            // being created here first.
-            this.dragHandler = new MealDragHandler(mealListBox);
+            // being created here first. It is created once and reused on later loads, so its drop
+            // handlers are not registered on the list box again.
+            this.dragHandler ??= new MealDragHandler(mealListBox);
             // This is paired with the Unsubscribe in ControlUnloaded. When the week start day
             // changes, the same date is reloaded so the week boundaries move with the setting.
             MessageBus.Instance.Subscribe<KeyHolder>(OnWeekStartDayChanged, AppSettings2.Key.WeekStartDay);

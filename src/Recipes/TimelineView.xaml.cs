@@ -35,6 +35,11 @@ namespace Recipes {
         protected override void ControlUnloaded(object sender, System.Windows.RoutedEventArgs e) {
             base.ControlUnloaded(sender, e);
             MessageBus.Instance.Unsubscribe<KeyHolder>(OnWeekStartDayChanged, AppSettings2.Key.WeekStartDay);
+            timelineView.MealDoubleClicked -= this.OnMealDoubleClicked;
+            Telerik.Windows.DragDrop.DragDropManager.RemoveDragInitializeHandler(timelineView.selectionGrid, this.OnDragInitialize);
+            Telerik.Windows.DragDrop.DragDropManager.RemoveDropHandler(timelineView.selectionGrid, this.OnDrop);
+            Telerik.Windows.DragDrop.DragDropManager.RemoveDragEnterHandler(timelineView.selectionGrid, this.OnDragEnter);
+            Telerik.Windows.DragDrop.DragDropManager.RemoveDragLeaveHandler(timelineView.selectionGrid, this.OnDragLeave);
         }
 
 

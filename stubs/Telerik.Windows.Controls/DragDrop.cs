@@ -122,6 +122,7 @@ namespace Telerik.Windows.DragDrop
 		public static readonly RoutedEvent DropEvent = EventManager.RegisterRoutedEvent("Drop", RoutingStrategy.Bubble, typeof(DragEventHandler), typeof(DragDropManager));
 
 		private static readonly ConditionalWeakTable<UIElement, object> hooked = new();
+		private static readonly ConditionalWeakTable<UIElement, List<(RoutedEvent Event, DragEventHandler Handler, System.Windows.DragEventHandler Wrapper)>> wrappers = new();
 		private static UIElement pressedOn;
 		private static Point pressedAt;
 		private static bool dragging;
@@ -167,6 +168,23 @@ namespace Telerik.Windows.DragDrop
 					e.Handled = true;
 			};
 			ui.AddHandler(wpfEvent, wrapper, handledEventsToo);
+			wrappers.GetOrCreateValue(ui).Add((wpfEvent, handler, wrapper));
+		}
+
+		public static void RemoveDragInitializeHandler(DependencyObject element, DragInitializeEventHandler handler) => (element as UIElement)?.RemoveHandler(DragInitializeEvent, handler);
+		public static void RemoveDragEnterHandler(DependencyObject element, DragEventHandler handler) => Remove(element, UIElement.DragEnterEvent, handler);
+		public static void RemoveDragLeaveHandler(DependencyObject element, DragEventHandler handler) => Remove(element, UIElement.DragLeaveEvent, handler);
+		public static void RemoveDropHandler(DependencyObject element, DragEventHandler handler) => Remove(element, UIElement.DropEvent, handler);
+
+		private static void Remove(DependencyObject element, RoutedEvent wpfEvent, DragEventHandler handler)
+		{
+			if (element is not UIElement ui || !wrappers.TryGetValue(ui, out var added))
+				return;
+			int index = added.FindIndex(w => w.Event == wpfEvent && Equals(w.Handler, handler));
+			if (index < 0)
+				return;
+			ui.RemoveHandler(wpfEvent, added[index].Wrapper);
+			added.RemoveAt(index);
 		}
 
 
