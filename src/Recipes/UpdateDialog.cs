@@ -121,11 +121,11 @@ namespace Recipes
 
         private async void DownloadButton_Click(object sender, RoutedEventArgs e)
         {
-            // The download window takes its URL from Caption and its expected hash from Body, and
+            // The download window takes its URL from Url and its expected hash from Body, and
             // shares this dialog's owner.
             var downloadWindow = new DownloadWindow
             {
-                DownloadUrl = this.Caption,
+                DownloadUrl = this.Url,
                 ExpectedHash = this.Body,
                 Owner = this.Owner
             };
