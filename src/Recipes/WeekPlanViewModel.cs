@@ -136,9 +136,9 @@ namespace Recipes
                 return;
 
             // Find which cell this date belongs to
-            int dayIndex = fWeekDates.IndexOf(meal.Date.Value);
+            int dayIndex = fWeekDates.IndexOf(meal.Date.Value.Date);
 
-            if (dayIndex >= 0)
+            if (dayIndex >= 0 && dayIndex < Cells.Count)
             {
                 // Get new queried meals for that date
                 DayCell targetCell = Cells[dayIndex];
