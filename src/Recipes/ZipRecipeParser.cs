@@ -91,14 +91,15 @@ namespace Recipes {
         
         /// <summary>
         /// Any number of photo rows may match one recipe. GetEntry returns null for a name that is
-        /// not in the archive, and Open then throws.
+        /// not in the archive, and such rows are skipped.
         /// </summary>
         private System.Collections.Generic.List<RecipePhoto> ImportPhotos(string recipeUid, Recipe4 recipe) {
             System.Collections.Generic.List<RecipePhoto> photos = new System.Collections.Generic.List<RecipePhoto>();
             foreach (System.Collections.Generic.Dictionary<string, string> row in this.FilterRows(this.photoRows, ResourceStrings.Lookup(14233), recipeUid)) {
                 string entryName = row[ResourceStrings.Lookup(13655)];
-                if (entryName != null) {
-                    using (System.IO.Stream entryStream = this.archive.GetEntry(entryName).Open()) {
+                System.IO.Compression.ZipArchiveEntry photoEntry = entryName != null ? this.archive.GetEntry(entryName) : null;
+                if (photoEntry != null) {
+                    using (System.IO.Stream entryStream = photoEntry.Open()) {
                         byte[] data = StreamExtensions.ToByteArray(entryStream);
                         this.AddImage(data, recipe, photos, ImageService.ExifOrientation.Normal, false);
                     }
@@ -138,7 +139,7 @@ namespace Recipes {
             }
             bool plural = true;
             string quantity = row[ResourceStrings.Lookup(13773)];
-            if (quantity != null && System.Convert.ToDouble(quantity) <= 1) {
+            if (quantity != null && quantity.Length > 0 && System.Convert.ToDouble(quantity) <= 1) {
                 plural = false;
             }
             string measurementUid = row[ResourceStrings.Lookup(13757)];
@@ -172,9 +173,9 @@ namespace Recipes {
             }
             int order = 0;
             string sorting = row[ResourceStrings.Lookup(13421)];
-            if (sorting != null) {
-                // Convert.ToInt32 throws FormatException for non-numeric text, and an empty cell
-                // also throws.
+            if (sorting != null && sorting.Length > 0) {
+                // Convert.ToInt32 throws FormatException for non-numeric text; an empty cell
+                // keeps the order at 0.
                 order = System.Convert.ToInt32(sorting);
             }
             return new System.ValueTuple<string, int>(builder.ToString().Trim(), order);
