@@ -107,7 +107,7 @@ public class ZipRecipeParser3 : JsonRecipeParser
         {
             if (IsSingleRecipeFile(entry))
             {
-                recipeEntries.Add(entry.Name);
+                recipeEntries.Add(entry.FullName);
             }
         }
 
