@@ -614,6 +614,7 @@ namespace Recipes
          copy.OptionalNodes = OptionalNodes.Select(e => e.Copy()).ToList();
 
          copy.IncludeOptional = IncludeOptional;
+         copy.KeepRaw = KeepRaw;
 
          // The nested line's nodes live among OptionalNodes. They are mapped by position from the
          // original tree to the copied tree, so the two lists must have the same length and shape.
