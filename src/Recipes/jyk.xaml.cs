@@ -410,6 +410,10 @@ namespace Recipes
 		/// </summary>
 		private void ComboBoxhelper()
 		{
+			if (paperSizeCombo.SelectedIndex < 0 || cardStyleCombo.SelectedIndex < 0)
+			{
+				return;
+			}
 			var outputFormat = MeasureSystemExtensions.All[paperSizeCombo.SelectedIndex];
 			var cardStyle = ThumbnailModeExtensions.All[cardStyleCombo.SelectedIndex];
 

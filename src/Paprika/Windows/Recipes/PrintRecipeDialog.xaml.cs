@@ -176,12 +176,16 @@ namespace Paprika.Windows.Recipes
         private void OptionChanged(object sender, SelectionChangedEventArgs e) => this.OptionChanged();
 
         /// <summary>
-        /// Enables controls to match the chosen page type and photo type. It reads SelectedIndex
-        /// directly, so it must run only after both combo boxes have been given a selection, as
-        /// WindowLoaded does.
+        /// Enables controls to match the chosen page type and photo type. While either box has no
+        /// selection (a stored value not in its list), the controls are left as they are.
         /// </summary>
         private void OptionChanged()
         {
+            if (this.PageTypeComboBox.SelectedIndex < 0 || this.PhotoTypeComboBox.SelectedIndex < 0)
+            {
+                return;
+            }
+
             ImportSource pageType = MeasureSystemExtensions.All[this.PageTypeComboBox.SelectedIndex];
             ImageSize photoType = ThumbnailModeExtensions.All[this.PhotoTypeComboBox.SelectedIndex];
 
