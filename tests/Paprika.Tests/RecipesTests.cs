@@ -95,6 +95,16 @@ public class RecipesTests
         Assert.Equal([("of", ReminderKind.Recurring), ("TextSplit", ReminderKind.Once)], rule.Patterns.Select(k => (k.Text, k.Kind)));
     }
 
+    // A last part "$:N" sets the rule's priority and is no pattern key.
+    [Fact]
+    public void QuantityRuleReadsItsPriorityFromTheLastPart()
+    {
+        var rule = new Rule("MeasurementText", "<of> TextSplit $:5");
+
+        Assert.Equal(5, rule.Priority);
+        Assert.Equal([("of", ReminderKind.Recurring), ("TextSplit", ReminderKind.Once)], rule.Patterns.Select(k => (k.Text, k.Kind)));
+    }
+
     [Fact]
     public void LinkFinderReturnsAddressesWithoutTrailingPunctuation()
     {
