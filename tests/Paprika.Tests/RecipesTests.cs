@@ -105,6 +105,17 @@ public class RecipesTests
         Assert.Equal([("of", ReminderKind.Recurring), ("TextSplit", ReminderKind.Once)], rule.Patterns.Select(k => (k.Text, k.Kind)));
     }
 
+    // Shortcuts are matched by their lower-cased token keys, one-word shortcuts too.
+    [Fact]
+    public void CitationIndexMatchesAOneWordShortcutByItsKey()
+    {
+        var index = new CitationIndex(["Pinch"]);
+        var cursor = new TokenCursor2(new MarkupLineParser().ParseLines("a pinch of salt"));
+        cursor.Advance(1);
+
+        Assert.Equal(["pinch"], index.Match(cursor).Select(t => t.Key));
+    }
+
     [Fact]
     public void LinkFinderReturnsAddressesWithoutTrailingPunctuation()
     {
