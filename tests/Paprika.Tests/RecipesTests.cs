@@ -123,6 +123,17 @@ public class RecipesTests
 
         Assert.Equal([(4, 23, "www.example.com/pie", "http://www.example.com/pie"), (28, 55, "https://a.example.org/x?y=1", "https://a.example.org/x?y=1")], links);
     }
+
+    // Categories are sorted in place by name; two categories may share a name.
+    [Fact]
+    public void SortingInPlaceKeepsEqualNamesTogether()
+    {
+        var names = new System.Collections.ObjectModel.ObservableCollection<string> { "Bread", "Soup", "Soup", "Bread" };
+
+        ObservableCollectionExtensions.SortInPlace(names, StringComparer.Ordinal);
+
+        Assert.Equal(["Bread", "Bread", "Soup", "Soup"], names);
+    }
 }
 
 // ImageService reads AppPaths.CustomDataRoot, which CommandLineTests also sets.
