@@ -47,4 +47,15 @@ public class ImportExportTests
         Assert.Single(message.From);
         Assert.Equal(new[] { "a@example.com", "b@example.com" }, message.To.Mailboxes.Select(m => m.Address));
     }
+
+    // The export dialog accepts a typed file name only when IsValidFileName holds; an import names
+    // its source after the host of an http or https address.
+    [Fact]
+    public void PlainFileNamesAreValidAndHttpAddressesGiveTheirHost()
+    {
+        Assert.True(StringExtensions.IsValidFileName("Dinner recipes"));
+        Assert.False(StringExtensions.IsValidFileName(""));
+        Assert.Equal("Example.com", StringExtensions.ExtractHost("http://www.example.com/pie"));
+        Assert.Equal("Example.com", StringExtensions.ExtractHost("https://www.example.com/pie"));
+    }
 }
