@@ -58,4 +58,16 @@ public class PlanningTests
         Assert.False(TimerManager.IsValidDuration(double.NaN));
         Assert.False(TimerManager.IsValidDuration(double.PositiveInfinity));
     }
+
+    // Menu entries go to sync with their scale under "scale". Made without the constructor, which
+    // reads the string table.
+    [Fact]
+    public void MenuEntryRecordCarriesItsScale()
+    {
+        var item = (Paprika.Shared.Models.MenuItem)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(Paprika.Shared.Models.MenuItem));
+        item.RecipeUidString = "r1";
+        item.Scale = "2";
+
+        Assert.Equal("2", item.ToDictionary()["scale"]);
+    }
 }
