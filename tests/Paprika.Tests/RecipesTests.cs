@@ -86,6 +86,15 @@ public class RecipesTests
         Assert.Equal("Mix gently.\n- flour\n- milk", text);
     }
 
+    // An extra blank line after a list gives a paragraph marker in plain text, as after a paragraph, not an HTML break.
+    [Fact]
+    public void PlainTextOfAListFollowedByExtraBlankLinesHasNoHtmlBreak()
+    {
+        var text = new DocumentRenderer().ToPlainText("- flour\r\n\r\n\r\nServe.", RecipeField.Notes, false, true);
+
+        Assert.Equal("- flour\nServe.", text);
+    }
+
     // Rule texts are split on '$' and whitespace; a part in angle brackets matches text, any other a mark name.
     [Fact]
     public void QuantityRuleTextSplitsIntoTextAndMarkKeys()
