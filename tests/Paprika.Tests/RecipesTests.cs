@@ -86,6 +86,15 @@ public class RecipesTests
         Assert.Equal("Mix gently.\n- flour\n- milk", text);
     }
 
+    // An extra blank line after a list gives a paragraph marker in plain text, as after a paragraph, not an HTML break.
+    [Fact]
+    public void PlainTextOfAListFollowedByExtraBlankLinesHasNoHtmlBreak()
+    {
+        var text = new DocumentRenderer().ToPlainText("- flour\r\n\r\n\r\nServe.", RecipeField.Notes, false, true);
+
+        Assert.Equal("- flour\nServe.", text);
+    }
+
     // Rule texts are split on '$' and whitespace; a part in angle brackets matches text, any other a mark name.
     [Fact]
     public void QuantityRuleTextSplitsIntoTextAndMarkKeys()
@@ -95,12 +104,44 @@ public class RecipesTests
         Assert.Equal([("of", ReminderKind.Recurring), ("TextSplit", ReminderKind.Once)], rule.Patterns.Select(k => (k.Text, k.Kind)));
     }
 
+    // A last part "$:N" sets the rule's priority and is no pattern key.
+    [Fact]
+    public void QuantityRuleReadsItsPriorityFromTheLastPart()
+    {
+        var rule = new Rule("MeasurementText", "<of> TextSplit $:5");
+
+        Assert.Equal(5, rule.Priority);
+        Assert.Equal([("of", ReminderKind.Recurring), ("TextSplit", ReminderKind.Once)], rule.Patterns.Select(k => (k.Text, k.Kind)));
+    }
+
+    // Shortcuts are matched by their lower-cased token keys, one-word shortcuts too.
+    [Fact]
+    public void CitationIndexMatchesAOneWordShortcutByItsKey()
+    {
+        var index = new CitationIndex(["Pinch"]);
+        var cursor = new TokenCursor2(new MarkupLineParser().ParseLines("a pinch of salt"));
+        cursor.Advance(1);
+
+        Assert.Equal(["pinch"], index.Match(cursor).Select(t => t.Key));
+    }
+
     [Fact]
     public void LinkFinderReturnsAddressesWithoutTrailingPunctuation()
     {
         var links = LinkFinder.FindLinks("See www.example.com/pie, or https://a.example.org/x?y=1.");
 
         Assert.Equal([(4, 23, "www.example.com/pie", "http://www.example.com/pie"), (28, 55, "https://a.example.org/x?y=1", "https://a.example.org/x?y=1")], links);
+    }
+
+    // Categories are sorted in place by name; two categories may share a name.
+    [Fact]
+    public void SortingInPlaceKeepsEqualNamesTogether()
+    {
+        var names = new System.Collections.ObjectModel.ObservableCollection<string> { "Bread", "Soup", "Soup", "Bread" };
+
+        ObservableCollectionExtensions.SortInPlace(names, StringComparer.Ordinal);
+
+        Assert.Equal(["Bread", "Bread", "Soup", "Soup"], names);
     }
 }
 
