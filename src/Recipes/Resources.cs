@@ -32,7 +32,7 @@ namespace Paprika.Properties
 
         internal static string lng_starttls => "STARTTLS";
 
-        // Log messages of UrlLauncher and DragReorderBehavior (ven.cs).
+        // Log messages of UrlLauncher and DragReorderBehavior (ReorderAndUrlHelpers.cs).
         internal static string lng_msg_link_open_failed => "Opening the link ";
 
         internal static string lng_msg_could_not_open => " failed: ";
