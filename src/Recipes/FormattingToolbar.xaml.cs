@@ -8,7 +8,7 @@ using Telerik.Windows.Controls;
 namespace Recipes
 {
     /// <summary>
-    /// Interaction logic for CaptureView.xaml
+    /// Interaction logic for FormattingToolbar.xaml
     /// </summary>
     public partial class FormattingToolbar : ViewBase
     {
