@@ -684,7 +684,8 @@ namespace Recipes
 					// first.
 					return new CompositeSortComparer(new BoolSortComparer<PantryItem>((PantryItem x) => x.HasExpiration, false), new DateSortComparer<PantryItem>((PantryItem x) => x.ExpirationDate, true), new StringSortComparer<PantryItem>((PantryItem x) => x.Ingredient, true));
 				case StockStatus.InStock:
-					// Items in stock come first; ties fall back to the ingredient name.
+					// Out-of-stock items come first, as the pantry screens group them; ties fall back to the
+					// ingredient name.
 					return new CompositeSortComparer(new BoolSortComparer<PantryItem>((PantryItem x) => x.InStock, true), new StringSortComparer<PantryItem>((PantryItem x) => x.Ingredient, true));
 				default:
 					return null;

@@ -29,8 +29,8 @@ public static partial class IngredientLinker
         foreach (var root in line.Allergens)
         {
             var validator = new CandidateValidator { Context = lookup };
-            // Only additives with at least two parts, all of which are absent from the equipment
-            // names, are candidates.
+            // Only additives with at least two parts, all of which are measured items, are
+            // candidates.
             if (root.Kind != SemanticObjectKind.Additive ||
                 root.Tags.Count < 2 ||
                 root.Tags.Any(lookup.IsNotMeasure))

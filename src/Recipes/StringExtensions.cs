@@ -98,7 +98,7 @@ namespace Recipes
             return decimal.TryParse(value, out num);
         }
 
-        public static bool IsDigitsOnly(this string value)
+        public static bool IsPunctuationOnly(this string value)
         {
             // An empty string returns true, since no character fails the check.
             for (int left = 0; left < value.Length; left++)

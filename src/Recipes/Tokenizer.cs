@@ -91,7 +91,7 @@ namespace Recipes
 				);
 			}
 
-			// Fallback order matters: IsNumeric, then IsDecimal, then IsDigitsOnly, else fix. Each
+			// Fallback order matters: IsNumeric, then IsDecimal, then IsPunctuationOnly, else fix. Each
 			// fallback covers one token, so Tokenize always advances.
 			if(StringExtensions.IsNumeric(text.Key))
             {
@@ -103,7 +103,7 @@ namespace Recipes
 				return new CitationSegment(InstructionField.Basic, text);
 			}
 
-			if (StringExtensions.IsDigitsOnly(text.Key))
+			if (StringExtensions.IsPunctuationOnly(text.Key))
 			{
 				return new CitationSegment(InstructionField.Duration, text);
 			}
