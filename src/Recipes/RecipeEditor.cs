@@ -107,49 +107,49 @@ namespace Recipes
       // FromJson reads.
       var a = new OrderedDictionary();
       var b = Data.ToDictionary();
-      b[(object)"recipe_uid"] = Data.Id;
-      b[(object)"note"] = Data.IsSynced;
-      b[(object)"cookbook"] = Data.PhotoIsUploaded;
-      b[(object)"cookbook_id"] = Data.PhotoIsDownloaded;
-      b[(object)"cookbook_name"] = Data.SelectedIngredients;
-      b[(object)"cookbook_full"] = Data.SelectedDirection;
-      b[(object)"type"] = Data.Status;
-      a[(object)"recipe"] = (object)b;
-      a[(object)"image"] = (object)CookbookSelected;
+      b["recipe_uid"] = Data.Id;
+      b["note"] = Data.IsSynced;
+      b["cookbook"] = Data.PhotoIsUploaded;
+      b["cookbook_id"] = Data.PhotoIsDownloaded;
+      b["cookbook_name"] = Data.SelectedIngredients;
+      b["cookbook_full"] = Data.SelectedDirection;
+      b["type"] = Data.Status;
+      a["recipe"] = b;
+      a["image"] = CookbookSelected;
       // Thumbnail-file keys are written only when a thumbnail path is held. FromJson treats their
       // absence as null/false.
       if (ThumbnailPath != null)
       {
-        a[(object)"image_filename"] = (object)ThumbnailPath;
-        a[(object)"skip_image_upload"] = (object)ThumbnailIsCached;
+        a["image_filename"] = ThumbnailPath;
+        a["skip_image_upload"] = ThumbnailIsCached;
       }
       if (Data.Photo != null)
-        a[(object)"graphic"] = (object)ThumbnailPending;
+        a["graphic"] = ThumbnailPending;
       WriteEntries(a);
       if (Tags.Count > 0)
-        a[(object)"image_urls"] = (object)Tags;
+        a["image_urls"] = Tags;
       // Categories are split by CategoryUtils.IsUnordered. Ordered ones go out by Id, and the
       // others as uid/name/cookbook objects so they can be created on import.
-      a[(object)"categories"] = (object)Categories.Where(a => !CategoryUtils.IsUnordered(a)).Select(a => a.Id).ToList();
-      a[(object)"new_categories"] = (object)Categories
+      a["categories"] = Categories.Where(a => !CategoryUtils.IsUnordered(a)).Select(a => a.Id).ToList();
+      a["new_categories"] = Categories
         .Where(new Func<RecipeCategory, bool>(CategoryUtils.IsUnordered))
         .Select(a => new OrderedDictionary()
         {
-          ["uid"] = (object)a.Uid,
-          ["name"] = (object)a.Name,
-          ["cookbook_uid"] = (object)a.CookbookUid
+          ["uid"] = a.Uid,
+          ["name"] = a.Name,
+          ["cookbook_uid"] = a.CookbookUid
         })
         .ToList();
       if (Nutrition != null)
-        a[(object)"nutritional_info"] = (object)new OrderedDictionary()
+        a["nutritional_info"] = new OrderedDictionary()
         {
           // Nutrient keys are written as IngredientUnits names. ParseNutrition maps them back, and
           // any unknown names are skipped.
-          [(object)"nutritions"] = (object)Nutrition.NutrientValues.ToDictionary(p => IngredientUnits.GetName(p.Key), p => p.Value),
-          [(object)"calories"] = (object)Nutrition.ServingSize,
-          [(object)"serving_number"] = (object)Nutrition.ServingGrams,
-          [(object)"serving_size"] = (object)Nutrition.Servings,
-          [(object)"serving"] = (object)Nutrition.Overrides
+          ["nutritions"] = Nutrition.NutrientValues.ToDictionary(p => IngredientUnits.GetName(p.Key), p => p.Value),
+          ["calories"] = Nutrition.ServingSize,
+          ["serving_number"] = Nutrition.ServingGrams,
+          ["serving_size"] = Nutrition.Servings,
+          ["serving"] = Nutrition.Overrides
         };
       return JsonConvert.SerializeObject(a);
     }
@@ -165,20 +165,20 @@ namespace Recipes
         var ordict = EntryToDictionary(entry);
         ordictList.Add(ordict);
       }
-      a[(object)"steps"] = (object)ordictList;
+      a["steps"] = ordictList;
     }
 
     private static OrderedDictionary EntryToDictionary(RecipePhoto a)
     {
       var ordict = a.ToDictionary();
-      ordict[(object)"step_uid"] = (object)a.Id;
-      ordict[(object)"graphic"] = (object)a.Status;
-      ordict[(object)"ingredients"] = (object)a.DownloadError;
-      ordict[(object)"is_section"] = (object)a.IsDownloaded;
-      ordict[(object)"is_header"] = (object)a.IsDownloadErrored;
-      ordict[(object)"optional"] = (object)a.IsUploaded;
-      ordict[(object)"owned"] = (object)a.IsPendingDeletion;
-      ordict[(object)"note"] = (object)a.IsSynced;
+      ordict["step_uid"] = a.Id;
+      ordict["graphic"] = a.Status;
+      ordict["ingredients"] = a.DownloadError;
+      ordict["is_section"] = a.IsDownloaded;
+      ordict["is_header"] = a.IsDownloadErrored;
+      ordict["optional"] = a.IsUploaded;
+      ordict["owned"] = a.IsPendingDeletion;
+      ordict["note"] = a.IsSynced;
 
       return ordict;
     }
@@ -219,22 +219,22 @@ namespace Recipes
       // or the cast throws. Nullable bool keys default to false.
       var b = Newtonsoft.Json.Linq.JObject.Parse(a);
       RecipeEditor result = new();
-      var f = b[(object)"recipe"];
+      var f = b["recipe"];
       Recipe4 recipe = new()
       {
-        Id = (long)f[(object)"recipe_uid"],
-        Name = (string)f[(object)"name"],
-        Uid = (string)f[(object)"uid"],
-        SyncHash = (string)f[(object)"custom_uid"],
-        Status = (string)f[(object)"type"],
-        PrepTime = (string)f[(object)"prep_time"],
-        CookTime = (string)f[(object)"cook_time"],
-        TotalTime = (string)f[(object)"total_time"],
-        Servings = (string)f[(object)"servings"],
-        Difficulty = (string)f[(object)"difficulty"],
-        Description = (string)f[(object)"properties"],
-        Ingredients = (string)f[(object)"nutrition"],
-        Directions = (string)f[(object)"nutritional_info"],
+        Id = (long)f["recipe_uid"],
+        Name = (string)f["name"],
+        Uid = (string)f["uid"],
+        SyncHash = (string)f["custom_uid"],
+        Status = (string)f["type"],
+        PrepTime = (string)f["prep_time"],
+        CookTime = (string)f["cook_time"],
+        TotalTime = (string)f["total_time"],
+        Servings = (string)f["servings"],
+        Difficulty = (string)f["difficulty"],
+        Description = (string)f["properties"],
+        Ingredients = (string)f["nutrition"],
+        Directions = (string)f["nutritional_info"],
         Notes = (string)f["notes"],
         NutritionalInfo = (string)f["directions"],
         Source = (string)f["source"],
@@ -449,7 +449,7 @@ namespace Recipes
       if (!IsExisting)
         return null;
       var indq = Stores.MealGroupService.FindRecipeByNameAndSource(Data.Name, Data.Source, Data.Uid);
-      return indq == null ? null : string.Format(Strings.CookbookSummaryText, (object)indq.Name);
+      return indq == null ? null : string.Format(Strings.CookbookSummaryText, indq.Name);
     }
 
     public static RecipeEditor CreateCopy(Recipe4 a)
@@ -459,7 +459,7 @@ namespace Recipes
       if (a.IsDerived)
         a = Stores.MealGroupService.GetById(a.Id);
       // The copy gets a new name, a new Uid and Id 0, so it saves as a separate recipe.
-      result.Data.Name = string.Format(Strings.ProcessingText, (object)a.Name);
+      result.Data.Name = string.Format(Strings.ProcessingText, a.Name);
       result.Data.Description = a.Description;
       result.Data.Ingredients = a.Ingredients;
       result.Data.Directions = a.Directions;
