@@ -77,15 +77,9 @@ namespace Recipes
         /// </summary>
         public static Task<bool> ConfirmAsync(string message, string header, Window? owner = null, string? okButtonText = null, string? cancelButtonText = null)
         {
-            var dispatcher = Application.Current.Dispatcher;
-            if (!dispatcher.CheckAccess())
-            {
-                // The text block must be created on the UI thread, so a call from another thread
-                // is passed to the dispatcher.
-                return dispatcher.InvokeAsync(() => ConfirmAsync(message, header, owner, okButtonText, cancelButtonText)).Task.Unwrap();
-            }
-
-            return ConfirmAsync(CreateTextBlock(message), header, owner, okButtonText, cancelButtonText);
+            // The text block is made on the dispatcher, as the alerts make theirs, so any thread may
+            // call this.
+            return Application.Current.Dispatcher.InvokeAsync(() => ConfirmAsync(CreateTextBlock(message), header, owner, okButtonText, cancelButtonText)).Task.Unwrap();
         }
 
         /// <summary>
