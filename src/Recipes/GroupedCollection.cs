@@ -13,11 +13,12 @@ namespace Recipes {
             foreach (object obj in Collection) {
                 object item = CreateViewModel(obj);
                 this.Add(item);
-                if (item is NodeViewModel && !((NodeViewModel)item).HasObjects) {
+                if (NeedsPlaceholder(item)) {
                     this.Add((object)new EmptyPlaceholder());
                 }
             }
         }
+        private static bool NeedsPlaceholder(object item) => item is NodeViewModel { HasObjects: false };
         protected override void InnerCollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) {
             switch (e.Action) {
             default:
@@ -36,11 +37,11 @@ namespace Recipes {
                 object newItem = CreateViewModel(e.NewItems[0]);
                 this.SetItem(index, newItem);
                 bool hasPlaceholder = index + 1 < this.Count && base[index + 1] is EmptyPlaceholder;
-                bool needsPlaceholder = newItem is NodeViewModel && !((NodeViewModel)newItem).HasObjects;
+                bool needsPlaceholder = NeedsPlaceholder(newItem);
                 if (hasPlaceholder && !needsPlaceholder) {
                     this.RemoveAt(index + 1);
                 } else if (!hasPlaceholder && needsPlaceholder) {
-                    this.Insert(index + 1, (object)new EmptyPlaceholder());
+                    this.Insert(index + 1, new EmptyPlaceholder());
                 }
                 return;
             // Reset only clears the list and does not rebuild it from Collection.
