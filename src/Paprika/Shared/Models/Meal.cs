@@ -29,14 +29,14 @@ namespace Paprika.Shared.Models {
 
         /// <summary>
         /// Name wins over the recipe lookup, so an empty Name still counts as a name. The lookup is
-        /// keyed by Scale.
+        /// keyed by RecipeId.
         /// </summary>
         public string DisplayName {
             get {
                 if (this.Name != null) {
                     return this.Name;
                 }
-                else if (Stores.MealGroupService.GetRecipeByUid(this.Scale) is Recipe4 tRecipe) {
+                else if (Stores.MealGroupService.GetById(this.RecipeId) is Recipe4 tRecipe) {
                     return tRecipe.DisplayName;
                 }
                 return "";
