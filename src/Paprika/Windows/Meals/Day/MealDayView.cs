@@ -34,8 +34,9 @@ namespace Paprika.Windows.Meals.Day {
             SetWeekNumber();
             RadContextMenu.SetContextMenu(ListBox, MealContextMenu);
             // The group helper is created only after the list box exists; ViewModelLoaded
-            // dereferences it, so it must run after this.
-            mMealsGroup = new MealsGroup(ListBox);
+            // dereferences it, so it must run after this. It is created on the first load only,
+            // so its drop handlers are not registered on the list box again.
+            mMealsGroup ??= new MealsGroup(ListBox);
         }
 
         protected override void ViewModelLoaded() {

@@ -47,8 +47,7 @@ namespace Paprika.Windows.Meals.Month
             this.Fetch();
             this.MonthLoaded();
 
-            // Handlers are attached on every load, while only the week start subscription is
-            // removed on unload.
+            // Handlers are attached on every load and removed again on unload.
             RadContextMenu.SetContextMenu(this.MonthCalendar, this.MealContextMenu);
             this.MonthCalendar.MealDoubleClicked += this.OnMealChanged;
 
@@ -80,6 +79,11 @@ namespace Paprika.Windows.Meals.Month
         {
             base.ControlUnloaded(sender, e);
             global::Recipes.MessageBus.Instance.Unsubscribe<KeyHolder>(this.WeekStart, AppSettings2.Key.WeekStartDay);
+            this.MonthCalendar.MealDoubleClicked -= this.OnMealChanged;
+            DragDropManager.RemoveDragInitializeHandler(this.MonthCalendar.Grid, this.OnDragInitialize);
+            DragDropManager.RemoveDropHandler(this.MonthCalendar.Grid, this.OnDragDrop);
+            DragDropManager.RemoveDragEnterHandler(this.MonthCalendar.Grid, this.OnDragEnter);
+            DragDropManager.RemoveDragLeaveHandler(this.MonthCalendar.Grid, this.OnDragLeave);
         }
 
         private void PreviousMonth(object sender, System.Windows.RoutedEventArgs e)

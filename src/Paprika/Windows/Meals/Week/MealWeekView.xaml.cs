@@ -41,7 +41,9 @@ namespace Paprika.Windows.Meals.Week
 			SetDate();
 
 			Telerik.Windows.Controls.RadContextMenu.SetContextMenu(ListBox, MealContextMenu);
-			_dropManager = new MealDropManager(ListBox);
+			// Created once and reused on later loads, so its drop handlers are not registered on the
+			// list box again.
+			_dropManager ??= new MealDropManager(ListBox);
 
 			// A new week start day moves the week boundaries, so the current week is rebuilt; the
 			// observer is removed on unload.
