@@ -110,6 +110,7 @@ namespace Recipes
                 string[] array2 = this.TitleBox.Text.Trim().Split(array, StringSplitOptions.RemoveEmptyEntries);
                 string text = this.PathBox.Text.Trim();
                 string text2 = this.ExtraBox.Text.Trim();
+                string body = this.ContentText;
                 // The note is only inserted when there is both body content and a non-blank note;
                 // ContentText must be non-null here or Length throws.
                 bool flag = this.ContentText.Length > 0 && !string.IsNullOrWhiteSpace(text2);
@@ -117,14 +118,15 @@ namespace Recipes
                 {
                     try
                     {
-                        // The note goes right after the first match of insertPattern; with no
-                        // match the body is sent unchanged.
+                        // The note goes right after the first match of insertPattern, into a copy
+                        // so that ContentText stays as given and a retried send inserts it only
+                        // once; with no match the body is sent unchanged.
                         Match match = ProcessWindow.insertPattern.Match(this.ContentText);
                         bool success = match.Success;
                         if (success)
                         {
                             int startIndex = match.Index + match.Length;
-                            this.ContentText = this.ContentText.Insert(startIndex, ResourceStrings.Lookup(169240) + text2 + ResourceStrings.Lookup(169220));
+                            body = this.ContentText.Insert(startIndex, ResourceStrings.Lookup(169240) + text2 + ResourceStrings.Lookup(169220));
                         }
                     }
                     catch (Exception ex)
@@ -140,7 +142,7 @@ namespace Recipes
                     // second send.
                     UIElementExtensions.Show(this.ProgressBar);
                     this.RunButton.IsEnabled = false;
-                    await MailSender.SendMailAsync(text, this.ContentText, array2, this.Result, this.cancellationSource.Token);
+                    await MailSender.SendMailAsync(text, body, array2, this.Result, this.cancellationSource.Token);
                     this.Close();
                 }
                 catch (TaskCanceledException)

@@ -63,6 +63,7 @@ namespace Paprika.Windows.Dialogs
             string[] to = this.ToText.Text.Trim().Split(new string[] { ";", ",", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             string subject = this.SubjectText.Text.Trim();
             string message = this.MessageText.Text.Trim();
+            string body = this.HtmlBody;
 
             // check message content if we need to create boundary
             if ((this.HtmlBody.Length > 0) && (message != null && !string.IsNullOrWhiteSpace(message)))
@@ -78,9 +79,9 @@ namespace Paprika.Windows.Dialogs
                         // The message goes directly after the matched boundary text, wrapped in
                         // blank lines.
                         int index = match.Index + match.Length;
-                        // HtmlBody itself is rewritten, so each click on Send inserts the message
-                        // again.
-                        this.HtmlBody = this.HtmlBody.Insert(index, "\r\n\r\n"+message+"\r\n");
+                        // The message goes into a copy; HtmlBody stays as given, so a Send retried
+                        // after a failure inserts it only once.
+                        body = this.HtmlBody.Insert(index, "\r\n\r\n"+message+"\r\n");
                     }
                 }
                 catch(Exception ex)
@@ -96,7 +97,7 @@ namespace Paprika.Windows.Dialogs
 
                 // On success the dialog closes; on failure the handlers below decide what the user
                 // sees.
-                await MailSender.SendMailAsync(subject, this.HtmlBody, to, this.mealPlanAttachments, _cancellationTokenSource.Token);
+                await MailSender.SendMailAsync(subject, body, to, this.mealPlanAttachments, _cancellationTokenSource.Token);
                 
                 this.Close();
             }
