@@ -121,7 +121,7 @@ namespace CefSharp
 
 namespace CefSharp.Wpf
 {
-    public class ChromiumWebBrowser : ContentControl, IWebBrowser
+    public class ChromiumWebBrowser : ContentControl, IWebBrowser, IDisposable
     {
         public string Address { get; set; }
         public string Title { get; private set; }
@@ -156,5 +156,7 @@ namespace CefSharp.Wpf
 
         public Task<JavascriptResponse> EvaluateScriptAsync(string script) =>
             Task.FromResult(new JavascriptResponse { Success = false, Message = "No browser engine." });
+
+        public void Dispose() { }
     }
 }

@@ -409,7 +409,8 @@ namespace Paprika.Windows.Browser
         }
 
         /// <summary>
-        ///     Remove browser events and bindings
+        ///     Remove browser events and bindings, then the browser itself; the next load creates a
+        ///     new one
         /// </summary>
         private void UninitializeBrowser()
         {
@@ -425,6 +426,10 @@ namespace Paprika.Windows.Browser
             BindingOperations.ClearBinding(BackButton, IsEnabledProperty);
 
             BindingOperations.ClearBinding(ForwardButton, IsEnabledProperty);
+
+            this.WebViewContainer.Children.Remove(_chromiumWebBrowser);
+            _chromiumWebBrowser.Dispose();
+            _chromiumWebBrowser = null;
         }
 
         private void CancelEdit()
