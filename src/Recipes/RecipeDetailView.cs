@@ -227,6 +227,9 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
         var index = photos.FindIndex(item => item.Uid == entry.Item.Uid);
         if (index > -1)
         {
+            // The entry is replaced in a copy, because RenderDirections' worker thread may still be
+            // enumerating the current list.
+            photos = photos.ToList();
             photos[index] = entry.Item;
 
             UpdateImage(true);

@@ -178,6 +178,9 @@ namespace Paprika.Windows.Recipes
 
             if (index > -1)
             {
+                // The entry is replaced in a copy, because a directions build on a worker thread may
+                // still be enumerating the current list.
+                _photos = _photos.ToList();
                 _photos[index] = message.Item;
                 LoadPhotosFromList(updated: true);
             }
