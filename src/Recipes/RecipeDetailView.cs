@@ -748,7 +748,9 @@ public partial class RecipeDetailView : ViewBase, IWebViewBridge
     public async void ImageClicked(string uid)
     {
         var photo = photos.Find(item => item.Uid == uid);
-        // `photo` is null when the uid is not in the list, since Find returns the default.
+        // `photo` is null when the uid is not in the list, since Find returns the default; such a
+        // click is ignored.
+        if (photo is null) return;
         if (photo.IsDownloaded) ParentHost.ShowLoadingPanel(photo);
         else
         {

@@ -491,6 +491,12 @@ namespace Paprika.Windows.Recipes
         {
             var photo = _photos.Find(p => p.Uid == uid);
 
+            // A uid no longer in the list, e.g. after the list was reloaded, is ignored.
+            if (photo == null)
+            {
+                return;
+            }
+
             // A downloaded photo opens straight away. Otherwise downloading needs a signed-in
             // account, and some photos ask for confirmation first.
             if (photo.IsDownloaded)
