@@ -44,7 +44,7 @@ namespace Paprika.Windows.Groceries
             RadTreeViewItem preparedItem = e.PreparedItem;
             // A newly created aisle is set as SelectedItem, so its container enters edit
             // mode as soon as it is realised.
-            if( ViewModel.SelectedItem == ( preparedItem.Item as GroceryAisle ) )
+            if( preparedItem.Item is GroceryAisle groceryAisle && ViewModel.SelectedItem == groceryAisle )
             {
                 preparedItem.BeginEdit();
             }

@@ -68,7 +68,7 @@ namespace Paprika.Windows.Groceries
         private void TreeView_OnItemPrepared( object sender, RadTreeViewItemPreparedEventArgs e )
         {
             RadTreeViewItem preparedItem = e.PreparedItem;
-            if( ViewModel.EditingItem == ( preparedItem.Item as GroceryList ) )
+            if( preparedItem.Item is GroceryList groceryList && ViewModel.EditingItem == groceryList )
             {
                 preparedItem.BeginEdit();
             }
