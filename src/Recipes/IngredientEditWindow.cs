@@ -64,15 +64,6 @@ public partial class IngredientEditWindow : DialogWindow
 		// are no aisles.
 		RecipeCombo.SelectedIndex = aindex >= 0 ? aindex : aisles.Count > 0 ? 0 : -1;
 
-		shoppingLists = Stores.Subscriptions.FetchSubscriptions().ToList();
-
-		// Suppresses the selection handler while the list is filled and the initial index is set.
-		selectNotifyComboBox = true;
-
-		// Entries the user cannot use stay in the list but are flagged. The item's current
-		// location counts as usable even when access would otherwise be denied.
-		AisleCombo.ItemsSource = shoppingLists.Select(v => new SelectableItem(v, v.DisplayName, !PurchaseAccess.CanUseRecipe(v, currentItem.LocationUid))).ToList();
-
 		string list = currentItem.LocationUid;
 
 		// use the default location if passed in a null or empty value
@@ -82,6 +73,15 @@ public partial class IngredientEditWindow : DialogWindow
 			Aisle2 y = PantryService.Instance.GetOrCreateDefaultLocation();
 			list = y.Uid;
 		}
+
+		shoppingLists = Stores.Subscriptions.FetchSubscriptions().ToList();
+
+		// Suppresses the selection handler while the list is filled and the initial index is set.
+		selectNotifyComboBox = true;
+
+		// Entries the user cannot use stay in the list but are flagged. The item's current
+		// location counts as usable even when access would otherwise be denied.
+		AisleCombo.ItemsSource = shoppingLists.Select(v => new SelectableItem(v, v.DisplayName, !PurchaseAccess.CanUseRecipe(v, currentItem.LocationUid))).ToList();
 
 		int lindex = shoppingLists.FindIndex(v => v.Uid == list);
 
