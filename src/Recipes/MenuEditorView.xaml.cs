@@ -47,11 +47,11 @@ namespace Recipes
             statusPanel.Title = Strings.CategoryEmptyText;
             statusPanel.Description = Strings.CategoryHintText;
 
-            // The entries are fetched and the layout is set before the drag-drop handler is
-            // attached to the list.
+            // The drag-drop handler is attached to the list before the entries are fetched, as
+            // ViewModelLoaded hands it the loaded collection.
+            helper = new MealListDragDropHandler(itemListBox);
             this.Fetch();
             UpdateLayoutState();
-            helper = new MealListDragDropHandler(itemListBox);
         }
 
         protected override void ViewModelLoaded()

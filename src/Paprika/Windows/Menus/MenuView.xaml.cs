@@ -56,13 +56,14 @@ namespace Paprika.Windows.Menus
 
             MenuEmptyView.Title = Strings.NoMenuSelected;
             MenuEmptyView.Description = Strings.NoMenuSelectedDescription;
+
+            // Created before Fetch; ViewModelLoaded assigns its collection, selector and menu, so it
+            // must exist before the view model finishes loading.
+            _tagTouchSelector = new TagTouchSelector(ListBox);
+
             Fetch();
 
             Grid_Update();
-
-            // Created last; ViewModelLoaded assigns its collection, selector and menu, so it must
-            // exist before the view model finishes loading.
-            _tagTouchSelector = new TagTouchSelector(ListBox);
         }
 
         protected override void ViewModelLoaded()
