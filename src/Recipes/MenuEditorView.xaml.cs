@@ -48,8 +48,9 @@ namespace Recipes
             statusPanel.Description = Strings.CategoryHintText;
 
             // The drag-drop handler is attached to the list before the entries are fetched, as
-            // ViewModelLoaded hands it the loaded collection.
-            helper = new MealListDragDropHandler(itemListBox);
+            // ViewModelLoaded hands it the loaded collection. It is created once and reused on
+            // later loads, so its drop handlers are not registered on the list box again.
+            helper ??= new MealListDragDropHandler(itemListBox);
             this.Fetch();
             UpdateLayoutState();
         }

@@ -58,8 +58,9 @@ namespace Paprika.Windows.Menus
             MenuEmptyView.Description = Strings.NoMenuSelectedDescription;
 
             // Created before Fetch; ViewModelLoaded assigns its collection, selector and menu, so it
-            // must exist before the view model finishes loading.
-            _tagTouchSelector = new TagTouchSelector(ListBox);
+            // must exist before the view model finishes loading. It is created once and reused on
+            // later loads, so its drop handlers are not registered on the list box again.
+            _tagTouchSelector ??= new TagTouchSelector(ListBox);
 
             Fetch();
 
