@@ -56,13 +56,15 @@ namespace Paprika.Windows.Menus
 
             MenuEmptyView.Title = Strings.NoMenuSelected;
             MenuEmptyView.Description = Strings.NoMenuSelectedDescription;
+
+            // Created before Fetch; ViewModelLoaded assigns its collection, selector and menu, so it
+            // must exist before the view model finishes loading. It is created once and reused on
+            // later loads, so its drop handlers are not registered on the list box again.
+            _tagTouchSelector ??= new TagTouchSelector(ListBox);
+
             Fetch();
 
             Grid_Update();
-
-            // Created last; ViewModelLoaded assigns its collection, selector and menu, so it must
-            // exist before the view model finishes loading.
-            _tagTouchSelector = new TagTouchSelector(ListBox);
         }
 
         protected override void ViewModelLoaded()

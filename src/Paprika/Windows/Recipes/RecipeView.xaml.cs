@@ -178,6 +178,9 @@ namespace Paprika.Windows.Recipes
 
             if (index > -1)
             {
+                // The entry is replaced in a copy, because a directions build on a worker thread may
+                // still be enumerating the current list.
+                _photos = _photos.ToList();
                 _photos[index] = message.Item;
                 LoadPhotosFromList(updated: true);
             }
@@ -487,6 +490,12 @@ namespace Paprika.Windows.Recipes
         public async void ImageClicked(string uid)
         {
             var photo = _photos.Find(p => p.Uid == uid);
+
+            // A uid no longer in the list, e.g. after the list was reloaded, is ignored.
+            if (photo == null)
+            {
+                return;
+            }
 
             // A downloaded photo opens straight away. Otherwise downloading needs a signed-in
             // account, and some photos ask for confirmation first.
