@@ -24,7 +24,8 @@ internal class SqliteRecipeParser : RecipeImporter
 
         try
         {
-            temporaryDatabase = new SqliteConnection("Data Source=" + filepath);
+            // Without pooling, Close releases the file handle, so the temp file can be deleted.
+            temporaryDatabase = new SqliteConnection("Data Source=" + filepath + ";Pooling=False");
             temporaryDatabase.Open();
 
             string selectSql = "SELECT * FROM ZRKRECIPE";
