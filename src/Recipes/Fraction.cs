@@ -278,10 +278,10 @@ public class Fraction
             return new Fraction(1, 4);
         }
 
-        // Words in this list give 1, not 1/4, whatever the list name suggests.
+        // Words in this list give 12, not 1/4, whatever the list name suggests.
         if (weirdQuarter.Contains(str))
         {
-            return new Fraction(1);
+            return new Fraction(12);
         }
 
         if (str == "baker’s dozen")
