@@ -399,7 +399,11 @@ namespace Paprika.Windows.Recipes
 			{
 				//Plan as main meal
 				MenuContext.AddMenuItem(Strings.PlanAsMainMeal, MenuContext_AddToMealPlan);
+			}
 
+			// Read state and pin act on the clicked row's recipe, so they need one.
+			if (items.Count == 1 && recipe != null)
+			{
 				//Mark as read/unread
 
 				var isRead = Stores.MealGroupService.IsRecipeDeleted(recipe);
